@@ -121,4 +121,14 @@ namespace RevitAIPlugin.Shared
                 + "\n- Fallback placements: " + LeastOverlapFallbacks;
         }
     }
+
+    public enum DoorTagPlacementMode
+    {
+        Uncertain,
+        SingleHinged,
+        DoubleHinged,
+        Sliding,
+        Bifold,
+        Garage
+    }
 }

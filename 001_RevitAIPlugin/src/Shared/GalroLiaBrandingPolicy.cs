@@ -98,4 +98,15 @@ namespace RevitAIPlugin.Shared
             get { return !CanRemoveBranding; }
         }
     }
+
+    /// <summary>
+    /// Paid-entitlement answers for the branding policy. Bound by the separate entitlements project;
+    /// with no provider the policy answers unpaid.
+    /// </summary>
+    public interface IGalroLiaEntitlementProvider
+    {
+        bool IsPaidSubscriber { get; }
+        bool CanRemoveBranding { get; }
+        bool UserPrefersBranding { get; set; }
+    }
 }

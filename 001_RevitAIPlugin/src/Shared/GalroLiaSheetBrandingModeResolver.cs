@@ -30,4 +30,11 @@ namespace RevitAIPlugin.Shared
             return mode == GalroLiaSheetBrandingMode.LooseImage;
         }
     }
+
+    public enum GalroLiaSheetBrandingMode
+    {
+        None,
+        IntegratedTitleBlock,
+        LooseImage
+    }
 }

@@ -154,4 +154,13 @@ namespace RevitAIPlugin.Shared
             return "";
         }
     }
+
+    public enum GalroLiaSheetLicenseTier
+    {
+        Unknown,
+        Free,
+        Trial,
+        PaidActive,
+        Expired
+    }
 }

@@ -282,4 +282,19 @@ namespace RevitAIPlugin.Shared.Licensing
 
         public static DateTime UtcNow { get { return DateTime.UtcNow; } }
     }
+
+    /// <summary>Where the local licence leaves this installation; only Active and RenewalSoon allow use.</summary>
+    internal enum LicenceEntitlementState
+    {
+        Active,
+        RenewalSoon,
+        NeedsActivation,
+        ExplicitlyRevoked,
+        ClockRollback,
+        DeviceMismatch,
+        RevitUnsupported,
+        InvalidSignature,
+        OfflineGraceExpired,
+        Expired
+    }
 }

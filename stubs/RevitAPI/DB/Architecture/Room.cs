@@ -1,0 +1,50 @@
+// Stand-in for Revit's Room and SpatialElement (Revit cannot be had here): a room placed at a point on a level.
+namespace Autodesk.Revit.DB
+{
+    public class SpatialElement : Element
+    {
+        internal SpatialElement(Document d) : base(d) { }
+        public string Number { get => GetValue("Number", ""); set { Modify(); values["Number"] = value; } }
+        public Level Level => Document.GetElement(levelId) as Level;
+    }
+}
+
+namespace Autodesk.Revit.DB.Architecture
+{
+    using System.Collections.Generic;
+
+    public class Room : SpatialElement
+    {
+        internal Room(Document d, Level level, XYZ point, string name, string number) : base(d)
+        {
+            levelId = level.Id;
+            this.name = name;
+            category = d.Settings.Categories.get_Item(BuiltInCategory.OST_Rooms);
+            location = new LocationPoint { owner = this, point = point };
+            DeclareComputed<Room>(BuiltInParameter.ROOM_NAME, StorageType.String, r => r.name, (r, v) => r.name = (string)v);
+            DeclareStored(BuiltInParameter.ROOM_NUMBER, StorageType.String, number ?? "");
+            DeclareComputed<Room>(BuiltInParameter.ROOM_AREA, StorageType.Double, r => r.Area);
+        }
+
+        /// <summary>The room's boundary loops on its level; a room no walls enclose has none.</summary>
+        internal virtual List<List<XYZ>> BoundaryLoops() => new List<List<XYZ>>();
+
+        /// <summary>The area inside the outer boundary loop less the inner ones.</summary>
+        public double Area
+        {
+            get
+            {
+                List<List<XYZ>> loops = BoundaryLoops();
+                double a = 0;
+                for (int k = 0; k < loops.Count; k++)
+                {
+                    double s = 0;
+                    List<XYZ> l = loops[k];
+                    for (int i = 0; i < l.Count; i++) s += l[i].X * l[(i + 1) % l.Count].Y - l[(i + 1) % l.Count].X * l[i].Y;
+                    a += k == 0 ? System.Math.Abs(s) / 2 : -System.Math.Abs(s) / 2;
+                }
+                return a;
+            }
+        }
+    }
+}

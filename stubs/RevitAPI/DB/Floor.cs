@@ -1,0 +1,55 @@
+// Stand-in for Revit's Floor and FloorType (Revit cannot be had here): a slab on a level with a boundary outline,
+// its top at the level plus its offset.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public class FloorType : HostObjAttributes
+    {
+        internal double thickness;
+
+        internal FloorType(Document d, string name, double thickness) : base(d)
+        {
+            this.name = name;
+            this.thickness = thickness;
+            familyName = "Floor";
+            category = d.Settings.Categories.get_Item(BuiltInCategory.OST_Floors);
+            DeclareComputed<FloorType>(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM, StorageType.Double, t => t.thickness);
+        }
+
+        public bool IsFoundationSlab => false;
+    }
+
+    public class Floor : HostObject
+    {
+        internal List<List<XYZ>> outline = new List<List<XYZ>>();
+        internal double offset;
+
+        internal Floor(Document d, FloorType type, Level level, List<List<XYZ>> outline, double offset) : base(d)
+        {
+            typeId = type.Id;
+            levelId = level.Id;
+            name = type.Name;
+            this.outline = outline;
+            this.offset = offset;
+            category = d.Settings.Categories.get_Item(BuiltInCategory.OST_Floors);
+            DeclareStored(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, "");
+            DeclareStored(BuiltInParameter.ALL_MODEL_MARK, StorageType.String, "");
+            DeclareComputed<Floor>(BuiltInParameter.LEVEL_PARAM, StorageType.ElementId, f => f.levelId);
+            DeclareComputed<Floor>(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM, StorageType.Double, f => f.offset, (f, v) => f.offset = System.Convert.ToDouble(v));
+            DeclareComputed<Floor>(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM, StorageType.Double, f => f.Thickness);
+        }
+
+        public FloorType FloorType => Document.GetElement(typeId) as FloorType;
+        internal double Thickness => FloorType?.thickness ?? 0;
+        internal double TopZ => ((Document.GetElement(levelId) as Level)?.Elevation ?? 0) + offset;
+
+        public override BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            BoundingBoxXYZ bb = BoundingBoxXYZ.FromPoints(outline.SelectMany(l => l));
+            if (bb == null) return null;
+            return new BoundingBoxXYZ { Min = new XYZ(bb.Min.X, bb.Min.Y, TopZ - Thickness), Max = new XYZ(bb.Max.X, bb.Max.Y, TopZ) };
+        }
+    }
+}

@@ -1,0 +1,5 @@
+// Stand-in for Revit's StructuralType (Revit cannot be had here).
+namespace Autodesk.Revit.DB.Structure
+{
+    public enum StructuralType { NonStructural = 0, Beam = 1, Brace = 2, Column = 3, Footing = 4, UnknownFraming = 5 }
+}
