@@ -8,7 +8,7 @@ namespace RevitAIPlugin.Shared
         /// <summary>
         /// A null id maps to 0, which callers treat as "no element".
         /// </summary>
-        public static long GetValue(ElementId id)
+        public static long GetValue(this ElementId id)
         {
             if (id == null)
                 return 0L;
