@@ -6,6 +6,8 @@ using System.Text;
 using RevitAIPlugin.Commands;
 using RevitAIPlugin.Shared;
 using Autodesk.Revit.DB;
+using CanonicalFacadeComponent = A.C.ExteriorComponent;
+using FullStackSidePlacementContractSeed = A.C.TopologyResult;
 
 namespace RevitAIPlugin.Diagnostics
 {
@@ -113,10 +115,10 @@ namespace RevitAIPlugin.Diagnostics
                 for (int ci = 0; ci < contractSeed.Components.Count; ci++)
                 {
                     CanonicalFacadeComponent comp = contractSeed.Components[ci];
-                    if (comp == null || comp.WallIds == null) continue;
-                    for (int wi = 0; wi < comp.WallIds.Count; wi++)
+                    if (comp == null || comp.Walls == null) continue;
+                    for (int wi = 0; wi < comp.Walls.Count; wi++)
                     {
-                        Wall w = comp.WallIds[wi];
+                        Wall w = comp.Walls[wi];
                         if (w == null) continue;
                         g_canonicalToComponentId[GalroLiaElementIdCompat.GetValue(w.Id)] = comp.ComponentId;
                     }
@@ -132,13 +134,13 @@ namespace RevitAIPlugin.Diagnostics
                 {
                     CanonicalFacadeComponent comp = contractSeed.Components[ci];
                     if (comp == null) continue;
-                    for (int wi = 0; wi < comp.ExteriorWallIds.Count; wi++)
+                    for (int wi = 0; wi < comp.PerimeterWallIds.Count; wi++)
                     {
-                        finalExteriorIds.Add(comp.ExteriorWallIds[wi]);
+                        finalExteriorIds.Add(comp.PerimeterWallIds[wi]);
                     }
-                    for (int wi = 0; wi < comp.WallIds.Count; wi++)
+                    for (int wi = 0; wi < comp.Walls.Count; wi++)
                     {
-                        if (comp.WallIds[wi] != null) finalExteriorIds.Add(GalroLiaElementIdCompat.GetValue(comp.WallIds[wi].Id));
+                        if (comp.Walls[wi] != null) finalExteriorIds.Add(GalroLiaElementIdCompat.GetValue(comp.Walls[wi].Id));
                     }
                 }
             }
@@ -242,10 +244,10 @@ namespace RevitAIPlugin.Diagnostics
 
             sb.AppendLine();
             sb.AppendLine("ClosedInternalLoopsMistakenForExteriorCandidates=" + closedLoopCount);
-            sb.AppendLine("ClosedInternalLoopsRejected=" + (contractSeed != null ? contractSeed.RejectedClosedLoopCount : 0));
+            sb.AppendLine("ClosedInternalLoopsRejected=" + (contractSeed != null ? contractSeed.RejectedInternalLoopCount : 0));
             // When there is no seed this falls back to the probe's own count, which is 0 because
             // regionComps stays empty.
-            sb.AppendLine("ClosedInternalLoopsPromotedToExterior=" + (contractSeed != null ? contractSeed.PromotedClosedLoopCount : closedLoopCount));
+            sb.AppendLine("ClosedInternalLoopsPromotedToExterior=" + (contractSeed != null ? contractSeed.PromotedInternalLoopCount : closedLoopCount));
             sb.AppendLine("MainExteriorShellIncomplete=" + (mainShellIncomplete ? "yes" : "no"));
             sb.AppendLine("LShapeActualExteriorShellComponentCountHeuristic=" + regionComps.Count(c => c.OutermostShellCandidate));
             sb.AppendLine("InternalClosedLoopsDetected=" + closedLoopCount);
@@ -715,18 +717,18 @@ namespace RevitAIPlugin.Diagnostics
         {
             RegionComponentRecord r = new RegionComponentRecord();
             r.ComponentId = comp.ComponentId;
-            r.ClosedLoop = comp.IsClosedLoop;
-            r.BoundingMinX = comp.BoundingMinX;
-            r.BoundingMaxX = comp.BoundingMaxX;
-            r.BoundingMinY = comp.BoundingMinY;
-            r.BoundingMaxY = comp.BoundingMaxY;
-            r.WidthMm = (comp.BoundingMaxX - comp.BoundingMinX) * 304.8;
-            r.HeightMm = (comp.BoundingMaxY - comp.BoundingMinY) * 304.8;
-            r.Area = (comp.BoundingMaxX - comp.BoundingMinX) * (comp.BoundingMaxY - comp.BoundingMinY) * 0.09290304;
+            r.ClosedLoop = comp.PerimeterClosed;
+            r.BoundingMinX = comp.MinX;
+            r.BoundingMaxX = comp.MaxX;
+            r.BoundingMinY = comp.MinY;
+            r.BoundingMaxY = comp.MaxY;
+            r.WidthMm = (comp.MaxX - comp.MinX) * 304.8;
+            r.HeightMm = (comp.MaxY - comp.MinY) * 304.8;
+            r.Area = (comp.MaxX - comp.MinX) * (comp.MaxY - comp.MinY) * 0.09290304;
 
-            for (int i = 0; i < comp.WallIds.Count; i++)
+            for (int i = 0; i < comp.Walls.Count; i++)
             {
-                if (comp.WallIds[i] != null) r.WallIds.Add(GalroLiaElementIdCompat.GetValue(comp.WallIds[i].Id));
+                if (comp.Walls[i] != null) r.WallIds.Add(GalroLiaElementIdCompat.GetValue(comp.Walls[i].Id));
             }
             r.WallIds = r.WallIds.Distinct().OrderBy(id => id).ToList();
 

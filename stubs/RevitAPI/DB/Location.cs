@@ -24,6 +24,20 @@ namespace Autodesk.Revit.DB
             set { owner?.Modify(); curve = value; owner?.OnGeometryChanged(); }
         }
 
+        /// <summary>The other walls joined at an end: those whose location line reaches the end point within half their widths.</summary>
+        public ElementArray get_ElementsAtJoin(int end)
+        {
+            ElementArray joined = new ElementArray();
+            if (!(owner is Wall self)) return joined;
+            XYZ p = curve.GetEndPoint(end);
+            foreach (Wall w in System.Linq.Enumerable.OfType<Wall>(owner.Document.AllElements))
+            {
+                if (w.Id == owner.Id || !(w.Location is LocationCurve lc)) continue;
+                if (lc.curve.Distance(p) <= System.Math.Max(self.Width, w.Width) / 2 + 1e-6) joined.Append(w);
+            }
+            return joined;
+        }
+
         internal override bool MoveBy(XYZ t)
         {
             owner?.Modify();
