@@ -10,17 +10,6 @@ namespace RevitAIPlugin.Commands
 {
     public partial class FullStackDimensionCommandV5 : IExternalCommand
     {
-        #region Constants and toggles
-
-        /// <summary>
-        /// Walls shorter than 150 mm along their centerline are dropped as fragments before any
-        /// station faces are collected; the threshold is stored in feet because Revit internal
-        /// lengths are in feet.
-        /// </summary>
-        private static readonly double FacadeMinFragmentLengthFt = MmToFtV5(150.0);
-
-        #endregion
-
         #region Façade / station provider
 
         /// <summary>V5 façade: foreach → mm filter → centerline fragment → ≥1 station face per accepted wall.</summary>

@@ -14,9 +14,9 @@ namespace RevitAIPlugin.Commands
         /// [collectStart, collectEnd]. Each curtain wall and each insert id is recorded at most
         /// once, even when the same element is reached from several walls.
         /// </summary>
-        private static List<CandidateRecordV5> CollectAllOpeningCandidatesV5(Document doc, ViewPlan plan, XYZ stationAxis, XYZ outwardDirection, double collectStart, double collectEnd)
+        private static List<OpeningCandidateV5> CollectAllOpeningCandidatesV5(Document doc, ViewPlan plan, XYZ stationAxis, XYZ outwardDirection, double collectStart, double collectEnd)
         {
-            var list = new List<CandidateRecordV5>();
+            var list = new List<OpeningCandidateV5>();
             var seenHostFindInsertsIds = new HashSet<long>();
             var seenCurtainWallIds = new HashSet<long>();
 
@@ -74,7 +74,7 @@ namespace RevitAIPlugin.Commands
                             curtainEndPt = swap;
                         }
 
-                        list.Add(new CandidateRecordV5
+                        list.Add(new OpeningCandidateV5
                         {
                             OpeningId = cw.Id,
                             HostWallId = cw.Id,
@@ -182,7 +182,7 @@ namespace RevitAIPlugin.Commands
                     double candidateEnd = Math.Max(sA, sB);
                     if (!IntervalsOverlapV5(candidateStart, candidateEnd, collectStart, collectEnd, 0.0)) continue;
 
-                    list.Add(new CandidateRecordV5
+                    list.Add(new OpeningCandidateV5
                     {
                         OpeningId = fi.Id,
                         HostWallId = cw.Id,
@@ -354,7 +354,7 @@ namespace RevitAIPlugin.Commands
         /// Marks each candidate visible or not by testing sample points for walls standing between
         /// the opening and the outward side of the run, and records the counts and a reason text.
         /// </summary>
-        private static void ApplyVisibilityV5(Document doc, ViewPlan plan, List<CandidateRecordV5> candidates, XYZ stationAxis, XYZ outwardDirection)
+        private static void ApplyVisibilityV5(Document doc, ViewPlan plan, List<OpeningCandidateV5> candidates, XYZ stationAxis, XYZ outwardDirection)
         {
             List<Wall> allWalls = new FilteredElementCollector(doc, plan.Id)
                 .OfClass(typeof(Wall))
@@ -366,7 +366,7 @@ namespace RevitAIPlugin.Commands
             // station 10 is sampled at 10.4, 11.2, 12.0, 12.8 and 13.6.
             double[] sampleFractions = new double[] { 0.10, 0.30, 0.50, 0.70, 0.90 };
 
-            foreach (CandidateRecordV5 candidate in candidates)
+            foreach (OpeningCandidateV5 candidate in candidates)
             {
                 if (candidate == null)
                 {
@@ -426,7 +426,7 @@ namespace RevitAIPlugin.Commands
             }
         }
 
-        private static bool IsSampleBlockedV5(Document doc, List<Wall> allWalls, CandidateRecordV5 candidate, Wall host, XYZ samplePt, double sampleStation, double hostDepth, XYZ stationAxis, XYZ outwardDirection)
+        private static bool IsSampleBlockedV5(Document doc, List<Wall> allWalls, OpeningCandidateV5 candidate, Wall host, XYZ samplePt, double sampleStation, double hostDepth, XYZ stationAxis, XYZ outwardDirection)
         {
             foreach (Wall w in allWalls)
             {
@@ -490,9 +490,9 @@ namespace RevitAIPlugin.Commands
         /// faces, then boundary mullions, then markers on the location line; doors and windows try
         /// the cut jamb faces in the host, then family references, then markers.
         /// </summary>
-        private static void ResolveReferencesForVisibleCandidatesV5(Document doc, ViewPlan plan, List<CandidateRecordV5> candidates, XYZ stationAxis, XYZ outwardDirection, List<ElementId> markerIds)
+        private static void ResolveReferencesForVisibleCandidatesV5(Document doc, ViewPlan plan, List<OpeningCandidateV5> candidates, XYZ stationAxis, XYZ outwardDirection, List<ElementId> markerIds)
         {
-            foreach (CandidateRecordV5 candidate in candidates)
+            foreach (OpeningCandidateV5 candidate in candidates)
             {
                 if (candidate == null || !candidate.IsVisible)
                 {
@@ -539,7 +539,7 @@ namespace RevitAIPlugin.Commands
         /// reference stations equal the candidate stations and the candidate is marked resolved
         /// with no failure.
         /// </summary>
-        private static void PrepareMarkerFallbackV5(CandidateRecordV5 c, string method)
+        private static void PrepareMarkerFallbackV5(OpeningCandidateV5 c, string method)
         {
             c.UsesMarker = true;
             c.IsSupportMarker = string.Equals(method, "curtain-wall-location-curve-marker-fallback", StringComparison.Ordinal)
@@ -562,7 +562,7 @@ namespace RevitAIPlugin.Commands
         /// Resets every station and point of a curtain wall candidate to its location line ends,
         /// clears any half-found references and fixes the constraint stations to the same span.
         /// </summary>
-        private static void PrepareCurtainLocationCurveMarkerFallbackV5(CandidateRecordV5 c)
+        private static void PrepareCurtainLocationCurveMarkerFallbackV5(OpeningCandidateV5 c)
         {
             // The marker coordinates come from the location-curve endpoints.
             EnsureCurtainAuthoritativeStationsV5(c);
@@ -597,9 +597,9 @@ namespace RevitAIPlugin.Commands
         /// candidate that still lacks both references, and collects their ids in markerIds so they
         /// can be handled later.
         /// </summary>
-        private static void EnsureMarkerReferencesInTransactionV5(Document doc, ViewPlan plan, List<CandidateRecordV5> candidates, XYZ stationAxis, XYZ outwardDirection, List<ElementId> markerIds)
+        private static void EnsureMarkerReferencesInTransactionV5(Document doc, ViewPlan plan, List<OpeningCandidateV5> candidates, XYZ stationAxis, XYZ outwardDirection, List<ElementId> markerIds)
         {
-            foreach (CandidateRecordV5 candidate in candidates)
+            foreach (OpeningCandidateV5 candidate in candidates)
             {
                 if (candidate == null || !candidate.IsVisible || !candidate.UsesMarker)
                 {
@@ -740,7 +740,7 @@ namespace RevitAIPlugin.Commands
         /// start and end stations, and uses the nearest cluster at each end as the dimension
         /// references. False when fewer than two such faces exist or the pair fails validation.
         /// </summary>
-        private static bool TryResolveHostWallCutJambFacesV5(Document doc, ViewPlan plan, CandidateRecordV5 candidate, FamilyInstance fi, Wall host, XYZ stationAxis)
+        private static bool TryResolveHostWallCutJambFacesV5(Document doc, ViewPlan plan, OpeningCandidateV5 candidate, FamilyInstance fi, Wall host, XYZ stationAxis)
         {
             XYZ inHostDir;
             if (!TryGetWallPlanDirectionV5(host, out inHostDir))
@@ -819,7 +819,7 @@ namespace RevitAIPlugin.Commands
 
             double stepS = candidate.StartStation;
             double stepE = candidate.EndStation;
-            var jambFaces = new List<JambFaceRecordV5>();
+            var jambFaces = new List<FaceCandidateV5>();
             for (int si = 0; si < solids.Count; si++)
             {
                 Solid solid = solids[si].Item1;
@@ -936,7 +936,7 @@ namespace RevitAIPlugin.Commands
                     // Faces under 0.05 square feet are skipped as slivers.
                     if (faceArea < 0.05) { continue; }
 
-                    jambFaces.Add(new JambFaceRecordV5
+                    jambFaces.Add(new FaceCandidateV5
                     {
                         Face = pf,
                         FaceTransform = t,
@@ -954,8 +954,8 @@ namespace RevitAIPlugin.Commands
                 return false;
             }
 
-            JambFaceRecordV5 startFace = SelectNearestJambClusterV5(jambFaces, stepS);
-            JambFaceRecordV5 endFace = SelectNearestJambClusterV5(jambFaces, stepE);
+            FaceCandidateV5 startFace = SelectNearestJambClusterV5(jambFaces, stepS);
+            FaceCandidateV5 endFace = SelectNearestJambClusterV5(jambFaces, stepE);
             if (startFace == null || endFace == null)
             {
                 return false;

@@ -92,7 +92,7 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static bool TryResolveFamilyReferencesV5(
             Document doc,
-            TempCandidateV5 candidate,
+            OpeningCandidateV5 candidate,
             FamilyInstance fi,
             XYZ stationAxis)
         {
@@ -240,7 +240,7 @@ namespace RevitAIPlugin.Commands
         /// start and end points follow that order. The first time, it seeds both from the
         /// candidate's L/R and PtL/PtR.
         /// </summary>
-        private static void EnsureCurtainAuthoritativeStationsV5(TempCandidateV5 c)
+        private static void EnsureCurtainAuthoritativeStationsV5(OpeningCandidateV5 c)
         {
             if (c == null)
             {
@@ -291,7 +291,7 @@ namespace RevitAIPlugin.Commands
             c.CurtainAuthoritativeMeasurement = true;
         }
 
-        private static void ClearCurtainPermanentReferencesV5(TempCandidateV5 c)
+        private static void ClearCurtainPermanentReferencesV5(OpeningCandidateV5 c)
         {
             if (c == null)
             {
@@ -307,7 +307,7 @@ namespace RevitAIPlugin.Commands
             c.EndIsVerticalBoundaryEdgeFace = false;
         }
 
-        private static void CaptureCurtainResolvedStationsV5(TempCandidateV5 c)
+        private static void CaptureCurtainResolvedStationsV5(OpeningCandidateV5 c)
         {
             if (c == null)
             {
@@ -326,7 +326,7 @@ namespace RevitAIPlugin.Commands
         /// the width agree with the authoritative LocationCurve stations; otherwise it clears the
         /// references. Each outcome appends one log entry.
         /// </summary>
-        private static bool TryFinalizeCurtainPermanentPairV5(TempCandidateV5 c, string method)
+        private static bool TryFinalizeCurtainPermanentPairV5(OpeningCandidateV5 c, string method)
         {
             if (c == null)
             {
@@ -384,7 +384,7 @@ namespace RevitAIPlugin.Commands
             return true;
         }
 
-        private static void LogCurtainReferenceAttemptV5(TempCandidateV5 c)
+        private static void LogCurtainReferenceAttemptV5(OpeningCandidateV5 c)
         {
             if (c == null)
             {
@@ -460,7 +460,7 @@ namespace RevitAIPlugin.Commands
         private static void DiagnoseCurtainAdjacentBasicWallFacesV5(
             Document doc,
             ViewPlan plan,
-            TempCandidateV5 candidate,
+            OpeningCandidateV5 candidate,
             XYZ stationAxis,
             XYZ outwardDirection)
         {
@@ -518,7 +518,7 @@ namespace RevitAIPlugin.Commands
         private static bool TryResolveCurtainOwnEndFacesV5(
             Document doc,
             ViewPlan plan,
-            TempCandidateV5 candidate,
+            OpeningCandidateV5 candidate,
             XYZ stationAxis)
         {
             if (candidate == null || doc == null || stationAxis == null)
@@ -643,7 +643,7 @@ namespace RevitAIPlugin.Commands
         private static bool TryResolveCurtainAdjacentBasicWallFacesV5(
             Document doc,
             ViewPlan plan,
-            TempCandidateV5 candidate,
+            OpeningCandidateV5 candidate,
             XYZ stationAxis,
             XYZ outwardDirection)
         {
@@ -801,7 +801,7 @@ namespace RevitAIPlugin.Commands
         private static bool TryResolveCurtainBoundaryMullionsV5(
             Document doc,
             ViewPlan plan,
-            TempCandidateV5 candidate,
+            OpeningCandidateV5 candidate,
             XYZ stationAxis)
         {
             Wall wall = doc.GetElement(candidate.CurtainWallId) as Wall;

@@ -7,7 +7,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
-using RevitAIPlugin.Services;
 using RevitAIPlugin.Shared;
 
 namespace RevitAIPlugin.Commands
@@ -97,13 +96,13 @@ namespace RevitAIPlugin.Commands
         /// station of its nearest vertical edge. Returns an empty list, never null, when geometry
         /// cannot be read.
         /// </summary>
-        private static List<d> CollectVerticalStationFacesV5(
+        private static List<FaceCandidateV5> CollectVerticalStationFacesV5(
             Document doc,
             ViewPlan plan,
             Wall wall,
             XYZ stationAxis)
         {
-            List<d> faces = new List<d>();
+            List<FaceCandidateV5> faces = new List<FaceCandidateV5>();
 
             Options opts = CreateReferenceGeometryOptions();
             GeometryElement geom = null;
@@ -159,7 +158,7 @@ namespace RevitAIPlugin.Commands
                     // A face whose area cannot be read is stored with area 0 rather than dropped.
                     try { area = pf.Area; } catch { area = 0; }
 
-                    faces.Add(new d
+                    faces.Add(new FaceCandidateV5
                     {
                         A = pf,
                         azu = tr,
@@ -178,7 +177,7 @@ namespace RevitAIPlugin.Commands
         /// end whatever order the caller passes. Marks it exact, records the method name, and
         /// clears C, azc and azd.
         /// </summary>
-        private static void AssignExactPairV5(c c, Reference a, Reference b, double stationA, double stationB, XYZ pointA, XYZ pointB, string method)
+        private static void AssignExactPairV5(OpeningCandidateV5 c, Reference a, Reference b, double stationA, double stationB, XYZ pointA, XYZ pointB, string method)
         {
             if (stationA <= stationB)
             {
@@ -349,31 +348,31 @@ namespace RevitAIPlugin.Commands
         /// highest station as its two ends. Any wall with fewer than two faces fails the whole
         /// chain.
         /// </summary>
-        private static bool TryBuildWallChainFacesV5(Document doc, ViewPlan plan, List<Wall> selectedWalls, XYZ stationAxis, out List<D> chainFaces, out string failureReason)
+        private static bool TryBuildWallChainFacesV5(Document doc, ViewPlan plan, List<Wall> selectedWalls, XYZ stationAxis, out List<WallChainFaceV5> chainFaces, out string failureReason)
         {
-            chainFaces = new List<D>(); failureReason = null;
-            List<D> all = new List<D>();
+            chainFaces = new List<WallChainFaceV5>(); failureReason = null;
+            List<WallChainFaceV5> all = new List<WallChainFaceV5>();
             foreach (Wall w in selectedWalls)
             {
-                List<d> vf = CollectVerticalStationFacesV5(doc, plan, w, stationAxis);
+                List<FaceCandidateV5> vf = CollectVerticalStationFacesV5(doc, plan, w, stationAxis);
                 if (vf.Count < 2) { failureReason = "Could not find two valid end faces for one of the selected walls."; return false; }
-                List<d> os = vf.OrderBy(q => q.azw).ToList();
+                List<FaceCandidateV5> os = vf.OrderBy(q => q.azw).ToList();
                 // When a wall has exactly one qualifying pair, these are its two ends; interior
                 // faces between them are ignored.
-                d eface = os.First(), lface = os.Last();
+                FaceCandidateV5 eface = os.First(), lface = os.Last();
                 double est, lst; XYZ emid, lmid; double edl;
                 // Searches the face again using its own station as the target. If that fails, the
                 // collected station and the face origin are used instead.
                 if (!TryGetVerticalBoundaryEdgeStationV5(eface.A, eface.azu, stationAxis, eface.azw, out est, out emid, out edl)) { est = eface.azw; emid = FlattenV5(eface.A.Origin); }
                 double ldl;
                 if (!TryGetVerticalBoundaryEdgeStationV5(lface.A, lface.azu, stationAxis, lface.azw, out lst, out lmid, out ldl)) { lst = lface.azw; lmid = FlattenV5(lface.A.Origin); }
-                all.Add(new D { A = eface.azv, azs = FlattenV5(emid), azt = est });
-                all.Add(new D { A = lface.azv, azs = FlattenV5(lmid), azt = lst });
+                all.Add(new WallChainFaceV5 { A = eface.azv, azs = FlattenV5(emid), azt = est });
+                all.Add(new WallChainFaceV5 { A = lface.azv, azs = FlattenV5(lmid), azt = lst });
             }
             // Walls that touch can share one face, which would add two references at one station;
             // keying on the stable string keeps only the first one seen.
-            Dictionary<string, D> dedup = new Dictionary<string, D>();
-            foreach (D f in all)
+            Dictionary<string, WallChainFaceV5> dedup = new Dictionary<string, WallChainFaceV5>();
+            foreach (WallChainFaceV5 f in all)
             {
                 if (f == null || f.A == null) continue;
                 string key = StableRefV5(doc, f.A);
@@ -391,11 +390,11 @@ namespace RevitAIPlugin.Commands
         /// Drops references whose element is a door, window, mullion, panel or detail line, and
         /// counts them. The result is returned sorted by station again.
         /// </summary>
-        private static List<D> FilterOpeningOriginWallChainFacesV5(Document doc, List<D> faces, out int openingOriginRejected)
+        private static List<WallChainFaceV5> FilterOpeningOriginWallChainFacesV5(Document doc, List<WallChainFaceV5> faces, out int openingOriginRejected)
         {
-            openingOriginRejected = 0; List<D> result = new List<D>();
+            openingOriginRejected = 0; List<WallChainFaceV5> result = new List<WallChainFaceV5>();
             if (faces == null) return result;
-            foreach (D f in faces)
+            foreach (WallChainFaceV5 f in faces)
             {
                 if (f == null || f.A == null) continue;
                 if (IsOpeningOriginWallChainReferenceV5(doc, f.A)) openingOriginRejected++;
@@ -431,14 +430,14 @@ namespace RevitAIPlugin.Commands
         /// Writes a fixed-format summary block for one side of the chain. The experimental and
         /// hybrid counts are always written as 0, and the opening-origin count is written twice.
         /// </summary>
-        private static void LogExactStableWallToWallPlanV5(Document doc, string sideName, IList<Wall> chainWalls, List<D> faces, int openingOriginRejected, StringBuilder log)
+        private static void LogExactStableWallToWallPlanV5(Document doc, string sideName, IList<Wall> chainWalls, List<WallChainFaceV5> faces, int openingOriginRejected, StringBuilder log)
         {
             if (log == null) return;
             List<long> inputWallIds = (chainWalls ?? new List<Wall>()).Where(delegate(Wall w) { return w != null; }).Select(delegate(Wall w) { return RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(w.Id); }).ToList();
             List<long> ids = new List<long>(); List<string> stations = new List<string>(); List<string> stable = new List<string>();
             // Stations are logged in millimetres to one decimal, in the same order as faces, so
             // the ids and stations lists line up by position.
-            if (faces != null) foreach (D f in faces) { if (f != null && f.A != null) { ids.Add(RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(f.A.ElementId)); stations.Add(FtToMmV5(f.azt).ToString("0.#")); stable.Add(StableRefV5(doc, f.A) ?? string.Empty); } }
+            if (faces != null) foreach (WallChainFaceV5 f in faces) { if (f != null && f.A != null) { ids.Add(RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(f.A.ElementId)); stations.Add(FtToMmV5(f.azt).ToString("0.#")); stable.Add(StableRefV5(doc, f.A) ?? string.Empty); } }
             log.AppendLine(); log.AppendLine("EXACT STABLE WALL-TO-WALL RESTORATION"); log.AppendLine("-------------------------------------");
             log.AppendLine("side=" + (sideName ?? string.Empty));
             log.AppendLine("stableSourceFile=Backups/V5_AUTO_STABLE_4_OF_4_BASELINE/FullStackDimensionCommandV5.cs");
@@ -461,20 +460,20 @@ namespace RevitAIPlugin.Commands
         /// that wall reached faces. Face collection is repeated here, so the usable count is
         /// recomputed for the audit.
         /// </summary>
-        private static void LogStableWallReferenceExtractionAuditV5(Document doc, ViewPlan plan, string sideName, IList<Wall> inputWalls, XYZ stationAxis, List<D> faces, StringBuilder log)
+        private static void LogStableWallReferenceExtractionAuditV5(Document doc, ViewPlan plan, string sideName, IList<Wall> inputWalls, XYZ stationAxis, List<WallChainFaceV5> faces, StringBuilder log)
         {
             if (log == null) return;
             HashSet<long> acceptedIds = new HashSet<long>();
             Dictionary<long, List<string>> stationsById = new Dictionary<long, List<string>>();
             Dictionary<long, List<string>> repsById = new Dictionary<long, List<string>>();
-            if (faces != null) foreach (D f in faces) { if (f != null && f.A != null && f.A.ElementId != null) {
+            if (faces != null) foreach (WallChainFaceV5 f in faces) { if (f != null && f.A != null && f.A.ElementId != null) {
                 long id = RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(f.A.ElementId); acceptedIds.Add(id);
                 if (!stationsById.ContainsKey(id)) stationsById[id] = new List<string>(); if (!repsById.ContainsKey(id)) repsById[id] = new List<string>();
                 stationsById[id].Add(FtToMmV5(f.azt).ToString("0.#"));
                 repsById[id].Add(StableRefV5(doc, f.A) ?? string.Empty); }}
             foreach (Wall w in inputWalls ?? new List<Wall>()) { if (w != null) {
                 long id = RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(w.Id);
-                List<d> rawFaces = CollectVerticalStationFacesV5(doc, plan, w, stationAxis);
+                List<FaceCandidateV5> rawFaces = CollectVerticalStationFacesV5(doc, plan, w, stationAxis);
                 int usable = rawFaces != null ? rawFaces.Count : 0;
                 int references = acceptedIds.Contains(id) ? (stationsById.ContainsKey(id) ? stationsById[id].Count : 0) : 0;
                 log.AppendLine(); log.AppendLine("STABLE WALL REFERENCE EXTRACTION"); log.AppendLine("--------------------------------");
@@ -496,7 +495,7 @@ namespace RevitAIPlugin.Commands
         /// Reads back the dimension that was actually created and compares its reference element
         /// ids with the input walls.
         /// </summary>
-        private static void LogActualCompleteStableWallChainV5(Document doc, string sideName, ElementId dimensionId, IList<Wall> inputWalls, List<D> planned, StringBuilder log)
+        private static void LogActualCompleteStableWallChainV5(Document doc, string sideName, ElementId dimensionId, IList<Wall> inputWalls, List<WallChainFaceV5> planned, StringBuilder log)
         {
             if (log == null) return;
             List<long> stableInputWallIds = (inputWalls ?? new List<Wall>()).Where(delegate(Wall w) { return w != null; }).Select(delegate(Wall w) { return RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(w.Id); }).ToList();

@@ -16,7 +16,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             string sideName,
             ElementId dimensionId,
-            List<D> planned,
+            List<WallChainFaceV5> planned,
             XYZ stationAxis,
             StringBuilder log)
         {
@@ -164,7 +164,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             ViewPlan plan,
             Line openingsLine,
-            List<c> candidates,
+            List<OpeningCandidateV5> candidates,
             Reference overallStartReference,
             Reference overallEndReference,
             double overallStartStation,
@@ -184,7 +184,7 @@ namespace RevitAIPlugin.Commands
             returnedNull = false;
             createException = null;
 
-            List<E> chain;
+            List<OpeningEdgeV5> chain;
             if (!TryBuildArchitecturalOpeningChainV5(
                     doc,
                     candidates,
@@ -251,7 +251,7 @@ namespace RevitAIPlugin.Commands
 
         private static bool TryBuildArchitecturalOpeningChainV5(
             Document doc,
-            List<c> candidates,
+            List<OpeningCandidateV5> candidates,
             Reference overallStartReference,
             Reference overallEndReference,
             double overallStartStation,
@@ -259,10 +259,10 @@ namespace RevitAIPlugin.Commands
             XYZ overallStartPoint,
             XYZ overallEndPoint,
             StringBuilder diagnosticLog,
-            out List<E> chain,
+            out List<OpeningEdgeV5> chain,
             out string failureReason)
         {
-            chain = new List<E>();
+            chain = new List<OpeningEdgeV5>();
             failureReason = null;
 
             if (overallStartReference == null || overallEndReference == null)
@@ -349,8 +349,8 @@ namespace RevitAIPlugin.Commands
                 fPointEnd = planStartPoint;
             }
 
-            var edges = new List<E>();
-            edges.Add(new E
+            var edges = new List<OpeningEdgeV5>();
+            edges.Add(new OpeningEdgeV5
             {
                 A = fRefStart,
                 azx = fStart,
@@ -396,7 +396,7 @@ namespace RevitAIPlugin.Commands
                     if (!startInRange || !endInRange)
                         continue;
 
-                    edges.Add(new E
+                    edges.Add(new OpeningEdgeV5
                     {
                         A = opening.ayt,
                         azx = opening.B,
@@ -410,7 +410,7 @@ namespace RevitAIPlugin.Commands
                         b = true
                     });
 
-                    edges.Add(new E
+                    edges.Add(new OpeningEdgeV5
                     {
                         A = opening.ayu,
                         azx = opening.b,
@@ -426,7 +426,7 @@ namespace RevitAIPlugin.Commands
                 }
             }
 
-            edges.Add(new E
+            edges.Add(new OpeningEdgeV5
             {
                 A = fRefEnd,
                 azx = fEnd,
@@ -462,7 +462,7 @@ namespace RevitAIPlugin.Commands
                 if (diagnosticLog != null)
                     diagnosticLog.AppendLine(failureReason);
                 // Clears the chain on failure so callers never dimension a partially valid chain.
-                chain = new List<E>();
+                chain = new List<OpeningEdgeV5>();
                 return false;
             }
 
@@ -475,7 +475,7 @@ namespace RevitAIPlugin.Commands
         /// was already taken. Points without a stable representation are never deduplicated by that
         /// representation.
         /// </summary>
-        private static List<E> DeduplicateArchitecturalOpeningChainV5(Document doc, List<E> edges)
+        private static List<OpeningEdgeV5> DeduplicateArchitecturalOpeningChainV5(Document doc, List<OpeningEdgeV5> edges)
         {
             var sorted = edges
                 .Where(e => e != null && e.A != null && e.azy != null)
@@ -483,7 +483,7 @@ namespace RevitAIPlugin.Commands
                 .ThenBy(e => RoleSortKeyV5(e.a))
                 .ToList();
 
-            var result = new List<E>();
+            var result = new List<OpeningEdgeV5>();
             var seenStable = new HashSet<string>();
             foreach (var edge in sorted)
             {
@@ -496,7 +496,7 @@ namespace RevitAIPlugin.Commands
 
                 // Only the first kept edge within EdgeDedupTolFt of this station is compared, not
                 // the nearest one.
-                E existing = null;
+                OpeningEdgeV5 existing = null;
                 foreach (var item in result)
                 {
                     if (Math.Abs(item.azx - edge.azx) <= EdgeDedupTolFt)
@@ -554,7 +554,7 @@ namespace RevitAIPlugin.Commands
         /// Restores the first edge of the given facade role from the sorted source if dedup removed
         /// it. It does nothing when the role is already present or was never in the source.
         /// </summary>
-        private static void EnsureFacadeTerminalPreservedV5(Document doc, List<E> orderedSource, List<E> result, bool isStart)
+        private static void EnsureFacadeTerminalPreservedV5(Document doc, List<OpeningEdgeV5> orderedSource, List<OpeningEdgeV5> result, bool isStart)
         {
             var role = isStart ? "FacadeStart" : "FacadeEnd";
             if (result.Any(e => string.Equals(e.a, role, StringComparison.Ordinal)))
@@ -571,7 +571,7 @@ namespace RevitAIPlugin.Commands
         /// Writes each chain edge followed by the consecutive segments. A segment length comes from
         /// the station difference, so a zero length shows two edges kept at the same station.
         /// </summary>
-        private static void LogArchitecturalOpeningChainV5(Document doc, List<E> chain, StringBuilder diagnosticLog)
+        private static void LogArchitecturalOpeningChainV5(Document doc, List<OpeningEdgeV5> chain, StringBuilder diagnosticLog)
         {
             if (diagnosticLog == null) return;
             diagnosticLog.AppendLine();
@@ -622,12 +622,12 @@ namespace RevitAIPlugin.Commands
             }
         }
 
-        private static void LogFinalOpeningReferenceArrayV5(Document doc, List<E> edges, StringBuilder diagnosticLog)
+        private static void LogFinalOpeningReferenceArrayV5(Document doc, List<OpeningEdgeV5> edges, StringBuilder diagnosticLog)
         {
             LogArchitecturalOpeningChainV5(doc, edges, diagnosticLog);
         }
 
-        private static List<E> DeduplicateOpeningEdgesV5(Document doc, List<E> edges)
+        private static List<OpeningEdgeV5> DeduplicateOpeningEdgesV5(Document doc, List<OpeningEdgeV5> edges)
         {
             return DeduplicateArchitecturalOpeningChainV5(doc, edges);
         }

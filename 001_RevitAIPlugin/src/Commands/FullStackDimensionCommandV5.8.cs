@@ -153,7 +153,7 @@ namespace RevitAIPlugin.Commands
         /// unit plan vectors.
         /// </summary>
         private static Line BuildStationDimensionLineV5(
-            List<ChainFaceV5> chainFaces,
+            List<WallChainFaceV5> chainFaces,
             XYZ stationAxis,
             XYZ outwardDirection,
             double outwardOffset)

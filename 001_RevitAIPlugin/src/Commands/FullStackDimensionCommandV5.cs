@@ -90,7 +90,7 @@ namespace RevitAIPlugin.Commands
 
                 IList<Reference> refs = uidoc.Selection.PickObjects(
                     ObjectType.Element,
-                    new WallSelectionFilter(),
+                    new WallSelectionFilterV5(),
                     "Select 2 or more straight parallel walls for one exterior side");
 
                 // An empty pick or fewer than two references counts as a cancel, not a failure.
@@ -124,7 +124,7 @@ namespace RevitAIPlugin.Commands
 
                 IList<Reference> openingRefs = uidoc.Selection.PickObjects(
                     ObjectType.Element,
-                    new WallSelectionFilter(),
+                    new WallSelectionFilterV5(),
                     "Select opening wall(s) for this side (diagnostic integrity check)");
 
                 // At least one opening wall is required. An empty second pick cancels the whole
@@ -251,7 +251,7 @@ namespace RevitAIPlugin.Commands
                 }
 
                 // This list is always empty when the report is written.
-                List<Piece> pieces = new List<Piece>();
+                List<OpeningCandidateV5> pieces = new List<OpeningCandidateV5>();
 
                 WriteDiagnosticReportV5(
                     selectedChainWalls,

@@ -288,7 +288,7 @@ namespace RevitAIPlugin.Commands
                 failureReason = ex.Message;
             }
 
-            List<VerticalStationFaceV5> candidateFaces = new List<VerticalStationFaceV5>();
+            List<FaceCandidateV5> candidateFaces = new List<FaceCandidateV5>();
             // Station faces are only collected when both a plan and an axis are given. Otherwise
             // the count stays zero.
             if (plan != null && stationAxis != null)
