@@ -67,6 +67,7 @@ namespace Autodesk.Revit.DB
         internal override bool ShowsByGeometry(Element e)
         {
             if (e is Grid) return true;
+            if (e is ViewerMarker marker) return marker.ShownInPlan(this);
             if (e.Category == null || e.Category.CategoryType != CategoryType.Model) return false;
             BoundingBoxXYZ bb = e.get_BoundingBox(null);
             if (bb == null) return e.LevelId == genLevelId;

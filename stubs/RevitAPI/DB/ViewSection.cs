@@ -30,7 +30,9 @@ namespace Autodesk.Revit.DB
             int n = document.AllElements.OfType<ViewSection>().Count(v => v.ViewType == ViewType.Section) + 1;
             string name = "Section " + n;
             while (document.AllElements.OfType<View>().Any(v => v.ViewType == ViewType.Section && v.Name == name)) name = "Section " + (++n);
-            return document.AddElement(new ViewSection(document, ViewType.Section, name, sectionBox) { typeId = vft.Id });
+            ViewSection view = document.AddElement(new ViewSection(document, ViewType.Section, name, sectionBox) { typeId = vft.Id });
+            document.AddElement(new ViewerMarker(document, view));
+            return view;
         }
 
         public static ViewSection CreateDetail(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox)
@@ -38,9 +40,53 @@ namespace Autodesk.Revit.DB
             ViewFamilyType vft = document.GetElement(viewFamilyTypeId) as ViewFamilyType;
             if (vft == null || vft.ViewFamily != ViewFamily.Detail) throw new Autodesk.Revit.Exceptions.ArgumentException("The view family type is not a detail type.");
             int n = document.AllElements.OfType<ViewSection>().Count(v => v.ViewType == ViewType.Detail) + 1;
-            return document.AddElement(new ViewSection(document, ViewType.Detail, "Detail " + n, sectionBox) { typeId = vft.Id });
+            ViewSection view = document.AddElement(new ViewSection(document, ViewType.Detail, "Detail " + n, sectionBox) { typeId = vft.Id });
+            document.AddElement(new ViewerMarker(document, view));
+            return view;
         }
 
         internal override BoundingBoxXYZ DefaultCropBox() => cropBox;
+
+        /// <summary>A section or detail marker can be hidden in another view.</summary>
+        public override bool CanBeHidden(View view) => view != null && view.Id != Id;
+    }
+
+    /// <summary>
+    /// A section's marker (category Viewers, named as its view): shown in the plans whose level lies within the
+    /// section's height, along the section's cut line. It goes when its view goes.
+    /// </summary>
+    internal sealed class ViewerMarker : Element
+    {
+        internal readonly ElementId viewId;
+
+        internal ViewerMarker(Document d, ViewSection view) : base(d)
+        {
+            viewId = view.Id;
+            category = d.Settings.Categories.get_Item(BuiltInCategory.OST_Viewers);
+        }
+
+        public override string Name
+        {
+            get => (Document.GetElement(viewId) as View)?.Name ?? name;
+            set { }
+        }
+
+        public override BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            View v = Document.GetElement(viewId) as View;
+            if (v?.cropBox == null) return null;
+            BoundingBoxXYZ c = v.cropBox;
+            Transform t = c.Transform;
+            return BoundingBoxXYZ.FromPoints(new[] { new XYZ(c.Min.X, c.Min.Y, c.Max.Z), new XYZ(c.Max.X, c.Max.Y, c.Max.Z) }.Select(t.OfPoint));
+        }
+
+        internal bool ShownInPlan(ViewPlan plan)
+        {
+            BoundingBoxXYZ bb = get_BoundingBox(null);
+            double z = plan.GenLevel?.Elevation ?? 0;
+            return bb != null && bb.Min.Z <= z + 1e-6 && bb.Max.Z >= z - 1e-6;
+        }
+
+        internal override bool IsDependentOn(Element other) => other.Id == viewId;
     }
 }

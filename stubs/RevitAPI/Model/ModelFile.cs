@@ -338,6 +338,7 @@ namespace Autodesk.Revit.Model
                 if (o["scale"] != null) v.scale = (int)o["scale"];
                 if ((bool?)o["template"] == true) v.isTemplate = true;
                 ctx.Doc.Register(v);
+                if (v is ViewSection section && section.ViewType != ViewType.Elevation) ctx.Doc.Register(new ViewerMarker(ctx.Doc, section));
                 ApplyParams(v, o["params"]);
                 ctx.Name(v, name);
             }
