@@ -63,7 +63,11 @@ namespace RevitAIPlugin.Commands
         {
             // An unlicensed run returns Cancelled before any counters or audits are reset.
             if (!RevitAIPlugin.Shared.Licensing.GalroLiaLicenseGate.EnsureLicensed(commandData)) { message = "GalroLia is not licensed."; return Result.Cancelled; }
+            return ExecuteLicensed(commandData, ref message, elements);
+        }
 
+        internal Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
             Document doc = commandData.Application.ActiveUIDocument.Document;
             View view = doc.ActiveView;
             // The counters and audits are cleared before the view check, so an early exit leaves

@@ -24,7 +24,7 @@ namespace Autodesk.Revit.DB
         internal Reference[] endReferences;
         internal Element ownerElement;
 
-        public Reference Reference => ownerElement != null ? new Reference(ownerElement) : null;
+        public Reference Reference => ownerElement is CurveElement ce ? ce.FindReference("curve") ?? new Reference(ce) : ownerElement != null ? new Reference(ownerElement) : null;
         public Reference GetEndPointReference(int index) => endReferences != null ? endReferences[index] : null;
 
         public double ComputeRawParameter(double normalizedParameter) => GetEndParameter(0) + normalizedParameter * (GetEndParameter(1) - GetEndParameter(0));

@@ -18,9 +18,18 @@ namespace Autodesk.Revit.DB
 
         public Curve GeometryCurve
         {
-            get => ((LocationCurve)location).curve;
+            get
+            {
+                Curve c = ((LocationCurve)location).curve.Clone();
+                c.ownerElement = this;
+                return c;
+            }
             set { Modify(); ((LocationCurve)location).curve = value; }
         }
+
+        /// <summary>The element's line, which dimensions measure to ("curve").</summary>
+        internal override Reference FindReference(string token) =>
+            token == "curve" && ((LocationCurve)location).curve is Line l ? Reference.ForLine(this, token, l) : base.FindReference(token);
 
         /// <summary>The line style: a graphics style of a Lines subcategory.</summary>
         public Element LineStyle

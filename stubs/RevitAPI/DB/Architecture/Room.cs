@@ -6,6 +6,10 @@ namespace Autodesk.Revit.DB
         internal SpatialElement(Document d) : base(d) { }
         public string Number { get => GetValue("Number", ""); set { Modify(); values["Number"] = value; } }
         public Level Level => Document.GetElement(levelId) as Level;
+
+        /// <summary>The boundary at the faces of the walls around the element's point, outer loop first.</summary>
+        public System.Collections.Generic.IList<System.Collections.Generic.IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) =>
+            Architecture.RoomBoundary.Segments(this);
     }
 }
 
@@ -27,7 +31,7 @@ namespace Autodesk.Revit.DB.Architecture
         }
 
         /// <summary>The room's boundary loops on its level; a room no walls enclose has none.</summary>
-        internal virtual List<List<XYZ>> BoundaryLoops() => new List<List<XYZ>>();
+        internal virtual List<List<XYZ>> BoundaryLoops() => RoomBoundary.Corners(this);
 
         /// <summary>The area inside the outer boundary loop less the inner ones.</summary>
         public double Area
