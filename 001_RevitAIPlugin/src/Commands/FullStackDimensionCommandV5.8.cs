@@ -136,6 +136,17 @@ namespace RevitAIPlugin.Commands
         }
 
         /// <summary>
+        /// Two references are equal when they name the same element and the same face, edge or
+        /// reference plane of it.
+        /// </summary>
+        private static bool ReferencesEqual(Reference a, Reference b)
+        {
+            if (a == null || b == null)
+                return false;
+            return ReferenceEquals(a, b) || a.EqualTo(b);
+        }
+
+        /// <summary>
         /// Returns null instead of throwing, so a reference that cannot be serialised simply shows
         /// as blank in logs.
         /// </summary>

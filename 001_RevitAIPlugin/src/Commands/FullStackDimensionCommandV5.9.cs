@@ -145,6 +145,10 @@ namespace RevitAIPlugin.Commands
             public double Station;
             public double Depth;
             public string Method;
+            public int Rank;
+            public double StartExtra;
+            public double EndExtra;
+            public Wall Wall { get { return SourceWall; } set { SourceWall = value; } }
         }
 
         /// <summary>

@@ -144,6 +144,7 @@ namespace Autodesk.Revit.DB
         public int Size => items.Count;
         public bool IsEmpty => items.Count == 0;
         public Reference get_Item(int index) => items[index];
+        [System.Runtime.CompilerServices.IndexerName("Items")] public Reference this[int index] => items[index];
         public void Append(Reference r) => items.Add(r);
         public void Insert(Reference r, int index) => items.Insert(index, r);
         public void Clear() => items.Clear();

@@ -61,6 +61,9 @@ namespace Autodesk.Revit.DB
 
         public Reference CreateLinkReference(RevitLinkInstance link) => this;
 
+        /// <summary>True when both name the same element and the same face, edge, point or plane of it.</summary>
+        public bool EqualTo(Reference other) => other != null && other.ElementId == ElementId && other.token == token;
+
         /// <summary>Where this reference lies along a line: a plane crossing it, a point projected on it.</summary>
         internal double? PositionAlong(XYZ origin, XYZ direction)
         {
