@@ -112,14 +112,14 @@ namespace RevitAIPlugin.Commands
 
         // ── measured punches ─────────────────────────────────────────────────
 
-        private static List<OpeningPunchMeasuredV4> SelectDimensionReadyPunchesV4(
+        private static List<OpeningPunchCandidateV4> SelectDimensionReadyPunchesV4(
             Document doc,
-            List<OpeningPunchMeasuredV4> punches)
+            List<OpeningPunchCandidateV4> punches)
         {
-            var ready = new List<OpeningPunchMeasuredV4>();
+            var ready = new List<OpeningPunchCandidateV4>();
             if (punches == null) return ready;
 
-            foreach (OpeningPunchMeasuredV4 p in punches)
+            foreach (OpeningPunchCandidateV4 p in punches)
             {
                 if (p == null) continue;
                 if (!p.IsValid) continue;
@@ -147,12 +147,12 @@ namespace RevitAIPlugin.Commands
         }
 
         private static List<OpeningDimPointV4> BuildOpeningDimensionPointsV4(
-            List<OpeningPunchMeasuredV4> readyPunches)
+            List<OpeningPunchCandidateV4> readyPunches)
         {
             var pts = new List<OpeningDimPointV4>();
             if (readyPunches == null) return pts;
 
-            foreach (OpeningPunchMeasuredV4 p in readyPunches)
+            foreach (OpeningPunchCandidateV4 p in readyPunches)
             {
                 if (p == null) continue;
 
@@ -339,7 +339,7 @@ namespace RevitAIPlugin.Commands
         }
 
         private static string BuildOpeningDimensionResultDiagnosticV4(
-            List<OpeningPunchMeasuredV4> readyPunches,
+            List<OpeningPunchCandidateV4> readyPunches,
             List<OpeningDimPointV4> rawPoints,
             List<OpeningDimPointV4> dedupPoints,
             bool dimensionCreated,

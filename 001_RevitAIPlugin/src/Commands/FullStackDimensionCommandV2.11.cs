@@ -35,7 +35,7 @@ namespace RevitAIPlugin.Commands
             UsedCurtainBoundaryMullionPairsV4.Clear();
             XYZ axis = NormalizePlanAxisV4(stationAxis);
             XYZ wallDir = NormalizePlanAxisV4(sideWallDir);
-            XYZ outward = GetOutwardUnit(sideIndex);
+            XYZ outward = FullStackDimensionCommandV3.FacadeCardinalOutward(sideIndex);
 
             HashSet<long> blockWallIds = new HashSet<long>();
             if (blockExteriorWalls != null)
@@ -59,7 +59,7 @@ namespace RevitAIPlugin.Commands
             depthGroupsOut = depthGroups ?? new List<OpeningDepthGroupV4>();
 
             diagnosticBuilder.AppendLine("==================================================");
-            diagnosticBuilder.AppendLine("SIDE: " + SideName(sideIndex));
+            diagnosticBuilder.AppendLine("SIDE: " + FullStackDimensionCommandV3.SideName(sideIndex));
             diagnosticBuilder.AppendLine("==================================================");
             diagnosticBuilder.AppendLine();
             diagnosticBuilder.AppendLine("SIDE RANGE");
@@ -504,7 +504,7 @@ namespace RevitAIPlugin.Commands
                         continue;
                     // A wall qualifies if it is roughly parallel to the station axis or if it runs
                     // parallel to the side facade. Either test is enough.
-                    if (!IsWallApproxParallelToAxisV4(w, stationAxis) && !WallRunsParallelToSideFacade(w, sideIndex))
+                    if (!IsWallApproxParallelToAxisV4(w, stationAxis) && !FullStackDimensionCommandV3.IsParallelToSide(w, sideIndex))
                         continue;
                     Line line = lc.Curve as Line;
                     // Endpoints are flattened to z = 0 so that elevation does not affect the
@@ -547,7 +547,7 @@ namespace RevitAIPlugin.Commands
                     LocationCurve lc = w.Location as LocationCurve;
                     if (lc == null || !(lc.Curve is Line))
                         continue;
-                    if (!IsWallApproxParallelToAxisV4(w, stationAxis) && !WallRunsParallelToSideFacade(w, sideIndex))
+                    if (!IsWallApproxParallelToAxisV4(w, stationAxis) && !FullStackDimensionCommandV3.IsParallelToSide(w, sideIndex))
                         continue;
                     Line line = lc.Curve as Line;
                     XYZ p0 = new XYZ(line.GetEndPoint(0).X, line.GetEndPoint(0).Y, 0);

@@ -20,7 +20,7 @@ namespace RevitAIPlugin.Commands
             double hostDepth,
             double punchStart,
             double punchEnd,
-            List<DepthGroup> depthGroups,
+            List<OpeningDepthGroupV4> depthGroups,
             out int matchedIndex,
             out double matchedRepresentative,
             out double hostDepthDifference)
@@ -96,11 +96,11 @@ namespace RevitAIPlugin.Commands
             double sideStart,
             double sideEnd,
             HashSet<long> blockWallIds,
-            List<DepthGroup> depthGroups,
+            List<OpeningDepthGroupV4> depthGroups,
             XYZ cardinalOutward,
             HashSet<long> seenSourceIds,
-            List<Candidate> candidates,
-            List<RejectNote> rejects)
+            List<OpeningPunchCandidateV4> candidates,
+            List<RejectedOpeningPunchV4> rejects)
         {
             if (w == null || doc == null)
                 return;
@@ -110,7 +110,7 @@ namespace RevitAIPlugin.Commands
                 return;
             if (w.LevelId != planLevelId)
                 return;
-            if (!IsWallApproxParallelToAxisV4(w, stationAxis) && !WallRunsParallelToSideFacade(w, sideIndex))
+            if (!IsWallApproxParallelToAxisV4(w, stationAxis) && !FullStackDimensionCommandV3.IsParallelToSide(w, sideIndex))
                 return;
             // The scanned wall must belong to the current block. The host wall of each insert is
             // checked again below, because FindInserts can return inserts whose host is a
@@ -141,13 +141,13 @@ namespace RevitAIPlugin.Commands
                     continue;
 
                 long catId = GalroLiaElementIdCompat.GetValue(fi.Category.Id);
-                DimensionSourceKind kind;
+                OpeningPunchType kind;
                 // Only doors and windows become punches here. Other insert categories are skipped
                 // without a reject note.
                 if (catId == (int)BuiltInCategory.OST_Doors)
-                    kind = DimensionSourceKind.Door;
+                    kind = OpeningPunchType.Door;
                 else if (catId == (int)BuiltInCategory.OST_Windows)
-                    kind = DimensionSourceKind.Window;
+                    kind = OpeningPunchType.Window;
                 else
                     continue;
 
@@ -183,7 +183,7 @@ namespace RevitAIPlugin.Commands
                     RejectNoteV4(rejects, kind, GalroLiaElementIdCompat.GetValue(fi.Id), testWid, "not side-parallel", "unresolved");
                     continue;
                 }
-                if (!IsWallApproxParallelToAxisV4(testWall, stationAxis) && !WallRunsParallelToSideFacade(testWall, sideIndex))
+                if (!IsWallApproxParallelToAxisV4(testWall, stationAxis) && !FullStackDimensionCommandV3.IsParallelToSide(testWall, sideIndex))
                 {
                     RejectNoteV4(rejects, kind, GalroLiaElementIdCompat.GetValue(fi.Id), testWid, "not side-parallel", "unresolved");
                     continue;
@@ -240,7 +240,7 @@ namespace RevitAIPlugin.Commands
                     continue;
                 }
 
-                candidates.Add(new Candidate
+                candidates.Add(new OpeningPunchCandidateV4
                 {
                     Kind = kind,
                     Source = fi,
@@ -292,11 +292,11 @@ namespace RevitAIPlugin.Commands
             double sideStart,
             double sideEnd,
             HashSet<long> blockWallIds,
-            List<DepthGroup> depthGroups,
+            List<OpeningDepthGroupV4> depthGroups,
             XYZ cardinalOutward,
             HashSet<long> seenSourceIds,
-            List<Candidate> candidates,
-            List<RejectNote> rejects)
+            List<OpeningPunchCandidateV4> candidates,
+            List<RejectedOpeningPunchV4> rejects)
         {
             if (curtain == null)
                 return;
@@ -309,7 +309,7 @@ namespace RevitAIPlugin.Commands
 
             if (blockWallIds == null || !blockWallIds.Contains(id))
             {
-                RejectNoteV4(rejects, DimensionSourceKind.Curtain, id, id, "source wall outside current building block", "unresolved");
+                RejectNoteV4(rejects, OpeningPunchType.Curtain, id, id, "source wall outside current building block", "unresolved");
                 return;
             }
 
@@ -317,19 +317,19 @@ namespace RevitAIPlugin.Commands
             // "missing location".
             if (!(curtain.Location is LocationCurve lc) || !(lc.Curve as Line is Line ln))
             {
-                RejectNoteV4(rejects, DimensionSourceKind.Curtain, id, id, "missing location", "unresolved");
+                RejectNoteV4(rejects, OpeningPunchType.Curtain, id, id, "missing location", "unresolved");
                 return;
             }
 
             if (curtain.LevelId != planLevelId)
             {
-                RejectNoteV4(rejects, DimensionSourceKind.Curtain, id, id, "wrong level", "unresolved");
+                RejectNoteV4(rejects, OpeningPunchType.Curtain, id, id, "wrong level", "unresolved");
                 return;
             }
 
-            if (!IsWallApproxParallelToAxisV4(curtain, stationAxis) && !WallRunsParallelToSideFacade(curtain, sideIndex))
+            if (!IsWallApproxParallelToAxisV4(curtain, stationAxis) && !FullStackDimensionCommandV3.IsParallelToSide(curtain, sideIndex))
             {
-                RejectNoteV4(rejects, DimensionSourceKind.Curtain, id, id, "not side-parallel", "unresolved");
+                RejectNoteV4(rejects, OpeningPunchType.Curtain, id, id, "not side-parallel", "unresolved");
                 return;
             }
 
@@ -346,7 +346,7 @@ namespace RevitAIPlugin.Commands
             double width = end - start;
             if (width <= OpeningPunchMinWidthFt)
             {
-                RejectNoteV4(rejects, DimensionSourceKind.Curtain, id, id, "width below minimum", "unresolved");
+                RejectNoteV4(rejects, OpeningPunchType.Curtain, id, id, "width below minimum", "unresolved");
                 return;
             }
 
@@ -354,7 +354,7 @@ namespace RevitAIPlugin.Commands
             // ends is still accepted.
             if (!ProjectedSpanOverlapsSideRangeV4(start, end, sideStart, sideEnd, ProjectionSpanTolFt))
             {
-                RejectNoteV4(rejects, DimensionSourceKind.Curtain, id, id, "outside side range", "unresolved");
+                RejectNoteV4(rejects, OpeningPunchType.Curtain, id, id, "outside side range", "unresolved");
                 return;
             }
 
@@ -371,13 +371,13 @@ namespace RevitAIPlugin.Commands
                     out representativeDepth,
                     out matchedDepthDifferenceFt))
             {
-                RejectNoteV4(rejects, DimensionSourceKind.Curtain, id, id, "no matching stepped facade depth group", "location-curve");
+                RejectNoteV4(rejects, OpeningPunchType.Curtain, id, id, "no matching stepped facade depth group", "location-curve");
                 return;
             }
 
-            candidates.Add(new Candidate
+            candidates.Add(new OpeningPunchCandidateV4
             {
-                Kind = DimensionSourceKind.Curtain,
+                Kind = OpeningPunchType.Curtain,
                 Source = curtain,
                 SourceId = id,
                 HostWall = curtain,

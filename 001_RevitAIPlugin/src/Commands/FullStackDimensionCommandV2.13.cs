@@ -18,7 +18,7 @@ namespace RevitAIPlugin.Commands
         /// approximate stations. On success it stores them ordered by station; on any failure it
         /// records a reason and returns early.
         /// </summary>
-        private static void TryResolveExactPunchReferencesV4(Document doc, ViewPlan plan, FullStackDimensionCommandV2.E punch, List<Wall> blockExteriorWalls, List<FullStackDimensionCommandV2.F> depthGroups, XYZ stationAxis, bool enhancedRetry)
+        private static void TryResolveExactPunchReferencesV4(Document doc, ViewPlan plan, FullStackDimensionCommandV2.OpeningPunchCandidateV4 punch, List<Wall> blockExteriorWalls, List<FullStackDimensionCommandV2.OpeningDepthGroupV4> depthGroups, XYZ stationAxis, bool enhancedRetry)
         {
             if (punch == null || doc == null || stationAxis == null) return;
             // When ake is false, ako is cleared and nothing is resolved. Otherwise the result
@@ -36,9 +36,9 @@ namespace RevitAIPlugin.Commands
             XYZ exactStartPtRaw = null, exactEndPtRaw = null;
             string exactResolverPath = null, exactFailure = null;
             double approxStart, approxEnd;
-            FullStackDimensionCommandV2.I ss, se;
+            FullStackDimensionCommandV2.BoundaryStationResultV4 ss, se;
             string refSigStart, refSigEnd;
-            if (punch.A == d.B)
+            if (punch.A == OpeningPunchType.B)
             {
                 Wall host = punch.ajx;
                 if (host == null || !TryResolveCurtainWallPunchReferencesV4(doc, plan, host, blockExteriorWalls, depthGroups, punch, stationAxis, enhancedRetry, out exactStartRef, out exactEndRef, out exactStartPtRaw, out exactEndPtRaw, out exactResolverPath, out exactFailure))
@@ -55,7 +55,7 @@ namespace RevitAIPlugin.Commands
                 FullStackDimensionCommandV2.H dgh = new FullStackDimensionCommandV2.H();
                 // The host-wall cut-face path is tried first. If it fails, its diagnostics are
                 // still copied, akz is set, and the family-reference fallback is tried.
-                if (inst == null || hostw == null || !TryResolveHostWallCutJambReferencesV4(doc, plan, inst, hostw, stationAxis, punch.F, punch.f, punch.G, punch.A == d.A, dgh, out exactStartRef, out exactEndRef, out exactStartPtRaw, out exactEndPtRaw, out exactFailure))
+                if (inst == null || hostw == null || !TryResolveHostWallCutJambReferencesV4(doc, plan, inst, hostw, stationAxis, punch.F, punch.f, punch.G, punch.A == OpeningPunchType.A, dgh, out exactStartRef, out exactEndRef, out exactStartPtRaw, out exactEndPtRaw, out exactFailure))
                 {
                     ApplyExactRefDiagToPunchV4(punch, dgh);
                     punch.akz = true;
@@ -99,7 +99,7 @@ namespace RevitAIPlugin.Commands
                 exactEndPtRaw = FlattenPlanPointV4(se.amj);
                 ApplyBoundaryStationDiagToPunchV4(punch, ss, se, approxStart, approxEnd);
             }
-            else if (punch.A == d.B || string.Equals(exactResolverPath, "host-wall-cut-jamb-faces", StringComparison.Ordinal) || string.Equals(exactResolverPath, "curtain-wall-end-faces", StringComparison.Ordinal) || string.Equals(exactResolverPath, "adjacent-basic-wall-end-faces", StringComparison.Ordinal) || string.Equals(exactResolverPath, "boundary-mullion-outer-faces", StringComparison.Ordinal))
+            else if (punch.A == OpeningPunchType.B || string.Equals(exactResolverPath, "host-wall-cut-jamb-faces", StringComparison.Ordinal) || string.Equals(exactResolverPath, "curtain-wall-end-faces", StringComparison.Ordinal) || string.Equals(exactResolverPath, "adjacent-basic-wall-end-faces", StringComparison.Ordinal) || string.Equals(exactResolverPath, "boundary-mullion-outer-faces", StringComparison.Ordinal))
             {
                 if (exactStartPtRaw == null || exactEndPtRaw == null)
                 {
@@ -124,7 +124,7 @@ namespace RevitAIPlugin.Commands
             }
             // For curtain wall openings, both approximate and recovered extents are recorded, with
             // o holding the absolute width difference.
-            if (punch.A == d.B)
+            if (punch.A == OpeningPunchType.B)
             {
                 punch.l = approxStart;
                 punch.M = approxEnd;
@@ -170,7 +170,7 @@ namespace RevitAIPlugin.Commands
         /// Copies counts and measurements from the resolver diagnostics onto the punch, field by
         /// field. A null punch or diag leaves everything unchanged.
         /// </summary>
-        private static void ApplyExactRefDiagToPunchV4(FullStackDimensionCommandV2.E punch, FullStackDimensionCommandV2.H diag)
+        private static void ApplyExactRefDiagToPunchV4(FullStackDimensionCommandV2.OpeningPunchCandidateV4 punch, FullStackDimensionCommandV2.H diag)
         {
             if (punch == null || diag == null) return;
             punch.aks = diag.A;
@@ -326,7 +326,7 @@ namespace RevitAIPlugin.Commands
             // Only doors wider than the wide-door threshold get the widened search window.
             stationWindow.aqn = isDoor && approximateWidth > OpeningWideDoorMinWidthFt;
 
-            List<FullStackDimensionCommandV2.h> candidateFaces = new List<FullStackDimensionCommandV2.h>();
+            List<FullStackDimensionCommandV2.JambFaceCandidateV4> candidateFaces = new List<FullStackDimensionCommandV2.JambFaceCandidateV4>();
             int totalFacesExamined = 0;
             for (int si = 0; si < solids.Count; si++)
             {
@@ -380,7 +380,7 @@ namespace RevitAIPlugin.Commands
                     double overlaps = Math.Min(faceMaxZ, openingBBMaxZ) - Math.Max(faceMinZ, openingBBMinZ);
                     if (overlaps < -0.1) continue;
                     if (faceArea < 0.05) continue;
-                    candidateFaces.Add(new FullStackDimensionCommandV2.h { A = pf, ame = t, amf = faceRef, amg = originFlat, amh = station, a = station, B = faceArea, b = Math.Max(0.0, overlaps), C = s.Volume });
+                    candidateFaces.Add(new FullStackDimensionCommandV2.JambFaceCandidateV4 { A = pf, ame = t, amf = faceRef, amg = originFlat, amh = station, a = station, B = faceArea, b = Math.Max(0.0, overlaps), C = s.Volume });
                 }
             }
 
@@ -389,8 +389,8 @@ namespace RevitAIPlugin.Commands
             // At least two candidate faces are needed to form a start and end pair.
             if (candidateFaces.Count < 2) { failureReason = "could not resolve host wall cut jamb references"; return false; }
 
-            List<FullStackDimensionCommandV2.h> startFaces = candidateFaces.Where(stationWindow.A).ToList();
-            List<FullStackDimensionCommandV2.h> endFaces = candidateFaces.Where(stationWindow.a).ToList();
+            List<FullStackDimensionCommandV2.JambFaceCandidateV4> startFaces = candidateFaces.Where(stationWindow.A).ToList();
+            List<FullStackDimensionCommandV2.JambFaceCandidateV4> endFaces = candidateFaces.Where(stationWindow.a).ToList();
             // For a wide door where one side has no face near its approximate end, clustering all
             // candidates and taking the lowest and highest station clusters stands in for the
             // start and end groups.
@@ -398,11 +398,11 @@ namespace RevitAIPlugin.Commands
             {
                 if (startFaces.Count == 0 || endFaces.Count == 0)
                 {
-                    List<FullStackDimensionCommandV2.i> allClusters = ClusterJambFacesByStationV4(candidateFaces);
+                    List<FullStackDimensionCommandV2.JambFaceClusterV4> allClusters = ClusterJambFacesByStationV4(candidateFaces);
                     if (allClusters.Count >= 2)
                     {
                         allClusters = allClusters.OrderBy(c => c.A).ToList();
-                        FullStackDimensionCommandV2.i cl1 = allClusters[0], cl2 = allClusters[allClusters.Count - 1];
+                        FullStackDimensionCommandV2.JambFaceClusterV4 cl1 = allClusters[0], cl2 = allClusters[allClusters.Count - 1];
                         startFaces = cl1.amp;
                         endFaces = cl2.amp;
                     }
@@ -410,12 +410,12 @@ namespace RevitAIPlugin.Commands
             }
             diag.b = startFaces.Count;
             diag.C = endFaces.Count;
-            List<FullStackDimensionCommandV2.i> startClusters = ClusterJambFacesByStationV4(startFaces);
-            List<FullStackDimensionCommandV2.i> endClusters = ClusterJambFacesByStationV4(endFaces);
+            List<FullStackDimensionCommandV2.JambFaceClusterV4> startClusters = ClusterJambFacesByStationV4(startFaces);
+            List<FullStackDimensionCommandV2.JambFaceClusterV4> endClusters = ClusterJambFacesByStationV4(endFaces);
             diag.c = startClusters.Count;
             diag.D = endClusters.Count;
-            FullStackDimensionCommandV2.h chosenStart = SelectBestJambFromClustersV4(startClusters, stationWindow.aqm);
-            FullStackDimensionCommandV2.h chosenEnd = SelectBestJambFromClustersV4(endClusters, stationWindow.aqo);
+            FullStackDimensionCommandV2.JambFaceCandidateV4 chosenStart = SelectBestJambFromClustersV4(startClusters, stationWindow.aqm);
+            FullStackDimensionCommandV2.JambFaceCandidateV4 chosenEnd = SelectBestJambFromClustersV4(endClusters, stationWindow.aqo);
             if (chosenStart == null || chosenEnd == null || chosenStart.amf == null || chosenEnd.amf == null)
             { failureReason = "could not resolve host wall cut jamb references"; return false; }
             // The two chosen jambs must be more than the minimum opening width apart. Otherwise
@@ -433,8 +433,8 @@ namespace RevitAIPlugin.Commands
 
             // The start side prefers the lowest station among tied edges, and the end side the
             // highest, so ties resolve toward the outer edges of the opening.
-            FullStackDimensionCommandV2.I boundaryStart = TryGetVerticalBoundaryStationFromPlanarFaceV4(doc, chosenStart.A, stationAxis, stationWindow.aqm, preferMinimumStation: true, chosenStart.ame);
-            FullStackDimensionCommandV2.I boundaryEnd = TryGetVerticalBoundaryStationFromPlanarFaceV4(doc, chosenEnd.A, stationAxis, stationWindow.aqo, preferMinimumStation: false, chosenEnd.ame);
+            FullStackDimensionCommandV2.BoundaryStationResultV4 boundaryStart = TryGetVerticalBoundaryStationFromPlanarFaceV4(doc, chosenStart.A, stationAxis, stationWindow.aqm, preferMinimumStation: true, chosenStart.ame);
+            FullStackDimensionCommandV2.BoundaryStationResultV4 boundaryEnd = TryGetVerticalBoundaryStationFromPlanarFaceV4(doc, chosenEnd.A, stationAxis, stationWindow.aqo, preferMinimumStation: false, chosenEnd.ame);
             diag.d = (boundaryStart != null) ? boundaryStart.amo : 0;
             diag.E = (boundaryEnd != null) ? boundaryEnd.amo : 0;
             // The failure reason from the start boundary takes priority over the end boundary,
@@ -478,9 +478,9 @@ namespace RevitAIPlugin.Commands
         /// returns a result with A false and a reason. amo always holds the count of vertical edges
         /// found.
         /// </summary>
-        private static FullStackDimensionCommandV2.I TryGetVerticalBoundaryStationFromPlanarFaceV4(Document doc, PlanarFace face, XYZ stationAxis, double targetStation, bool preferMinimumStation, Transform geometryTransform)
+        private static FullStackDimensionCommandV2.BoundaryStationResultV4 TryGetVerticalBoundaryStationFromPlanarFaceV4(Document doc, PlanarFace face, XYZ stationAxis, double targetStation, bool preferMinimumStation, Transform geometryTransform)
         {
-            FullStackDimensionCommandV2.I result = new FullStackDimensionCommandV2.I();
+            FullStackDimensionCommandV2.BoundaryStationResultV4 result = new FullStackDimensionCommandV2.BoundaryStationResultV4();
             result.A = false;
             result.amn = "no suitable vertical boundary edge";
             result.amo = 0;

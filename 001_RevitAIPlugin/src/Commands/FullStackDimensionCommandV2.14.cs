@@ -5,9 +5,6 @@ using System.Windows;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using View = Autodesk.Revit.DB.View;          
 using ViewPlan = Autodesk.Revit.DB.ViewPlan;
@@ -29,9 +26,9 @@ namespace RevitAIPlugin.Commands
             XYZ stationAxis,
             double targetStation,
             bool preferMinimumStation,
-            out FaceStationResult result)
+            out BoundaryStationResultV4 result)
         {
-            result = new FaceStationResult { Success = false, FailureReason = "no suitable vertical boundary edge" };
+            result = new BoundaryStationResultV4 { Success = false, FailureReason = "no suitable vertical boundary edge" };
             if (doc == null || faceReference == null || stationAxis == null)
             {
                 return false;
@@ -135,7 +132,7 @@ namespace RevitAIPlugin.Commands
                         continue;
                     }
 
-                    FaceStationResult r = TryGetVerticalBoundaryStationFromPlanarFaceV4(
+                    BoundaryStationResultV4 r = TryGetVerticalBoundaryStationFromPlanarFaceV4(
                         doc,
                         pf,
                         stationAxis,
@@ -160,7 +157,7 @@ namespace RevitAIPlugin.Commands
         /// by more than the allowed overshoot. Being narrower is accepted.
         /// </summary>
         static bool ValidateRecoveredPunchStationsV4(
-            PunchEntry punch,
+            OpeningPunchCandidateV4 punch,
             double approximateStart,
             double approximateEnd,
             double exactStart,
@@ -181,7 +178,7 @@ namespace RevitAIPlugin.Commands
             double approxSpan = hi - lo;
             double exactSpan = ehi - elo;
 
-            if (punch.Kind == OpeningPunchKind.CurtainWallPanel)
+            if (punch.Kind == OpeningPunchType.CurtainWallPanel)
             {
                 if (Math.Abs(elo - lo) > OpeningBoundaryEdgeTargetTolFt || Math.Abs(ehi - hi) > OpeningBoundaryEdgeTargetTolFt)
                 {
@@ -228,9 +225,9 @@ namespace RevitAIPlugin.Commands
         /// previous values untouched.
         /// </summary>
         static void ApplyBoundaryStationDiagToPunchV4(
-            PunchEntry punch,
-            FaceStationResult startEdge,
-            FaceStationResult endEdge,
+            OpeningPunchCandidateV4 punch,
+            BoundaryStationResultV4 startEdge,
+            BoundaryStationResultV4 endEdge,
             double approxStart,
             double approxEnd)
         {
@@ -261,7 +258,7 @@ namespace RevitAIPlugin.Commands
         /// fallback values. Start is set to the midpoint of the approximate ends, not the start
         /// station: ApproxStart 4 and ApproxEnd 7 give Start 5.5.
         /// </summary>
-        static void ClearExactPunchReferencesRestoreApproximateV4(PunchEntry punch, string failureReason)
+        static void ClearExactPunchReferencesRestoreApproximateV4(OpeningPunchCandidateV4 punch, string failureReason)
         {
             if (punch == null)
             {
@@ -290,7 +287,7 @@ namespace RevitAIPlugin.Commands
         /// drift beyond the tolerance from its first member. Empty or null input returns an empty
         /// list.
         /// </summary>
-        static List<JambFaceClusterV4> ClusterJambFacesByStationV4(List<JambFaceInfoV4> faces)
+        static List<JambFaceClusterV4> ClusterJambFacesByStationV4(List<JambFaceCandidateV4> faces)
         {
             List<JambFaceClusterV4> clusters = new List<JambFaceClusterV4>();
             if (faces == null || faces.Count == 0)
@@ -298,7 +295,7 @@ namespace RevitAIPlugin.Commands
                 return clusters;
             }
 
-            foreach (JambFaceInfoV4 f in faces.OrderBy(x => x.Station))
+            foreach (JambFaceCandidateV4 f in faces.OrderBy(x => x.Station))
             {
                 JambFaceClusterV4 hit = null;
                 for (int i = 0; i < clusters.Count; i++)
@@ -315,7 +312,7 @@ namespace RevitAIPlugin.Commands
                     clusters.Add(new JambFaceClusterV4
                     {
                         Station = f.Station,
-                        Faces = new List<JambFaceInfoV4> { f }
+                        Faces = new List<JambFaceCandidateV4> { f }
                     });
                 }
                 else
@@ -340,7 +337,7 @@ namespace RevitAIPlugin.Commands
         /// Within it, the face with the most points wins, then the larger area, then the exterior
         /// preference.
         /// </summary>
-        static JambFaceInfoV4 SelectBestJambFromClustersV4(List<JambFaceClusterV4> clusters, double targetStation)
+        static JambFaceCandidateV4 SelectBestJambFromClustersV4(List<JambFaceClusterV4> clusters, double targetStation)
         {
             if (clusters == null || clusters.Count == 0)
             {

@@ -21,8 +21,8 @@ namespace RevitAIPlugin.Commands
             ViewPlan plan,
             Wall curtainWall,
             List<Wall> blockExteriorWalls,
-            List<FullStackGroup> depthGroups,
-            PunchDiagnosticV4 punch,
+            List<OpeningDepthGroupV4> depthGroups,
+            OpeningPunchCandidateV4 punch,
             XYZ stationAxis,
             bool enhancedRetry,
             out Reference startReference,
@@ -185,7 +185,7 @@ namespace RevitAIPlugin.Commands
                 punch.jambFaceCandidates = jambs.Count;
             }
 
-            List<JambClusterV4> jambClusters = ClusterJambFacesByStationV4(jambs);
+            List<JambFaceClusterV4> jambClusters = ClusterJambFacesByStationV4(jambs);
             // At least two station clusters are needed to form a start/end pair. With zero or one
             // cluster, this whole stage is skipped.
             if (jambClusters.Count >= 2)
@@ -193,11 +193,11 @@ namespace RevitAIPlugin.Commands
                 // By default the outermost clusters are used: the lowest station for the start and
                 // the highest for the end.
                 jambClusters = jambClusters.OrderBy(c => c.Station).ToList();
-                JambFaceCandidateV4 startJamb = SelectBestJambFromClustersV4(new List<JambClusterV4> { jambClusters[0] }, lowStation);
-                JambFaceCandidateV4 endJamb = SelectBestJambFromClustersV4(new List<JambClusterV4> { jambClusters[jambClusters.Count - 1] }, highStation);
+                JambFaceCandidateV4 startJamb = SelectBestJambFromClustersV4(new List<JambFaceClusterV4> { jambClusters[0] }, lowStation);
+                JambFaceCandidateV4 endJamb = SelectBestJambFromClustersV4(new List<JambFaceClusterV4> { jambClusters[jambClusters.Count - 1] }, highStation);
 
-                JambClusterV4 bestStartCluster = null;
-                JambClusterV4 bestEndCluster = null;
+                JambFaceClusterV4 bestStartCluster = null;
+                JambFaceClusterV4 bestEndCluster = null;
                 double bestStartDiff = double.MaxValue;
                 double bestEndDiff = double.MaxValue;
                 for (int ci = 0; ci < jambClusters.Count; ci++)
@@ -223,8 +223,8 @@ namespace RevitAIPlugin.Commands
                 // outermost pair is kept.
                 if (bestStartCluster != null && bestEndCluster != null && !object.ReferenceEquals(bestStartCluster, bestEndCluster))
                 {
-                    startJamb = SelectBestJambFromClustersV4(new List<JambClusterV4> { bestStartCluster }, lowStation);
-                    endJamb = SelectBestJambFromClustersV4(new List<JambClusterV4> { bestEndCluster }, highStation);
+                    startJamb = SelectBestJambFromClustersV4(new List<JambFaceClusterV4> { bestStartCluster }, lowStation);
+                    endJamb = SelectBestJambFromClustersV4(new List<JambFaceClusterV4> { bestEndCluster }, highStation);
                 }
 
                 // The pair is validated first with face origins, then again below with the refined
@@ -338,7 +338,7 @@ namespace RevitAIPlugin.Commands
                         continue;
                     }
 
-                    WallSideFaceV4 aExt, aInt;
+                    FaceRefInfo aExt, aInt;
                     int aExtCand, aIntCand;
                     string aSideStatus;
                     if (!TryGetWallDimensionSideFaces(adjWall, stationAxis, out aExt, out aInt, out aExtCand, out aIntCand, out aSideStatus))
@@ -348,10 +348,10 @@ namespace RevitAIPlugin.Commands
 
                     // Both the exterior and interior side faces are tried. Either one may carry
                     // the vertical edge that lines up with the opening end.
-                    WallSideFaceV4[] sideFaces = new WallSideFaceV4[] { aExt, aInt };
+                    FaceRefInfo[] sideFaces = new FaceRefInfo[] { aExt, aInt };
                     for (int sr = 0; sr < sideFaces.Length; sr++)
                     {
-                        WallSideFaceV4 sideFace = sideFaces[sr];
+                        FaceRefInfo sideFace = sideFaces[sr];
                         if (sideFace == null || sideFace.GetReference() == null || sideFace.GetFace() == null ||
                             !IsUsablePunchReferenceV4(doc, sideFace.GetReference()))
                         {

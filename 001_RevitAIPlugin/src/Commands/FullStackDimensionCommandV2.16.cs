@@ -8,11 +8,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json;
-using RevitAIPlugin.GeometryNormalization;
-using RevitAIPlugin.ExteriorFaçade;
-using RevitAIPlugin.Services;
 using System.Windows.Input;
-using RevitAIPlugin.ExteriorDimensions;
 
 namespace RevitAIPlugin.Commands
 {
@@ -32,7 +28,7 @@ namespace RevitAIPlugin.Commands
             bool preferMinimumStation,
             out Reference reference,
             out XYZ point,
-            out FullStackDimensionCommandV2.BoundaryEdgeResult edgeResult)
+            out FullStackDimensionCommandV2.BoundaryStationResultV4 edgeResult)
         {
             reference = null;
             point = null;
@@ -68,7 +64,7 @@ namespace RevitAIPlugin.Commands
             CollectSolidsRecursiveV4(geometryElement, Transform.Identity, solids, new HashSet<long>());
 
             FullStackDimensionCommandV2.MullionFaceCandidate bestMullion = null;
-            FullStackDimensionCommandV2.BoundaryEdgeResult bestEdge = null;
+            FullStackDimensionCommandV2.BoundaryStationResultV4 bestEdge = null;
             double bestTargetDiff = double.MaxValue;
 
             for (int solidIndex = 0; solidIndex < solids.Count; solidIndex++)
@@ -109,7 +105,7 @@ namespace RevitAIPlugin.Commands
                     // A face only counts once its vertical boundary edge lands within
                     // OpeningBoundaryEdgeTargetTolFt of the requested station, so a mullion can
                     // yield no match even with many usable faces.
-                    FullStackDimensionCommandV2.BoundaryEdgeResult candidateEdge = TryGetVerticalBoundaryStationFromPlanarFaceV4(
+                    FullStackDimensionCommandV2.BoundaryStationResultV4 candidateEdge = TryGetVerticalBoundaryStationFromPlanarFaceV4(
                         doc,
                         planarFace,
                         stationAxis,
@@ -226,7 +222,7 @@ namespace RevitAIPlugin.Commands
         /// Convenience overload for callers that do not need the clear-sample count.
         /// </summary>
         private static bool IsOpeningPunchVisibleFromSideV4(
-            OpeningPunchCandidate punch,
+            OpeningPunchCandidateV4 punch,
             List<Wall> blockExteriorWalls,
             XYZ cardinalOutward,
             XYZ stationAxis,
@@ -250,7 +246,7 @@ namespace RevitAIPlugin.Commands
         /// with no blocking wall id.
         /// </summary>
         private static bool IsOpeningPunchVisibleFromSideV4(
-            OpeningPunchCandidate punch,
+            OpeningPunchCandidateV4 punch,
             List<Wall> blockExteriorWalls,
             XYZ cardinalOutward,
             XYZ stationAxis,
@@ -329,7 +325,7 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static bool IsPunchSampleClearV4(
             XYZ sample,
-            OpeningPunchCandidate punch,
+            OpeningPunchCandidateV4 punch,
             List<Wall> blockExteriorWalls,
             XYZ cardinalOutward,
             XYZ stationAxis,
@@ -537,7 +533,7 @@ namespace RevitAIPlugin.Commands
         /// rejects, so the call is ignored.
         /// </summary>
         private static void RejectNoteV4(
-            List<FullStackDimensionCommandV2.OpeningPunchReject> rejects,
+            List<FullStackDimensionCommandV2.RejectedOpeningPunchV4> rejects,
             FullStackDimensionCommandV2.OpeningPunchType type,
             long sourceId,
             long hostId,
@@ -547,7 +543,7 @@ namespace RevitAIPlugin.Commands
             if (rejects == null)
                 return;
 
-            rejects.Add(new FullStackDimensionCommandV2.OpeningPunchReject
+            rejects.Add(new FullStackDimensionCommandV2.RejectedOpeningPunchV4
             {
                 Type = type,
                 SourceElementId = sourceId,
@@ -557,7 +553,7 @@ namespace RevitAIPlugin.Commands
             });
         }
 
-        private static void AppendPunchCandidateLinesV4(StringBuilder sb, OpeningPunchCandidate p)
+        private static void AppendPunchCandidateLinesV4(StringBuilder sb, OpeningPunchCandidateV4 p)
         {
             sb.AppendLine("PunchType=" + p.Type.ToString());
             sb.AppendLine("SourceElementId=" + p.SourceElementId);
@@ -634,9 +630,9 @@ namespace RevitAIPlugin.Commands
 
         private static void AppendPunchTotalsV4(
             StringBuilder sb,
-            List<FullStackDimensionCommandV2.OpeningPunchCandidate> candidates,
-            List<FullStackDimensionCommandV2.OpeningPunchReject> rejects,
-            List<FullStackDimensionCommandV2.DepthGroup> depthGroups)
+            List<FullStackDimensionCommandV2.OpeningPunchCandidateV4> candidates,
+            List<FullStackDimensionCommandV2.RejectedOpeningPunchV4> rejects,
+            List<FullStackDimensionCommandV2.OpeningDepthGroupV4> depthGroups)
         {
             int doorCount = 0;
             int windowCount = 0;
@@ -653,7 +649,7 @@ namespace RevitAIPlugin.Commands
 
             if (candidates != null)
             {
-                foreach (FullStackDimensionCommandV2.OpeningPunchCandidate c in candidates)
+                foreach (FullStackDimensionCommandV2.OpeningPunchCandidateV4 c in candidates)
                 {
                     if (c == null)
                         continue;

@@ -53,7 +53,7 @@ namespace RevitAIPlugin.Commands
             var visible = new List<ExteriorForegroundInterval>();
 
             sb.AppendLine("==================================================");
-            sb.AppendLine("SIDE: " + SideName(sideIndex));
+            sb.AppendLine("SIDE: " + FullStackDimensionCommandV3.SideName(sideIndex));
             sb.AppendLine("==================================================");
             sb.AppendLine();
 
@@ -77,7 +77,7 @@ namespace RevitAIPlugin.Commands
             }
             axisPlan = axisPlan.Normalize();
 
-            XYZ cardinalOutward = GetOutwardUnit(sideIndex);
+            XYZ cardinalOutward = FullStackDimensionCommandV3.FacadeCardinalOutward(sideIndex);
 
             // ---------------------------------------
             // 1. Build CANDIDATES (raw envelopes)
@@ -320,7 +320,7 @@ namespace RevitAIPlugin.Commands
             try
             {
                 // This is the second fallback. It takes the outermost exterior shell face point
-                // along cardinal outward. Faces that cannot be turned into a FaceRef are ignored,
+                // along cardinal outward. Faces that cannot be turned into a FaceRefInfo are ignored,
                 // and any exception drops through to the centreline.
                 var sideFaces = HostObjectUtils.GetSideFaces(w, ShellLayerType.Exterior);
                 if (sideFaces != null)
@@ -329,7 +329,7 @@ namespace RevitAIPlugin.Commands
                     bool any = false;
                     foreach (var faceRef in sideFaces)
                     {
-                        if (TryBuildFaceRefFromReference(w, faceRef, out FaceRef fr))
+                        if (TryBuildFaceRefFromReference(w, faceRef, out FaceRefInfo fr))
                         {
                             // The face point is flattened so that only plan position counts toward
                             // depth.
@@ -365,7 +365,7 @@ namespace RevitAIPlugin.Commands
 
             if (!TryGetWallDimensionSideFaces(
                     w, stationAxis,
-                    out FaceRef negFace, out FaceRef posFace,
+                    out FaceRefInfo negFace, out FaceRefInfo posFace,
                     out int negSide, out int posSide,
                     out string sideDiag))
             {
@@ -374,10 +374,10 @@ namespace RevitAIPlugin.Commands
             // Each station end takes whichever side face projects closest to it along the axis. On
             // a tie the negative-side face wins because of the <= comparison, so start and end can
             // resolve to the same face.
-            FaceRef startFace = Math.Abs(negFace.P.DotProduct(stationAxis) - startStation) <= Math.Abs(posFace.P.DotProduct(stationAxis) - startStation)
+            FaceRefInfo startFace = Math.Abs(negFace.P.DotProduct(stationAxis) - startStation) <= Math.Abs(posFace.P.DotProduct(stationAxis) - startStation)
                 ? negFace
                 : posFace;
-            FaceRef endFace = Math.Abs(negFace.P.DotProduct(stationAxis) - endStation) <= Math.Abs(posFace.P.DotProduct(stationAxis) - endStation)
+            FaceRefInfo endFace = Math.Abs(negFace.P.DotProduct(stationAxis) - endStation) <= Math.Abs(posFace.P.DotProduct(stationAxis) - endStation)
                 ? negFace
                 : posFace;
 

@@ -113,7 +113,7 @@ namespace RevitAIPlugin.Commands
             bool blockSplitSkipped;
             // If grouping fails, all orthogonal walls are treated as one block rather than the run
             // being aborted.
-            if (!TryGroupExteriorWallsIntoBlocks(orthogonalWalls, out blocks, out blockSplitSkipped))
+            if (!FullStackDimensionCommandV3.BuildOrthogonalBlocks(orthogonalWalls, out blocks, out blockSplitSkipped))
             {
                 blocks = new List<List<Wall>> { orthogonalWalls };
                 blockSplitSkipped = true;
@@ -169,7 +169,7 @@ namespace RevitAIPlugin.Commands
                 // receives direction + 1, so it uses a 1-based index.
                 for (int direction = 0; direction < 4; direction++)
                 {
-                    string side = SideName(direction);
+                    string side = FullStackDimensionCommandV3.SideName(direction);
                     string sideLabel = blocks.Count > 1 ? side + " (block " + (blockIndex + 1).ToString() + ")" : side;
 
                     // Any earlier entry for this side, including a failed one, blocks a second
@@ -236,7 +236,7 @@ namespace RevitAIPlugin.Commands
                         .Where(delegate(Wall wall) { return wall != null; })
                         .Select(delegate(Wall wall) { return GalroLiaElementIdCompat.GetValue(wall.Id); })
                         .ToList();
-                    XYZ outward = GetOutwardUnit(direction);
+                    XYZ outward = FullStackDimensionCommandV3.FacadeCardinalOutward(direction);
                     // The lateral axis is the one perpendicular to the outward normal. For
                     // example, an outward of (0,1) gives BasisX and an outward of (1,0) gives
                     // BasisY.
@@ -251,7 +251,7 @@ namespace RevitAIPlugin.Commands
                     double detectionEnd = terminal != null && terminal.IsValid
                         ? Math.Max(terminal.StartStation, terminal.EndStation)
                         : 0.0;
-                    FirstHitExteriorEnvelopeSelectionSideResult selection = FirstHitExteriorEnvelopeDiagnostics.SelectWallsForSide(
+                    FirstHitExteriorEnvelopeDiagnostics.FirstHitWallSelectionResult selection = FirstHitExteriorEnvelopeDiagnostics.SelectWallsForSide(
                         doc,
                         plan,
                         side,
@@ -294,8 +294,8 @@ namespace RevitAIPlugin.Commands
                         diagnosticLog,
                         useFirstHitChain ? selection : null);
 
-                    // Only walls whose id appears in selection.Decisions survive. Any decision
-                    // counts, not only accepted ones. A null Decisions list empties the input, so
+                    // Only walls the selection classified survive. Any classification counts,
+                    // not only accepted ones. A null classification table empties the input, so
                     // the side then fails below.
                     if (useFirstHitChain && selection != null)
                     {
@@ -303,12 +303,8 @@ namespace RevitAIPlugin.Commands
                             .Where(delegate(Wall wall)
                             {
                                 return wall != null &&
-                                    selection.Decisions != null &&
-                                    selection.Decisions.Any(delegate(FirstHitExteriorEnvelopeSelectionDecision decision)
-                                    {
-                                        return decision != null &&
-                                            GalroLiaElementIdCompat.GetValue(wall.Id) == decision.WallId;
-                                    });
+                                    selection.ClassificationByWallId != null &&
+                                    selection.ClassificationByWallId.ContainsKey(GalroLiaElementIdCompat.GetValue(wall.Id));
                             })
                             .ToList();
                     }

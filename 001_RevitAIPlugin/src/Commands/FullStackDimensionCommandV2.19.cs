@@ -416,7 +416,7 @@ namespace RevitAIPlugin.Commands
 
             for (int i = 0; i < 4; i++)
             {
-                string side = SideName(i);
+                string side = FullStackDimensionCommandV3.SideName(i);
                 // Sides are matched case-insensitively by name. A side missing from the run counts
                 // as having neither dimension and is retried.
                 var sideResult = run.Sides.FirstOrDefault(s => string.Equals(s.SideName, side, StringComparison.OrdinalIgnoreCase));
@@ -469,7 +469,7 @@ namespace RevitAIPlugin.Commands
                 {
                     terminalsBySide.TryGetValue(side, out retryTerminal);
                 }
-                XYZ retryUnit = GetOutwardUnit(i);
+                XYZ retryUnit = FullStackDimensionCommandV3.FacadeCardinalOutward(i);
                 // The inward normal is the axis the outward unit is weaker along.
                 XYZ retryInwardNormal = (Math.Abs(retryUnit.X) < Math.Abs(retryUnit.Y)) ? XYZ.BasisX : XYZ.BasisY;
                 // Without a valid terminal both range bounds are 0.

@@ -42,7 +42,7 @@ namespace RevitAIPlugin.Commands
 {
     public partial class FullStackDimensionCommandV2
     {
-        private static FullStackSideCreateResult TryCreateOneSideFromInputs(
+        private static Outcome TryCreateOneSideFromInputs(
             Document doc,
             View activeView,
             int sideNumber,
@@ -74,7 +74,7 @@ namespace RevitAIPlugin.Commands
             if (walls == null || walls.Count < 1)
             {
                 failMsg = "invalid side input";
-                return FullStackSideCreateResult.Failed;
+                return Outcome.Failed;
             }
 
             if (openingsWalls == null)
@@ -91,7 +91,7 @@ namespace RevitAIPlugin.Commands
                     if (lc == null || !(lc.Curve is Line))
                     {
                         failMsg = "This version works on straight walls only.";
-                        return FullStackSideCreateResult.Failed;
+                        return Outcome.Failed;
                     }
 
                     wallLines.Add(lc.Curve as Line);
@@ -111,7 +111,7 @@ namespace RevitAIPlugin.Commands
                     if (Math.Abs(d.DotProduct(x)) < 0.999)
                     {
                         failMsg = "All selected walls must be parallel.";
-                        return FullStackSideCreateResult.Failed;
+                        return Outcome.Failed;
                     }
                 }
 
@@ -122,7 +122,7 @@ namespace RevitAIPlugin.Commands
                 if (sideDirReal.GetLength() < 0.0001)
                 {
                     failMsg = "Could not determine side direction.";
-                    return FullStackSideCreateResult.Failed;
+                    return Outcome.Failed;
                 }
 
                 sideDirReal = sideDirReal.Normalize();
@@ -134,7 +134,7 @@ namespace RevitAIPlugin.Commands
                 if (Math.Abs(drag.DotProduct(sideDirReal)) < 0.1)
                 {
                     failMsg = "Second point is too close to the first in the dimension direction.";
-                    return FullStackSideCreateResult.Failed;
+                    return Outcome.Failed;
                 }
 
                 var centroid = XYZ.Zero;
@@ -156,10 +156,10 @@ namespace RevitAIPlugin.Commands
                 var usableWalls = 0;
                 var skipped = new List<string>();
 
-                var faceRefs = new List<FaceWallFaceRef>();
+                var faceRefs = new List<FaceRefInfo>();
                 foreach (var w in walls)
                 {
-                    FaceWallFaceRef exactT, exactR;
+                    FaceRefInfo exactT, exactR;
                     int usedS, stenc;
                     string face;
                     if (!TryGetWallDimensionSideFaces(w, sideDirReal, out exactT, out exactR, out usedS,
@@ -256,7 +256,7 @@ namespace RevitAIPlugin.Commands
                         usableWalls, skipped.Count);
                     if (skipD.Length > 0)
                         geomDebug += Environment.NewLine + skipD.ToString().TrimEnd();
-                    return FullStackSideCreateResult.Failed;
+                    return Outcome.Failed;
                 }
 
                 var overallUsesV5Markers = false;
@@ -315,7 +315,7 @@ namespace RevitAIPlugin.Commands
                 {
                     failMsg =
                         "StationBasisMismatch: all internal V2 references removed by terminal-range filter after station-basis resolution.";
-                    return FullStackSideCreateResult.Failed;
+                    return Outcome.Failed;
                 }
 
                 // This check is repeated because the handoff may have cut the chain below two
@@ -323,7 +323,7 @@ namespace RevitAIPlugin.Commands
                 if (faceRefs.Count < 2)
                 {
                     failMsg = "Need at least 2 references after V5 terminal handoff.";
-                    return FullStackSideCreateResult.Failed;
+                    return Outcome.Failed;
                 }
 
                 var ordered = new ReferenceArray();
@@ -417,7 +417,7 @@ namespace RevitAIPlugin.Commands
                             if (tx.GetStatus() == TransactionStatus.Started) tx.RollBack();
                             failMsg = "wall-chain dimension failed: " + exWall.Message;
                             geomDebug = AppendFailedOp(geomDebug, "wall-chain");
-                            return FullStackSideCreateResult.Failed;
+                            return Outcome.Failed;
                         }
                     }
 
@@ -437,7 +437,7 @@ namespace RevitAIPlugin.Commands
                             if (tx.GetStatus() == TransactionStatus.Started) tx.RollBack();
                             failMsg = "overall dimension failed: " + exOvr.Message;
                             geomDebug = AppendFailedOp(geomDebug, "overall");
-                            return FullStackSideCreateResult.Failed;
+                            return Outcome.Failed;
                         }
                     }
 
@@ -456,7 +456,7 @@ namespace RevitAIPlugin.Commands
                     }
 
                     geomDebug = AppendFailedOp(geomDebug, "none (chain+overall, openings bypassed)");
-                    return FullStackSideCreateResult.Full;
+                    return Outcome.Full;
                 }
 
                 // Openings mode starts here. Its chain, overall and cluster dimensions share one
@@ -464,7 +464,7 @@ namespace RevitAIPlugin.Commands
                 if (lineOpenings == null)
                 {
                     failMsg = "Could not build openings dimension line.";
-                    return FullStackSideCreateResult.Failed;
+                    return Outcome.Failed;
                 }
 
                 // sideNumber is one-based, while the opening collector takes a zero-based index.
@@ -521,7 +521,7 @@ namespace RevitAIPlugin.Commands
                         tx.RollBack();
                         failMsg = "wall-chain dimension failed: " + exWall.Message;
                         geomDebug = AppendFailedOp(geomDebug, "wall-chain");
-                        return FullStackSideCreateResult.Failed;
+                        return Outcome.Failed;
                     }
 
                     try
@@ -536,7 +536,7 @@ namespace RevitAIPlugin.Commands
                         tx.RollBack();
                         failMsg = "overall dimension failed: " + exOvr.Message;
                         geomDebug = AppendFailedOp(geomDebug, "overall");
-                        return FullStackSideCreateResult.Failed;
+                        return Outcome.Failed;
                     }
 
                     {
@@ -662,7 +662,7 @@ namespace RevitAIPlugin.Commands
                     + ", created=" + createdCount + ", failed=" + failedCount;
                 geomDebug = AppendFailedOp(geomDebug, "none (chain+overall" +
                     (createdCount > 0 ? "+openings" : "") + " ok)");
-                return FullStackSideCreateResult.Full;
+                return Outcome.Full;
             }
             catch (Exception ex)
             {
@@ -671,7 +671,7 @@ namespace RevitAIPlugin.Commands
                     geomDebug = "exception before dimension create: " + ex.Message;
                 else
                     geomDebug = AppendFailedOp(geomDebug, "exception: " + ex.Message);
-                return FullStackSideCreateResult.Failed;
+                return Outcome.Failed;
             }
         }
     }

@@ -6,8 +6,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
-using RevitAIPlugin.Services.Extraction;
-using RevitAIPlugin.Services.Planning;
 using RevitAIPlugin.Shared;
 
 namespace RevitAIPlugin.Commands
@@ -423,8 +421,8 @@ namespace RevitAIPlugin.Commands
             log.AppendLine("acceptedWallIdsMissingFromActualDimension=" + string.Join(",", acceptedWallIdsMissing));
             log.AppendLine("AcceptedPhysicalStationCount=" + acceptedStationsDedup.Count);
             log.AppendLine("ActualPhysicalStationCount=" + actualStationsDedup.Count);
-            log.AppendLine("MissingAcceptedStationsMm=" + string.Join(",", missingDedup.Select(ft => FormatMmFromFt(ft))));
-            log.AppendLine("UnexpectedActualStationsMm=" + string.Join(",", DeduplicateStationsFt(unexpectedActualStationsFt, dedupTolFt).Select(ft => FormatMmFromFt(ft))));
+            log.AppendLine("MissingAcceptedStationsMm=" + string.Join(",", missingDedup.Select(ft => FtToMmRound(ft))));
+            log.AppendLine("UnexpectedActualStationsMm=" + string.Join(",", DeduplicateStationsFt(unexpectedActualStationsFt, dedupTolFt).Select(ft => FtToMmRound(ft))));
             log.AppendLine("StationCoveragePassed=" + (stationCoveragePassed ? "yes" : "no"));
             log.AppendLine("rejectedWallIdsPresentInActualDimension=" + string.Join(",", rejectedWallIdsInActual));
             log.AppendLine("V5StartMarkerFound=" + (v5StartOnDimension ? "yes" : "no"));
@@ -581,7 +579,7 @@ namespace RevitAIPlugin.Commands
                 log.AppendLine();
                 log.AppendLine("V2 HIDDEN-WALL FILTER");
                 log.AppendLine("---------------------");
-                log.AppendLine("side=" + SideName(side));
+                log.AppendLine("side=" + FullStackDimensionCommandV3.SideName(side));
                 log.AppendLine("preExtractionVisibilityRemovalEnabled=no");
                 log.AppendLine("wallsRemovedAsFullyHidden=0");
                 log.AppendLine("filterPassed=yes");

@@ -62,6 +62,12 @@ namespace RevitAIPlugin.Commands
             /// -1 means no sequence position has been assigned yet.
             /// </summary>
             public int SequenceIndex { get; set; } = -1;
+            public XYZ Pt { get; set; }
+            public string Rm { get; set; }
+            public FamilyInstance Inst { get; set; }
+            public int RunIndex { get; set; }
+            public long HostWallId { get { return HostId; } set { HostId = value; } }
+            public XYZ CenterPoint { get { return Pt; } set { Pt = value; } }
         }
         private class OpeningInfo
         {
@@ -82,7 +88,7 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private class OpeningCandidate
         {
-            public FullStackDimensionCommandV2.d Kind;
+            public FullStackDimensionCommandV2.OpeningPunchType Kind;
             public Element Element;
             public long ElementId;
             public Wall HostWall;
@@ -154,7 +160,7 @@ namespace RevitAIPlugin.Commands
         }
         private class OpeningLink
         {
-            public FullStackDimensionCommandV2.d Kind;
+            public FullStackDimensionCommandV2.OpeningPunchType Kind;
             public long ElementId;
             public long HostWallId;
             public string Key;
@@ -177,7 +183,7 @@ namespace RevitAIPlugin.Commands
             public double Station;
             public Reference Reference;
             public long ElementId;
-            public FullStackDimensionCommandV2.d Kind;
+            public FullStackDimensionCommandV2.OpeningPunchType Kind;
             public string Source;
         }
         /// <summary>

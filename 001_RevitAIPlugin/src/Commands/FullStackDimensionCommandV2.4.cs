@@ -51,7 +51,7 @@ namespace RevitAIPlugin.Commands
 
             // The reference wall sets direction and width for the run. runWalls[0] is the fallback
             // when PickOpeningsWall finds nothing.
-            var referenceWall = PickOpeningsWall(runWalls) ?? runWalls[0];
+            var referenceWall = FullStackDimensionCommandV3.SelectPreferredAlternateWall(runWalls) ?? runWalls[0];
             var loc = referenceWall.Location as LocationCurve;
             if (loc == null || !(loc.Curve is Line))
             {
@@ -68,7 +68,7 @@ namespace RevitAIPlugin.Commands
             localWallDir = new XYZ(localWallDir.X, localWallDir.Y, 0).Normalize();
             var localPerp = new XYZ(-localWallDir.Y, localWallDir.X, 0).Normalize();
             var localPerpOpp = -localPerp;
-            var outward = GetOutwardUnit(sideIndex);
+            var outward = FullStackDimensionCommandV3.FacadeCardinalOutward(sideIndex);
             // Of the two plan normals, keep the one that points more toward this side's outward
             // direction. Equal dot products pick localPerp.
             var localOutward = localPerp.DotProduct(outward) >= localPerpOpp.DotProduct(outward)
@@ -350,7 +350,7 @@ namespace RevitAIPlugin.Commands
             result.DimLineStart = dimBaseLine + localWallDir * startProjFt;
             result.DimLineEnd = dimBaseLine + localWallDir * endProjFt;
 
-            diag.AppendLine("  run[" + run.Index + "] side=" + SideName(sideIndex)
+            diag.AppendLine("  run[" + run.Index + "] side=" + FullStackDimensionCommandV3.SideName(sideIndex)
                 + ", wallIds=[" + string.Join(",", runWallIds.OrderBy(x => x)) + "]"
                 + ", localWallDir=(" + Math.Round(localWallDir.X, 3) + "," + Math.Round(localWallDir.Y, 3) + ")"
                 + ", outwardDir=(" + Math.Round(localOutward.X, 3) + "," + Math.Round(localOutward.Y, 3) + ")"
@@ -421,7 +421,7 @@ namespace RevitAIPlugin.Commands
             blockingWallId = -1L;
             if (openingPoint == null || hostWall == null) return false;
 
-            var outward = GetOutwardUnit(side);
+            var outward = FullStackDimensionCommandV3.FacadeCardinalOutward(side);
             var hostHalf = GetWallHalfWidth(hostWall);
             // The ray starts just outside the host wall's face, offset by half its width plus a
             // tolerance. The host wall itself therefore cannot register as a hit.

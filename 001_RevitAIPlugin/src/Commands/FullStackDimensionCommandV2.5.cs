@@ -24,8 +24,8 @@ namespace RevitAIPlugin.Commands
             double halfWidth,
             out XYZ extentStart,
             out XYZ extentEnd,
-            out FaceRef extentFaceA,
-            out FaceRef extentFaceB,
+            out FaceRefInfo extentFaceA,
+            out FaceRefInfo extentFaceB,
             out double alongMin,
             out double alongMax)
         {
@@ -78,7 +78,7 @@ namespace RevitAIPlugin.Commands
             extentStart = orig + alongDir * alongMin;
             extentEnd = orig + alongDir * alongMax;
 
-            var faces = new List<FaceRef>();
+            var faces = new List<FaceRefInfo>();
             foreach (var w in runWalls)
             {
                 foreach (var vf in GetWallVerticalPlanarFaces(w))
@@ -97,7 +97,7 @@ namespace RevitAIPlugin.Commands
             // least two.
             if (faces.Count >= 2)
             {
-                faces = faces.OrderBy(delegate (FaceRef f) { return f.Point.DotProduct(alongDir); }).ToList();
+                faces = faces.OrderBy(delegate (FaceRefInfo f) { return f.Point.DotProduct(alongDir); }).ToList();
                 var lo = faces.First();
                 var hi = faces.Last();
                 double planLo = lo.Point.DotProduct(alongDir);
@@ -298,7 +298,7 @@ namespace RevitAIPlugin.Commands
             {
                 skipReason = "need at least 2 perpendicular reference walls for this side (after facade-connectivity filter: " +
                               referenceWalls.Count + " of " + perpRaw + ")";
-                autoDebug = SideName(side) + ": perpCandidates=" + perpRaw +
+                autoDebug = FullStackDimensionCommandV3.SideName(side) + ": perpCandidates=" + perpRaw +
                             ", acceptedConnected=" + referenceWalls.Count +
                             ", rejected=" + rejectedCount +
                             ", openingsWalls=0, visibleFacadeOpeningWalls=" +
@@ -317,12 +317,12 @@ namespace RevitAIPlugin.Commands
                 openingsWalls = new List<Wall>();
             int openingsFoundCount = 0;
             foreach (var ow in openingsWalls)
-                openingsFoundCount += CountDoorWindowInserts(ow);
+                openingsFoundCount += FullStackDimensionCommandV3.CountSupportedOpenings(ow);
 
             // referenceWalls has at least two entries here, and GetPerpDirFromSideWalls needs a
             // non-empty list.
             GenerateAutomaticRoughPoints(referenceWalls, side, minX, maxX, minY, maxY, out roughPt1, out roughPt2);
-            string sideName = SideName(side);
+            string sideName = FullStackDimensionCommandV3.SideName(side);
             autoDebug = sideName + ": perpCandidates=" + perpRaw +
                         ", acceptedConnected=" + referenceWalls.Count +
                         ", rejected=" + rejectedCount +
@@ -455,17 +455,17 @@ namespace RevitAIPlugin.Commands
                 if (side == 0 || side == 2)
                 {
                     // SOUTH or NORTH: reference = VERTICAL walls
-                    if (!WallIsVertical(w)) continue;
-                    if (!WallOverlapsSpanInX(w, minX, maxX, spanTol)) continue; // must overlap in X
-                    if (!WallOverlapsSpanInY(w, minY, maxY, spanTol)) continue;
+                    if (!FullStackDimensionCommandV3.IsVerticalWall(w)) continue;
+                    if (!FullStackDimensionCommandV3.OverlapsXRange(w, minX, maxX, spanTol)) continue; // must overlap in X
+                    if (!FullStackDimensionCommandV3.OverlapsYRange(w, minY, maxY, spanTol)) continue;
                     candidates.Add(w);
                 }
                 else
                 {
                     // EAST or WEST: reference = HORIZONTAL walls
-                    if (!WallIsHorizontal(w)) continue;
-                    if (!WallOverlapsSpanInX(w, minX, maxX, spanTol)) continue;
-                    if (!WallOverlapsSpanInY(w, minY, maxY, spanTol)) continue;
+                    if (!FullStackDimensionCommandV3.IsHorizontalWall(w)) continue;
+                    if (!FullStackDimensionCommandV3.OverlapsXRange(w, minX, maxX, spanTol)) continue;
+                    if (!FullStackDimensionCommandV3.OverlapsYRange(w, minY, maxY, spanTol)) continue;
                     candidates.Add(w);
                 }
             }
@@ -569,12 +569,12 @@ namespace RevitAIPlugin.Commands
             {
                 if (side == 0 || side == 2)
                 {
-                    if (WallIsHorizontal(w))
+                    if (FullStackDimensionCommandV3.IsHorizontalWall(w))
                         list.Add(w);
                 }
                 else
                 {
-                    if (WallIsVertical(w))
+                    if (FullStackDimensionCommandV3.IsVerticalWall(w))
                         list.Add(w);
                 }
             }
@@ -638,7 +638,7 @@ namespace RevitAIPlugin.Commands
             if (seg < ExposureForegroundTolFt)
                 maxSlots = 1;
 
-            XYZ outward = GetOutwardUnit(side);
+            XYZ outward = FullStackDimensionCommandV3.FacadeCardinalOutward(side);
             for (int k = 0; k < maxSlots; k++)
             {
                 // With n samples, t = k/(n-1) includes both wall ends. With a single sample it is

@@ -102,7 +102,7 @@ namespace RevitAIPlugin.Commands
         private static void ApplyV5TerminalHandoffToChainFaces(
             Document doc,
             View activeView,
-            List<B> chainFaces,
+            List<FaceRefInfo> chainFaces,
             XYZ perpDir,
             XYZ outwardDirection,
             List<Wall> acceptedWalls,
@@ -135,7 +135,7 @@ namespace RevitAIPlugin.Commands
             double dedupTol = FaceStationDedupTolFt;
             double oneMm = V2TerminalOneMmFt;
 
-            List<B> internalV5 = chainFaces.Where(f => f != null && f.Reference != null && f.Pos != null).ToList();
+            List<FaceRefInfo> internalV5 = chainFaces.Where(f => f != null && f.Reference != null && f.Pos != null).ToList();
             internalBeforeRangeFilter = internalV5.Count;
             var rawStations = internalV5.Select(f => f.Pos.DotProduct(perpDir)).ToList();
             double rawMinS = 0, rawMaxS = 0, negMinS = 0, negMaxS = 0;
@@ -163,7 +163,7 @@ namespace RevitAIPlugin.Commands
             // caller's B objects in place.
             if (v2RangeUsesNegatedSigned)
             {
-                foreach (B b in internalV5)
+                foreach (FaceRefInfo b in internalV5)
                 {
                     double d = b.Pos.DotProduct(perpDir);
                     XYZ r = b.Pos - perpDir * (2.0 * d);
@@ -213,8 +213,8 @@ namespace RevitAIPlugin.Commands
             double rangeMin = Math.Min(startStationForRange, endStationForRange);
             double rangeMax = Math.Max(startStationForRange, endStationForRange);
 
-            var inRange = new List<B>();
-            foreach (B b in internalV5)
+            var inRange = new List<FaceRefInfo>();
+            foreach (FaceRefInfo b in internalV5)
             {
                 double station = b.Pos.DotProduct(perpDir);
                 // Faces within dedupTol beyond either end are kept, so a face sitting on the
@@ -229,8 +229,8 @@ namespace RevitAIPlugin.Commands
 
             bool v2OutsideStartFaceFilteredUnused = false;
             bool v2OutsideEndFaceFilteredUnused = false;
-            var filtered = new List<B>();
-            foreach (B b in inRange)
+            var filtered = new List<FaceRefInfo>();
+            foreach (FaceRefInfo b in inRange)
             {
                 // Internal faces matching a terminal's outside face are dropped here, because the
                 // terminal reference built below supplies that face; keeping both would give a
@@ -304,13 +304,13 @@ namespace RevitAIPlugin.Commands
             basisSb.AppendLine("failureReason=");
             stationBasisDiag = basisSb.ToString().TrimEnd();
 
-            B startV2 = BuildV2TerminalFaceRef(
+            FaceRefInfo startV2 = BuildV2TerminalFaceRef(
                 startPhysTerm,
                 v5Terminals.StartMarkerReference,
                 startStationForRange,
                 perpDir,
                 inRange);
-            B endV2 = BuildV2TerminalFaceRef(
+            FaceRefInfo endV2 = BuildV2TerminalFaceRef(
                 endPhysTerm,
                 v5Terminals.EndMarkerReference,
                 endStationForRange,
@@ -365,7 +365,7 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static bool IsDuplicateOfTerminalOutside(
             Document doc,
-            B face,
+            FaceRefInfo face,
             FullStackDimensionV2WallOverallEngine.V2PhysicalTerminalResult term,
             double fallbackStation,
             XYZ perpDir,
@@ -394,7 +394,7 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static bool IsInsideFacePresent(
             Document doc,
-            List<B> faces,
+            List<FaceRefInfo> faces,
             FullStackDimensionV2WallOverallEngine.V2PhysicalTerminalResult term,
             XYZ perpDir,
             double oneMm)
@@ -431,7 +431,7 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static bool FacesMatchTerminal(
             Document doc,
-            B face,
+            FaceRefInfo face,
             Reference targetReference,
             string targetStable,
             ElementId targetElementId,
@@ -462,7 +462,7 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static void ForceTerminalOutsideToEnd(
             Document doc,
-            List<B> faces,
+            List<FaceRefInfo> faces,
             FullStackDimensionV2WallOverallEngine.V2PhysicalTerminalResult term,
             bool asStart,
             XYZ perpDir,
@@ -512,12 +512,12 @@ namespace RevitAIPlugin.Commands
         /// station replaced, so it lines up with the chain. When the list is empty the origin is
         /// used. The corrected outside face wins over the V5 marker when one was applied.
         /// </summary>
-        private static B BuildV2TerminalFaceRef(
+        private static FaceRefInfo BuildV2TerminalFaceRef(
             FullStackDimensionV2WallOverallEngine.V2PhysicalTerminalResult term,
             Reference v5MarkerReference,
             double station,
             XYZ perpDir,
-            List<B> sampleFaces)
+            List<FaceRefInfo> sampleFaces)
         {
             XYZ p0 = sampleFaces != null && sampleFaces.Count > 0 && sampleFaces[0].Pos != null
                 ? sampleFaces[0].Pos
@@ -529,14 +529,14 @@ namespace RevitAIPlugin.Commands
             {
                 XYZ pProj = p0 - perpDir * p0.DotProduct(perpDir) + perpDir * term.SelectedOutsideFaceStation;
                 pProj = new XYZ(pProj.X, pProj.Y, 0.0);
-                return new B
+                return new FaceRefInfo
                 {
                     Reference = term.SelectedOutsideFaceReference,
                     Pos = pProj
                 };
             }
 
-            return new B
+            return new FaceRefInfo
             {
                 Reference = v5MarkerReference,
                 Pos = proj0
@@ -556,7 +556,7 @@ namespace RevitAIPlugin.Commands
             Reference v5MarkerReference,
             ElementId v5MarkerElementId,
             double v5MarkerStation,
-            List<B> normalizedInternals,
+            List<FaceRefInfo> normalizedInternals,
             XYZ perpDir,
             HashSet<long> acceptedWallIds)
         {
@@ -589,7 +589,7 @@ namespace RevitAIPlugin.Commands
 
             double oneMm = V2TerminalOneMmFt;
             bool isStart = string.Equals(terminalRole, "Start", StringComparison.OrdinalIgnoreCase);
-            var facesByWallId = new Dictionary<long, List<B>>();
+            var facesByWallId = new Dictionary<long, List<FaceRefInfo>>();
             foreach (var f in normalizedInternals)
             {
                 if (f == null || f.Reference == null || f.Pos == null)
@@ -599,7 +599,7 @@ namespace RevitAIPlugin.Commands
                     continue;
                 if (!facesByWallId.TryGetValue(wid, out var list))
                 {
-                    list = new List<B>();
+                    list = new List<FaceRefInfo>();
                     facesByWallId[wid] = list;
                 }
                 list.Add(f);
@@ -607,8 +607,8 @@ namespace RevitAIPlugin.Commands
 
             long chosenWallId = 0;
             double chosenMin = 0, chosenMax = 0, chosenDepth = 0;
-            B chosenOutside = null;
-            B chosenInside = null;
+            FaceRefInfo chosenOutside = null;
+            FaceRefInfo chosenInside = null;
             bool found = false;
 
             foreach (var kv in facesByWallId)

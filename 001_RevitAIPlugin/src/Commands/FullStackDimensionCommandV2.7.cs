@@ -25,7 +25,7 @@ namespace RevitAIPlugin.Commands
             bool dupEndRemoved,
             bool oppositeStartRetained,
             bool oppositeEndRetained,
-            List<B> finalChainFaces,
+            List<FaceRefInfo> finalChainFaces,
             XYZ perpDir,
             bool rangeFilterPassed)
         {
@@ -172,7 +172,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             System.Text.StringBuilder sb,
             string sideName,
-            List<B> finalChainFaces,
+            List<FaceRefInfo> finalChainFaces,
             FullStackDimensionV2WallOverallEngine.V2PhysicalTerminalResult startTerm,
             FullStackDimensionV2WallOverallEngine.V2PhysicalTerminalResult endTerm,
             FullStackDimensionV2WallOverallEngine.V5TerminalHandoffForV2 v5Terminals,
@@ -365,7 +365,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             System.Text.StringBuilder sb,
             string prefix,
-            B face,
+            FaceRefInfo face,
             XYZ perpDir)
         {
             // A missing face still writes all three fields with zero or empty values, so every
@@ -383,7 +383,7 @@ namespace RevitAIPlugin.Commands
             sb.AppendLine(prefix + "StationMm=" + FtToMmRound(GetFaceStation(face, perpDir)));
         }
 
-        private static double GetFaceStation(B face, XYZ perpDir)
+        private static double GetFaceStation(FaceRefInfo face, XYZ perpDir)
         {
             // Zero is the fallback station for missing input. A genuine station of zero cannot be
             // told apart from missing data in the reports.
@@ -509,8 +509,8 @@ namespace RevitAIPlugin.Commands
             Document doc,
             string sideName,
             ElementId overallDimensionId,
-            B startFace,
-            B endFace,
+            FaceRefInfo startFace,
+            FaceRefInfo endFace,
             XYZ perpDir)
         {
             var sb = new System.Text.StringBuilder();

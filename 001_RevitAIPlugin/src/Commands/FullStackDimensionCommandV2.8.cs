@@ -331,9 +331,9 @@ namespace RevitAIPlugin.Commands
         /// or empty input or a null axis; the optional id and station lists are appended to only
         /// when non-null.
         /// </summary>
-        private static List<FaceRef> PolishFaceStationsPreferForeground(
+        private static List<FaceRefInfo> PolishFaceStationsPreferForeground(
             Document doc,
-            List<FaceRef> faces,
+            List<FaceRefInfo> faces,
             XYZ stationAxis,
             XYZ outwardTowardViewer,
             List<long> removedElementIds,
@@ -346,21 +346,21 @@ namespace RevitAIPlugin.Commands
             uniqueStationReferencesRemoved = 0;
             wallThicknessPairsRemoved = 0;
             if (faces == null || faces.Count == 0 || stationAxis == null || outwardTowardViewer == null)
-                return new List<FaceRef>();
+                return new List<FaceRefInfo>();
 
             var sorted = faces
                 .Where(f => f != null && f.Ref != null)
                 .OrderBy(f => f.Point.DotProduct(stationAxis))
                 .ToList();
 
-            var resultFinal = new List<FaceRef>();
+            var resultFinal = new List<FaceRefInfo>();
             int i = 0;
             // Groups are chained from the first station of each group, not from the previous face,
             // so a run of faces each 0.9 tol apart splits after the first tolerance span instead
             // of merging into one group.
             while (i < sorted.Count)
             {
-                var group = new List<FaceRef> { sorted[i] };
+                var group = new List<FaceRefInfo> { sorted[i] };
                 double stationGroup = sorted[i].Point.DotProduct(stationAxis);
                 int j = i + 1;
                 while (j < sorted.Count)
@@ -382,7 +382,7 @@ namespace RevitAIPlugin.Commands
                 }
                 else
                 {
-                    FaceRef winner = group[0];
+                    FaceRefInfo winner = group[0];
                     double best = winner.Point.DotProduct(outwardTowardViewer);
                     for (int k = 1; k < group.Count; k++)
                     {
@@ -445,9 +445,9 @@ namespace RevitAIPlugin.Commands
         /// Removes exact duplicate references, keeping the first occurrence; order follows
         /// dictionary insertion in practice but is not guaranteed by Dictionary.
         /// </summary>
-        private static List<FaceRef> DeduplicateFaceRefs(Document doc, List<FaceRef> faces)
+        private static List<FaceRefInfo> DeduplicateFaceRefs(Document doc, List<FaceRefInfo> faces)
         {
-            var map = new Dictionary<string, FaceRef>();
+            var map = new Dictionary<string, FaceRefInfo>();
             foreach (var fr in faces)
             {
                 if (fr == null || fr.Ref == null)
@@ -477,21 +477,21 @@ namespace RevitAIPlugin.Commands
         /// face whose wall centre line is longest; faces whose element is not a straight wall count
         /// as length 0 and lose to any wall.
         /// </summary>
-        private static List<FaceRef> DeduplicateFaceRefsByDimensionAxis(Document doc, List<FaceRef> faces, XYZ axisDir)
+        private static List<FaceRefInfo> DeduplicateFaceRefsByDimensionAxis(Document doc, List<FaceRefInfo> faces, XYZ axisDir)
         {
             if (faces == null || faces.Count == 0)
-                return new List<FaceRef>();
+                return new List<FaceRefInfo>();
 
             var filtered = faces
                 .Where(f => f != null && f.Ref != null)
                 .OrderBy(f => f.Point.DotProduct(axisDir))
                 .ToList();
 
-            var result = new List<FaceRef>();
+            var result = new List<FaceRefInfo>();
             foreach (var fr in filtered)
             {
                 double station = fr.Point.DotProduct(axisDir);
-                FaceRef found = null;
+                FaceRefInfo found = null;
                 foreach (var existing in result)
                 {
                     // Matched against every kept face, so a replaced face's station is
@@ -524,7 +524,7 @@ namespace RevitAIPlugin.Commands
             return result;
         }
 
-        private static double GetWallLengthForFace(Document doc, FaceRef face)
+        private static double GetWallLengthForFace(Document doc, FaceRefInfo face)
         {
             if (doc == null || face?.Ref == null)
                 return 0;
@@ -537,13 +537,13 @@ namespace RevitAIPlugin.Commands
             return line != null ? line.Length : 0;
         }
 
-        private static List<OpeningPosition> DeduplicateOpeningPositions(List<OpeningPosition> positions, XYZ alongDir, XYZ origin)
+        private static List<OpeningStation> DeduplicateOpeningPositions(List<OpeningStation> positions, XYZ alongDir, XYZ origin)
         {
             // Grouping keys on element id plus the along-axis offset rounded to six decimals;
             // ordering first makes g.First() the first by that offset in the stable sort.
             return positions
                 .OrderBy(p => (p.CenterPoint - origin).DotProduct(alongDir))
-                .GroupBy(p => p.ElementId.GetValue() + "@" + Math.Round((p.CenterPoint - origin).DotProduct(alongDir), 6).ToString())
+                .GroupBy(p => p.ElementId + "@" + Math.Round((p.CenterPoint - origin).DotProduct(alongDir), 6).ToString())
                 .Select(g => g.First())
                 .ToList();
         }

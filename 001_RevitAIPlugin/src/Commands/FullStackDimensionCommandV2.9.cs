@@ -526,15 +526,15 @@ namespace RevitAIPlugin.Commands
 
         // Groups ready opening punches per depth group and splits them into clusters
         // where the station gap is too large and no wall of the group bridges it.
-        private static List<OpeningCluster> BuildOpeningDimensionClustersV4(List<OpeningPunch> readyPunches, List<OpeningDepthGroup> depthGroups, List<Wall> blockExteriorWalls, XYZ stationAxis)
+        private static List<OpeningDimGroupV4> BuildOpeningDimensionClustersV4(List<OpeningPunchCandidateV4> readyPunches, List<OpeningDepthGroupV4> depthGroups, List<Wall> blockExteriorWalls, XYZ stationAxis)
         {
-            List<OpeningCluster> clusters = new List<OpeningCluster>();
+            List<OpeningDimGroupV4> clusters = new List<OpeningDimGroupV4>();
             if (readyPunches == null || readyPunches.Count == 0 || stationAxis == null)
             {
                 return clusters;
             }
-            Dictionary<int, List<OpeningPunch>> punchesByGroup = new Dictionary<int, List<OpeningPunch>>();
-            foreach (OpeningPunch punch in readyPunches)
+            Dictionary<int, List<OpeningPunchCandidateV4>> punchesByGroup = new Dictionary<int, List<OpeningPunchCandidateV4>>();
+            foreach (OpeningPunchCandidateV4 punch in readyPunches)
             {
                 // Punches with a negative depth group index are dropped and never reach any
                 // cluster.
@@ -543,22 +543,22 @@ namespace RevitAIPlugin.Commands
                     int groupIndex = punch.DepthGroupIndex;
                     if (!punchesByGroup.ContainsKey(groupIndex))
                     {
-                        punchesByGroup[groupIndex] = new List<OpeningPunch>();
+                        punchesByGroup[groupIndex] = new List<OpeningPunchCandidateV4>();
                     }
                     punchesByGroup[groupIndex].Add(punch);
                 }
             }
             // Groups are processed in ascending index order, so the output order of the clusters
             // is stable no matter how the punches arrive.
-            foreach (KeyValuePair<int, List<OpeningPunch>> entry in punchesByGroup.OrderBy(kv => kv.Key))
+            foreach (KeyValuePair<int, List<OpeningPunchCandidateV4>> entry in punchesByGroup.OrderBy(kv => kv.Key))
             {
                 int groupIndex = entry.Key;
-                List<OpeningPunch> orderedPunches = entry.Value.OrderBy(p => p.StartStation).ToList();
+                List<OpeningPunchCandidateV4> orderedPunches = entry.Value.OrderBy(p => p.StartStation).ToList();
                 if (orderedPunches.Count == 0)
                 {
                     continue;
                 }
-                OpeningDepthGroup depthGroup = null;
+                OpeningDepthGroupV4 depthGroup = null;
                 if (depthGroups != null && groupIndex >= 0 && groupIndex < depthGroups.Count)
                 {
                     depthGroup = depthGroups[groupIndex];
@@ -567,8 +567,8 @@ namespace RevitAIPlugin.Commands
                 // ordered by start station, stands in as the representative depth. Bridging then
                 // always returns false, because depthGroup is null.
                 double repDepth = depthGroup != null ? depthGroup.RepresentativeDepth : orderedPunches[0].Depth;
-                OpeningCluster current = null;
-                foreach (OpeningPunch punch in orderedPunches)
+                OpeningDimGroupV4 current = null;
+                foreach (OpeningPunchCandidateV4 punch in orderedPunches)
                 {
                     if (current == null)
                     {
@@ -577,7 +577,7 @@ namespace RevitAIPlugin.Commands
                     }
                     // Comparing against the last punch added, not the widest one so far, means a
                     // long earlier punch does not hide a gap. Overlaps show up as a negative gap.
-                    OpeningPunch previous = current.Punches[current.Punches.Count - 1];
+                    OpeningPunchCandidateV4 previous = current.Punches[current.Punches.Count - 1];
                     double gap = punch.StartStation - previous.EndStation;
                     bool sameHost = punch.HostWallId == previous.HostWallId;
                     bool bridged = DepthGroupBridgesStationGapV4(depthGroup, blockExteriorWalls, stationAxis, previous.EndStation, punch.StartStation);
@@ -613,19 +613,19 @@ namespace RevitAIPlugin.Commands
             return clusters;
         }
 
-        private static OpeningCluster NewClusterV4(int groupIndex, double repDepth, OpeningPunch first)
+        private static OpeningDimGroupV4 NewClusterV4(int groupIndex, double repDepth, OpeningPunchCandidateV4 first)
         {
-            OpeningCluster cluster = new OpeningCluster();
+            OpeningDimGroupV4 cluster = new OpeningDimGroupV4();
             cluster.GroupIndex = groupIndex;
             cluster.RepresentativeDepth = repDepth;
             cluster.StartStation = first.StartStation;
             cluster.EndStation = first.EndStation;
-            cluster.Punches = new List<OpeningPunch> { first };
+            cluster.Punches = new List<OpeningPunchCandidateV4> { first };
             cluster.IsContinuous = true;
             return cluster;
         }
 
-        private static void FinalizeClusterStationsV4(OpeningCluster cluster)
+        private static void FinalizeClusterStationsV4(OpeningDimGroupV4 cluster)
         {
             if (cluster == null || cluster.Punches == null || cluster.Punches.Count == 0)
             {
@@ -635,7 +635,7 @@ namespace RevitAIPlugin.Commands
             double maxStation = cluster.Punches[0].EndStation;
             for (int i = 1; i < cluster.Punches.Count; i++)
             {
-                OpeningPunch punch = cluster.Punches[i];
+                OpeningPunchCandidateV4 punch = cluster.Punches[i];
                 if (punch.StartStation < minStation)
                 {
                     minStation = punch.StartStation;
@@ -649,7 +649,7 @@ namespace RevitAIPlugin.Commands
             cluster.EndStation = maxStation;
         }
 
-        private static bool DepthGroupBridgesStationGapV4(OpeningDepthGroup depthGroup, List<Wall> blockExteriorWalls, XYZ stationAxis, double gapStart, double gapEnd)
+        private static bool DepthGroupBridgesStationGapV4(OpeningDepthGroupV4 depthGroup, List<Wall> blockExteriorWalls, XYZ stationAxis, double gapStart, double gapEnd)
         {
             if (depthGroup == null || depthGroup.WallIds == null || depthGroup.WallIds.Count == 0)
             {

@@ -153,7 +153,7 @@ namespace RevitAIPlugin.Commands
             // When grouping fails, every orthogonal wall is kept as one block instead of aborting
             // the level. The flag is forced to true so the final report still suggests guided
             // dimensioning for a possible multi-block plan.
-            var partition = TryGroupExteriorWallsIntoBlocks(nonOrthogonal, out var clusterBlocks, out var multiBlockFacadeBlocks);
+            var partition = FullStackDimensionCommandV3.BuildOrthogonalBlocks(nonOrthogonal, out var clusterBlocks, out var multiBlockFacadeBlocks);
             if (!partition)
             {
                 // Single unclassified pocket; keep all walls — do not drop the level.
@@ -201,7 +201,7 @@ namespace RevitAIPlugin.Commands
                 // lines up with the 1-based numbering used by guided mode.
                 for (var i = 0; i < 4; i++)
                 {
-                    var sideTitle = SideName(i);
+                    var sideTitle = FullStackDimensionCommandV3.SideName(i);
                     var reportLabel = clusterBlocks.Count > 1 ? sideTitle + " (block " + (bIdx + 1) + ")" : sideTitle;
 
                     if (!TryBuildAutomaticSideInputs(blockWalls, i, sMinX, sMaxX, sMinY, sMaxY, out var walls4, out var pt1, out var pt2, out var openingsWalls, out var inputsDbg,
@@ -368,7 +368,7 @@ namespace RevitAIPlugin.Commands
 
             try
             {
-                var walls = uidoc.Selection.PickObjects(ObjectType.Element, new ExteriorWallSelectionFilter(), sidePrefix + "Select 2 or more straight parallel walls for one exterior side, then click Finish");
+                var walls = uidoc.Selection.PickObjects(ObjectType.Element, new WallSelectionFilter(), sidePrefix + "Select 2 or more straight parallel walls for one exterior side, then click Finish");
                 // Finishing the pick with fewer than two walls counts as a cancel, not an error,
                 // so no dialog is shown.
                 if (walls == null || walls.Count < 2)
@@ -386,7 +386,7 @@ namespace RevitAIPlugin.Commands
                 var roughPt1 = uidoc.Selection.PickPoint(sidePrefix + "Pick first point near the outside of this side");
                 var roughPt2 = uidoc.Selection.PickPoint(sidePrefix + "Pick second point roughly across the same side");
 
-                var openingRef = uidoc.Selection.PickObject(ObjectType.Element, new ExteriorWallSelectionFilter(), sidePrefix + "Pick the wall containing openings for this side");
+                var openingRef = uidoc.Selection.PickObject(ObjectType.Element, new WallSelectionFilter(), sidePrefix + "Pick the wall containing openings for this side");
                 if (openingRef == null)
                     return Outcome.Cancelled;
 

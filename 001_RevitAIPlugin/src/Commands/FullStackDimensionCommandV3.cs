@@ -2254,7 +2254,7 @@ namespace RevitAIPlugin.Commands
             return Math.Abs(WallFacadeCoordinate(wall, side) - lineCoord) <= tol;
         }
 
-        static bool IsParallelToSide(Wall wall, int side)
+        internal static bool IsParallelToSide(Wall wall, int side)
         {
             if (side == 0 || side == 2)
                 return IsHorizontalWall(wall);
@@ -2294,7 +2294,7 @@ namespace RevitAIPlugin.Commands
             return result;
         }
 
-        static bool IsVerticalWall(Wall wall)
+        internal static bool IsVerticalWall(Wall wall)
         {
             LocationCurve lc = wall.Location as LocationCurve;
             if (lc == null || !(lc.Curve is Line))
@@ -2308,7 +2308,7 @@ namespace RevitAIPlugin.Commands
             return Math.Abs(dir.Y) > 0.9;
         }
 
-        static bool IsHorizontalWall(Wall wall)
+        internal static bool IsHorizontalWall(Wall wall)
         {
             LocationCurve lc = wall.Location as LocationCurve;
             if (lc == null || !(lc.Curve is Line))
@@ -2340,7 +2340,7 @@ namespace RevitAIPlugin.Commands
             return lo <= x + tol && hi >= x - tol;
         }
 
-        static bool OverlapsXRange(Wall wall, double minX, double maxX, double tol)
+        internal static bool OverlapsXRange(Wall wall, double minX, double maxX, double tol)
         {
             Line line = (wall.Location as LocationCurve).Curve as Line;
             double lo = Math.Min(line.GetEndPoint(0).X, line.GetEndPoint(1).X);
@@ -2348,7 +2348,7 @@ namespace RevitAIPlugin.Commands
             return hi >= minX - tol && lo <= maxX + tol;
         }
 
-        static bool OverlapsYRange(Wall wall, double minY, double maxY, double tol)
+        internal static bool OverlapsYRange(Wall wall, double minY, double maxY, double tol)
         {
             Line line = (wall.Location as LocationCurve).Curve as Line;
             double lo = Math.Min(line.GetEndPoint(0).Y, line.GetEndPoint(1).Y);
@@ -2356,7 +2356,7 @@ namespace RevitAIPlugin.Commands
             return hi >= minY - tol && lo <= maxY + tol;
         }
 
-        static XYZ FacadeCardinalOutward(int atSide)
+        internal static XYZ FacadeCardinalOutward(int atSide)
         {
             switch (atSide)
             {
@@ -2367,7 +2367,7 @@ namespace RevitAIPlugin.Commands
             }
         }
 
-        static Wall SelectPreferredAlternateWall(List<Wall> openingWalls)
+        internal static Wall SelectPreferredAlternateWall(List<Wall> openingWalls)
         {
             Wall best = null;
             int bestOpenings = -1;
@@ -2388,7 +2388,7 @@ namespace RevitAIPlugin.Commands
             return best;
         }
 
-        static int CountSupportedOpenings(Wall wall)
+        internal static int CountSupportedOpenings(Wall wall)
         {
             int count = 0;
             IList<ElementId> inserts = wall.FindInserts(true, true, true, true);
@@ -2406,7 +2406,7 @@ namespace RevitAIPlugin.Commands
             return count;
         }
 
-        static string SideName(int sideIndex)
+        internal static string SideName(int sideIndex)
         {
             switch (sideIndex)
             {
@@ -2418,7 +2418,7 @@ namespace RevitAIPlugin.Commands
             }
         }
 
-        static bool BuildOrthogonalBlocks(List<Wall> walls, out List<List<Wall>> blocks, out bool hasCollisionRisk)
+        internal static bool BuildOrthogonalBlocks(List<Wall> walls, out List<List<Wall>> blocks, out bool hasCollisionRisk)
         {
             blocks = new List<List<Wall>>();
             hasCollisionRisk = false;

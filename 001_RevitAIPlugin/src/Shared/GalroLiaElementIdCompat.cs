@@ -24,7 +24,7 @@ namespace RevitAIPlugin.Shared
             return new ElementId((int)value);
         }
 
-        public static bool CategoryIdEquals(ElementId id, BuiltInCategory category)
+        public static bool CategoryIdEquals(this ElementId id, BuiltInCategory category)
         {
             if (id == null)
                 return false;
