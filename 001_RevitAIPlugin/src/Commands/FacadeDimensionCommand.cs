@@ -9,6 +9,9 @@ using RevitAIPlugin.Commands;
 using RevitAIPlugin.Shared;
 using RevitAIPlugin.Shared.Licensing;
 using RevitAIPlugin.UI;
+using FacadeDimeRuntime = global::A.C;
+using FacadeDimeSummary = RevitAIPlugin.Diagnostics.A4CanonicalPlanProbe;
+using FacadeDimeOverall = RevitAIPlugin.Shared.SingleComponentFacadeDimeChain;
 
 namespace RevitAIPlugin.Commands
 {
@@ -38,7 +41,11 @@ namespace RevitAIPlugin.Commands
                 message = "GalroLia is not licensed.";
                 return Result.Cancelled;
             }
+            return ExecuteLicensed(commandData, ref message, elements);
+        }
 
+        internal Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
             // ------------------------------------------------------------
             // FACADE-DIME PIPELINE
             // Prior Facade Dime output is not deleted until the new run has succeeded.
@@ -85,10 +92,10 @@ namespace RevitAIPlugin.Commands
             audit.AppendLine("FacadeDimeScopedPlacement=yes");
             audit.AppendLine("GlobalCollectorUsedForFacadeDimePlacement=no");
 
-            FacadeDimeSummary.WriteUsageAndState(audit, postDocument, targetPlan);
-            FacadeDimeRuntime.ExteriorComponentBuildResult components = FacadeDimeRuntime.BuildExteriorComponents(postDocument, targetPlan);
-            FacadeDimeRuntime.WriteClassificationAudit(audit, components);
-            FacadeDimeSummary.WritePlacementScopeAudit(audit, postDocument, targetPlan, components);
+            FacadeDimeSummary.AppendTargetPlanIsolation(audit, postDocument, targetPlan);
+            FacadeDimeRuntime.TopologyResult components = FacadeDimeRuntime.A(postDocument, targetPlan);
+            FacadeDimeRuntime.A(audit, components);
+            FacadeDimeSummary.AppendReport(audit, postDocument, targetPlan, components);
             // The audit is flushed before the topology check, so the classification detail is
             // still on disk if the build fails.
             FlushAudit(audit);
@@ -119,7 +126,7 @@ namespace RevitAIPlugin.Commands
 
             foreach (FacadeDimeRuntime.ExteriorComponent comp in components.Components)
             {
-                foreach (FacadeDimeRuntime.PerimeterEdge run in comp.Runs)
+                foreach (FacadeDimeRuntime.FacadeGroup run in comp.FacadeGroups)
                 {
                     // A null run counts as a failure but adds no group result line.
                     if (run == null)
@@ -130,32 +137,32 @@ namespace RevitAIPlugin.Commands
 
                     // Each run is dimensioned on its own scope. References are limited to that
                     // run's allowed exterior walls.
-                    FacadeDimeScope scope = FacadeDimeRuntime.BuildScopeForRun(run, referenceMode);
+                    FacadeDimeScope scope = FacadeDimeRuntime.A(run, referenceMode);
                     audit.AppendLine();
                     audit.AppendLine("BEFORE_DIMENSION_CREATION=" + scope.GroupLabel);
                     audit.AppendLine("AllowedExteriorWallIds=" + string.Join(",", scope.AllowedExteriorWallIds.Select(a => a.ToString()).ToArray()));
 
-                    FacadeDimeOverall.RunOutcome outcome = FacadeDimeOverall.CreateOverallLengthForRun(postDocument, targetPlan, scope, audit);
+                    FacadeDimeOverall.ChainOutcome outcome = FacadeDimeOverall.TryExecute(postDocument, targetPlan, scope, audit);
                     // Added for every run, successful or not. The same total is reported under
                     // both cross-component names in the audit.
-                    nonExteriorRef += outcome.NonExteriorReferenceCount;
-                    if (outcome.CreatedIds != null)
+                    nonExteriorRef += outcome.CrossInterferenceCount;
+                    if (outcome.DimensionIds != null)
                     {
-                        foreach (long cid in outcome.CreatedIds) createdRunIds.Add(cid);
+                        foreach (long cid in outcome.DimensionIds) createdRunIds.Add(cid);
                     }
 
-                    if (outcome.Success)
+                    if (outcome.ChainCreated)
                     {
                         succeeded++;
                         groupResults.Add("OK " + scope.GroupLabel +
-                            " open=" + (outcome.OpeningsDimensioned ? "yes" : "no") +
-                            " wall=" + (outcome.FinishedWallDimensioned ? "yes" : "no") +
-                            " overall=" + (outcome.OverallDimensioned ? "yes" : "no"));
+                            " open=" + (outcome.OpeningCreated ? "yes" : "no") +
+                            " wall=" + (outcome.WallCreated ? "yes" : "no") +
+                            " overall=" + (outcome.OverallCreated ? "yes" : "no"));
                     }
                     else
                     {
                         failed++;
-                        groupResults.Add("FAIL " + scope.GroupLabel + " — " + (outcome.FailureReason ?? "Failed"));
+                        groupResults.Add("FAIL " + scope.GroupLabel + " — " + (outcome.BlockedReason ?? "Failed"));
                     }
                     // Flushed after every run, so a crash partway through still leaves the audit
                     // up to the last finished run.

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Autodesk.Revit.DB;
 using RevitAIPlugin.Commands;
+using FacadeDimeScopeGuard = RevitAIPlugin.Diagnostics.A4CanonicalPlanProbe;
 
 namespace RevitAIPlugin.Shared
 {
@@ -93,7 +94,7 @@ namespace RevitAIPlugin.Shared
 
             var fullStackContext = FullStackSidePlacementContext.ResolveForFacadeScope(
                 doc, plan, scope, refWalls, log);
-            FacadeDimeScopeGuard.TryTraceFilterResult(log, doc, scope, fullStackContext, refWalls, false);
+            FacadeDimeScopeGuard.AppendPlacementScopeAudit(log, doc, scope, fullStackContext, refWalls, false);
 
             Line overallBaseline;
             XYZ wallChainEnd1, wallChainEnd2;
@@ -146,7 +147,7 @@ namespace RevitAIPlugin.Shared
                             AddChainDimensionId(outcome.DimensionIds, openingResult.OpeningDimensionId);
                             int cross = CountCrossComponentReferences(
                                 doc, openingResult.OpeningDimensionId, scope.ComponentId, outcome.OpeningReferenceComponentIds);
-                            int detailedCross = FacadeDimeScopeGuard.TryTraceCrossCheck(log, doc, openingResult.OpeningDimensionId, scope, "Opening");
+                            int detailedCross = FacadeDimeScopeGuard.AppendReferenceDetail(log, doc, openingResult.OpeningDimensionId, scope, "Opening");
                             if (log != null)
                             {
                                 log.AppendLine("CrossComponentProductionCounter=" + cross.ToString());
@@ -204,7 +205,7 @@ namespace RevitAIPlugin.Shared
                                 {
                                     int wallCross = CountCrossComponentReferences(
                                         doc, wallDimensionId, scope.ComponentId, outcome.WallReferenceComponentIds);
-                                    FacadeDimeScopeGuard.TryTraceCrossCheck(log, doc, wallDimensionId, scope, "Wall");
+                                    FacadeDimeScopeGuard.AppendReferenceDetail(log, doc, wallDimensionId, scope, "Wall");
                                     outcome.CrossInterferenceCount += wallCross;
                                     if (wallCross > 0)
                                     {
@@ -223,7 +224,7 @@ namespace RevitAIPlugin.Shared
                                 {
                                     int overallCross = CountCrossComponentReferences(
                                         doc, overallDimensionId, scope.ComponentId, outcome.OverallReferenceComponentIds);
-                                    FacadeDimeScopeGuard.TryTraceCrossCheck(log, doc, overallDimensionId, scope, "Overall");
+                                    FacadeDimeScopeGuard.AppendReferenceDetail(log, doc, overallDimensionId, scope, "Overall");
                                     outcome.CrossInterferenceCount += overallCross;
                                     if (overallCross > 0)
                                     {
