@@ -98,7 +98,7 @@ namespace RevitAIPlugin.Shared
 
             // A view can sit on only one sheet, so any viewport it already has elsewhere must be
             // dealt with before a new one is made on this host.
-            List<RevitView> ordered = OrderFloorPlanViewsOutwardFirst(doc, planViews);
+            List<RevitView> ordered = FloorPlanViewsForHorizontalRow(doc, planViews);
             if (ordered.Count == 0)
             {
                 failReason = "NoFloorPlans";
@@ -133,16 +133,16 @@ namespace RevitAIPlugin.Shared
             }
 
             double gapFt = MmToFt(8.0);
-            var measures = new List<ViewportElementMeasurement>();
+            var measures = new List<EElevationGridPending>();
             for (int i = 0; i < ordered.Count; i++)
             {
-                ViewportElementMeasurement measure;
+                EElevationGridPending measure;
                 // The measuring call always gets a list to write its decisions into. When the
                 // caller passes null, those decisions go into a throwaway list.
                 List<string> tmpDecisions = scheduleDecisions ?? new List<string>();
                 // Measuring creates the viewport on the host. Because of that, every later failure
                 // path has to delete what was measured so far.
-                if (!TryMeasureSingleViewportElement(doc, host, safe, ordered[i], afterViewportSizeApply, out measure, tmpDecisions))
+                if (!CreateElevationSlot(doc, host, safe, ordered[i], afterViewportSizeApply, out measure, tmpDecisions))
                 {
                     failReason = "MeasureFailed";
                     return false;
@@ -152,8 +152,8 @@ namespace RevitAIPlugin.Shared
 
             // For example, three plans 200 mm wide with 8 mm gaps give a row 3 × 200 + 2 × 8 = 616
             // mm wide. An empty list cannot reach this line because of the count check above.
-            double rowWidth = measures.Sum(m => m.Width) + gapFt * Math.Max(0, measures.Count - 1);
-            double rowHeight = measures.Max(m => m.Height);
+            double rowWidth = measures.Sum(m => m.UnshrunkW) + gapFt * Math.Max(0, measures.Count - 1);
+            double rowHeight = measures.Max(m => m.ViewportHeight);
 
             // The 1e-6 ft tolerance lets a row that fits exactly pass despite floating-point
             // rounding.
@@ -182,7 +182,7 @@ namespace RevitAIPlugin.Shared
 
             for (int i = 0; i < measures.Count; i++)
             {
-                ViewportElementMeasurement meas = measures[i];
+                EElevationGridPending meas = measures[i];
                 Viewport vp = doc.GetElement(meas.ViewportId) as Viewport;
                 if (vp == null)
                 {
@@ -190,10 +190,10 @@ namespace RevitAIPlugin.Shared
                     return false;
                 }
 
-                double cxPlace = left + meas.Width * 0.5;
+                double cxPlace = left + meas.UnshrunkW * 0.5;
                 // Every plan hangs from the same top line, so plans of different heights line up
                 // at the top.
-                double cyPlace = cy - meas.Height * 0.5;
+                double cyPlace = cy - meas.ViewportHeight * 0.5;
                 // Placement errors are swallowed, because the bounds measured next are what get
                 // reported.
                 try { vp.SetBoxCenter(new XYZ(cxPlace, cyPlace, 0.0)); } catch { }
@@ -261,7 +261,7 @@ namespace RevitAIPlugin.Shared
 
             // Elevations are ordered before the cap of four below, so the order decides which
             // views get a cell.
-            List<RevitView> ordered = OrderElevationViewsOutsideInTrueElevationFirst(elevationViews);
+            List<RevitView> ordered = OrderElevationViewsForPlacement(elevationViews);
             if (ordered.Count == 0)
             {
                 failReason = "NoElevations";
@@ -292,12 +292,12 @@ namespace RevitAIPlugin.Shared
 
             // No more than four elevations are measured, and therefore created, on the host.
             int maxCells = Math.Min(4, ordered.Count);
-            var measures = new List<ViewportElementMeasurement>();
+            var measures = new List<EElevationGridPending>();
             for (int i = 0; i < maxCells; i++)
             {
-                ViewportElementMeasurement measure;
+                EElevationGridPending measure;
                 List<string> tmpDecisions = scheduleDecisions ?? new List<string>();
-                if (!TryMeasureSingleViewportElement(doc, host, safe, ordered[i], afterViewportSizeApply, out measure, tmpDecisions))
+                if (!CreateElevationSlot(doc, host, safe, ordered[i], afterViewportSizeApply, out measure, tmpDecisions))
                 {
                     failReason = "MeasureFailed";
                     return false;
@@ -311,7 +311,7 @@ namespace RevitAIPlugin.Shared
             double marginGap = MmToFt(30.0);
             bool placed2x2 = false;
 
-            ViewportElementMeasurement[] vpRef;
+            EElevationGridPending[] vpRef;
             XYZ[] cenRef;
             int[] colRef;
             int[] rowRef;
@@ -320,7 +320,7 @@ namespace RevitAIPlugin.Shared
             // Layouts are tried from the largest down: a 2x2 grid, then two cells stacked
             // vertically, then two side by side, then one cell. The first layout that fits wins.
             if (measures.Count >= 4
-                && TryLayout2x2VerticalFirst(
+                && TryElevationGridAttempt(
                     measures,
                     4,
                     safe,
@@ -338,7 +338,7 @@ namespace RevitAIPlugin.Shared
                 placed2x2 = true;
             }
             else if (measures.Count >= 2
-                     && TryLayout2x2VerticalFirst(
+                     && TryElevationGridAttempt(
                          measures,
                          2,
                          safe,
@@ -356,7 +356,7 @@ namespace RevitAIPlugin.Shared
                 placed2x2 = true;
             }
             else if (measures.Count >= 2
-                     && TryLayout2x2VerticalFirst(
+                     && TryElevationGridAttempt(
                          measures,
                          2,
                          safe,
@@ -373,7 +373,7 @@ namespace RevitAIPlugin.Shared
             {
                 placed2x2 = true;
             }
-            else if (TryLayout2x2VerticalFirst(
+            else if (TryElevationGridAttempt(
                          measures,
                          1,
                          safe,
@@ -514,12 +514,12 @@ namespace RevitAIPlugin.Shared
                 }
             }
 
-            var measures = new List<ViewportElementMeasurement>();
+            var measures = new List<EElevationGridPending>();
             for (int i = 0; i < ordered.Count; i++)
             {
-                ViewportElementMeasurement measure;
+                EElevationGridPending measure;
                 List<string> tmpDecisions = scheduleDecisions ?? new List<string>();
-                if (!TryMeasureSingleViewportElement(doc, host, safe, ordered[i], afterViewportSizeApply, out measure, tmpDecisions))
+                if (!CreateElevationSlot(doc, host, safe, ordered[i], afterViewportSizeApply, out measure, tmpDecisions))
                 {
                     failReason = "MeasureFailed";
                     return false;
@@ -528,18 +528,18 @@ namespace RevitAIPlugin.Shared
             }
 
             double gapV = MmToFt(10.0);
-            double maxW = measures.Max(m => m.Width);
+            double maxW = measures.Max(m => m.UnshrunkW);
             // For example, two sections 150 mm and 120 mm tall with a 10 mm gap need 280 mm of
             // height. The width needed is that of the widest section, because they share one
             // centre line.
-            double totalH = measures.Sum(m => m.Height) + gapV * Math.Max(0, measures.Count - 1);
+            double totalH = measures.Sum(m => m.ViewportHeight) + gapV * Math.Max(0, measures.Count - 1);
             bool fitsWhole = maxW <= safe.Width + 1e-6 && totalH <= safe.Height + 1e-6;
 
             // A single section is judged on its own measured size.
             if (!fitsWhole && ordered.Count == 1)
             {
-                ViewportElementMeasurement meas = measures[0];
-                if (meas.Width > safe.Width + 1e-6 || meas.Height > safe.Height + 1e-6)
+                EElevationGridPending meas = measures[0];
+                if (meas.UnshrunkW > safe.Width + 1e-6 || meas.ViewportHeight > safe.Height + 1e-6)
                 {
                     failReason = "ActualAabbOverflow";
                     DeleteViewportsForMeasures(doc, measures);
@@ -564,7 +564,7 @@ namespace RevitAIPlugin.Shared
 
             for (int i = 0; i < measures.Count; i++)
             {
-                ViewportElementMeasurement meas = measures[i];
+                EElevationGridPending meas = measures[i];
                 Viewport vp = doc.GetElement(meas.ViewportId) as Viewport;
                 if (vp == null)
                 {
@@ -572,7 +572,7 @@ namespace RevitAIPlugin.Shared
                     return false;
                 }
 
-                double cy = top - meas.Height * 0.5;
+                double cy = top - meas.ViewportHeight * 0.5;
                 try { vp.SetBoxCenter(new XYZ(cx, cy, 0.0)); } catch { }
                 if (afterViewportSizeApply != null)
                 {
@@ -592,7 +592,7 @@ namespace RevitAIPlugin.Shared
                 maxYOut = Math.Max(maxYOut, aMaxY);
 
                 // The next section starts below this one's pre-placement height plus the gap.
-                top = top - meas.Height - gapV;
+                top = top - meas.ViewportHeight - gapV;
 
                 if (info != null) { info.ViewsPlaced.Add(meas.ViewId); }
                 if (placements != null)
@@ -616,7 +616,7 @@ namespace RevitAIPlugin.Shared
         /// Each delete is tried on its own, so one failure does not stop the rest. Null entries and
         /// invalid ids are skipped.
         /// </summary>
-        private static void DeleteViewportsForMeasures(Document doc, List<ViewportElementMeasurement> measures)
+        private static void DeleteViewportsForMeasures(Document doc, List<EElevationGridPending> measures)
         {
             if (doc == null || measures == null) { return; }
             for (int i = 0; i < measures.Count; i++)
@@ -869,7 +869,7 @@ namespace RevitAIPlugin.Shared
             // The planner is given the slot size in millimetres, because the cell sizes it returns
             // are in millimetres.
             GalroLiaAdaptivePanelPlanner.PanelPlan plan = GalroLiaAdaptivePanelPlanner.PlanForItemCount(
-                total, slotWmm, slotHmm, allowTwoColumns: true, groupForLog: "Openings");
+                total, slotWmm, slotHmm, isLastSheetOrPartial: true, category: "Openings");
 
             ctx = new GalroLiaOpeningsComposer.PresentationSheetContext
             {

@@ -82,6 +82,15 @@ namespace RevitAIPlugin.Shared
             public string Name = "";
         }
 
+        /// <summary>One measured group handed to the global packer; only required groups with a size take part.</summary>
+        private sealed class GroupSpecEntry
+        {
+            public string GroupName = "";
+            public double WidthMm;
+            public double HeightMm;
+            public bool IsRequired;
+        }
+
         public sealed class PackedSheetPlan
         {
             public List<string> GroupNames = new List<string>();

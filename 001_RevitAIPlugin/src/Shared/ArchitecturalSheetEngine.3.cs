@@ -384,10 +384,10 @@ namespace RevitAIPlugin.Shared
 
                 TitleBlockGeometry tbGeo = new TitleBlockGeometry();
                 SheetRectFt usable = ComputeUsableAreaDetected(doc, sheet, tbGeo);
-                AppendTitleBlockDetectionLog(log, tbGeo);
+                AppendTitleBlockGeometry(log, tbGeo);
                 passIndex++;
 
-                List<PreparedFloorPlanRow> prepared = new List<PreparedFloorPlanRow>();
+                List<EElevationGridPending> prepared = new List<EElevationGridPending>();
                 List<View> deferThisSheet = new List<View>();
 
                 for (int i = 0; i < pending.Count; i++)
@@ -406,15 +406,15 @@ namespace RevitAIPlugin.Shared
                         {
                             if (TryMeasureViewport(priorVp, out double pvW, out double pvH, out XYZ pvCtr))
                             {
-                                prepared.Add(new PreparedFloorPlanRow
+                                prepared.Add(new EElevationGridPending
                                 {
                                     ViewId = v.Id,
                                     ViewportId = priorVp.Id,
                                     ViewName = v.Name ?? "",
-                                    ViewportWidthFt = pvW,
-                                    ViewportHeightFt = pvH,
-                                    CenterXFt = pvCtr != null ? pvCtr.X : 0,
-                                    CenterYFt = pvCtr != null ? pvCtr.Y : 0
+                                    UnshrunkW = pvW,
+                                    ViewportHeight = pvH,
+                                    CentreX = pvCtr != null ? pvCtr.X : 0,
+                                    CentreY = pvCtr != null ? pvCtr.Y : 0
                                 });
                                 continue;
                             }
@@ -443,8 +443,8 @@ namespace RevitAIPlugin.Shared
                         }
                     }
 
-                    PreparedFloorPlanRow preparedRow;
-                    if (!TryPrepareFloorPlanViewportNormalized(
+                    EElevationGridPending preparedRow;
+                    if (!CreateElevationSlot(
                             doc,
                             sheet,
                             usable,
@@ -472,13 +472,13 @@ namespace RevitAIPlugin.Shared
                     break;
                 }
 
-                List<PreparedFloorPlanRow> row = new List<PreparedFloorPlanRow>();
+                List<EElevationGridPending> row = new List<EElevationGridPending>();
                 double accW = 0.0;
                 for (int ir = 0; ir < prepared.Count; ir++)
                 {
-                    PreparedFloorPlanRow c = prepared[ir];
-                    double trial = accW + c.ViewportWidthFt + (row.Count > 0 ? gapFt : 0);
-                    bool heightOk = c.ViewportHeightFt <= usable.Height + 1e-6;
+                    EElevationGridPending c = prepared[ir];
+                    double trial = accW + c.UnshrunkW + (row.Count > 0 ? gapFt : 0);
+                    bool heightOk = c.ViewportHeight <= usable.Height + 1e-6;
                     bool widthOk = trial <= usable.Width + 1e-6;
                     // The first candidate always goes in the row even if it is too big, so each
                     // pass makes progress. Later candidates end the row at the first one that does
@@ -486,8 +486,8 @@ namespace RevitAIPlugin.Shared
                     if (row.Count == 0)
                     {
                         row.Add(c);
-                        accW = c.ViewportWidthFt;
-                        if (!heightOk || c.ViewportWidthFt > usable.Width + 1e-6)
+                        accW = c.UnshrunkW;
+                        if (!heightOk || c.UnshrunkW > usable.Width + 1e-6)
                             skipLog.Add("viewId=" + GalroLiaElementIdCompat.GetValue(c.ViewId) + " note=singlePlanExceedsSafeArea_placedAnyway");
                         continue;
                     }
@@ -497,7 +497,7 @@ namespace RevitAIPlugin.Shared
                     accW = trial;
                 }
 
-                double maxH = row.Max(r => r.ViewportHeightFt);
+                double maxH = row.Max(r => r.ViewportHeight);
                 // Despite its name, this is the common top edge of the row, half a gap below the
                 // usable top. It is pulled up if the tallest view would drop below the usable
                 // bottom. For example, with an 8 mm gap, the top starts 4 mm below MaxY.
@@ -505,7 +505,7 @@ namespace RevitAIPlugin.Shared
                 if (commonBottom - maxH < usable.MinY + gapFt * 0.5)
                     commonBottom = usable.MinY + gapFt * 0.5 + maxH;
 
-                double totalWidth = row.Sum(r => r.ViewportWidthFt) + gapFt * Math.Max(0, row.Count - 1);
+                double totalWidth = row.Sum(r => r.UnshrunkW) + gapFt * Math.Max(0, row.Count - 1);
                 // The row is centred horizontally. A row wider than the usable area starts at MinX
                 // instead of going negative.
                 double xStart = usable.MinX + Math.Max(0.0, (usable.Width - totalWidth) * 0.5);
@@ -514,13 +514,13 @@ namespace RevitAIPlugin.Shared
 
                 for (int j = 0; j < row.Count; j++)
                 {
-                    PreparedFloorPlanRow p = row[j];
+                    EElevationGridPending p = row[j];
                     Viewport vp = doc.GetElement(p.ViewportId) as Viewport;
                     if (vp == null) continue;
 
-                    double topBefore = p.CenterYFt + p.ViewportHeightFt * 0.5;
-                    double desiredCenterX = xStart + p.ViewportWidthFt * 0.5;
-                    double desiredCenterY = commonBottom - p.ViewportHeightFt * 0.5;
+                    double topBefore = p.CentreY + p.ViewportHeight * 0.5;
+                    double desiredCenterX = xStart + p.UnshrunkW * 0.5;
+                    double desiredCenterY = commonBottom - p.ViewportHeight * 0.5;
 
                     try
                     {
@@ -629,7 +629,7 @@ namespace RevitAIPlugin.Shared
                     break;
             }
 
-            AppendPostPlacementFloorAlignmentWarnings(doc, ordered, placementsOut, alignmentOut, passIndex, floorPlanViewsConsidered, log);
+            AppendFloorPlanSheetingCompleteness(doc, ordered, placementsOut, alignmentOut, passIndex, floorPlanViewsConsidered, log);
         }
 
         private static bool IsInsideSafeRect(double centerX, double centerY, double width, double height, SheetRectFt safe)

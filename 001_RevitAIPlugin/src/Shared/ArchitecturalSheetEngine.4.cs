@@ -232,7 +232,7 @@ namespace RevitAIPlugin.Shared
 
                 TitleBlockGeometry geo = new TitleBlockGeometry();
                 SheetRectFt usable = ComputeUsableAreaDetected(doc, sheet, geo);
-                AppendTitleBlockDiag(log, geo);
+                AppendTitleBlockGeometry(log, geo);
 
                 // At most four views, taken from the front of the ordered queue, are tried per
                 // page.

@@ -185,7 +185,7 @@ namespace RevitAIPlugin.Shared
 
             // The image type is imported only when none already exists in the document. Later
             // sheets reuse the type created here.
-            ElementId imageTypeId = FindGalroLiaImagePreferBrandingLib(doc);
+            ElementId imageTypeId = FindBrandingImageTypeId(doc);
             bool newlyImportedType = false;
             if (imageTypeId == null || imageTypeId == ElementId.InvalidElementId)
             {
@@ -223,7 +223,7 @@ namespace RevitAIPlugin.Shared
                 }
             }
 
-            ImageInstance existingInst = FindExistingImageInstanceOfType(doc, sheet, imageTypeId);
+            ImageInstance existingInst = FindGalroLiaBrandingInstance(doc, sheet, imageTypeId);
             bool existingLogoFound = existingInst != null;
             bool recreated = false;
             bool hiddenCorrected = false;
@@ -473,7 +473,7 @@ namespace RevitAIPlugin.Shared
             }
 
             // The logo's bounding box must lie within the sheet outline with a 2 mm margin.
-            bool insideSheet = BoundingBoxInsideSharedUsableZone(instBbox, finalBbox, MmToFt(2.0));
+            bool insideSheet = IsPointInsideBoundingBoxXYUV(instBbox, finalBbox, MmToFt(2.0));
             double actualW = widthMm;
             double actualH = widthMm * LogoAspectHeightOverWidth;
             double centreXMm = center.X * MmPerFoot;
@@ -548,7 +548,7 @@ namespace RevitAIPlugin.Shared
                 return 0;
             }
 
-            ElementId preferred = FindGalroLiaImagePreferBrandingLib(doc);
+            ElementId preferred = FindBrandingImageTypeId(doc);
             int count = 0;
             IList<Element> imgs = new FilteredElementCollector(doc, sheet.Id).OfClass(typeof(ImageInstance)).ToElements();
             for (int i = 0; i < imgs.Count; i++)
@@ -777,8 +777,8 @@ namespace RevitAIPlugin.Shared
 
                         // The image type is looked up again on each sheet, because placing the
                         // logo on an earlier sheet may have imported it.
-                        ElementId imageTypeId = FindGalroLiaImagePreferBrandingLib(doc);
-                        bool existedBefore = FindExistingImageInstanceOfType(doc, vs, imageTypeId) != null;
+                        ElementId imageTypeId = FindBrandingImageTypeId(doc);
+                        bool existedBefore = FindGalroLiaBrandingInstance(doc, vs, imageTypeId) != null;
                         StringBuilder sheetLog = new StringBuilder();
                         TitleBlockGeometry tb = DetectTitleBlockGeometry(doc, vs);
                         ElementId tbId = tb != null ? tb.TitleBlockInstanceId : ElementId.InvalidElementId;
@@ -791,7 +791,7 @@ namespace RevitAIPlugin.Shared
                         PlaceGalroLiaLogoOnSheet(doc, vs, tb, sheetLog);
                         // The type is re-queried after placement, so a type created during this
                         // call is found.
-                        ImageInstance afterPlace = FindExistingImageInstanceOfType(doc, vs, FindGalroLiaImagePreferBrandingLib(doc));
+                        ImageInstance afterPlace = FindGalroLiaBrandingInstance(doc, vs, FindBrandingImageTypeId(doc));
                         bool created = !existedBefore && afterPlace != null;
                         bool reused = existedBefore && afterPlace != null;
                         if (existedBefore)

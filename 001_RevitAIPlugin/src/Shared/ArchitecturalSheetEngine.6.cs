@@ -67,7 +67,7 @@ namespace RevitAIPlugin.Shared
 
                 TitleBlockGeometry geometry = new TitleBlockGeometry();
                 SheetRectFt usable = ComputeUsableAreaDetected(doc, sheet, geometry);
-                WriteUsableAreaLog(log, geometry);
+                AppendTitleBlockGeometry(log, geometry);
 
                 ViewSchedule schedule = placeable[0];
                 // The schedule is removed before placement so a failed create cannot loop forever
@@ -227,8 +227,8 @@ namespace RevitAIPlugin.Shared
                 return;
             }
 
-            ViewportPlacementMeasurement m;
-            if (!TryMeasureViewportOnSheet(doc, sheet, usable, siteView, regenerate, out m, skipLog))
+            EElevationGridPending m;
+            if (!CreateElevationSlot(doc, sheet, usable, siteView, regenerate, out m, skipLog))
             {
                 requiresManualFitting = true;
                 if (log != null) log.AppendLine("Result=Site plan requires manual fitting (measure)");
@@ -242,7 +242,7 @@ namespace RevitAIPlugin.Shared
             // A 2 mm allowance keeps the viewport from touching the usable edge; for a 400 mm
             // usable width the viewport must be at most 398 mm wide.
             double margin = MmToFt(2);
-            if (m.ViewportWidthFt > usable.Width - margin || m.ViewportHeightFt > usable.Height - margin)
+            if (m.UnshrunkW > usable.Width - margin || m.ViewportHeight > usable.Height - margin)
             {
                 try
                 {
@@ -259,8 +259,8 @@ namespace RevitAIPlugin.Shared
                 skipLog.Add("sitePlan=" + siteView.Name + " skipped=doesNotFitTitleBlock");
                 if (log != null)
                 {
-                    log.AppendLine("ViewportMm=" + (m.ViewportWidthFt * MmPerFoot).ToString("0.#")
-                        + "x" + (m.ViewportHeightFt * MmPerFoot).ToString("0.#"));
+                    log.AppendLine("ViewportMm=" + (m.UnshrunkW * MmPerFoot).ToString("0.#")
+                        + "x" + (m.ViewportHeight * MmPerFoot).ToString("0.#"));
                     log.AppendLine("UsableMm=" + (usable.Width * MmPerFoot).ToString("0.#")
                         + "x" + (usable.Height * MmPerFoot).ToString("0.#"));
                     log.AppendLine("Result=Site plan requires manual fitting");
@@ -292,8 +292,8 @@ namespace RevitAIPlugin.Shared
                 SheetId = sheet.Id,
                 SheetNumber = sheet.SheetNumber ?? "",
                 SheetName = sheet.Name ?? "",
-                ViewportWidthMm = m.ViewportWidthFt * MmPerFoot,
-                ViewportHeightMm = m.ViewportHeightFt * MmPerFoot,
+                ViewportWidthMm = m.UnshrunkW * MmPerFoot,
+                ViewportHeightMm = m.ViewportHeight * MmPerFoot,
                 CentreXFt = usable.Centre.X,
                 CentreYFt = usable.Centre.Y,
                 CollisionCheckPassed = true
@@ -309,20 +309,20 @@ namespace RevitAIPlugin.Shared
 
         public static string LastAdaptiveMeasureHandoff
         {
-            get { return im; }
-            private set { im = value; }
+            get { return _srcCacheRunId; }
+            private set { _srcCacheRunId = value; }
         }
 
         public static GlobalPackResult LastGlobalPackResult
         {
-            get { return io; }
-            private set { io = value; }
+            get { return _srcCacheGlobalPack; }
+            private set { _srcCacheGlobalPack = value; }
         }
 
         public static string LastAdaptiveProductionAudit
         {
-            get { return ip; }
-            private set { ip = value; }
+            get { return _srcCacheUsabilityLogPath; }
+            private set { _srcCacheUsabilityLogPath = value; }
         }
 
         /// <summary>
@@ -355,11 +355,11 @@ namespace RevitAIPlugin.Shared
             double safeWidthMm = 0;
             double safeHeightMm = 0;
 
-            GroupMeasurement groupPlans = new GroupMeasurement { Label = "FloorPlans" };
-            GroupMeasurement groupElevations = new GroupMeasurement { Label = "Elevations" };
-            GroupMeasurement groupSections = new GroupMeasurement { Label = "Sections" };
-            GroupMeasurement groupOpenings = new GroupMeasurement { Label = "Openings" };
-            GroupMeasurement groupCurtain = new GroupMeasurement { Label = "CurtainWall" };
+            GroupMeasurement groupPlans = new GroupMeasurement { Name = "FloorPlans" };
+            GroupMeasurement groupElevations = new GroupMeasurement { Name = "Elevations" };
+            GroupMeasurement groupSections = new GroupMeasurement { Name = "Sections" };
+            GroupMeasurement groupOpenings = new GroupMeasurement { Name = "Openings" };
+            GroupMeasurement groupCurtain = new GroupMeasurement { Name = "CurtainWall" };
 
             bool fitsPE = false;
             bool fitsPES = false;
@@ -464,13 +464,13 @@ namespace RevitAIPlugin.Shared
                     // combinations are compared on the same spacing.
                     double gapMm = 10.0;
 
-                    groupPlans = MeasureFloorPlanGroup(doc, probeSheet, usable, floorViews, regenProbe, log);
+                    groupPlans = MeasurePlanGroup(doc, probeSheet, usable, floorViews, regenProbe, log);
                     groupElevations = MeasureElevationGroup(doc, probeSheet, usable, elevationViews, regenProbe, log);
                     groupSections = MeasureSectionGroup(doc, probeSheet, usable, sectionViews, regenProbe, log);
                     // Openings and curtain wall are sized from panel counts and the safe area, not
                     // from views on the probe sheet, so they need no regeneration.
                     groupOpenings = MeasureOpeningsGroup(doorPanelCount, windowPanelCount, safeWidthMm, safeHeightMm, log);
-                    groupCurtain = MeasureCurtainWallGroup(curtainWallPanelCount, safeWidthMm, safeHeightMm, log);
+                    groupCurtain = MeasureCurtainGroup(curtainWallPanelCount, safeWidthMm, safeHeightMm, log);
 
                     log.AppendLine();
                     log.AppendLine("HYPOTHETICAL ARCHITECTURAL PACKING");
@@ -478,25 +478,25 @@ namespace RevitAIPlugin.Shared
                     log.AppendLine("InterGroupGapMm=" + gapMm.ToString("0.###"));
                     // Only the plans+elevations and plans+elevations+sections results are kept for
                     // the summary; the other two combinations are logged only.
-                    fitsPE = ComputeHypothetical(log, "FloorPlans+Elevations", groupPlans, groupElevations,
+                    fitsPE = Combine(log, "FloorPlans+Elevations", groupPlans, groupElevations,
                         safeWidthMm, safeHeightMm, gapMm);
-                    fitsPES = ComputeHypothetical(log, "FloorPlans+Elevations+Sections", groupPlans, groupElevations, groupSections,
+                    fitsPES = Combine(log, "FloorPlans+Elevations+Sections", groupPlans, groupElevations, groupSections,
                         safeWidthMm, safeHeightMm, gapMm);
-                    ComputeHypothetical(log, "FloorPlans+Sections", groupPlans, groupSections,
+                    Combine(log, "FloorPlans+Sections", groupPlans, groupSections,
                         safeWidthMm, safeHeightMm, gapMm);
-                    ComputeHypothetical(log, "Elevations+Sections", groupElevations, groupSections,
+                    Combine(log, "Elevations+Sections", groupElevations, groupSections,
                         safeWidthMm, safeHeightMm, gapMm);
 
                     log.AppendLine();
                     log.AppendLine("HYPOTHETICAL OPENINGS PACKING");
                     log.AppendLine("-----------------------------");
-                    fitsOpenCurtain = ComputeHypotheticalOpenings(log, "DoorWindow+CurtainWall",
+                    fitsOpenCurtain = Combine(log, "DoorWindow+CurtainWall",
                         groupOpenings, groupCurtain, safeWidthMm, safeHeightMm, gapMm);
 
                     log.AppendLine();
                     log.AppendLine("HYPOTHETICAL MINIMUM SHEET PLAN");
                     log.AppendLine("------------------------------");
-                    ComputeMinimumSheetPlan(log, groupPlans, groupElevations, groupSections,
+                    SimulatePacking(log, groupPlans, groupElevations, groupSections,
                         groupOpenings, groupCurtain, sitePlanSelected,
                         safeWidthMm, safeHeightMm, gapMm, out hypoSheetCount, out hypoGrouping);
 
@@ -507,26 +507,29 @@ namespace RevitAIPlugin.Shared
                     {
                         adaptiveGroups.Add(new GroupMeasurement
                         {
-                            Label = "SitePlan",
-                            Fits = true,
-                            WidthFt = safeWidthMm,
-                            HeightFt = safeHeightMm
+                            Name = "SitePlan",
+                            Present = true,
+                            WidthMm = safeWidthMm,
+                            HeightMm = safeHeightMm
                         });
                     }
                     // Groups that did not fit or have no width are left out, so an empty view list
                     // adds no sheet to the global pack.
-                    if (groupPlans != null && groupPlans.Fits && groupPlans.WidthFt > 1e-6)
+                    if (groupPlans != null && groupPlans.Present && groupPlans.WidthMm > 1e-6)
                         adaptiveGroups.Add(groupPlans);
-                    if (groupElevations != null && groupElevations.Fits && groupElevations.WidthFt > 1e-6)
+                    if (groupElevations != null && groupElevations.Present && groupElevations.WidthMm > 1e-6)
                         adaptiveGroups.Add(groupElevations);
-                    if (groupSections != null && groupSections.Fits && groupSections.WidthFt > 1e-6)
+                    if (groupSections != null && groupSections.Present && groupSections.WidthMm > 1e-6)
                         adaptiveGroups.Add(groupSections);
-                    if (groupOpenings != null && groupOpenings.Fits && groupOpenings.WidthFt > 1e-6)
+                    if (groupOpenings != null && groupOpenings.Present && groupOpenings.WidthMm > 1e-6)
                         adaptiveGroups.Add(groupOpenings);
-                    if (groupCurtain != null && groupCurtain.Fits && groupCurtain.WidthFt > 1e-6)
+                    if (groupCurtain != null && groupCurtain.Present && groupCurtain.WidthMm > 1e-6)
                         adaptiveGroups.Add(groupCurtain);
 
-                    globalResult = ComputeBestGlobalArchitecturalPack(adaptiveGroups, safeWidthMm, safeHeightMm, gapMm, log);
+                    globalResult = RunSafeGlobalPerGroupPacking(adaptiveGroups.Select(g => new GroupSpecEntry
+                    {
+                        GroupName = g.Name, WidthMm = g.WidthMm, HeightMm = g.HeightMm, IsRequired = true
+                    }).ToList(), safeWidthMm, safeHeightMm, gapMm, log);
                     LastGlobalPackResult = globalResult;
                     // The global pack result replaces the minimum-sheet-plan figures only when it
                     // reports at least one sheet and a grouping name; otherwise the earlier
@@ -604,20 +607,20 @@ namespace RevitAIPlugin.Shared
             sb.AppendLine("SafeWidthMm=" + safeWidthMm.ToString("0.###"));
             sb.AppendLine("SafeHeightMm=" + safeHeightMm.ToString("0.###"));
             sb.AppendLine("FLOOR PLAN GROUP");
-            sb.AppendLine("GroupWidthMm=" + (groupPlans != null ? groupPlans.WidthFt.ToString("0.###") : "0"));
-            sb.AppendLine("GroupHeightMm=" + (groupPlans != null ? groupPlans.HeightFt.ToString("0.###") : "0"));
+            sb.AppendLine("GroupWidthMm=" + (groupPlans != null ? groupPlans.WidthMm.ToString("0.###") : "0"));
+            sb.AppendLine("GroupHeightMm=" + (groupPlans != null ? groupPlans.HeightMm.ToString("0.###") : "0"));
             sb.AppendLine("ELEVATION GROUP");
-            sb.AppendLine("GroupWidthMm=" + (groupElevations != null ? groupElevations.WidthFt.ToString("0.###") : "0"));
-            sb.AppendLine("GroupHeightMm=" + (groupElevations != null ? groupElevations.HeightFt.ToString("0.###") : "0"));
+            sb.AppendLine("GroupWidthMm=" + (groupElevations != null ? groupElevations.WidthMm.ToString("0.###") : "0"));
+            sb.AppendLine("GroupHeightMm=" + (groupElevations != null ? groupElevations.HeightMm.ToString("0.###") : "0"));
             sb.AppendLine("SECTION GROUP");
-            sb.AppendLine("GroupWidthMm=" + (groupSections != null ? groupSections.WidthFt.ToString("0.###") : "0"));
-            sb.AppendLine("GroupHeightMm=" + (groupSections != null ? groupSections.HeightFt.ToString("0.###") : "0"));
+            sb.AppendLine("GroupWidthMm=" + (groupSections != null ? groupSections.WidthMm.ToString("0.###") : "0"));
+            sb.AppendLine("GroupHeightMm=" + (groupSections != null ? groupSections.HeightMm.ToString("0.###") : "0"));
             sb.AppendLine("OPENINGS GROUP");
-            sb.AppendLine("GroupWidthMm=" + (groupOpenings != null ? groupOpenings.WidthFt.ToString("0.###") : "0"));
-            sb.AppendLine("GroupHeightMm=" + (groupOpenings != null ? groupOpenings.HeightFt.ToString("0.###") : "0"));
+            sb.AppendLine("GroupWidthMm=" + (groupOpenings != null ? groupOpenings.WidthMm.ToString("0.###") : "0"));
+            sb.AppendLine("GroupHeightMm=" + (groupOpenings != null ? groupOpenings.HeightMm.ToString("0.###") : "0"));
             sb.AppendLine("CURTAIN WALL GROUP");
-            sb.AppendLine("GroupWidthMm=" + (groupCurtain != null ? groupCurtain.WidthFt.ToString("0.###") : "0"));
-            sb.AppendLine("GroupHeightMm=" + (groupCurtain != null ? groupCurtain.HeightFt.ToString("0.###") : "0"));
+            sb.AppendLine("GroupWidthMm=" + (groupCurtain != null ? groupCurtain.WidthMm.ToString("0.###") : "0"));
+            sb.AppendLine("GroupHeightMm=" + (groupCurtain != null ? groupCurtain.HeightMm.ToString("0.###") : "0"));
             sb.AppendLine("HYPOTHETICAL PACKING");
             sb.AppendLine("PlansPlusElevationsFits=" + (fitsPE ? "yes" : "no"));
             sb.AppendLine("PlansPlusElevationsPlusSectionsFits=" + (fitsPES ? "yes" : "no"));

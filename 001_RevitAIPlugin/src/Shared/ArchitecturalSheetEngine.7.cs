@@ -15,21 +15,21 @@ namespace RevitAIPlugin.Shared
         /// successful zero-size group, while a list where nothing could be measured reports
         /// failure. Three plans 200, 150 and 180 mm wide give 200+8+150+8+180 = 546 mm.
         /// </summary>
-        private static GroupMeasure MeasurePlanGroup(
+        private static GroupMeasurement MeasurePlanGroup(
             Document doc,
             ViewSheet? sheetContext,
             SheetRectFt safeRect,
             IList<RevitView> plans,
-            Action<string> log,
+            Action log,
             StringBuilder sb)
         {
-            var gm = new GroupMeasure { Name = "FloorPlans" };
+            var gm = new GroupMeasurement { Name = "FloorPlans" };
             sb.AppendLine();
             sb.AppendLine("FLOOR PLAN GROUP");
             sb.AppendLine("----------------");
             // Plans are laid out in level order, so the row follows the sorted sequence rather
             // than the selection order.
-            var list = SortPlansLevelOrder(doc, plans);
+            var list = FloorPlanViewsForHorizontalRow(doc, plans);
             sb.AppendLine($"ViewCount={list.Count}");
             sb.AppendLine($"ViewNames={string.Join("; ", list.Select(v => v.Name))}");
             sb.AppendLine($"ViewScales={string.Join("; ", list.Select(VScale))}");
@@ -41,11 +41,11 @@ namespace RevitAIPlugin.Shared
                 sb.AppendLine("GroupWidthMm=0");
                 sb.AppendLine("GroupHeightMm=0");
                 sb.AppendLine("MeasurementSucceeded=yes");
-                gm.Succeeded = true;
+                gm.Present = true;
                 return gm;
             }
 
-            var sizes = new List<ViewSizeMm>();
+            var sizes = new List<EElevationGridPending>();
             var hypotheticalIds = new List<ElementId>();
             for (int i = 0; i < list.Count; i++)
             {
@@ -58,7 +58,7 @@ namespace RevitAIPlugin.Shared
             }
 
             // Every view failed to measure. Any temporary viewports created so far are still
-            // deleted before returning, and Succeeded stays false.
+            // deleted before returning, and Present stays false.
             if (sizes.Count == 0)
             {
                 sb.AppendLine("GroupWidthMm=0");
@@ -77,13 +77,13 @@ namespace RevitAIPlugin.Shared
             {
                 // The gap goes before every view except the first, so n views give n−1 gaps.
                 if (i > 0) widthFt += gap;
-                widthFt += sizes[i].WidthFt;
-                if (sizes[i].HeightFt > heightFt) heightFt = sizes[i].HeightFt;
+                widthFt += sizes[i].UnshrunkW;
+                if (sizes[i].ViewportHeight > heightFt) heightFt = sizes[i].ViewportHeight;
             }
 
             gm.WidthMm = widthFt * MmPerFoot;
             gm.HeightMm = heightFt * MmPerFoot;
-            gm.Succeeded = true;
+            gm.Present = true;
             sb.AppendLine($"GroupWidthMm={gm.WidthMm:0.###}");
             sb.AppendLine($"GroupHeightMm={gm.HeightMm:0.###}");
             sb.AppendLine("MeasurementSucceeded=yes");
@@ -98,19 +98,19 @@ namespace RevitAIPlugin.Shared
         /// two stacked, then two side by side, then one alone. If none packs into safeRect, it
         /// reports an axis-aligned estimate flagged as failed.
         /// </summary>
-        private static GroupMeasure MeasureElevationGroup(
+        private static GroupMeasurement MeasureElevationGroup(
             Document doc,
             ViewSheet? sheetContext,
             SheetRectFt safeRect,
             IList<RevitView> elevs,
-            Action<string> log,
+            Action log,
             StringBuilder sb)
         {
-            var gm = new GroupMeasure { Name = "Elevations" };
+            var gm = new GroupMeasurement { Name = "Elevations" };
             sb.AppendLine();
             sb.AppendLine("ELEVATION GROUP");
             sb.AppendLine("---------------");
-            var list = SortElevations(elevs);
+            var list = OrderElevationViewsForPlacement(elevs);
             sb.AppendLine($"ViewCount={list.Count}");
             sb.AppendLine($"ViewNames={string.Join("; ", list.Select(v => v.Name))}");
             sb.AppendLine($"ViewScales={string.Join("; ", list.Select(VScale))}");
@@ -121,11 +121,11 @@ namespace RevitAIPlugin.Shared
                 sb.AppendLine("GroupWidthMm=0");
                 sb.AppendLine("GroupHeightMm=0");
                 sb.AppendLine("MeasurementSucceeded=yes");
-                gm.Succeeded = true;
+                gm.Present = true;
                 return gm;
             }
 
-            var sizes = new List<ViewSizeMm>();
+            var sizes = new List<EElevationGridPending>();
             var hypotheticalIds = new List<ElementId>();
             // Only the first four sorted elevations are measured. Any beyond that are left out of
             // the group's size entirely.
@@ -156,34 +156,34 @@ namespace RevitAIPlugin.Shared
             string mode = "";
             bool placedForMeasurement = false;
 
-            ViewSizeMm[] measuredSlots;
+            EElevationGridPending[] measuredSlots;
             XYZ[] localCenters;
             int[] placedIndices;
             int[] slotIndices;
 
             // ===== Stage 1 — 4 elevations: 2x2 =====
-            if (sizes.Count >= 4 && TryPackElevationSlots(
+            if (sizes.Count >= 4 && TryElevationGridAttempt(
                     sizes, 4, safeRect, gap, stackGap, horizontalGapMin, secondRowGap,
                     "2x2", out measuredSlots, out localCenters, out placedIndices, out slotIndices, out mode))
             {
                 placedForMeasurement = true;
             }
             // ===== Stage 2 — 2 elevations: vertical panels (TOP|BOTTOM) =====
-            else if (sizes.Count >= 2 && TryPackElevationSlots(
+            else if (sizes.Count >= 2 && TryElevationGridAttempt(
                     sizes, 2, safeRect, gap, stackGap, horizontalGapMin, secondRowGap,
                     "1x2_vertical", out measuredSlots, out localCenters, out placedIndices, out slotIndices, out mode))
             {
                 placedForMeasurement = true;
             }
             // ===== Stage 3 — 2 elevations: horizontal panels (LEFT|RIGHT) =====
-            else if (sizes.Count >= 2 && TryPackElevationSlots(
+            else if (sizes.Count >= 2 && TryElevationGridAttempt(
                     sizes, 2, safeRect, gap, stackGap, horizontalGapMin, secondRowGap,
                     "2x1_horizontal", out measuredSlots, out localCenters, out placedIndices, out slotIndices, out mode))
             {
                 placedForMeasurement = true;
             }
             // ===== Stage 4 — 1 elevation (or final single fallback) =====
-            else if (TryPackElevationSlots(
+            else if (TryElevationGridAttempt(
                     sizes, 1, safeRect, gap, stackGap, horizontalGapMin, secondRowGap,
                     "1x1", out measuredSlots, out localCenters, out placedIndices, out slotIndices, out mode))
             {
@@ -191,15 +191,15 @@ namespace RevitAIPlugin.Shared
             }
 
             // No packing fitted. Sizes are still reported so the log shows how far over the group
-            // is, but Succeeded stays false, so GroupReady excludes the group from packing.
+            // is, but Present stays false, so GroupReady excludes the group from packing.
             if (!placedForMeasurement)
             {
                 // ===== Stage 5 — last-resort AABB fallback (mm report only) =====
                 mode = "aabb_fallback";
                 // The fallback treats every slot as the widest and tallest elevation measured,
                 // which overestimates the group when sizes differ.
-                double fallbackRowSpan = sizes.Max(s => s.WidthFt);
-                double fallbackRowHeight = sizes.Max(s => s.HeightFt);
+                double fallbackRowSpan = sizes.Max(s => s.UnshrunkW);
+                double fallbackRowHeight = sizes.Max(s => s.ViewportHeight);
                 int fallbackN = sizes.Count;
                 // With four or more, this is a 2x2 of worst-case cells: two widths plus the
                 // horizontal minimum gap, and two heights plus the second-row gap.
@@ -237,8 +237,8 @@ namespace RevitAIPlugin.Shared
             {
                 if (measuredSlots[k] != null && localCenters[k] != null)
                 {
-                    double halfW = measuredSlots[k].WidthFt * 0.5;
-                    double halfH = measuredSlots[k].HeightFt * 0.5;
+                    double halfW = measuredSlots[k].UnshrunkW * 0.5;
+                    double halfH = measuredSlots[k].ViewportHeight * 0.5;
                     minMeasX = Math.Min(minMeasX, localCenters[k].X - halfW);
                     maxMeasX = Math.Max(maxMeasX, localCenters[k].X + halfW);
                     minMeasY = Math.Min(minMeasY, localCenters[k].Y - halfH);
@@ -250,7 +250,7 @@ namespace RevitAIPlugin.Shared
             // MaxValue/MinValue, and their difference would be negative.
             gm.WidthMm = Math.Max(0, maxMeasX - minMeasX) * MmPerFoot;
             gm.HeightMm = Math.Max(0, maxMeasY - minMeasY) * MmPerFoot;
-            gm.Succeeded = true;
+            gm.Present = true;
             sb.AppendLine($"LayoutMode={mode}");
             sb.AppendLine($"GroupWidthMm={gm.WidthMm:0.###}");
             sb.AppendLine($"GroupHeightMm={gm.HeightMm:0.###}");
@@ -264,15 +264,15 @@ namespace RevitAIPlugin.Shared
         /// column as an overflow result. This is only a hypothetical size: the log records that
         /// production still places one section per sheet.
         /// </summary>
-        private static GroupMeasure MeasureSectionGroup(
+        private static GroupMeasurement MeasureSectionGroup(
             Document doc,
             ViewSheet? sheetContext,
             SheetRectFt safeRect,
             IList<RevitView> sections,
-            Action<string> log,
+            Action log,
             StringBuilder sb)
         {
-            var gm = new GroupMeasure { Name = "Sections" };
+            var gm = new GroupMeasurement { Name = "Sections" };
             sb.AppendLine();
             sb.AppendLine("SECTION GROUP");
             sb.AppendLine("-------------");
@@ -289,11 +289,11 @@ namespace RevitAIPlugin.Shared
                 sb.AppendLine("HypotheticalGroupWidthMm=0");
                 sb.AppendLine("HypotheticalGroupHeightMm=0");
                 sb.AppendLine("MeasurementSucceeded=yes");
-                gm.Succeeded = true;
+                gm.Present = true;
                 return gm;
             }
 
-            var sizes = new List<ViewSizeMm>();
+            var sizes = new List<EElevationGridPending>();
             var hypotheticalIds = new List<ElementId>();
             for (int i = 0; i < ord.Count; i++)
             {
@@ -312,13 +312,13 @@ namespace RevitAIPlugin.Shared
                 return gm;
             }
 
-            double maxW = sizes.Max(s => s.WidthFt);
-            double maxH = sizes.Max(s => s.HeightFt);
+            double maxW = sizes.Max(s => s.UnshrunkW);
+            double maxH = sizes.Max(s => s.ViewportHeight);
             double gap = MmToFt(10.0);
             // Stacking n sections adds n−1 gaps of 10 mm. For example, heights 100 and 120 mm
             // stack to 230 mm.
-            double stackW = sizes.Sum(s => s.WidthFt) + gap * Math.Max(0, sizes.Count - 1);
-            double stackH = sizes.Sum(s => s.HeightFt) + gap * Math.Max(0, sizes.Count - 1);
+            double stackW = sizes.Sum(s => s.UnshrunkW) + gap * Math.Max(0, sizes.Count - 1);
+            double stackH = sizes.Sum(s => s.ViewportHeight) + gap * Math.Max(0, sizes.Count - 1);
             double aw = safeRect.Width;
             double ah = safeRect.Height;
             // The 1e-6 tolerance keeps float round-off from rejecting a layout that exactly fills
@@ -344,7 +344,7 @@ namespace RevitAIPlugin.Shared
 
             gm.WidthMm = gw * MmPerFoot;
             gm.HeightMm = gh * MmPerFoot;
-            gm.Succeeded = true;
+            gm.Present = true;
             sb.AppendLine($"SingleSectionMaxWidthMm={maxW * MmPerFoot:0.###}");
             sb.AppendLine($"SingleSectionMaxHeightMm={maxH * MmPerFoot:0.###}");
             sb.AppendLine($"HypotheticalGroupWidthMm={gm.WidthMm:0.###}");
@@ -361,9 +361,9 @@ namespace RevitAIPlugin.Shared
         /// of cells plus gutters, with 40 mm added on each axis and the title-block pad on top.
         /// Negative counts are treated as zero.
         /// </summary>
-        private static GroupMeasure MeasureOpeningsGroup(int doors, int windows, double availableWidthFt, double availableHeightFt, StringBuilder sb)
+        private static GroupMeasurement MeasureOpeningsGroup(int doors, int windows, double availableWidthFt, double availableHeightFt, StringBuilder sb)
         {
-            var gm = new GroupMeasure { Name = "DoorWindow" };
+            var gm = new GroupMeasurement { Name = "DoorWindow" };
             sb.AppendLine();
             sb.AppendLine("OPENINGS GROUP");
             sb.AppendLine("--------------");
@@ -375,17 +375,17 @@ namespace RevitAIPlugin.Shared
                 sb.AppendLine("GroupWidthMm=0");
                 sb.AppendLine("GroupHeightMm=0");
                 sb.AppendLine("MeasurementSucceeded=yes");
-                gm.Succeeded = true;
+                gm.Present = true;
                 return gm;
             }
 
-            var plan = GalroLiaAdaptivePanelPlanner.PlanForItemCount(n, availableWidthFt, availableHeightFt, isElevation: true, callerContext: "Openings");
+            var plan = GalroLiaAdaptivePanelPlanner.PlanForItemCount(n, availableWidthFt, availableHeightFt, isLastSheetOrPartial: true, category: "Openings");
             // Gutters go only between rows. For example, 3 rows of 60 mm with 5 mm gutters give
             // 190 mm.
             double gridH = plan.Rows * plan.CellHeightMm + Math.Max(0, plan.Rows - 1) * plan.VerticalGutterMm;
             gm.WidthMm = plan.RequiredGridWidthMm + 40.0;
             gm.HeightMm = TitleBlockSafetyPadMm + gridH + 40.0;
-            gm.Succeeded = true;
+            gm.Present = true;
             sb.AppendLine($"GroupWidthMm={gm.WidthMm:0.###}");
             sb.AppendLine($"GroupHeightMm={gm.HeightMm:0.###}");
             sb.AppendLine($"Columns={plan.Columns}");
@@ -397,9 +397,9 @@ namespace RevitAIPlugin.Shared
         /// <summary>
         /// Same sizing as the openings group, applied to curtain-wall panels.
         /// </summary>
-        private static GroupMeasure MeasureCurtainGroup(int panels, double availableWidthFt, double availableHeightFt, StringBuilder sb)
+        private static GroupMeasurement MeasureCurtainGroup(int panels, double availableWidthFt, double availableHeightFt, StringBuilder sb)
         {
-            var gm = new GroupMeasure { Name = "CurtainWall" };
+            var gm = new GroupMeasurement { Name = "CurtainWall" };
             sb.AppendLine();
             sb.AppendLine("CURTAIN WALL GROUP");
             sb.AppendLine("------------------");
@@ -409,15 +409,15 @@ namespace RevitAIPlugin.Shared
                 sb.AppendLine("GroupWidthMm=0");
                 sb.AppendLine("GroupHeightMm=0");
                 sb.AppendLine("MeasurementSucceeded=yes");
-                gm.Succeeded = true;
+                gm.Present = true;
                 return gm;
             }
 
-            var plan = GalroLiaAdaptivePanelPlanner.PlanForItemCount(panels, availableWidthFt, availableHeightFt, isElevation: true, callerContext: "CurtainWall");
+            var plan = GalroLiaAdaptivePanelPlanner.PlanForItemCount(panels, availableWidthFt, availableHeightFt, isLastSheetOrPartial: true, category: "CurtainWall");
             double gridH = plan.Rows * plan.CellHeightMm + Math.Max(0, plan.Rows - 1) * plan.VerticalGutterMm;
             gm.WidthMm = plan.RequiredGridWidthMm + 40.0;
             gm.HeightMm = TitleBlockSafetyPadMm + gridH + 40.0;
-            gm.Succeeded = true;
+            gm.Present = true;
             sb.AppendLine($"GroupWidthMm={gm.WidthMm:0.###}");
             sb.AppendLine($"GroupHeightMm={gm.HeightMm:0.###}");
             sb.AppendLine($"Columns={plan.Columns}");
@@ -437,8 +437,8 @@ namespace RevitAIPlugin.Shared
             ViewSheet? contextSheet,
             SheetRectFt safeRect,
             RevitView sourceView,
-            Action<string> log,
-            out ViewSizeMm size,
+            Action log,
+            out EElevationGridPending size,
             ICollection<ElementId>? hypotheticalIds)
         {
             size = null!;
@@ -452,22 +452,22 @@ namespace RevitAIPlugin.Shared
             if (TryGetViewPlacement(doc, sourceView.Id, out actualSheet, out actualViewport) && actualViewport != null &&
                 TryMeasureViewport(actualViewport, out var actualWidthFt, out var actualHeightFt, out var actualCenter))
             {
-                size = new ViewSizeMm
+                size = new EElevationGridPending
                 {
                     ViewId = sourceView.Id,
                     ViewportId = actualViewport.Id,
                     ViewName = sourceView.Name ?? "",
-                    WidthFt = actualWidthFt,
-                    HeightFt = actualHeightFt,
-                    CenterXFt = actualCenter != null ? actualCenter.X : 0,
-                    CenterYFt = actualCenter != null ? actualCenter.Y : 0,
+                    UnshrunkW = actualWidthFt,
+                    ViewportHeight = actualHeightFt,
+                    CentreX = actualCenter != null ? actualCenter.X : 0,
+                    CentreY = actualCenter != null ? actualCenter.Y : 0,
                 };
                 return true;
             }
 
             // Not on a sheet yet: measure through a temporary viewport.
             var hypoLog = new List<string>();
-            if (!TryMeasureHypotheticalWithViewport(doc, contextSheet, safeRect, sourceView, log, out size, hypoLog))
+            if (!CreateElevationSlot(doc, contextSheet, safeRect, sourceView, log, out size, hypoLog))
                 return false;
 
             // Only valid temporary viewport ids are recorded, so cleanup never receives an invalid
@@ -502,7 +502,7 @@ namespace RevitAIPlugin.Shared
         /// Tests two groups with one gap between them. Despite the shared name, the three-group
         /// overload uses its own rules.
         /// </summary>
-        private static bool Combine(StringBuilder sb, string label, GroupMeasure a, GroupMeasure b, double aw, double ah, double gapMin)
+        private static bool Combine(StringBuilder sb, string label, GroupMeasurement a, GroupMeasurement b, double aw, double ah, double gapMin)
         {
             return CombinePair(sb, label, a, b, aw, ah, gapMin);
         }
@@ -512,7 +512,7 @@ namespace RevitAIPlugin.Shared
         /// secondRowGap between every pair. The first layout that fits wins. If none fits, the
         /// smallest-area layout is logged and false is returned.
         /// </summary>
-        private static bool Combine(StringBuilder sb, string label, GroupMeasure a, GroupMeasure b, GroupMeasure c, double aw, double ah, double secondRowGap)
+        private static bool Combine(StringBuilder sb, string label, GroupMeasurement a, GroupMeasurement b, GroupMeasurement c, double aw, double ah, double secondRowGap)
         {
             sb.AppendLine();
             sb.AppendLine($"Combination={label}");
@@ -573,7 +573,7 @@ namespace RevitAIPlugin.Shared
         /// Two groups: side by side first, then stacked. When neither fits, the one with the
         /// smaller area is logged, with ties going to side by side.
         /// </summary>
-        private static bool CombinePair(StringBuilder sb, string label, GroupMeasure a, GroupMeasure b, double aw, double ah, double gapMin)
+        private static bool CombinePair(StringBuilder sb, string label, GroupMeasurement a, GroupMeasurement b, double aw, double ah, double gapMin)
         {
             sb.AppendLine();
             sb.AppendLine($"Combination={label}");
@@ -625,16 +625,16 @@ namespace RevitAIPlugin.Shared
         /// A group takes part in packing only if it measured successfully and both its sizes are
         /// positive. Empty or failed groups are therefore skipped.
         /// </summary>
-        private static bool GroupReady(GroupMeasure g)
+        private static bool GroupReady(GroupMeasurement g)
         {
-            return g != null && g.Succeeded && g.WidthMm > 1e-6 && g.HeightMm > 1e-6;
+            return g != null && g.Present && g.WidthMm > 1e-6 && g.HeightMm > 1e-6;
         }
 
         /// <summary>
         /// Same two tests as CombinePair, but with no logging and no overflow choice: only a
         /// fitting arrangement returns true.
         /// </summary>
-        private static bool TryFitPair(GroupMeasure a, GroupMeasure b, double aw, double ah, double gap, out string arrangement)
+        private static bool TryFitPair(GroupMeasurement a, GroupMeasurement b, double aw, double ah, double gap, out string arrangement)
         {
             arrangement = "";
             if (!GroupReady(a) || !GroupReady(b))
@@ -663,7 +663,7 @@ namespace RevitAIPlugin.Shared
         /// Same three tests as the three-group Combine, checked in side, stacked, mixed order. Only
         /// the yes/no result is returned.
         /// </summary>
-        private static bool TryFitTriple(GroupMeasure a, GroupMeasure b, GroupMeasure c, double aw, double ah, double gap)
+        private static bool TryFitTriple(GroupMeasurement a, GroupMeasurement b, GroupMeasurement c, double aw, double ah, double gap)
         {
             if (!GroupReady(a) || !GroupReady(b) || !GroupReady(c))
                 return false;
@@ -690,11 +690,11 @@ namespace RevitAIPlugin.Shared
         /// </summary>
         private static void SimulatePacking(
             StringBuilder sb,
-            GroupMeasure plan,
-            GroupMeasure elev,
-            GroupMeasure se,
-            GroupMeasure door,
-            GroupMeasure curtain,
+            GroupMeasurement plan,
+            GroupMeasurement elev,
+            GroupMeasurement se,
+            GroupMeasurement door,
+            GroupMeasurement curtain,
             bool hasSitePlan,
             double aw,
             double ah,

@@ -10,8 +10,8 @@ namespace RevitAIPlugin.Shared
     {
         public static List<AdaptiveSpecialistSlot> LastAdaptiveSpecialistSlots
         {
-            get { return iq; }
-            private set { iq = value; }
+            get { return _srcCacheAdaptiveSlots; }
+            private set { _srcCacheAdaptiveSlots = value; }
         }
 
         private static GlobalPackResult RunSafeGlobalPerGroupPacking(
@@ -155,7 +155,7 @@ namespace RevitAIPlugin.Shared
             result.GroupsPresent = items.Select(x => x.GroupName).ToList();
             result.MeasuredGroups = items.Select(x => new MeasuredGroupRect
             {
-                GroupName = x.GroupName,
+                Name = x.GroupName,
                 WidthMm = x.WidthMm,
                 HeightMm = x.HeightMm
             }).ToList();

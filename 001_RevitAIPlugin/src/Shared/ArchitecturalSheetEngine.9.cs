@@ -83,8 +83,8 @@ namespace RevitAIPlugin.Shared
 
             // No genuine consolidation -> planner output already final.
             if (gp.MinimumSafeSheetCount >= gp.GroupsPresent.Count && gp.GroupsPresent.Count > 0 &&
-                gp.Sheets.TrueForAll(s => s != null && s.Width > 0.5 * UnitUtils.ConvertToInternalUnits(gp.SafeWidthMm, UnitTypeId.Millimeters) &&
-                                          s.Height > 0.5 * UnitUtils.ConvertToInternalUnits(gp.SafeHeightMm, UnitTypeId.Millimeters)))
+                gp.Sheets.TrueForAll(s => s != null && MmToFt(s.RequiredWidthMm) > 0.5 * UnitUtils.ConvertToInternalUnits(gp.SafeWidthMm, UnitTypeId.Millimeters) &&
+                                          MmToFt(s.RequiredHeightMm) > 0.5 * UnitUtils.ConvertToInternalUnits(gp.SafeHeightMm, UnitTypeId.Millimeters)))
             {
                 status.AppendLine("AdaptiveAttempted=no");
                 status.AppendLine("Reason=NoConsolidationBenefit");
@@ -232,7 +232,7 @@ namespace RevitAIPlugin.Shared
                     status.AppendLine("FallbackReason=" + fallbackReason);
                     // Slot allocation failed before anything was placed, so only the sheet
                     // bookkeeping in sheetsOut needs undoing.
-                    CleanupAdaptiveGroups(doc, targetSheet, sheetsOut);
+                    TryDeleteNewlyAddedEmptySheet(doc, targetSheet, sheetsOut);
                     continue;
                 }
 
@@ -241,7 +241,7 @@ namespace RevitAIPlugin.Shared
                 status.AppendLine("SheetName=" + (targetSheet.Name ?? ""));
                 status.AppendLine("Groups=" + string.Join("+", psp.GroupNames.ToArray()));
                 status.AppendLine("Arrangement=" + psp.Arrangement);
-                status.AppendLine("SafeRect=" + SheetRectFtToString(safeRect));
+                status.AppendLine("SafeRect=" + FormatSheetRectMm(safeRect));
 
                 bool allGroupsPlacedThisSheet = true;
                 var placedGroupsThisSheet = new List<string>();
@@ -267,7 +267,7 @@ namespace RevitAIPlugin.Shared
 
                     status.AppendLine("Group=" + groupName);
                     status.AppendLine("PredictedRect=" + (measured != null ? measured.WidthMm.ToString("0.###") + "x" + measured.HeightMm.ToString("0.###") : ""));
-                    status.AppendLine("AllocatedSlot=" + SheetRectFtToString(slot));
+                    status.AppendLine("AllocatedSlot=" + FormatSheetRectMm(slot));
 
                     // Specialist groups count as placed on this sheet even though nothing is drawn
                     // yet. If the sheet later fails, their slots are withdrawn together with it.
@@ -318,13 +318,13 @@ namespace RevitAIPlugin.Shared
                         break;
                     }
 
-                    bool insideSafe = IsOutlineInsideSafeRect(actualOutline, safeRect);
+                    bool insideSafe = OutlineWithinSheet(actualOutline, safeRect);
                     // The 1 mm tolerance passed to the collision test allows for small differences
                     // between the allocated slots and the real viewport outlines. Overlap is only
                     // tested against outlines already confirmed on this sheet.
                     bool collides = actualOutline != null && OutlinesCollide(actualOutline, placedOutlines, MmToFt(1.0));
 
-                    status.AppendLine("ActualRect=" + OutlineToString(actualOutline));
+                    status.AppendLine("ActualRect=" + FormatOutlineMmWh(actualOutline));
                     status.AppendLine("ActualInsideSafeRect=" + (insideSafe ? "yes" : "no"));
                     status.AppendLine("CollisionFree=" + (!collides ? "yes" : "no"));
 
@@ -355,8 +355,8 @@ namespace RevitAIPlugin.Shared
                     anyFallback = true;
                     // Placed groups are cleaned up first, then the sheet entries in sheetsOut, so
                     // placementsOut and sheetsOut stay consistent with each other.
-                    CleanupAdaptiveGroups(doc, targetSheet, placedGroupsThisSheet);
-                    CleanupAdaptiveGroups(doc, targetSheet, sheetsOut);
+                    EnsureOwnedViewportsOnSheetCleared(doc, targetSheet, placedGroupsThisSheet);
+                    TryDeleteNewlyAddedEmptySheet(doc, targetSheet, sheetsOut);
                     for (int gi = 0; gi < placedGroupsThisSheet.Count; gi++) handledGroups.Remove(placedGroupsThisSheet[gi]);
                     // Specialist slots are matched by host sheet. This withdraws every slot
                     // recorded for this failed sheet from both lists.
@@ -616,17 +616,17 @@ namespace RevitAIPlugin.Shared
 
             if (string.Equals(groupName, "FloorPlans", StringComparison.OrdinalIgnoreCase))
             {
-                return TryPlugPlaceFloorPlans(doc, targetSheet, slot, floorViews, regenerate,
+                return TryUpsertFloorPlanCells_Legacy(doc, targetSheet, slot, floorViews, regenerate,
                     skipLog, placementsOut, sheetInfo, out actualOutline, out failReason);
             }
             if (string.Equals(groupName, "Elevations", StringComparison.OrdinalIgnoreCase))
             {
-                return TryPlugPlaceElevations(doc, targetSheet, slot, elevViews, regenerate,
+                return TryUpsertElevationCells2x2_Legacy(doc, targetSheet, slot, elevViews, regenerate,
                     skipLog, placementsOut, sheetInfo, out actualOutline, out failReason);
             }
             if (string.Equals(groupName, "Sections", StringComparison.OrdinalIgnoreCase))
             {
-                return TryPlugPlaceSections(doc, targetSheet, slot, sectViews, regenerate,
+                return TryUpsertSectionViewStack_Legacy(doc, targetSheet, slot, sectViews, regenerate,
                     skipLog, placementsOut, sheetInfo, out actualOutline, out failReason);
             }
             if (string.Equals(groupName, "DoorWindow", StringComparison.OrdinalIgnoreCase) ||

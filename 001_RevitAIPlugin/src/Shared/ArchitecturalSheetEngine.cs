@@ -156,7 +156,7 @@ namespace RevitAIPlugin.Shared
                     var t = allTitleBlocks.FirstOrDefault(s => LayoutZones.TitleBlockElementIdEquals(s.Id, selectedId));
                     if (t != null)
                     {
-                        il = t.Id;
+                        InvalidIdCache = t.Id;
                         GalroLiaSheetStyleSelection.FillSelectionFromSymbol(t, selection, selectedByUser: true);
                         GalroLiaOneClickContext.RecordInfo("SheetAI", "Title block injected from One Click setup: " + FormatTitleBlockLabel(t));
                         return true;
@@ -182,7 +182,7 @@ namespace RevitAIPlugin.Shared
                     return false;
                 }
 
-                il = stdSym.Id;
+                InvalidIdCache = stdSym.Id;
                 GalroLiaSheetStyleSelection.FillSelectionFromSymbol(stdSym, selection, selectedByUser: true);
                 return true;
             }
@@ -198,7 +198,7 @@ namespace RevitAIPlugin.Shared
             if (allTitleBlocks.Count == 0) { failureReason = "NoTitleBlockTypeLoaded"; return false; }
 
             // Previous in-session choice: listed first and reported as FromSessionCache.
-            ElementId cachedId = il;
+            ElementId cachedId = InvalidIdCache;
 
             bool selectedByUser;
             FamilySymbol picked = PromptOrUseDefaultTitleBlock(
@@ -220,7 +220,7 @@ namespace RevitAIPlugin.Shared
             {
                 try { picked.Activate(); } catch { }
             }
-            il = picked.Id;
+            InvalidIdCache = picked.Id;
             selection.Symbol = picked;
             selection.FamilyName = picked.Family != null ? picked.Family.Name : "";
             selection.TypeName = picked.Name ?? "";
@@ -297,7 +297,7 @@ namespace RevitAIPlugin.Shared
             selectedByUser = true; // The dialog was answered by the user.
 
             // Cancel / X -> null.
-            if (r == TaskDialogResult.CancelButton) return null;
+            if (r == TaskDialogResult.Cancel) return null;
 
             switch (r)
             {

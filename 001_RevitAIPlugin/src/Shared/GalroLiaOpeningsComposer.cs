@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
-using RevitAIPlugin.Services;
 
 namespace RevitAIPlugin.Shared
 {
