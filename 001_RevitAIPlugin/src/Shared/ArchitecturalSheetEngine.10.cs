@@ -68,6 +68,10 @@ namespace RevitAIPlugin.Shared
             public bool Reused;
             public int ViewportCount;
             public List<ElementId> ViewsPlaced = new List<ElementId>();
+            /// <summary>The title block layout analysed for this sheet, when one was.</summary>
+            public GalroLiaTitleBlockLayoutProfile TitleBlockLayout;
+            /// <summary>Set on section sheets whose layout allows the tight vertical top move.</summary>
+            public bool SheetSectionVerticalTightTopMoveFt;
         }
 
         public sealed partial class TitleBlockGeometry
@@ -938,6 +942,16 @@ namespace RevitAIPlugin.Shared
             host = null;
             slot = null;
             return false;
+        }
+    }
+
+    /// <summary>Name helpers for ordering view sets on sheets.</summary>
+    public static class GalroLiaViewSetGroupOrder
+    {
+        /// <summary>The name without surrounding white space; null reads as empty.</summary>
+        public static string Trim(string name)
+        {
+            return (name ?? "").Trim();
         }
     }
 }

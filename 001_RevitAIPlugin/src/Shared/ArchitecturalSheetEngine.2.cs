@@ -731,4 +731,32 @@ namespace RevitAIPlugin.Shared
             };
         }
     }
+
+    /// <summary>
+    /// Per-session facts about sheet geometries, keyed by a fingerprint of the title block and paper size, so
+    /// sheets of the same layout share them.
+    /// </summary>
+    public static class GalroLiaSheetGeometryRegistry
+    {
+        private static readonly Dictionary<string, bool> VerticalTightByFingerprint = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Title block family and type with the sheet's paper size in whole millimetres.</summary>
+        public static string ComputeSheetFingerprint(Document doc, ViewSheet sheet, string familyName, string typeName)
+        {
+            string size = "";
+            if (sheet != null)
+            {
+                BoundingBoxUV o = sheet.Outline;
+                size = Math.Round((o.Max.U - o.Min.U) * ArchitecturalSheetEngine.MmPerFoot).ToString("0")
+                    + "x" + Math.Round((o.Max.V - o.Min.V) * ArchitecturalSheetEngine.MmPerFoot).ToString("0");
+            }
+            return (familyName ?? "") + "|" + (typeName ?? "") + "|" + size;
+        }
+
+        public static void StoreVerticalTightByFingerprint(string fingerprint, bool verticalTight)
+        {
+            if (string.IsNullOrEmpty(fingerprint)) return;
+            VerticalTightByFingerprint[fingerprint] = verticalTight;
+        }
+    }
 }

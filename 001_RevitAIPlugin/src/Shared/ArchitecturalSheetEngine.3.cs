@@ -657,6 +657,16 @@ namespace RevitAIPlugin.Shared
                 .ToList();
         }
 
+        /// <summary>
+        /// Floor plan sheets take architectural floor plans only: no templates, and no site plans, which go on
+        /// their own site sheet.
+        /// </summary>
+        private static bool IsAllowedFloorPlanForCdGroundFloorSheet(View v)
+        {
+            return v is ViewPlan && !v.IsTemplate && v.ViewType == ViewType.FloorPlan
+                && !GalroLiaOneClickPreflight.IsSitePlanView(v);
+        }
+
         private static double ViewplanElevationForSortOrder(Document doc, View v)
         {
             // Views without a level, or that throw an exception, sort as elevation 0 alongside any

@@ -810,6 +810,21 @@ namespace RevitAIPlugin.Shared
             return created;
         }
 
+        /// <summary>
+        /// The highest two-digit index among the plugin's sheets named "prefix NN"; 0 when there are none.
+        /// </summary>
+        private static int GetHighestPluginSheetIndex(Document doc, string sheetNamePrefix)
+        {
+            int highest = 0;
+            foreach (ViewSheet s in FindPluginOwnedSheetsByNamePrefix(doc, sheetNamePrefix))
+            {
+                string rest = (s.Name ?? "").Substring(sheetNamePrefix.Length).Trim();
+                int index;
+                if (int.TryParse(rest, out index) && index > highest) highest = index;
+            }
+            return highest;
+        }
+
         private static ViewSheet FindReusableElevationSheet(Document doc, IList<View> elevationViews, string sheetNamePrefix)
         {
             if (doc == null || elevationViews == null || string.IsNullOrEmpty(sheetNamePrefix))

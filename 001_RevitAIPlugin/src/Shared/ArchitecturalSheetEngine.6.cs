@@ -110,6 +110,12 @@ namespace RevitAIPlugin.Shared
             }
         }
 
+        /// <summary>A schedule goes on a sheet when it is not a template and no sheet holds it yet.</summary>
+        private static bool IsScheduleSheetPlaceable(ViewSchedule schedule)
+        {
+            return schedule != null && !schedule.IsTemplate && !IsViewScheduleElement(schedule.Document, schedule.Id);
+        }
+
         /// <summary>
         /// Returns true when any sheet already holds a schedule instance of this schedule; ids are
         /// compared through the compat value so both id representations match.

@@ -426,6 +426,12 @@ namespace RevitAIPlugin.Shared
             return gm;
         }
 
+        /// <summary>A view's scale as written on drawings, such as "1:100".</summary>
+        private static string VScale(RevitView v)
+        {
+            return "1:" + v.Scale;
+        }
+
         /// <summary>
         /// Prefers the size of an existing viewport for the view. Otherwise it places a temporary
         /// viewport to measure, and records that viewport's id so the caller can delete it. The

@@ -649,4 +649,15 @@ namespace RevitAIPlugin.Shared
             return sheet;
         }
     }
+
+    /// <summary>Comparisons used when matching sheet layout zones to their elements.</summary>
+    public static class LayoutZones
+    {
+        /// <summary>Title block ids compared by value; two nulls match, a null and an id do not.</summary>
+        public static bool TitleBlockElementIdEquals(ElementId a, ElementId b)
+        {
+            if (a == null || b == null) return a == null && b == null;
+            return GalroLiaElementIdCompat.GetValue(a) == GalroLiaElementIdCompat.GetValue(b);
+        }
+    }
 }

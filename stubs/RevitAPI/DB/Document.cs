@@ -159,6 +159,17 @@ namespace Autodesk.Revit.DB
             if (!System.IO.File.Exists(filename)) return false;
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("The Revit stand-in cannot read family files: " + filename);
         }
+
+        /// <summary>Opens a loaded family as a family document holding the lines the family draws. As in Revit, not
+        /// while a transaction is open.</summary>
+        public Document EditFamily(Family loadedFamily)
+        {
+            if (loadedFamily == null || loadedFamily.Document != this) throw new Autodesk.Revit.Exceptions.ArgumentException("The family is not loaded in this document.");
+            if (IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is currently modifiable! Close the transaction before calling EditFamily.");
+            Document famDoc = new Document(Application, loadedFamily.Name + ".rfa");
+            foreach (Curve c in loadedFamily.drawing) famDoc.Register(new CurveElement(famDoc, c));
+            return famDoc;
+        }
         public void AutoJoinElements() { }
 
         public void PostFailure(FailureMessage message)

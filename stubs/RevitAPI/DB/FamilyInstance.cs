@@ -124,6 +124,9 @@ namespace Autodesk.Revit.DB
 
         public override BoundingBoxXYZ get_BoundingBox(View view)
         {
+            // A title block's paper runs from its insertion point by its type's sheet width and height.
+            if (Category?.BuiltInCategory == BuiltInCategory.OST_TitleBlocks)
+                return BoundingBoxXYZ.FromPoints(new[] { LocationPointOrZero, LocationPointOrZero + new XYZ(Symbol?.GetValue("Sheet Width", 0.0) ?? 0, Symbol?.GetValue("Sheet Height", 0.0) ?? 0, 0) });
             Extents(out double hw, out double hd, out double h);
             XYZ c = LocationPointOrZero, hand = HandOrientation, face = FacingOrientation;
             List<XYZ> pts = new List<XYZ>();

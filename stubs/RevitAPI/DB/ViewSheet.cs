@@ -43,6 +43,17 @@ namespace Autodesk.Revit.DB
             }
         }
 
+        /// <summary>The paper: the extents of the sheet's title block, empty when it has none.</summary>
+        public BoundingBoxUV Outline
+        {
+            get
+            {
+                FamilyInstance tb = Document.AllElements.OfType<FamilyInstance>().FirstOrDefault(f => f.OwnerViewId == Id && f.Category?.BuiltInCategory == BuiltInCategory.OST_TitleBlocks);
+                BoundingBoxXYZ b = tb?.get_BoundingBox(this);
+                return b == null ? new BoundingBoxUV() : new BoundingBoxUV(b.Min.X, b.Min.Y, b.Max.X, b.Max.Y);
+            }
+        }
+
         public bool IsPlaceholder => false;
         public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(Document.AllElements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.ViewId));
         public IList<ElementId> GetAllViewports() => Document.AllElements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id).ToList();
