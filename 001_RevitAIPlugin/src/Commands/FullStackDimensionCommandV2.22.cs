@@ -156,6 +156,15 @@ namespace RevitAIPlugin.Commands
             public int OverallReferenceCount;
             public bool WallParityRecoveryAttempted;
             public bool WallParityRecoverySucceeded;
+
+            /// <summary>
+            /// True when this is the result for the named side; sides are compared ignoring case,
+            /// as the engine compares them.
+            /// </summary>
+            public bool Matches(string sideName)
+            {
+                return string.Equals(SideName, sideName, StringComparison.OrdinalIgnoreCase);
+            }
         }
 
         public class V2WallOverallRunResult
