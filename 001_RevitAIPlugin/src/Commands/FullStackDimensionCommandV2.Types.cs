@@ -154,14 +154,18 @@ namespace RevitAIPlugin.Commands
             public double amd;
         }
 
-        /// <summary>The approximate station window of an opening and its start/end face tests.</summary>
+        /// <summary>
+        /// The approximate station window of an opening (aqm..aqo, aqn for a wide door) and its
+        /// tests for jamb faces near its start (A) and near its end (a).
+        /// </summary>
         private class O
         {
-            public System.Func<JambFaceCandidateV4, bool> A;
-            public System.Func<JambFaceCandidateV4, bool> a;
             public double aqm;
             public bool aqn;
             public double aqo;
+
+            public bool A(JambFaceCandidateV4 face) { return Math.Abs(face.amh - aqm) <= OpeningJambSearchToleranceFt; }
+            public bool a(JambFaceCandidateV4 face) { return Math.Abs(face.amh - aqo) <= OpeningJambSearchToleranceFt; }
         }
 
         /// <summary>A jamb face of a host wall cut by an opening.</summary>
@@ -530,14 +534,14 @@ namespace RevitAIPlugin.Commands
             public string ExactBoundaryFailureReason { get { return ResolutionReason; } set { ResolutionReason = value; } }
             public Reference aka { get { return StartRef; } set { StartRef = value; } }
             public Reference ExactBoundaryStartReference { get { return StartRef; } set { StartRef = value; } }
-            public Reference EdgeReferenceA { get { return StartRef; } set { StartRef = value; } }
+            public Reference EdgeReferenceA { get { return CandidateEdgeRefA; } set { CandidateEdgeRefA = value; } }
             public Reference akb { get { return EndRef; } set { EndRef = value; } }
             public Reference ExactBoundaryEndReference { get { return EndRef; } set { EndRef = value; } }
-            public Reference EdgeReferenceB { get { return EndRef; } set { EndRef = value; } }
+            public Reference EdgeReferenceB { get { return CandidateEdgeRefB; } set { CandidateEdgeRefB = value; } }
             public XYZ ajy { get { return ExactBoundaryStartPoint; } set { ExactBoundaryStartPoint = value; } }
-            public XYZ EdgeA { get { return ExactBoundaryStartPoint; } set { ExactBoundaryStartPoint = value; } }
+            public XYZ EdgeA { get { return CandidateEdgeA; } set { CandidateEdgeA = value; } }
             public XYZ ajz { get { return ExactBoundaryEndPoint; } set { ExactBoundaryEndPoint = value; } }
-            public XYZ EdgeB { get { return ExactBoundaryEndPoint; } set { ExactBoundaryEndPoint = value; } }
+            public XYZ EdgeB { get { return CandidateEdgeB; } set { CandidateEdgeB = value; } }
             public string akp { get { return StartStableReference; } set { StartStableReference = value; } }
             public string akq { get { return EndStableReference; } set { EndStableReference = value; } }
             public bool akz { get { return FamilyFallbackAttempted; } set { FamilyFallbackAttempted = value; } }

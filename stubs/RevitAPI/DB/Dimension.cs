@@ -92,11 +92,12 @@ namespace Autodesk.Revit.DB
         public bool IsLocked { get; set; }
         public bool AreSegmentsEqual => false;
 
+        /// <summary>The segments between neighbouring references in their order along the line, as Revit lays them out.</summary>
         public DimensionSegmentArray Segments
         {
             get
             {
-                List<double> p = Positions();
+                List<double> p = Positions().OrderBy(x => x).ToList();
                 List<DimensionSegment> segs = new List<DimensionSegment>();
                 if (references.Count > 2)
                     for (int i = 0; i + 1 < p.Count; i++)
