@@ -471,7 +471,7 @@ public class WindowLegendCommandV2 : IExternalCommand
                                 continue;
 
                             run.IsolationElementCollectorCount++;
-                            WindowLegend.IsolationHelper.IsolateWindowLegendGroup(
+                            WindowPresentationIsolationService.IsolateWindow(
                                 doc,
                                 view,
                                 representativeWindow,
@@ -486,7 +486,7 @@ public class WindowLegendCommandV2 : IExternalCommand
                                 run.IsolatedSourceViewCount++;
                             }
 
-                            WindowLegend.IsolationHelper.AppendLog(log, isolationResult);
+                            WindowPresentationIsolationService.AppendIsolationLog(log, isolationResult);
                         }
 
                         isoTx.Commit();

@@ -1,0 +1,30 @@
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using RevitAIPlugin.Shared.Licensing;
+
+namespace RevitAIPlugin.Commands
+{
+    /// <summary>
+    /// WINDOWS: the window legend and presentation views, Type Marks and plan tags through WindowLegendCommandV2.
+    /// </summary>
+    [Transaction(TransactionMode.Manual)]
+    [Regeneration(RegenerationOption.Manual)]
+    public class WindowDocumentationCommand : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            if (!GalroLiaLicenseGate.EnsureLicensed(commandData))
+            {
+                message = "GalroLia is not licensed.";
+                return Result.Cancelled;
+            }
+            return ExecuteLicensed(commandData, ref message, elements);
+        }
+
+        internal Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            return new WindowLegendCommandV2().Execute(commandData, ref message, elements);
+        }
+    }
+}
