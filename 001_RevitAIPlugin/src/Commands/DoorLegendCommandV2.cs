@@ -1283,9 +1283,10 @@ namespace RevitAIPlugin.Commands
 
             XYZ upVector = XYZ.BasisZ;
             XYZ rightVector = viewDirection;
-            // The transform's X axis is the view direction and Z is up × view direction, so X, Y
-            // and Z form a right-handed frame. The wall-direction assignment is overwritten
-            // straight after, so only the view direction sets the frame.
+            // The transform's X axis is up × view direction and Z is the view direction, so X, Y
+            // and Z form a right-handed frame and local X runs along the door width. The
+            // wall-direction assignment is overwritten straight after, so only the view direction
+            // sets the frame.
             XYZ forwardVector = upVector.CrossProduct(rightVector).Normalize();
             if (hostWallDirection != null)
             {
@@ -1317,9 +1318,9 @@ namespace RevitAIPlugin.Commands
 
             Transform transform = Transform.Identity;
             transform.Origin = sectionOrigin;
-            transform.BasisX = rightVector;
+            transform.BasisX = forwardVector;
             transform.BasisY = upVector;
-            transform.BasisZ = forwardVector;
+            transform.BasisZ = rightVector;
 
             BoundingBoxXYZ cropBox = new BoundingBoxXYZ();
             cropBox.Transform = transform;

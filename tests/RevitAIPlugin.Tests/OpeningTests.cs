@@ -1,0 +1,104 @@
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using RevitAIPlugin.Commands;
+using RevitAIPlugin.Shared;
+using Xunit;
+
+namespace RevitAIPlugin.Tests
+{
+    public class OpeningTests
+    {
+        /// <summary>
+        /// Runs the job as ONE CLICK does (silent, code mode from its setup): standalone, the code-mode question
+        /// goes through the WPF status pane. The run ends on the WPF status pane too, which Mono lacks, so it
+        /// reports Failed after its work is committed.
+        /// </summary>
+        private static string Run(IExternalCommand command, TestModel m, int codeMode)
+        {
+            GalroLiaOneClickContext.Begin(new GalroLiaOneClickContext.SetupChoices { DoorWindowCodeMode = codeMode }, true);
+            try
+            {
+                string message = "";
+                Assert.Equal(Result.Failed, command.Execute(m.CommandData, ref message, new ElementSet()));
+                Assert.Contains("PresentationFramework", message);
+                return message;
+            }
+            finally { GalroLiaOneClickContext.End(); }
+        }
+
+        private static string TypeMark(Element e) =>
+            (e as FamilySymbol ?? e.Document.GetElement(e.GetTypeId())).get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_MARK).AsString();
+
+        private static string[] Marks(TestModel m, BuiltInCategory category) =>
+            new FilteredElementCollector(m.Doc).OfCategory(category).WhereElementIsElementType().Cast<FamilySymbol>()
+                .OrderBy(s => s.Name).Select(TypeMark).ToArray();
+
+        /// <summary>Each section by name, with the Type Mark of every element it still shows.</summary>
+        private static string[] Sections(TestModel m, string prefix) =>
+            new FilteredElementCollector(m.Doc).OfClass(typeof(ViewSection)).Cast<View>().Where(v => v.Name.StartsWith(prefix)).OrderBy(v => v.Name)
+                .Select(v => v.Name + ": " + string.Join(",", new FilteredElementCollector(m.Doc, v.Id).WhereElementIsNotElementType().Select(TypeMark))).ToArray();
+
+        /// <summary>Each tag's text, checked against the Type Mark of the element it tags.</summary>
+        private static string[] Tags(TestModel m)
+        {
+            var tags = new FilteredElementCollector(m.Doc, m.View("Level 1").Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>().ToList();
+            foreach (IndependentTag t in tags) Assert.Equal(TypeMark(t.GetTaggedLocalElement()), t.TagText);
+            return tags.Select(t => t.TagText).OrderBy(s => s).ToArray();
+        }
+
+        [Fact]
+        public void DoorTypesAreCodedD1D2WithOneIsolatedSectionEachAndEveryDoorIsTagged()
+        {
+            var m = new TestModel("openings.json", "Level 1");
+            Run(new DoorLegendCommandV2(), m, 1);
+
+            Assert.Equal(new[] { "D1", "D2" }, Marks(m, BuiltInCategory.OST_Doors));   // 800 x 2100, 900 x 2100
+            Assert.Equal(new[] { "CD DOOR - D1: D1", "CD DOOR - D2: D2" }, Sections(m, "CD DOOR - "));
+            Assert.Equal(new[] { "D1", "D2", "D2" }, Tags(m));
+            Assert.Single(new FilteredElementCollector(m.Doc).OfClass(typeof(Autodesk.Revit.DB.ExtensibleStorage.DataStorage)).ToElements());
+        }
+
+        [Fact]
+        public void WindowTypesAreCodedW1W2WithOneIsolatedSectionEachAndEveryWindowIsTagged()
+        {
+            var m = new TestModel("openings.json", "Level 1");
+            Run(new WindowLegendCommandV2(), m, 1);
+
+            Assert.Equal(new[] { "W2", "W1" }, Marks(m, BuiltInCategory.OST_Windows));   // 1200 x 1200, 600 x 600
+            Assert.Equal(new[] { "CD WINDOW - W1: W1", "CD WINDOW - W2: W2" }, Sections(m, "CD WINDOW - "));
+            Assert.Equal(new[] { "W1", "W2", "W2" }, Tags(m));
+        }
+
+        [Fact]
+        public void PreserveModeKeepsValidMarksAndASecondRunReusesTheViews()
+        {
+            var m = new TestModel("openings.json", "Level 1");
+            Run(new DoorLegendCommandV2(), m, 2);
+            // "DX" is kept; the size-like "900x2100" is replaced by the first free D number.
+            Assert.Equal(new[] { "DX", "D1" }, Marks(m, BuiltInCategory.OST_Doors));
+            long[] first = new FilteredElementCollector(m.Doc).OfClass(typeof(ViewSection)).Select(v => v.Id.Value).OrderBy(i => i).ToArray();
+
+            Run(new DoorLegendCommandV2(), m, 2);
+            Assert.Equal(first, new FilteredElementCollector(m.Doc).OfClass(typeof(ViewSection)).Select(v => v.Id.Value).OrderBy(i => i).ToArray());
+            Assert.Equal(new[] { "CD DOOR - D1: D1", "CD DOOR - DX: DX" }, Sections(m, "CD DOOR - "));
+            Assert.Equal(new[] { "D1", "D1", "DX" }, Tags(m));
+        }
+
+        [Fact]
+        public void WithoutTheTagFamilyTheViewsAreMadeAndNoTagIsPlaced()
+        {
+            var m = new TestModel("openings.json", "Level 1");
+            using (Transaction tx = new Transaction(m.Doc, "Remove the window tag"))
+            {
+                tx.Start();
+                m.Doc.Delete(PluginLibraryManager.FindLoadedWindowTypeMarkTag(m.Doc).Id);
+                tx.Commit();
+            }
+            Run(new WindowLegendCommandV2(), m, 1);
+
+            Assert.Equal(new[] { "CD WINDOW - W1: W1", "CD WINDOW - W2: W2" }, Sections(m, "CD WINDOW - "));
+            Assert.Empty(Tags(m));
+        }
+    }
+}
