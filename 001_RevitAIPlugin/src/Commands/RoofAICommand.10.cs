@@ -3,6 +3,9 @@ using Autodesk.Revit.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MonoDrawResult = RevitAIPlugin.Commands.RoofAICommand.MonoSectionDrawResult;
+using MonoOrientationCase = RevitAIPlugin.Commands.RoofAICommand.MonoSectionViewKind;
+using MonoSectionChoice = RevitAIPlugin.Commands.RoofAICommand.GableSectionViewKind;
 
 namespace RevitAIPlugin.Commands
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Kind = RevitAIPlugin.Commands.RoofAICommand.GableSectionViewKind;
 
 namespace RevitAIPlugin.Commands
 {

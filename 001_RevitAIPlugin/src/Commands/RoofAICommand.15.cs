@@ -9,7 +9,7 @@ namespace RevitAIPlugin.Commands
 {
     public partial class RoofAICommand : IExternalCommand
     {
-        private sealed class C
+        internal sealed class C
         {
             public string cje = "";
             public string cjf = "";
@@ -31,6 +31,41 @@ namespace RevitAIPlugin.Commands
             public string cjp = "";
             public long cjc;
             public double cjd;
+
+            // The names the other pieces give this support-wall record. The face-bearing piece fills and reads
+            // the fields above, the others the names below, so the shared ones are the same storage.
+            public Wall Wall { get => A; set => A = value; }
+            public long WallId { get => cjc; set => cjc = value; }
+            public long WallIdValue { get => cjc; set => cjc = value; }
+            public double U { get => cjd; set => cjd = value; }
+            public double CenterU { get => cjd; set => cjd = value; }
+            public double WallU { get => cjd; set => cjd = value; }
+            public double BaseZ { get => a; set => a = value; }
+            public double BaseZFeet { get => a; set => a = value; }
+            public double TopZ { get => B; set => B = value; }
+            public double TopZFeet { get => B; set => B = value; }
+            public double WallPlateTopZ { get => B; set => B = value; }
+            public bool InsideRoofDomain { get => cjn; set => cjn = value; }
+            public string BearingAuthority { get => cjo; set => cjo = value; }
+            public string FaceBearingRoofEnd { get => cjp; set => cjp = value; }
+            public double NearestWallFaceToRoofEndMm { get => D; set => D = value; }
+            public string Role { get; set; } = "";
+            public string BaseLevelName { get; set; } = "";
+            public string TopLevelName { get; set; } = "";
+            public double BaseOffsetMm { get; set; }
+            public double TopOffsetMm { get; set; }
+            public double WallPlateJoinMm { get; set; }
+            public double DistanceTopBelowWallPlateMm { get => WallPlateJoinMm; set => WallPlateJoinMm = value; }
+            public bool StartsAtOrAbovePlate { get; set; }
+            public bool CandidateRejectedStartZAtOrAboveWallPlate { get => StartsAtOrAbovePlate; set => StartsAtOrAbovePlate = value; }
+            public bool TooFarBelowPlate { get; set; }
+            public bool CandidateRejectedTooFarBelowWallPlate { get => TooFarBelowPlate; set => TooFarBelowPlate = value; }
+            public bool RejectedTouchingWall { get; set; }
+            public bool CandidateRejectedAsUpperParapet { get => RejectedTouchingWall; set => RejectedTouchingWall = value; }
+            public bool ValidSupportCandidate { get; set; }
+            public bool CandidateRejectedOtherwiseValidLowerBearingCandidate { get => ValidSupportCandidate; set => ValidSupportCandidate = value; }
+            public string RejectedSupportReason { get; set; } = "";
+            public string RejectReason { get => RejectedSupportReason; set => RejectedSupportReason = value; }
         }
         private sealed class c
         {
@@ -41,7 +76,7 @@ namespace RevitAIPlugin.Commands
             public double b;
             public bool cjr;
         }
-        private sealed class D
+        internal sealed class D
         {
             public string cjs = "";
             public long A;
@@ -64,6 +99,30 @@ namespace RevitAIPlugin.Commands
             public bool ckd;
             public string cke = "";
             public string ckf = "";
+
+            // The names the rejected-wall audit gives this record; the root-cause check reads the fields above,
+            // so the shared ones are the same storage.
+            public bool InsideSection { get => cjv; set => cjv = value; }
+            public double SectionDist { get => c; set => c = value; }
+            public bool InsideDomain { get => cjw; set => cjw = value; }
+            public bool InMinZone { get => cjx; set => cjx = value; }
+            public bool InMaxZone { get => cjy; set => cjy = value; }
+            public double WallTopZmm { get => B; set => B = value; }
+            public double RoofUndersideZmm { get => cjz; set => cjz = value; }
+            public double GapMm { get => d; set => d = value; }
+            public bool Physical { get => ckc; set => ckc = value; }
+            public long RoofId { get; set; }
+            public long WallId { get; set; }
+            public string WallTypeName { get; set; } = "";
+            public double WallLocU { get; set; }
+            public double WallBaseZmm { get; set; }
+            public double DistMinU { get; set; }
+            public double DistMaxU { get; set; }
+            public bool BBOverlap { get; set; }
+            public bool SolidHit { get; set; }
+            public bool Accepted { get; set; }
+            public string Stage { get; set; } = "";
+            public string Reason { get; set; } = "";
         }
         private sealed class E
         {
@@ -109,7 +168,7 @@ namespace RevitAIPlugin.Commands
             /// are counted by area. The view-based profile is used as a secondary
             /// check that adjusts the confidence but does not override the 3D result.
             /// </summary>
-            public static A A(Element roof, View view)
+            public static RoofTypeClassification A(Element roof, View view)
             {
                 // The view-based profile is computed before the 3D pass so that every return path,
                 // including the fallback, can report it as the secondary profile.
@@ -118,7 +177,7 @@ namespace RevitAIPlugin.Commands
                 double usableArea;
                 string reason;
                 bool collected = CollectSlopeGroups(roof, out groups, out usableArea, out reason);
-                A result = new A();
+                RoofTypeClassification result = new RoofTypeClassification();
                 result.cig = viewProfile;
                 result.B = false;
                 result.cif = false;
@@ -138,7 +197,7 @@ namespace RevitAIPlugin.Commands
                     result.cib = false;
                     result.cif = true;
                     result.cic = "fallback";
-                    result.cid = "3D roof-plane classification unavailable" + (string.IsNullOrEmpty(reason) ? string.Empty : " (" + reason + ")") + "; secondary profile=" + FormatTrussSafetyRoofLabel(viewProfile) + ".";
+                    result.cid = "3D roof-plane classification unavailable" + (string.IsNullOrEmpty(reason) ? string.Empty : " (" + reason + ")") + "; secondary profile=" + FormatTrussSafetyRoofLabel((RoofTypeV2)viewProfile) + ".";
                     return result;
                 }
 
@@ -241,11 +300,11 @@ namespace RevitAIPlugin.Commands
                 if (viewProfile == roofType)
                 {
                     confidence = Math.Min(1.0, confidence + 0.06);
-                    summary += " Secondary profile agrees (" + FormatTrussSafetyRoofLabel(viewProfile) + ").";
+                    summary += " Secondary profile agrees (" + FormatTrussSafetyRoofLabel((RoofTypeV2)viewProfile) + ").";
                 }
                 else
                 {
-                    summary += " Secondary profile=" + FormatTrussSafetyRoofLabel(viewProfile) + " (does not override 3D).";
+                    summary += " Secondary profile=" + FormatTrussSafetyRoofLabel((RoofTypeV2)viewProfile) + " (does not override 3D).";
                     // High scores drop by 0.03 but never below 0.8, so 0.9 becomes 0.87 and 0.82
                     // becomes 0.8. Lower scores are scaled, so 0.7 becomes 0.595.
                     if (confidence >= 0.8) confidence = Math.Max(0.8, confidence - 0.03);

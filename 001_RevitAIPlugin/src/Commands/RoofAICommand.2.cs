@@ -5,6 +5,8 @@ using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
+using GalroLiaWallStackCandidate = RevitAIPlugin.Commands.RoofAICommand.C;
+using MonoRoofEndSupport = RevitAIPlugin.Commands.RoofAICommand.MonoWallBearingTuple;
 
 namespace RevitAIPlugin.Commands
 {

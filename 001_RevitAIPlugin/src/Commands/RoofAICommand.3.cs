@@ -15,6 +15,8 @@ using System.Text;
 
 using RevitAIPlugin.Shared;
 using RevitAIPlugin.Strategies;
+using BearingWallInfo = RevitAIPlugin.Commands.RoofAICommand.C;
+using WallPickData = RevitAIPlugin.Commands.RoofAICommand.MonoWallBearingTuple;
 
 namespace RevitAIPlugin.Commands
 {

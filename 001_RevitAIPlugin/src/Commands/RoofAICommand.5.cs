@@ -1,6 +1,8 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
+using MonoWallSupportDiag = RevitAIPlugin.Commands.RoofAICommand.D;
+using WallCandidate = RevitAIPlugin.Commands.RoofAICommand.C;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,6 +4,9 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
+using HipSection02ClassifyResult = RevitAIPlugin.Commands.RoofAICommand.HipSection02ValidationResult;
+using MonoDrawResult = RevitAIPlugin.Commands.RoofAICommand.MonoSectionDrawResult;
+using MonoWallStartCandidateAudit = RevitAIPlugin.Commands.RoofAICommand.C;
 
 namespace RevitAIPlugin.Commands
 {
@@ -283,8 +286,8 @@ namespace RevitAIPlugin.Commands
         private Result ExecuteRoofGraphicsForElement(Document doc, View view, UIDocument uidoc, Element roof,
             Autodesk.Revit.DB.XYZ leftRaw, Autodesk.Revit.DB.XYZ rightRaw, bool allowInteractivePicks, bool snapToNearestWall, ref string message)
         {
-            double pitchRad = RoofGeometryUtils.GetRoofPitchFromLevel(roof, view);
-            RoofTypeClassification classifiedType = RoofGeometryUtils.ClassifyRoofTypeFromSection(roof, view);
+            double pitchRad = G.b(roof, view);
+            RoofTypeClassification classifiedType = G.A(roof, view);
             _roofTypeClassification = classifiedType;
             _lastMonoDrawResult = null;
             // The mono pitch from classification replaces the level-based pitch only when it

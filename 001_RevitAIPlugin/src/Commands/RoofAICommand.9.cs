@@ -423,7 +423,7 @@ namespace RevitAIPlugin.Commands
             string finkFail;
             // A failure reason is stored only when the draw fails with a message. A failed draw
             // with no message keeps any earlier reason.
-            bool created = TryDrawFinkGableTruss(doc, view, left, right, ridge, roof, allowKingpost: true, out finkFail);
+            bool created = TryDrawFinkGableTruss(doc, view, left, right, ridge, roof, alignTopChordsToLowerRoofCutBoundary: true, out finkFail);
             if (!created && !string.IsNullOrEmpty(finkFail))
                 _lastRoofDrawFailureReason = finkFail;
             AppendGableSectionRoutingAudit(roof, effective, gPhysTpc, gPhysSegs, gPhysLs, gPhysRs, gPhysOpp,
@@ -541,7 +541,7 @@ namespace RevitAIPlugin.Commands
             // flipped when the roof descends the other way.
             if (dirXY == null || dirXY.GetLength() < 1e-9)
             {
-                int slopeSign = DescendSignFromRidgeSectionKingpost.TryGetRoofSlopeDescendSign(roof, view);
+                int slopeSign = G.B(roof, view);
                 XYZ db = FlattenHorizontal(view.RightDirection);
                 dirXY = (slopeSign >= 0) ? db : (-db);
             }

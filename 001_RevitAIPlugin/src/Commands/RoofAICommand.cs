@@ -13,6 +13,8 @@ using RevitAIPlugin.Services;
 using RevitAIPlugin.Shared;
 using RevitAIPlugin.Shared.Licensing;
 using RevitAIPlugin.Shared.Panels;
+using DetectedRoofType = RevitAIPlugin.Commands.RoofAICommand.RoofTypeV2;
+using MonoDrawResult = RevitAIPlugin.Commands.RoofAICommand.MonoSectionDrawResult;
 
 namespace RevitAIPlugin.Commands
 {
@@ -132,13 +134,13 @@ namespace RevitAIPlugin.Commands
 
                 // Pressing Esc during the pick throws an OperationCanceledException, which the
                 // handlers below turn into Cancelled rather than Failed.
-                var pickReference = uidoc.Selection.PickObject(ObjectType.Element, new RoofSelectionFilter(), "Pick roof");
+                var pickReference = uidoc.Selection.PickObject(ObjectType.Element, new f(), "Pick roof");
                 var picked = doc.GetElement(pickReference.ElementId);
                 if (picked == null)
                     return Result.Cancelled;
 
                 return ExecuteRoofGraphicsForElement(doc, view, uidoc, picked, monoStationASeed, monoStationBSeed,
-                    showCommandFailureDialog: true, allowMonoJackGable: false, ref message);
+                    allowInteractivePicks: true, ref message);
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
@@ -222,7 +224,7 @@ namespace RevitAIPlugin.Commands
                 audit.AppendLine("RoofId=" + roofId);
                 audit.AppendLine("GeometryIntersectsSection=" + (entry.GeometryIntersectsSection ? "yes" : "no"));
                 audit.AppendLine("IndependentClassification=yes");
-                var silentClassification = RoofTypeClassifier.Classify(roof, view);
+                var silentClassification = G.A(roof, view);
                 // A roof counts as mono if either its family or its type classifies as mono.
                 bool monoClassified = silentClassification != null
                     && (silentClassification.Family == DetectedRoofType.Mono
@@ -324,8 +326,7 @@ namespace RevitAIPlugin.Commands
                     roof,
                     silentBearingL,
                     silentBearingR,
-                    showCommandFailureDialog: false,
-                    allowMonoJackGable,
+                    allowInteractivePicks: false,
                     ref drawReason);
 
                 // This must run after ExecuteRoofGraphicsForElement, because the trace and the
@@ -553,7 +554,7 @@ namespace RevitAIPlugin.Commands
 
                 if (physicalCutAccepted)
                 {
-                    var classification = RoofTypeClassifier.Classify(roof, view);
+                    var classification = G.A(roof, view);
                     string detType = classification != null ? classification.Type.ToString() : "";
                     string pitchStr = "";
                     string fallStr = "";

@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+
+namespace RevitAIPlugin.Commands
+{
+    /// <summary>
+    /// The records and kinds the roof pieces pass between them. Where pieces spell one of them differently, the
+    /// other spellings are aliases of the one here (see the using lines of those pieces).
+    /// </summary>
+    public partial class RoofAICommand : IExternalCommand
+    {
+        /// <summary>Roof type; Gable comes first, as in R.15's g, whose values line up with these.</summary>
+        internal enum RoofTypeV2 { Gable, Mono, Hip }
+
+        /// <summary>R.15's roof type, as its classifier G gives it.</summary>
+        private enum g { A = RoofTypeV2.Gable, a = RoofTypeV2.Mono, B = RoofTypeV2.Hip }
+
+        /// <summary>The kinds R.15's records E and F hold.</summary>
+        private enum H { }
+        private enum e { }
+
+        /// <summary>
+        /// G.A's result: the fields it fills, and the names the other pieces read them by. Type and
+        /// ClassifiedRoofType start equal; a manual override changes ClassifiedRoofType.
+        /// </summary>
+        private sealed class RoofTypeClassification
+        {
+            public g cig, chz, a;
+            public bool B, cif, b, C, cib;
+            public int cie;
+            public double cia, cih, cii;
+            public string cic, cid;
+            public XYZ cij, cik;
+
+            public RoofTypeV2 Type => (RoofTypeV2)chz;
+            public RoofTypeV2 ClassifiedRoofType { get => (RoofTypeV2)a; set => a = (g)value; }
+            /// <summary>The view-based (secondary) profile.</summary>
+            public RoofTypeV2 Family => (RoofTypeV2)cig;
+            public double ClassificationConfidence => cia;
+            public string DetectionMethod => cic;
+            public string Evidence => cid;
+            public double MonoPitchRad => cih;
+            public double SlopeAngleRadiansXY => cih;
+            public double PitchDegrees => cii;
+            public double RoofPitchDeg => cii;
+            public XYZ DominantSlopeDirectionXY => cij;
+            public XYZ RoofFallDirection => cij;
+            public int DominantSlopeGroupCount => cie;
+            public bool DominantOpposingPlanesDetected => b;
+            public bool IsEffectivelyFlat => C;
+            public bool IsManualOverride { get => B; set => B = value; }
+        }
+
+        internal sealed class CutRoofEntry
+        {
+            public Element Element;
+            public int UniqueUCount;
+            public bool GeometryIntersectsSection;
+        }
+
+        internal enum TrussGateOutcome { Cancelled, NoTruss, ProceedTruss }
+
+        internal enum DetailPolylineProducer { HipSection01, HipSection02, HipSection02Choice }
+
+        internal sealed class TrussPlan
+        {
+            public bool ShouldDrawTruss;
+            public RoofTypeV2 RoofType;
+            public GableSectionViewKind? DetailProducer;
+            public DetailPolylineProducer? HipKind;
+            public bool IsManualOverride;
+            public bool UseDetectedWithoutRoofTypePrompt;
+        }
+
+        /// <summary>How a section meets a gable truss; A and B are the Front and Side answers of the view prompts.</summary>
+        internal enum GableSectionViewKind { Front, Side, Uncertain, A = Front, B = Side }
+
+        /// <summary>How a section meets a mono roof: A is across the slope (Front), B along it (Side).</summary>
+        internal enum MonoSectionViewKind { Front, Side, Uncertain, A = Front, B = Side, Unknown = Uncertain }
+
+        internal sealed class MonoSectionDrawResult
+        {
+            public bool Created;
+            public int ComponentsCreated, FilledRegionsCreated, FilledRegionsFailed, DetailLinesCreated;
+            public double MonoAlongAcrossInferredInches;
+            public string MonoAlongAcrossPickedMode;
+            public string Message, TopChordLineSource, TopChordDetectMethod, TopChordStatus;
+            public bool Valid, HasPhantoms;
+            public int ChordCount, WebCount, PurlinCount, Phantoms;
+
+            public string OrientationDetected => MonoAlongAcrossPickedMode;
+            public double OrientationAlignment => MonoAlongAcrossInferredInches;
+            public string PitchLineSourceDetected => TopChordLineSource;
+            public string GeometryMethod => TopChordDetectMethod;
+            public bool DrawingSucceeded => Valid;
+            public string FailureReason => Message;
+            public int DrawnChordCount => ChordCount;
+            public int DrawnWebCount => WebCount;
+            public int OmittedWebCount => Phantoms;
+        }
+
+        /// <summary>The bearing pick made from a chosen support wall.</summary>
+        internal sealed class MonoWallBearingTuple
+        {
+            public long WallId;
+            public double U, BaseZ, TopZ;
+            public XYZ Pick;
+            public bool SolidOverlap, ProfileProxy, NominalBeamFits, BeamLevelOnWallSolid;
+
+            public XYZ PickPoint => Pick;
+            public XYZ PointOnRoofUndersideRaw => Pick;
+        }
+
+        internal sealed class GalroLiaEndBearingWallCandidate
+        {
+            public long WallId;
+            public double WallCenterU, WallPlateTopZ, LocalRoofUndersideZAtWallU, WallRoofVerticalDifferenceMm;
+            public bool Accepted;
+        }
+
+        internal enum HipSectionClassification { Uncertain, HipSection01Type2, HipSection02 }
+
+        internal sealed class HipSection02ValidationResult
+        {
+            public HipSectionClassification Classification;
+            public string Reason;
+            public double TriangleSpanRatio;
+            public int UpperPointCount;
+            public bool HasUpperFlatTop;
+            public XYZ DominantApexPoint;
+
+            public HipSectionClassification ClassifiedType => Classification;
+            public int UpperBoundaryPointCount => UpperPointCount;
+            public bool HasHorizontalTopSegment => HasUpperFlatTop;
+            public XYZ DominantApexForPolylines => DominantApexPoint;
+            /// <summary>A full triangle draws Section 02, a Type 2 section Section 01; an uncertain one asks.</summary>
+            public DetailPolylineProducer PreferredWorkflow =>
+                Classification == HipSectionClassification.HipSection02 ? DetailPolylineProducer.HipSection02
+                : Classification == HipSectionClassification.HipSection01Type2 ? DetailPolylineProducer.HipSection01
+                : DetailPolylineProducer.HipSection02Choice;
+        }
+
+        internal enum Hip01ChordResolution { Section01Jack, Section02Repeat }
+    }
+}
