@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
@@ -143,5 +144,29 @@ namespace RevitAIPlugin.Commands
         }
 
         internal enum Hip01ChordResolution { Section01Jack, Section02Repeat }
+
+        /// <summary>A cut point as (u along the view's right, v along its up, the point).</summary>
+        private static Tuple<double, double, XYZ> Hip01ViewUv(XYZ origin, XYZ rDir, XYZ uDir, XYZ p)
+        {
+            XYZ d = p - origin;
+            return Tuple.Create(d.DotProduct(rDir), d.DotProduct(uDir), p);
+        }
+
+        /// <summary>
+        /// The roof-cut bottom at u: the lowest cut point within the strip on each side of u, interpolated. False
+        /// when the strip holds no cut point on one side.
+        /// </summary>
+        private static bool TryInterpolateVAtUOnCutPoints(List<Tuple<double, double, XYZ>> cutPoints, double u, double strip, out double v)
+        {
+            v = 0;
+            if (cutPoints == null) return false;
+            var near = cutPoints.Where(t => Math.Abs(t.Item1 - u) <= strip).ToList();
+            var below = near.Where(t => t.Item1 <= u).OrderBy(t => t.Item2).FirstOrDefault();
+            var above = near.Where(t => t.Item1 >= u).OrderBy(t => t.Item2).FirstOrDefault();
+            if (below == null || above == null) return false;
+            double du = above.Item1 - below.Item1;
+            v = du < 1e-9 ? Math.Min(below.Item2, above.Item2) : below.Item2 + (above.Item2 - below.Item2) * (u - below.Item1) / du;
+            return true;
+        }
     }
 }

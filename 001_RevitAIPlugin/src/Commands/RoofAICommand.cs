@@ -106,7 +106,11 @@ namespace RevitAIPlugin.Commands
                 message = "GalroLia is not licensed.";
                 return Result.Cancelled;
             }
+            return ExecuteLicensed(commandData, ref message, elements);
+        }
 
+        internal Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
             var uidoc = RevitCommandUtils.GetUidoc(commandData);
             var doc = uidoc.Document;
 

@@ -68,6 +68,8 @@ namespace Autodesk.Revit.DB
 
         public BoundingBoxXYZ GetBoundingBox() => BoundingBoxXYZ.FromPoints(Vertices()) ?? new BoundingBoxXYZ();
 
+        public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options) => SolidCurveIntersection.Compute(this, curve, options);
+
         internal IEnumerable<XYZ> Vertices() => faces.OfType<PlanarFace>().SelectMany(f => f.points.SelectMany(l => l));
 
         internal Solid CreateTransformed(Transform t)

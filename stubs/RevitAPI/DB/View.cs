@@ -25,6 +25,7 @@ namespace Autodesk.Revit.DB
         internal Dictionary<long, OverrideGraphicSettings> elementOverrides = new Dictionary<long, OverrideGraphicSettings>();
         internal Dictionary<long, OverrideGraphicSettings> categoryOverrides = new Dictionary<long, OverrideGraphicSettings>();
         internal ElementId sketchPlaneId = ElementId.InvalidElementId;
+        internal List<long> detailDrawOrder = new List<long>();
 
         internal View(Document d, ViewType type, string name) : base(d)
         {

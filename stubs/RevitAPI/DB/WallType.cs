@@ -46,6 +46,8 @@ namespace Autodesk.Revit.DB
 
     public class CompoundStructure
     {
+        internal System.Collections.Generic.List<CompoundStructureLayer> layers = new System.Collections.Generic.List<CompoundStructureLayer>();
         public double GetWidth() => 0;
+        public System.Collections.Generic.IList<CompoundStructureLayer> GetLayers() => new System.Collections.Generic.List<CompoundStructureLayer>(layers);
     }
 }
