@@ -1,10 +1,21 @@
-// Stand-in for Revit's FillPatternElement (Revit cannot be had here): the element holding a fill pattern.
-using System;
+// Stand-in for Revit's FillPatternElement and FillPattern (Revit cannot be had here): a named fill pattern, solid
+// or hatched, for drafting or model use.
 using Autodesk.Revit.Model;
 using Newtonsoft.Json.Linq;
 
 namespace Autodesk.Revit.DB
 {
+    public enum FillPatternTarget { Drafting = 0, Model = 1 }
+
+    public class FillPattern
+    {
+        internal FillPattern(string name, FillPatternTarget target, bool solid) { Name = name; Target = target; IsSolidFill = solid; }
+
+        public string Name { get; }
+        public FillPatternTarget Target { get; }
+        public bool IsSolidFill { get; }
+    }
+
     public class FillPatternElement : Element
     {
         internal FillPattern pattern;
@@ -17,13 +28,13 @@ namespace Autodesk.Revit.DB
 
         public FillPattern GetFillPattern() => pattern;
 
-        /// <summary>"fillPatterns": [ { "name": "Earth", "target": "Drafting", "solid": false } ]</summary>
-        [ModelSection("fillPatterns", 15)]
-        private static void Read(ModelFile.Context ctx, JToken t)
+        /// <summary>"fillPatterns": [ { "name": "&lt;Solid fill&gt;", "solid": true, "target": "Drafting" } ].</summary>
+        [ModelSection("fillPatterns", 20)]
+        private static void ReadFillPatterns(ModelFile.Context ctx, JToken t)
         {
             foreach (JObject o in t)
             {
-                FillPatternTarget target = o["target"] != null ? (FillPatternTarget)Enum.Parse(typeof(FillPatternTarget), (string)o["target"], true) : FillPatternTarget.Drafting;
+                FillPatternTarget target = (string)o["target"] == "Model" ? FillPatternTarget.Model : FillPatternTarget.Drafting;
                 ctx.Doc.Register(new FillPatternElement(ctx.Doc, new FillPattern((string)o["name"], target, (bool?)o["solid"] ?? false)));
             }
         }
