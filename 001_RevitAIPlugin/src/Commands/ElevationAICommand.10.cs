@@ -676,54 +676,40 @@ namespace RevitAIPlugin.Commands
             return false;
         }
 
-        private class ElevationItem
+        internal class ElevationItem
         {
-            public bool Flag1;
-            public bool Flag2;
-            public XYZ Point1;
-            public XYZ Point2;
-            public XYZ Point3;
-            public XYZ Point4;
-            public XYZ Point5;
-            public XYZ Point6;
-            public double Value1;
-            public double Value2;
-            public double Value3;
-            public double Value4;
-            public bool Flag3;
-            public bool Flag4;
-            public bool Flag5;
-            public XYZ Point7;
-            public bool Flag6;
-            public XYZ Point8;
-            public bool Flag7;
-            public XYZ Point9;
-            public double Value5;
-            public double Value6;
-            public double Value7;
-            public double Value8;
-            public double Value9;
-            public double Value10;
-            public double Value11;
-            public double Value12;
-            public bool Flag8;
-            public bool Flag9;
-            public bool Flag10;
-            public bool Flag11;
-            public bool Flag12;
-            public bool Flag13;
-            public bool Flag14;
-            public bool Flag15;
-            public ElevationRunReport Report;
-            public ElementId PrimaryId = ElementId.InvalidElementId;
-            public ElementId SecondaryId = ElementId.InvalidElementId;
-            public string Text1 = "";
-            public string Text2 = "";
-            public string Text3 = "";
-            public string Text4 = "";
-            public double Value13 = -1.0;
-            public string Text5 = "";
-            public int Index = -1;
+        }
+
+        internal class ElevationRunReport
+        {
+        }
+
+        internal class ElevationSideSpec
+        {
+        }
+
+        internal class BuildingPhysics
+        {
+        }
+
+        internal class BuildingEnvelope
+        {
+        }
+
+        internal class CleanupDiagnostics
+        {
+        }
+
+        internal class CompassAxes
+        {
+        }
+
+        internal class BuildingRoofCatalog
+        {
+        }
+
+        internal class TypographySource
+        {
         }
 
         private class ElevationSummary

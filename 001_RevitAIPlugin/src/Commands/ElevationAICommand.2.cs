@@ -4,6 +4,11 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
+using ElevAIDedicatedItem = RevitAIPlugin.Commands.ElevationAICommand.ElevationItem;
+using ElevAIExecutionReport = RevitAIPlugin.Commands.ElevationAICommand.ElevationRunReport;
+using PhysicalSideSpec = RevitAIPlugin.Commands.ElevationAICommand.ElevationSideSpec;
+using PhysicalEnvelope = RevitAIPlugin.Commands.ElevationAICommand.BuildingPhysics;
+using GalroLiaEnvelope = RevitAIPlugin.Commands.ElevationAICommand.BuildingEnvelope;
 
 namespace RevitAIPlugin.Commands
 {

@@ -4,6 +4,8 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
+using FacadeSide = RevitAIPlugin.Commands.ElevationAICommand.ElevationSideSpec;
+using PhysicalEnvelope = RevitAIPlugin.Commands.ElevationAICommand.BuildingPhysics;
 
 
 namespace RevitAIPlugin.Commands

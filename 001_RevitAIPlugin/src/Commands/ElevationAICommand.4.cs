@@ -4,6 +4,11 @@ using System.Linq;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using ElevationViewRecord = RevitAIPlugin.Commands.ElevationAICommand.ElevationItem;
+using RunReport = RevitAIPlugin.Commands.ElevationAICommand.ElevationRunReport;
+using PhysicalSideSpec = RevitAIPlugin.Commands.ElevationAICommand.ElevationSideSpec;
+using PhysicalBuildingAxes = RevitAIPlugin.Commands.ElevationAICommand.BuildingPhysics;
+using EnvelopeStats = RevitAIPlugin.Commands.ElevationAICommand.BuildingEnvelope;
 
 namespace RevitAIPlugin.Commands
 {

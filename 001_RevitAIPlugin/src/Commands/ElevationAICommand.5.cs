@@ -12,6 +12,8 @@ using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Item = RevitAIPlugin.Commands.ElevationAICommand.ElevationItem;
+using Report = RevitAIPlugin.Commands.ElevationAICommand.ElevationRunReport;
 
 namespace RevitAIPlugin.Commands
 {
@@ -419,7 +421,7 @@ namespace RevitAIPlugin.Commands
             Autodesk.Revit.DB.ViewSection view,
             ElevationAICommand.BuildingPhysics phys,
             ElevationAICommand.BuildingEnvelope envelope,
-            ElevationAICommand.Item item,
+            ElevationAICommand.ElevationItem item,
             Report report)
         {
             var c = new CleanupDiagnostics();

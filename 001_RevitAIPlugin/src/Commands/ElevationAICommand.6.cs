@@ -4,6 +4,11 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
+using ElevationCleanupItem = RevitAIPlugin.Commands.ElevationAICommand.ElevationItem;
+using ElevationCleanupReport = RevitAIPlugin.Commands.ElevationAICommand.ElevationRunReport;
+using HouseElevationPlanPhysicalBox = RevitAIPlugin.Commands.ElevationAICommand.BuildingPhysics;
+using PlanCropHelper = RevitAIPlugin.Shared.SiteGroundHelper;
+using ElevationCreationResult = RevitAIPlugin.Commands.ElevationAICommand.CleanupDiagnostics;
 
 namespace RevitAIPlugin.Commands
 {

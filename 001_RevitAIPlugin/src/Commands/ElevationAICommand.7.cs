@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using ElevationResult = RevitAIPlugin.Commands.ElevationAICommand.CleanupDiagnostics;
 
 namespace RevitAIPlugin.Commands
 {

@@ -17,6 +17,7 @@ using Newtonsoft.Json.Linq;
 using RevitAIPlugin.Shared;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
+using ProcessResult = RevitAIPlugin.Commands.ElevationAICommand.CleanupDiagnostics;
 
 namespace RevitAIPlugin.Commands
 {

@@ -8,6 +8,10 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
+using ElevationWorkItem = RevitAIPlugin.Commands.ElevationAICommand.ElevationItem;
+using ElevationReport = RevitAIPlugin.Commands.ElevationAICommand.ElevationRunReport;
+using BuildingPhysicalAxes = RevitAIPlugin.Commands.ElevationAICommand.BuildingPhysics;
+using DocumentBuildingEnvelope = RevitAIPlugin.Commands.ElevationAICommand.BuildingEnvelope;
 
 namespace RevitAIPlugin.Commands
 {
