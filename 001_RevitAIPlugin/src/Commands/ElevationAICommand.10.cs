@@ -156,7 +156,7 @@ namespace RevitAIPlugin.Commands
         /// values read back from the type into the report. It returns null only when no type could
         /// be found or created.
         /// </summary>
-        private static TextNoteType GetOrCreateAiCwTagTextType(Document doc, ElevationRunReport result)
+        private static TextNoteType GetOrCreateAiCwTagTextType(Document doc, CleanupDiagnostics result)
         {
             TypographySource src = ResolveAiDoorWindowTagTypography(doc);
             // Any missing size, or one outside the 1–5 mm sane range, is replaced with the fixed
@@ -676,40 +676,573 @@ namespace RevitAIPlugin.Commands
             return false;
         }
 
+        /// <summary>One physical side's elevation as the run resolves, orients, crops and cleans it.</summary>
         internal class ElevationItem
         {
+            public ElementId ViewId = ElementId.InvalidElementId;
+            public ElementId MarkerId = ElementId.InvalidElementId;
+            public string ViewName = "";
+            public string PhysicalKey = "";
+            public string CompassRole = "";
+            public string Status = "";
+            public XYZ TargetOutward;
+            public XYZ ActualViewDirection;
+            public double Alignment;
+            public double AngularErrorDeg;
+            public int MarkerIndex = -1;
+            public XYZ MarkerTargetPoint;
+            public XYZ MarkerPoint;
+            public XYZ ViewOrigin;
+            public bool MarkerOutsideCorrectFacade;
+            public double MarkerOutsideMm;
+            public bool MarkerRepositioned;
+            public double MarkerRepositionDistanceMm;
+            public bool ReusedExisting;
+            public bool HasWalls;
+            public bool HasRoofs;
+            public bool HasFloors;
+            public bool PrincipalGeometryPresent;
+            public bool CompleteRoofIncluded;
+            public bool IsAIGenerated;
+            public bool CreatedPhysicalElevation;
+            public bool createReturnedValid;
+            public bool hasCreateResult;
+            public XYZ MarkerBboxTransform;
+            public bool MarkerInstanceOriginUsed;
+            public string MarkerInstanceOriginMethod = "";
+            public XYZ CreatedMarkerDesiredPoint;
+            public bool MarkerLocationExact;
+            public bool ForcedInKernel;
+            // -1 while the horizontal marker error is not measured.
+            public double HorizontalErrorMm = -1.0;
+            public bool HasVisibleGeometry;
+            public bool HasWallsAtScale;
+            public bool HasMassesAtScale;
+            public bool Blank;
+            public bool Reoriented;
+            public double ReorientedRotationDeg;
+            public double LocalMinPlanDepthFt;
+            public double LocalMaxPlanDepthFt;
+            public double RequiredBackClearanceMm;
+            public double requestedFarClipMm;
+            public double farClipFtApplied;
+            public bool FarClipActive;
+            public double localRoofHighestY;
+            public double localCropTopFt;
+            public double topBufferMm;
+            public double localCropWidthMm;
+            public bool usedRetarget;
+            public double cropBottomLocal;
+            public bool cropRegionHandled;
+            public bool IsAnnotationCropActive;
+            public CleanupDiagnostics cleanup;
+
+            public ElementId elevationViewId => ViewId;
+            public ElementId markerId => MarkerId;
+            public string name => ViewName;
+            public string finalViewName => ViewName;
+            public string Side { get => PhysicalKey; set => PhysicalKey = value; }
+            public string side => PhysicalKey;
+            public string CardinalDirectionName { get => CompassRole; set => CompassRole = value; }
+            public string outcome => Status;
+            public XYZ OutwardNormal { get => TargetOutward; set => TargetOutward = value; }
+            public XYZ ExpectedOutwardNormal { get => TargetOutward; set => TargetOutward = value; }
+            public XYZ outwardTarget => TargetOutward;
+            public XYZ ViewDirectionFlat { get => ActualViewDirection; set => ActualViewDirection = value; }
+            public XYZ viewDirection => ActualViewDirection;
+            public double OutwardAlignment { get => Alignment; set => Alignment = value; }
+            public double alignment => Alignment;
+            public double OutwardErrorDeg { get => AngularErrorDeg; set => AngularErrorDeg = value; }
+            public double angularError => AngularErrorDeg;
+            public int markerIndex => MarkerIndex;
+            public XYZ Intended { get => MarkerTargetPoint; set => MarkerTargetPoint = value; }
+            public XYZ MarkerDesiredPoint { get => MarkerTargetPoint; set => MarkerTargetPoint = value; }
+            public XYZ markerPoint => MarkerTargetPoint;
+            public XYZ MarkerLocation { get => MarkerPoint; set => MarkerPoint = value; }
+            public XYZ viewOrigin => ViewOrigin;
+            public bool OutsideMarkerCorrectFacade { get => MarkerOutsideCorrectFacade; set => MarkerOutsideCorrectFacade = value; }
+            public bool outwardPass => MarkerOutsideCorrectFacade;
+            public double MarkerOutsideDistMm { get => MarkerOutsideMm; set => MarkerOutsideMm = value; }
+            public bool reused => ReusedExisting;
+            public bool hasWalls => HasWalls;
+            public bool hasRoofs => HasRoofs;
+            public bool hasFloors => HasFloors;
+            public bool HasPrincipalGeometry { get => PrincipalGeometryPresent; set => PrincipalGeometryPresent = value; }
+            public bool HasPrincipalBuildingGeometry { get => PrincipalGeometryPresent; set => PrincipalGeometryPresent = value; }
+            public bool geometryVerified => PrincipalGeometryPresent;
+            public bool cropIncludesRoof { get => CompleteRoofIncluded; set => CompleteRoofIncluded = value; }
+            public bool roofTopInsideCrop { get => CompleteRoofIncluded; set => CompleteRoofIncluded = value; }
+            public bool IsAiView => IsAIGenerated;
+            public bool markerCreated => CreatedPhysicalElevation;
+            public XYZ planCentre => MarkerBboxTransform;
+            public bool hasPlanCentre => MarkerInstanceOriginUsed;
+            public double xyErrorMm => HorizontalErrorMm;
+            public bool hasXyError => HorizontalErrorMm >= 0;
+            public double minDepth => LocalMinPlanDepthFt;
+            public double maxDepth => LocalMaxPlanDepthFt;
+            public double maxDepthRequired => RequiredBackClearanceMm;
+            public double appliedFarClipFt => farClipFtApplied;
+            public double cropTopLocal { get => localCropTopFt; set => localCropTopFt = value; }
+            public double projectedWidth { get => localCropWidthMm; set => localCropWidthMm = value; }
         }
 
-        internal class ElevationRunReport
+        /// <summary>What one run found and did, for the closing dialog and the diagnostics log.</summary>
+        internal class ElevationReport
         {
+            public string SourcePlanName = "";
+            public List<ElevationItem> ElevationWorkItems = new List<ElevationItem>();
+            public List<string> Notes = new List<string>();
+            public string DiagnosticsPath = "";
+            public string CompassSource = "";
+            public string SurveyConvention = "";
+            public double CompassLocalAngleDegrees;
+            public double CompassSurveyAngleDegrees;
+            public string CompassNorth = "";
+            public string CompassEast = "";
+            public string CompassSouth = "";
+            public string CompassWest = "";
+            public bool CompassStale;
+            public string AxisA = "";
+            public string AxisB = "";
+            public double AxisDot;
+            public double AxisAMin;
+            public double AxisAMax;
+            public double AxisBMin;
+            public double AxisBMax;
+            public string BuildingCentre = "";
+            public int AcceptedElements;
+            public bool Near45CompassAssignment;
+            public string aPlusDirection = "";
+            public string aMinusDirection = "";
+            public string bPlusDirection = "";
+            public string bMinusDirection = "";
+            public int ExistingViewsReused;
+            public int NewMarkersCreated;
+            public int NewViewsCreated;
+            public int MarkersRotated;
+            public int MarkersRepositioned;
+            public int ReplacedViews;
+            public int CentralMarkersRemoved;
+            public List<string> DeletedViewNames = new List<string>();
+            public int PrincipalGeometryPresentCount;
+            public int PrincipalGeometryMissingCount;
+            public int PrincipalGeometryVerified;
+            public int RoofCropsVerified;
+            public int CompassRolesAssigned;
+            public int CropRoofPointsUsed;
+            public int CropRoofElementsUsed;
+            public int CropRoofSignalCount;
+            public int CropsUpdated;
+            public int FarClipsAligned;
+            public int updated;
+            public int retargetedAttempt;
+            public int roofClippedAfterCrop;
+            public int cropActivationNonFatal;
+            public int DisplayStyleApplied;
+            public int DetailLevelApplied;
+            public int CategoriesHidden;
+            public int GraphicsFailures;
+            public int ExceptionCount;
+            public int ElevationsCleaned;
+            public bool elevationGeometryModified;
+            public int cropVerified;
+            public int principalPreserved;
+            public int groundRegionsCreated;
+            public int groundRegionsUpdated;
+            public int Failed;
+            public bool SourcePlanMarkerHideAttempted;
+            public int SourcePlanMarkerCandidates;
+            public int SourcePlanMarkersHidden;
+            public int SourcePlanMarkerHideFailures;
+            // The marker hide pass only ever hides the markers of this run's views.
+            public bool ManualMarkersUntouched = true;
+
+            public List<ElevationItem> Items => ElevationWorkItems;
+            public List<ElevationItem> items => ElevationWorkItems;
+            public List<string> Warnings => Notes;
+            public List<string> notes => Notes;
+            public string diagnosticsPath { get => DiagnosticsPath; set => DiagnosticsPath = value; }
+            public string elevationDiagnosticsLogPath { get => DiagnosticsPath; set => DiagnosticsPath = value; }
+            public string compassSource => CompassSource;
+            public string pprName => SurveyConvention;
+            public double pprAngleDegrees => CompassSurveyAngleDegrees;
+            public double pprAngleRadians => CompassSurveyAngleDegrees * Math.PI / 180.0;
+            public string nDir => CompassNorth;
+            public string eDir => CompassEast;
+            public string sDir => CompassSouth;
+            public string wDir => CompassWest;
+            public bool compassHandednessPassed => !CompassStale;
+            public string axisAText => AxisA;
+            public string axisBText => AxisB;
+            public double axisADotB => AxisDot;
+            public double minA => AxisAMin;
+            public double maxA => AxisAMax;
+            public double minB => AxisBMin;
+            public double maxB => AxisBMax;
+            public string buildingCentreText => BuildingCentre;
+            public int acceptedBuildingElements => AcceptedElements;
+            public bool trueNorthRotationCheck { get => Near45CompassAssignment; set => Near45CompassAssignment = value; }
+            public bool near45Detected => Near45CompassAssignment;
+            public string posAAssignedCompass => aPlusDirection;
+            public string negAAssignedCompass => aMinusDirection;
+            public string posBAssignedCompass => bPlusDirection;
+            public string negBAssignedCompass => bMinusDirection;
+            public int reused => ExistingViewsReused;
+            public int MarkersCreated { get => NewMarkersCreated; set => NewMarkersCreated = value; }
+            public int created => NewMarkersCreated;
+            public int ViewsCreated { get => NewViewsCreated; set => NewViewsCreated = value; }
+            public int elevationsCreated => NewViewsCreated;
+            public int ReorientedCount { get => MarkersRotated; set => MarkersRotated = value; }
+            public int RepositionedCount { get => MarkersRepositioned; set => MarkersRepositioned = value; }
+            public int geometryVerified => PrincipalGeometryVerified;
+            public int roofCropVerified => RoofCropsVerified;
+            public int compassVerified => CompassRolesAssigned;
+            public int cleanupViewsProcessed { get => ElevationsCleaned; set => ElevationsCleaned = value; }
+            public int skipped => Failed;
+            public int AiMarkerIdsConsidered => SourcePlanMarkerCandidates;
+            public int AiMarkersHidden => SourcePlanMarkersHidden;
+            public int AiMarkersFailedToHide => SourcePlanMarkerHideFailures;
         }
 
+        /// <summary>One facade of the building, its outward normal and where its marker goes.</summary>
         internal class ElevationSideSpec
         {
+            public string key = "";
+            public XYZ outward;
+            public XYZ marker;
+            public double facadeCoord;
+            public string compassRole = "";
+            public string viewName = "";
+            public double outwardDotCompass;
+
+            public string PhysicalKey => key;
+            public string Id => key;
+            public string SideKey => key;
+            public XYZ OutwardNormal => outward;
+            public XYZ TargetOutward => outward;
+            public XYZ MarkerPoint => marker;
+            public XYZ Intended => marker;
+            public string Cardinal => compassRole;
+            public string ViewName => viewName;
         }
 
+        /// <summary>
+        /// The building's two plan axes and its extents along them, measured from the centre of its plan rectangle
+        /// at mid height.
+        /// </summary>
         internal class BuildingPhysics
         {
+            public XYZ aHat;
+            public XYZ bHat;
+            public XYZ origin;
+            public double facadeAMin;
+            public double facadeAMax;
+            public double facadeBMin;
+            public double facadeBMax;
+            public double zMin;
+            public double zMax;
+
+            public XYZ AxisA => aHat;
+            public XYZ A => aHat;
+            public XYZ AxisB => bHat;
+            public XYZ Inline => bHat;
+            public XYZ Center => origin;
+            public XYZ Centre => origin;
+            public XYZ centerPt => origin;
+            public XYZ MinPt => origin;
+            public double MinA => facadeAMin;
+            public double DistAMinus => facadeAMin;
+            public double MaxA => facadeAMax;
+            public double DistAPlus => facadeAMax;
+            public double MinB => facadeBMin;
+            public double DistBMinus => facadeBMin;
+            public double MaxB => facadeBMax;
+            public double DistBPlus => facadeBMax;
+            public double Bottom => zMin;
+            public double Top => zMax;
         }
 
+        /// <summary>The world bounding-box corners of the building's elements, its roofs' among them, and its height range.</summary>
         internal class BuildingEnvelope
         {
+            public List<XYZ> Points = new List<XYZ>();
+            public List<XYZ> RoofPoints = new List<XYZ>();
+            public double MinZ = double.MaxValue;
+            public double MaxZ = double.MinValue;
+            public int ElementCount;
+
+            public int AcceptedElementCount => ElementCount;
+            public List<XYZ> allWorldPoints => Points;
+            public List<XYZ> Corners => Points;
+            public List<XYZ> corners => Points;
+            public List<XYZ> worldCorners => Points;
+            public List<XYZ> roofWorldCorners => RoofPoints;
         }
 
+        /// <summary>
+        /// What the presentation cleanup of one elevation did: crop, levels and grids, ground graphics, opening tags
+        /// and curtain-wall labels.
+        /// </summary>
         internal class CleanupDiagnostics
         {
+            public string outcome = "";
+            public string groundSource = "";
+            public string siteDatumName = "";
+            public long siteDatumElementId = -1;
+            public double siteDatumElevationMm;
+            public bool realTopographyExists;
+            public bool topographyIgnoredForHorizontal;
+            public int distantFloorsIgnored;
+            public string cropHorizontalSource = "";
+            public double houseLeftLocal;
+            public double houseRightLocal;
+            public double roofTopYLocal;
+            public double groundYLocal;
+            public double leftCropMarginMm;
+            public double rightCropMarginMm;
+            public double topCropMarginMm;
+            public double belowGroundMarginMm;
+            public bool cropApplied;
+            public bool AnnotationCropActivated;
+            public bool AnnotationCropControlReadOnly;
+            public int sectionCategoriesHidden;
+            public int otherReferenceHiddenCount;
+            public bool caseworkHidden;
+            public int LevelsCleaned;
+            public int HelperLevelsHidden;
+            public int LevelsStretchToCrop;
+            public int LevelsViewSpecificConversions;
+            public List<string> LevelStretchSummaryLines = new List<string>();
+            public int GridsCleaned;
+            public int GridsHidden;
+            public int GridsShortenedToHouse;
+            public double CalculatedSiteGroundLevelMm;
+            public double FinalGroundLineVerticalMm;
+            public bool ExistingGroundLineDeleted;
+            public string EarthPatternName = "";
+            public long EarthPatternElementId = -1;
+            public bool EarthPatternUsedDrafting;
+            public bool GroundPseudoTopLineCreated;
+            public bool GroundRegionCreated;
+            public bool GroundRegionExtentRegenerated;
+            public bool GroundTopLineCreatedInView;
+            public bool siteGroundTopLineCreated;
+            public string detailLineStyleUsed = "";
+            public string debugResolvedLineStyle = "";
+            public long groundTopLineId = -1;
+            public double groundTopLineLocalY;
+            public double groundTopLineLeftRightLine;
+            public double groundTopLineRightRightLine;
+            public bool groundTopLineMatchesExpectedCrop;
+            public bool elevationOpeningTagsTargeted;
+            public bool windowTaggingEnabled;
+            public string openingTagTypeUsed = "";
+            public string doorTagFamilyUsed = "";
+            public string warnings = "";
+            public int accessibleDoorsCollected;
+            public int accessibleDoorsEligible;
+            public int accessibleDoorTagsBlocked;
+            public int elevationDoorRejectWrongOrientationCount;
+            public int elevationDoorRejectOccludedCount;
+            public int elevationDoorRejectOutsideCropCount;
+            public int elevationDoorRejectNoHostCount;
+            public int elevationDoorTagsCreatedCount;
+            public int doorTagDuplicateReplacedCount;
+            public int windowsCollected;
+            public int windowsTaggable;
+            public int windowTagsBlocked;
+            public int windowRejectWrongOrientationCount;
+            public int windowRejectOccludedCount;
+            public int windowRejectOutsideCropCount;
+            public int windowRejectNoHostCount;
+            public int openingTagTaggedCount;
+            public int windowTagDuplicateReplacedCount;
+            public int openingTagTagReusedCount;
+            public int openingTagClearanceNudgesApplied;
+            public bool fallbackLegacyTagUsed;
+            public int CurtainWallsFound;
+            public int CurtainWallsEvaluated;
+            public int curtainWallsOrientationNormal;
+            public int EmbeddedCurtainWalls;
+            public int embeddedCurtainWallRejectedCount;
+            public int CurtainWallsLabelled;
+            public int CurtainWallsRejected;
+            public int CurtainWallsHiddenByBasicWall;
+            public int CurtainWallsHiddenByCurtainAssembly;
+            public int CurtainWallsRejectedOther;
+            public int CurtainWallsSkippedNoCode;
+            public int CurtainWallLabelsCreated;
+            public int CurtainWallLabelsReused;
+            public int CurtainWallLabelsRemoved;
+            public int HostExemptionsApplied;
+            public string CurtainWallTrace = "";
+            public Dictionary<string, List<long>> CurtainWallCodeGroups = new Dictionary<string, List<long>>();
+            public List<string> CurtainWallDiagnostics = new List<string>();
+            public string CwTagSourceFamily = "";
+            public string CwTagSourcePortableTag = "";
+            public long CwTagSourceTextElementId = -1;
+            public long CwTagSourceTypeId = -1;
+            public string CwTagSourceTypeName = "";
+            public string CwTagSourceFont = "";
+            public string CwTagSourceSizeFt = "";
+            public string CwTagSourceSizeMm = "";
+            public string CwTagSourceBold = "";
+            public string CwTagSourceItalic = "";
+            public bool CwTagHardFallback;
+            public bool CwTagProbeFailed;
+            public string CwTagProbeNote = "";
+            public string CwTagAppliedTypeName = "";
+            public string CwTagAppliedFont = "";
+            public string CwTagAppliedSizeMm = "";
+            public string CwTagAppliedBold = "";
+            public string CwTagAppliedItalic = "";
+            public string CwTagTypographyStatus = "";
+            public bool principalGeometryPreserved;
+
+            public bool annotationCropHandled => AnnotationCropActivated;
+            public bool annotationCropTemplateManaged => AnnotationCropControlReadOnly;
+            public int levelsVisibleCount => LevelsCleaned;
+            public int helperLevelsHiddenCount => HelperLevelsHidden;
+            public int levelsShortenedCount => LevelsStretchToCrop;
+            public int levelsConvertedViewSpecific => LevelsViewSpecificConversions;
+            public List<string> levelVisibilityTrace => LevelStretchSummaryLines;
+            public int gridsVisibleCount => GridsCleaned;
+            public int gridsHiddenOutsideCrop => GridsHidden;
+            public int gridsShortenedCount => GridsShortenedToHouse;
+            public double groundTopElevationMm => CalculatedSiteGroundLevelMm;
+            public string earthPatternName => EarthPatternName;
+            public long earthPatternId => EarthPatternElementId;
+            public bool earthPatternIsDrafting => EarthPatternUsedDrafting;
+            public bool regionBoundariesInvisible => GroundPseudoTopLineCreated;
+            public bool groundRegionCreated => GroundRegionCreated;
+            public bool groundRegionUpdated => ExistingGroundLineDeleted;
+            public bool GroundLineCreated => siteGroundTopLineCreated;
+            public bool topLineCreated => siteGroundTopLineCreated;
+            public string topLineStyleResolved => detailLineStyleUsed;
+            public string topDetailCurveStyle => debugResolvedLineStyle;
+            public bool topLineCropEdgeToEdge => groundTopLineMatchesExpectedCrop;
+            public long topDetailCurveId => groundTopLineId;
+            public long GroundTopLineElementId { get => groundTopLineId; set => groundTopLineId = value; }
+            public double topDetailCurveYLocal => groundTopLineLocalY;
+            public double topDetailCurveUMin => groundTopLineLeftRightLine;
+            public double topDetailCurveUMax => groundTopLineRightRightLine;
+            public bool topLineCreatedAfterRegion => GroundRegionExtentRegenerated;
+            public bool topLineExistsAfterCleanup => GroundTopLineCreatedInView;
+            public int doorCandidatesFound => accessibleDoorsCollected;
+            public int doorExteriorAccepted => accessibleDoorsEligible;
+            public int doorRejectedOrientation => elevationDoorRejectWrongOrientationCount;
+            public int doorRejectedInteriorOccluded => elevationDoorRejectOccludedCount;
+            public int doorRejectedOutsideCrop => elevationDoorRejectOutsideCropCount;
+            public int doorRejectedNoHost => elevationDoorRejectNoHostCount;
+            public int doorSkippedNoTypeMark => accessibleDoorTagsBlocked;
+            public int doorTagsCreated => elevationDoorTagsCreatedCount;
+            public int doorLegacyTagsReplaced => doorTagDuplicateReplacedCount;
+            public string doorTagTypeUsed => doorTagFamilyUsed;
+            public int windowCandidatesFound => windowsCollected;
+            public int windowExteriorAccepted => windowsTaggable;
+            public int windowRejectedOrientation => windowRejectWrongOrientationCount;
+            public int windowRejectedInteriorOccluded => windowRejectOccludedCount;
+            public int windowRejectedOutsideCrop => windowRejectOutsideCropCount;
+            public int windowRejectedNoHost => windowRejectNoHostCount;
+            public int windowSkippedNoTypeMark => windowTagsBlocked;
+            public int windowTagsCreated => openingTagTaggedCount;
+            public int windowLegacyTagsReplaced => windowTagDuplicateReplacedCount;
+            public string windowTagTypeUsed => openingTagTypeUsed;
+            public int duplicateTagsSkipped => openingTagTagReusedCount;
+            public int tagOverlapsAdjusted => openingTagClearanceNudgesApplied;
+            public bool exactAiFamiliesVerified => windowTaggingEnabled;
+            public string openingTagNotes => warnings;
+            public int curtainWallsFound => CurtainWallsFound;
+            public int curtainWallsEmbedded => EmbeddedCurtainWalls;
+            public int curtainWallsVisibleExterior => CurtainWallsLabelled;
+            public int curtainWallsHiddenInterior => CurtainWallsRejected;
+            public int curtainHiddenByBasicWall => CurtainWallsHiddenByBasicWall;
+            public int curtainHiddenByCurtainAssembly => CurtainWallsHiddenByCurtainAssembly;
+            public int curtainOppositeRearInterior => CurtainWallsRejectedOther;
+            public int curtainWallsSkippedNoCode => CurtainWallsSkippedNoCode;
+            public int curtainWallsLabelsCreated => CurtainWallLabelsCreated;
+            public int curtainWallLabelsReused => CurtainWallLabelsReused;
+            public int curtainWallLabelsRemoved => CurtainWallLabelsRemoved;
+            public string curtainWallCodeDiagnostics => CurtainWallTrace;
+            public Dictionary<string, List<long>> curtainWallCodeRanges => CurtainWallCodeGroups;
+            public List<string> curtainWallCandidates => CurtainWallDiagnostics;
+            public string curtainWallReferenceTagFamily => CwTagSourceFamily;
+            public string curtainWallReferenceTagRfa => CwTagSourcePortableTag;
+            public long curtainWallReferenceTextElementId => CwTagSourceTextElementId;
+            public long curtainWallReferenceTextTypeId => CwTagSourceTypeId;
+            public string curtainWallReferenceTextTypeName => CwTagSourceTypeName;
+            public string curtainWallTextFontVerified => CwTagSourceFont;
+            public string curtainWallTextSizeFt => CwTagSourceSizeFt;
+            public string curtainWallTextSizeVerified => CwTagSourceSizeMm;
+            public string curtainWallTextBoldVerified => CwTagSourceBold;
+            public string curtainWallTextItalicVerified => CwTagSourceItalic;
+            public string curtainWallTextUnavailableValues => CwTagProbeNote;
+            public bool curtainWallUsedFallbackFont => CwTagHardFallback;
+            public bool curtainWallExactTagFontUnavailable => CwTagProbeFailed;
+            public string curtainWallTextTypeName => CwTagAppliedTypeName;
+            public string curtainWallTextTypeFont => CwTagAppliedFont;
+            public string curtainWallTextTypeSize => CwTagAppliedSizeMm;
+            public string curtainWallTextTypeBold => CwTagAppliedBold;
+            public string curtainWallTextTypeItalic => CwTagAppliedItalic;
+            public string curtainWallTypographyMatch => CwTagTypographyStatus;
         }
 
+        /// <summary>The project's compass in model coordinates: true north and the three directions from it.</summary>
         internal class CompassAxes
         {
+            public string source = "";
+            public XYZ northDir;
+            public XYZ eastDir;
+            public XYZ southDir;
+            public XYZ westDir;
+            public string locationName = "";
+            public double trueNorthRad;
+            public double trueNorthDeg;
+            public bool handednessValid;
+
+            public string Source => source;
+            public string SurveyConventionLabel => locationName;
+            public double LocalAngleDeg => trueNorthDeg;
+            public double SurveyAngleDeg => trueNorthDeg;
+            public XYZ North => northDir;
+            public XYZ East => eastDir;
+            public XYZ South => southDir;
+            public XYZ West => westDir;
+            // A frame that fails the handedness check is not to be trusted.
+            public bool Stale => !handednessValid;
         }
 
+        /// <summary>The building's roofs found for the crop height, with what was rejected on the way.</summary>
         internal class BuildingRoofCatalog
         {
+            public int rawCandidates;
+            public int rejectedBbox;
+            public int rejectedOutside;
+            public int plausible;
+            public List<RoofBase> rooves = new List<RoofBase>();
+            public List<XYZ> cornersWorld = new List<XYZ>();
+
+            public int roofPoints => cornersWorld.Count;
+            public int usedRoofs => plausible;
+            public int roofSignalCount => rawCandidates;
         }
 
+        /// <summary>Label typography read from a tag family, or the hard fallback, with where it came from.</summary>
         internal class TypographySource
         {
+            public string FontName;
+            public double? SizeFt;
+            public bool? Bold;
+            public bool? Italic;
+            public bool HardFallback;
+            public string Provenance;
+            public string SourceFamilyPath;
+            public string SourcePortableTag;
+            public long SourceTextElementId = -1;
+            public long SourceTextNoteTypeId = -1;
+            public string SourceTypeName;
+            public bool ProbeFailed;
+            public string ProbeNote;
         }
 
         private class ElevationSummary

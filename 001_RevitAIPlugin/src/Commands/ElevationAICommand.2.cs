@@ -5,7 +5,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
 using ElevAIDedicatedItem = RevitAIPlugin.Commands.ElevationAICommand.ElevationItem;
-using ElevAIExecutionReport = RevitAIPlugin.Commands.ElevationAICommand.ElevationRunReport;
+using ElevAIExecutionReport = RevitAIPlugin.Commands.ElevationAICommand.ElevationReport;
 using PhysicalSideSpec = RevitAIPlugin.Commands.ElevationAICommand.ElevationSideSpec;
 using PhysicalEnvelope = RevitAIPlugin.Commands.ElevationAICommand.BuildingPhysics;
 using GalroLiaEnvelope = RevitAIPlugin.Commands.ElevationAICommand.BuildingEnvelope;

@@ -6,6 +6,7 @@ using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
 using FacadeSide = RevitAIPlugin.Commands.ElevationAICommand.ElevationSideSpec;
 using PhysicalEnvelope = RevitAIPlugin.Commands.ElevationAICommand.BuildingPhysics;
+using ElevationRunReport = RevitAIPlugin.Commands.ElevationAICommand.ElevationReport;
 
 
 namespace RevitAIPlugin.Commands

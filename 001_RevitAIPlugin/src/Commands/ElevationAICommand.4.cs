@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ElevationViewRecord = RevitAIPlugin.Commands.ElevationAICommand.ElevationItem;
-using RunReport = RevitAIPlugin.Commands.ElevationAICommand.ElevationRunReport;
+using RunReport = RevitAIPlugin.Commands.ElevationAICommand.ElevationReport;
 using PhysicalSideSpec = RevitAIPlugin.Commands.ElevationAICommand.ElevationSideSpec;
 using PhysicalBuildingAxes = RevitAIPlugin.Commands.ElevationAICommand.BuildingPhysics;
 using EnvelopeStats = RevitAIPlugin.Commands.ElevationAICommand.BuildingEnvelope;

@@ -13,7 +13,7 @@ using RevitAIPlugin.Shared;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Item = RevitAIPlugin.Commands.ElevationAICommand.ElevationItem;
-using Report = RevitAIPlugin.Commands.ElevationAICommand.ElevationRunReport;
+using Report = RevitAIPlugin.Commands.ElevationAICommand.ElevationReport;
 
 namespace RevitAIPlugin.Commands
 {

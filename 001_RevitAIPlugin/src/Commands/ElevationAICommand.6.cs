@@ -5,7 +5,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
 using ElevationCleanupItem = RevitAIPlugin.Commands.ElevationAICommand.ElevationItem;
-using ElevationCleanupReport = RevitAIPlugin.Commands.ElevationAICommand.ElevationRunReport;
+using ElevationCleanupReport = RevitAIPlugin.Commands.ElevationAICommand.ElevationReport;
 using HouseElevationPlanPhysicalBox = RevitAIPlugin.Commands.ElevationAICommand.BuildingPhysics;
 using PlanCropHelper = RevitAIPlugin.Shared.SiteGroundHelper;
 using ElevationCreationResult = RevitAIPlugin.Commands.ElevationAICommand.CleanupDiagnostics;

@@ -9,7 +9,6 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
 using ElevationWorkItem = RevitAIPlugin.Commands.ElevationAICommand.ElevationItem;
-using ElevationReport = RevitAIPlugin.Commands.ElevationAICommand.ElevationRunReport;
 using BuildingPhysicalAxes = RevitAIPlugin.Commands.ElevationAICommand.BuildingPhysics;
 using DocumentBuildingEnvelope = RevitAIPlugin.Commands.ElevationAICommand.BuildingEnvelope;
 
@@ -73,7 +72,11 @@ namespace RevitAIPlugin.Commands
                 message = "GalroLia is not licensed.";
                 return Result.Cancelled;
             }
+            return ExecuteLicensed(commandData, ref message, elements);
+        }
 
+        internal Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
             UIDocument uidoc = RevitCommandUtils.GetUidoc(commandData);
             Document doc = uidoc.Document;
             var activePlan = doc.ActiveView as ViewPlan;
@@ -292,7 +295,7 @@ namespace RevitAIPlugin.Commands
                                 {
                                     if (TryUpdateElevationCrop(doc, view, axes, roofs, modelCorners, item, report))
                                         report.CropsUpdated++;
-                                    if (TryUpdateFarClip(view, axes, envelope, item, report))
+                                    if (TryUpdateFarClip(doc, view, axes, envelope, item, report))
                                         report.FarClipsAligned++;
                                     stx.Commit();
                                 }

@@ -166,6 +166,7 @@ namespace Autodesk.Revit.DB
 
         public Category GraphicsStyleCategory { get; }
         public GraphicsStyleType GraphicStyleType { get; }
+        public GraphicsStyleType GraphicsStyleType => GraphicStyleType;
     }
 
     public class Color

@@ -4,6 +4,7 @@ namespace Autodesk.Revit.DB
     public class OverrideGraphicSettings
     {
         public OverrideGraphicSettings() { }
+        public static int InvalidPenNumber => -1;
         public OverrideGraphicSettings(OverrideGraphicSettings other) { if (other != null) CopyFrom(other); }
 
         private void CopyFrom(OverrideGraphicSettings o)

@@ -68,6 +68,44 @@ namespace Autodesk.Revit.DB
 
         public BoundingBoxXYZ GetBoundingBox() => BoundingBoxXYZ.FromPoints(Vertices()) ?? new BoundingBoxXYZ();
 
+        /// <summary>The pieces of a bound line inside the solid (or outside it), found from where the line crosses the faces.</summary>
+        public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options)
+        {
+            if (!(curve is Line line) || !line.IsBound) throw new Autodesk.Revit.Exceptions.ArgumentException("The stand-in intersects solids with bound lines.");
+            SolidCurveIntersectionMode mode = options?.ResultType ?? SolidCurveIntersectionMode.CurveSegmentsInside;
+            List<double> cuts = new List<double> { 0, line.Length };
+            foreach (Face f in faces)
+            {
+                f.Intersect(line, out IntersectionResultArray hits);
+                foreach (IntersectionResult r in hits) cuts.Add(r.Parameter);
+            }
+            cuts = cuts.Where(t => t >= 0 && t <= line.Length).OrderBy(t => t).ToList();
+            List<Curve> segments = new List<Curve>();
+            double? start = null;
+            for (int i = 0; i + 1 < cuts.Count; i++)
+            {
+                double a = cuts[i], b = cuts[i + 1];
+                bool keep = b - a > 1e-9 && Contains(line.Evaluate((a + b) / 2, false)) == (mode == SolidCurveIntersectionMode.CurveSegmentsInside);
+                if (keep && start == null) start = a;
+                if (!keep && start != null) { segments.Add(Line.CreateBound(line.Evaluate(start.Value, false), line.Evaluate(a, false))); start = null; }
+            }
+            if (start != null) segments.Add(Line.CreateBound(line.Evaluate(start.Value, false), line.GetEndPoint(1)));
+            return new SolidCurveIntersection(segments, mode);
+        }
+
+        /// <summary>Whether a point lies inside: a ray from it crosses the faces an odd number of times.</summary>
+        internal bool Contains(XYZ p)
+        {
+            Line ray = Line.CreateBound(p, p.Add(new XYZ(0.5773, 0.5774, 0.5776).Multiply(1e4)));
+            int crossings = 0;
+            foreach (Face f in faces)
+            {
+                f.Intersect(ray, out IntersectionResultArray hits);
+                crossings += hits.Size;
+            }
+            return crossings % 2 == 1;
+        }
+
         internal IEnumerable<XYZ> Vertices() => faces.OfType<PlanarFace>().SelectMany(f => f.points.SelectMany(l => l));
 
         internal Solid CreateTransformed(Transform t)

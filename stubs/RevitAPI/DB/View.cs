@@ -193,6 +193,46 @@ namespace Autodesk.Revit.DB
         public bool AreGraphicsOverridesAllowed() => !isTemplate;
         public ICollection<ElementId> GetFilters() => new List<ElementId>();
 
+        // ---- display: shadows and sun, silhouettes, depth cueing, draw order of detail elements ----
+        internal int shadowIntensity = 50, sunlightIntensity = 80;
+        internal bool silhouettes, depthCueing;
+        internal int depthCueStart, depthCueEnd = 100, depthCueFade = 100;
+        internal List<long> drawOrder = new List<long>();
+
+        public int ShadowIntensity { get => shadowIntensity; set { Modify(); shadowIntensity = Percent(value); } }
+        public int SunlightIntensity { get => sunlightIntensity; set { Modify(); sunlightIntensity = Percent(value); } }
+        public SunAndShadowSettings SunAndShadowSettings => Document.AllElements.OfType<SunAndShadowSettings>().FirstOrDefault();
+
+        public ViewDisplayModel GetViewDisplayModel() => new ViewDisplayModel { EnableSilhouettes = silhouettes };
+        public void SetViewDisplayModel(ViewDisplayModel model) { Modify(); silhouettes = model.EnableSilhouettes; }
+
+        /// <summary>Depth cueing fades what lies deeper in sections and elevations.</summary>
+        public bool CanUseDepthCueing() => viewType == ViewType.Elevation || viewType == ViewType.Section;
+
+        public ViewDisplayDepthCueing GetDepthCueing()
+        {
+            if (!CanUseDepthCueing()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view cannot use depth cueing.");
+            ViewDisplayDepthCueing d = new ViewDisplayDepthCueing { EnableDepthCueing = depthCueing, FadeTo = depthCueFade };
+            d.SetStartEndPercentages(depthCueStart, depthCueEnd);
+            return d;
+        }
+
+        public void SetDepthCueing(ViewDisplayDepthCueing settings)
+        {
+            if (!CanUseDepthCueing()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view cannot use depth cueing.");
+            Modify();
+            depthCueing = settings.EnableDepthCueing;
+            depthCueStart = settings.StartPercentage;
+            depthCueEnd = settings.EndPercentage;
+            depthCueFade = settings.FadeTo;
+        }
+
+        internal static int Percent(int value)
+        {
+            if (value < 0 || value > 100) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("value");
+            return value;
+        }
+
         // ---- duplication ----
         public bool CanViewBeDuplicated(ViewDuplicateOption option) => viewType != ViewType.DrawingSheet || option == ViewDuplicateOption.Duplicate;
 

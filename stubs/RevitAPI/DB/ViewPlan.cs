@@ -68,6 +68,7 @@ namespace Autodesk.Revit.DB
         {
             if (e is Grid) return true;
             if (e is ViewerMarker marker) return marker.ShownInPlan(this);
+            if (e is ElevationMarker elevationMarker) return elevationMarker.ShownInPlan(this);
             if (e.Category == null || e.Category.CategoryType != CategoryType.Model) return false;
             BoundingBoxXYZ bb = e.get_BoundingBox(null);
             if (bb == null) return e.LevelId == genLevelId;

@@ -6,9 +6,16 @@ namespace Autodesk.Revit.DB
 {
     public class ViewSection : View
     {
+        internal ElementId markerId = ElementId.InvalidElementId;
+        internal bool farClipActive = true;
+
         internal ViewSection(Document d, ViewType type, string name, BoundingBoxXYZ box) : base(d, type, name)
         {
             SetFrame(box);
+            // The far clip offset is the depth of the crop box behind the view plane.
+            DeclareComputed<ViewSection>(BuiltInParameter.VIEWER_BOUND_OFFSET_FAR, StorageType.Double, v => -v.cropBox.Min.Z,
+                (v, x) => v.cropBox.Min = new XYZ(v.cropBox.Min.X, v.cropBox.Min.Y, -System.Convert.ToDouble(x)));
+            DeclareComputed<ViewSection>(BuiltInParameter.VIEWER_BOUND_ACTIVE_FAR, StorageType.Integer, v => v.farClipActive ? 1 : 0, (v, x) => v.farClipActive = System.Convert.ToInt32(x) != 0);
         }
 
         /// <summary>The box's transform: BasisX right, BasisY up, BasisZ towards the viewer; the view looks along -BasisZ.</summary>
@@ -46,6 +53,20 @@ namespace Autodesk.Revit.DB
         }
 
         internal override BoundingBoxXYZ DefaultCropBox() => cropBox;
+
+        /// <summary>Levels show across every section and elevation; without far clipping the view sees without limit behind its plane.</summary>
+        internal override bool ShowsByGeometry(Element e)
+        {
+            if (e is Level) return true;
+            if (farClipActive || cropBox == null) return base.ShowsByGeometry(e);
+            BoundingBoxXYZ clip = cropBox;
+            cropBox = clip.Copy();
+            cropBox.Min = new XYZ(clip.Min.X, clip.Min.Y, double.MinValue);
+            try { return base.ShowsByGeometry(e); } finally { cropBox = clip; }
+        }
+
+        /// <summary>An elevation hosted by a marker goes when its marker goes.</summary>
+        internal override bool IsDependentOn(Element other) => other.Id == markerId;
 
         /// <summary>A section or detail marker can be hidden in another view.</summary>
         public override bool CanBeHidden(View view) => view != null && view.Id != Id;

@@ -179,5 +179,7 @@ namespace Autodesk.Revit.DB
     {
         internal readonly List<ElementId> panelIds = new List<ElementId>();
         public ICollection<ElementId> GetPanelIds() => panelIds.ToList();
+        internal readonly List<ElementId> mullionIds = new List<ElementId>();
+        public ICollection<ElementId> GetMullionIds() => mullionIds.ToList();
     }
 }

@@ -96,6 +96,7 @@ namespace Autodesk.Revit.Model
                 doc.Register(new ViewFamilyType(doc, f, DefaultTypeName(f)));
             doc.Register(new ProjectInfo(doc));
             doc.Register(new ProjectLocation(doc, 0));
+            doc.Register(new SunAndShadowSettings(doc));
             return doc;
         }
 
