@@ -232,7 +232,7 @@ namespace RevitAIPlugin.Shared
 
                 TitleBlockGeometry geo = new TitleBlockGeometry();
                 SheetRectFt usable = ComputeUsableAreaDetected(doc, sheet, geo);
-                AppendTitleBlockDiag(log, geo);
+                AppendTitleBlockGeometry(log, geo);
 
                 // At most four views, taken from the front of the ordered queue, are tried per
                 // page.
@@ -808,6 +808,21 @@ namespace RevitAIPlugin.Shared
             if (created != null && sheetsOut != null && info != null)
                 sheetsOut.Add(info);
             return created;
+        }
+
+        /// <summary>
+        /// The highest two-digit index among the plugin's sheets named "prefix NN"; 0 when there are none.
+        /// </summary>
+        private static int GetHighestPluginSheetIndex(Document doc, string sheetNamePrefix)
+        {
+            int highest = 0;
+            foreach (ViewSheet s in FindPluginOwnedSheetsByNamePrefix(doc, sheetNamePrefix))
+            {
+                string rest = (s.Name ?? "").Substring(sheetNamePrefix.Length).Trim();
+                int index;
+                if (int.TryParse(rest, out index) && index > highest) highest = index;
+            }
+            return highest;
         }
 
         private static ViewSheet FindReusableElevationSheet(Document doc, IList<View> elevationViews, string sheetNamePrefix)
