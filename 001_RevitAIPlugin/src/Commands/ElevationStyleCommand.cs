@@ -37,7 +37,7 @@ namespace RevitAIPlugin.Commands
                     GalroLiaElevationStyle.ApplyStyle(doc, active, style, log);
                     tx.Commit();
                 }
-                GalroLiaUi.ShowTransient("Elevation style " + style + ": " + active.Name);
+                GalroLiaUi.ShowInfo("GALROLIA Elevation Style", "Elevation style " + style + ": " + active.Name);
                 return Result.Succeeded;
             }
 
@@ -45,7 +45,7 @@ namespace RevitAIPlugin.Commands
                 .FirstOrDefault(v => !v.IsTemplate && GalroLiaElevationStyle.IsGalroLiaElevation(v));
             string allStyle = Toggled(GalroLiaElevationStyle.GetCurrentStyle(first));
             int count = GalroLiaElevationStyle.ApplyStyleToAllGalroLiaElevations(doc, allStyle, log);
-            GalroLiaUi.ShowTransient("Elevation style " + allStyle + ": " + count + " elevation(s)");
+            GalroLiaUi.ShowInfo("GALROLIA Elevation Style", "Elevation style " + allStyle + ": " + count + " elevation(s)");
             return Result.Succeeded;
         }
 

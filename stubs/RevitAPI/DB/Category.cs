@@ -65,6 +65,14 @@ namespace Autodesk.Revit.DB
         }
 
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories.get_Item(categoryId);
+
+        /// <summary>"lineStyles": [ "Wide Lines", "&lt;Invisible lines&gt;" ]: the project's line styles, subcategories of Lines.</summary>
+        [Autodesk.Revit.Model.ModelSection("lineStyles", 15)]
+        private static void ReadLineStyles(Autodesk.Revit.Model.ModelFile.Context ctx, Newtonsoft.Json.Linq.JToken t)
+        {
+            Category lines = ctx.Doc.Settings.Categories.get_Item(BuiltInCategory.OST_Lines);
+            foreach (Newtonsoft.Json.Linq.JToken name in t) lines.AddSubcategory((string)name);
+        }
         public static Category GetCategory(Document document, ElementId categoryId) => document.Settings.Categories.ById(categoryId);
 
         public override bool Equals(object obj) => obj is Category c && c.Id == Id;

@@ -14,6 +14,7 @@ namespace Autodesk.Revit.DB
             location = new LocationCurve { owner = this, curve = curve };
             category = d.Settings.Categories.get_Item(BuiltInCategory.OST_Lines);
             DeclareComputed<CurveElement>(BuiltInParameter.CURVE_ELEM_LENGTH, StorageType.Double, c => c.GeometryCurve.Length);
+            DeclareStored(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, "");
         }
 
         public Curve GeometryCurve

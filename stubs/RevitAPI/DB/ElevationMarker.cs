@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
 {
     public class ElevationMarker : Element
     {
-        internal readonly ElementId[] viewIds = { ElementId.InvalidElementId, ElementId.InvalidElementId, ElementId.InvalidElementId, ElementId.InvalidElementId };
+        internal List<ElementId> viewIds = Enumerable.Repeat(ElementId.InvalidElementId, 4).ToList();
         internal ElementId viewFamilyTypeId;
         internal int initialScale;
         // The placement the hosted views were last laid out for; a move or turn carries them along by the difference.
@@ -35,16 +35,16 @@ namespace Autodesk.Revit.DB
             return document.AddElement(new ElevationMarker(document, viewFamilyTypeId, origin, initialViewScale));
         }
 
-        public int MaximumViewCount => viewIds.Length;
-        public int CurrentViewCount => Enumerable.Range(0, viewIds.Length).Count(i => GetViewId(i) != ElementId.InvalidElementId);
+        public int MaximumViewCount => viewIds.Count;
+        public int CurrentViewCount => Enumerable.Range(0, viewIds.Count).Count(i => GetViewId(i) != ElementId.InvalidElementId);
         public bool HasElevations() => CurrentViewCount > 0;
         public bool IsReferenceElevation => false;
 
-        public bool IsAvailableIndex(int index) => index >= 0 && index < viewIds.Length && GetViewId(index) == ElementId.InvalidElementId;
+        public bool IsAvailableIndex(int index) => index >= 0 && index < viewIds.Count && GetViewId(index) == ElementId.InvalidElementId;
 
         public ElementId GetViewId(int index)
         {
-            if (index < 0 || index >= viewIds.Length) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("index");
+            if (index < 0 || index >= viewIds.Count) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("index");
             return Document.GetElement(viewIds[index]) is ViewSection ? viewIds[index] : ElementId.InvalidElementId;
         }
 
@@ -103,7 +103,7 @@ namespace Autodesk.Revit.DB
             Transform delta = now.Multiply(before.Inverse);
             frameOrigin = MarkerPoint;
             frameRotation = Rotation;
-            foreach (ViewSection v in Enumerable.Range(0, viewIds.Length).Select(i => Document.GetElement(GetViewId(i))).OfType<ViewSection>())
+            foreach (ViewSection v in Enumerable.Range(0, viewIds.Count).Select(i => Document.GetElement(GetViewId(i))).OfType<ViewSection>())
             {
                 v.Modify();
                 BoundingBoxXYZ box = v.cropBox.Copy();
@@ -126,7 +126,7 @@ namespace Autodesk.Revit.DB
         internal bool ShownInPlan(ViewPlan plan)
         {
             double z = plan.GenLevel?.Elevation ?? 0;
-            List<BoundingBoxXYZ> boxes = Enumerable.Range(0, viewIds.Length).Select(i => Document.GetElement(GetViewId(i)) as View)
+            List<BoundingBoxXYZ> boxes = Enumerable.Range(0, viewIds.Count).Select(i => Document.GetElement(GetViewId(i)) as View)
                 .Where(v => v?.cropBox != null).Select(v => BoundingBoxXYZ.FromPoints(v.cropBox.ModelCorners())).ToList();
             return boxes.Count == 0 || boxes.Any(b => b.Min.Z <= z + 1e-6 && b.Max.Z >= z - 1e-6);
         }

@@ -14,7 +14,7 @@ namespace Autodesk.Revit.DB
             SetFrame(box);
             // The far clip offset is the depth of the crop box behind the view plane.
             DeclareComputed<ViewSection>(BuiltInParameter.VIEWER_BOUND_OFFSET_FAR, StorageType.Double, v => -v.cropBox.Min.Z,
-                (v, x) => v.cropBox.Min = new XYZ(v.cropBox.Min.X, v.cropBox.Min.Y, -System.Convert.ToDouble(x)));
+                (v, x) => { BoundingBoxXYZ b = v.cropBox.Copy(); b.Min = new XYZ(b.Min.X, b.Min.Y, -System.Convert.ToDouble(x)); v.cropBox = b; });
             DeclareComputed<ViewSection>(BuiltInParameter.VIEWER_BOUND_ACTIVE_FAR, StorageType.Integer, v => v.farClipActive ? 1 : 0, (v, x) => v.farClipActive = System.Convert.ToInt32(x) != 0);
         }
 
