@@ -25,6 +25,7 @@ namespace Autodesk.Revit.DB
         internal Dictionary<long, OverrideGraphicSettings> elementOverrides = new Dictionary<long, OverrideGraphicSettings>();
         internal Dictionary<long, OverrideGraphicSettings> categoryOverrides = new Dictionary<long, OverrideGraphicSettings>();
         internal ElementId sketchPlaneId = ElementId.InvalidElementId;
+        internal List<long> detailDrawOrder = new List<long>();
 
         internal View(Document d, ViewType type, string name) : base(d)
         {
@@ -193,11 +194,10 @@ namespace Autodesk.Revit.DB
         public bool AreGraphicsOverridesAllowed() => !isTemplate;
         public ICollection<ElementId> GetFilters() => new List<ElementId>();
 
-        // ---- display: shadows and sun, silhouettes, depth cueing, draw order of detail elements ----
+        // ---- display: shadows and sun, silhouettes, depth cueing ----
         internal int shadowIntensity = 50, sunlightIntensity = 80;
         internal bool silhouettes, depthCueing;
         internal int depthCueStart, depthCueEnd = 100, depthCueFade = 100;
-        internal List<long> drawOrder = new List<long>();
 
         public int ShadowIntensity { get => shadowIntensity; set { Modify(); shadowIntensity = Percent(value); } }
         public int SunlightIntensity { get => sunlightIntensity; set { Modify(); sunlightIntensity = Percent(value); } }
