@@ -65,6 +65,7 @@ namespace Autodesk.Revit.DB
         }
 
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories.get_Item(categoryId);
+        public static Category GetCategory(Document document, ElementId categoryId) => document.Settings.Categories.ById(categoryId);
 
         /// <summary>"lineStyles": [ "Wide Lines", "&lt;Invisible lines&gt;" ]: the project's line styles, subcategories of Lines.</summary>
         [Autodesk.Revit.Model.ModelSection("lineStyles", 15)]
@@ -73,7 +74,6 @@ namespace Autodesk.Revit.DB
             Category lines = ctx.Doc.Settings.Categories.get_Item(BuiltInCategory.OST_Lines);
             foreach (Newtonsoft.Json.Linq.JToken name in t) lines.AddSubcategory((string)name);
         }
-        public static Category GetCategory(Document document, ElementId categoryId) => document.Settings.Categories.ById(categoryId);
 
         public override bool Equals(object obj) => obj is Category c && c.Id == Id;
         public override int GetHashCode() => Id.GetHashCode();
