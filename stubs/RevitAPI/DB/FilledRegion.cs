@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
     public class FilledRegion : Element
     {
         internal List<CurveLoop> boundaries;
+        internal ElementId lineStyleId = ElementId.InvalidElementId;
 
         internal FilledRegion(Document d, View view, ElementId typeId, List<CurveLoop> boundaries) : base(d)
         {
@@ -16,6 +17,7 @@ namespace Autodesk.Revit.DB
             this.boundaries = boundaries;
             name = d.GetElement(typeId)?.Name ?? "";
             category = d.Settings.Categories.get_Item(BuiltInCategory.OST_DetailComponents);
+            DeclareStored(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, "");
         }
 
         public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
@@ -29,6 +31,20 @@ namespace Autodesk.Revit.DB
             if (depths.Max() - depths.Min() > 1e-6)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The boundaries do not lie in a plane parallel to the view.");
             return document.AddElement(new FilledRegion(document, view, typeId, boundaries.Select(CurveLoop.CreateViaCopy).ToList()));
+        }
+
+        /// <summary>The line styles a region's boundary may take: those of the Lines subcategories.</summary>
+        public static IList<ElementId> GetValidLineStyleIdsForFilledRegion(Document document) =>
+            document.Settings.Categories.get_Item(BuiltInCategory.OST_Lines).subcategories.Values.Select(c => c.GetGraphicsStyle(GraphicsStyleType.Projection).Id).ToList();
+
+        public static bool IsValidLineStyleIdForFilledRegion(Document document, ElementId lineStyleId) =>
+            lineStyleId != null && GetValidLineStyleIdsForFilledRegion(document).Contains(lineStyleId);
+
+        public void SetLineStyleId(ElementId lineStyleId)
+        {
+            if (!IsValidLineStyleIdForFilledRegion(Document, lineStyleId)) throw new Autodesk.Revit.Exceptions.ArgumentException("The line style is not valid for a filled region.");
+            Modify();
+            this.lineStyleId = lineStyleId;
         }
 
         public IList<CurveLoop> GetBoundaries() => boundaries.Select(CurveLoop.CreateViaCopy).ToList();
