@@ -4,6 +4,9 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
+using FacadeSide = RevitAIPlugin.Commands.ElevationAICommand.ElevationSideSpec;
+using PhysicalEnvelope = RevitAIPlugin.Commands.ElevationAICommand.BuildingPhysics;
+using ElevationRunReport = RevitAIPlugin.Commands.ElevationAICommand.ElevationReport;
 
 
 namespace RevitAIPlugin.Commands

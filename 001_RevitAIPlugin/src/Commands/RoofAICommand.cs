@@ -13,6 +13,8 @@ using RevitAIPlugin.Services;
 using RevitAIPlugin.Shared;
 using RevitAIPlugin.Shared.Licensing;
 using RevitAIPlugin.Shared.Panels;
+using DetectedRoofType = RevitAIPlugin.Commands.RoofAICommand.RoofTypeV2;
+using MonoDrawResult = RevitAIPlugin.Commands.RoofAICommand.MonoSectionDrawResult;
 
 namespace RevitAIPlugin.Commands
 {
@@ -104,7 +106,11 @@ namespace RevitAIPlugin.Commands
                 message = "GalroLia is not licensed.";
                 return Result.Cancelled;
             }
+            return ExecuteLicensed(commandData, ref message, elements);
+        }
 
+        internal Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
             var uidoc = RevitCommandUtils.GetUidoc(commandData);
             var doc = uidoc.Document;
 
@@ -132,13 +138,13 @@ namespace RevitAIPlugin.Commands
 
                 // Pressing Esc during the pick throws an OperationCanceledException, which the
                 // handlers below turn into Cancelled rather than Failed.
-                var pickReference = uidoc.Selection.PickObject(ObjectType.Element, new RoofSelectionFilter(), "Pick roof");
+                var pickReference = uidoc.Selection.PickObject(ObjectType.Element, new f(), "Pick roof");
                 var picked = doc.GetElement(pickReference.ElementId);
                 if (picked == null)
                     return Result.Cancelled;
 
                 return ExecuteRoofGraphicsForElement(doc, view, uidoc, picked, monoStationASeed, monoStationBSeed,
-                    showCommandFailureDialog: true, allowMonoJackGable: false, ref message);
+                    allowInteractivePicks: true, ref message);
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
@@ -222,7 +228,7 @@ namespace RevitAIPlugin.Commands
                 audit.AppendLine("RoofId=" + roofId);
                 audit.AppendLine("GeometryIntersectsSection=" + (entry.GeometryIntersectsSection ? "yes" : "no"));
                 audit.AppendLine("IndependentClassification=yes");
-                var silentClassification = RoofTypeClassifier.Classify(roof, view);
+                var silentClassification = G.A(roof, view);
                 // A roof counts as mono if either its family or its type classifies as mono.
                 bool monoClassified = silentClassification != null
                     && (silentClassification.Family == DetectedRoofType.Mono
@@ -324,8 +330,7 @@ namespace RevitAIPlugin.Commands
                     roof,
                     silentBearingL,
                     silentBearingR,
-                    showCommandFailureDialog: false,
-                    allowMonoJackGable,
+                    allowInteractivePicks: false,
                     ref drawReason);
 
                 // This must run after ExecuteRoofGraphicsForElement, because the trace and the
@@ -553,7 +558,7 @@ namespace RevitAIPlugin.Commands
 
                 if (physicalCutAccepted)
                 {
-                    var classification = RoofTypeClassifier.Classify(roof, view);
+                    var classification = G.A(roof, view);
                     string detType = classification != null ? classification.Type.ToString() : "";
                     string pitchStr = "";
                     string fallStr = "";
