@@ -10,3 +10,4 @@ namespace RevitAIPlugin.ExteriorDimensions { }
 namespace RevitAIPlugin.Infrastructure { }
 namespace RevitAIPlugin.UI.WPF { }
 namespace RevitAIPlugin.Core { }
+namespace RevitAIPlugin.ExteriorFaçade { }

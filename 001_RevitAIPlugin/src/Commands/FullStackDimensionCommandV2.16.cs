@@ -8,7 +8,11 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json;
+using RevitAIPlugin.GeometryNormalization;
+using RevitAIPlugin.ExteriorFaçade;
+using RevitAIPlugin.Services;
 using System.Windows.Input;
+using RevitAIPlugin.ExteriorDimensions;
 
 namespace RevitAIPlugin.Commands
 {

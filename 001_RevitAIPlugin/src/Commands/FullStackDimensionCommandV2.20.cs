@@ -6,6 +6,8 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
+using RevitAIPlugin.Services.Extraction;
+using RevitAIPlugin.Services.Planning;
 using RevitAIPlugin.Shared;
 
 namespace RevitAIPlugin.Commands

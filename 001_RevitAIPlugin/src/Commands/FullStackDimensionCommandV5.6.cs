@@ -7,6 +7,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
+using RevitAIPlugin.Services;
 using RevitAIPlugin.Shared;
 
 namespace RevitAIPlugin.Commands
