@@ -330,9 +330,9 @@ namespace RevitAIPlugin.Commands
             XYZ stationAxis,
             XYZ outwardDirection,
             Line openingsLine,
-            List<ChainEdge> edges,
-            TerminalRef startTerm,
-            TerminalRef endTerm,
+            List<DimensionEdgeCandidateV5> edges,
+            FacadeTerminalTraceV5Auto startTerm,
+            FacadeTerminalTraceV5Auto endTerm,
             int postPreparationMutationCount,
             StringBuilder log)
         {
@@ -346,7 +346,7 @@ namespace RevitAIPlugin.Commands
             List<string> stations = new List<string>();
             if (edges != null)
             {
-                foreach (ChainEdge edge in edges)
+                foreach (DimensionEdgeCandidateV5 edge in edges)
                 {
                     // Edges without a reference are skipped. The three lists therefore stay
                     // index-aligned with each other, though not with edges.
@@ -502,9 +502,9 @@ namespace RevitAIPlugin.Commands
             string sideName,
             XYZ stationAxis,
             Autodesk.Revit.DB.Dimension dim,
-            List<ChainEdge> edges,
-            TerminalRef startTerm,
-            TerminalRef endTerm,
+            List<DimensionEdgeCandidateV5> edges,
+            FacadeTerminalTraceV5Auto startTerm,
+            FacadeTerminalTraceV5Auto endTerm,
             StringBuilder log)
         {
             if (log == null)
@@ -513,7 +513,7 @@ namespace RevitAIPlugin.Commands
             }
 
             // This counts prepared edges, not the references on the created dimension.
-            int refCount = edges != null ? edges.Count(delegate (ChainEdge e) { return e != null && e.Ref != null; }) : 0;
+            int refCount = edges != null ? edges.Count(delegate (DimensionEdgeCandidateV5 e) { return e != null && e.Ref != null; }) : 0;
             double actualStart = double.NaN;
             double actualEnd = double.NaN;
             if (dim != null && dim.References != null && stationAxis != null)

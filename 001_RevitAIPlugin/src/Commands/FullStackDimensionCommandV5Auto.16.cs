@@ -100,9 +100,9 @@ namespace RevitAIPlugin.Commands
 
         private static void PlacePhysicalEnvelopeTerminalMarkerAuto(Document doc, ViewPlan plan, string sideName, string role, bool isStart,
             XYZ stationAxis, XYZ outwardDirection, Line dimLine, List<SideWallStationAuto> terminalGroup, double logicalStation, double selectedPhysicalStation,
-            List<ElementId> markerIds, StringBuilder log, ref TerminalRefAuto term)
+            List<ElementId> markerIds, StringBuilder log, ref FacadeTerminalTraceV5Auto term)
         {
-            if (term == null) term = new TerminalRefAuto { Role = isStart ? "Start" : "End", IsResolved = true, IsWallFace = false, IsVirtual = false };
+            if (term == null) term = new FacadeTerminalTraceV5Auto { Role = isStart ? "Start" : "End", IsResolved = true, IsWallFace = false, IsVirtual = false };
             if (log != null)
             {
                 log.AppendLine();
@@ -188,7 +188,7 @@ namespace RevitAIPlugin.Commands
         }
 
         private static void VerifyAndRepairOpeningDimensionTerminalMarkersAuto(Document doc, ViewPlan plan, string sideName,
-            XYZ stationAxis, Line openingLine, DimensionType keepType, List<EdgeRefAuto> edges, TerminalRefAuto startTerm, TerminalRefAuto endTerm, FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
+            XYZ stationAxis, Line openingLine, DimensionType keepType, List<EdgeRefAuto> edges, FacadeTerminalTraceV5Auto startTerm, FacadeTerminalTraceV5Auto endTerm, FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
             Dimension createdDim, StringBuilder log)
         {
             if (doc == null || sideResult == null || startTerm == null || endTerm == null) return;
@@ -404,7 +404,7 @@ namespace RevitAIPlugin.Commands
         }
 
         private static void CorrectFacadeTerminalMarkersToOuterFaceStationsAuto(Document doc, ViewPlan plan, string sideName, XYZ stationAxis, XYZ outwardDirection,
-            Line dimLine, FacadeExtentAuto extent, List<ElementId> markerIds, StringBuilder log, ref TerminalRefAuto startTerm, ref TerminalRefAuto endTerm)
+            Line dimLine, FacadeExtentAutoV3 extent, List<ElementId> markerIds, StringBuilder log, ref FacadeTerminalTraceV5Auto startTerm, ref FacadeTerminalTraceV5Auto endTerm)
         {
             if (doc == null || plan == null || stationAxis == null || dimLine == null) return;
 
@@ -423,7 +423,7 @@ namespace RevitAIPlugin.Commands
         }
 
         private static void CorrectOneFacadeTerminalMarkerToOutermostStationAuto(Document doc, ViewPlan plan, string sideName, string role, bool isStart,
-            XYZ stationAxis, XYZ outwardDirection, Line dimLine, FacadeExtentAuto extent, List<ElementId> markerIds, StringBuilder log, ref TerminalRefAuto term)
+            XYZ stationAxis, XYZ outwardDirection, Line dimLine, FacadeExtentAutoV3 extent, List<ElementId> markerIds, StringBuilder log, ref FacadeTerminalTraceV5Auto term)
         {
             if (term == null || term.MarkerRef == null) return;
 

@@ -223,7 +223,7 @@ namespace RevitAIPlugin.Commands
             XYZ stationAxis,
             FacadeExtentAutoV3 extent,
             bool isStart,
-            TerminationResolutionAutoV3 term)
+            FacadeTerminalTraceV5Auto term)
         {
             if (doc == null || stationAxis == null) return null;
 
@@ -375,7 +375,7 @@ namespace RevitAIPlugin.Commands
         private static void LogPreNewDimensionOuterFaceProofLineAuto(
             Document doc,
             string role,
-            TerminationResolutionAutoV3 term,
+            FacadeTerminalTraceV5Auto term,
             StringBuilder log)
         {
             if (log == null || term == null) return;
@@ -412,13 +412,13 @@ namespace RevitAIPlugin.Commands
         /// chain roles. Edges with a null reference are skipped silently and are neither logged nor
         /// counted as rejected. referenceIndex is counted from 1 and includes skipped entries.
         /// </summary>
-        private static List<EdgeCandidateAutoV3> ApplyStrictCleanOpeningRoleFilterAuto(
+        private static List<DimensionEdgeCandidateV5> ApplyStrictCleanOpeningRoleFilterAuto(
             Document doc,
             string sideName,
-            List<EdgeCandidateAutoV3> edges,
+            List<DimensionEdgeCandidateV5> edges,
             StringBuilder log)
         {
-            var output = new List<EdgeCandidateAutoV3>();
+            var output = new List<DimensionEdgeCandidateV5>();
             if (edges == null) return output;
 
             int rejected = 0;
@@ -472,13 +472,13 @@ namespace RevitAIPlugin.Commands
         /// <summary>
         /// Order-preserving. The first occurrence of a duplicate is always the one kept.
         /// </summary>
-        private static List<EdgeCandidateAutoV3> SemanticDeduplicateCleanOpeningChainAuto(
+        private static List<DimensionEdgeCandidateV5> SemanticDeduplicateCleanOpeningChainAuto(
             Document doc,
             string sideName,
-            List<EdgeCandidateAutoV3> edges,
+            List<DimensionEdgeCandidateV5> edges,
             StringBuilder log)
         {
-            var output = new List<EdgeCandidateAutoV3>();
+            var output = new List<DimensionEdgeCandidateV5>();
             if (edges == null) return output;
 
             var seenStableRefs = new HashSet<string>(StringComparer.Ordinal);
@@ -550,7 +550,7 @@ namespace RevitAIPlugin.Commands
         private static void LogCloseReferenceDiagnosticsAuto(
             Document doc,
             string sideName,
-            List<EdgeCandidateAutoV3> edges,
+            List<DimensionEdgeCandidateV5> edges,
             StringBuilder log)
         {
             if (log == null || edges == null) return;
@@ -626,10 +626,10 @@ namespace RevitAIPlugin.Commands
             string sideName,
             XYZ stationAxis,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            List<EdgeCandidateAutoV3> plannedEdges,
-            OpeningChainVisibilityDiagnostics visibility,
-            TerminationResolutionAutoV3 startTerm,
-            TerminationResolutionAutoV3 endTerm,
+            List<DimensionEdgeCandidateV5> plannedEdges,
+            OpeningVisibilityClassification visibility,
+            FacadeTerminalTraceV5Auto startTerm,
+            FacadeTerminalTraceV5Auto endTerm,
             int partialRejected,
             int hiddenRejected,
             StringBuilder log)

@@ -192,7 +192,7 @@ namespace RevitAIPlugin.Commands
         /// perpendicular return walls against that point and keeps the best face that is not marked
         /// Selected. It returns null when there is no host exterior point or no scored face.
         /// </summary>
-        private static PerimeterCornerEdgeV5 ResolveOpeningRunExteriorCornerAuto(Document doc, ViewPlan plan, string sideName, XYZ stationAxis, XYZ outwardDirection, List<StraightFacadeWallV5Auto> lookup, OpeningRunV5Auto run, bool isRunStart, StringBuilder log)
+        private static PerimeterCornerEdgeV5 ResolveOpeningRunExteriorCornerAuto(Document doc, ViewPlan plan, string sideName, XYZ stationAxis, XYZ outwardDirection, List<WallExteriorEdgeLookupItem> lookup, OpeningRunV5Auto run, bool isRunStart, StringBuilder log)
         {
             if (run == null || stationAxis == null || outwardDirection == null || doc == null)
                 return null;
@@ -207,7 +207,7 @@ namespace RevitAIPlugin.Commands
             // Return walls are looked up around the boundary station, so a face whose wall is not
             // found near this end is never considered.
             var returnCandidates = FindPerpendicularReturnsNearBoundaryAuto(lookup, run, boundaryStation);
-            var scored = new List<ReturnFaceContinuityScoreV5Auto>();
+            var scored = new List<ReturnFaceExteriorContinuity>();
             int interiorRejected = 0;
             foreach (var returnCandidate in returnCandidates)
             {
@@ -219,7 +219,7 @@ namespace RevitAIPlugin.Commands
                 // double-return check below is skipped when the thickness is 0.
                 try { returnThickness = returnWall.WallType.Width; } catch { returnThickness = 0; }
                 var candidateFaces = CollectVerticalStationFacesAuto(doc, plan, returnWall, stationAxis);
-                var pairs = new List<ReturnWallFacePairV5Auto>();
+                var pairs = new List<ReturnFaceCandidate>();
                 foreach (var face in candidateFaces)
                 {
                     // Faces belonging to window or door elements are excluded, so a return's
@@ -233,7 +233,7 @@ namespace RevitAIPlugin.Commands
                     // point stands in as the face position for scoring.
                     if (faceCentroid == null)
                         faceCentroid = face.Representative;
-                    pairs.Add(new ReturnWallFacePairV5Auto
+                    pairs.Add(new ReturnFaceCandidate
                     {
                         Wall = returnWall,
                         Candidate = face,
@@ -273,7 +273,7 @@ namespace RevitAIPlugin.Commands
                         XYZ faceNormal;
                         XYZ faceCentroid;
                         TryGetFaceNormalAndCentroid(doc, face.Reference, runWall, out faceNormal, out faceCentroid);
-                        var fallbackPair = new ReturnWallFacePairV5Auto
+                        var fallbackPair = new ReturnFaceCandidate
                         {
                             Wall = runWall,
                             Candidate = face,
@@ -418,7 +418,7 @@ namespace RevitAIPlugin.Commands
             if (runWall == null)
                 return null;
             var faces = CollectFacadeLongFacesAuto(doc, plan, runWall, outwardDirection);
-            StationFaceCandidateV5Auto bestFacadeFace = null;
+            FacadeFaceCandidate bestFacadeFace = null;
             XYZ bestFacadeNormal = null;
             XYZ bestFacadeCentroid = null;
             double bestOutward = double.MinValue;

@@ -17,7 +17,7 @@ namespace RevitAIPlugin.Commands
 {
     public partial class FullStackDimensionCommandV5Auto
     {
-        private static bool TryResolveCurtainOpeningPairAuto(Document doc, ViewPlan plan, OV ov, XYZ stationAxis, XYZ outwardDirection, List<ElementId> markerIds, out Reference r0, out Reference r1, out XYZ p0, out XYZ p1, out string method, out OpeningWidthAuthorityRecord widthAuth)
+        private static bool TryResolveCurtainOpeningPairAuto(Document doc, ViewPlan plan, OpeningVisibilityResultV5Auto ov, XYZ stationAxis, XYZ outwardDirection, List<ElementId> markerIds, out Reference r0, out Reference r1, out XYZ p0, out XYZ p1, out string method, out OpeningWidthAuthorityRecord widthAuth)
         {
             r0 = null;
             r1 = null;
@@ -51,7 +51,7 @@ namespace RevitAIPlugin.Commands
                 // four width tolerances. For example, a 3000 mm curve with faces 3010 mm apart
                 // passes only if 10 mm fits in that band. Otherwise the method falls through to
                 // the marker placement below.
-                if (TryGetWallStationEndFacesAuto(doc, plan, wall, stationAxis, outwardDirection, stationStart, stationEnd, out WallFaceRefAuto startFace, out WallFaceRefAuto endFace, out string faceReason) && startFace != null && endFace != null && Math.Abs(Math.Abs(endFace.xn - startFace.xn) - Math.Abs(stationEnd - stationStart)) <= OpeningWidthTolFt * 4.0)
+                if (TryGetWallStationEndFacesAuto(doc, plan, wall, stationAxis, outwardDirection, stationStart, stationEnd, out FacadeWallEndFaceAuto startFace, out FacadeWallEndFaceAuto endFace, out string faceReason) && startFace != null && endFace != null && Math.Abs(Math.Abs(endFace.xn - startFace.xn) - Math.Abs(stationEnd - stationStart)) <= OpeningWidthTolFt * 4.0)
                 {
                     r0 = startFace.A;
                     r1 = endFace.A;
@@ -77,7 +77,7 @@ namespace RevitAIPlugin.Commands
             return true;
         }
 
-        private static bool TryResolveOrdinaryOpeningPairAuto(Document doc, ViewPlan plan, OV ov, XYZ stationAxis, XYZ outwardDirection, List<ElementId> markerIds, StringBuilder log, string sideName, out Reference r0, out Reference r1, out XYZ p0, out XYZ p1, out string method, out OpeningWidthAuthorityRecord widthAuth)
+        private static bool TryResolveOrdinaryOpeningPairAuto(Document doc, ViewPlan plan, OpeningVisibilityResultV5Auto ov, XYZ stationAxis, XYZ outwardDirection, List<ElementId> markerIds, StringBuilder log, string sideName, out Reference r0, out Reference r1, out XYZ p0, out XYZ p1, out string method, out OpeningWidthAuthorityRecord widthAuth)
         {
             r0 = null;
             r1 = null;
@@ -125,7 +125,7 @@ namespace RevitAIPlugin.Commands
             return true;
         }
 
-        private static OpeningWidthAuthorityRecord BuildOpeningWidthAuthorityAuto(Document doc, OV ov, XYZ stationAxis)
+        private static OpeningWidthAuthorityRecord BuildOpeningWidthAuthorityAuto(Document doc, OpeningVisibilityResultV5Auto ov, XYZ stationAxis)
         {
             OpeningWidthAuthorityRecord auth = new OpeningWidthAuthorityRecord();
             auth.A = ov.A;
@@ -348,7 +348,7 @@ namespace RevitAIPlugin.Commands
             }
         }
 
-        private static ExteriorReferenceRecord SelectExteriorTerminalFace(Document doc, ViewPlan plan, string sideName, string role, XYZ stationAxis, XYZ outwardDirection, List<Wall> candidateWalls, double rangeStart, double rangeEnd, bool wantMinimumStation, StringBuilder log)
+        private static FacadeTerminalTraceV5Auto SelectExteriorTerminalFace(Document doc, ViewPlan plan, string sideName, string role, XYZ stationAxis, XYZ outwardDirection, List<Wall> candidateWalls, double rangeStart, double rangeEnd, bool wantMinimumStation, StringBuilder log)
         {
             List<ExteriorWallFaceCandidateRecord> list = new List<ExteriorWallFaceCandidateRecord>();
             if (candidateWalls == null)
@@ -370,7 +370,7 @@ namespace RevitAIPlugin.Commands
                 {
                     width = 0.0;
                 }
-                foreach (WallFaceRefAuto face in CollectVerticalStationFacesAuto(doc, plan, wall, stationAxis))
+                foreach (FacadeWallEndFaceAuto face in CollectVerticalStationFacesAuto(doc, plan, wall, stationAxis))
                 {
                     // Faces that resolve to an opening element are dropped. Only wall faces can
                     // become terminals.
@@ -483,7 +483,7 @@ namespace RevitAIPlugin.Commands
                     log.AppendLine("rejectionReason=" + (selected ? string.Empty : reason));
                 }
             }
-            return new ExteriorReferenceRecord
+            return new FacadeTerminalTraceV5Auto
             {
                 A = role,
                 rz = GalroLiaElementIdCompat.GetValue(exteriorWallFaceCandidateRecord.A.Id),
@@ -500,7 +500,7 @@ namespace RevitAIPlugin.Commands
             };
         }
 
-        private static List<OpeningBearingRunRecord> BuildOpeningBearingRunsAuto(OrthoVisibilityResultRecord visibility, StringBuilder log, string sideName)
+        private static List<OpeningBearingRunRecord> BuildOpeningBearingRunsAuto(PerimeterVisibilityResultV5 visibility, StringBuilder log, string sideName)
         {
             List<OpeningBearingRunRecord> runs = new List<OpeningBearingRunRecord>();
             if (visibility == null || visibility.ww == null)
@@ -518,7 +518,7 @@ namespace RevitAIPlugin.Commands
                 List<long> openingIds = new List<long>();
                 if (visibility.wx != null)
                 {
-                    foreach (OV opening in visibility.wx)
+                    foreach (OpeningVisibilityResultV5Auto opening in visibility.wx)
                     {
                         // Only openings flagged wi whose host matches the run's projection element
                         // are considered.
@@ -555,9 +555,9 @@ namespace RevitAIPlugin.Commands
                     // wx cannot be null here, because a positive count requires the opening loop
                     // to have run. The run's opening span is the outer station extent of the
                     // carried openings.
-                    List<OV> carried = visibility.wx.Where((OV x) => x != null && run.uc.Contains(x.A)).ToList();
-                    run.c = carried.Min((OV x) => Math.Min(x.we, x.wf));
-                    run.D = carried.Max((OV x) => Math.Max(x.we, x.wf));
+                    List<OpeningVisibilityResultV5Auto> carried = visibility.wx.Where((OpeningVisibilityResultV5Auto x) => x != null && run.uc.Contains(x.A)).ToList();
+                    run.c = carried.Min((OpeningVisibilityResultV5Auto x) => Math.Min(x.we, x.wf));
+                    run.D = carried.Max((OpeningVisibilityResultV5Auto x) => Math.Max(x.we, x.wf));
                     run.b = run.c;
                     run.C = run.D;
                     run.um = true;

@@ -25,7 +25,7 @@ namespace RevitAIPlugin.Commands
             XYZ stationAxis,
             XYZ outwardDirection,
             FullStackDimensionCommandV5.AutoFacadeRunV5 run,
-            CompleteFacadeExtentAuto extent,
+            CompleteFacadeExtentResult extent,
             StringBuilder log)
         {
             if (run == null || extent == null || stationAxis == null)
@@ -142,7 +142,7 @@ namespace RevitAIPlugin.Commands
             XYZ outwardDirection,
             Line baseLine,
             FullStackDimensionCommandV5.AutoFacadeRunV5 run,
-            CompleteFacadeExtentAuto extent,
+            CompleteFacadeExtentResult extent,
             StringBuilder log)
         {
             if (extent == null || doc == null || plan == null)
@@ -247,7 +247,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             ViewPlan plan,
             XYZ stationAxis,
-            CompleteFacadeExtentAuto extent,
+            CompleteFacadeExtentResult extent,
             StringBuilder log)
         {
             if (doc == null || stationAxis == null || extent == null)
@@ -308,7 +308,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             ViewPlan plan,
             XYZ stationAxis,
-            CompleteFacadeExtentAuto extent,
+            CompleteFacadeExtentResult extent,
             Reference startRef,
             Reference endRef,
             StringBuilder log)
@@ -368,7 +368,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             ViewPlan plan,
             XYZ stationAxis,
-            CompleteFacadeExtentAuto extent,
+            CompleteFacadeExtentResult extent,
             string terminalRole,
             double requestedStation,
             Reference markerRef,
@@ -485,7 +485,7 @@ namespace RevitAIPlugin.Commands
             run.Stations = run.Stations.OrderBy(s => s.Station).ToList();
         }
 
-        private static void LogCompleteFacadeRunDiscovery(StringBuilder log, CompleteFacadeExtentAuto extent)
+        private static void LogCompleteFacadeRunDiscovery(StringBuilder log, CompleteFacadeExtentResult extent)
         {
             if (log == null || extent == null)
                 return;
@@ -528,7 +528,7 @@ namespace RevitAIPlugin.Commands
 
         private static bool TryResolveFacadeTerminalsFromCompleteExtent(
             Document doc,
-            CompleteFacadeExtentAuto extent,
+            CompleteFacadeExtentResult extent,
             StringBuilder log,
             out FacadeTerminalResolutionAuto terminals)
         {

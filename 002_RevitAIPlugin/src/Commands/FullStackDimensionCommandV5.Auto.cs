@@ -107,7 +107,7 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static void ClassifyReturnWallFacePairAuto(
             List<ReturnFaceCandidate> wallCands,
-            HostExteriorAnchor hostExt,
+            HostFacadeExteriorV5Auto hostExt,
             XYZ stationAxis,
             XYZ outwardDirection,
             Document doc,
@@ -160,7 +160,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             ViewPlan plan,
             ReturnFaceCandidate c,
-            HostExteriorAnchor hostExt,
+            HostFacadeExteriorV5Auto hostExt,
             XYZ stationAxis,
             XYZ outwardDirection,
             double boundaryStation)
@@ -305,13 +305,13 @@ namespace RevitAIPlugin.Commands
         /// NorthConnectTolFt of the boundary station. They are ordered with the nearest end first,
         /// then the longest.
         /// </summary>
-        private static List<ReturnWallInfo> FindPerpendicularReturnsNearBoundaryAuto(
-            List<ReturnWallInfo> lookup,
-            ExteriorRun run,
+        private static List<WallExteriorEdgeLookupItem> FindPerpendicularReturnsNearBoundaryAuto(
+            List<WallExteriorEdgeLookupItem> lookup,
+            OpeningRunV5Auto run,
             double boundaryStation)
         {
             double stationV = boundaryStation;
-            var results = new List<ReturnWallInfo>();
+            var results = new List<WallExteriorEdgeLookupItem>();
             if (lookup == null || run == null) return results;
 
             foreach (var rw in lookup)
@@ -463,7 +463,7 @@ namespace RevitAIPlugin.Commands
             string sideName,
             XYZ stationAxis,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            List<OpeningWidthAuthority> widthAuths,
+            List<OpeningWidthAuthorityRecord> widthAuths,
             StringBuilder log)
         {
             // Nothing is logged without a log or width authorities. Each authority gets one block.
@@ -558,8 +558,8 @@ namespace RevitAIPlugin.Commands
             string sideName,
             XYZ stationAxis,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            OpeningOuterTerminal startTerm,
-            OpeningOuterTerminal endTerm,
+            FacadeTerminalTraceV5Auto startTerm,
+            FacadeTerminalTraceV5Auto endTerm,
             StringBuilder log)
         {
             if (log == null) return;

@@ -69,7 +69,7 @@ namespace RevitAIPlugin.Commands
             XYZ stationAxis,
             XYZ outwardDirection,
             FullStackDimensionCommandV5.AutoFacadeRunV5 facadeInput,
-            VisibilitySnapshotAuto visibility,
+            OpeningVisibilityClassification visibility,
             StringBuilder log)
         {
             if (doc == null || facadeInput == null || !facadeInput.IsValid)
@@ -77,8 +77,8 @@ namespace RevitAIPlugin.Commands
                 return;
             }
 
-            ResolvedOpeningTerminalAuto? start;
-            ResolvedOpeningTerminalAuto? end;
+            FacadeTerminalTraceV5Auto? start;
+            FacadeTerminalTraceV5Auto? end;
             // Each end is applied on its own. If only one terminal resolves, that end is still
             // written, even though the method reports failure.
             if (TryResolveOpeningFacadeTerminalReferences(doc, plan, sideName, stationAxis, outwardDirection, facadeInput, visibility, log, out start, out end))
@@ -103,7 +103,7 @@ namespace RevitAIPlugin.Commands
             FilterOpeningLeaksFromWallChainStationsAuto(doc, sideName, facadeInput, visibility, log);
         }
 
-        private static void EnsureTerminalStationInRun(FullStackDimensionCommandV5.AutoFacadeRunV5 run, ResolvedOpeningTerminalAuto term, bool isStart)
+        private static void EnsureTerminalStationInRun(FullStackDimensionCommandV5.AutoFacadeRunV5 run, FacadeTerminalTraceV5Auto term, bool isStart)
         {
             if (run == null || term == null || term.Reference == null)
             {
@@ -149,10 +149,10 @@ namespace RevitAIPlugin.Commands
             XYZ stationAxis,
             XYZ outwardDirection,
             FullStackDimensionCommandV5.AutoFacadeRunV5 facadeInput,
-            VisibilitySnapshotAuto visibility,
+            OpeningVisibilityClassification visibility,
             StringBuilder log,
-            out ResolvedOpeningTerminalAuto startTerm,
-            out ResolvedOpeningTerminalAuto endTerm)
+            out FacadeTerminalTraceV5Auto startTerm,
+            out FacadeTerminalTraceV5Auto endTerm)
         {
             startTerm = null;
             endTerm = null;
@@ -184,7 +184,7 @@ namespace RevitAIPlugin.Commands
             return startTerm != null && startTerm.Reference != null && endTerm != null && endTerm.Reference != null;
         }
 
-        private static void GetOpeningTerminalSearchRange(FullStackDimensionCommandV5.AutoFacadeRunV5 run, VisibilitySnapshotAuto visibility, out double rangeStart, out double rangeEnd)
+        private static void GetOpeningTerminalSearchRange(FullStackDimensionCommandV5.AutoFacadeRunV5 run, OpeningVisibilityClassification visibility, out double rangeStart, out double rangeEnd)
         {
             rangeStart = 0.0;
             rangeEnd = 0.0;
@@ -208,7 +208,7 @@ namespace RevitAIPlugin.Commands
             }
         }
 
-        private static List<Wall> CollectTerminalCandidateWalls(Document doc, FullStackDimensionCommandV5.AutoFacadeRunV5 run, VisibilitySnapshotAuto visibility)
+        private static List<Wall> CollectTerminalCandidateWalls(Document doc, FullStackDimensionCommandV5.AutoFacadeRunV5 run, OpeningVisibilityClassification visibility)
         {
             // Walls are keyed by id so a wall found through several sources is listed once; later
             // sources overwrite earlier entries for the same id.
@@ -454,7 +454,7 @@ namespace RevitAIPlugin.Commands
             }
         }
 
-        private static void LogSelectedTerminal(StringBuilder log, string prefix, ResolvedOpeningTerminalAuto term)
+        private static void LogSelectedTerminal(StringBuilder log, string prefix, FacadeTerminalTraceV5Auto term)
         {
             if (log == null)
             {
@@ -476,7 +476,7 @@ namespace RevitAIPlugin.Commands
             log.AppendLine(prefix + "OutsideValidationPassed=" + (term.OutsideValidationPassed ? "yes" : "no"));
         }
 
-        private static void FilterOpeningLeaksFromWallChainStationsAuto(Document doc, string sideName, FullStackDimensionCommandV5.AutoFacadeRunV5 run, VisibilitySnapshotAuto visibility, StringBuilder log)
+        private static void FilterOpeningLeaksFromWallChainStationsAuto(Document doc, string sideName, FullStackDimensionCommandV5.AutoFacadeRunV5 run, OpeningVisibilityClassification visibility, StringBuilder log)
         {
             if (run == null || run.Stations == null || visibility == null)
             {
@@ -605,9 +605,9 @@ namespace RevitAIPlugin.Commands
             XYZ outwardDirection,
             Line baseLine,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            VisibilitySnapshotAuto visibility,
+            OpeningVisibilityClassification visibility,
             FullStackDimensionCommandV5.AutoFacadeRunV5 facadeInput,
-            FacadeExtentCompletionAuto completeFacadeExtent,
+            CompleteFacadeExtentResult completeFacadeExtent,
             IList<Wall> chainWalls,
             IList<Wall> openingWalls,
             StringBuilder log)

@@ -23,9 +23,9 @@ namespace RevitAIPlugin.Commands
             string sideName,
             XYZ stationAxis,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            VisibilityClassificationResult visibility,
-            List<OpeningChainEdgeV5> edges,
-            List<ReferenceTraceResultV5> traces,
+            OpeningVisibilityClassification visibility,
+            List<DimensionEdgeCandidateV5> edges,
+            List<OpeningPipelineTraceAuto> traces,
             StringBuilder log)
         {
             if (log == null || visibility == null || visibility.Elements == null) return;
@@ -43,7 +43,7 @@ namespace RevitAIPlugin.Commands
 
                 // Only the first trace whose ElementId matches is used; further traces for the
                 // same element are ignored.
-                ReferenceTraceResultV5 tr = traces == null ? null : traces.FirstOrDefault(t => t.ElementId == r.ElementId);
+                OpeningPipelineTraceAuto tr = traces == null ? null : traces.FirstOrDefault(t => t.ElementId == r.ElementId);
                 int plannedStartRefs = edges == null ? 0 : edges.Count(e => e.ElementId == r.ElementId);
                 // This count uses the same predicate as the start count, so both counts are always
                 // equal and a wall with any planned edge is treated as having both endpoints
@@ -71,23 +71,23 @@ namespace RevitAIPlugin.Commands
                 string failureReason = string.Empty;
                 // Planned-chain failures are checked first, so a curtain missing planned edges is
                 // never also reported as an ActualDimension failure.
-                if ((r.Classification == OpeningVisibilityClassification.FullyVisible || r.Classification == OpeningVisibilityClassification.RecessedExteriorOpening) &&
+                if ((r.Classification == OpeningVisibilityClassAuto.FullyVisible || r.Classification == OpeningVisibilityClassAuto.RecessedExteriorOpening) &&
                     (plannedStartRefs < 1 || plannedEndRefs < 1))
                 {
                     failureStage = "PlannedOpeningChain";
-                    failureReason = r.Classification == OpeningVisibilityClassification.RecessedExteriorOpening
+                    failureReason = r.Classification == OpeningVisibilityClassAuto.RecessedExteriorOpening
                         ? "RecessedExteriorOpening curtain missing planned endpoint pair"
                         : "FullyVisible curtain missing planned endpoint pair";
                 }
-                else if ((r.Classification == OpeningVisibilityClassification.FullyVisible || r.Classification == OpeningVisibilityClassification.RecessedExteriorOpening) &&
+                else if ((r.Classification == OpeningVisibilityClassAuto.FullyVisible || r.Classification == OpeningVisibilityClassAuto.RecessedExteriorOpening) &&
                          (!actualStart || !actualEnd))
                 {
                     failureStage = "ActualDimension";
-                    failureReason = r.Classification == OpeningVisibilityClassification.RecessedExteriorOpening
+                    failureReason = r.Classification == OpeningVisibilityClassAuto.RecessedExteriorOpening
                         ? "RecessedExteriorOpening curtain missing actual endpoint pair"
                         : "FullyVisible curtain missing actual endpoint pair";
                 }
-                else if (r.Classification == OpeningVisibilityClassification.PartiallyVisible)
+                else if (r.Classification == OpeningVisibilityClassAuto.PartiallyVisible)
                 {
                     failureStage = "Visibility";
                     failureReason = "410-partial-opening-occlusion-rule";
@@ -123,11 +123,11 @@ namespace RevitAIPlugin.Commands
                 double actualWidthMmLocal = 0;
                 double widthDifferenceMm = Math.Abs(actualWidthMmLocal - expectedWidthMm);
                 bool auditPassed = actualWidthMmLocal <= 0 || widthDifferenceMm <= 50.0
-                    || (r.Classification != OpeningVisibilityClassification.FullyVisible && r.Classification != OpeningVisibilityClassification.RecessedExteriorOpening);
+                    || (r.Classification != OpeningVisibilityClassAuto.FullyVisible && r.Classification != OpeningVisibilityClassAuto.RecessedExteriorOpening);
                 // Only FullyVisible and RecessedExteriorOpening curtains must show both actual
                 // endpoints to pass; every other classification passes whenever auditPassed holds.
-                bool tolerantAuditPassed = (r.Classification != OpeningVisibilityClassification.FullyVisible &&
-                                             r.Classification != OpeningVisibilityClassification.RecessedExteriorOpening ||
+                bool tolerantAuditPassed = (r.Classification != OpeningVisibilityClassAuto.FullyVisible &&
+                                             r.Classification != OpeningVisibilityClassAuto.RecessedExteriorOpening ||
                                              (actualStart && actualEnd)) && auditPassed;
 
                 log.AppendLine();
@@ -171,7 +171,7 @@ namespace RevitAIPlugin.Commands
         /// opening candidates. With no axis both come back as 0. When nothing contributes, the
         /// opening terminal search range is used instead.
         /// </summary>
-        private static void ComputeGlobalFacadeExtremeStationsAuto(Document doc, ViewPlan plan, XYZ stationAxis, FullStackDimensionCommandV5.AutoFacadeRunV5 facadeInput, VisibilityClassificationResult visibility, out double globalStart, out double globalEnd)
+        private static void ComputeGlobalFacadeExtremeStationsAuto(Document doc, ViewPlan plan, XYZ stationAxis, FullStackDimensionCommandV5.AutoFacadeRunV5 facadeInput, OpeningVisibilityClassification visibility, out double globalStart, out double globalEnd)
         {
             globalStart = double.MaxValue;
             globalEnd = double.MinValue;
@@ -250,10 +250,10 @@ namespace RevitAIPlugin.Commands
                 }
             }
 
-            List<VerticalStationFace> vertical = CollectVerticalStationFacesAuto(doc, plan, wall, stationAxis);
+            List<FacadeWallEndFaceAuto> vertical = CollectVerticalStationFacesAuto(doc, plan, wall, stationAxis);
             if (vertical != null)
             {
-                foreach (VerticalStationFace vf in vertical)
+                foreach (FacadeWallEndFaceAuto vf in vertical)
                 {
                     if (vf == null) continue;
                     if (vf.UStation < minStation) minStation = vf.UStation;
@@ -278,20 +278,20 @@ namespace RevitAIPlugin.Commands
             XYZ outwardDirection,
             Line openingsLine,
             FullStackDimensionCommandV5.AutoFacadeRunV5 facadeInput,
-            VisibilityClassificationResult visibility,
+            OpeningVisibilityClassification visibility,
             double globalStart,
             double globalEnd,
             List<ElementId> markerIds,
             StringBuilder log,
-            out TerminalFace startTerm,
-            out TerminalFace endTerm)
+            out FacadeTerminalTraceV5Auto startTerm,
+            out FacadeTerminalTraceV5Auto endTerm)
         {
             startTerm = null;
             endTerm = null;
 
             List<Wall> allWalls = CollectTerminalCandidateWalls(doc, facadeInput, visibility);
-            TerminalFace leftPhysical = SelectExteriorTerminalFace(doc, plan, sideName, "Start", stationAxis, outwardDirection, allWalls, globalStart, globalEnd, true, log);
-            TerminalFace rightPhysical = SelectExteriorTerminalFace(doc, plan, sideName, "End", stationAxis, outwardDirection, allWalls, globalStart, globalEnd, false, log);
+            FacadeTerminalTraceV5Auto leftPhysical = SelectExteriorTerminalFace(doc, plan, sideName, "Start", stationAxis, outwardDirection, allWalls, globalStart, globalEnd, true, log);
+            FacadeTerminalTraceV5Auto rightPhysical = SelectExteriorTerminalFace(doc, plan, sideName, "End", stationAxis, outwardDirection, allWalls, globalStart, globalEnd, false, log);
 
             // 0.08202099737532809 ft is 25 mm (25 / 304.8), so a physical face counts as the
             // façade extreme when it lies within 25 mm of the global station, and the coverage
@@ -315,7 +315,7 @@ namespace RevitAIPlugin.Commands
                 Reference mLeftRef; XYZ mLeftPt;
                 if (TryCreateFacadeTerminalMarkerAtStationAuto(doc, plan, openingsLine, stationAxis, outwardDirection, globalStart, markerIds, out mLeftRef, out mLeftPt))
                 {
-                    startTerm = new TerminalFace
+                    startTerm = new FacadeTerminalTraceV5Auto
                     {
                         ReferenceKind = "Start",
                         HostId = 0L,
@@ -349,7 +349,7 @@ namespace RevitAIPlugin.Commands
                 Reference mRightRef; XYZ mRightPt;
                 if (TryCreateFacadeTerminalMarkerAtStationAuto(doc, plan, openingsLine, stationAxis, outwardDirection, globalEnd, markerIds, out mRightRef, out mRightPt))
                 {
-                    endTerm = new TerminalFace
+                    endTerm = new FacadeTerminalTraceV5Auto
                     {
                         ReferenceKind = "End",
                         HostId = 0L,
@@ -482,8 +482,8 @@ namespace RevitAIPlugin.Commands
             IList<Wall> openingWalls,
             List<ElementId> markerIds,
             StringBuilder log,
-            ref TerminalFace startTerm,
-            ref TerminalFace endTerm)
+            ref FacadeTerminalTraceV5Auto startTerm,
+            ref FacadeTerminalTraceV5Auto endTerm)
         {
             if (doc == null || plan == null || stationAxis == null || dimLine == null) return;
 
@@ -491,13 +491,13 @@ namespace RevitAIPlugin.Commands
             double logicalEnd;
             ResolveLogicalFacadeTerminalRangeAuto(extent, facadeInput, startTerm, endTerm, out logicalStart, out logicalEnd);
 
-            List<SideWallBboxStation> groundwork = CollectSideWallBboxStationsAuto(doc, plan, stationAxis, chainWalls, openingWalls);
-            List<SideWallBboxStation> leftGroup = SelectTerminalWallGroupAuto(groundwork, logicalStart, true);
-            List<SideWallBboxStation> rightGroup = SelectTerminalWallGroupAuto(groundwork, logicalEnd, false);
+            List<SideWallStationAuto> groundwork = CollectSideWallBboxStationsAuto(doc, plan, stationAxis, chainWalls, openingWalls);
+            List<SideWallStationAuto> leftGroup = SelectTerminalWallGroupAuto(groundwork, logicalStart, true);
+            List<SideWallStationAuto> rightGroup = SelectTerminalWallGroupAuto(groundwork, logicalEnd, false);
             // When no wall group is found near a logical end, all side walls are used, so the
             // envelope falls back to the whole side.
-            if (leftGroup.Count == 0) leftGroup = new List<SideWallBboxStation>(groundwork);
-            if (rightGroup.Count == 0) rightGroup = new List<SideWallBboxStation>(groundwork);
+            if (leftGroup.Count == 0) leftGroup = new List<SideWallStationAuto>(groundwork);
+            if (rightGroup.Count == 0) rightGroup = new List<SideWallStationAuto>(groundwork);
 
             double physicalStart = double.NaN;
             double physicalEnd = double.NaN;
@@ -546,8 +546,8 @@ namespace RevitAIPlugin.Commands
         private static void ResolveLogicalFacadeTerminalRangeAuto(
             FullStackDimensionCommandV5Auto.ExtentBundle extent,
             FullStackDimensionCommandV5.AutoFacadeRunV5 facadeInput,
-            TerminalFace startTerm,
-            TerminalFace endTerm,
+            FacadeTerminalTraceV5Auto startTerm,
+            FacadeTerminalTraceV5Auto endTerm,
             out double logicalStart,
             out double logicalEnd)
         {

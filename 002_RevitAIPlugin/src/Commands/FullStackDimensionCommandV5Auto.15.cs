@@ -21,9 +21,9 @@ namespace RevitAIPlugin.Commands
             string sideName,
             XYZ stationAxis,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            SideOpeningVisibilityAuto visibility,
-            List<FxOpeningPipelineTraceAuto> traces,
-            List<OpeningWidthAuthorityAuto> widthAuths,
+            OpeningVisibilityClassification visibility,
+            List<OpeningPipelineTraceAuto> traces,
+            List<OpeningWidthAuthorityRecord> widthAuths,
             StringBuilder log)
         {
             if (log == null || visibility == null || visibility.Openings == null)
@@ -104,10 +104,10 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static void Log410TerminatedCleanOpeningPlanAuto(
             string sideName,
-            List<FullStackEdgeAuto> edges,
-            E4StationSignalAuto startTerm,
-            E4StationSignalAuto endTerm,
-            L3StationSignalAuthorityAuto terminals410,
+            List<DimensionEdgeCandidateV5> edges,
+            FacadeTerminalTraceV5Auto startTerm,
+            FacadeTerminalTraceV5Auto endTerm,
+            FacadeTerminalResolutionAuto terminals410,
             StringBuilder log)
         {
             if (log == null)
@@ -168,9 +168,9 @@ namespace RevitAIPlugin.Commands
             string sideName,
             XYZ stationAxis,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            List<FullStackEdgeAuto> plannedEdges,
-            E4StationSignalAuto startTerm,
-            E4StationSignalAuto endTerm,
+            List<DimensionEdgeCandidateV5> plannedEdges,
+            FacadeTerminalTraceV5Auto startTerm,
+            FacadeTerminalTraceV5Auto endTerm,
             StringBuilder log)
         {
             if (log == null)
@@ -324,10 +324,10 @@ namespace RevitAIPlugin.Commands
             string sideName,
             XYZ stationAxis,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            List<FullStackEdgeAuto> plannedEdges,
-            E4StationSignalAuto startTerm,
-            E4StationSignalAuto endTerm,
-            N1CompleteFacadeRunExtentAuto extent,
+            List<DimensionEdgeCandidateV5> plannedEdges,
+            FacadeTerminalTraceV5Auto startTerm,
+            FacadeTerminalTraceV5Auto endTerm,
+            CompleteFacadeExtentResult extent,
             StringBuilder log)
         {
             if (log == null)
@@ -473,13 +473,13 @@ namespace RevitAIPlugin.Commands
         /// and parallel-host flags are fixed values here, and the reference-resolution and
         /// actual-count fields are not set in this method.
         /// </summary>
-        private static List<FxOpeningPipelineTraceAuto> BuildOpeningPipelineTraces(
+        private static List<OpeningPipelineTraceAuto> BuildOpeningPipelineTraces(
             Document doc,
             string sideName,
-            SideOpeningVisibilityAuto visibility,
+            OpeningVisibilityClassification visibility,
             StringBuilder log)
         {
-            var traces = new List<FxOpeningPipelineTraceAuto>();
+            var traces = new List<OpeningPipelineTraceAuto>();
             if (visibility == null || visibility.Openings == null)
                 return traces;
 
@@ -501,7 +501,7 @@ namespace RevitAIPlugin.Commands
                         cls = "HiddenOrAbsent";
                 }
 
-                var trace = new FxOpeningPipelineTraceAuto
+                var trace = new OpeningPipelineTraceAuto
                 {
                     SideName = sideName,
                     OpeningElementId = op.OpeningId,
@@ -529,13 +529,13 @@ namespace RevitAIPlugin.Commands
 
         private static void LogOpeningPipelineTraces(
             StringBuilder log,
-            List<FxOpeningPipelineTraceAuto> traces)
+            List<OpeningPipelineTraceAuto> traces)
         {
             // Each trace is read without a null check, so the list must not contain null entries.
             if (log == null || traces == null)
                 return;
 
-            foreach (FxOpeningPipelineTraceAuto trace in traces)
+            foreach (OpeningPipelineTraceAuto trace in traces)
             {
                 log.AppendLine();
                 log.AppendLine("OPENING PIPELINE TRACE");

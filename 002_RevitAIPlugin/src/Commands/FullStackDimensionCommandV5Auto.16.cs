@@ -48,7 +48,7 @@ namespace RevitAIPlugin.Commands
 
             // The nearest face at the requested station is preferred. The stored near and far
             // references are only a fallback when no face with a reference is found.
-            WallFace face = PickNearestWallFaceAtStationAuto(doc, plan, w, stationAxis, station);
+            FacadeWallEndFaceAuto face = PickNearestWallFaceAtStationAuto(doc, plan, w, stationAxis, station);
             if (face == null || face.Reference == null)
             {
                 // The fallback picks whichever stored corner station is closer to the requested
@@ -191,7 +191,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             string sideName,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            List<OpeningChainTraceAuto> traces,
+            List<OpeningPipelineTraceAuto> traces,
             StringBuilder log)
         {
             if (doc == null || sideResult == null || traces == null)
@@ -224,7 +224,7 @@ namespace RevitAIPlugin.Commands
                 }
             }
 
-            foreach (OpeningChainTraceAuto trace in traces)
+            foreach (OpeningPipelineTraceAuto trace in traces)
             {
                 // Every trace's flag is overwritten as 1 or 0 here, so a later audit reading
                 // LeakedIntoWallChain sees only this run's result. Membership is by element id
@@ -256,8 +256,8 @@ namespace RevitAIPlugin.Commands
             XYZ stationAxis,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
             List<V5FacadeEdge> edges,
-            OpeningChainVisibility visibility,
-            List<OpeningChainTraceAuto> traces,
+            OpeningVisibilityClassification visibility,
+            List<OpeningPipelineTraceAuto> traces,
             StringBuilder log)
         {
             if (log == null || sideResult == null)
@@ -410,8 +410,8 @@ namespace RevitAIPlugin.Commands
 
         private static void LogPlanRegressionCountersAuto(
             string sideName,
-            OpeningChainVisibility visibility,
-            List<OpeningChainTraceAuto> traces,
+            OpeningVisibilityClassification visibility,
+            List<OpeningPipelineTraceAuto> traces,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
             StringBuilder log)
         {
@@ -456,9 +456,9 @@ namespace RevitAIPlugin.Commands
 
             // Side definitions are keyed case-insensitively, so result side names need not match
             // their definitions' casing.
-            List<SideDefinition> defs = BuildSideDefinitionsAuto();
-            Dictionary<string, SideDefinition> defBySide = new Dictionary<string, SideDefinition>(StringComparer.OrdinalIgnoreCase);
-            foreach (SideDefinition d in defs)
+            List<SideDefinitionAuto> defs = BuildSideDefinitionsAuto();
+            Dictionary<string, SideDefinitionAuto> defBySide = new Dictionary<string, SideDefinitionAuto>(StringComparer.OrdinalIgnoreCase);
+            foreach (SideDefinitionAuto d in defs)
             {
                 if (d != null && !string.IsNullOrEmpty(d.Name))
                 {
@@ -478,7 +478,7 @@ namespace RevitAIPlugin.Commands
                         if (sideResult == null || string.IsNullOrEmpty(sideResult.SideName)) continue;
                         FullStackDimensionV2WallOverallEngine.V5TerminalHandoffForV2 terminal;
                         if (!terminalsBySide.TryGetValue(sideResult.SideName, out terminal) || terminal == null) continue;
-                        SideDefinition sideDef;
+                        SideDefinitionAuto sideDef;
                         if (!defBySide.TryGetValue(sideResult.SideName, out sideDef) || sideDef == null || sideDef.StationAxisUnit == null) continue;
                         // A near-zero station axis is skipped because Normalize on it would not
                         // give a usable direction.

@@ -20,7 +20,7 @@ namespace RevitAIPlugin.Commands
             ViewPlan plan,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
             FullStackDimensionV2WallOverallEngine.V2SideWallOverallResult v2Side,
-            a sideDef,
+            SideDefinitionAuto sideDef,
             Dimension openingDim,
             List<Reference> interiorRefs,
             List<long> interiorElementIdsBefore,
@@ -61,9 +61,9 @@ namespace RevitAIPlugin.Commands
 
             // Terminals are seeded from the side's existing facade markers and handed by ref to
             // the envelope resolver, which may replace them; a missing marker id is carried as 0.
-            E startTerm = new E { A = "FacadeStart", sa = sideResult.OpeningFacadeStartMarkerReference, sc = sideResult.OpeningFacadeStartStation,
+            FacadeTerminalTraceV5Auto startTerm = new FacadeTerminalTraceV5Auto { A = "FacadeStart", sa = sideResult.OpeningFacadeStartMarkerReference, sc = sideResult.OpeningFacadeStartStation,
                 rz = sideResult.OpeningFacadeStartMarkerId != null ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(sideResult.OpeningFacadeStartMarkerId) : 0 };
-            E endTerm = new E { A = "FacadeEnd", sa = sideResult.OpeningFacadeEndMarkerReference, sc = sideResult.OpeningFacadeEndStation,
+            FacadeTerminalTraceV5Auto endTerm = new FacadeTerminalTraceV5Auto { A = "FacadeEnd", sa = sideResult.OpeningFacadeEndMarkerReference, sc = sideResult.OpeningFacadeEndStation,
                 rz = sideResult.OpeningFacadeEndMarkerId != null ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(sideResult.OpeningFacadeEndMarkerId) : 0 };
 
             List<ElementId> markerIds = new List<ElementId>();
@@ -170,7 +170,7 @@ namespace RevitAIPlugin.Commands
             List<Reference> replRefs = CollectDimensionReferencesAuto(replacement);
             // Stations are read back from the dimension Revit actually built, not from the input
             // list, so the logged first and last values reflect the final chain.
-            List<G> replStationed = ResolveStationedReferencesAuto(doc, ps, replRefs);
+            List<StationedReferenceAuto> replStationed = ResolveStationedReferencesAuto(doc, ps, replRefs);
             double firstReplStation = double.NaN;
             double lastReplStation = double.NaN;
             // If no reference resolves to a station, both ends stay NaN and are logged as n/a.
@@ -232,7 +232,7 @@ namespace RevitAIPlugin.Commands
             StringBuilder log,
             Document doc,
             string role,
-            G terminal,
+            StationedReferenceAuto terminal,
             double oldV5TerminalStation)
         {
             if (log == null || terminal == null)
@@ -268,8 +268,8 @@ namespace RevitAIPlugin.Commands
             Document doc,
             XYZ stationAxis,
             Dimension sourceDim,
-            out G start,
-            out G end,
+            out StationedReferenceAuto start,
+            out StationedReferenceAuto end,
             out int sourceRefCount)
         {
             start = null;
@@ -284,7 +284,7 @@ namespace RevitAIPlugin.Commands
             // The count covers every non-null reference, including ones whose station later fails
             // to resolve.
             sourceRefCount = refs.Count;
-            List<G> stationed = ResolveStationedReferencesAuto(doc, stationAxis, refs);
+            List<StationedReferenceAuto> stationed = ResolveStationedReferencesAuto(doc, stationAxis, refs);
             if (stationed.Count < 2)
             {
                 return false;
@@ -346,12 +346,12 @@ namespace RevitAIPlugin.Commands
         /// in the input list so callers can map back after sorting. Unresolvable or null entries
         /// are dropped, so tk values can have gaps.
         /// </summary>
-        private static List<G> ResolveStationedReferencesAuto(
+        private static List<StationedReferenceAuto> ResolveStationedReferencesAuto(
             Document doc,
             XYZ stationAxis,
             IList<Reference> refs)
         {
-            List<G> outRows = new List<G>();
+            List<StationedReferenceAuto> outRows = new List<StationedReferenceAuto>();
             if (refs == null)
             {
                 return outRows;
@@ -372,7 +372,7 @@ namespace RevitAIPlugin.Commands
                     continue;
                 }
 
-                outRows.Add(new G
+                outRows.Add(new StationedReferenceAuto
                 {
                     A = r,
                     tj = st,
@@ -565,7 +565,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
             IList<Reference> allRefs,
-            IList<G> stationed,
+            IList<StationedReferenceAuto> stationed,
             out List<Reference> interiorRefs,
             out List<long> interiorElementIds,
             out List<string> interiorStables)
@@ -612,8 +612,8 @@ namespace RevitAIPlugin.Commands
             // repeat the same one, so the excluded set holds one or two entries.
             if (excludeIndices.Count < 2 && stationed != null && stationed.Count >= 2)
             {
-                G first = stationed.OrderBy(z => z.tj).First();
-                G last = stationed.OrderBy(z => z.tj).Last();
+                StationedReferenceAuto first = stationed.OrderBy(z => z.tj).First();
+                StationedReferenceAuto last = stationed.OrderBy(z => z.tj).Last();
                 if (first != null)
                 {
                     excludeIndices.Add(first.tk);
@@ -671,7 +671,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             ViewPlan plan,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            a sideDef,
+            SideDefinitionAuto sideDef,
             IDictionary<string, FullStackSidePlacementContext> sidePlacements,
             Dimension openingDim)
         {
@@ -760,7 +760,7 @@ namespace RevitAIPlugin.Commands
         private static bool TryResolveOpeningEdgePairAuto(
             Document doc,
             ViewPlan plan,
-            L ov,
+            OpeningVisibilityResultV5Auto ov,
             XYZ stationAxis,
             XYZ outwardDirection,
             List<ElementId> markerIds,
@@ -771,7 +771,7 @@ namespace RevitAIPlugin.Commands
             out XYZ p0,
             out XYZ p1,
             out string method,
-            out g widthAuth)
+            out OpeningWidthAuthorityRecord widthAuth)
         {
             r0 = null;
             r1 = null;

@@ -138,7 +138,7 @@ namespace RevitAIPlugin.Commands
                 logger.Flush();
 
                 // The walls are collected from the target plan, not from the view active on entry.
-                List<StraightWallAuto> straightWalls = CollectStraightWallsAuto(doc, activePlan);
+                List<FacadeWallInfo> straightWalls = CollectStraightWallsAuto(doc, activePlan);
                 PopulateOpeningDiscoveryAudit(doc, activePlan, ctxAudit);
                 // Facade Dime runs accept two straight walls; the standalone command needs at
                 // least four before sides are analysed.

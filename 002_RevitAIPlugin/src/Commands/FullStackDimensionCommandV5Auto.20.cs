@@ -274,9 +274,9 @@ namespace RevitAIPlugin.Commands
                 return result;
             }
 
-            List<StraightWallInfoAuto> allWalls = CollectStraightWallsAuto(doc, plan);
+            List<FacadeWallInfo> allWalls = CollectStraightWallsAuto(doc, plan);
             result.TotalEligibleWallCount = allWalls.Count;
-            List<WallExposureInfoAuto> lookup = BuildFacadeWallLookup(allWalls, stationAxis, outwardDirection);
+            List<WallExteriorEdgeLookupItem> lookup = BuildFacadeWallLookup(allWalls, stationAxis, outwardDirection);
             HashSet<long> traversalWallIds = new HashSet<long>();
             if (traversalChainWalls != null)
             {
@@ -311,7 +311,7 @@ namespace RevitAIPlugin.Commands
             }
 
             int idx = 0;
-            foreach (WallExposureInfoAuto wall in lookup)
+            foreach (WallExteriorEdgeLookupItem wall in lookup)
             {
                 if (wall == null || wall.WallInfo == null)
                 {
@@ -454,7 +454,7 @@ namespace RevitAIPlugin.Commands
             return "visible-parallel";
         }
 
-        private static List<FacadeVisibilitySegmentAuto> BuildVisibleIntervalsForParallelWall(WallExposureInfoAuto wall, List<WallExposureInfoAuto> lookup, XYZ stationAxis, XYZ outwardDirection)
+        private static List<FacadeVisibilitySegmentAuto> BuildVisibleIntervalsForParallelWall(WallExteriorEdgeLookupItem wall, List<WallExteriorEdgeLookupItem> lookup, XYZ stationAxis, XYZ outwardDirection)
         {
             List<FacadeVisibilitySegmentAuto> intervals = new List<FacadeVisibilitySegmentAuto>();
             double min = Math.Min(wall.StationStart, wall.StationEnd);
@@ -562,7 +562,7 @@ namespace RevitAIPlugin.Commands
         /// occluders with every deeper parallel wall that overlaps in station, whether or not it
         /// covers the whole wall.
         /// </summary>
-        private static bool TryExplainFullWallOcclusion(WallExposureInfoAuto wall, List<WallExposureInfoAuto> lookup, XYZ outwardDirection, out List<long> occludingIds, out string reason)
+        private static bool TryExplainFullWallOcclusion(WallExteriorEdgeLookupItem wall, List<WallExteriorEdgeLookupItem> lookup, XYZ outwardDirection, out List<long> occludingIds, out string reason)
         {
             occludingIds = new List<long>();
             reason = string.Empty;
@@ -597,7 +597,7 @@ namespace RevitAIPlugin.Commands
                 }
             }
 
-            foreach (WallExposureInfoAuto other in lookup)
+            foreach (WallExteriorEdgeLookupItem other in lookup)
             {
                 if (other == null || other.WallId == wall.WallId || !other.IsParallel)
                 {
@@ -642,7 +642,7 @@ namespace RevitAIPlugin.Commands
         /// OrthoVisibilityTolFt, and its Depth exceeds this wall's by more than
         /// OrthoOcclusionDepthTolFt. A greater Depth counts as nearer the viewer.
         /// </summary>
-        private static bool IsStationOccludedByNearerParallelWall(WallExposureInfoAuto wall, double station, List<WallExposureInfoAuto> lookup, XYZ outwardDirection, out List<long> occludingIds)
+        private static bool IsStationOccludedByNearerParallelWall(WallExteriorEdgeLookupItem wall, double station, List<WallExteriorEdgeLookupItem> lookup, XYZ outwardDirection, out List<long> occludingIds)
         {
             occludingIds = new List<long>();
             if (wall == null || lookup == null)
@@ -651,7 +651,7 @@ namespace RevitAIPlugin.Commands
             }
 
             double depth = wall.Depth;
-            foreach (WallExposureInfoAuto other in lookup)
+            foreach (WallExteriorEdgeLookupItem other in lookup)
             {
                 if (other == null || other.WallId == wall.WallId || !other.IsParallel)
                 {
@@ -675,7 +675,7 @@ namespace RevitAIPlugin.Commands
             return occludingIds.Count > 0;
         }
 
-        private static void AnalyzeOpeningVisibilityAuto(Document doc, ViewPlan plan, List<WallExposureInfoAuto> lookup, XYZ stationAxis, PlanarWallVisibilityResultAuto result, StringBuilder log)
+        private static void AnalyzeOpeningVisibilityAuto(Document doc, ViewPlan plan, List<WallExteriorEdgeLookupItem> lookup, XYZ stationAxis, PlanarWallVisibilityResultAuto result, StringBuilder log)
         {
             if (doc == null || plan == null || result == null || stationAxis == null)
             {
@@ -684,7 +684,7 @@ namespace RevitAIPlugin.Commands
 
             // Only parallel hosts are scanned. Openings in perpendicular returns are never
             // evaluated.
-            foreach (WallExposureInfoAuto host in lookup)
+            foreach (WallExteriorEdgeLookupItem host in lookup)
             {
                 if (host == null || host.WallInfo == null || host.WallInfo.Wall == null || !host.IsParallel)
                 {
@@ -784,7 +784,7 @@ namespace RevitAIPlugin.Commands
         /// Projects the insert's plan bounding box onto the station axis and clips it to the host's
         /// range. When there is no box, it uses the location point ± OrthoVisibilityTolFt.
         /// </summary>
-        private static bool TryGetInsertStationRangeAuto(Element insert, WallExposureInfoAuto host, XYZ stationAxis, out double start, out double end)
+        private static bool TryGetInsertStationRangeAuto(Element insert, WallExteriorEdgeLookupItem host, XYZ stationAxis, out double start, out double end)
         {
             start = 0.0;
             end = 0.0;

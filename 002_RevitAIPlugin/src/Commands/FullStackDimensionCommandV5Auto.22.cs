@@ -21,7 +21,7 @@ namespace RevitAIPlugin.Commands
         /// be used instead.
         /// </summary>
         private static bool ApplyOrthographicVisibilityToFacadeRunAuto(Document doc, ViewPlan plan, FullStackDimensionCommandV5.AutoFacadeRunV5 run,
-            VisibleFacadeAxisResult visibility, XYZ stationAxis, XYZ outwardDirection, StringBuilder log)
+            OpeningVisibilityClassification visibility, XYZ stationAxis, XYZ outwardDirection, StringBuilder log)
         {
             if (visibility == null)
                 return false;
@@ -164,7 +164,7 @@ namespace RevitAIPlugin.Commands
         /// visibilityFallbackUsed is read from ShowExtensionLines, which every branch sets together
         /// with the fallback state.
         /// </summary>
-        private static void LogVisibilityFilteredPlan(VisibleFacadeAxisResult visibility, StringBuilder log, int visibleCount)
+        private static void LogVisibilityFilteredPlan(OpeningVisibilityClassification visibility, StringBuilder log, int visibleCount)
         {
             if (log == null || visibility == null)
                 return;
@@ -204,7 +204,7 @@ namespace RevitAIPlugin.Commands
         /// bracketed by the overall start and end. Only openings marked WasManualTruth are added
         /// between them, as station-only entries with no Reference or stable representation.
         /// </summary>
-        private static void BuildPlannedReferenceListsAuto(Document doc, VisibleFacadeAxisResult visibility, List<FullStackDimensionCommandV5.AutoFacadeStationV5> built)
+        private static void BuildPlannedReferenceListsAuto(Document doc, OpeningVisibilityClassification visibility, List<FullStackDimensionCommandV5.AutoFacadeStationV5> built)
         {
             if (visibility == null || built == null)
                 return;
@@ -274,7 +274,7 @@ namespace RevitAIPlugin.Commands
             }
         }
 
-        private static void AttachReferencesToVisibleIntervalsAuto(Document doc, ViewPlan plan, XYZ stationAxis, XYZ outwardDirection, VisibleFacadeAxisResult visibility, StringBuilder log)
+        private static void AttachReferencesToVisibleIntervalsAuto(Document doc, ViewPlan plan, XYZ stationAxis, XYZ outwardDirection, OpeningVisibilityClassification visibility, StringBuilder log)
         {
             if (doc == null || visibility == null || visibility.FacadeIntervals == null)
                 return;
@@ -338,7 +338,7 @@ namespace RevitAIPlugin.Commands
         /// stations. Duplicates are detected by stable representation across both groups. The
         /// result is not yet ordered by station.
         /// </summary>
-        private static List<FullStackDimensionCommandV5.AutoFacadeStationV5> BuildStationsFromVisibleIntervalsAuto(Document doc, ViewPlan plan, XYZ stationAxis, XYZ outwardDirection, VisibleFacadeAxisResult visibility, StringBuilder log)
+        private static List<FullStackDimensionCommandV5.AutoFacadeStationV5> BuildStationsFromVisibleIntervalsAuto(Document doc, ViewPlan plan, XYZ stationAxis, XYZ outwardDirection, OpeningVisibilityClassification visibility, StringBuilder log)
         {
             List<FullStackDimensionCommandV5.AutoFacadeStationV5> result = new List<FullStackDimensionCommandV5.AutoFacadeStationV5>();
             if (visibility == null || visibility.FacadeIntervals == null)
@@ -385,13 +385,13 @@ namespace RevitAIPlugin.Commands
         /// stations carry the other wall's offset as their depth, not the interval's.
         /// </summary>
         private static void AddPerpendicularJoinStationsAuto(Document doc, ViewPlan plan, XYZ stationAxis, XYZ outwardDirection,
-            VisibleFacadeAxisResult visibility, List<FullStackDimensionCommandV5.AutoFacadeStationV5> result, HashSet<string> seenStable, StringBuilder log)
+            OpeningVisibilityClassification visibility, List<FullStackDimensionCommandV5.AutoFacadeStationV5> result, HashSet<string> seenStable, StringBuilder log)
         {
             if (doc == null || plan == null || visibility == null || result == null)
                 return;
 
-            List<Wall> walls = CollectStraightWallsAuto(doc, plan);
-            List<FacadeWallRunItemAuto> baseItems = BuildFacadeWallLookup(walls, stationAxis, outwardDirection);
+            List<FacadeWallInfo> walls = CollectStraightWallsAuto(doc, plan);
+            List<WallExteriorEdgeLookupItem> baseItems = BuildFacadeWallLookup(walls, stationAxis, outwardDirection);
 
             foreach (FacadeIntervalV5 fi in visibility.FacadeIntervals)
             {
@@ -399,7 +399,7 @@ namespace RevitAIPlugin.Commands
                     continue;
                 double s1 = Math.Min(fi.LowerStation, fi.UpperStation);
                 double s2 = Math.Max(fi.LowerStation, fi.UpperStation);
-                foreach (FacadeWallRunItemAuto item in baseItems)
+                foreach (WallExteriorEdgeLookupItem item in baseItems)
                 {
                     if (item == null || !item.SupportsStation || item.WallId == fi.WallId)
                         continue;

@@ -64,7 +64,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             string sideName,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            OpeningChainVisibilityResult visibility,
+            OpeningVisibilityClassification visibility,
             StringBuilder log)
         {
             if (log == null) return;
@@ -134,7 +134,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             string sideName,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            OpeningChainVisibilityResult visibility,
+            OpeningVisibilityClassification visibility,
             long openingDimId,
             long wallDimId,
             long overallDimId,
@@ -192,7 +192,7 @@ namespace RevitAIPlugin.Commands
             string dimensionRole,
             List<PlannedDimRef> planned,
             long dimensionId,
-            OpeningChainVisibilityResult visibility,
+            OpeningVisibilityClassification visibility,
             StringBuilder log)
         {
             if (log == null) return;
@@ -279,7 +279,7 @@ namespace RevitAIPlugin.Commands
             XYZ stationAxis,
             XYZ outwardDirection,
             FullStackDimensionCommandV5.AutoFacadeRunV5 facadeInput,
-            OpeningChainVisibilityResult visibility,
+            OpeningVisibilityClassification visibility,
             StringBuilder log,
             out FullStackDimensionCommandV5.AutoFacadeRunV5 facade410Pristine,
             out bool experimentalWallChainExecuted,
@@ -398,14 +398,14 @@ namespace RevitAIPlugin.Commands
             XYZ outwardDirection,
             Line openingsLine,
             FullStackDimensionCommandV5.AutoFacadeRunV5 facade410,
-            OpeningChainVisibilityResult visibility,
+            OpeningVisibilityClassification visibility,
             List<ElementId> markerIds,
             StringBuilder log,
-            out RestoreTerminalResultAuto terminals)
+            out FacadeTerminalResolutionAuto terminals)
         {
             // Terminals start as not Ok, so every early return carries a reason and is logged
             // before returning false.
-            terminals = new RestoreTerminalResultAuto { Ok = false, Reason = "unresolved" };
+            terminals = new FacadeTerminalResolutionAuto { Ok = false, Reason = "unresolved" };
             if (facade410 == null || !facade410.IsValid)
             {
                 terminals.Reason = "no valid pristine 410 reconstructed façade";
@@ -516,7 +516,7 @@ namespace RevitAIPlugin.Commands
         private static void Log410OpeningTerminalInheritance(
             StringBuilder log,
             string sideName,
-            RestoreTerminalResultAuto terminals,
+            FacadeTerminalResolutionAuto terminals,
             bool experimentalBypassed)
         {
             if (log == null || terminals == null) return;

@@ -398,7 +398,7 @@ namespace RevitAIPlugin.Commands
             CreateProvenStableWallAndOverallForCurrentSideAuto(
                 Document doc,
                 ViewPlan plan,
-                EmSide side,
+                SideDefinitionAuto side,
                 FullStackDimensionCommandV5.FullStackV5Logger logger,
                 StringBuilder diagnosticLog)
         {
@@ -609,15 +609,15 @@ namespace RevitAIPlugin.Commands
         /// Finds the full facade run extent, then grows the wall lists and the dimension facade to
         /// match before resolving terminal references.
         /// </summary>
-        private static AutoFacadeRunV5
+        private static CompleteFacadeExtentResult
             ApplyCompleteFacadeRunAuthorityAuto(
                 Document doc,
                 ViewPlan plan,
-                EmSide side,
+                SideDefinitionAuto side,
                 XYZ stationAxis,
                 XYZ outwardDirection,
                 Line baseLine,
-                List<AutoWall> allStraightWalls,
+                List<FacadeWallInfo> allStraightWalls,
                 double minX,
                 double maxX,
                 double minY,
@@ -625,10 +625,10 @@ namespace RevitAIPlugin.Commands
                 List<Wall> chainWalls,
                 List<Wall> openingWalls,
                 FullStackDimensionCommandV5.AutoFacadeRunV5 facadeForDimensions,
-                SideVisibilityV5 visibility,
+                ExplicitSideVisibility visibility,
                 StringBuilder log)
         {
-            AutoFacadeRunV5 complete =
+            CompleteFacadeExtentResult complete =
                 DiscoverCompleteFacadeRunExtentAuto(
                     doc, plan, side, stationAxis, outwardDirection, allStraightWalls,
                     minX, maxX, minY, maxY, chainWalls, openingWalls, facadeForDimensions, visibility, log);

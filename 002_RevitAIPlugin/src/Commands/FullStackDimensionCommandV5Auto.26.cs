@@ -12,10 +12,10 @@ namespace RevitAIPlugin.Commands
 {
     public partial class FullStackDimensionCommandV5Auto : IExternalCommand
     {
-        private static bool IsIntermediateFacadeProjectionAuto(WallRec ep, double geomStart,
+        private static bool IsIntermediateFacadeProjectionAuto(WallExteriorEdgeLookupItem ep, double geomStart,
             double geomEnd, double componentStart, double componentEnd,
             double currentStart, double currentEnd,
-            Dictionary<long, WallRec> byId, HashSet<long> componentIds)
+            Dictionary<long, WallExteriorEdgeLookupItem> byId, HashSet<long> componentIds)
         {
             // A null record, or one that is neither perpendicular nor a parallel member, is
             // treated as a projection and so never controls a façade end.
@@ -50,7 +50,7 @@ namespace RevitAIPlugin.Commands
             if (cgEnd - cgStart <= SideDepthTolFt && !WallLooksLikeOpeningHost(ep.Locator.Wall)) return true;
             foreach (long componentId in componentIds ?? new HashSet<long>())
             {
-                WallRec other;
+                WallExteriorEdgeLookupItem other;
                 // The piece is also intermediate when a deeper parallel component wall fully
                 // covers its station range. The 1e-06 margins keep walls at equal depth, and
                 // ranges that coincide only up to rounding, from rejecting each other.
@@ -80,7 +80,7 @@ namespace RevitAIPlugin.Commands
                 default:      return 0;
             }
         }
-        private static bool ReturnWallTouchesExteriorFacadeBandAuto(WallRec ep,
+        private static bool ReturnWallTouchesExteriorFacadeBandAuto(WallExteriorEdgeLookupItem ep,
             double exteriorFacadeDepth)
         {
             if (ep == null) return false;
@@ -91,7 +91,7 @@ namespace RevitAIPlugin.Commands
         private static void LogNorthSouthTerminalAuthorityAuditAuto(
             StringBuilder log,
             string sideName,
-            Dictionary<long, WallRec> byId,
+            Dictionary<long, WallExteriorEdgeLookupItem> byId,
             double exteriorFacadeDepth,
             double rawComponentStart,
             double rawComponentEnd,
@@ -104,8 +104,8 @@ namespace RevitAIPlugin.Commands
             HashSet<long> inwardContinuationRejectedIds)
         {
             if (log == null) return;
-            WallRec rawStart = null;
-            WallRec rawEnd = null;
+            WallExteriorEdgeLookupItem rawStart = null;
+            WallExteriorEdgeLookupItem rawEnd = null;
             if (byId != null)
             {
                 byId.TryGetValue(rawStartController, out rawStart);
@@ -176,7 +176,7 @@ namespace RevitAIPlugin.Commands
             log.AppendLine("rejectionReason=" + (rejectionReason ?? string.Empty));
         }
         private static void LogCompleteFacadeComponentExpansionAuto(StringBuilder log,
-            ExtentResult extent, double currentStart, double currentEnd,
+            CompleteFacadeExtentResult extent, double currentStart, double currentEnd,
             double candidateStart, double candidateEnd)
         {
             if (log == null || extent == null) return;
@@ -211,11 +211,11 @@ namespace RevitAIPlugin.Commands
             log.AppendLine("validationPassed=" + (extent.ValidationPassed ? "yes" : "no"));
             log.AppendLine("failureReason=" + (extent.FailureReason ?? string.Empty));
         }
-        private static void TryRefineGlobalStartTerminalReturnAuto(Document doc, ViewPlan plan, SideInfo side,
+        private static void TryRefineGlobalStartTerminalReturnAuto(Document doc, ViewPlan plan, SideDefinitionAuto side,
             XYZ stationAxis, XYZ outwardDirection,
-            List<StraightWall> allStraightWalls, Dictionary<long, WallRec> byId, List<WallRec> lookup,
+            List<FacadeWallInfo> allStraightWalls, Dictionary<long, WallExteriorEdgeLookupItem> byId, List<WallExteriorEdgeLookupItem> lookup,
             HashSet<long> componentIds, double minX, double maxX, double minY, double maxY,
-            ExtentResult extent, StringBuilder log)
+            CompleteFacadeExtentResult extent, StringBuilder log)
         {
             if (doc == null || plan == null || side == null || stationAxis == null
                 || extent == null || byId == null || lookup == null)
@@ -225,7 +225,7 @@ namespace RevitAIPlugin.Commands
             if (!string.Equals(side.SideName, "South", StringComparison.OrdinalIgnoreCase))
                 return;
             long controllingId = extent.StartTerminalControllerId;
-            WallRec controlling;
+            WallExteriorEdgeLookupItem controlling;
             // If the recorded start controller is missing or has no wall, the fallback is the
             // non-perpendicular wall with a nonzero flattened direction whose geometry starts
             // lowest along the station axis. With no such wall, the extent is left unchanged.
@@ -263,7 +263,7 @@ namespace RevitAIPlugin.Commands
             double acceptedPhysicalMinimum = double.NaN;
             double acceptedPhysicalMaximum = double.NaN;
             string acceptedClassification = string.Empty;
-            foreach (WallRec candidate in lookup)
+            foreach (WallExteriorEdgeLookupItem candidate in lookup)
             {
                 if (candidate == null || candidate.Id == controllingId || candidate.Locator == null || candidate.Locator.Wall == null)
                     continue;
@@ -507,11 +507,11 @@ namespace RevitAIPlugin.Commands
                 if (!extent.TerminalReturnIds.Contains(acceptedTerminalId))
                 {
                     extent.TerminalReturnIds.Add(acceptedTerminalId);
-                    WallRec terminalWall;
+                    WallExteriorEdgeLookupItem terminalWall;
                     if (byId.TryGetValue(acceptedTerminalId, out terminalWall) && terminalWall != null && terminalWall.Locator != null && terminalWall.Locator.Wall != null)
                         extent.TerminalReturnWallCurveIds.Add(terminalWall.Locator.Wall);
                 }
-                WallRec acceptedTerminalWall;
+                WallExteriorEdgeLookupItem acceptedTerminalWall;
                 if (!extent.ShortTerminalPieceIds.Contains(acceptedTerminalId) && byId.TryGetValue(acceptedTerminalId, out acceptedTerminalWall) && acceptedTerminalWall != null)
                 {
                     // Length is measured along the façade for parallel walls and across depth for
@@ -563,7 +563,7 @@ namespace RevitAIPlugin.Commands
                 log.AppendLine("correctionPassed=" + (acceptedTerminalId != 0 && extent.ExpandedMinStation < previousStart - CompleteFacadeExtremeTolFt ? "yes" : (acceptedTerminalId != 0 ? "partial" : "no")));
             }
         }
-        private static bool IsFacadeParallelMemberOfSideAuto(StraightWall w, SideInfo side,
+        private static bool IsFacadeParallelMemberOfSideAuto(FacadeWallInfo w, SideDefinitionAuto side,
             double minX, double maxX, double minY, double maxY)
         {
             if (w == null || side == null) return false;

@@ -11,8 +11,8 @@ namespace RevitAIPlugin.Commands
     {
         private static void LogOpeningChainFacadeRunCompletionAuto(
             string sideName,
-            N extent,
-            List<e> edges,
+            CompleteFacadeExtentResult extent,
+            List<DimensionEdgeCandidateV5> edges,
             StringBuilder log)
         {
             // Without an extent there are no stations to compare against, so no section is
@@ -163,7 +163,7 @@ namespace RevitAIPlugin.Commands
         private static void LogWallChainFacadeRunCompletionAuto(
             Document doc,
             string sideName,
-            N extent,
+            CompleteFacadeExtentResult extent,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
             StringBuilder log)
         {
@@ -265,7 +265,7 @@ namespace RevitAIPlugin.Commands
             string sideName,
             string dimensionRole,
             ElementId dimensionId,
-            N extent,
+            CompleteFacadeExtentResult extent,
             XYZ stationAxis,
             StringBuilder log)
         {
@@ -335,12 +335,12 @@ namespace RevitAIPlugin.Commands
         private static void ApplyRecessedExteriorOpeningExceptionsAuto(
             Document doc,
             ViewPlan plan,
-            a side,
+            SideDefinitionAuto side,
             XYZ stationAxis,
             XYZ outwardDirection,
-            List<B> allStraightWalls,
-            N completeFacadeExtent,
-            l visibility,
+            List<FacadeWallInfo> allStraightWalls,
+            CompleteFacadeExtentResult completeFacadeExtent,
+            OpeningVisibilityClassification visibility,
             StringBuilder log)
         {
             if (doc == null || plan == null || side == null
@@ -396,7 +396,7 @@ namespace RevitAIPlugin.Commands
             bool wasAlreadyHidden = candidate.wi;
             string originalState = candidate.wg.ToString();
 
-            var auditRecord = new n
+            var auditRecord = new RecessedExteriorOpeningAudit
             {
                     A = side.A ?? "",
                     zd = candidate.A,

@@ -104,7 +104,7 @@ namespace RevitAIPlugin.Commands
         // ------------------------
         // Wall info
         // ------------------------
-        private class FacadeWallInfo
+        private partial class FacadeWallInfo
         {
             public Wall Wall;
             public Line Curve;
@@ -115,7 +115,7 @@ namespace RevitAIPlugin.Commands
             public bool IsCurtain;
         }
 
-        private class WallExteriorEdgeLookupItem
+        private partial class WallExteriorEdgeLookupItem
         {
             public FacadeWallInfo Info;
             public long WallId;
@@ -492,7 +492,7 @@ namespace RevitAIPlugin.Commands
             public List<long> ReturnConnectionIds = new List<long>();
         }
 
-        private class OpeningVisibilityClassification
+        private partial class OpeningVisibilityClassification
         {
             public string Side;
             public XYZ Outward;

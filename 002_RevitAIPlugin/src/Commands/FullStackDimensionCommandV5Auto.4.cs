@@ -19,7 +19,7 @@ namespace RevitAIPlugin.Commands
             ViewPlan plan,
             List<Wall> openingEngineChainWalls,
             List<Wall> openingWalls,
-            SideDef side,
+            SideDefinitionAuto side,
             Line baseLine,
             FullStackDimensionCommandV5.FullStackV5Logger logger,
             FullStackDimensionCommandV5.AutoFacadeRunV5 facadeForDimensions,
@@ -98,7 +98,7 @@ namespace RevitAIPlugin.Commands
         }
 
         private static FullStackDimensionV2WallOverallEngine.V5FacadeVisibilityMaskForV2 BuildV5FacadeVisibilityMaskForV2(
-            AutoFacadeRunV5 ortho)
+            FacadeVisibilityAnalysisV5 ortho)
         {
             var mask = new FullStackDimensionV2WallOverallEngine.V5FacadeVisibilityMaskForV2
             {
@@ -536,11 +536,11 @@ namespace RevitAIPlugin.Commands
         /// North and South share DepthAxis +Y and differ only in OutwardNormal, and the same holds
         /// for East and West on X. The list order sets the order in which sides are processed.
         /// </summary>
-        private static System.Collections.Generic.List<SideDef> BuildSideDefinitionsAuto()
+        private static System.Collections.Generic.List<SideDefinitionAuto> BuildSideDefinitionsAuto()
         {
-            var list = new System.Collections.Generic.List<SideDef>();
+            var list = new System.Collections.Generic.List<SideDefinitionAuto>();
 
-            list.Add(new SideDef
+            list.Add(new SideDefinitionAuto
             {
                 Name = "North",
                 OutwardNormal = new XYZ(0, 1, 0),
@@ -549,7 +549,7 @@ namespace RevitAIPlugin.Commands
                 IsHorizontal = true
             });
 
-            list.Add(new SideDef
+            list.Add(new SideDefinitionAuto
             {
                 Name = "East",
                 OutwardNormal = new XYZ(1, 0, 0),
@@ -558,7 +558,7 @@ namespace RevitAIPlugin.Commands
                 IsHorizontal = false
             });
 
-            list.Add(new SideDef
+            list.Add(new SideDefinitionAuto
             {
                 Name = "South",
                 OutwardNormal = new XYZ(0, -1, 0),
@@ -567,7 +567,7 @@ namespace RevitAIPlugin.Commands
                 IsHorizontal = true
             });
 
-            list.Add(new SideDef
+            list.Add(new SideDefinitionAuto
             {
                 Name = "West",
                 OutwardNormal = new XYZ(-1, 0, 0),

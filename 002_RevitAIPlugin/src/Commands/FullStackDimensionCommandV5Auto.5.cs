@@ -13,9 +13,9 @@ namespace RevitAIPlugin.Commands
     {
         // -- Replacements for baseline chain/envelope/side helpers --------
 
-        private static List<StackWallInfoV5> CollectStraightWallsAuto(Document doc, ViewPlan plan)
+        private static List<FacadeWallInfo> CollectStraightWallsAuto(Document doc, ViewPlan plan)
         {
-            var result = new List<StackWallInfoV5>();
+            var result = new List<FacadeWallInfo>();
             foreach (var wall in new FilteredElementCollector(doc, plan.Id)
                 .OfClass(typeof(Wall))
                 .Cast<Wall>())
@@ -66,7 +66,7 @@ namespace RevitAIPlugin.Commands
                 if (!isPrimaryStraight && !isSecondaryStraight)
                     continue;
 
-                result.Add(new StackWallInfoV5
+                result.Add(new FacadeWallInfo
                 {
                     Wall = wall,
                     Line = line,
@@ -81,7 +81,7 @@ namespace RevitAIPlugin.Commands
         }
 
         private static void ComputeEnvelopeAuto(
-            List<StackWallInfoV5> walls,
+            List<FacadeWallInfo> walls,
             out double minX, out double maxX, out double minY, out double maxY)
         {
             // With no walls the out values stay at their MaxValue/MinValue seeds, which gives an
@@ -100,8 +100,8 @@ namespace RevitAIPlugin.Commands
         }
 
         private static bool TryDiscoverSideWallsAuto(
-            List<StackWallInfoV5> all,
-            SideInfoV5 side,
+            List<FacadeWallInfo> all,
+            SideDefinitionAuto side,
             double minX, double maxX, double minY, double maxY,
             out List<Wall> chainWalls,
             out List<Wall> openingWalls,
@@ -111,8 +111,8 @@ namespace RevitAIPlugin.Commands
             openingWalls = new List<Wall>();
             failureReason = null;
 
-            var candidates = new List<StackWallInfoV5>();
-            var openingCandidates = new List<StackWallInfoV5>();
+            var candidates = new List<FacadeWallInfo>();
+            var openingCandidates = new List<FacadeWallInfo>();
             foreach (var w in all)
             {
                 // East and west chains use walls running mostly along Y, while their opening hosts
@@ -178,7 +178,7 @@ namespace RevitAIPlugin.Commands
         }
 
         private static bool IsNearEnvelopeBand(
-            StackWallInfoV5 w, string sideName,
+            FacadeWallInfo w, string sideName,
             double minX, double maxX, double minY, double maxY)
         {
             XYZ a = w.Line.GetEndPoint(0);
@@ -206,8 +206,8 @@ namespace RevitAIPlugin.Commands
         }
 
         private static bool OpeningWallMatchesSide(
-            StackWallInfoV5 w,
-            SideInfoV5 side,
+            FacadeWallInfo w,
+            SideDefinitionAuto side,
             double minX, double maxX, double minY, double maxY)
         {
             // The 1800 mm band (about 5.906 ft) is much wider than the chain band and is tested on
@@ -229,12 +229,12 @@ namespace RevitAIPlugin.Commands
             }
         }
 
-        private static List<StackWallInfoV5> FilterChainByOutermostBand(
-            List<StackWallInfoV5> candidates,
-            SideInfoV5 side)
+        private static List<FacadeWallInfo> FilterChainByOutermostBand(
+            List<FacadeWallInfo> candidates,
+            SideDefinitionAuto side)
         {
             if (candidates == null || candidates.Count == 0)
-                return new List<StackWallInfoV5>();
+                return new List<FacadeWallInfo>();
 
             // The outermost band is taken as the largest SideAxisValue among the candidates, so
             // this assumes larger values lie further out on every side.
@@ -245,9 +245,9 @@ namespace RevitAIPlugin.Commands
         }
 
         private static bool StationSpanNotCoveredByOutermost(
-            StackWallInfoV5 candidate,
-            List<StackWallInfoV5> all,
-            SideInfoV5 side,
+            FacadeWallInfo candidate,
+            List<FacadeWallInfo> all,
+            SideDefinitionAuto side,
             double outer)
         {
             const double farTol = SideDepthTolFt;
@@ -459,7 +459,7 @@ namespace RevitAIPlugin.Commands
             string terminalLabel,
             bool isStart,
             List<long> seedIds,
-            List<NorthWallLookupEntryV5> lookup,
+            List<WallExteriorEdgeLookupItem> lookup,
             HashSet<long> known,
             IList<Wall> chainWalls,
             IList<Wall> openingWalls,
@@ -488,13 +488,13 @@ namespace RevitAIPlugin.Commands
                 var cand = FindConnectedToFrontier(
                     seedSet, lookup, known, NorthConnectTolFt);
 
-                NorthWallLookupEntryV5 open = null;
+                WallExteriorEdgeLookupItem open = null;
                 double openReach = double.MinValue;
                 double openDist = 0;
-                NorthWallLookupEntryV5 ret = null;
+                WallExteriorEdgeLookupItem ret = null;
                 double retReach = double.MinValue;
                 double retDist = 0;
-                NorthWallLookupEntryV5 bridge = null;
+                WallExteriorEdgeLookupItem bridge = null;
                 double bridgeReach = double.MinValue;
                 double bridgeDist = 0;
 
@@ -562,7 +562,7 @@ namespace RevitAIPlugin.Commands
                     }
                 }
 
-                NorthWallLookupEntryV5 winner = null;
+                WallExteriorEdgeLookupItem winner = null;
                 string winClassification = null;
                 string winReason = null;
                 double winDist = 0;
@@ -644,11 +644,11 @@ namespace RevitAIPlugin.Commands
         }
 
         private static bool TryValidateNorthContinuation(
-            NorthWallLookupEntryV5 cand,
+            WallExteriorEdgeLookupItem cand,
             bool isStart,
             double currentStart,
             double currentEnd,
-            List<NorthWallLookupEntryV5> lookup,
+            List<WallExteriorEdgeLookupItem> lookup,
             HashSet<long> known,
             XYZ outwardDirection,
             out string classification,

@@ -13,7 +13,7 @@ namespace RevitAIPlugin.Commands
         /// <summary>
         /// This returns double.MaxValue when no lookup wall is on the frontier.
         /// </summary>
-        private static double MinDistanceToFrontier(WallLookupAuto cand, HashSet<long> frontier, List<WallLookupAuto> lookup)
+        private static double MinDistanceToFrontier(WallExteriorEdgeLookupItem cand, HashSet<long> frontier, List<WallExteriorEdgeLookupItem> lookup)
         {
             double best = double.MaxValue;
             foreach (var other in lookup)
@@ -24,7 +24,7 @@ namespace RevitAIPlugin.Commands
             return best;
         }
 
-        private static bool IsFullyCoveredByMoreOutwardParallel(WallLookupAuto cand, List<WallLookupAuto> lookup, XYZ outwardDirection)
+        private static bool IsFullyCoveredByMoreOutwardParallel(WallExteriorEdgeLookupItem cand, List<WallExteriorEdgeLookupItem> lookup, XYZ outwardDirection)
         {
             double min = System.Math.Min(cand.StationStartFt, cand.StationEndFt);
             double max = System.Math.Max(cand.StationStartFt, cand.StationEndFt);
@@ -43,10 +43,10 @@ namespace RevitAIPlugin.Commands
             return false;
         }
 
-        private static List<WallLookupAuto> FindConnectedToFrontier(HashSet<long> frontier, List<WallLookupAuto> lookup, HashSet<long> known, double tol)
+        private static List<WallExteriorEdgeLookupItem> FindConnectedToFrontier(HashSet<long> frontier, List<WallExteriorEdgeLookupItem> lookup, HashSet<long> known, double tol)
         {
             var frontierWalls = lookup.Where(w => frontier.Contains(w.WallId)).ToList();
-            var connected = new List<WallLookupAuto>();
+            var connected = new List<WallExteriorEdgeLookupItem>();
             var seen = new HashSet<long>();
             foreach (var cand in lookup)
             {
@@ -62,16 +62,16 @@ namespace RevitAIPlugin.Commands
             return connected;
         }
 
-        private static double MinEndpointDistance(WallLookupAuto a, WallLookupAuto b)
+        private static double MinEndpointDistance(WallExteriorEdgeLookupItem a, WallExteriorEdgeLookupItem b)
         {
             // This is the smallest of the four endpoint-to-endpoint distances, so wall orientation
             // does not matter.
             return System.Math.Min(System.Math.Min(a.Start.DistanceTo(b.Start), a.Start.DistanceTo(b.End)), System.Math.Min(a.End.DistanceTo(b.Start), a.End.DistanceTo(b.End)));
         }
 
-        private static List<WallLookupAuto> BuildNorthWallLookup(List<WallInfo> all, XYZ stationAxis, XYZ outwardDirection)
+        private static List<WallExteriorEdgeLookupItem> BuildNorthWallLookup(List<FacadeWallInfo> all, XYZ stationAxis, XYZ outwardDirection)
         {
-            var lookup = new List<WallLookupAuto>();
+            var lookup = new List<WallExteriorEdgeLookupItem>();
             if (all == null) return lookup;
             foreach (var info in all)
             {
@@ -98,7 +98,7 @@ namespace RevitAIPlugin.Commands
                     isParallel = false;
                     isPerp = true;
                 }
-                lookup.Add(new WallLookupAuto
+                lookup.Add(new WallExteriorEdgeLookupItem
                 {
                     Info = info,
                     WallId = (long)GalroLiaElementIdCompat.GetValue(info.Wall.Id),
@@ -225,7 +225,7 @@ namespace RevitAIPlugin.Commands
             string terminalLabel,
             bool isStart,
             List<long> seedIds,
-            List<WallLookupAuto> lookup,
+            List<WallExteriorEdgeLookupItem> lookup,
             HashSet<long> known,
             HashSet<long> blacklist,
             IList<Wall> chainWalls,
@@ -251,15 +251,15 @@ namespace RevitAIPlugin.Commands
                 if (addedOpeningAtTerminal || frontier.Count == 0) break;
 
                 var connected = FindConnectedToFrontier(frontier, lookup, known, NorthConnectTolFt);
-                WallLookupAuto chooseOpening = null;
+                WallExteriorEdgeLookupItem chooseOpening = null;
                 double bestOpeningScore = double.MinValue;
                 double chosenOpeningDist = 0;
 
-                WallLookupAuto chooseReturn = null;
+                WallExteriorEdgeLookupItem chooseReturn = null;
                 double bestReturnScore = double.MinValue;
                 double chosenReturnDist = 0;
 
-                WallLookupAuto chooseBridge = null;
+                WallExteriorEdgeLookupItem chooseBridge = null;
                 double bestBridgeScore = double.MinValue;
                 double chosenBridgeDist = 0;
 
@@ -315,7 +315,7 @@ namespace RevitAIPlugin.Commands
                     }
                 }
 
-                WallLookupAuto chosen = null;
+                WallExteriorEdgeLookupItem chosen = null;
                 string chosenClass = null;
                 string chosenReason = null;
                 double chosenDist = 0;
@@ -388,11 +388,11 @@ namespace RevitAIPlugin.Commands
         }
 
         private static bool TryValidateSouthContinuation(
-            WallLookupAuto cand,
+            WallExteriorEdgeLookupItem cand,
             bool isStart,
             double currentStart,
             double currentEnd,
-            List<WallLookupAuto> lookup,
+            List<WallExteriorEdgeLookupItem> lookup,
             HashSet<long> known,
             HashSet<long> blacklist,
             XYZ outwardDirection,

@@ -211,7 +211,7 @@ namespace RevitAIPlugin.Commands
 
         private static void WalkWestEndTerminal(
             List<long> seedIds,
-            List<FacadeWallCandidate> lookup,
+            List<WallExteriorEdgeLookupItem> lookup,
             HashSet<long> known,
             WestOwnershipEvidence ownership,
             IList<Wall> chainWalls,
@@ -244,18 +244,18 @@ namespace RevitAIPlugin.Commands
                 }
 
                 var connected = FindConnectedToFrontier(frontier, lookup, known, NorthConnectTolFt);
-                FacadeWallCandidate selected = null;
+                WallExteriorEdgeLookupItem selected = null;
                 string selectedClassification = null;
                 string selectedReason = null;
                 double selectedDistance = 0.0;
 
-                FacadeWallCandidate bestOpening = null;
+                WallExteriorEdgeLookupItem bestOpening = null;
                 double bestOpeningScore = double.MinValue;
                 double bestOpeningDistance = 0.0;
-                FacadeWallCandidate bestReturn = null;
+                WallExteriorEdgeLookupItem bestReturn = null;
                 double bestReturnScore = double.MinValue;
                 double bestReturnDistance = 0.0;
-                FacadeWallCandidate bestBridge = null;
+                WallExteriorEdgeLookupItem bestBridge = null;
                 double bestBridgeScore = double.MinValue;
                 double bestBridgeDistance = 0.0;
 
@@ -402,11 +402,11 @@ namespace RevitAIPlugin.Commands
         }
 
         private static bool TryValidateWestContinuation(
-            FacadeWallCandidate cand,
+            WallExteriorEdgeLookupItem cand,
             double currentStart,
             double currentEnd,
             double requiredEndStation,
-            List<FacadeWallCandidate> lookup,
+            List<WallExteriorEdgeLookupItem> lookup,
             HashSet<long> known,
             WestOwnershipEvidence ownership,
             XYZ outwardDirection,

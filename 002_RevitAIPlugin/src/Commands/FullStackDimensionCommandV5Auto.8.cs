@@ -81,13 +81,13 @@ namespace RevitAIPlugin.Commands
         }
 
         private static bool TryLocateWestGw11Junction(
-            FacadeWallEntry hostOrGw11,
-            FacadeWallEntry gw11,
-            List<FacadeWallEntry> relevant,
-            List<FacadeInterval> intervals,
+            WallExteriorEdgeLookupItem hostOrGw11,
+            WallExteriorEdgeLookupItem gw11,
+            List<WallExteriorEdgeLookupItem> relevant,
+            List<WestIntervalInfo> intervals,
             XYZ stationAxis,
             XYZ outwardDirection,
-            WestOwnership own,
+            WestOwnershipEvidence own,
             out XYZ junctionPoint)
         {
             junctionPoint = null;
@@ -103,7 +103,7 @@ namespace RevitAIPlugin.Commands
 
             XYZ bestIx = null;
             double bestD = double.MaxValue;
-            foreach (FacadeWallEntry candidate in relevant)
+            foreach (WallExteriorEdgeLookupItem candidate in relevant)
             {
                 if (candidate == null || candidate.WallIdValue == hostOrGw11.WallIdValue)
                 {
@@ -139,8 +139,8 @@ namespace RevitAIPlugin.Commands
             var ordered = intervals.Where(i => i != null).OrderBy(i => i.StartStation).ToList();
             for (int i = 0; i < ordered.Count - 1; i++)
             {
-                FacadeInterval a = ordered[i];
-                FacadeInterval b = ordered[i + 1];
+                WestIntervalInfo a = ordered[i];
+                WestIntervalInfo b = ordered[i + 1];
                 bool gapBetweenEnvelopeAndInterior =
                     (string.Equals(a.Classification, "ExteriorEnvelopeInterval", StringComparison.Ordinal) &&
                      string.Equals(b.Classification, "InteriorContinuation", StringComparison.Ordinal)) ||
@@ -161,10 +161,10 @@ namespace RevitAIPlugin.Commands
 
         private static List<JunctionBranch> BuildWestJunctionBranches(
             XYZ junctionPoint,
-            List<FacadeInterval> intervals,
+            List<WestIntervalInfo> intervals,
             XYZ stationAxis,
             XYZ outwardDirection,
-            WestOwnership own)
+            WestOwnershipEvidence own)
         {
             var list = new List<JunctionBranch>();
             if (junctionPoint == null || intervals == null)
@@ -172,7 +172,7 @@ namespace RevitAIPlugin.Commands
                 return list;
             }
 
-            foreach (FacadeInterval candidate in intervals)
+            foreach (WestIntervalInfo candidate in intervals)
             {
                 if (candidate == null)
                 {
@@ -256,7 +256,7 @@ namespace RevitAIPlugin.Commands
             return list;
         }
 
-        private static JunctionBranch SelectWestExteriorBranch(List<JunctionBranch> branches, WestOwnership own)
+        private static JunctionBranch SelectWestExteriorBranch(List<JunctionBranch> branches, WestOwnershipEvidence own)
         {
             if (branches == null || branches.Count == 0)
             {
@@ -299,12 +299,12 @@ namespace RevitAIPlugin.Commands
             return nameplate;
         }
 
-        private static FacadeWallEntry FindBestGw11HostWall(FacadeWallEntry gw11, List<FacadeWallEntry> lookup)
+        private static WallExteriorEdgeLookupItem FindBestGw11HostWall(WallExteriorEdgeLookupItem gw11, List<WallExteriorEdgeLookupItem> lookup)
         {
-            FacadeWallEntry best = null;
+            WallExteriorEdgeLookupItem best = null;
             double bestScore = double.MinValue;
 
-            foreach (FacadeWallEntry candidate in lookup)
+            foreach (WallExteriorEdgeLookupItem candidate in lookup)
             {
                 if (candidate == null || candidate.WallIdValue == gw11.WallIdValue || !candidate.IsStationParallel)
                 {
@@ -342,7 +342,7 @@ namespace RevitAIPlugin.Commands
             double station,
             double depth,
             long wallId,
-            List<FacadeWallEntry> lookup,
+            List<WallExteriorEdgeLookupItem> lookup,
             double envelopeDepth)
         {
             if (depth < envelopeDepth - SideDepthTolFt)
@@ -350,7 +350,7 @@ namespace RevitAIPlugin.Commands
                 return false;
             }
 
-            foreach (FacadeWallEntry other in lookup)
+            foreach (WallExteriorEdgeLookupItem other in lookup)
             {
                 if (other == null || other.WallIdValue == wallId || !other.IsStationParallel)
                 {
@@ -377,7 +377,7 @@ namespace RevitAIPlugin.Commands
             IList<Wall> chainWalls,
             IList<Wall> openingWalls,
             XYZ stationAxis,
-            WestOwnership own,
+            WestOwnershipEvidence own,
             out double start,
             out double end)
         {
@@ -394,7 +394,7 @@ namespace RevitAIPlugin.Commands
             }
         }
 
-        private static void ExpandWestOwnedStationRange(IList<Wall> walls, XYZ stationAxis, WestOwnership own, ref double start, ref double end)
+        private static void ExpandWestOwnedStationRange(IList<Wall> walls, XYZ stationAxis, WestOwnershipEvidence own, ref double start, ref double end)
         {
             if (walls == null)
             {
@@ -656,15 +656,15 @@ namespace RevitAIPlugin.Commands
             return false;
         }
 
-        private static List<FacadeWallEntry> BuildFacadeWallLookup(List<FacadeWallSource> all, XYZ stationAxis, XYZ outwardDirection)
+        private static List<WallExteriorEdgeLookupItem> BuildFacadeWallLookup(List<FacadeWallInfo> all, XYZ stationAxis, XYZ outwardDirection)
         {
-            var list = new List<FacadeWallEntry>();
+            var list = new List<WallExteriorEdgeLookupItem>();
             if (all == null)
             {
                 return list;
             }
 
-            foreach (FacadeWallSource source in all)
+            foreach (FacadeWallInfo source in all)
             {
                 if (source == null || source.Wall == null || source.LocationLine == null)
                 {
@@ -681,7 +681,7 @@ namespace RevitAIPlugin.Commands
                 bool stationParallel = Math.Abs(source.Direction.DotProduct(stationAxis)) >= ParallelDotMin;
                 bool depthParallel = Math.Abs(source.Direction.DotProduct(outwardDirection)) >= ParallelDotMin ||
                                      (!stationParallel && Math.Abs(source.Direction.DotProduct(stationAxis)) < 0.2);
-                list.Add(new FacadeWallEntry
+                list.Add(new WallExteriorEdgeLookupItem
                 {
                     Source = source,
                     WallIdValue = GalroLiaElementIdCompat.GetValue(source.Wall.Id),

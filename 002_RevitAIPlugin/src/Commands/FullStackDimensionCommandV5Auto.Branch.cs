@@ -9,17 +9,17 @@ namespace RevitAIPlugin.Commands
 {
     public partial class FullStackDimensionCommandV5Auto
     {
-        private static BranchResult DiagnoseAndApplyWestEnvelopeOwnershipV5(
+        private static WestOwnershipEvidence DiagnoseAndApplyWestEnvelopeOwnershipV5(
             Document doc,
             ViewPlan plan,
             XYZ stationAxis,
             XYZ outwardDirection,
             IList<Wall> chainWalls,
             IList<Wall> openingWalls,
-            List<WallInfo> lookup,
+            List<WallExteriorEdgeLookupItem> lookup,
             StringBuilder log)
         {
-            var result = new BranchResult();
+            var result = new WestOwnershipEvidence();
             if (log == null)
                 log = new StringBuilder();
 
@@ -355,9 +355,9 @@ namespace RevitAIPlugin.Commands
         /// intervals 0 to 0.3, 0.3 to 0.7 and 0.7 to 1.
         /// </summary>
         private static List<WestIntervalInfo> BuildWestVirtualIntervalsForWall(
-            WallInfo wall,
-            List<WallInfo> relevant,
-            List<WallInfo> lookup,
+            WallExteriorEdgeLookupItem wall,
+            List<WallExteriorEdgeLookupItem> relevant,
+            List<WallExteriorEdgeLookupItem> lookup,
             XYZ stationAxis,
             XYZ outwardDirection,
             double gw11Start,
@@ -478,7 +478,7 @@ namespace RevitAIPlugin.Commands
         private static void ScoreWestVirtualIntervalExposure(
             WestIntervalInfo interval,
             Line line,
-            List<WallInfo> lookup,
+            List<WallExteriorEdgeLookupItem> lookup,
             XYZ stationAxis,
             XYZ outwardDirection,
             double gw11Depth)
@@ -537,7 +537,7 @@ namespace RevitAIPlugin.Commands
             double station,
             double depth,
             long wallId,
-            List<WallInfo> lookup,
+            List<WallExteriorEdgeLookupItem> lookup,
             XYZ outwardDirection,
             double envelopeDepth)
         {
@@ -570,13 +570,13 @@ namespace RevitAIPlugin.Commands
             return IsWestStationLocallyExposed(station, depth, wallId, lookup, envelopeDepth);
         }
 
-        private static bool TryFindWallCurveIntersectionXy(WallInfo a, WallInfo b, out XYZ point)
+        private static bool TryFindWallCurveIntersectionXy(WallExteriorEdgeLookupItem a, WallExteriorEdgeLookupItem b, out XYZ point)
         {
             double ignored;
             return TryFindWallCurveIntersectionXy(a, b, out point, out ignored);
         }
 
-        private static bool TryFindWallCurveIntersectionXy(WallInfo a, WallInfo b, out XYZ point, out double paramOnA)
+        private static bool TryFindWallCurveIntersectionXy(WallExteriorEdgeLookupItem a, WallExteriorEdgeLookupItem b, out XYZ point, out double paramOnA)
         {
             point = null;
             paramOnA = 0.0;

@@ -17,13 +17,13 @@ namespace RevitAIPlugin.Commands
         /// P Shafts, nibs, parapets, retaining walls, canopies, internal returns, and short/local projections do
         /// not become global facade extents unless connected to the exterior façade component.
         /// </summary>
-        private static EnvelopeExtent DiscoverCompleteFacadeRunExtentAuto(
+        private static CompleteFacadeExtentResult DiscoverCompleteFacadeRunExtentAuto(
             Document doc,
             ViewPlan plan,
-            Side side,
+            SideDefinitionAuto side,
             XYZ stationAxis,
             XYZ outwardDirection,
-            List<StraightWallInfo> allStraightWalls,
+            List<FacadeWallInfo> allStraightWalls,
             double minX,
             double maxX,
             double minY,
@@ -34,7 +34,7 @@ namespace RevitAIPlugin.Commands
             ExplicitSideVisibility visibility,
             StringBuilder log)
         {
-            var result = new EnvelopeExtent
+            var result = new CompleteFacadeExtentResult
             {
                 Side = side != null ? side.Axis : string.Empty,
                 StationAxis = stationAxis,
@@ -83,7 +83,7 @@ namespace RevitAIPlugin.Commands
             }
 
             // Record every straight wall considered for this side.
-            foreach (StraightWallInfo wi in allStraightWalls)
+            foreach (FacadeWallInfo wi in allStraightWalls)
             {
                 if (wi != null && wi.Wall != null)
                     result.ScannedWallIds.Add(GalroLiaElementIdCompat.GetValue(wi.Wall.Id));
@@ -111,11 +111,11 @@ namespace RevitAIPlugin.Commands
             result.CurrentBandStationStart = currentBandStart;
             result.CurrentBandStationEnd = currentBandEnd;
 
-            List<WallLookup> lookup = BuildFacadeWallLookup(allStraightWalls, stationAxis, outwardDirection);
+            List<WallExteriorEdgeLookupItem> lookup = BuildFacadeWallLookup(allStraightWalls, stationAxis, outwardDirection);
             // The first lookup per id wins. Later duplicates are ignored, so each wall has exactly
             // one depth and station record.
-            var byId = new Dictionary<long, WallLookup>();
-            foreach (WallLookup wl in lookup)
+            var byId = new Dictionary<long, WallExteriorEdgeLookupItem>();
+            foreach (WallExteriorEdgeLookupItem wl in lookup)
             {
                 if (wl != null && !byId.ContainsKey(wl.WallId))
                     byId[wl.WallId] = wl;
@@ -154,7 +154,7 @@ namespace RevitAIPlugin.Commands
                 }
             }
 
-            foreach (StraightWallInfo wi in allStraightWalls)
+            foreach (FacadeWallInfo wi in allStraightWalls)
             {
                 if (wi != null && wi.Wall != null &&
                     (side.PrimaryX ? wi.IsXPrimary : wi.IsYPrimary) &&
@@ -196,7 +196,7 @@ namespace RevitAIPlugin.Commands
             double exteriorFacadeTerminalBand = double.MinValue;
             foreach (long id in component)
             {
-                if (!byId.TryGetValue(id, out WallLookup w1) || w1 == null || !w1.IsRunLike)
+                if (!byId.TryGetValue(id, out WallExteriorEdgeLookupItem w1) || w1 == null || !w1.IsRunLike)
                     continue;
                 double hi = Math.Max(w1.DepthMin, w1.DepthMax);
                 if (hi > exteriorFacadeTerminalBand)
@@ -212,7 +212,7 @@ namespace RevitAIPlugin.Commands
             // lookup's centre-line stations are used, ordered low to high.
             foreach (long id in component)
             {
-                if (!byId.TryGetValue(id, out WallLookup w) || w == null || w.Info == null || w.Info.Wall == null)
+                if (!byId.TryGetValue(id, out WallExteriorEdgeLookupItem w) || w == null || w.Info == null || w.Info.Wall == null)
                     continue;
                 if (!TryGetWallGeometricStationExtentAuto(
                     doc, plan, w.Info.Wall, stationAxis, out double geoLo, out double geoHi))
@@ -251,7 +251,7 @@ namespace RevitAIPlugin.Commands
             // North/South: return walls that do not reach the exterior facade band never own START/END.
             foreach (KeyValuePair<long, double> kv in wallStaStart)
             {
-                if (!byId.TryGetValue(kv.Key, out WallLookup wb) || wb == null)
+                if (!byId.TryGetValue(kv.Key, out WallExteriorEdgeLookupItem wb) || wb == null)
                     continue;
                 bool returnOnly = wb.IsReturnLike && !wb.IsRunLike;
                 // On North and South sides a return that stays short of the outermost run-like
@@ -288,7 +288,7 @@ namespace RevitAIPlugin.Commands
 
             foreach (long id in component)
             {
-                if (!byId.TryGetValue(id, out WallLookup w) || w == null || w.Info == null)
+                if (!byId.TryGetValue(id, out WallExteriorEdgeLookupItem w) || w == null || w.Info == null)
                     continue;
 
                 double loC = wallStaStart.ContainsKey(id) ? wallStaStart[id] : w.StationMin;
@@ -429,7 +429,7 @@ namespace RevitAIPlugin.Commands
                     geoMaxId = id;
                 }
 
-                if (byId.TryGetValue(id, out WallLookup wp) && wp != null && wp.Info != null && wp.Info.Wall != null &&
+                if (byId.TryGetValue(id, out WallExteriorEdgeLookupItem wp) && wp != null && wp.Info != null && wp.Info.Wall != null &&
                     !result.ParticipantWallIds.Contains(id))
                 {
                     result.ParticipantWallIds.Add(id);
@@ -606,9 +606,9 @@ namespace RevitAIPlugin.Commands
         private static void ComputeCurrentBandCompleteFacadeExtentAuto(
             Document doc,
             ViewPlan plan,
-            Side side,
+            SideDefinitionAuto side,
             XYZ stationAxis,
-            List<StraightWallInfo> allStraightWalls,
+            List<FacadeWallInfo> allStraightWalls,
             double minX,
             double maxX,
             double minY,
@@ -630,7 +630,7 @@ namespace RevitAIPlugin.Commands
 
             var geometryProbe = new List<Wall>();
             var probeSeen = new HashSet<long>();
-            foreach (StraightWallInfo wi in allStraightWalls ?? new List<StraightWallInfo>())
+            foreach (FacadeWallInfo wi in allStraightWalls ?? new List<FacadeWallInfo>())
             {
                 if (wi == null || wi.Wall == null)
                     continue;
@@ -674,7 +674,7 @@ namespace RevitAIPlugin.Commands
             // Perpendicular walls near the envelope band widen the baseline only when they sit at
             // or span one of its current ends. This catches corner returns without adding
             // mid-façade returns.
-            foreach (StraightWallInfo wi in allStraightWalls ?? new List<StraightWallInfo>())
+            foreach (FacadeWallInfo wi in allStraightWalls ?? new List<FacadeWallInfo>())
             {
                 if (wi == null || wi.Wall == null)
                     continue;
@@ -736,8 +736,8 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static bool IsLegitimateExtentTerminalControllerAuto(
             long wallId,
-            Dictionary<long, WallLookup> byId,
-            EnvelopeExtent extent,
+            Dictionary<long, WallExteriorEdgeLookupItem> byId,
+            CompleteFacadeExtentResult extent,
             ExplicitSideVisibility visibility,
             bool isStart)
         {
@@ -758,7 +758,7 @@ namespace RevitAIPlugin.Commands
             }
             // A host wall counts only if it is also run-like, so a host return alone cannot anchor
             // a terminus.
-            if (byId != null && byId.TryGetValue(wallId, out WallLookup wl) && wl != null && wl.IsRunLike)
+            if (byId != null && byId.TryGetValue(wallId, out WallExteriorEdgeLookupItem wl) && wl != null && wl.IsRunLike)
             {
                 if (extent.HostWallIds != null && extent.HostWallIds.Contains(wallId))
                     return true;
@@ -773,9 +773,9 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static HashSet<long> ExpandConnectedExteriorFacadeComponentAuto(
             HashSet<long> seedIds,
-            Dictionary<long, WallLookup> byId,
-            List<WallLookup> lookup,
-            Side side,
+            Dictionary<long, WallExteriorEdgeLookupItem> byId,
+            List<WallExteriorEdgeLookupItem> lookup,
+            SideDefinitionAuto side,
             double envelopeDepth,
             double minX,
             double maxX,
@@ -804,7 +804,7 @@ namespace RevitAIPlugin.Commands
             while (queue.Count > 0 && guard++ < 5000)
             {
                 long cur = queue.Dequeue();
-                if (!byId.TryGetValue(cur, out WallLookup curW) || curW == null)
+                if (!byId.TryGetValue(cur, out WallExteriorEdgeLookupItem curW) || curW == null)
                     continue;
 
                 // The component range is recomputed on every dequeue from the members gathered so
@@ -814,7 +814,7 @@ namespace RevitAIPlugin.Commands
                 double compMax = double.MinValue;
                 foreach (long id in result)
                 {
-                    if (!byId.TryGetValue(id, out WallLookup cw) || cw == null)
+                    if (!byId.TryGetValue(id, out WallExteriorEdgeLookupItem cw) || cw == null)
                         continue;
                     double lo = Math.Min(cw.StationMin, cw.StationMax);
                     double hi = Math.Max(cw.StationMin, cw.StationMax);
@@ -824,7 +824,7 @@ namespace RevitAIPlugin.Commands
                         compMax = hi;
                 }
 
-                foreach (WallLookup cand in lookup)
+                foreach (WallExteriorEdgeLookupItem cand in lookup)
                 {
                     if (cand == null || result.Contains(cand.WallId))
                         continue;
@@ -850,8 +850,8 @@ namespace RevitAIPlugin.Commands
         }
 
         private static bool IsExteriorEnvelopeExtentCandidateAuto(
-            WallLookup cand,
-            Side side,
+            WallExteriorEdgeLookupItem cand,
+            SideDefinitionAuto side,
             double envelopeDepth,
             double minX,
             double maxX,
@@ -882,7 +882,7 @@ namespace RevitAIPlugin.Commands
             return cand.Distance >= envelopeDepth - 7.874015748031495;
         }
 
-        private static bool FacadeExtentWallsConnectedAuto(WallLookup a, WallLookup b)
+        private static bool FacadeExtentWallsConnectedAuto(WallExteriorEdgeLookupItem a, WallExteriorEdgeLookupItem b)
         {
             if (a == null || b == null)
                 return false;
@@ -913,8 +913,8 @@ namespace RevitAIPlugin.Commands
 
             if ((a.IsRunLike && b.IsReturnLike) || (b.IsRunLike && a.IsReturnLike))
             {
-                WallLookup run = a.IsRunLike ? a : b;
-                WallLookup ret = a.IsReturnLike ? a : b;
+                WallExteriorEdgeLookupItem run = a.IsRunLike ? a : b;
+                WallExteriorEdgeLookupItem ret = a.IsReturnLike ? a : b;
                 double apexLo = Math.Min(run.StationMin, run.StationMax);
                 double apexHi = Math.Max(run.StationMin, run.StationMax);
                 double retMid = 0.5 * (ret.StationMin + ret.StationMax);

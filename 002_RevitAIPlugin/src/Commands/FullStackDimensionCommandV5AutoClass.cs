@@ -22,9 +22,9 @@ namespace RevitAIPlugin.Commands
             XYZ outwardDirection,
             Line baseLine,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            SideVisibilityInterpretationV5Auto visibility,
+            OpeningVisibilityClassification visibility,
             FullStackDimensionCommandV5.AutoFacadeRunV5 facadeInput,
-            FacadeDimensionExtentV5Auto completeFacadeExtent,
+            CompleteFacadeExtentResult completeFacadeExtent,
             IList<Wall> chainWalls,
             IList<Wall> openingWalls,
             StringBuilder log,
@@ -47,7 +47,7 @@ namespace RevitAIPlugin.Commands
             List<OpeningPipelineTraceAuto> pipelineTraces = BuildOpeningPipelineTraces(doc, sideName, visibility, log);
             List<DimensionEdgeCandidateV5> acceptedEdges = new List<DimensionEdgeCandidateV5>();
             List<ElementId> terminalMarkerIds = new List<ElementId>();
-            List<OpeningPairReferenceTraceV5Auto> pairTraces = new List<OpeningPairReferenceTraceV5Auto>();
+            List<OpeningWidthAuthorityRecord> pairTraces = new List<OpeningWidthAuthorityRecord>();
             int pairRejectedCount = 0;
             int unpairedRejectedCount = 0;
             int rejectedRecessWindowCount = 0;
@@ -211,7 +211,7 @@ namespace RevitAIPlugin.Commands
                     XYZ startPoint;
                     XYZ endPoint;
                     string pairFailure;
-                    OpeningPairReferenceTraceV5Auto trace410;
+                    OpeningWidthAuthorityRecord trace410;
                     // An opening whose edge pair cannot be resolved is left out of the chain
                     // entirely. Its trace is marked as rejected during reference recovery.
                     if (!TryResolveOpeningEdgePairAuto(
@@ -327,7 +327,7 @@ namespace RevitAIPlugin.Commands
                     // otherwise from the 410 path. Only the 410 path marks a terminal as
                     // material-rejected when its strict material match fails.
                     stage = "terminal-inheritance";
-                    FacadeTerminalPairV5Auto facadeTerminals = null;
+                    FacadeTerminalResolutionAuto facadeTerminals = null;
                     bool terminalResolved = false;
 
                     if (completeFacadeExtent != null && completeFacadeExtent.IsResolvedInModelV5)
