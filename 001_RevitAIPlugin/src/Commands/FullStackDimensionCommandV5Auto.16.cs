@@ -404,7 +404,7 @@ namespace RevitAIPlugin.Commands
         }
 
         private static void CorrectFacadeTerminalMarkersToOuterFaceStationsAuto(Document doc, ViewPlan plan, string sideName, XYZ stationAxis, XYZ outwardDirection,
-            Line dimLine, FacadeExtentAutoV3 extent, List<ElementId> markerIds, StringBuilder log, ref FacadeTerminalTraceV5Auto startTerm, ref FacadeTerminalTraceV5Auto endTerm)
+            Line dimLine, CompleteFacadeExtentResult extent, List<ElementId> markerIds, StringBuilder log, ref FacadeTerminalTraceV5Auto startTerm, ref FacadeTerminalTraceV5Auto endTerm)
         {
             if (doc == null || plan == null || stationAxis == null || dimLine == null) return;
 
@@ -423,7 +423,7 @@ namespace RevitAIPlugin.Commands
         }
 
         private static void CorrectOneFacadeTerminalMarkerToOutermostStationAuto(Document doc, ViewPlan plan, string sideName, string role, bool isStart,
-            XYZ stationAxis, XYZ outwardDirection, Line dimLine, FacadeExtentAutoV3 extent, List<ElementId> markerIds, StringBuilder log, ref FacadeTerminalTraceV5Auto term)
+            XYZ stationAxis, XYZ outwardDirection, Line dimLine, CompleteFacadeExtentResult extent, List<ElementId> markerIds, StringBuilder log, ref FacadeTerminalTraceV5Auto term)
         {
             if (term == null || term.MarkerRef == null) return;
 

@@ -221,7 +221,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             ViewPlan plan,
             XYZ stationAxis,
-            FacadeExtentAutoV3 extent,
+            CompleteFacadeExtentResult extent,
             bool isStart,
             FacadeTerminalTraceV5Auto term)
         {
@@ -336,7 +336,7 @@ namespace RevitAIPlugin.Commands
             Wall terminalWall,
             XYZ stationAxis,
             bool wantStart,
-            FacadeExtentAutoV3 extent,
+            CompleteFacadeExtentResult extent,
             out double outerFaceStation,
             out int physicalFaceCount,
             List<double> candidateFaceStations,

@@ -253,11 +253,11 @@ namespace RevitAIPlugin.Commands
             if (doc == null || stationAxis == null || extent == null)
                 return;
 
-            Wall wallMin = ResolveGeometricTerminalWallAuto(doc, plan, stationAxis, extent, wantMin: true, diagnosticLog: null);
+            Wall wallMin = ResolveGeometricTerminalWallAuto(doc, plan, stationAxis, extent, isStart: true, term: null);
             double stationMin;
             string methodMin;
             List<double> candMin;
-            if (TryResolveOutermostTerminalStation(doc, plan, wallMin, stationAxis, wantMin: true, out stationMin, out methodMin, out candMin))
+            if (TryResolveOutermostTerminalStation(doc, plan, wallMin, stationAxis, isStart: true, out stationMin, out methodMin, out candMin))
             {
                 if (log != null)
                 {
@@ -279,11 +279,11 @@ namespace RevitAIPlugin.Commands
 
             // The end is resolved separately from the start, so a failure on one side still lets
             // the other side snap.
-            Wall wallMax = ResolveGeometricTerminalWallAuto(doc, plan, stationAxis, extent, wantMin: false, diagnosticLog: null);
+            Wall wallMax = ResolveGeometricTerminalWallAuto(doc, plan, stationAxis, extent, isStart: false, term: null);
             double stationMax;
             string methodMax;
             List<double> candMax;
-            if (TryResolveOutermostTerminalStation(doc, plan, wallMax, stationAxis, wantMin: false, out stationMax, out methodMax, out candMax))
+            if (TryResolveOutermostTerminalStation(doc, plan, wallMax, stationAxis, isStart: false, out stationMax, out methodMax, out candMax))
             {
                 if (log != null)
                 {

@@ -847,7 +847,7 @@ public partial class FullStackDimensionCommandV5Auto : IExternalCommand
         WallWallProjectedInterval wall,
         int intervalIndex,
         bool parallel,
-        WallVisibilityKind classification,
+        FacadeVisibilityCategoryAuto classification,
         double projectedStart,
         double projectedEnd,
         double visibleStart,
