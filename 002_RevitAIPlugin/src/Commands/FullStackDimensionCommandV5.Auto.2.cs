@@ -74,16 +74,16 @@ namespace RevitAIPlugin.Commands
                 if (verticalStations == null || verticalStations.Count == 0)
                     continue;
 
-                VerticalStationCandidateAuto minStationCandidate = verticalStations
+                FacadeWallEndFaceAuto minStationCandidate = verticalStations
                     .OrderBy(c => c.Station)
                     .First();
-                VerticalStationCandidateAuto maxStationCandidate = verticalStations
+                FacadeWallEndFaceAuto maxStationCandidate = verticalStations
                     .OrderByDescending(c => c.Station)
                     .First();
 
                 // When a wall yields a single candidate, min and max are the same object; the
                 // reference-key check above then keeps it from being added twice.
-                foreach (VerticalStationCandidateAuto terminalCandidate in new[] { minStationCandidate, maxStationCandidate })
+                foreach (FacadeWallEndFaceAuto terminalCandidate in new[] { minStationCandidate, maxStationCandidate })
                 {
                     if (terminalCandidate == null || terminalCandidate.Reference == null)
                         continue;

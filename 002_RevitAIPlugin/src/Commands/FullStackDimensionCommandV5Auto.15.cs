@@ -483,7 +483,7 @@ namespace RevitAIPlugin.Commands
             if (visibility == null || visibility.Openings == null)
                 return traces;
 
-            foreach (L4236RawSideOpeningIndexEntryAuto op in visibility.Openings)
+            foreach (OpeningCandidateV5 op in visibility.Openings)
             {
                 if (op == null)
                     continue;

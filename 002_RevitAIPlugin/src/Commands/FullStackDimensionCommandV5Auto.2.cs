@@ -270,7 +270,7 @@ namespace RevitAIPlugin.Commands
                         bool newWestBaseLineSucceeded = false;
                         bool previousWestBaseLineFallbackUsed = false;
                         double westExpectedRightStation = 0.0;
-                        WestFacadeExtensionAuto extendedSideResult = null;
+                        WestOwnershipEvidence extendedSideResult = null;
                         Line westDimensionLine = null;
                         FullStackDimensionCommandV5.WestApprovedFacadeExtent westApprovedFacadeExtent = null;
 
@@ -635,7 +635,7 @@ namespace RevitAIPlugin.Commands
 
                         // Visibility is analysed on the wall set that survived the first fallback
                         // stage, so the mask and aligned ids match the walls used for creation.
-                        FacadeVisibilityAnalysisV5 visibility =
+                        OpeningVisibilityClassification visibility =
                             AnalyzeOrthographicFacadeVisibilityAuto(
                                 doc,
                                 activePlan,
@@ -683,7 +683,7 @@ namespace RevitAIPlugin.Commands
                                 ? launchedFacadeResult
                                 : effectiveFacadeResult;
 
-                        CompleteFacadeRunAudit completeFacadeAudit = null;
+                        CompleteFacadeExtentResult completeFacadeAudit = null;
                         completeFacadeAudit = ApplyCompleteFacadeRunAuthorityAuto(
                             doc,
                             activePlan,

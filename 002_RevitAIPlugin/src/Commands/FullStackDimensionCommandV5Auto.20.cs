@@ -260,9 +260,9 @@ namespace RevitAIPlugin.Commands
         /// they belong to the traversal. Opening visibility is then evaluated on the parallel
         /// hosts.
         /// </summary>
-        private static PlanarWallVisibilityResultAuto AnalyzeOrthographicFacadeVisibilityAuto(Document doc, ViewPlan plan, string sideName, XYZ stationAxis, XYZ outwardDirection, IList<Wall> traversalChainWalls, IList<Wall> traversalOpeningWalls, StringBuilder log)
+        private static OpeningVisibilityClassification AnalyzeOrthographicFacadeVisibilityAuto(Document doc, ViewPlan plan, string sideName, XYZ stationAxis, XYZ outwardDirection, IList<Wall> traversalChainWalls, IList<Wall> traversalOpeningWalls, StringBuilder log)
         {
-            PlanarWallVisibilityResultAuto result = new PlanarWallVisibilityResultAuto();
+            OpeningVisibilityClassification result = new OpeningVisibilityClassification();
             result.SideName = sideName ?? string.Empty;
             result.StationAxis = stationAxis;
             result.FacadeProjectionDirection = outwardDirection;
@@ -675,7 +675,7 @@ namespace RevitAIPlugin.Commands
             return occludingIds.Count > 0;
         }
 
-        private static void AnalyzeOpeningVisibilityAuto(Document doc, ViewPlan plan, List<WallExteriorEdgeLookupItem> lookup, XYZ stationAxis, PlanarWallVisibilityResultAuto result, StringBuilder log)
+        private static void AnalyzeOpeningVisibilityAuto(Document doc, ViewPlan plan, List<WallExteriorEdgeLookupItem> lookup, XYZ stationAxis, OpeningVisibilityClassification result, StringBuilder log)
         {
             if (doc == null || plan == null || result == null || stationAxis == null)
             {

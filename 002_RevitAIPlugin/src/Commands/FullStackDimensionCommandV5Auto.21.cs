@@ -24,9 +24,9 @@ public partial class FullStackDimensionCommandV5Auto : IExternalCommand
         double o0,
         double o1,
         double hostDepth,
-        List<WallWallProjectedInterval> lookup,
+        List<WallExteriorEdgeLookupItem> lookup,
         XYZ outwardDirection,
-        OpeningVisibilityPipelineResult result,
+        OpeningVisibilityClassification result,
         StringBuilder log)
     {
         double startStation = Math.Min(o0, o1);
@@ -206,7 +206,7 @@ public partial class FullStackDimensionCommandV5Auto : IExternalCommand
         double start,
         double end,
         double hostDepth,
-        List<WallWallProjectedInterval> lookup,
+        List<WallExteriorEdgeLookupItem> lookup,
         XYZ outwardDirection,
         string? sideName,
         OpeningVisibilityRecord? ov,
@@ -617,7 +617,7 @@ public partial class FullStackDimensionCommandV5Auto : IExternalCommand
         return raw;
     }
 
-    private static void SampleOneStationOcclusion(double station, double hostDepth, long hostWallId, List<WallWallProjectedInterval> lookup, out bool hit, out List<long> hitIds)
+    private static void SampleOneStationOcclusion(double station, double hostDepth, long hostWallId, List<WallExteriorEdgeLookupItem> lookup, out bool hit, out List<long> hitIds)
     {
         hit = false;
         hitIds = new List<long>();
@@ -651,7 +651,7 @@ public partial class FullStackDimensionCommandV5Auto : IExternalCommand
         }
     }
 
-    private static void SampleOpeningOcclusionInteriorWithAllowance(double start, double end, double hostDepth, long hostWallId, List<WallWallProjectedInterval> lookup, XYZ outwardDirection, double endpointAllowance, out int clear, out int blocked, out List<long> occludingIds)
+    private static void SampleOpeningOcclusionInteriorWithAllowance(double start, double end, double hostDepth, long hostWallId, List<WallExteriorEdgeLookupItem> lookup, XYZ outwardDirection, double endpointAllowance, out int clear, out int blocked, out List<long> occludingIds)
     {
         clear = 0;
         blocked = 0;
@@ -716,7 +716,7 @@ public partial class FullStackDimensionCommandV5Auto : IExternalCommand
         occludingIds = hitIds.ToList();
     }
 
-    private static void SampleOpeningOcclusionAuto(double start, double end, double hostDepth, long hostWallId, List<WallWallProjectedInterval> lookup, XYZ outwardDirection, out int clear, out int blocked, out List<long> occludingIds)
+    private static void SampleOpeningOcclusionAuto(double start, double end, double hostDepth, long hostWallId, List<WallExteriorEdgeLookupItem> lookup, XYZ outwardDirection, out int clear, out int blocked, out List<long> occludingIds)
     {
         clear = 0;
         blocked = 0;
@@ -771,7 +771,7 @@ public partial class FullStackDimensionCommandV5Auto : IExternalCommand
         occludingIds = hitIds.ToList();
     }
 
-    private static void SampleOpeningOcclusionInteriorAuto(double start, double end, double hostDepth, long hostWallId, List<WallWallProjectedInterval> lookup, XYZ outwardDirection, out int clear, out int blocked, out List<long> occludingIds)
+    private static void SampleOpeningOcclusionInteriorAuto(double start, double end, double hostDepth, long hostWallId, List<WallExteriorEdgeLookupItem> lookup, XYZ outwardDirection, out int clear, out int blocked, out List<long> occludingIds)
     {
         clear = 0;
         blocked = 0;
@@ -844,7 +844,7 @@ public partial class FullStackDimensionCommandV5Auto : IExternalCommand
     /// </summary>
     private static void LogWallVisibilityCandidate(
         StringBuilder log,
-        WallWallProjectedInterval wall,
+        WallExteriorEdgeLookupItem wall,
         int intervalIndex,
         bool parallel,
         FacadeVisibilityCategoryAuto classification,

@@ -251,7 +251,7 @@ namespace RevitAIPlugin.Commands
             if (visibility.PlannedOverallReferences.Count >= 2)
             {
                 visibility.PlannedOpeningReferences.Add(visibility.PlannedOverallReferences[0]);
-                foreach (OpeningStationV5 open in visibility.Openings)
+                foreach (OpeningCandidateV5 open in visibility.Openings)
                 {
                     if (open == null || !open.WasManualTruth)
                         continue;

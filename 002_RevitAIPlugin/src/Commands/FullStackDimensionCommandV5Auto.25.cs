@@ -625,7 +625,7 @@ namespace RevitAIPlugin.Commands
                 List<Wall> chainWalls,
                 List<Wall> openingWalls,
                 FullStackDimensionCommandV5.AutoFacadeRunV5 facadeForDimensions,
-                ExplicitSideVisibility visibility,
+                OpeningVisibilityClassification visibility,
                 StringBuilder log)
         {
             CompleteFacadeExtentResult complete =

@@ -430,7 +430,7 @@ namespace RevitAIPlugin.Commands
             }
 
             // 2) Find nearest parallel exterior host.
-            b bestHost = lookup.FirstOrDefault(w => w.qf);
+            WallExteriorEdgeLookupItem bestHost = lookup.FirstOrDefault(w => w.qf);
             if (bestHost == null || !bestHost.qf)
             {
                 auditRecord.zh = bestHost != null && bestHost.qf;

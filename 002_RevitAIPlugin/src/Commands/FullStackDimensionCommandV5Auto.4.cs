@@ -98,7 +98,7 @@ namespace RevitAIPlugin.Commands
         }
 
         private static FullStackDimensionV2WallOverallEngine.V5FacadeVisibilityMaskForV2 BuildV5FacadeVisibilityMaskForV2(
-            FacadeVisibilityAnalysisV5 ortho)
+            OpeningVisibilityClassification ortho)
         {
             var mask = new FullStackDimensionV2WallOverallEngine.V5FacadeVisibilityMaskForV2
             {

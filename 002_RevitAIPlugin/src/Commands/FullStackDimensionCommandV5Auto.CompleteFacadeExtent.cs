@@ -31,7 +31,7 @@ namespace RevitAIPlugin.Commands
             List<Wall> chainWalls,
             List<Wall> openingWalls,
             FullStackDimensionCommandV5.AutoFacadeRunV5 facade,
-            ExplicitSideVisibility visibility,
+            OpeningVisibilityClassification visibility,
             StringBuilder log)
         {
             var result = new CompleteFacadeExtentResult
@@ -615,7 +615,7 @@ namespace RevitAIPlugin.Commands
             double maxY,
             List<Wall> chainWalls,
             List<Wall> openingWalls,
-            ExplicitSideVisibility visibility,
+            OpeningVisibilityClassification visibility,
             double reconstructedStart,
             double previousStart,
             double reconstructedEnd,
@@ -738,7 +738,7 @@ namespace RevitAIPlugin.Commands
             long wallId,
             Dictionary<long, WallExteriorEdgeLookupItem> byId,
             CompleteFacadeExtentResult extent,
-            ExplicitSideVisibility visibility,
+            OpeningVisibilityClassification visibility,
             bool isStart)
         {
             // Id 0 is the no-owner value left when no participant was found. It is never

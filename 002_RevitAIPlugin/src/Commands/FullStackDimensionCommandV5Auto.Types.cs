@@ -91,26 +91,15 @@ namespace RevitAIPlugin.Commands
             VisibilityUnresolved
         }
 
-        private class b
-        {
-            public double C;
-            public bool qf;
-        }
-
         private class ChainWallVisibilityDecision
         {
             public ChainWallClass Class;
             public long WallId;
         }
 
-        private class CompleteFacadeRunAudit
-        {
-            public double WallEndStation;
-            public double WallStartStation;
-        }
-
         private class DetectedOpening
         {
+            public bool Accepted;
             public double CoreLowerStationFt;
             public double CoreUpperStationFt;
             public long ElementId;
@@ -152,12 +141,6 @@ namespace RevitAIPlugin.Commands
             public bool IsInterior;
             public bool IsTerminal;
             public Reference Ref;
-        }
-
-        private class ExplicitSideVisibility
-        {
-            public List<ChainWallVisibilityDecision> ChainWalls = new List<ChainWallVisibilityDecision>();
-            public List<ExteriorBoundaryDecision> ExteriorBoundaries = new List<ExteriorBoundaryDecision>();
         }
 
         private class ExtentBundle
@@ -227,6 +210,8 @@ namespace RevitAIPlugin.Commands
 
         private class FacadeTerminalResolutionAuto
         {
+            public Reference EndReference;
+            public Reference StartReference;
             public bool ContainsAllOpenings;
             public long EndElementId;
             public bool EndMarkerFallback;
@@ -262,6 +247,9 @@ namespace RevitAIPlugin.Commands
 
         private class FacadeTerminalTraceV5Auto
         {
+            public string B;
+            public XYZ sd;
+            public XYZ se;
             public string a;
             public string A;
             public string b;
@@ -309,17 +297,9 @@ namespace RevitAIPlugin.Commands
             public long WallId;
         }
 
-        private class FacadeVisibilityAnalysisV5
-        {
-            public List<long> AlignedWallIds = new List<long>();
-            public List<long> HiddenByFacadeIds = new List<long>();
-            public List<long> SectionWallIds = new List<long>();
-            public string SideName;
-            public bool Unresolved;
-        }
-
         private class FacadeVisibilitySegmentAuto
         {
+            public Wall SourceWall;
             public FacadeVisibilityCategoryAuto Category;
             public double Depth;
             public List<long> OccludingWallIds = new List<long>();
@@ -338,6 +318,7 @@ namespace RevitAIPlugin.Commands
 
         private class FacadeWallEndFaceAuto
         {
+            public double FaceStation;
             public Reference A;
             public double Area;
             public XYZ InwardOfFace;
@@ -350,10 +331,13 @@ namespace RevitAIPlugin.Commands
             public long WallId;
             public double xn;
             public XYZ xo;
+
         }
 
         private class ForemostWallCorner
         {
+            public Reference FarWallReference;
+            public Reference NearWallReference;
             public XYZ FarInwardOfFace;
             public double FarStation;
             public XYZ NearInwardOfFace;
@@ -364,6 +348,7 @@ namespace RevitAIPlugin.Commands
 
         private class HostFacadeExteriorV5Auto
         {
+            public Reference HostExteriorReference;
             public bool ExposedToOutside;
             public XYZ ExteriorEndpoint;
             public XYZ HostExteriorCentroid;
@@ -390,6 +375,10 @@ namespace RevitAIPlugin.Commands
 
         private class JunctionBranch
         {
+            public XYZ SourceEnd;
+            public XYZ SourceStart;
+            public string TotalSamples;
+            public Wall Wall;
             public string Classification;
             public bool ConfidenceIsInterior;
             public double DepthEnd;
@@ -402,12 +391,12 @@ namespace RevitAIPlugin.Commands
             public double EndStation;
             public bool ExteriorConfidence;
             public string ExteriorSamples;
-            public string ExteriorScore;
+            public double ExteriorScore;
             public bool IsExposed;
             public bool IsExterior;
             public bool IsInterior;
             public bool IsPrimary;
-            public string Length;
+            public double Length;
             public int LengthMm;
             public bool PassesDepthTolerance;
             public string Reason;
@@ -419,16 +408,7 @@ namespace RevitAIPlugin.Commands
             public double StartStation;
             public double StationEnd;
             public double StationStart;
-            public string WallId;
-        }
-
-        private class L4236RawSideOpeningIndexEntryAuto
-        {
-            public bool Accepted;
-            public long HostWallId;
-            public long OpeningId;
-            public string RejectReason;
-            public string Visibility;
+            public long WallId;
         }
 
         private class OpeningBearingRunAuto
@@ -444,6 +424,12 @@ namespace RevitAIPlugin.Commands
 
         private class OpeningBearingRunRecord
         {
+            public double c;
+            public string Classification;
+            public double D;
+            public string Index;
+            public string Reason;
+            public List<long> WallIds = new List<long>();
             public double a;
             public int A;
             public int Count;
@@ -460,8 +446,20 @@ namespace RevitAIPlugin.Commands
 
         private class OpeningCandidateV5
         {
+            public double End;
+            public string OpeningType;
+            public double Start;
+            public double Width;
             public double EndStation;
             public double StartStation;
+            public bool Accepted;
+            public long HostWallId;
+            public long OpeningId;
+            public string RejectReason;
+            public string Visibility;
+            public string Face;
+            public long WallId;
+            public bool WasManualTruth;
         }
 
         private class OpeningChainEdge
@@ -479,10 +477,11 @@ namespace RevitAIPlugin.Commands
 
         private class OpeningPipelineTraceAuto
         {
+            public double SortedStationSpan;
             public bool AcceptedIntoPlannedChain;
             public int AcceptedPairCountInFinalChain;
-            public string ActualReferenceCountInOpeningDimension;
-            public string ActualReferenceCountInWallChain;
+            public int ActualReferenceCountInOpeningDimension;
+            public int ActualReferenceCountInWallChain;
             public bool AddedToReferenceArray;
             public int Count;
             public string DeterministicRole;
@@ -527,6 +526,8 @@ namespace RevitAIPlugin.Commands
 
         private class OpeningRunV5Auto
         {
+            public Reference EndCornerReference;
+            public Reference StartCornerReference;
             public string Classification;
             public string Count;
             public string EndCornerStableRepresentation;
@@ -549,23 +550,6 @@ namespace RevitAIPlugin.Commands
 
         private class OpeningStationIntervalV5Auto
         {
-        }
-
-        private class OpeningStationV5
-        {
-            public string Face;
-            public long WallId;
-            public bool WasManualTruth;
-        }
-
-        private class OpeningVisibilityPipelineResult
-        {
-            public List<long> AcceptedOpeningIds = new List<long>();
-            public List<int> ConnectionReferenceWallIds = new List<int>();
-            public List<long> EndpointContactIgnoredOpeningIds = new List<long>();
-            public List<OpeningVisibilityRecord> OpeningRecords = new List<OpeningVisibilityRecord>();
-            public int RejectedFullyBehindOtherWallsCount;
-            public int RejectedPartiallyOccludedOpeningsCount;
         }
 
         private class OpeningVisibilityRecord
@@ -594,16 +578,17 @@ namespace RevitAIPlugin.Commands
         private class OpeningVisibilityRecordV5
         {
             public OpeningVisibilityClassAuto Classification;
-            public string ElementId;
+            public long ElementId;
             public double EndStation;
             public List<long> OccludingElementIds = new List<long>();
             public double StartStation;
-            public string VisibilityRatio;
+            public double VisibilityRatio;
             public double WidthFt;
         }
 
         private class OpeningVisibilityResultV5Auto
         {
+            public string wd;
             public long a;
             public long A;
             public OpeningClassification5Kind ClassificationKind;
@@ -619,8 +604,14 @@ namespace RevitAIPlugin.Commands
 
         private class OpeningWidthAuthorityRecord
         {
+            public double ActualDimensionedWidth;
+            public double AuthoritativeWidth;
+            public double EndStation;
+            public double InnerEdgeStation;
+            public double OuterEdgeStation;
+            public double StartStation;
             public string a;
-            public string A;
+            public long A;
             public double b;
             public double B;
             public double c;
@@ -635,12 +626,12 @@ namespace RevitAIPlugin.Commands
             public double H;
             public bool HasFrameGeometry;
             public string Mark;
-            public string OpeningId;
+            public long OpeningId;
             public double PlannedEndStation;
             public double PlannedStartStation;
             public double SortedStationSpan;
             public string tp;
-            public string tq;
+            public long tq;
             public double tr;
             public double ts;
             public double tt;
@@ -656,6 +647,8 @@ namespace RevitAIPlugin.Commands
 
         private class PerimeterCornerEdgeV5
         {
+            public double FacadeDepthFt;
+            public double StationFt;
             public bool IsExteriorFace;
             public string Reason;
             public Reference ReferenceElement;
@@ -666,17 +659,6 @@ namespace RevitAIPlugin.Commands
         private class PerimeterVisibilityResultV5
         {
             public List<OpeningVisibilityResultV5Auto> wx = new List<OpeningVisibilityResultV5Auto>();
-        }
-
-        private class PlanarWallVisibilityResultAuto
-        {
-            public XYZ FacadeProjectionDirection;
-            public XYZ FacadeViewDirection;
-            public string SideName;
-            public XYZ StationAxis;
-            public int TotalEligibleWallCount;
-            public List<FacadeVisibilitySegmentAuto> VisibleSegments = new List<FacadeVisibilitySegmentAuto>();
-            public List<long> VisibleWallIds = new List<long>();
         }
 
         private class PlannedDimensionReferenceV53
@@ -703,6 +685,7 @@ namespace RevitAIPlugin.Commands
 
         private class RecessedExteriorOpeningAudit
         {
+            public string A;
             public bool AcceptedIntoOpeningChain;
             public int b;
             public double B;
@@ -713,21 +696,21 @@ namespace RevitAIPlugin.Commands
             public bool d;
             public bool D;
             public bool E;
-            public string FirstHitDepth;
+            public double FirstHitDepth;
             public long HostWallId;
             public bool IsExteriorCandidate;
             public bool OccluderIsFirstHitExteriorEdge;
             public string OccludingElementIds;
-            public string OpeningDepth;
+            public double OpeningDepth;
             public long OpeningId;
-            public string OpeningStationEnd;
-            public string OpeningStationStart;
+            public double OpeningStationEnd;
+            public double OpeningStationStart;
             public string OpeningType;
             public string OriginalVisibility;
             public string OwnershipReason;
             public bool ParallelToFacade;
             public bool PassesOwnership;
-            public string RecessDepthFt;
+            public double RecessDepthFt;
             public string RejectedReason;
             public string ReturnConnectionIds;
             public bool ReturnTouchesExteriorEnvelope;
@@ -760,6 +743,7 @@ namespace RevitAIPlugin.Commands
 
         private class ReturnFaceExteriorContinuity
         {
+            public XYZ AnchorOnAxis;
             public ReturnFaceCandidate Candidate;
             public string Classification;
             public bool ExposedToOutside;
@@ -775,7 +759,7 @@ namespace RevitAIPlugin.Commands
             public bool OppositeInterior;
             public double PlaneDistance;
             public long ReturnWallId;
-            public int Score;
+            public double Score;
             public bool Selected;
         }
 
@@ -831,6 +815,7 @@ namespace RevitAIPlugin.Commands
 
         private class V5FacadeEdge
         {
+            public XYZ InwardOfFace;
             public bool IsForemostCornerEdge;
             public bool IsVisibilityOnlyOpeningEdge;
             public string Reason;
@@ -841,13 +826,6 @@ namespace RevitAIPlugin.Commands
             public long WallElementId;
         }
 
-        private class VerticalStationCandidateAuto
-        {
-            public XYZ Point;
-            public Reference Reference;
-            public double Station;
-        }
-
         private class VirtualExteriorInterval
         {
             public double ProjectionDistance;
@@ -856,25 +834,15 @@ namespace RevitAIPlugin.Commands
 
         private class VisibilityRunRecord
         {
+            public long A;
             public double c;
             public double C;
         }
 
-        private class WallWallProjectedInterval
-        {
-            public double Depth;
-            public bool Perpendicular;
-            public double ProjEnd;
-            public double ProjStart;
-            public long WallId;
-        }
-
-        private class WestFacadeExtensionAuto
-        {
-        }
-
         private class WestIntervalInfo
         {
+            public bool IsPrimary;
+            public bool WallIsVertical;
             public string Classification;
             public double DepthEnd;
             public double DepthStart;
@@ -930,14 +898,17 @@ namespace RevitAIPlugin.Commands
             public List<long> ReturnWallIds = new List<long>();
             public double SelectedIntervalStationMax;
             public double SelectedIntervalStationMin;
-            public string SelectedWallId;
+            public long SelectedWallId;
             public List<long> StrictExteriorWallIds = new List<long>();
             public long TargetCurtainOpeningId;
             public long TerminalWallId;
+
         }
 
         private partial class CompleteFacadeExtentResult
         {
+            public double EndStation;
+            public double StartStation;
             public List<long> AcceptedFacadeWallIds = new List<long>();
             public double CandidateComponentEndStation;
             public double CandidateComponentStartStation;
@@ -956,7 +927,7 @@ namespace RevitAIPlugin.Commands
             public bool DiscoveryPassed;
             public List<Wall> End = new List<Wall>();
             public long EndControllingElementId;
-            public string EndExpansionMm;
+            public double EndExpansionMm;
             public Reference EndReference;
             public string EndReferenceMethod;
             public long EndTerminalControllerId;
@@ -964,8 +935,8 @@ namespace RevitAIPlugin.Commands
             public bool ExpandedAtStart;
             public double ExpandedMaxStation;
             public double ExpandedMinStation;
-            public string ExpandEndMm;
-            public int ExpandStartMm;
+            public double ExpandEndMm;
+            public double ExpandStartMm;
             public List<long> ExplicitControllerWallIds = new List<long>();
             public double ExplicitStationEnd;
             public double ExplicitStationStart;
@@ -1011,7 +982,7 @@ namespace RevitAIPlugin.Commands
             public string Source;
             public List<Wall> Start = new List<Wall>();
             public long StartControllingElementId;
-            public string StartExpansionMm;
+            public double StartExpansionMm;
             public bool StartExtentCorrected;
             public Reference StartReference;
             public string StartReferenceMethod;
@@ -1022,7 +993,7 @@ namespace RevitAIPlugin.Commands
             public double StationStart;
             public List<long> SupplementWallIds = new List<long>();
             public List<long> TerminalReturnIds = new List<long>();
-            public List<long> TerminalReturnWallCurveIds = new List<long>();
+            public List<Wall> TerminalReturnWallCurveIds = new List<Wall>();
             public List<long> TerminalReturnWallIds = new List<long>();
             public bool ValidationPassed;
             public List<Wall> Walls = new List<Wall>();
@@ -1034,10 +1005,14 @@ namespace RevitAIPlugin.Commands
             public bool yy;
             public string yz;
             public string za;
+            public double WallEndStation;
+            public double WallStartStation;
         }
 
         private partial class OpeningVisibilityClassification
         {
+            public double ClosingStationEnd;
+            public double ClosingStationStart;
             public List<long> AcceptedOpeningElementIds = new List<long>();
             public List<DetectedOpening> AcceptedOpenings = new List<DetectedOpening>();
             public XYZ Axis;
@@ -1069,6 +1044,24 @@ namespace RevitAIPlugin.Commands
             public HashSet<long> wy;
             public int xd;
             public int xe;
+            public XYZ FacadeProjectionDirection;
+            public XYZ FacadeViewDirection;
+            public string SideName;
+            public XYZ StationAxis;
+            public int TotalEligibleWallCount;
+            public List<FacadeVisibilitySegmentAuto> VisibleSegments = new List<FacadeVisibilitySegmentAuto>();
+            public List<long> VisibleWallIds = new List<long>();
+            public List<long> AlignedWallIds = new List<long>();
+            public List<long> HiddenByFacadeIds = new List<long>();
+            public List<long> SectionWallIds = new List<long>();
+            public bool Unresolved;
+            public List<ChainWallVisibilityDecision> ChainWalls = new List<ChainWallVisibilityDecision>();
+            public List<ExteriorBoundaryDecision> ExteriorBoundaries = new List<ExteriorBoundaryDecision>();
+            public List<int> ConnectionReferenceWallIds = new List<int>();
+            public List<long> EndpointContactIgnoredOpeningIds = new List<long>();
+            public List<OpeningVisibilityRecord> OpeningRecords = new List<OpeningVisibilityRecord>();
+            public int RejectedFullyBehindOtherWallsCount;
+            public int RejectedPartiallyOccludedOpeningsCount;
         }
 
         /// <summary>A straight wall of the plan (its location line, plan direction and midpoint), under its other spellings.</summary>
@@ -1100,6 +1093,8 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private partial class WallExteriorEdgeLookupItem
         {
+            public XYZ A;
+            public XYZ B;
             public XYZ Direction;
             public XYZ DirectionOutward;
             public XYZ Start;
@@ -1147,6 +1142,10 @@ namespace RevitAIPlugin.Commands
             public bool IsPerpendicularToStation { get => IsDepthParallel; set => IsDepthParallel = value; }
             public bool IsPerpendicular { get => IsDepthParallel; set => IsDepthParallel = value; }
             public bool IsReturnLike { get => IsDepthParallel; set => IsDepthParallel = value; }
+            public bool Perpendicular;
+            public double ProjEnd;
+            public double ProjStart;
+            public double C;
         }
 
     }
