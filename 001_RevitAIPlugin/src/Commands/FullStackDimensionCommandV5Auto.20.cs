@@ -267,9 +267,9 @@ namespace RevitAIPlugin.Commands
             if (doc == null || plan == null || sideResults == null)
                 return;
 
-            List<SideDefinitionAuto> sideDefinitions = BuildSideDefinitionsAuto();
-            Dictionary<string, SideDefinitionAuto> sideDefinitionMap = new Dictionary<string, SideDefinitionAuto>(StringComparer.OrdinalIgnoreCase);
-            foreach (SideDefinitionAuto defn in sideDefinitions)
+            List<FacadeSideContext> sideDefinitions = BuildSideDefinitionsAuto();
+            Dictionary<string, FacadeSideContext> sideDefinitionMap = new Dictionary<string, FacadeSideContext>(StringComparer.OrdinalIgnoreCase);
+            foreach (FacadeSideContext defn in sideDefinitions)
             {
                 if (defn == null || string.IsNullOrEmpty(defn.Name))
                     continue;
@@ -288,7 +288,7 @@ namespace RevitAIPlugin.Commands
                         if (sideResult == null || string.IsNullOrEmpty(sideResult.SideName))
                             continue;
 
-                        SideDefinitionAuto sideDef;
+                        FacadeSideContext sideDef;
                         // The side name is matched case-insensitively against the built-in side
                         // definitions. A side with no definition or no station axis is logged and
                         // skipped, and the loop continues with the next side.
@@ -342,7 +342,7 @@ namespace RevitAIPlugin.Commands
             ViewPlan plan,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
             FullStackDimensionV2WallOverallEngine.V2SideWallOverallResult v2Side,
-            SideDefinitionAuto sideDef,
+            FacadeSideContext sideDef,
             IDictionary<string, FullStackSidePlacementContext> sidePlacements,
             StringBuilder log)
         {

@@ -17,7 +17,7 @@ namespace RevitAIPlugin.Commands
 {
     public partial class FullStackDimensionCommandV5Auto
     {
-        private static bool TryResolveCurtainOpeningPairAuto(Document doc, ViewPlan plan, OpeningVisibilityResultV5Auto ov, XYZ stationAxis, XYZ outwardDirection, List<ElementId> markerIds, out Reference r0, out Reference r1, out XYZ p0, out XYZ p1, out string method, out OpeningWidthAuthorityRecord widthAuth)
+        private static bool TryResolveCurtainOpeningPairAuto(Document doc, ViewPlan plan, OpeningVisibilityItem ov, XYZ stationAxis, XYZ outwardDirection, List<ElementId> markerIds, out Reference r0, out Reference r1, out XYZ p0, out XYZ p1, out string method, out OpeningWidthAuthorityRecord widthAuth)
         {
             r0 = null;
             r1 = null;
@@ -77,7 +77,7 @@ namespace RevitAIPlugin.Commands
             return true;
         }
 
-        private static bool TryResolveOrdinaryOpeningPairAuto(Document doc, ViewPlan plan, OpeningVisibilityResultV5Auto ov, XYZ stationAxis, XYZ outwardDirection, List<ElementId> markerIds, StringBuilder log, string sideName, out Reference r0, out Reference r1, out XYZ p0, out XYZ p1, out string method, out OpeningWidthAuthorityRecord widthAuth)
+        private static bool TryResolveOrdinaryOpeningPairAuto(Document doc, ViewPlan plan, OpeningVisibilityItem ov, XYZ stationAxis, XYZ outwardDirection, List<ElementId> markerIds, StringBuilder log, string sideName, out Reference r0, out Reference r1, out XYZ p0, out XYZ p1, out string method, out OpeningWidthAuthorityRecord widthAuth)
         {
             r0 = null;
             r1 = null;
@@ -125,7 +125,7 @@ namespace RevitAIPlugin.Commands
             return true;
         }
 
-        private static OpeningWidthAuthorityRecord BuildOpeningWidthAuthorityAuto(Document doc, OpeningVisibilityResultV5Auto ov, XYZ stationAxis)
+        private static OpeningWidthAuthorityRecord BuildOpeningWidthAuthorityAuto(Document doc, OpeningVisibilityItem ov, XYZ stationAxis)
         {
             OpeningWidthAuthorityRecord auth = new OpeningWidthAuthorityRecord();
             auth.A = ov.A;
@@ -500,9 +500,9 @@ namespace RevitAIPlugin.Commands
             };
         }
 
-        private static List<OpeningBearingRunRecord> BuildOpeningBearingRunsAuto(PerimeterVisibilityResultV5 visibility, StringBuilder log, string sideName)
+        private static List<OpeningRunV5Auto> BuildOpeningBearingRunsAuto(PerimeterVisibilityResultV5 visibility, StringBuilder log, string sideName)
         {
-            List<OpeningBearingRunRecord> runs = new List<OpeningBearingRunRecord>();
+            List<OpeningRunV5Auto> runs = new List<OpeningRunV5Auto>();
             if (visibility == null || visibility.ww == null)
             {
                 return runs;
@@ -518,7 +518,7 @@ namespace RevitAIPlugin.Commands
                 List<long> openingIds = new List<long>();
                 if (visibility.wx != null)
                 {
-                    foreach (OpeningVisibilityResultV5Auto opening in visibility.wx)
+                    foreach (OpeningVisibilityItem opening in visibility.wx)
                     {
                         // Only openings flagged wi whose host matches the run's projection element
                         // are considered.
@@ -537,7 +537,7 @@ namespace RevitAIPlugin.Commands
                         }
                     }
                 }
-                OpeningBearingRunRecord run = new OpeningBearingRunRecord
+                OpeningRunV5Auto run = new OpeningRunV5Auto
                 {
                     A = runIndex,
                     tz = sideName,
@@ -555,9 +555,9 @@ namespace RevitAIPlugin.Commands
                     // wx cannot be null here, because a positive count requires the opening loop
                     // to have run. The run's opening span is the outer station extent of the
                     // carried openings.
-                    List<OpeningVisibilityResultV5Auto> carried = visibility.wx.Where((OpeningVisibilityResultV5Auto x) => x != null && run.uc.Contains(x.A)).ToList();
-                    run.c = carried.Min((OpeningVisibilityResultV5Auto x) => Math.Min(x.we, x.wf));
-                    run.D = carried.Max((OpeningVisibilityResultV5Auto x) => Math.Max(x.we, x.wf));
+                    List<OpeningVisibilityItem> carried = visibility.wx.Where((OpeningVisibilityItem x) => x != null && run.uc.Contains(x.A)).ToList();
+                    run.c = carried.Min((OpeningVisibilityItem x) => Math.Min(x.we, x.wf));
+                    run.D = carried.Max((OpeningVisibilityItem x) => Math.Max(x.we, x.wf));
                     run.b = run.c;
                     run.C = run.D;
                     run.um = true;

@@ -116,7 +116,7 @@ namespace RevitAIPlugin.Commands
             if (wallCands == null || wallCands.Count < 2 || hostExt == null)
                 return;
 
-            var ordered = wallCands.OrderBy(q => q.stationCoord).ToList();
+            var ordered = wallCands.OrderBy(q => q.Face.OutwardStation).ToList();
             for (int i = 0; i < ordered.Count; i++)
             {
                 for (int j = i + 1; j < ordered.Count; j++)

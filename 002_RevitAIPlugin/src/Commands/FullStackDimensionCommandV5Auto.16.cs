@@ -456,9 +456,9 @@ namespace RevitAIPlugin.Commands
 
             // Side definitions are keyed case-insensitively, so result side names need not match
             // their definitions' casing.
-            List<SideDefinitionAuto> defs = BuildSideDefinitionsAuto();
-            Dictionary<string, SideDefinitionAuto> defBySide = new Dictionary<string, SideDefinitionAuto>(StringComparer.OrdinalIgnoreCase);
-            foreach (SideDefinitionAuto d in defs)
+            List<FacadeSideContext> defs = BuildSideDefinitionsAuto();
+            Dictionary<string, FacadeSideContext> defBySide = new Dictionary<string, FacadeSideContext>(StringComparer.OrdinalIgnoreCase);
+            foreach (FacadeSideContext d in defs)
             {
                 if (d != null && !string.IsNullOrEmpty(d.Name))
                 {
@@ -478,7 +478,7 @@ namespace RevitAIPlugin.Commands
                         if (sideResult == null || string.IsNullOrEmpty(sideResult.SideName)) continue;
                         FullStackDimensionV2WallOverallEngine.V5TerminalHandoffForV2 terminal;
                         if (!terminalsBySide.TryGetValue(sideResult.SideName, out terminal) || terminal == null) continue;
-                        SideDefinitionAuto sideDef;
+                        FacadeSideContext sideDef;
                         if (!defBySide.TryGetValue(sideResult.SideName, out sideDef) || sideDef == null || sideDef.StationAxisUnit == null) continue;
                         // A near-zero station axis is skipped because Normalize on it would not
                         // give a usable direction.

@@ -20,7 +20,7 @@ namespace RevitAIPlugin.Commands
             ViewPlan plan,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
             FullStackDimensionV2WallOverallEngine.V2SideWallOverallResult v2Side,
-            SideDefinitionAuto sideDef,
+            FacadeSideContext sideDef,
             Dimension openingDim,
             List<Reference> interiorRefs,
             List<long> interiorElementIdsBefore,
@@ -671,7 +671,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             ViewPlan plan,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            SideDefinitionAuto sideDef,
+            FacadeSideContext sideDef,
             IDictionary<string, FullStackSidePlacementContext> sidePlacements,
             Dimension openingDim)
         {
@@ -760,7 +760,7 @@ namespace RevitAIPlugin.Commands
         private static bool TryResolveOpeningEdgePairAuto(
             Document doc,
             ViewPlan plan,
-            OpeningVisibilityResultV5Auto ov,
+            OpeningVisibilityItem ov,
             XYZ stationAxis,
             XYZ outwardDirection,
             List<ElementId> markerIds,

@@ -163,7 +163,7 @@ namespace RevitAIPlugin.Commands
                 log.AppendLine("envelope=minX=" + minX.ToString("F3") + " maxX=" + maxX.ToString("F3") + " minY=" + minY.ToString("F3") + " maxY=" + maxY.ToString("F3"));
                 logger.Flush();
 
-                List<SideDefinitionAuto> sideDefinitions = BuildSideDefinitionsAuto();
+                List<FacadeSideContext> sideDefinitions = BuildSideDefinitionsAuto();
 
                 HashSet<string> runSides = new HashSet<string>(StringComparer.Ordinal);
                 List<FullStackDimensionCommandV5.SideDimensionResultV5> sideResults = new List<FullStackDimensionCommandV5.SideDimensionResultV5>();
@@ -206,7 +206,7 @@ namespace RevitAIPlugin.Commands
                 {
                     tg.Start();
 
-                    foreach (SideDefinitionAuto side in sideDefinitions)
+                    foreach (FacadeSideContext side in sideDefinitions)
                     {
                         // A side whose name was already processed in this run is skipped. A
                         // repeated definition therefore cannot place a second set of dimensions on

@@ -398,7 +398,7 @@ namespace RevitAIPlugin.Commands
             CreateProvenStableWallAndOverallForCurrentSideAuto(
                 Document doc,
                 ViewPlan plan,
-                SideDefinitionAuto side,
+                FacadeSideContext side,
                 FullStackDimensionCommandV5.FullStackV5Logger logger,
                 StringBuilder diagnosticLog)
         {
@@ -613,7 +613,7 @@ namespace RevitAIPlugin.Commands
             ApplyCompleteFacadeRunAuthorityAuto(
                 Document doc,
                 ViewPlan plan,
-                SideDefinitionAuto side,
+                FacadeSideContext side,
                 XYZ stationAxis,
                 XYZ outwardDirection,
                 Line baseLine,

@@ -211,7 +211,7 @@ namespace RevitAIPlugin.Commands
             log.AppendLine("validationPassed=" + (extent.ValidationPassed ? "yes" : "no"));
             log.AppendLine("failureReason=" + (extent.FailureReason ?? string.Empty));
         }
-        private static void TryRefineGlobalStartTerminalReturnAuto(Document doc, ViewPlan plan, SideDefinitionAuto side,
+        private static void TryRefineGlobalStartTerminalReturnAuto(Document doc, ViewPlan plan, FacadeSideContext side,
             XYZ stationAxis, XYZ outwardDirection,
             List<FacadeWallInfo> allStraightWalls, Dictionary<long, WallExteriorEdgeLookupItem> byId, List<WallExteriorEdgeLookupItem> lookup,
             HashSet<long> componentIds, double minX, double maxX, double minY, double maxY,
@@ -563,7 +563,7 @@ namespace RevitAIPlugin.Commands
                 log.AppendLine("correctionPassed=" + (acceptedTerminalId != 0 && extent.ExpandedMinStation < previousStart - CompleteFacadeExtremeTolFt ? "yes" : (acceptedTerminalId != 0 ? "partial" : "no")));
             }
         }
-        private static bool IsFacadeParallelMemberOfSideAuto(FacadeWallInfo w, SideDefinitionAuto side,
+        private static bool IsFacadeParallelMemberOfSideAuto(FacadeWallInfo w, FacadeSideContext side,
             double minX, double maxX, double minY, double maxY)
         {
             if (w == null || side == null) return false;

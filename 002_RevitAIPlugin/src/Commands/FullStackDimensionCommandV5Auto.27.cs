@@ -335,7 +335,7 @@ namespace RevitAIPlugin.Commands
         private static void ApplyRecessedExteriorOpeningExceptionsAuto(
             Document doc,
             ViewPlan plan,
-            SideDefinitionAuto side,
+            FacadeSideContext side,
             XYZ stationAxis,
             XYZ outwardDirection,
             List<FacadeWallInfo> allStraightWalls,

@@ -92,7 +92,7 @@ namespace RevitAIPlugin.Commands
         /// <summary>
         /// IsValid should be checked before using the direction vectors of this side.
         /// </summary>
-        private class FacadeSideContext
+        private partial class FacadeSideContext
         {
             public string Side;
             public XYZ Outward;
@@ -446,7 +446,7 @@ namespace RevitAIPlugin.Commands
             public string Note;
         }
 
-        private class OpeningVisibilityItem
+        private partial class OpeningVisibilityItem
         {
             public long OpeningId;
             public long HostWallId;

@@ -19,7 +19,7 @@ namespace RevitAIPlugin.Commands
             ViewPlan plan,
             List<Wall> openingEngineChainWalls,
             List<Wall> openingWalls,
-            SideDefinitionAuto side,
+            FacadeSideContext side,
             Line baseLine,
             FullStackDimensionCommandV5.FullStackV5Logger logger,
             FullStackDimensionCommandV5.AutoFacadeRunV5 facadeForDimensions,
@@ -536,11 +536,11 @@ namespace RevitAIPlugin.Commands
         /// North and South share DepthAxis +Y and differ only in OutwardNormal, and the same holds
         /// for East and West on X. The list order sets the order in which sides are processed.
         /// </summary>
-        private static System.Collections.Generic.List<SideDefinitionAuto> BuildSideDefinitionsAuto()
+        private static System.Collections.Generic.List<FacadeSideContext> BuildSideDefinitionsAuto()
         {
-            var list = new System.Collections.Generic.List<SideDefinitionAuto>();
+            var list = new System.Collections.Generic.List<FacadeSideContext>();
 
-            list.Add(new SideDefinitionAuto
+            list.Add(new FacadeSideContext
             {
                 Name = "North",
                 OutwardNormal = new XYZ(0, 1, 0),
@@ -549,7 +549,7 @@ namespace RevitAIPlugin.Commands
                 IsHorizontal = true
             });
 
-            list.Add(new SideDefinitionAuto
+            list.Add(new FacadeSideContext
             {
                 Name = "East",
                 OutwardNormal = new XYZ(1, 0, 0),
@@ -558,7 +558,7 @@ namespace RevitAIPlugin.Commands
                 IsHorizontal = false
             });
 
-            list.Add(new SideDefinitionAuto
+            list.Add(new FacadeSideContext
             {
                 Name = "South",
                 OutwardNormal = new XYZ(0, -1, 0),
@@ -567,7 +567,7 @@ namespace RevitAIPlugin.Commands
                 IsHorizontal = true
             });
 
-            list.Add(new SideDefinitionAuto
+            list.Add(new FacadeSideContext
             {
                 Name = "West",
                 OutwardNormal = new XYZ(-1, 0, 0),

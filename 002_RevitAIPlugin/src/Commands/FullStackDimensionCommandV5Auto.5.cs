@@ -101,7 +101,7 @@ namespace RevitAIPlugin.Commands
 
         private static bool TryDiscoverSideWallsAuto(
             List<FacadeWallInfo> all,
-            SideDefinitionAuto side,
+            FacadeSideContext side,
             double minX, double maxX, double minY, double maxY,
             out List<Wall> chainWalls,
             out List<Wall> openingWalls,
@@ -207,7 +207,7 @@ namespace RevitAIPlugin.Commands
 
         private static bool OpeningWallMatchesSide(
             FacadeWallInfo w,
-            SideDefinitionAuto side,
+            FacadeSideContext side,
             double minX, double maxX, double minY, double maxY)
         {
             // The 1800 mm band (about 5.906 ft) is much wider than the chain band and is tested on
@@ -231,7 +231,7 @@ namespace RevitAIPlugin.Commands
 
         private static List<FacadeWallInfo> FilterChainByOutermostBand(
             List<FacadeWallInfo> candidates,
-            SideDefinitionAuto side)
+            FacadeSideContext side)
         {
             if (candidates == null || candidates.Count == 0)
                 return new List<FacadeWallInfo>();
@@ -247,7 +247,7 @@ namespace RevitAIPlugin.Commands
         private static bool StationSpanNotCoveredByOutermost(
             FacadeWallInfo candidate,
             List<FacadeWallInfo> all,
-            SideDefinitionAuto side,
+            FacadeSideContext side,
             double outer)
         {
             const double farTol = SideDepthTolFt;

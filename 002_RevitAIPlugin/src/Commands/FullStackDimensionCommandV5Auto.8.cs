@@ -203,7 +203,7 @@ namespace RevitAIPlugin.Commands
                 var branch = new JunctionBranch
                 {
                     Wall = candidate.Wall,
-                    WallId = candidate.Wall != null ? candidate.Wall.Id : ElementId.InvalidElementId,
+                    WallId = candidate.Wall != null ? candidate.Wall.Id.Value : ElementId.InvalidElementId.Value,
                     Tag = candidate.Tag,
                     Start = Flatten(p0),
                     End = Flatten(p1),

@@ -20,7 +20,7 @@ namespace RevitAIPlugin.Commands
         private static CompleteFacadeExtentResult DiscoverCompleteFacadeRunExtentAuto(
             Document doc,
             ViewPlan plan,
-            SideDefinitionAuto side,
+            FacadeSideContext side,
             XYZ stationAxis,
             XYZ outwardDirection,
             List<FacadeWallInfo> allStraightWalls,
@@ -606,7 +606,7 @@ namespace RevitAIPlugin.Commands
         private static void ComputeCurrentBandCompleteFacadeExtentAuto(
             Document doc,
             ViewPlan plan,
-            SideDefinitionAuto side,
+            FacadeSideContext side,
             XYZ stationAxis,
             List<FacadeWallInfo> allStraightWalls,
             double minX,
@@ -775,7 +775,7 @@ namespace RevitAIPlugin.Commands
             HashSet<long> seedIds,
             Dictionary<long, WallExteriorEdgeLookupItem> byId,
             List<WallExteriorEdgeLookupItem> lookup,
-            SideDefinitionAuto side,
+            FacadeSideContext side,
             double envelopeDepth,
             double minX,
             double maxX,
@@ -851,7 +851,7 @@ namespace RevitAIPlugin.Commands
 
         private static bool IsExteriorEnvelopeExtentCandidateAuto(
             WallExteriorEdgeLookupItem cand,
-            SideDefinitionAuto side,
+            FacadeSideContext side,
             double envelopeDepth,
             double minX,
             double maxX,

@@ -108,6 +108,8 @@ namespace RevitAIPlugin.Commands
 
         private class DimensionEdgeCandidateV5
         {
+            public double x;
+            public EdgeOpeningAuto opening;
             public bool acceptedAsOpening;
             public bool AcceptedForOpeningDimension;
             public bool AcceptedInFacadeChainConstruction;
@@ -138,6 +140,7 @@ namespace RevitAIPlugin.Commands
 
         private class EdgeRefAuto
         {
+            public string Kind;
             public bool IsInterior;
             public bool IsTerminal;
             public Reference Ref;
@@ -171,6 +174,7 @@ namespace RevitAIPlugin.Commands
 
         private class FacadeCandidateAuto
         {
+            public double FaceStation;
             public Wall Wall;
             public long WallId;
         }
@@ -210,6 +214,10 @@ namespace RevitAIPlugin.Commands
 
         private class FacadeTerminalResolutionAuto
         {
+            public FullStackDimensionCommandV5.AutoFacadeRunV5 EndFacade;
+            public FullStackDimensionCommandV5.AutoFacadeRunV5 StartFacade;
+            public string EndDiagnostics;
+            public string StartDiagnostics;
             public Reference EndReference;
             public Reference StartReference;
             public bool ContainsAllOpenings;
@@ -247,6 +255,10 @@ namespace RevitAIPlugin.Commands
 
         private class FacadeTerminalTraceV5Auto
         {
+            public Reference MarkerReference;
+            public string FaceDescription;
+            public FullStackDimensionCommandV5.AutoFacadeRunV5 Facade;
+            public string Diagnostics;
             public string B;
             public XYZ sd;
             public XYZ se;
@@ -318,6 +330,7 @@ namespace RevitAIPlugin.Commands
 
         private class FacadeWallEndFaceAuto
         {
+            public double BoundaryStation;
             public double FaceStation;
             public Reference A;
             public double Area;
@@ -336,6 +349,7 @@ namespace RevitAIPlugin.Commands
 
         private class ForemostWallCorner
         {
+            public bool FaceExtentOverrideApplied;
             public Reference FarWallReference;
             public Reference NearWallReference;
             public XYZ FarInwardOfFace;
@@ -363,6 +377,7 @@ namespace RevitAIPlugin.Commands
 
         private class HostVisibleInterval
         {
+            public long HostWallId;
             public double EndStation;
             public List<long> OccludingElementIds = new List<long>();
             public double StartStation;
@@ -370,11 +385,15 @@ namespace RevitAIPlugin.Commands
 
         private class HostWallVisibilityAuditAuto
         {
+            public long WallId;
             public string Classification;
         }
 
         private class JunctionBranch
         {
+            public string Tag;
+            public string StartState;
+            public string EndState;
             public XYZ SourceEnd;
             public XYZ SourceStart;
             public string TotalSamples;
@@ -413,6 +432,7 @@ namespace RevitAIPlugin.Commands
 
         private class OpeningBearingRunAuto
         {
+            public Reference ExteriorCornerReference;
             public long ExteriorCornerElementId;
             public string ExteriorCornerStableRepresentation;
             public double ExteriorCornerStation;
@@ -420,28 +440,6 @@ namespace RevitAIPlugin.Commands
             public int OpeningCount;
             public List<long> OpeningIds = new List<long>();
             public string RunIndex;
-        }
-
-        private class OpeningBearingRunRecord
-        {
-            public double c;
-            public string Classification;
-            public double D;
-            public string Index;
-            public string Reason;
-            public List<long> WallIds = new List<long>();
-            public double a;
-            public int A;
-            public int Count;
-            public string tz;
-            public List<long> ua = new List<long>();
-            public double ub;
-            public List<long> uc = new List<long>();
-            public int ud;
-            public bool ul;
-            public bool um;
-            public string un;
-            public string uo;
         }
 
         private class OpeningCandidateV5
@@ -464,6 +462,11 @@ namespace RevitAIPlugin.Commands
 
         private class OpeningChainEdge
         {
+            public string Role;
+            public bool IsExteriorFace;
+            public int SourceOrder;
+            public double Station;
+            public Reference Reference;
             public bool IsSuppressed;
         }
 
@@ -477,6 +480,7 @@ namespace RevitAIPlugin.Commands
 
         private class OpeningPipelineTraceAuto
         {
+            public OpeningVisibilityItem Opening;
             public double SortedStationSpan;
             public bool AcceptedIntoPlannedChain;
             public int AcceptedPairCountInFinalChain;
@@ -526,10 +530,11 @@ namespace RevitAIPlugin.Commands
 
         private class OpeningRunV5Auto
         {
+            public double AxisOffset;
             public Reference EndCornerReference;
             public Reference StartCornerReference;
             public string Classification;
-            public string Count;
+            public int Count;
             public string EndCornerStableRepresentation;
             public long EndCornerWallId;
             public int ExteriorCornerCount;
@@ -546,10 +551,29 @@ namespace RevitAIPlugin.Commands
             public string StartCornerStableRepresentation;
             public long StartCornerWallId;
             public List<long> WallIds = new List<long>();
+            public double StartStation;
+            public double C;
+            public double B;
+            public double b;
+            public double c;
+            public double D;
+            public double a;
+            public int A;
+            public string tz;
+            public List<long> ua = new List<long>();
+            public double ub;
+            public List<long> uc = new List<long>();
+            public int ud;
+            public bool ul;
+            public bool um;
+            public string un;
+            public string uo;
         }
 
         private class OpeningStationIntervalV5Auto
         {
+            public double SurfaceStationEnd;
+            public double SurfaceStationStart;
         }
 
         private class OpeningVisibilityRecord
@@ -577,6 +601,7 @@ namespace RevitAIPlugin.Commands
 
         private class OpeningVisibilityRecordV5
         {
+            public string CategoryName;
             public OpeningVisibilityClassAuto Classification;
             public long ElementId;
             public double EndStation;
@@ -584,22 +609,6 @@ namespace RevitAIPlugin.Commands
             public double StartStation;
             public double VisibilityRatio;
             public double WidthFt;
-        }
-
-        private class OpeningVisibilityResultV5Auto
-        {
-            public string wd;
-            public long a;
-            public long A;
-            public OpeningClassification5Kind ClassificationKind;
-            public long HostWallId;
-            public double InnerEdgeStation;
-            public long OpeningId;
-            public double OuterEdgeStation;
-            public OpeningStationIntervalV5Auto WallStationIntervalForCompleteFacadeChainV5;
-            public double we;
-            public double wf;
-            public bool wi;
         }
 
         private class OpeningWidthAuthorityRecord
@@ -647,6 +656,8 @@ namespace RevitAIPlugin.Commands
 
         private class PerimeterCornerEdgeV5
         {
+            public XYZ Representative;
+            public bool IsInteriorFace;
             public double FacadeDepthFt;
             public double StationFt;
             public bool IsExteriorFace;
@@ -658,7 +669,8 @@ namespace RevitAIPlugin.Commands
 
         private class PerimeterVisibilityResultV5
         {
-            public List<OpeningVisibilityResultV5Auto> wx = new List<OpeningVisibilityResultV5Auto>();
+            public List<VisibilityRunRecord> ww = new List<VisibilityRunRecord>();
+            public List<OpeningVisibilityItem> wx = new List<OpeningVisibilityItem>();
         }
 
         private class PlannedDimensionReferenceV53
@@ -685,6 +697,9 @@ namespace RevitAIPlugin.Commands
 
         private class RecessedExteriorOpeningAudit
         {
+            public long ze;
+            public long zd;
+            public string a;
             public string A;
             public bool AcceptedIntoOpeningChain;
             public int b;
@@ -732,6 +747,10 @@ namespace RevitAIPlugin.Commands
 
         private class ReturnFaceCandidate
         {
+            public XYZ Normal;
+            public string FaceClassification;
+            public FacadeFaceCandidate Face;
+            public XYZ Centroid;
             public FacadeWallEndFaceAuto Candidate;
             public XYZ FaceCentroid;
             public XYZ FaceNormal;
@@ -743,6 +762,9 @@ namespace RevitAIPlugin.Commands
 
         private class ReturnFaceExteriorContinuity
         {
+            public double TotalScore;
+            public ReturnFaceCandidate Pair;
+            public double BoundaryOffset;
             public XYZ AnchorOnAxis;
             public ReturnFaceCandidate Candidate;
             public string Classification;
@@ -767,24 +789,24 @@ namespace RevitAIPlugin.Commands
         /// One plan side: its name, the outward direction, the station axis it is measured along and
         /// the depth axis. The other spellings of these values read and write the same members.
         /// </summary>
-        private class SideDefinitionAuto
+        private partial class FacadeSideContext
         {
-            public string Name;
-            public XYZ OutwardDirection;
-            public XYZ StationAxis;
-            public XYZ DepthAxis;
             public bool IsHorizontal;
+            public XYZ DepthAxis;
             public string A;
             public XYZ pr;
             public XYZ ps;
 
-            public string SideName { get => Name; set => Name = value; }
-            public string Axis { get => Name; set => Name = value; }
-            public XYZ OutwardNormal { get => OutwardDirection; set => OutwardDirection = value; }
-            public XYZ OutwardNormalDirection { get => OutwardDirection; set => OutwardDirection = value; }
-            public XYZ AlongAxis { get => StationAxis; set => StationAxis = value; }
-            public XYZ StationAxisDirection { get => StationAxis; set => StationAxis = value; }
-            public XYZ StationAxisUnit { get => StationAxis; set => StationAxis = value; }
+            public string Name { get => Side; set => Side = value; }
+            public string SideName { get => Side; set => Side = value; }
+            public string Axis { get => Side; set => Side = value; }
+            public XYZ OutwardDirection { get => Outward; set => Outward = value; }
+            public XYZ OutwardNormal { get => Outward; set => Outward = value; }
+            public XYZ OutwardNormalDirection { get => Outward; set => Outward = value; }
+            public XYZ StationAxis { get => UDirection; set => UDirection = value; }
+            public XYZ AlongAxis { get => UDirection; set => UDirection = value; }
+            public XYZ StationAxisDirection { get => UDirection; set => UDirection = value; }
+            public XYZ StationAxisUnit { get => UDirection; set => UDirection = value; }
             /// <summary>North and South run east-west, along X.</summary>
             public bool IsEastWest { get => IsHorizontal; set => IsHorizontal = value; }
             public bool PrimaryX { get => IsHorizontal; set => IsHorizontal = value; }
@@ -792,6 +814,8 @@ namespace RevitAIPlugin.Commands
 
         private class SideWallStationAuto
         {
+            public double BBoxMinStation { get => BboxMin; set => BboxMin = value; }
+            public double BBoxMaxStation { get => BboxMax; set => BboxMax = value; }
             public double BboxMax;
             public double BboxMin;
             public double LocationMax;
@@ -815,6 +839,7 @@ namespace RevitAIPlugin.Commands
 
         private class V5FacadeEdge
         {
+            public bool FaceExtentOverrideApplied;
             public XYZ InwardOfFace;
             public bool IsForemostCornerEdge;
             public bool IsVisibilityOnlyOpeningEdge;
@@ -828,12 +853,16 @@ namespace RevitAIPlugin.Commands
 
         private class VirtualExteriorInterval
         {
+            public string Classification;
+            public double ExclusiveEndStation;
+            public double CenterStation;
             public double ProjectionDistance;
             public long WallElementIdLong;
         }
 
         private class VisibilityRunRecord
         {
+            public double D;
             public long A;
             public double c;
             public double C;
@@ -841,6 +870,12 @@ namespace RevitAIPlugin.Commands
 
         private class WestIntervalInfo
         {
+            public bool WallServicePositiveDepth;
+            public Wall Wall;
+            public double StartStation;
+            public string Tag;
+            public string StartState;
+            public string EndState;
             public bool IsPrimary;
             public bool WallIsVertical;
             public string Classification;
@@ -866,6 +901,10 @@ namespace RevitAIPlugin.Commands
 
         private class WestOwnershipEvidence
         {
+            public Dictionary<long, Tuple<double, double>> WallStationRanges = new Dictionary<long, Tuple<double, double>>();
+            public List<VirtualExteriorInterval> VirtualExteriorIntervals = new List<VirtualExteriorInterval>();
+            public Dictionary<long, Tuple<double, double>> ExteriorRangeByWall = new Dictionary<long, Tuple<double, double>>();
+            public List<WestIntervalInfo> AllIntervals = new List<WestIntervalInfo>();
             public bool BranchFixFailed;
             public double CommittedDimensionCoordinate;
             public bool ContinuousWallWasSplit;
@@ -907,6 +946,9 @@ namespace RevitAIPlugin.Commands
 
         private partial class CompleteFacadeExtentResult
         {
+            public List<long> yj = new List<long>();
+            public List<long> yi = new List<long>();
+            public List<long> c = new List<long>();
             public double EndStation;
             public double StartStation;
             public List<long> AcceptedFacadeWallIds = new List<long>();
@@ -1011,6 +1053,13 @@ namespace RevitAIPlugin.Commands
 
         private partial class OpeningVisibilityClassification
         {
+            public List<OpeningVisibilityItem> wx = new List<OpeningVisibilityItem>();
+            public List<FacadeSpanEntryV5> WallEntries = new List<FacadeSpanEntryV5>();
+            public List<StationCandidateV5Auto> StationCandidates = new List<StationCandidateV5Auto>();
+            public string OpeningSideName;
+            public List<HostWallVisibilityAuditAuto> HostWallAudits = new List<HostWallVisibilityAuditAuto>();
+            public List<HostVisibleInterval> HostVisibleIntervals = new List<HostVisibleInterval>();
+            public List<OpeningVisibilityItem> AcceptedVisibleOpenings = new List<OpeningVisibilityItem>();
             public double ClosingStationEnd;
             public double ClosingStationStart;
             public List<long> AcceptedOpeningElementIds = new List<long>();
@@ -1037,7 +1086,7 @@ namespace RevitAIPlugin.Commands
             public bool ShowExtensionLines;
             public bool VisibilityIntegrationFailed;
             public string VisibilityIntegrationFailureReason;
-            public List<OpeningVisibilityResultV5Auto> VisibleOpenings = new List<OpeningVisibilityResultV5Auto>();
+            public List<OpeningVisibilityItem> VisibleOpenings = new List<OpeningVisibilityItem>();
             public double VisibleOverallEndStation;
             public double VisibleOverallStartStation;
             public List<PlannedDimRef> WallPlannedRefs = new List<PlannedDimRef>();
@@ -1074,6 +1123,7 @@ namespace RevitAIPlugin.Commands
             public bool IsSecondaryStraight;
             public bool IsUnsupported;
             public double OverlapLength;
+            public Wall WallElement { get => Wall; set => Wall = value; }
             public double SideAxisValue;
             public double StationAxisValue;
 
@@ -1093,6 +1143,9 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private partial class WallExteriorEdgeLookupItem
         {
+            public bool ServicePositiveDepthSense;
+            public double Length;
+            public double Offset;
             public XYZ A;
             public XYZ B;
             public XYZ Direction;
@@ -1114,6 +1167,9 @@ namespace RevitAIPlugin.Commands
             public double FacadeInwardOffset;
 
             public FacadeWallInfo Source { get => Info; set => Info = value; }
+            public FacadeWallInfo Wall { get => Info; set => Info = value; }
+            public FacadeWallInfo Basis { get => Info; set => Info = value; }
+            public FacadeWallInfo Reference { get => Info; set => Info = value; }
             public FacadeWallInfo WallInfo { get => Info; set => Info = value; }
             public FacadeWallInfo Locator { get => Info; set => Info = value; }
             public FacadeWallInfo Segment { get => Info; set => Info = value; }
@@ -1146,6 +1202,56 @@ namespace RevitAIPlugin.Commands
             public double ProjEnd;
             public double ProjStart;
             public double C;
+        }
+
+        /// <summary>The opening an edge of the opening chain belongs to: its id, which of its two edges the edge is (0 start, 1 end) and whether both were found.</summary>
+        private class EdgeOpeningAuto
+        {
+            public long id;
+            public int n;
+            public bool isComplete;
+        }
+
+        /// <summary>A wall of a side's visibility analysis and the share of it the facade shows.</summary>
+        private class FacadeSpanEntryV5
+        {
+            public long WallId;
+            public FacadeSpanRoleV5 Role;
+        }
+
+        /// <summary>A station the visibility analysis offers for the chain, and whether it has a stable reference.</summary>
+        private class StationCandidateV5Auto
+        {
+            public bool HasStableReference;
+        }
+
+        private partial class OpeningVisibilityItem
+        {
+            public bool wl;
+            public bool wk;
+            public string wj;
+            public bool E;
+            public bool wu;
+            public bool wt;
+            public bool ws;
+            public bool wr;
+            public List<long> wq = new List<long>();
+            public string wp;
+            public string wo;
+            public List<long> wh = new List<long>();
+            public j wg;
+            public double SurfaceStationEnd;
+            public double SurfaceStationStart;
+            public string wd;
+            public long a;
+            public long A;
+            public OpeningClassification5Kind ClassificationKind;
+            public double InnerEdgeStation;
+            public double OuterEdgeStation;
+            public OpeningStationIntervalV5Auto WallStationIntervalForCompleteFacadeChainV5;
+            public double we;
+            public double wf;
+            public bool wi;
         }
 
     }

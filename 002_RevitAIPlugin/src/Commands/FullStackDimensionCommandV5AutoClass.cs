@@ -57,7 +57,7 @@ namespace RevitAIPlugin.Commands
 
             if (visibility.VisibleOpenings != null)
             {
-                foreach (OpeningVisibilityResultV5Auto item in visibility.VisibleOpenings)
+                foreach (OpeningVisibilityItem item in visibility.VisibleOpenings)
                 {
                     if (item == null)
                     {
@@ -80,14 +80,14 @@ namespace RevitAIPlugin.Commands
             // and unclassified openings counted above are not removed by that count. Sorting by
             // the lower end keeps reversed intervals in order; for example, start 12.0 and end 8.5
             // sort under 8.5.
-            List<OpeningVisibilityResultV5Auto> chainOpenings = visibility.VisibleOpenings == null
-                ? new List<OpeningVisibilityResultV5Auto>()
+            List<OpeningVisibilityItem> chainOpenings = visibility.VisibleOpenings == null
+                ? new List<OpeningVisibilityItem>()
                 : visibility.VisibleOpenings
-                    .Where(delegate (OpeningVisibilityResultV5Auto item)
+                    .Where(delegate (OpeningVisibilityItem item)
                     {
                         return item != null && item.WallStationIntervalForCompleteFacadeChainV5 != null;
                     })
-                    .OrderBy(delegate (OpeningVisibilityResultV5Auto item)
+                    .OrderBy(delegate (OpeningVisibilityItem item)
                     {
                         OpeningStationIntervalV5Auto interval = item.WallStationIntervalForCompleteFacadeChainV5;
                         double start = interval != null ? interval.SurfaceStationStart : item.SurfaceStationStart;
@@ -195,9 +195,9 @@ namespace RevitAIPlugin.Commands
                     stage = "opening-pair-resolution";
                     List<DimensionEdgeCandidateV5> openingEdges = new List<DimensionEdgeCandidateV5>();
 
-                    foreach (OpeningVisibilityResultV5Auto opening in chainOpenings)
+                    foreach (OpeningVisibilityItem opening in chainOpenings)
                     {
-                        OpeningVisibilityResultV5Auto capturedOpening = opening;
+                        OpeningVisibilityItem capturedOpening = opening;
                         // Traces are matched by object identity with the visibility result, not by
                         // element id.
                         OpeningPipelineTraceAuto trace = pipelineTraces.FirstOrDefault(delegate (OpeningPipelineTraceAuto item)
