@@ -22,7 +22,11 @@ namespace RevitAIPlugin.Commands
                 message = "GalroLia is not licensed.";
                 return Result.Cancelled;
             }
+            return ExecuteLicensed(commandData, ref message, elements);
+        }
 
+        internal Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
             // The report always goes to the same file name under the user's temp folder.
             // CreateDirectory does nothing when the folder already exists.
             string logFolder = Path.Combine(Path.GetTempPath(), "RevitAIPlugin");

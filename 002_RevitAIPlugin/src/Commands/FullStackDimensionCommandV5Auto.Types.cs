@@ -1254,5 +1254,11 @@ namespace RevitAIPlugin.Commands
             public bool wi;
         }
 
+        /// <summary>A run's report: the side results it holds.</summary>
+        private class z
+        {
+            public List<FullStackDimensionCommandV5.SideDimensionResultV5> A = new List<FullStackDimensionCommandV5.SideDimensionResultV5>();
+        }
+
     }
 }
