@@ -9,6 +9,7 @@ using RevitAIPlugin.Shared;
 using Autodesk.Revit.DB.Architecture;
 
 using Autodesk.Revit.UI;
+using Box2 = RevitAIPlugin.Commands.SectionEnhancementCommand.ProjectedBox;
 
 namespace RevitAIPlugin.Commands
 {

@@ -5,6 +5,12 @@ using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
+using SectionAxesMap = RevitAIPlugin.Commands.SectionEnhancementCommand.ViewAxes;
+using SectionUvBox = RevitAIPlugin.Commands.SectionEnhancementCommand.ProjectedBox;
+using TrenchInterval = RevitAIPlugin.Commands.SectionEnhancementCommand.StationInterval;
+using FoundationChainStation = RevitAIPlugin.Commands.SectionEnhancementCommand.FoundationWallStation;
+using FloorSegmentAnalysis = RevitAIPlugin.Commands.SectionEnhancementCommand.SlabSegmentProbe;
+using ModelWallCutoutRecord = RevitAIPlugin.Commands.SectionEnhancementCommand.WallStationAudit;
 
 namespace RevitAIPlugin.Commands
 {

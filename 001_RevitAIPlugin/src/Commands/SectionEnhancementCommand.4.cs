@@ -9,6 +9,9 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using RevitAIPlugin.Shared;
+using SectionAxes = RevitAIPlugin.Commands.SectionEnhancementCommand.ViewAxes;
+using FoundationStation = RevitAIPlugin.Commands.SectionEnhancementCommand.FoundationWallStation;
+using ProjectionRange = RevitAIPlugin.Commands.SectionEnhancementCommand.ProjectedBox;
 
 namespace RevitAIPlugin.Commands
 {

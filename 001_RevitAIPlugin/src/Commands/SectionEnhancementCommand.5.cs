@@ -5,6 +5,8 @@ using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
+using ShapeAxes = RevitAIPlugin.Commands.SectionEnhancementCommand.ViewAxes;
+using SpanInterval = RevitAIPlugin.Commands.SectionEnhancementCommand.StationInterval;
 
 namespace RevitAIPlugin.Commands
 {
@@ -25,8 +27,8 @@ namespace RevitAIPlugin.Commands
                 GeometryElement ge = floor.get_Geometry(geoOpt);
                 if (ge == null) return false;
                 XYZ W0 = axes.Origin;
-                XYZ Urd = axes.Horizontal;
-                XYZ H = axes.Vertical;
+                XYZ Urd = axes.Right;
+                XYZ H = axes.Up;
                 XYZ Vd = view.ViewDirection.Normalize();
                 double Smin = double.MaxValue, Smax = double.MinValue;
                 bool have = false;
@@ -584,9 +586,9 @@ namespace RevitAIPlugin.Commands
                 return null;
             }
 
-            // Records the chosen floor for this view in the shared one-click context before the
+            // Records the chosen floor for this view in the per-section ground slab cache before the
             // audit is finished.
-            RevitAIPlugin.Shared.GalroLiaOneClickContext.RecordFinal(
+            OneClickGround.CacheResult(
                 RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(view.Id), chosen.FloorId, chosen.BottomZ, chosen.TypeName ?? "");
 
             a.AppendLine("SelectedGroundSlabId=" + chosen.FloorId);

@@ -6,6 +6,13 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using RevitAIPlugin.Shared;
+using C = RevitAIPlugin.Commands.SectionEnhancementCommand.ViewAxes;
+using E = RevitAIPlugin.Commands.SectionEnhancementCommand.FloorCandidate;
+using a = RevitAIPlugin.Commands.SectionEnhancementCommand.StationInterval;
+using c = RevitAIPlugin.Commands.SectionEnhancementCommand.ProjectedBox;
+using e = RevitAIPlugin.Commands.SectionEnhancementCommand.WallCandidate;
+using F = RevitAIPlugin.Commands.SectionEnhancementCommand.FoundationWallStation;
+using b = RevitAIPlugin.Commands.SectionEnhancementCommand.FloorSelectionFilter;
 
 namespace RevitAIPlugin.Commands
 {
@@ -386,7 +393,7 @@ namespace RevitAIPlugin.Commands
 
             // chosen is non-null on every path that reaches this line. The selection is recorded
             // against the view id before the floor is returned.
-            global::A.E.A(GalroLiaElementIdCompat.GetValue(view.Id), chosen.cqd, chosen.cqf,
+            OneClickGround.CacheResult(GalroLiaElementIdCompat.GetValue(view.Id), chosen.cqd, chosen.cqf,
                 chosen.cqe ?? "");
 
             sb.AppendLine("SelectedGroundSlabId=" + chosen.cqd.ToString());

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using SectionSpan = RevitAIPlugin.Commands.SectionEnhancementCommand.StationInterval;
+using SectionAxes = RevitAIPlugin.Commands.SectionEnhancementCommand.ViewAxes;
 
 namespace RevitAIPlugin.Commands
 {

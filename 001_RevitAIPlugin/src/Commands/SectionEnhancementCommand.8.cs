@@ -222,7 +222,7 @@ namespace RevitAIPlugin.Commands
         /// Picking is limited to floors by element. References are not filtered, so any face or
         /// edge of an allowed floor can be picked.
         /// </summary>
-        private class FloorSelectionFilter : ISelectionFilter
+        internal class FloorSelectionFilter : ISelectionFilter
         {
             public bool AllowElement(Element elem)
             {
@@ -278,20 +278,29 @@ namespace RevitAIPlugin.Commands
             public double DistanceToCutZoneCenter;
         }
 
-        private sealed class FloorCandidate
+        internal sealed class FloorCandidate
         {
             public Floor Floor;
-            public long Id;
-            public string Comment = "";
-            public double MinX;
-            public double MinY;
-            public double MaxX;
-            public double MaxY;
-            public bool IsSplit;
+            public long FloorId;
+            public string TypeName = "";
+            public double MinU;
+            public double MaxU;
+            public bool IsPhysicalCut;
             public double TopZ;
             public double BottomZ;
-            public double CenterX;
-            public double CenterY;
+            public double VerticalDistanceMm;
+            public double LeftMismatchMm;
+            public double RightMismatchMm;
+            public double TotalMismatchMm;
+
+            public Floor A { get { return Floor; } set { Floor = value; } }
+            public long cqd { get { return FloorId; } set { FloorId = value; } }
+            public string cqe { get { return TypeName; } set { TypeName = value; } }
+            public double cqf { get { return BottomZ; } set { BottomZ = value; } }
+            public double a { get { return TopZ; } set { TopZ = value; } }
+            public double B { get { return MinU; } set { MinU = value; } }
+            public double b { get { return MaxU; } set { MaxU = value; } }
+            public bool cqg { get { return IsPhysicalCut; } set { IsPhysicalCut = value; } }
         }
 
         private class WallSegment

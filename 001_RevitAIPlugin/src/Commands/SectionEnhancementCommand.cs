@@ -6,6 +6,8 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
+using SupportInterval = RevitAIPlugin.Commands.SectionEnhancementCommand.StationInterval;
+using GapBuild = RevitAIPlugin.Commands.SectionEnhancementCommand.StationInterval;
 
 namespace RevitAIPlugin.Commands
 {
@@ -34,7 +36,11 @@ namespace RevitAIPlugin.Commands
                 message = "GalroLia is not licensed.";
                 return Result.Cancelled;
             }
+            return ExecuteLicensed(commandData, ref message, elements);
+        }
 
+        internal Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
             var uiDoc = RevitAIPlugin.Shared.RevitCommandUtils.GetUidoc(commandData);
             var doc   = uiDoc.Document;
             var view  = doc.ActiveView;
@@ -480,7 +486,7 @@ namespace RevitAIPlugin.Commands
                     cminPar = double.MaxValue; cmaxPar = double.MinValue;
                     for (int i = 0; i < ccorners.Length; ++i)
                     {
-                        double u = (ccorners[i] - axes.Origin).DotProduct(axes.U);
+                        double u = (ccorners[i] - axes.Origin).DotProduct(axes.Right);
                         double planeDist = (ccorners[i] - viewOrigin).DotProduct(dir);
                         if (u < cmin) cmin = u;
                         if (u > cmax) cmax = u;

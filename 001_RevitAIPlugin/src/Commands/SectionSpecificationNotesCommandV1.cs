@@ -141,6 +141,11 @@ namespace RevitAIPlugin.Commands
 				message = "GalroLia is not licensed.";
 				return Result.Cancelled;
 			}
+			return ExecuteLicensed(commandData, ref message, elements);
+		}
+
+		internal Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
+		{
 			Document document = RevitCommandUtils.GetUidoc(commandData).Document;
 			View activeView = document.ActiveView;
 			// Only true section views are accepted. Elevations are also ViewSection objects but
@@ -1642,10 +1647,10 @@ namespace RevitAIPlugin.Commands
 							// The selected ground slab is looked up for this section first,
 							// falling back to the last selection, the same way as in eligibility
 							// and target resolution. This keeps all three consistent.
-							long num12 = GalroLiaGroundSlabSelection.GetSelectedGroundSlabIdForSection(GalroLiaElementIdCompat.GetValue(view.Id));
+							long num12 = OneClickGround.GetReusableManualGroundSlabElementId(GalroLiaElementIdCompat.GetValue(view.Id));
 							if (num12 <= 0)
 							{
-								num12 = GalroLiaGroundSlabSelection.GetLastSelectedGroundSlabId();
+								num12 = OneClickGround.GetLastConsumedResultId();
 							}
 							SectionTarget b = ResolveUpperSlabTarget(doc, view, num12, val3);
 							ElementId val10 = ElementId.InvalidElementId;
@@ -1785,10 +1790,10 @@ namespace RevitAIPlugin.Commands
 			{
 				return;
 			}
-			long num = GalroLiaGroundSlabSelection.GetSelectedGroundSlabIdForSection((view != null) ? GalroLiaElementIdCompat.GetValue(view.Id) : 0);
+			long num = OneClickGround.GetReusableManualGroundSlabElementId((view != null) ? GalroLiaElementIdCompat.GetValue(view.Id) : 0);
 			if (num <= 0)
 			{
-				num = GalroLiaGroundSlabSelection.GetLastSelectedGroundSlabId();
+				num = OneClickGround.GetLastConsumedResultId();
 			}
 			SectionTarget b = ResolveUpperSlabTarget(doc, view, num, architecturalBaseLevel);
 			bool flag = b != null && b.Passed && b.ElementIdValue > 0;
@@ -2017,10 +2022,10 @@ namespace RevitAIPlugin.Commands
 				audit.AppendLine("----------------------");
 				audit.AppendLine("Section=" + view.Name);
 			}
-			long num = GalroLiaGroundSlabSelection.GetSelectedGroundSlabIdForSection(GalroLiaElementIdCompat.GetValue(view.Id));
+			long num = OneClickGround.GetReusableManualGroundSlabElementId(GalroLiaElementIdCompat.GetValue(view.Id));
 			if (num <= 0)
 			{
-				num = GalroLiaGroundSlabSelection.GetLastSelectedGroundSlabId();
+				num = OneClickGround.GetLastConsumedResultId();
 			}
 			foreach (SpecEntry item in entries)
 			{

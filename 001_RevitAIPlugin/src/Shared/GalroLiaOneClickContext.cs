@@ -70,6 +70,7 @@ namespace RevitAIPlugin.Shared
         private static bool s_isActive;
         private static bool s_silentExecution;
         private static SetupChoices s_setup;
+        private static bool s_attached;
 
         /// <summary>
         /// True between <see cref="Begin"/> and <see cref="End"/>.
@@ -172,6 +173,42 @@ namespace RevitAIPlugin.Shared
             {
                 s_isActive = false;
                 s_silentExecution = false;
+            }
+        }
+
+        /// <summary>
+        /// A command run on its own attaches its setup for the view it works on and is active until
+        /// <see cref="ClearActive"/>; inside a ONE CLICK run the run's own setup stays.
+        /// </summary>
+        public static void AttachSetup(SetupChoices setup, View view)
+        {
+            lock (s_lock)
+            {
+                if (s_isActive)
+                {
+                    return;
+                }
+
+                s_setup = setup ?? new SetupChoices();
+                s_isActive = true;
+                s_attached = true;
+            }
+        }
+
+        /// <summary>
+        /// Ends what <see cref="AttachSetup"/> attached; an outer ONE CLICK run stays active.
+        /// </summary>
+        public static void ClearActive()
+        {
+            lock (s_lock)
+            {
+                if (!s_attached)
+                {
+                    return;
+                }
+
+                s_attached = false;
+                s_isActive = false;
             }
         }
 

@@ -37,6 +37,29 @@ namespace Autodesk.Revit.Creation
             DetailCurve c = geometryCurve is Line ? new DetailLine(document, view, geometryCurve) : geometryCurve is Arc ? new DetailArc(document, view, geometryCurve) : new DetailCurve(document, view, geometryCurve);
             return document.AddElement(c);
         }
+
+        /// <summary>A detail or annotation family instance drawn in the view at the point.</summary>
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, View specView)
+        {
+            if (location == null || symbol == null || specView == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("symbol");
+            if (!symbol.IsActive) throw new Autodesk.Revit.Exceptions.ArgumentException("The symbol is not active.");
+            if (symbol.Family?.FamilyPlacementType != FamilyPlacementType.ViewBased) throw new Autodesk.Revit.Exceptions.ArgumentException("The family is not a view-based family.");
+            return document.AddElement(new FamilyInstance(document, symbol, location, null, null) { ownerViewId = specView.Id });
+        }
+
+        /// <summary>A room tag in a plan or section view at a point given in the view plane (along its right and up
+        /// directions from its origin), of the first room tag type loaded.</summary>
+        public Autodesk.Revit.DB.Architecture.RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId)
+        {
+            View view = document.GetElement(viewId) as View;
+            Autodesk.Revit.DB.Architecture.Room room = document.GetElement(roomId?.HostElementId) as Autodesk.Revit.DB.Architecture.Room;
+            if (view == null || room == null || point == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The room, point or view is not valid.");
+            if (view.ViewType == ViewType.ThreeD || view.ViewType == ViewType.DrawingSheet) throw new Autodesk.Revit.Exceptions.ArgumentException("Room tags can only be placed in plan and section views.");
+            var type = document.AllElements.OfType<Autodesk.Revit.DB.Architecture.RoomTagType>().FirstOrDefault();
+            if (type == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("No room tag type is loaded.");
+            XYZ head = view.Origin.Add(view.RightDirection.Multiply(point.U)).Add(view.UpDirection.Multiply(point.V));
+            return document.AddElement(new Autodesk.Revit.DB.Architecture.RoomTag(document, view, room, type, head));
+        }
     }
 
     public class Application

@@ -20,6 +20,8 @@ namespace Autodesk.Revit.DB
         internal bool deleted;
         internal Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.Ordinal);
         internal Dictionary<Guid, Entity> entities = new Dictionary<Guid, Entity>();
+        /// <summary>The elements whose geometry is joined to this one (see JoinGeometryUtils).</summary>
+        internal HashSet<long> joinedIds = new HashSet<long>();
 
         /// <summary>Parameters the element has; computed ones read and write its own state.</summary>
         internal Dictionary<string, Parameter.Def> paramDefs = new Dictionary<string, Parameter.Def>(StringComparer.Ordinal);

@@ -45,6 +45,32 @@ namespace Autodesk.Revit.DB
         internal double Thickness => FloorType?.thickness ?? 0;
         internal double TopZ => ((Document.GetElement(levelId) as Level)?.Elevation ?? 0) + offset;
 
+        /// <summary>The slab: a prism of the type's thickness under the outline's first loop, down from the top.</summary>
+        internal override GeometryElement BuildGeometry(Options options)
+        {
+            List<XYZ> loop = outline.Count > 0 ? outline[0] : new List<XYZ>();
+            if (loop.Count < 3 || Thickness <= 0) return new GeometryElement(new GeometryObject[] { });
+            double area = 0;
+            for (int i = 0; i < loop.Count; i++) area += loop[i].X * loop[(i + 1) % loop.Count].Y - loop[(i + 1) % loop.Count].X * loop[i].Y;
+            if (area < 0) { loop = loop.ToList(); loop.Reverse(); }
+            double z1 = TopZ, z0 = TopZ - Thickness;
+            List<Solid.FaceSpec> specs = new List<Solid.FaceSpec>
+            {
+                Spec(loop.Select(p => new XYZ(p.X, p.Y, z1)).ToList(), XYZ.BasisZ, "floor-top"),
+                Spec(loop.Select(p => new XYZ(p.X, p.Y, z0)).Reverse().ToList(), XYZ.BasisZ.Negate(), "floor-bottom")
+            };
+            for (int i = 0; i < loop.Count; i++)
+            {
+                XYZ a = loop[i], b = loop[(i + 1) % loop.Count];
+                XYZ n = new XYZ(b.Y - a.Y, a.X - b.X, 0).Normalize();
+                specs.Add(Spec(new List<XYZ> { new XYZ(a.X, a.Y, z0), new XYZ(b.X, b.Y, z0), new XYZ(b.X, b.Y, z1), new XYZ(a.X, a.Y, z1) }, n, "floor-side" + i));
+            }
+            return new GeometryElement(new GeometryObject[] { Solid.FromFaces(this, specs) });
+        }
+
+        private Solid.FaceSpec Spec(List<XYZ> loop, XYZ normal, string token) =>
+            new Solid.FaceSpec { Loops = new List<List<XYZ>> { loop }, Normal = normal, Token = token, Reference = Reference.ForPlane(this, token, loop[0], normal) };
+
         public override BoundingBoxXYZ get_BoundingBox(View view)
         {
             BoundingBoxXYZ bb = BoundingBoxXYZ.FromPoints(outline.SelectMany(l => l));

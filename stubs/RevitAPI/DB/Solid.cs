@@ -66,6 +66,8 @@ namespace Autodesk.Revit.DB
             return new XYZ(v.Average(p => p.X), v.Average(p => p.Y), v.Average(p => p.Z));
         }
 
+        public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options) => SolidCurveIntersection.Compute(this, curve, options);
+
         public BoundingBoxXYZ GetBoundingBox() => BoundingBoxXYZ.FromPoints(Vertices()) ?? new BoundingBoxXYZ();
 
         internal IEnumerable<XYZ> Vertices() => faces.OfType<PlanarFace>().SelectMany(f => f.points.SelectMany(l => l));

@@ -21,6 +21,17 @@ namespace Autodesk.Revit.DB
     public class TextElement : Element
     {
         internal TextElement(Document d) : base(d) { }
+
+        /// <summary>The narrowest box a note of the type can have on paper: one character, its text size scaled by
+        /// the width factor; the widest is a hundred characters.</summary>
+        public static double GetMinimumAllowedWidth(Document document, ElementId typeId)
+        {
+            TextNoteType t = document.GetElement(typeId) as TextNoteType;
+            if (t == null) throw new Autodesk.Revit.Exceptions.ArgumentException("typeId is not a text note type.");
+            return t.TextSize * t.GetValue(BuiltInParameterNames.NameOf(BuiltInParameter.TEXT_WIDTH_SCALE), 1.0);
+        }
+
+        public static double GetMaximumAllowedWidth(Document document, ElementId typeId) => 100 * GetMinimumAllowedWidth(document, typeId);
     }
 
     public class TextNote : TextElement

@@ -1,0 +1,158 @@
+using System;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+
+namespace RevitAIPlugin.Commands
+{
+    /// <summary>
+    /// The section command's helper types. The pieces spell each of them several ways; each is
+    /// defined once here and the other spellings are aliases in the pieces that use them, with
+    /// the members those pieces read.
+    /// </summary>
+    public partial class SectionEnhancementCommand : IExternalCommand
+    {
+        /// <summary>The section's frame: the view origin and its right and up directions.</summary>
+        internal sealed class ViewAxes
+        {
+            public XYZ Origin;
+            public XYZ Right;
+            public XYZ Up;
+        }
+
+        /// <summary>A model box projected onto the section's right (U) and up (V) axes.</summary>
+        internal sealed class ProjectedBox
+        {
+            public double U0;
+            public double U1;
+            public double V0;
+            public double V1;
+
+            public double MinU { get { return U0; } }
+            public double MaxU { get { return U1; } }
+            public double MinV { get { return V0; } }
+            public double A { get { return U0; } }
+            public double a { get { return U1; } }
+        }
+
+        /// <summary>A span along the section's right axis (U), in feet; a gap keeps the reason it was made.</summary>
+        internal sealed class StationInterval
+        {
+            public double Start;
+            public double End;
+            public string Reason = "";
+
+            public double MinU { get { return Start; } set { Start = value; } }
+            public double MaxU { get { return End; } set { End = value; } }
+            public double A { get { return Start; } set { Start = value; } }
+            public double cpr { get { return End; } set { End = value; } }
+        }
+
+        /// <summary>
+        /// A wall's place along the section: its projected extent, centre and the station that
+        /// bounds the slab (the inner face for the outermost walls).
+        /// </summary>
+        internal sealed class FoundationWallStation
+        {
+            public long Id;
+            public double MinU;
+            public double MaxU;
+            public double CenterU;
+            public double Station;
+            public double Width;
+
+            public long WallElementId { get { return Id; } set { Id = value; } }
+            public long WallId { get { return Id; } }
+            public double CenterlineU { get { return CenterU; } set { CenterU = value; } }
+            public double AnchorU { get { return Station; } set { Station = value; } }
+            public double ProjectedHalfHeight { get { return Width; } set { Width = value; } }
+            public double InnerFaceStation { get { return Station; } }
+            public double a { get { return MaxU; } }
+            public double cqu { get { return MinU; } }
+        }
+
+        /// <summary>One candidate wall of the build-up cutout filter and why it was used or rejected.</summary>
+        internal sealed class WallStationAudit
+        {
+            public long WallElementId;
+            public string WallTypeName = "";
+            public double IntervalMinU;
+            public double IntervalMaxU;
+            public string IntervalSource = "";
+            public bool IntersectsBuildUpVerticalZone;
+            public bool IntersectsSectionPlaneStrict;
+            public bool OverlapsMasterSlabInterval;
+            public double MinSignedDistanceFt;
+            public double MaxSignedDistanceFt;
+            public double HalfProjectedThicknessFt;
+            public string LocationCurveType = "";
+            public string RejectReason = "";
+            public bool UsedAsCutout;
+
+            public long WallId { get { return WallElementId; } }
+            public string WallType { get { return WallTypeName; } }
+            public double WallStationStartFeet { get { return IntervalMinU; } }
+            public double WallStationEndFeet { get { return IntervalMaxU; } }
+            public string BoundarySource { get { return IntervalSource; } }
+            public bool CrossesBuildUpElevation { get { return IntersectsBuildUpVerticalZone; } }
+            public bool IntersectsSectionPlane { get { return IntersectsSectionPlaneStrict; } }
+            public bool ShouldUseAsCutout { get { return OverlapsMasterSlabInterval; } }
+        }
+
+        /// <summary>What the section cut shows of one floor: its box, projected extent and whether the plane crosses it.</summary>
+        internal sealed class SlabSegmentProbe
+        {
+            public long FloorId;
+            public string LevelName = "";
+            public double LevelElevationFt;
+            public double BBoxMinZ;
+            public double BBoxMaxZ;
+            public double BBoxMidZ;
+            public double ProjectedMin;
+            public double ProjectedMax;
+            public bool PlaneCrossed;
+            public string Failure = "";
+
+            public bool IsFloorSegment { get { return PlaneCrossed; } }
+            public bool cpo { get { return PlaneCrossed; } }
+        }
+
+        /// <summary>A wall that may bound a compaction bay, with its extent along the section and its kind.</summary>
+        internal sealed class WallCandidate
+        {
+            public long Id;
+            public double MinU;
+            public double MaxU;
+            public double CentreU;
+            public double Width;
+            public string Kind = "";
+            public Wall A;
+            public string cqj = "";
+            public double D;
+            public double d;
+            public string cqk = "";
+            public XYZ cql;
+            public XYZ cqm;
+            public double C;
+            public double c;
+            public bool cqn;
+
+            public long cqh { get { return Id; } set { Id = value; } }
+            public double cqi { get { return MinU; } set { MinU = value; } }
+            public double a { get { return MaxU; } set { MaxU = value; } }
+            public double B { get { return CentreU; } set { CentreU = value; } }
+            public double b { get { return Width; } set { Width = value; } }
+            public bool cqr { get { return Kind == "GroundFoundation"; } }
+        }
+
+        /// <summary>The floor a ground slab pick names: true when the candidate holds the picked element.</summary>
+        internal sealed class G
+        {
+            public Element crm;
+
+            public bool A(FloorCandidate candidate)
+            {
+                return candidate != null && candidate.Floor != null && crm != null && candidate.Floor.Id == crm.Id;
+            }
+        }
+    }
+}
