@@ -8,20 +8,74 @@ using Xunit;
 
 namespace RevitAIPlugin.Tests
 {
+    /// <summary>SECTIONS, GROUND SLAB and SPEC NOTES on a section through a room between two walls, over a ground slab
+    /// with a foundation wall under each wall.</summary>
     public class SectionTests
     {
-        private static Element Wall(TestModel m, string start, double baseMm) => null;
+        private static T Named<T>(TestModel m, string name) where T : Element =>
+            new FilteredElementCollector(m.Doc).OfClass(typeof(T)).Cast<T>().First(e => e.Name == name);
+
+        private static Wall WallAt(TestModel m, double xMm, bool foundation) =>
+            new FilteredElementCollector(m.Doc).OfClass(typeof(Wall)).Cast<Wall>()
+                .First(w => TestModel.Mm(((LocationCurve)w.Location).Curve.GetEndPoint(0).X) == xMm && (w.get_BoundingBox(null).Min.Z < 0) == foundation);
+
+        private static FilledRegion[] Regions(TestModel m) =>
+            new FilteredElementCollector(m.Doc, m.View("Section A").Id).OfClass(typeof(FilledRegion)).Cast<FilledRegion>().ToArray();
+
+        [Fact]
+        public void SectionsTagsTheRoomJoinsWallsAndSlabAndRegistersTheView()
+        {
+            var m = new TestModel("section.json", "Section A");
+            View section = m.View("Section A");
+            Floor slab = Named<Floor>(m, "Slab 150");
+            string message = "";
+
+            // The run ends with the status pane, a WPF window: under Mono that last call fails after the work is committed.
+            new SectionEnhancementCommand().ExecuteLicensed(m.CommandData, ref message, new ElementSet());
+
+            RoomTag tag = new FilteredElementCollector(m.Doc, section.Id).OfClass(typeof(RoomTag)).Cast<RoomTag>().Single();
+            Assert.Equal("Living", tag.Room.Name);
+            Assert.Equal(new[] { 3000.0, 2000.0, 1097.28 }, new[] { tag.TagHeadPosition.X, tag.TagHeadPosition.Y, tag.TagHeadPosition.Z }.Select(TestModel.Mm));
+            Assert.True(JoinGeometryUtils.AreElementsJoined(m.Doc, WallAt(m, 0, false), slab));
+            Assert.True(JoinGeometryUtils.AreElementsJoined(m.Doc, WallAt(m, 6000, false), slab));
+            Assert.True(JoinGeometryUtils.AreElementsJoined(m.Doc, WallAt(m, 0, true), slab));
+            Assert.Equal("EnhancedSection", GalroLiaOutputRegistry.DiscoverAll(m.Doc).Single(r => r.ViewName == "Section A").OutputKind);
+            // Outside ONE CLICK the section run also lays the ground slab compaction.
+            Assert.Equal(2, Regions(m).Length);
+        }
 
         [Fact]
         public void GroundSlabDrawsTwoCompactionLayersBetweenTheFoundationWalls()
         {
             var m = new TestModel("section.json", "Section A");
+            Floor slab = Named<Floor>(m, "Slab 150");
+
+            SectionEnhancementCommand.ExecuteStandaloneGroundSlab(m.UiApp.ActiveUIDocument, (ViewSection)m.View("Section A"));
+
+            Assert.True(SectionEnhancementCommand.LastGroundSlabEngineOk);
+            FilledRegion[] regions = Regions(m);
+            Assert.Equal(2, regions.Length);
+            Assert.All(regions, r => Assert.Equal("GALROLIA_SLAB_COMPACTION_V1", m.Doc.GetElement(r.GetTypeId()).Name));
+            // Each layer runs from the inner face of one foundation wall to the other, 150 mm deep under the slab.
+            var boxes = regions.Select(r => r.get_BoundingBox(null)).OrderByDescending(b => b.Max.Z).ToArray();
+            Assert.Equal(new[] { 100.0, 5900.0, -300.0, -150.0 }, new[] { boxes[0].Min.X, boxes[0].Max.X, boxes[0].Min.Z, boxes[0].Max.Z }.Select(TestModel.Mm));
+            Assert.Equal(new[] { -450.0, -300.0 }, new[] { boxes[1].Min.Z, boxes[1].Max.Z }.Select(TestModel.Mm));
+            // The slab chosen is kept for the section, where SPEC NOTES looks it up.
+            Assert.Equal(slab.Id.Value, OneClickGround.GetReusableManualGroundSlabElementId(m.View("Section A").Id.Value));
+
+            // A second run replaces the layers rather than adding to them.
+            SectionEnhancementCommand.ExecuteStandaloneGroundSlab(m.UiApp.ActiveUIDocument, (ViewSection)m.View("Section A"));
+            Assert.Equal(2, Regions(m).Length);
+        }
+
+        [Fact]
+        public void GroundSlabRefusesAPlanView()
+        {
+            var m = new TestModel("section.json", "Level 1");
             string message = "";
-            var ex = Record.Exception(() => new GroundSlabCommand().ExecuteLicensed(m.CommandData, ref message, new ElementSet()));
-            System.Console.WriteLine(ex);
-            System.Console.WriteLine(SectionEnhancementCommand.LastGroundSlabAudit);
-            var regions = new FilteredElementCollector(m.Doc, m.View("Section A").Id).OfClass(typeof(FilledRegion)).Cast<FilledRegion>().ToList();
-            Assert.Equal(2, regions.Count);
+            Assert.Equal(Result.Failed, new GroundSlabCommand().ExecuteLicensed(m.CommandData, ref message, new ElementSet()));
+            Assert.Contains(TaskDialog.Shown, d => d.Contains("Open a section view first."));
+            Assert.Empty(Regions(m));
         }
     }
 }

@@ -33,6 +33,16 @@ namespace Autodesk.Revit.DB.Architecture
         /// <summary>The room's boundary loops on its level; a room no walls enclose has none.</summary>
         internal virtual List<List<XYZ>> BoundaryLoops() => RoomBoundary.Corners(this);
 
+        /// <summary>The room's extent: its boundary, from its level plus the base offset up to the limit offset above
+        /// its level (Revit's default 8 ft unless the model gives "Limit Offset"); none without a boundary.</summary>
+        public override BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            BoundingBoxXYZ plan = BoundingBoxXYZ.FromPoints(System.Linq.Enumerable.SelectMany(BoundaryLoops(), l => l));
+            if (plan == null) return null;
+            double z = Level?.Elevation ?? 0;
+            return new BoundingBoxXYZ { Min = new XYZ(plan.Min.X, plan.Min.Y, z + GetValue("Base Offset", 0.0)), Max = new XYZ(plan.Max.X, plan.Max.Y, z + GetValue("Limit Offset", 8.0)) };
+        }
+
         /// <summary>The area inside the outer boundary loop less the inner ones.</summary>
         public double Area
         {
