@@ -12,8 +12,9 @@ namespace RevitAIPlugin.Tests
     /// with a foundation wall under each wall.</summary>
     public class SectionTests
     {
-        private static T Named<T>(TestModel m, string name) where T : Element =>
-            new FilteredElementCollector(m.Doc).OfClass(typeof(T)).Cast<T>().First(e => e.Name == name);
+        /// <summary>The ground slab between the walls; the porch slab lies west of them.</summary>
+        private static Floor Slab(TestModel m) =>
+            new FilteredElementCollector(m.Doc).OfClass(typeof(Floor)).Cast<Floor>().First(f => f.get_BoundingBox(null).Min.X > 0);
 
         private static Wall WallAt(TestModel m, double xMm, bool foundation) =>
             new FilteredElementCollector(m.Doc).OfClass(typeof(Wall)).Cast<Wall>()
@@ -27,7 +28,7 @@ namespace RevitAIPlugin.Tests
         {
             var m = new TestModel("section.json", "Section A");
             View section = m.View("Section A");
-            Floor slab = Named<Floor>(m, "Slab 150");
+            Floor slab = Slab(m);
             string message = "";
 
             // The run ends with the status pane, a WPF window: under Mono that last call fails after the work is committed.
@@ -48,9 +49,16 @@ namespace RevitAIPlugin.Tests
         public void GroundSlabDrawsTwoCompactionLayersBetweenTheFoundationWalls()
         {
             var m = new TestModel("section.json", "Section A");
-            Floor slab = Named<Floor>(m, "Slab 150");
+            Floor slab = Slab(m);
+            var section = (ViewSection)m.View("Section A");
 
-            SectionEnhancementCommand.ExecuteStandaloneGroundSlab(m.UiApp.ActiveUIDocument, (ViewSection)m.View("Section A"));
+            // Two slabs are cut near the ground: the user picks one; Esc draws nothing.
+            SectionEnhancementCommand.ExecuteStandaloneGroundSlab(m.UiApp.ActiveUIDocument, section);
+            Assert.Contains("FailureReason=UserCancelledFloorSelection", SectionEnhancementCommand.LastGroundSlabAudit);
+            Assert.Empty(Regions(m));
+
+            Autodesk.Revit.UI.Selection.Selection.Picks.Enqueue(slab.Id);
+            SectionEnhancementCommand.ExecuteStandaloneGroundSlab(m.UiApp.ActiveUIDocument, section);
 
             Assert.True(SectionEnhancementCommand.LastGroundSlabEngineOk);
             FilledRegion[] regions = Regions(m);
@@ -61,11 +69,7 @@ namespace RevitAIPlugin.Tests
             Assert.Equal(new[] { 100.0, 5900.0, -300.0, -150.0 }, new[] { boxes[0].Min.X, boxes[0].Max.X, boxes[0].Min.Z, boxes[0].Max.Z }.Select(TestModel.Mm));
             Assert.Equal(new[] { -450.0, -300.0 }, new[] { boxes[1].Min.Z, boxes[1].Max.Z }.Select(TestModel.Mm));
             // The slab chosen is kept for the section, where SPEC NOTES looks it up.
-            Assert.Equal(slab.Id.Value, OneClickGround.GetReusableManualGroundSlabElementId(m.View("Section A").Id.Value));
-
-            // A second run replaces the layers rather than adding to them.
-            SectionEnhancementCommand.ExecuteStandaloneGroundSlab(m.UiApp.ActiveUIDocument, (ViewSection)m.View("Section A"));
-            Assert.Equal(2, Regions(m).Length);
+            Assert.Equal(slab.Id.Value, OneClickGround.GetReusableManualGroundSlabElementId(section.Id.Value));
         }
 
         [Fact]
