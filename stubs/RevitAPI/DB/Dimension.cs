@@ -92,11 +92,12 @@ namespace Autodesk.Revit.DB
         public bool IsLocked { get; set; }
         public bool AreSegmentsEqual => false;
 
+        /// <summary>The segments between neighbouring references in their order along the line, as Revit lays them out.</summary>
         public DimensionSegmentArray Segments
         {
             get
             {
-                List<double> p = Positions();
+                List<double> p = Positions().OrderBy(x => x).ToList();
                 List<DimensionSegment> segs = new List<DimensionSegment>();
                 if (references.Count > 2)
                     for (int i = 0; i + 1 < p.Count; i++)
@@ -144,6 +145,7 @@ namespace Autodesk.Revit.DB
         public int Size => items.Count;
         public bool IsEmpty => items.Count == 0;
         public Reference get_Item(int index) => items[index];
+        [System.Runtime.CompilerServices.IndexerName("Items")] public Reference this[int index] => items[index];
         public void Append(Reference r) => items.Add(r);
         public void Insert(Reference r, int index) => items.Insert(index, r);
         public void Clear() => items.Clear();

@@ -1,7 +1,6 @@
-// Stand-in for Revit's SolidCurveIntersection, its options and mode (Revit cannot be had here): the pieces of a
-// line inside (or outside) a solid bounded by planar faces, found where the line crosses the faces.
+// Stand-in for Revit's SolidCurveIntersection and its options (Revit cannot be had here): the pieces of a line
+// inside (or outside) a closed solid of planar faces.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -14,57 +13,61 @@ namespace Autodesk.Revit.DB
         public SolidCurveIntersectionMode ResultType { get; set; } = SolidCurveIntersectionMode.CurveSegmentsInside;
     }
 
-    public class SolidCurveIntersection : IEnumerable<Curve>
+    public class SolidCurveIntersection
     {
-        private readonly List<Curve> segments;
-
-        private SolidCurveIntersection(List<Curve> segments) { this.segments = segments; }
+        private readonly List<Curve> segments = new List<Curve>();
 
         public int SegmentCount => segments.Count;
         public Curve GetCurveSegment(int index) => segments[index];
-        public IEnumerator<Curve> GetEnumerator() => segments.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => segments.GetEnumerator();
 
-        /// <summary>Walks the line through the face crossings: a face whose normal opposes the line is entered,
-        /// one along it is left; crossings at one point (an edge or corner) count once.</summary>
         internal static SolidCurveIntersection Compute(Solid solid, Curve curve, SolidCurveIntersectionOptions options)
         {
-            if (!(curve is Line line)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The stand-in intersects solids with lines only.");
-            XYZ o = line.Origin, d = line.Direction;
-            const double far = 1e7;
-            double t0 = line.IsBound ? 0 : -far, t1 = line.IsBound ? line.Length : far;
-            var hits = new List<Tuple<double, int>>();
+            if (!(curve is Line line)) throw new Autodesk.Revit.Exceptions.ArgumentException("The curve must be a line.");
+            // An unbound line is taken far beyond any model on both sides.
+            if (!line.IsBound) line = Line.CreateBound(line.Origin.Subtract(line.Direction.Multiply(1e6)), line.Origin.Add(line.Direction.Multiply(1e6)));
+            bool inside = (options ?? new SolidCurveIntersectionOptions()).ResultType == SolidCurveIntersectionMode.CurveSegmentsInside;
+            XYZ p0 = line.GetEndPoint(0), p1 = line.GetEndPoint(1), d = p1.Subtract(p0);
+            // Where the line crosses a face, as a fraction of its length; the pieces between are inside or outside.
+            List<double> cuts = new List<double> { 0, 1 };
             foreach (PlanarFace f in solid.faces.OfType<PlanarFace>())
             {
-                double denom = d.DotProduct(f.FaceNormal);
-                if (Math.Abs(denom) < 1e-12) continue;
-                double t = f.Origin.Subtract(o).DotProduct(f.FaceNormal) / denom;
-                if (f.Project(o.Add(d.Multiply(t))) != null) hits.Add(Tuple.Create(t, denom < 0 ? 1 : -1));
+                double a = f.FaceNormal.DotProduct(p0.Subtract(f.Origin)), b = f.FaceNormal.DotProduct(p1.Subtract(f.Origin));
+                if (Math.Abs(a - b) < 1e-12 || (a > 0 && b > 0) || (a < 0 && b < 0)) continue;
+                double t = a / (a - b);
+                if (f.Project(p0.Add(d.Multiply(t))) != null) cuts.Add(t);
             }
-            hits.Sort((a, b) => a.Item1.CompareTo(b.Item1));
-            var inside = new List<Tuple<double, double>>();
-            bool isIn = false;
-            double start = 0;
-            for (int i = 0; i < hits.Count;)
+            cuts = cuts.Distinct().OrderBy(t => t).ToList();
+            SolidCurveIntersection result = new SolidCurveIntersection();
+            double? start = null;
+            for (int i = 0; i + 1 < cuts.Count; i++)
             {
-                double t = hits[i].Item1;
-                bool enter = false, leave = false;
-                for (; i < hits.Count && hits[i].Item1 - t < 1e-9; i++) { if (hits[i].Item2 > 0) enter = true; else leave = true; }
-                if (enter && !leave && !isIn) { isIn = true; start = t; }
-                else if (leave && !enter && isIn) { isIn = false; inside.Add(Tuple.Create(start, t)); }
+                if (cuts[i + 1] - cuts[i] < 1e-9) continue;
+                bool keep = Contains(solid, p0.Add(d.Multiply((cuts[i] + cuts[i + 1]) / 2))) == inside;
+                if (keep && start == null) start = cuts[i];
+                if (!keep && start != null) { result.Add(p0, d, start.Value, cuts[i]); start = null; }
             }
-            var pieces = new List<Tuple<double, double>>();
-            if (options == null || options.ResultType == SolidCurveIntersectionMode.CurveSegmentsInside)
-                pieces = inside.Select(s => Tuple.Create(Math.Max(s.Item1, t0), Math.Min(s.Item2, t1))).ToList();
-            else
+            if (start != null) result.Add(p0, d, start.Value, 1);
+            return result;
+        }
+
+        private void Add(XYZ p0, XYZ d, double t0, double t1)
+        {
+            if ((t1 - t0) * d.GetLength() > 1e-9) segments.Add(Line.CreateBound(p0.Add(d.Multiply(t0)), p0.Add(d.Multiply(t1))));
+        }
+
+        /// <summary>Inside when a ray from the point crosses the solid's faces an odd number of times.</summary>
+        private static bool Contains(Solid solid, XYZ p)
+        {
+            XYZ ray = new XYZ(0.5773, 0.5779, 0.5766).Normalize();
+            int crossings = 0;
+            foreach (PlanarFace f in solid.faces.OfType<PlanarFace>())
             {
-                double from = t0;
-                foreach (var s in inside) { pieces.Add(Tuple.Create(from, Math.Min(s.Item1, t1))); from = Math.Max(from, s.Item2); }
-                pieces.Add(Tuple.Create(from, t1));
+                double den = f.FaceNormal.DotProduct(ray);
+                if (Math.Abs(den) < 1e-12) continue;
+                double t = f.FaceNormal.DotProduct(f.Origin.Subtract(p)) / den;
+                if (t > 1e-9 && f.Project(p.Add(ray.Multiply(t))) != null) crossings++;
             }
-            const double shortest = 1.0 / 304.8 * 0.8;
-            return new SolidCurveIntersection(pieces.Where(p => p.Item2 - p.Item1 >= shortest)
-                .Select(p => (Curve)Line.CreateBound(o.Add(d.Multiply(p.Item1)), o.Add(d.Multiply(p.Item2)))).ToList());
+            return crossings % 2 == 1;
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Revit's View3D (Revit cannot be had here): a 3D view.
+// Stand-in for Revit's View3D (Revit cannot be had here): a three-dimensional view.
 namespace Autodesk.Revit.DB
 {
     public class View3D : View
