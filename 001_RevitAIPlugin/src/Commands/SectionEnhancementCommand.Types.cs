@@ -6,8 +6,8 @@ namespace RevitAIPlugin.Commands
 {
     /// <summary>
     /// The section command's helper types. The pieces spell each of them several ways; each is
-    /// defined once here and the other spellings are aliases in the pieces that use them, with
-    /// the members those pieces read.
+    /// defined once here (FloorCandidate and FloorSelectionFilter in .8) and the other spellings
+    /// are aliases in the pieces that use them, with the members those pieces read.
     /// </summary>
     public partial class SectionEnhancementCommand : IExternalCommand
     {
