@@ -445,7 +445,7 @@ namespace RevitAIPlugin.Commands
                 }
 
                 bool reducedSize = false;
-                TextNoteType textType = CurtainWallSymbolTextTypeResolver.ResolveTextNoteType(doc, "GALROLIA Fixed Pane Symbol 2.5mm");
+                TextNoteType textType = GalroLiaOperations.GetSymbolTextNoteType(doc, "GALROLIA Fixed Pane Symbol 2.5mm");
                 // The model size in mm divided by the view scale gives the panel size on paper.
                 // Example: an 800 mm panel at 1:250 is 3.2 mm on paper, which is below 4 mm, so
                 // the smaller 2.0 mm text type is used.
@@ -454,10 +454,10 @@ namespace RevitAIPlugin.Commands
                 if (paperWidthMm < 4.0 || paperHeightMm < 4.0)
                 {
                     reducedSize = true;
-                    textType = CurtainWallSymbolTextTypeResolver.ResolveTextNoteType(doc, "GALROLIA Fixed Pane Symbol 2.0mm");
+                    textType = GalroLiaOperations.GetSymbolTextNoteType(doc, "GALROLIA Fixed Pane Symbol 2.0mm");
                 }
 
-                TextNote symbol = CurtainWallSymbolTextTypeResolver.CreateTextNote(doc, sheet, sheetPoint, "F", textType);
+                TextNote symbol = GalroLiaOperations.CreateTextNote(doc, sheet, sheetPoint, "F", textType);
                 if ((object)symbol == null)
                 {
                     item.FixedPaneSkippedCount++;

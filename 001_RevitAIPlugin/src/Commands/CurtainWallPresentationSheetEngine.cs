@@ -556,9 +556,9 @@ namespace RevitAIPlugin.Commands
         private static void DeleteManagedPresentationAnnotation(Document doc, CurtainWallPresentationRunResult result, StringBuilder log)
         {
             result.LegacyDimensionCleanupExecuted = true;
-            result.AiDimensionsDeletedCount = GalroLiaLegacyCwPresentationGeometry.RemoveLegacyRealPresentationAnnotation(doc);
-            result.AiMarkersDeletedCount = GalroLiaLegacyCwPresentationGeometry.RemoveLegacyGraphicDimensionClaimMarkers(doc, null);
-            result.SourceDimensionCategoryRestoredHiddenCount = GalroLiaLegacyCwPresentationGeometry.RestoreLegacySourceDimensionCategoryHidden(doc, log);
+            result.AiDimensionsDeletedCount = CurtainWallRealDimensions.DeleteLegendOverallDimensions(doc);
+            result.AiMarkersDeletedCount = CurtainWallRealDimensions.CleanupAiMarkersInLegendViews(doc, null);
+            result.SourceDimensionCategoryRestoredHiddenCount = CurtainWallRealDimensions.RestoreDimensionCategoryInLegendViews(doc, log);
         }
 
         private static void RestoreLegacyAiPresentationDimensionsAndVisuals(Document doc, CurtainWallPresentationRunResult result, StringBuilder log)
@@ -652,8 +652,8 @@ namespace RevitAIPlugin.Commands
 
         private static Dictionary<string, List<Wall>> DiscoverCurtainWallModelsByCode(Document doc, CurtainWallPresentationRunResult result)
         {
-            // Wall marks are matched case-insensitively, so "cw01" and "CW01" refer to the same
-            // group.
+            // Wall codes (the Comments CurtainWallCommand writes) are matched case-insensitively,
+            // so "cw01" and "CW01" refer to the same group.
             Dictionary<string, List<Wall>> byCode = new Dictionary<string, List<Wall>>(StringComparer.OrdinalIgnoreCase);
             if (doc == null)
             {
@@ -673,7 +673,7 @@ namespace RevitAIPlugin.Commands
 
             foreach (Wall wall in all)
             {
-                Parameter mark = wall.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
+                Parameter mark = wall.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
                 if (mark == null)
                 {
                     continue;
@@ -754,7 +754,7 @@ namespace RevitAIPlugin.Commands
                 {
                     continue;
                 }
-                Parameter mark = wall.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
+                Parameter mark = wall.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
                 if (mark == null)
                 {
                     continue;
@@ -1629,7 +1629,7 @@ namespace RevitAIPlugin.Commands
                         }
                         item.SelectedScale = 100;
 
-                        SheetRectFt ov = CurtainWallGraphicZone.Fit(graphicZone, settings);
+                        SheetRectFt ov = CurtainWallFixedPaneSymbols.GetGraphicZone(graphicZone, settings);
                         item.AvailableGraphicWidthMm = ov.Width * 304.8;
                         item.AvailableGraphicHeightMm = ov.Height * 304.8;
                         if (item.WidthMm > 0 && item.HeightMm > 0)
@@ -2877,7 +2877,7 @@ namespace RevitAIPlugin.Commands
             CurtainWallPresentationRunResult result)
         {
             item.OriginalScale = view.Scale;
-            SheetRectFt available = CurtainWallGraphicZone.Fit(graphicZone, settings);
+            SheetRectFt available = CurtainWallFixedPaneSymbols.GetGraphicZone(graphicZone, settings);
             double availableWidthMm = available.Width * 304.8;
             double availableHeightMm = available.Height * 304.8;
             item.AvailableGraphicWidthMm = availableWidthMm;
@@ -2968,7 +2968,7 @@ namespace RevitAIPlugin.Commands
         {
             try
             {
-                SheetRectFt target = CurtainWallGraphicZone.Fit(graphicZone, settings);
+                SheetRectFt target = CurtainWallFixedPaneSymbols.GetGraphicZone(graphicZone, settings);
                 vp.SetBoxCenter(target.Centre);
                 RecordViewportActualBoxSizeMm(vp, item);
                 Outline outline = vp.GetBoxOutline();
@@ -3272,7 +3272,7 @@ namespace RevitAIPlugin.Commands
             }
 
             System.Diagnostics.Stopwatch symbolSw = System.Diagnostics.Stopwatch.StartNew();
-            CurtainWallGraphicZone.Fit(doc, sheet, view, vp, representative, graphicZone, item, settings, new StringBuilder());
+            CurtainWallFixedPaneSymbols.PlaceFixedPaneSymbols(doc, sheet, view, vp, representative, graphicZone, item, settings, new StringBuilder());
             symbolSw.Stop();
             result.FixedSymbolDurationMs += symbolSw.ElapsedMilliseconds;
             result.RealDimensionDurationMs = 0;

@@ -1840,7 +1840,7 @@ namespace RevitAIPlugin.Commands
             CurtainWallPresentationItem item,
             CurtainWallPresentationSettings settings)
         {
-            SheetRectFt usable = CurtainWallSheetLayout.GetUsableCell(cell, settings);
+            SheetRectFt usable = CurtainWallFixedPaneSymbols.GetGraphicZone(cell, settings);
             double usableWidthMm = usable.Width * MillimetresPerFoot;
             double usableHeightMm = usable.Height * MillimetresPerFoot;
             double tolerance = settings.ViewportFitToleranceMm;

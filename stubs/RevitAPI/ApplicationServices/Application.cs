@@ -47,6 +47,10 @@ namespace Autodesk.Revit.ApplicationServices
             return doc;
         }
 
+        /// <summary>The shared-parameter file SharedParametersFilename names, or null when none is set or it is missing.</summary>
+        public DefinitionFile OpenSharedParameterFile() =>
+            string.IsNullOrEmpty(SharedParametersFilename) || !System.IO.File.Exists(SharedParametersFilename) ? null : new DefinitionFile(SharedParametersFilename);
+
         public Document NewProjectDocument(UnitSystem unitSystem)
         {
             Document doc = Autodesk.Revit.Model.ModelFile.Empty(this, "");

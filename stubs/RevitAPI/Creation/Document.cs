@@ -43,5 +43,7 @@ namespace Autodesk.Revit.Creation
     {
         internal Application() { }
         public XYZ NewXYZ(double x, double y, double z) => new XYZ(x, y, z);
+        public CategorySet NewCategorySet() => new CategorySet();
+        public InstanceBinding NewInstanceBinding(CategorySet categorySet) => new InstanceBinding(categorySet);
     }
 }

@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB
         }
 
         public bool Insert(Definition key, Binding item, ForgeTypeId groupTypeId) => Insert(key, item);
+        public bool Insert(Definition key, Binding item, BuiltInParameterGroup parameterGroup) => Insert(key, item);
 
         public bool ReInsert(Definition key, Binding item)
         {
@@ -36,6 +37,7 @@ namespace Autodesk.Revit.DB
         }
 
         public bool ReInsert(Definition key, Binding item, ForgeTypeId groupTypeId) => ReInsert(key, item);
+        public bool ReInsert(Definition key, Binding item, BuiltInParameterGroup parameterGroup) => ReInsert(key, item);
 
         public bool Remove(Definition key) { document.EnsureModifiable(); return bindings.Remove(key.Name); }
 

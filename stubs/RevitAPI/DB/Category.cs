@@ -88,6 +88,8 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => byBic.Count == 0;
 
         public Category get_Item(BuiltInCategory bic) => byBic.TryGetValue(bic, out Category c) ? c : null;
+        [System.Runtime.CompilerServices.IndexerName("ItemOf")]
+        public Category this[BuiltInCategory bic] => get_Item(bic);
 
         public Category get_Item(string name) => byBic.Values.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
 

@@ -90,8 +90,18 @@ namespace Autodesk.Revit.DB
         {
             if (string.IsNullOrEmpty(parameterName)) return null;
             if (paramDefs.TryGetValue(parameterName, out Parameter.Def def)) return new Parameter(this, def);
+            if (Document?.ParameterBindings.DefinitionsFor(this).FirstOrDefault(d => d.Name == parameterName) is Definition bound) return BoundParameter(bound);
             if (values.ContainsKey(parameterName)) return new Parameter(this, Parameter.Def.Stored(parameterName, BuiltInParameterNames.BuiltInFor(parameterName), null));
             return null;
+        }
+
+        /// <summary>A parameter bound to the element's category: stored on the element, typed by its definition.</summary>
+        private Parameter BoundParameter(Definition bound)
+        {
+            ExternalDefinition ext = bound as ExternalDefinition;
+            Parameter.Def def = Parameter.Def.Stored(bound.Name, BuiltInParameter.INVALID, ext?.StorageType ?? StorageType.String);
+            if (ext != null) def.Guid = ext.GUID;
+            return new Parameter(this, def);
         }
 
         public IList<Parameter> GetParameters(string parameterName)

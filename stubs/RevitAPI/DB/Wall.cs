@@ -177,7 +177,14 @@ namespace Autodesk.Revit.DB
 
     public class CurtainGrid : APIObject
     {
+        /// <summary>U lines run along the wall at heights above its base, V lines up the wall at offsets along it.</summary>
+        internal readonly List<ElementId> uLineIds = new List<ElementId>(), vLineIds = new List<ElementId>();
+        public ICollection<ElementId> GetUGridLineIds() => uLineIds.ToList();
+        public ICollection<ElementId> GetVGridLineIds() => vLineIds.ToList();
+
         internal readonly List<ElementId> panelIds = new List<ElementId>();
         public ICollection<ElementId> GetPanelIds() => panelIds.ToList();
+        internal readonly List<ElementId> mullionIds = new List<ElementId>();
+        public ICollection<ElementId> GetMullionIds() => mullionIds.ToList();
     }
 }
