@@ -39,6 +39,7 @@ namespace Autodesk.Revit.DB
             vertical = options.VerticalAlignment;
             category = d.Settings.Categories.get_Item(BuiltInCategory.OST_TextNotes);
             location = new LocationPoint { owner = this, point = position, rotation = options.Rotation };
+            DeclareStored(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, "");
         }
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId) =>
