@@ -1,5 +1,5 @@
-// Stand-in for Revit's FilledRegion (Revit cannot be had here): a 2D region of a filled-region type drawn in
-// one view, bounded by closed curve loops, with the line style of its boundary.
+// Stand-in for Revit's FilledRegion (Revit cannot be had here): a region of a fill type, drawn in one view and
+// bounded by closed curve loops lying in one plane square to the view direction.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -10,24 +10,27 @@ namespace Autodesk.Revit.DB
         internal List<CurveLoop> boundaries;
         internal ElementId lineStyleId = ElementId.InvalidElementId;
 
-        internal FilledRegion(Document d, FilledRegionType type, View view, IEnumerable<CurveLoop> boundaries) : base(d)
+        internal FilledRegion(Document d, View view, ElementId typeId, List<CurveLoop> boundaries) : base(d)
         {
-            typeId = type.Id;
             ownerViewId = view.Id;
-            name = type.Name;
-            this.boundaries = boundaries.Select(CurveLoop.CreateViaCopy).ToList();
+            this.typeId = typeId;
+            this.boundaries = boundaries;
+            name = d.GetElement(typeId)?.Name ?? "";
             category = d.Settings.Categories.get_Item(BuiltInCategory.OST_DetailComponents);
             DeclareStored(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, "");
         }
 
         public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
         {
-            FilledRegionType type = document.GetElement(typeId) as FilledRegionType;
-            View view = document.GetElement(viewId) as View;
-            if (type == null || view == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The filled region type or view is not valid.");
-            if (boundaries == null || boundaries.Count == 0 || boundaries.Any(l => l == null || l.IsOpen()))
+            if (!(document.GetElement(typeId) is FilledRegionType)) throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not a filled region type.");
+            if (!(document.GetElement(viewId) is View view)) throw new Autodesk.Revit.Exceptions.ArgumentException("The view does not exist.");
+            if (boundaries == null || boundaries.Count == 0 || boundaries.Any(l => l == null || l.NumberOfCurves() == 0 || l.IsOpen()))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The boundaries must be closed curve loops.");
-            return document.AddElement(new FilledRegion(document, type, view, boundaries));
+            XYZ n = view.ViewDirection.Normalize();
+            List<double> depths = boundaries.SelectMany(l => l.SelectMany(c => c.Tessellate())).Select(p => p.DotProduct(n)).ToList();
+            if (depths.Max() - depths.Min() > 1e-6)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The boundaries do not lie in a plane parallel to the view.");
+            return document.AddElement(new FilledRegion(document, view, typeId, boundaries.Select(CurveLoop.CreateViaCopy).ToList()));
         }
 
         /// <summary>The line styles a region's boundary may take: those of the Lines subcategories.</summary>
@@ -44,7 +47,9 @@ namespace Autodesk.Revit.DB
             this.lineStyleId = lineStyleId;
         }
 
-        public override BoundingBoxXYZ get_BoundingBox(View view) =>
-            BoundingBoxXYZ.FromPoints(boundaries.SelectMany(l => l).SelectMany(c => c.Tessellate()));
+        public IList<CurveLoop> GetBoundaries() => boundaries.Select(CurveLoop.CreateViaCopy).ToList();
+        public bool IsMasking => (Document.GetElement(typeId) as FilledRegionType)?.IsMasking ?? false;
+
+        public override BoundingBoxXYZ get_BoundingBox(View view) => BoundingBoxXYZ.FromPoints(boundaries.SelectMany(l => l.SelectMany(c => c.Tessellate())));
     }
 }
