@@ -10,12 +10,13 @@ namespace RevitAIPlugin.Tests
 {
     public class CurtainWallTests
     {
-        /// <summary>As ONE CLICK runs it: silent, so its status goes to the run's record instead of the WPF status pane.</summary>
+        /// <summary>As ONE CLICK runs it: through the module bridge, silent, so its status goes to the run's record
+        /// instead of the WPF status pane (the standalone command's sheet offer opens a WPF window).</summary>
         private static Result Run(TestModel m)
         {
             string message = "";
             GalroLiaOneClickContext.Begin(null, true);
-            try { return new CurtainWallDocumentationCommand().ExecuteLicensed(m.CommandData, ref message, new ElementSet()); }
+            try { return GalroLiaOneClickModuleBridge.CreateCurtainWallCommand().Execute(m.CommandData, ref message, new ElementSet()); }
             finally { GalroLiaOneClickContext.End(); }
         }
 
@@ -70,6 +71,32 @@ namespace RevitAIPlugin.Tests
 
             CurtainWallPresentationRunResult prepared = CurtainWallPresentationSheetEngine.PreparePresentationWithoutSheets(m.Doc, m.Doc.ActiveView);
             Assert.True(prepared.NoSourceViews && prepared.SummaryPassed);
+        }
+
+        [Fact]
+        public void TheSheetOfferPlacesTheLegendsOnAnExistingSheetOnce()
+        {
+            var m = new TestModel("curtainwalls.json", "Level 1");
+            Assert.Equal(Result.Succeeded, Run(m));
+            ViewSheet sheet;
+            using (var t = new Transaction(m.Doc, "Sheet"))
+            {
+                t.Start();
+                sheet = ViewSheet.Create(m.Doc, All<FamilySymbol>(m).Single(s => s.Category.Name == "Title Blocks").Id);
+                t.Commit();
+            }
+
+            // What the offer does once the user has picked the sheet in its window.
+            var placed = OpeningAutoSheetService.PlacePresentationOnSelectedSheets(m.Doc, OpeningAutoSheetCategory.CurtainWall, new List<ElementId> { sheet.Id });
+            Assert.Equal(2, placed.PlacedCount);
+            Assert.Equal(new[] { "CW Legend - CW1", "CW Legend - CW2" }, All<Viewport>(m).Where(v => v.SheetId == sheet.Id).Select(v => m.Doc.GetElement(v.ViewId).Name).OrderBy(n => n));
+            List<string> texts = new FilteredElementCollector(m.Doc, sheet.Id).OfClass(typeof(TextNote)).Cast<TextNote>().Select(t => t.Text).ToList();
+            Assert.Contains("6000 × 3000 mm", texts);
+            Assert.Equal(8, texts.Count(t => t == "F")); // a fixed-pane mark on every glazed panel: 2 + 6
+
+            var again = OpeningAutoSheetService.PlacePresentationOnSelectedSheets(m.Doc, OpeningAutoSheetCategory.CurtainWall, new List<ElementId> { sheet.Id });
+            Assert.Equal(2, again.AlreadySheetedCount);
+            Assert.Equal(0, again.PlacedCount);
         }
     }
 }

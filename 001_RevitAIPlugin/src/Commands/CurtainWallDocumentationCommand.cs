@@ -1,6 +1,7 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using RevitAIPlugin.Shared;
 
 namespace RevitAIPlugin.Commands
 {
@@ -20,7 +21,10 @@ namespace RevitAIPlugin.Commands
 
         internal Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            return new CurtainWallCommand().Execute(commandData, ref message, elements);
+            Result result = new CurtainWallCommand().Execute(commandData, ref message, elements);
+            if (result == Result.Succeeded)
+                OpeningAutoSheetService.TryOfferAfterStandaloneGeneration(commandData, OpeningAutoSheetCategory.CurtainWall);
+            return result;
         }
     }
 }

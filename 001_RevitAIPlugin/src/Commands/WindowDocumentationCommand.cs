@@ -1,6 +1,7 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using RevitAIPlugin.Shared;
 using RevitAIPlugin.Shared.Licensing;
 
 namespace RevitAIPlugin.Commands
@@ -24,7 +25,10 @@ namespace RevitAIPlugin.Commands
 
         internal Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            return new WindowLegendCommandV2().Execute(commandData, ref message, elements);
+            Result result = new WindowLegendCommandV2().Execute(commandData, ref message, elements);
+            if (result == Result.Succeeded)
+                OpeningAutoSheetService.TryOfferAfterStandaloneGeneration(commandData, OpeningAutoSheetCategory.Window);
+            return result;
         }
     }
 }
