@@ -39,6 +39,11 @@ namespace RevitAIPlugin.Commands
                 return Result.Cancelled;
             }
 
+            return ExecuteLicensed(commandData, ref message, elements);
+        }
+
+        internal Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
             UIDocument uidoc = RevitCommandUtils.GetUidoc(commandData);
             Document doc = uidoc.Document;
 

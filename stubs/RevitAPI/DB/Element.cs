@@ -20,6 +20,7 @@ namespace Autodesk.Revit.DB
         internal bool deleted;
         internal Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.Ordinal);
         internal Dictionary<Guid, Entity> entities = new Dictionary<Guid, Entity>();
+        internal HashSet<long> joinedIds = new HashSet<long>();
 
         /// <summary>Parameters the element has; computed ones read and write its own state.</summary>
         internal Dictionary<string, Parameter.Def> paramDefs = new Dictionary<string, Parameter.Def>(StringComparer.Ordinal);
@@ -50,11 +51,12 @@ namespace Autodesk.Revit.DB
 
         public virtual ElementId GetTypeId() => typeId;
 
-        public virtual void ChangeTypeId(ElementId newTypeId)
+        public virtual ElementId ChangeTypeId(ElementId newTypeId)
         {
             Document.OnModify(this);
             typeId = newTypeId;
             OnGeometryChanged();
+            return typeId;
         }
 
         public bool IsHidden(View view) => view != null && view.IsElementHiddenInView(this);

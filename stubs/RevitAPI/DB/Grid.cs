@@ -32,6 +32,9 @@ namespace Autodesk.Revit.DB
         internal Material(Document d, string name) : base(d) { this.name = name; }
         public Color Color { get; set; } = new Color(128, 128, 128);
         public int Transparency { get; set; }
+        public ElementId CutForegroundPatternId { get; internal set; } = ElementId.InvalidElementId;
+        public ElementId CutBackgroundPatternId { get; internal set; } = ElementId.InvalidElementId;
+        public ElementId SurfaceForegroundPatternId { get; internal set; } = ElementId.InvalidElementId;
 
         public static ElementId Create(Document document, string name) => document.AddElement(new Material(document, name)).Id;
     }

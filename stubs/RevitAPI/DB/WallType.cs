@@ -47,5 +47,9 @@ namespace Autodesk.Revit.DB
     public class CompoundStructure
     {
         public double GetWidth() => 0;
+        internal System.Collections.Generic.List<CompoundStructureLayer> layers = new System.Collections.Generic.List<CompoundStructureLayer>();
+        public int LayerCount => layers.Count;
+        public System.Collections.Generic.IList<CompoundStructureLayer> GetLayers() => new System.Collections.Generic.List<CompoundStructureLayer>(layers);
+        public int StructuralMaterialIndex { get; set; } = -1;
     }
 }
