@@ -46,10 +46,10 @@ namespace Autodesk.Revit.DB
 
     public class CompoundStructure
     {
-        public double GetWidth() => 0;
         internal System.Collections.Generic.List<CompoundStructureLayer> layers = new System.Collections.Generic.List<CompoundStructureLayer>();
-        public int LayerCount => layers.Count;
+        public double GetWidth() => 0;
         public System.Collections.Generic.IList<CompoundStructureLayer> GetLayers() => new System.Collections.Generic.List<CompoundStructureLayer>(layers);
+        public int LayerCount => layers.Count;
         public int StructuralMaterialIndex { get; set; } = -1;
     }
 }
