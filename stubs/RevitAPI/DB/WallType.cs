@@ -49,5 +49,7 @@ namespace Autodesk.Revit.DB
         internal System.Collections.Generic.List<CompoundStructureLayer> layers = new System.Collections.Generic.List<CompoundStructureLayer>();
         public double GetWidth() => 0;
         public System.Collections.Generic.IList<CompoundStructureLayer> GetLayers() => new System.Collections.Generic.List<CompoundStructureLayer>(layers);
+        public int LayerCount => layers.Count;
+        public int StructuralMaterialIndex { get; set; } = -1;
     }
 }
