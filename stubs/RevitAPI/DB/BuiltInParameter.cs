@@ -1,5 +1,6 @@
 // Stand-in for Revit's BuiltInParameter (Revit cannot be had here): the built-in parameters the add-in names,
-// each with the name the stand-in's elements store it under.
+// each with the name the stand-in's elements store it under. Values are the stand-in's own, except the three the
+// add-in's comments give (CurtainWallDebugSnapshot.cs: Mark, Comments, Type Mark).
 using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
@@ -9,10 +10,10 @@ namespace Autodesk.Revit.DB
         INVALID = -1,
         ALL_MODEL_DESCRIPTION = -1001000,
         ALL_MODEL_FAMILY_NAME = -1001001,
-        ALL_MODEL_INSTANCE_COMMENTS = -1001002,
-        ALL_MODEL_MARK = -1001003,
+        ALL_MODEL_INSTANCE_COMMENTS = -1010106,
+        ALL_MODEL_MARK = -1001203,
         ALL_MODEL_TYPE_COMMENTS = -1001004,
-        ALL_MODEL_TYPE_MARK = -1001005,
+        ALL_MODEL_TYPE_MARK = -1001405,
         ALL_MODEL_TYPE_NAME = -1001006,
         CURTAIN_WALL_PANELS_HEIGHT = -1001007,
         CURTAIN_WALL_PANELS_WIDTH = -1001008,
