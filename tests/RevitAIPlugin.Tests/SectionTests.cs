@@ -46,7 +46,7 @@ namespace RevitAIPlugin.Tests
         }
 
         [Fact]
-        public void GroundSlabDrawsTwoCompactionLayersBetweenTheFoundationWalls()
+        public void GroundSlabDrawsTwoCompactionLayersAndSpecNotesNumbersItsSlab()
         {
             var m = new TestModel("section.json", "Section A");
             Floor slab = Slab(m);
@@ -68,8 +68,15 @@ namespace RevitAIPlugin.Tests
             var boxes = regions.Select(r => r.get_BoundingBox(null)).OrderByDescending(b => b.Max.Z).ToArray();
             Assert.Equal(new[] { 100.0, 5900.0, -300.0, -150.0 }, new[] { boxes[0].Min.X, boxes[0].Max.X, boxes[0].Min.Z, boxes[0].Max.Z }.Select(TestModel.Mm));
             Assert.Equal(new[] { -450.0, -300.0 }, new[] { boxes[1].Min.Z, boxes[1].Max.Z }.Select(TestModel.Mm));
-            // The slab chosen is kept for the section, where SPEC NOTES looks it up.
-            Assert.Equal(slab.Id.Value, OneClickGround.GetReusableManualGroundSlabElementId(section.Id.Value));
+            // The slab chosen is kept for the section: SPEC NOTES numbers its marker on that slab, not on the porch.
+            string report;
+            Assert.Equal(Result.Succeeded, new SectionSpecificationNotesCommandV1().ExecuteForOneClick(m.Doc, section, new GalroLiaOneClickContext.SetupChoices(), out report));
+            Assert.Contains("Role=GroundSlab" + System.Environment.NewLine + "Number=2", report);
+            Assert.Contains("TargetElementId=" + slab.Id.Value + System.Environment.NewLine + "SelectedGroundSlabId=" + slab.Id.Value, report);
+            TextNote marker = new FilteredElementCollector(m.Doc, section.Id).OfClass(typeof(TextNote)).Cast<TextNote>()
+                .Single(t => t.TextNoteType.Name == "GALROLIA Spec Section Marker Digit V1");
+            Assert.Equal("2", marker.Text);
+            Assert.Equal(new[] { 970.0, 2000.0, -75.0 }, new[] { marker.Coord.X, marker.Coord.Y, marker.Coord.Z }.Select(TestModel.Mm));
         }
 
         [Fact]

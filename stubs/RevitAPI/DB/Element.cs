@@ -20,7 +20,6 @@ namespace Autodesk.Revit.DB
         internal bool deleted;
         internal Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.Ordinal);
         internal Dictionary<Guid, Entity> entities = new Dictionary<Guid, Entity>();
-        /// <summary>The elements whose geometry is joined to this one (see JoinGeometryUtils).</summary>
         internal HashSet<long> joinedIds = new HashSet<long>();
 
         /// <summary>Parameters the element has; computed ones read and write its own state.</summary>
@@ -52,11 +51,12 @@ namespace Autodesk.Revit.DB
 
         public virtual ElementId GetTypeId() => typeId;
 
-        public virtual void ChangeTypeId(ElementId newTypeId)
+        public virtual ElementId ChangeTypeId(ElementId newTypeId)
         {
             Document.OnModify(this);
             typeId = newTypeId;
             OnGeometryChanged();
+            return typeId;
         }
 
         public bool IsHidden(View view) => view != null && view.IsElementHiddenInView(this);
@@ -92,8 +92,18 @@ namespace Autodesk.Revit.DB
         {
             if (string.IsNullOrEmpty(parameterName)) return null;
             if (paramDefs.TryGetValue(parameterName, out Parameter.Def def)) return new Parameter(this, def);
+            if (Document?.ParameterBindings.DefinitionsFor(this).FirstOrDefault(d => d.Name == parameterName) is Definition bound) return BoundParameter(bound);
             if (values.ContainsKey(parameterName)) return new Parameter(this, Parameter.Def.Stored(parameterName, BuiltInParameterNames.BuiltInFor(parameterName), null));
             return null;
+        }
+
+        /// <summary>A parameter bound to the element's category: stored on the element, typed by its definition.</summary>
+        private Parameter BoundParameter(Definition bound)
+        {
+            ExternalDefinition ext = bound as ExternalDefinition;
+            Parameter.Def def = Parameter.Def.Stored(bound.Name, BuiltInParameter.INVALID, ext?.StorageType ?? StorageType.String);
+            if (ext != null) def.Guid = ext.GUID;
+            return new Parameter(this, def);
         }
 
         public IList<Parameter> GetParameters(string parameterName)
