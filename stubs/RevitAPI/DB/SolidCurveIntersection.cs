@@ -22,7 +22,9 @@ namespace Autodesk.Revit.DB
 
         internal static SolidCurveIntersection Compute(Solid solid, Curve curve, SolidCurveIntersectionOptions options)
         {
-            if (!(curve is Line line) || !line.IsBound) throw new Autodesk.Revit.Exceptions.ArgumentException("The curve must be a bound line.");
+            if (!(curve is Line line)) throw new Autodesk.Revit.Exceptions.ArgumentException("The curve must be a line.");
+            // An unbound line is taken far beyond any model on both sides.
+            if (!line.IsBound) line = Line.CreateBound(line.Origin.Subtract(line.Direction.Multiply(1e6)), line.Origin.Add(line.Direction.Multiply(1e6)));
             bool inside = (options ?? new SolidCurveIntersectionOptions()).ResultType == SolidCurveIntersectionMode.CurveSegmentsInside;
             XYZ p0 = line.GetEndPoint(0), p1 = line.GetEndPoint(1), d = p1.Subtract(p0);
             // Where the line crosses a face, as a fraction of its length; the pieces between are inside or outside.
