@@ -15,9 +15,9 @@ namespace RevitAIPlugin.Commands
         /// with the X or Y axis, as the shared input for envelope and side discovery. A wall that
         /// is neither basic nor curtain is dropped.
         /// </summary>
-        private static List<WallInfo> CollectStraightWallsAuto(Document doc, ViewPlan plan)
+        private static List<FacadeWallInfo> CollectStraightWallsAuto(Document doc, ViewPlan plan)
         {
-            var result = new List<WallInfo>();
+            var result = new List<FacadeWallInfo>();
 
             var walls = new FilteredElementCollector(doc, plan.Id)
                 .OfClass(typeof(Wall))
@@ -66,7 +66,7 @@ namespace RevitAIPlugin.Commands
                 bool isYDir = Math.Abs(dir.Y) >= ParallelDotMin;
                 if (!isXDir && !isYDir) continue;
 
-                result.Add(new WallInfo
+                result.Add(new FacadeWallInfo
                 {
                     Wall = w,
                     Line = line,
@@ -87,7 +87,7 @@ namespace RevitAIPlugin.Commands
         /// result unless walls were found.
         /// </summary>
         private static void ComputeEnvelopeAuto(
-            List<WallInfo> walls,
+            List<FacadeWallInfo> walls,
             out double minX,
             out double maxX,
             out double minY,
@@ -116,8 +116,8 @@ namespace RevitAIPlugin.Commands
         /// chain walls remain after outer-band filtering.
         /// </summary>
         private static bool TryDiscoverSideWallsAuto(
-            List<WallInfo> all,
-            SideInfo side,
+            List<FacadeWallInfo> all,
+            FacadeSideContext side,
             double minX,
             double maxX,
             double minY,
@@ -130,13 +130,13 @@ namespace RevitAIPlugin.Commands
             openingWalls = new List<Wall>();
             failureReason = null;
 
-            var sideChainDiscovery = new List<WallInfo>();
-            var sideOpeningDiscovery = new List<WallInfo>();
+            var sideChainDiscovery = new List<FacadeWallInfo>();
+            var sideOpeningDiscovery = new List<FacadeWallInfo>();
 
             foreach (var w in all)
             {
-                // Vertical sides (East/West) chain along Y-running walls, while opening hosts are
-                // searched among X-running walls, and the reverse holds for North/South.
+                // Vertical sides (North/South) chain along Y-running walls, while opening hosts are
+                // searched among X-running walls, and the reverse holds for East/West.
                 if (side.IsVertical)
                 {
                     if (w.IsYDirection && IsNearEnvelopeBand(w, side.Name, minX, maxX, minY, maxY))
@@ -207,7 +207,7 @@ namespace RevitAIPlugin.Commands
         /// only the outer coordinate decides. Unknown side names never match.
         /// </summary>
         private static bool IsNearEnvelopeBand(
-            WallInfo w,
+            FacadeWallInfo w,
             string sideName,
             double minX,
             double maxX,
@@ -246,8 +246,8 @@ namespace RevitAIPlugin.Commands
         /// that envelope edge, a much wider band than chain walls use.
         /// </summary>
         private static bool OpeningWallMatchesSide(
-            WallInfo w,
-            SideInfo side,
+            FacadeWallInfo w,
+            FacadeSideContext side,
             double minX,
             double maxX,
             double minY,
@@ -270,10 +270,10 @@ namespace RevitAIPlugin.Commands
         /// Keeps candidates whose station span is not fully covered by another parallel wall in the
         /// set; the computed outer value is passed on but the coverage test does not read it.
         /// </summary>
-        private static List<WallInfo> FilterChainByOutermostBand(List<WallInfo> candidates, SideInfo side)
+        private static List<FacadeWallInfo> FilterChainByOutermostBand(List<FacadeWallInfo> candidates, FacadeSideContext side)
         {
             if (candidates == null || candidates.Count == 0)
-                return new List<WallInfo>();
+                return new List<FacadeWallInfo>();
 
             double outer = candidates.Max(x => side.IsVertical ? x.Midpoint.X : x.Midpoint.Y);
 
@@ -283,9 +283,9 @@ namespace RevitAIPlugin.Commands
         }
 
         private static bool StationSpanNotCoveredByOutermost(
-            WallInfo candidate,
-            List<WallInfo> all,
-            SideInfo side,
+            FacadeWallInfo candidate,
+            List<FacadeWallInfo> all,
+            FacadeSideContext side,
             double outer)
         {
             // Filters to walls whose X-direction flag equals side.IsVertical. Each candidate is
@@ -478,7 +478,7 @@ namespace RevitAIPlugin.Commands
             string terminalLabel,
             bool isStart,
             List<long> seedIds,
-            List<NorthLookupWall> lookup,
+            List<WallExteriorEdgeLookupItem> lookup,
             HashSet<long> known,
             IList<Wall> chainWalls,
             IList<Wall> openingWalls,
@@ -499,17 +499,17 @@ namespace RevitAIPlugin.Commands
                     break;
 
                 var connected = FindConnectedToFrontier(frontierIds, lookup, known, NorthConnectTolFt);
-                NorthLookupWall bestOpening = null;
+                WallExteriorEdgeLookupItem bestOpening = null;
                 string bestOpeningClass = null;
                 double bestOpeningDist = 0.0;
                 double bestOpeningExtension = double.MinValue;
 
-                NorthLookupWall bestReturn = null;
+                WallExteriorEdgeLookupItem bestReturn = null;
                 string bestReturnClass = null;
                 double bestReturnDist = 0.0;
                 double bestReturnExtension = double.MinValue;
 
-                NorthLookupWall bestBridge = null;
+                WallExteriorEdgeLookupItem bestBridge = null;
                 string bestBridgeClass = null;
                 double bestBridgeDist = 0.0;
                 double bestBridgeExtension = double.MinValue;
@@ -577,7 +577,7 @@ namespace RevitAIPlugin.Commands
                     }
                 }
 
-                NorthLookupWall best = null;
+                WallExteriorEdgeLookupItem best = null;
                 string bestClass = null;
                 string bestReason = null;
                 double bestDist = 0.0;
@@ -655,11 +655,11 @@ namespace RevitAIPlugin.Commands
         /// terminal.
         /// </summary>
         private static bool TryValidateNorthContinuation(
-            NorthLookupWall cand,
+            WallExteriorEdgeLookupItem cand,
             bool isStart,
             double currentStart,
             double currentEnd,
-            List<NorthLookupWall> lookup,
+            List<WallExteriorEdgeLookupItem> lookup,
             HashSet<long> known,
             XYZ outwardDirection,
             out string classification,

@@ -1613,15 +1613,12 @@ namespace RevitAIPlugin.Commands
                 FullStackDimensionCommandV5.SideDimensionResultV5 north = sideResults.FirstOrDefault(r => string.Equals(r.SideName, "North", StringComparison.Ordinal));
                 FullStackDimensionCommandV5.SideDimensionResultV5 west = sideResults.FirstOrDefault(r => string.Equals(r.SideName, "West", StringComparison.Ordinal));
 
-                // Failed sides that were added with default values add their own count, so this
-                // sums every entry.
-                int openingCount = sideResults.Sum(r => r.OpeningReferenceCount);
+                // One opening chain per side whose V5 opening dimension was created.
+                int openingCount = sideResults.Count(r => r.OpeningDimensionCreated);
                 int wallCount = v2Result != null ? v2Result.WallChainDimensionsCreated : 0;
                 int overallCount = v2Result != null ? v2Result.OverallDimensionsCreated : 0;
 
-                // All three figures must be exactly 4; anything higher also fails. The opening
-                // figure is a sum of OpeningReferenceCount across all side results, not a number
-                // of dimension elements. Sides that failed add their own count to the sum.
+                // All three figures must be exactly 4; anything higher also fails.
                 bool fullRoleCountSuccess =
                     openingCount == 4 &&
                     wallCount == 4 &&

@@ -809,6 +809,8 @@ namespace RevitAIPlugin.Commands
             public XYZ StationAxisUnit { get => UDirection; set => UDirection = value; }
             /// <summary>North and South run east-west, along X.</summary>
             public bool IsEastWest { get => IsHorizontal; set => IsHorizontal = value; }
+            /// <summary>North and South: their chain walls are the returns running along Y (as StableProvenSideDiscovery's ChainWallsVertical).</summary>
+            public bool IsVertical { get => IsHorizontal; set => IsHorizontal = value; }
             public bool PrimaryX { get => IsHorizontal; set => IsHorizontal = value; }
         }
 
@@ -905,7 +907,7 @@ namespace RevitAIPlugin.Commands
             public List<VirtualExteriorInterval> VirtualExteriorIntervals = new List<VirtualExteriorInterval>();
             public Dictionary<long, Tuple<double, double>> ExteriorRangeByWall = new Dictionary<long, Tuple<double, double>>();
             public List<WestIntervalInfo> AllIntervals = new List<WestIntervalInfo>();
-            public bool BranchFixFailed;
+            public bool BranchFixFailed { get => FixFailed; set => FixFailed = value; }
             public double CommittedDimensionCoordinate;
             public bool ContinuousWallWasSplit;
             public double EnvelopeDepth;
@@ -1100,7 +1102,8 @@ namespace RevitAIPlugin.Commands
             public int TotalEligibleWallCount;
             public List<FacadeVisibilitySegmentAuto> VisibleSegments = new List<FacadeVisibilitySegmentAuto>();
             public List<long> VisibleWallIds = new List<long>();
-            public List<long> AlignedWallIds = new List<long>();
+            /// <summary>The accepted opening ids, as Execute hands them to the V5 opening engine.</summary>
+            public HashSet<long> AlignedWallIds => AcceptedOpeningIds;
             public List<long> HiddenByFacadeIds = new List<long>();
             public List<long> SectionWallIds = new List<long>();
             public bool Unresolved;
@@ -1124,8 +1127,6 @@ namespace RevitAIPlugin.Commands
             public bool IsUnsupported;
             public double OverlapLength;
             public Wall WallElement { get => Wall; set => Wall = value; }
-            public double SideAxisValue;
-            public double StationAxisValue;
 
             public Line Line { get => Curve; set => Curve = value; }
             public Line LocationLine { get => Curve; set => Curve = value; }
@@ -1133,6 +1134,8 @@ namespace RevitAIPlugin.Commands
             public XYZ Midpoint { get => Mid; set => Mid = value; }
             public bool IsXPrimary { get => IsPrimaryStraight; set => IsPrimaryStraight = value; }
             public bool IsYPrimary { get => IsSecondaryStraight; set => IsSecondaryStraight = value; }
+            public bool IsXDirection { get => IsPrimaryStraight; set => IsPrimaryStraight = value; }
+            public bool IsYDirection { get => IsSecondaryStraight; set => IsSecondaryStraight = value; }
             public bool IsCurtainWall { get => IsCurtain; set => IsCurtain = value; }
             public bool Exterior { get => IsExterior; set => IsExterior = value; }
         }
@@ -1149,15 +1152,12 @@ namespace RevitAIPlugin.Commands
             public XYZ A;
             public XYZ B;
             public XYZ Direction;
-            public XYZ DirectionOutward;
             public XYZ Start;
             public XYZ End;
             public double StartDepth;
             public double EndDepth;
             public bool IsStationParallel;
             public bool IsDepthParallel;
-            public bool IsPrimaryAxis;
-            public bool IsSecondaryAxis;
             public bool IsVertical;
             public bool SupportsStation;
             public bool qf;
@@ -1176,19 +1176,22 @@ namespace RevitAIPlugin.Commands
             public long WallIdValue { get => WallId; set => WallId = value; }
             public long Id { get => WallId; set => WallId = value; }
             public double StationMin { get => StartStation; set => StartStation = value; }
+            public double _stationMin { get => StartStation; set => StartStation = value; }
             public double StationStartFt { get => StartStation; set => StartStation = value; }
             public double StationStart { get => StartStation; set => StartStation = value; }
             public double GeometryMinStation { get => StartStation; set => StartStation = value; }
             public double StationMax { get => EndStation; set => EndStation = value; }
+            public double _stationMax { get => EndStation; set => EndStation = value; }
             public double StationEndFt { get => EndStation; set => EndStation = value; }
             public double StationEnd { get => EndStation; set => EndStation = value; }
             public double GeometryMaxStation { get => EndStation; set => EndStation = value; }
             public double OutwardValue { get => Depth; set => Depth = value; }
-            public double SideAxisValue { get => Depth; set => Depth = value; }
+            public double _depth { get => Depth; set => Depth = value; }
             public double LOStart { get => StartDepth; set => StartDepth = value; }
             public double LOEnd { get => EndDepth; set => EndDepth = value; }
             public double GeometryMinDepth => Math.Min(StartDepth, EndDepth);
             public double GeometryMaxDepth => Math.Max(StartDepth, EndDepth);
+            public XYZ _direction { get => Direction; set => Direction = value; }
             public XYZ StartPoint { get => Start; set => Start = value; }
             public XYZ EndPoint { get => End; set => End = value; }
             public bool IsParallelToStation { get => IsStationParallel; set => IsStationParallel = value; }
@@ -1198,9 +1201,10 @@ namespace RevitAIPlugin.Commands
             public bool IsPerpendicularToStation { get => IsDepthParallel; set => IsDepthParallel = value; }
             public bool IsPerpendicular { get => IsDepthParallel; set => IsDepthParallel = value; }
             public bool IsReturnLike { get => IsDepthParallel; set => IsDepthParallel = value; }
-            public bool Perpendicular;
-            public double ProjEnd;
-            public double ProjStart;
+            /// <summary>Faces the façade view (perpendicular to the outward direction): the walls whose station span can hide an opening.</summary>
+            public bool Perpendicular => IsStationParallel;
+            public double ProjEnd => EndStation;
+            public double ProjStart => StartStation;
             public double C;
         }
 
