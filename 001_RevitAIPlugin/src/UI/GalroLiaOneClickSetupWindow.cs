@@ -8,6 +8,7 @@ using Autodesk.Revit.DB;
 using RevitAIPlugin.Shared;
 using Color = System.Windows.Media.Color;
 using Grid = System.Windows.Controls.Grid;
+using Visibility = System.Windows.Visibility;
 using FloorPlanEligibility = RevitAIPlugin.Shared.GalroLiaOneClickPreflight.FloorPlanEligibility;
 using SectionCandidate = RevitAIPlugin.Shared.GalroLiaOneClickPreflight.SectionCandidate;
 using SetupChoices = RevitAIPlugin.Shared.GalroLiaOneClickContext.SetupChoices;

@@ -39,6 +39,16 @@ namespace Autodesk.Revit.ApplicationServices
         public double ShortCurveTolerance => 1.0 / 304.8 * 0.8;
         public IList<Document> Documents => documents;
 
+        /// <summary>Raised when a transaction commits with posted failures, after its preprocessor.</summary>
+        public event EventHandler<Autodesk.Revit.DB.Events.FailuresProcessingEventArgs> FailuresProcessing;
+
+        internal FailureProcessingResult RaiseFailuresProcessing(FailuresAccessor accessor)
+        {
+            var args = new Autodesk.Revit.DB.Events.FailuresProcessingEventArgs(accessor);
+            FailuresProcessing?.Invoke(this, args);
+            return args.ProcessingResult;
+        }
+
         /// <summary>Opens a JSON model file as a document.</summary>
         public Document OpenDocumentFile(string path)
         {

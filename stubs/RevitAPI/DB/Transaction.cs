@@ -46,6 +46,7 @@ namespace Autodesk.Revit.DB
                 FailuresAccessor accessor = new FailuresAccessor(document, document.pendingFailures);
                 FailureProcessingResult r = FailureProcessingResult.Continue;
                 if (failureOptions.Preprocessor != null) r = failureOptions.Preprocessor.PreprocessFailures(accessor);
+                if (r == FailureProcessingResult.Continue && document.Application != null) r = document.Application.RaiseFailuresProcessing(accessor);
                 bool errors = accessor.HasUnresolvedErrors();
                 document.pendingFailures.Clear();
                 if (r == FailureProcessingResult.ProceedWithRollBack || errors)
