@@ -60,6 +60,11 @@ namespace RevitAIPlugin.Commands
                 return Result.Cancelled;
             }
 
+            return ExecuteLicensed(commandData, ref message, elements);
+        }
+
+        internal Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
             UIDocument uidoc = commandData?.Application.ActiveUIDocument;
             if (uidoc == null)
             {
