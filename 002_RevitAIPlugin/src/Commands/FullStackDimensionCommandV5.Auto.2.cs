@@ -25,7 +25,7 @@ namespace RevitAIPlugin.Commands
             XYZ stationAxis,
             XYZ outwardDirection,
             FullStackDimensionCommandV5.AutoFacadeRunV5 run,
-            CompleteFacadeExtentAuto extent,
+            CompleteFacadeExtentResult extent,
             StringBuilder log)
         {
             if (run == null || extent == null || stationAxis == null)
@@ -74,16 +74,16 @@ namespace RevitAIPlugin.Commands
                 if (verticalStations == null || verticalStations.Count == 0)
                     continue;
 
-                VerticalStationCandidateAuto minStationCandidate = verticalStations
+                FacadeWallEndFaceAuto minStationCandidate = verticalStations
                     .OrderBy(c => c.Station)
                     .First();
-                VerticalStationCandidateAuto maxStationCandidate = verticalStations
+                FacadeWallEndFaceAuto maxStationCandidate = verticalStations
                     .OrderByDescending(c => c.Station)
                     .First();
 
                 // When a wall yields a single candidate, min and max are the same object; the
                 // reference-key check above then keeps it from being added twice.
-                foreach (VerticalStationCandidateAuto terminalCandidate in new[] { minStationCandidate, maxStationCandidate })
+                foreach (FacadeWallEndFaceAuto terminalCandidate in new[] { minStationCandidate, maxStationCandidate })
                 {
                     if (terminalCandidate == null || terminalCandidate.Reference == null)
                         continue;
@@ -142,7 +142,7 @@ namespace RevitAIPlugin.Commands
             XYZ outwardDirection,
             Line baseLine,
             FullStackDimensionCommandV5.AutoFacadeRunV5 run,
-            CompleteFacadeExtentAuto extent,
+            CompleteFacadeExtentResult extent,
             StringBuilder log)
         {
             if (extent == null || doc == null || plan == null)
@@ -247,17 +247,17 @@ namespace RevitAIPlugin.Commands
             Document doc,
             ViewPlan plan,
             XYZ stationAxis,
-            CompleteFacadeExtentAuto extent,
+            CompleteFacadeExtentResult extent,
             StringBuilder log)
         {
             if (doc == null || stationAxis == null || extent == null)
                 return;
 
-            Wall wallMin = ResolveGeometricTerminalWallAuto(doc, plan, stationAxis, extent, wantMin: true, diagnosticLog: null);
+            Wall wallMin = ResolveGeometricTerminalWallAuto(doc, plan, stationAxis, extent, isStart: true, term: null);
             double stationMin;
             string methodMin;
             List<double> candMin;
-            if (TryResolveOutermostTerminalStation(doc, plan, wallMin, stationAxis, wantMin: true, out stationMin, out methodMin, out candMin))
+            if (TryResolveOutermostTerminalStation(doc, plan, wallMin, stationAxis, isStart: true, out stationMin, out methodMin, out candMin))
             {
                 if (log != null)
                 {
@@ -279,11 +279,11 @@ namespace RevitAIPlugin.Commands
 
             // The end is resolved separately from the start, so a failure on one side still lets
             // the other side snap.
-            Wall wallMax = ResolveGeometricTerminalWallAuto(doc, plan, stationAxis, extent, wantMin: false, diagnosticLog: null);
+            Wall wallMax = ResolveGeometricTerminalWallAuto(doc, plan, stationAxis, extent, isStart: false, term: null);
             double stationMax;
             string methodMax;
             List<double> candMax;
-            if (TryResolveOutermostTerminalStation(doc, plan, wallMax, stationAxis, wantMin: false, out stationMax, out methodMax, out candMax))
+            if (TryResolveOutermostTerminalStation(doc, plan, wallMax, stationAxis, isStart: false, out stationMax, out methodMax, out candMax))
             {
                 if (log != null)
                 {
@@ -308,7 +308,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             ViewPlan plan,
             XYZ stationAxis,
-            CompleteFacadeExtentAuto extent,
+            CompleteFacadeExtentResult extent,
             Reference startRef,
             Reference endRef,
             StringBuilder log)
@@ -368,7 +368,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             ViewPlan plan,
             XYZ stationAxis,
-            CompleteFacadeExtentAuto extent,
+            CompleteFacadeExtentResult extent,
             string terminalRole,
             double requestedStation,
             Reference markerRef,
@@ -485,7 +485,7 @@ namespace RevitAIPlugin.Commands
             run.Stations = run.Stations.OrderBy(s => s.Station).ToList();
         }
 
-        private static void LogCompleteFacadeRunDiscovery(StringBuilder log, CompleteFacadeExtentAuto extent)
+        private static void LogCompleteFacadeRunDiscovery(StringBuilder log, CompleteFacadeExtentResult extent)
         {
             if (log == null || extent == null)
                 return;
@@ -528,7 +528,7 @@ namespace RevitAIPlugin.Commands
 
         private static bool TryResolveFacadeTerminalsFromCompleteExtent(
             Document doc,
-            CompleteFacadeExtentAuto extent,
+            CompleteFacadeExtentResult extent,
             StringBuilder log,
             out FacadeTerminalResolutionAuto terminals)
         {

@@ -22,7 +22,11 @@ namespace RevitAIPlugin.Commands
                 message = "GalroLia is not licensed.";
                 return Result.Cancelled;
             }
+            return ExecuteLicensed(commandData, ref message, elements);
+        }
 
+        internal Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
             // The report always goes to the same file name under the user's temp folder.
             // CreateDirectory does nothing when the folder already exists.
             string logFolder = Path.Combine(Path.GetTempPath(), "RevitAIPlugin");
@@ -138,7 +142,7 @@ namespace RevitAIPlugin.Commands
                 logger.Flush();
 
                 // The walls are collected from the target plan, not from the view active on entry.
-                List<StraightWallAuto> straightWalls = CollectStraightWallsAuto(doc, activePlan);
+                List<FacadeWallInfo> straightWalls = CollectStraightWallsAuto(doc, activePlan);
                 PopulateOpeningDiscoveryAudit(doc, activePlan, ctxAudit);
                 // Facade Dime runs accept two straight walls; the standalone command needs at
                 // least four before sides are analysed.
@@ -163,7 +167,7 @@ namespace RevitAIPlugin.Commands
                 log.AppendLine("envelope=minX=" + minX.ToString("F3") + " maxX=" + maxX.ToString("F3") + " minY=" + minY.ToString("F3") + " maxY=" + maxY.ToString("F3"));
                 logger.Flush();
 
-                List<SideDefinitionAuto> sideDefinitions = BuildSideDefinitionsAuto();
+                List<FacadeSideContext> sideDefinitions = BuildSideDefinitionsAuto();
 
                 HashSet<string> runSides = new HashSet<string>(StringComparer.Ordinal);
                 List<FullStackDimensionCommandV5.SideDimensionResultV5> sideResults = new List<FullStackDimensionCommandV5.SideDimensionResultV5>();
@@ -206,7 +210,7 @@ namespace RevitAIPlugin.Commands
                 {
                     tg.Start();
 
-                    foreach (SideDefinitionAuto side in sideDefinitions)
+                    foreach (FacadeSideContext side in sideDefinitions)
                     {
                         // A side whose name was already processed in this run is skipped. A
                         // repeated definition therefore cannot place a second set of dimensions on
@@ -270,7 +274,7 @@ namespace RevitAIPlugin.Commands
                         bool newWestBaseLineSucceeded = false;
                         bool previousWestBaseLineFallbackUsed = false;
                         double westExpectedRightStation = 0.0;
-                        WestFacadeExtensionAuto extendedSideResult = null;
+                        WestOwnershipEvidence extendedSideResult = null;
                         Line westDimensionLine = null;
                         FullStackDimensionCommandV5.WestApprovedFacadeExtent westApprovedFacadeExtent = null;
 
@@ -635,7 +639,7 @@ namespace RevitAIPlugin.Commands
 
                         // Visibility is analysed on the wall set that survived the first fallback
                         // stage, so the mask and aligned ids match the walls used for creation.
-                        FacadeVisibilityAnalysisV5 visibility =
+                        OpeningVisibilityClassification visibility =
                             AnalyzeOrthographicFacadeVisibilityAuto(
                                 doc,
                                 activePlan,
@@ -683,7 +687,7 @@ namespace RevitAIPlugin.Commands
                                 ? launchedFacadeResult
                                 : effectiveFacadeResult;
 
-                        CompleteFacadeRunAudit completeFacadeAudit = null;
+                        CompleteFacadeExtentResult completeFacadeAudit = null;
                         completeFacadeAudit = ApplyCompleteFacadeRunAuthorityAuto(
                             doc,
                             activePlan,

@@ -92,7 +92,7 @@ namespace RevitAIPlugin.Commands
         /// <summary>
         /// IsValid should be checked before using the direction vectors of this side.
         /// </summary>
-        private class FacadeSideContext
+        private partial class FacadeSideContext
         {
             public string Side;
             public XYZ Outward;
@@ -104,7 +104,7 @@ namespace RevitAIPlugin.Commands
         // ------------------------
         // Wall info
         // ------------------------
-        private class FacadeWallInfo
+        private partial class FacadeWallInfo
         {
             public Wall Wall;
             public Line Curve;
@@ -115,7 +115,7 @@ namespace RevitAIPlugin.Commands
             public bool IsCurtain;
         }
 
-        private class WallExteriorEdgeLookupItem
+        private partial class WallExteriorEdgeLookupItem
         {
             public FacadeWallInfo Info;
             public long WallId;
@@ -446,7 +446,7 @@ namespace RevitAIPlugin.Commands
             public string Note;
         }
 
-        private class OpeningVisibilityItem
+        private partial class OpeningVisibilityItem
         {
             public long OpeningId;
             public long HostWallId;
@@ -492,7 +492,7 @@ namespace RevitAIPlugin.Commands
             public List<long> ReturnConnectionIds = new List<long>();
         }
 
-        private class OpeningVisibilityClassification
+        private partial class OpeningVisibilityClassification
         {
             public string Side;
             public XYZ Outward;

@@ -22,9 +22,9 @@ namespace RevitAIPlugin.Commands
             XYZ outwardDirection,
             Line baseLine,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            SideVisibilityInterpretationV5Auto visibility,
+            OpeningVisibilityClassification visibility,
             FullStackDimensionCommandV5.AutoFacadeRunV5 facadeInput,
-            FacadeDimensionExtentV5Auto completeFacadeExtent,
+            CompleteFacadeExtentResult completeFacadeExtent,
             IList<Wall> chainWalls,
             IList<Wall> openingWalls,
             StringBuilder log,
@@ -47,7 +47,7 @@ namespace RevitAIPlugin.Commands
             List<OpeningPipelineTraceAuto> pipelineTraces = BuildOpeningPipelineTraces(doc, sideName, visibility, log);
             List<DimensionEdgeCandidateV5> acceptedEdges = new List<DimensionEdgeCandidateV5>();
             List<ElementId> terminalMarkerIds = new List<ElementId>();
-            List<OpeningPairReferenceTraceV5Auto> pairTraces = new List<OpeningPairReferenceTraceV5Auto>();
+            List<OpeningWidthAuthorityRecord> pairTraces = new List<OpeningWidthAuthorityRecord>();
             int pairRejectedCount = 0;
             int unpairedRejectedCount = 0;
             int rejectedRecessWindowCount = 0;
@@ -57,7 +57,7 @@ namespace RevitAIPlugin.Commands
 
             if (visibility.VisibleOpenings != null)
             {
-                foreach (OpeningVisibilityResultV5Auto item in visibility.VisibleOpenings)
+                foreach (OpeningVisibilityItem item in visibility.VisibleOpenings)
                 {
                     if (item == null)
                     {
@@ -80,14 +80,14 @@ namespace RevitAIPlugin.Commands
             // and unclassified openings counted above are not removed by that count. Sorting by
             // the lower end keeps reversed intervals in order; for example, start 12.0 and end 8.5
             // sort under 8.5.
-            List<OpeningVisibilityResultV5Auto> chainOpenings = visibility.VisibleOpenings == null
-                ? new List<OpeningVisibilityResultV5Auto>()
+            List<OpeningVisibilityItem> chainOpenings = visibility.VisibleOpenings == null
+                ? new List<OpeningVisibilityItem>()
                 : visibility.VisibleOpenings
-                    .Where(delegate (OpeningVisibilityResultV5Auto item)
+                    .Where(delegate (OpeningVisibilityItem item)
                     {
                         return item != null && item.WallStationIntervalForCompleteFacadeChainV5 != null;
                     })
-                    .OrderBy(delegate (OpeningVisibilityResultV5Auto item)
+                    .OrderBy(delegate (OpeningVisibilityItem item)
                     {
                         OpeningStationIntervalV5Auto interval = item.WallStationIntervalForCompleteFacadeChainV5;
                         double start = interval != null ? interval.SurfaceStationStart : item.SurfaceStationStart;
@@ -195,9 +195,9 @@ namespace RevitAIPlugin.Commands
                     stage = "opening-pair-resolution";
                     List<DimensionEdgeCandidateV5> openingEdges = new List<DimensionEdgeCandidateV5>();
 
-                    foreach (OpeningVisibilityResultV5Auto opening in chainOpenings)
+                    foreach (OpeningVisibilityItem opening in chainOpenings)
                     {
-                        OpeningVisibilityResultV5Auto capturedOpening = opening;
+                        OpeningVisibilityItem capturedOpening = opening;
                         // Traces are matched by object identity with the visibility result, not by
                         // element id.
                         OpeningPipelineTraceAuto trace = pipelineTraces.FirstOrDefault(delegate (OpeningPipelineTraceAuto item)
@@ -211,7 +211,7 @@ namespace RevitAIPlugin.Commands
                     XYZ startPoint;
                     XYZ endPoint;
                     string pairFailure;
-                    OpeningPairReferenceTraceV5Auto trace410;
+                    OpeningWidthAuthorityRecord trace410;
                     // An opening whose edge pair cannot be resolved is left out of the chain
                     // entirely. Its trace is marked as rejected during reference recovery.
                     if (!TryResolveOpeningEdgePairAuto(
@@ -327,7 +327,7 @@ namespace RevitAIPlugin.Commands
                     // otherwise from the 410 path. Only the 410 path marks a terminal as
                     // material-rejected when its strict material match fails.
                     stage = "terminal-inheritance";
-                    FacadeTerminalPairV5Auto facadeTerminals = null;
+                    FacadeTerminalResolutionAuto facadeTerminals = null;
                     bool terminalResolved = false;
 
                     if (completeFacadeExtent != null && completeFacadeExtent.IsResolvedInModelV5)
