@@ -1,6 +1,7 @@
 // Stand-in for Revit's BuiltInCategory (Revit cannot be had here): the categories the add-in names. Their values
 // are the stand-in's own, kept clear of the numbers the add-in casts to BuiltInCategory, so none of those
-// numbers names a category here.
+// numbers names a category here, except doors and windows, whose values StableProvenWallOverallEngine.cs:1697
+// gives.
 using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
@@ -23,7 +24,7 @@ namespace Autodesk.Revit.DB
         OST_DetailComponents = -3000012,
         OST_Dimensions = -3000013,
         OST_DoorTags = -3000014,
-        OST_Doors = -3000015,
+        OST_Doors = -2000023,
         OST_ElectricalEquipment = -3000016,
         OST_ElectricalFixtures = -3000017,
         OST_Elev = -3000018,
@@ -85,7 +86,7 @@ namespace Autodesk.Revit.DB
         OST_WallTags = -3000074,
         OST_Walls = -3000075,
         OST_WindowTags = -3000076,
-        OST_Windows = -3000077,
+        OST_Windows = -2000014,
     }
 
     internal static class BuiltInCategoryInfo
