@@ -66,14 +66,13 @@ namespace Autodesk.Revit.DB
         public SetComparisonResult Intersect(Curve other, out IntersectionResultArray results)
         {
             results = new IntersectionResultArray();
-            IList<XYZ> a = Tessellate(), b = other.Tessellate();
             if (this is Line la && other is Line lb)
             {
                 XYZ d1 = la.Direction, d2 = lb.Direction;
                 if (d1.CrossProduct(d2).GetLength() < 1e-9)
                 {
-                    // Parallel: overlap when collinear.
-                    if (lb.Distance(la.Origin) > 1e-6 && (!la.IsBound || !lb.IsBound || la.Distance(lb.GetEndPoint(0)) > 1e-6))
+                    // Parallel: overlap only when collinear, then where their spans meet.
+                    if (la.Origin.Subtract(lb.Origin).CrossProduct(d2).GetLength() > 1e-6)
                         return SetComparisonResult.Disjoint;
                     if (!la.IsBound || !lb.IsBound) return SetComparisonResult.Overlap;
                     double s0 = la.ClosestRawParameter(lb.GetEndPoint(0)), s1 = la.ClosestRawParameter(lb.GetEndPoint(1));
@@ -97,6 +96,7 @@ namespace Autodesk.Revit.DB
                 results.Append(new IntersectionResult { XYZPoint = p1, Parameter = t, UVPoint = new UV(t, u) });
                 return SetComparisonResult.Overlap;
             }
+            IList<XYZ> a = Tessellate(), b = other.Tessellate();
             for (int i = 0; i + 1 < a.Count; i++)
             {
                 for (int j = 0; j + 1 < b.Count; j++)
