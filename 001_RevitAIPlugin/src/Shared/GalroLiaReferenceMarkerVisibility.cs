@@ -31,15 +31,10 @@ namespace RevitAIPlugin.Shared
             if (doc == null)
                 return plans;
 
-            GalroLiaOneClickContext.SetupChoices setup = GalroLiaOneClickContext.IsActive ? GalroLiaOneClickContext.Setup : null;
-            if (setup != null && setup.SelectedFloorPlanIds != null && setup.SelectedFloorPlanIds.Count > 0)
+            List<ElementId> chosen = SetupPlanIds();
+            if (chosen.Count > 0)
             {
-                foreach (ElementId id in setup.SelectedFloorPlanIds)
-                {
-                    ViewPlan p = doc.GetElement(id) as ViewPlan;
-                    if (p != null && !p.IsTemplate && !plans.Contains(p))
-                        plans.Add(p);
-                }
+                AddPlans(doc, chosen, plans);
                 return plans;
             }
 
@@ -69,23 +64,8 @@ namespace RevitAIPlugin.Shared
             if (doc == null)
                 return plans;
 
-            foreach (GalroLiaOutputRegistry.OutputRecord r in GalroLiaOutputRegistry.DiscoverByKind(doc, GalroLiaOutputRegistry.OutputKind.DocumentedFloorPlan))
-            {
-                ViewPlan p = r.Element as ViewPlan;
-                if (p != null && !p.IsTemplate && !plans.Any(x => x.Id == p.Id))
-                    plans.Add(p);
-            }
-
-            GalroLiaOneClickContext.SetupChoices setup = GalroLiaOneClickContext.IsActive ? GalroLiaOneClickContext.Setup : null;
-            if (setup != null && setup.SelectedFloorPlanIds != null)
-            {
-                foreach (ElementId id in setup.SelectedFloorPlanIds)
-                {
-                    ViewPlan p = doc.GetElement(id) as ViewPlan;
-                    if (p != null && !p.IsTemplate && !plans.Any(x => x.Id == p.Id))
-                        plans.Add(p);
-                }
-            }
+            AddPlans(doc, GalroLiaOutputRegistry.DiscoverByKind(doc, GalroLiaOutputRegistry.OutputKind.DocumentedFloorPlan).Select(r => r.ElementId), plans);
+            AddPlans(doc, SetupPlanIds(), plans);
 
             return plans
                 .OrderBy(p => p.GenLevel == null ? double.MaxValue : p.GenLevel.Elevation)
@@ -148,6 +128,24 @@ namespace RevitAIPlugin.Shared
             if (log != null)
                 log.AppendLine("InternalReferenceMarkersHidden=" + hidden);
             return hidden;
+        }
+
+        /// <summary>The floor plans chosen in an active One Click setup; none outside a run.</summary>
+        private static List<ElementId> SetupPlanIds()
+        {
+            GalroLiaOneClickContext.SetupChoices setup = GalroLiaOneClickContext.IsActive ? GalroLiaOneClickContext.Setup : null;
+            return setup != null && setup.SelectedFloorPlanIds != null ? setup.SelectedFloorPlanIds : new List<ElementId>();
+        }
+
+        /// <summary>Adds each id's non-template plan the list does not hold yet.</summary>
+        private static void AddPlans(Document doc, IEnumerable<ElementId> ids, List<ViewPlan> plans)
+        {
+            foreach (ElementId id in ids)
+            {
+                ViewPlan p = doc.GetElement(id) as ViewPlan;
+                if (p != null && !p.IsTemplate && !plans.Any(x => x.Id == p.Id))
+                    plans.Add(p);
+            }
         }
 
         private static List<ElementId> InternalViewIds(Document doc, string[] kinds)
