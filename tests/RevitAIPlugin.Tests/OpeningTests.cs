@@ -14,7 +14,7 @@ namespace RevitAIPlugin.Tests
         /// goes through the WPF status pane. The run ends on the WPF status pane too, which Mono lacks, so it
         /// reports Failed after its work is committed.
         /// </summary>
-        private static string Run(IExternalCommand command, TestModel m, int codeMode)
+        internal static string Run(IExternalCommand command, TestModel m, int codeMode)
         {
             GalroLiaOneClickContext.Begin(new GalroLiaOneClickContext.SetupChoices { DoorWindowCodeMode = codeMode }, true);
             try

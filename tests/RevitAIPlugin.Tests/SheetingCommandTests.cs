@@ -53,6 +53,39 @@ namespace RevitAIPlugin.Tests
         }
 
         [Fact]
+        public void OpeningPresentationPagesPastTheFirstGetTheirOwnSheetWithoutOverlaps()
+        {
+            var m = new TestModel("openingsheets.json", "Level 1");
+            OpeningTests.Run(new DoorLegendCommandV2(), m, 1);
+            OpeningTests.Run(new WindowLegendCommandV2(), m, 1);
+            FamilySymbol tb = new FilteredElementCollector(m.Doc).OfCategory(BuiltInCategory.OST_TitleBlocks).WhereElementIsElementType().Cast<FamilySymbol>().Single();
+            string message = null;
+            try
+            {
+                GalroLiaOneClickContext.Begin(new GalroLiaOneClickContext.SetupChoices { SelectedTitleBlockTypeId = tb.Id }, true);
+                Assert.Equal(Result.Succeeded, new SheetingAICommand().ExecuteLicensed(m.CommandData, ref message, new ElementSet()));
+            }
+            finally { GalroLiaOneClickContext.End(); }
+
+            // The A2 sheet holds two panels, so the four door and window panels need two pages.
+            var sheets = new FilteredElementCollector(m.Doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().OrderBy(s => s.SheetNumber).ToList();
+            Assert.Equal(new[] { "CD-50-OP-01 CD DOOR & WINDOW PRESENTATION 01", "CD-50-OP-02 CD DOOR & WINDOW PRESENTATION 02" },
+                sheets.Select(s => s.SheetNumber + " " + s.Name).ToArray());
+            var viewports = new FilteredElementCollector(m.Doc).OfClass(typeof(Viewport)).Cast<Viewport>().ToList();
+            foreach (string v in new[] { "CD DOOR - D1", "CD DOOR - D2", "CD WINDOW - W1", "CD WINDOW - W2" })
+                Assert.Single(viewports, p => p.ViewId == m.View(v).Id);
+            foreach (ViewSheet s in sheets)
+            {
+                var outlines = s.GetAllViewports().Select(id => ((Viewport)m.Doc.GetElement(id)).GetBoxOutline()).ToList();
+                Assert.Equal(2, outlines.Count);
+                for (int i = 0; i < outlines.Count; i++)
+                    for (int j = i + 1; j < outlines.Count; j++)
+                        Assert.False(outlines[i].MinimumPoint.X < outlines[j].MaximumPoint.X && outlines[j].MinimumPoint.X < outlines[i].MaximumPoint.X
+                            && outlines[i].MinimumPoint.Y < outlines[j].MaximumPoint.Y && outlines[j].MinimumPoint.Y < outlines[i].MaximumPoint.Y, s.SheetNumber);
+            }
+        }
+
+        [Fact]
         public void SheetingWithoutATitleBlockFails()
         {
             var m = new TestModel("box.json", "Level 1");

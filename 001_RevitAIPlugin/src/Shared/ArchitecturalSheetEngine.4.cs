@@ -780,9 +780,11 @@ namespace RevitAIPlugin.Shared
             out SheetInfo info)
         {
             info = null;
-            // An empty plugin sheet with this name prefix is reused before a new one is numbered.
+            // An empty plugin sheet with this name prefix, not yet handed out in this run, is reused
+            // before a new one is numbered.
             ViewSheet existing = FindPluginOwnedSheetsByNamePrefix(doc, sheetNamePrefix)
-                .FirstOrDefault(s => s != null && s.GetAllViewports().Count == 0);
+                .FirstOrDefault(s => s != null && s.GetAllViewports().Count == 0
+                    && (sheetsOut == null || !sheetsOut.Any(o => o != null && o.SheetId == s.Id)));
             if (existing != null)
             {
                 info = new SheetInfo
