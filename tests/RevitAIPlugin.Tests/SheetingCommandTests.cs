@@ -11,6 +11,19 @@ namespace RevitAIPlugin.Tests
 {
     public class SheetingCommandTests
     {
+        /// <summary>Runs SHEETING silently, as ONE CLICK runs it with its setup's title block: on its own it closes on the WPF status pane.</summary>
+        private static void RunSilently(TestModel m)
+        {
+            FamilySymbol tb = new FilteredElementCollector(m.Doc).OfCategory(BuiltInCategory.OST_TitleBlocks).WhereElementIsElementType().Cast<FamilySymbol>().Single();
+            string message = null;
+            try
+            {
+                GalroLiaOneClickContext.Begin(new GalroLiaOneClickContext.SetupChoices { SelectedTitleBlockTypeId = tb.Id }, true);
+                Assert.Equal(Result.Succeeded, new SheetingAICommand().ExecuteLicensed(m.CommandData, ref message, new ElementSet()));
+            }
+            finally { GalroLiaOneClickContext.End(); }
+        }
+
         [Fact]
         public void SheetingPutsEachRegisteredViewOnOneCdSheetInsideTheUsableArea()
         {
@@ -23,15 +36,7 @@ namespace RevitAIPlugin.Tests
                     GalroLiaOutputRegistry.TryRegisterByExactName(m.Doc, views[i], i < 2 ? Kind.DocumentedFloorPlan : i < 6 ? Kind.Elevation : Kind.EnhancedSection, "test", out _);
                 t.Commit();
             }
-            // Run silently, as ONE CLICK runs it with its setup's title block: on its own it closes on the WPF status pane.
-            FamilySymbol tb = new FilteredElementCollector(m.Doc).OfCategory(BuiltInCategory.OST_TitleBlocks).WhereElementIsElementType().Cast<FamilySymbol>().Single();
-            string message = null;
-            try
-            {
-                GalroLiaOneClickContext.Begin(new GalroLiaOneClickContext.SetupChoices { SelectedTitleBlockTypeId = tb.Id }, true);
-                Assert.Equal(Result.Succeeded, new SheetingAICommand().ExecuteLicensed(m.CommandData, ref message, new ElementSet()));
-            }
-            finally { GalroLiaOneClickContext.End(); }
+            RunSilently(m);
 
             var sheets = new FilteredElementCollector(m.Doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().OrderBy(s => s.SheetNumber).ToList();
             // Each group needs more than half the usable area, so no two share a sheet and each goes through its own placer.
@@ -58,14 +63,7 @@ namespace RevitAIPlugin.Tests
             var m = new TestModel("openingsheets.json", "Level 1");
             OpeningTests.Run(new DoorLegendCommandV2(), m, 1);
             OpeningTests.Run(new WindowLegendCommandV2(), m, 1);
-            FamilySymbol tb = new FilteredElementCollector(m.Doc).OfCategory(BuiltInCategory.OST_TitleBlocks).WhereElementIsElementType().Cast<FamilySymbol>().Single();
-            string message = null;
-            try
-            {
-                GalroLiaOneClickContext.Begin(new GalroLiaOneClickContext.SetupChoices { SelectedTitleBlockTypeId = tb.Id }, true);
-                Assert.Equal(Result.Succeeded, new SheetingAICommand().ExecuteLicensed(m.CommandData, ref message, new ElementSet()));
-            }
-            finally { GalroLiaOneClickContext.End(); }
+            RunSilently(m);
 
             // The A2 sheet holds two panels, so the four door and window panels need two pages.
             var sheets = new FilteredElementCollector(m.Doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().OrderBy(s => s.SheetNumber).ToList();
@@ -78,10 +76,7 @@ namespace RevitAIPlugin.Tests
             {
                 var outlines = s.GetAllViewports().Select(id => ((Viewport)m.Doc.GetElement(id)).GetBoxOutline()).ToList();
                 Assert.Equal(2, outlines.Count);
-                for (int i = 0; i < outlines.Count; i++)
-                    for (int j = i + 1; j < outlines.Count; j++)
-                        Assert.False(outlines[i].MinimumPoint.X < outlines[j].MaximumPoint.X && outlines[j].MinimumPoint.X < outlines[i].MaximumPoint.X
-                            && outlines[i].MinimumPoint.Y < outlines[j].MaximumPoint.Y && outlines[j].MinimumPoint.Y < outlines[i].MaximumPoint.Y, s.SheetNumber);
+                Assert.False(outlines[0].Intersects(outlines[1], 0), s.SheetNumber);
             }
         }
 
