@@ -739,8 +739,8 @@ namespace RevitAIPlugin.Commands // Ωine 11
             centre = origin + rt * u + up * v + vn * depth; // Ωine 659
 
             double backOffset = 40.0; // Ωine 660
-            var from = centre - vn * backOffset; // Ωine 661
-            var to = centre + vn * 0.5; // Ωine 662
+            var from = centre + vn * backOffset; // Ωine 661
+            var to = centre - vn * 0.5; // Ωine 662
             Line ray; // Ωine 663
             try { ray = Line.CreateBound(from, to); } catch { return false; } // Ωine 664
 
