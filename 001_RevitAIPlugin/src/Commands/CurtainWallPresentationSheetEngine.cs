@@ -228,7 +228,11 @@ namespace RevitAIPlugin.Commands
             foreach (CurtainWallPresentationItem item in items)
             {
                 ViewSheet existingSheet;
-                if (FindExistingSheetForView(doc, item.SourceViewId, out existingSheet))
+                if (FindExistingSheetForView(doc, item.SourceViewId, out existingSheet)
+                    && !(existingSheet.SheetNumber != null
+                        && existingSheet.Name != null
+                        && existingSheet.SheetNumber.StartsWith(sheetNumberPrefix, StringComparison.OrdinalIgnoreCase)
+                        && existingSheet.Name.StartsWith(sheetNamePrefix, StringComparison.OrdinalIgnoreCase)))
                 {
                     item.SkippedAlreadyPlaced = true;
                     item.ExistingSheetNumber = existingSheet.SheetNumber;
@@ -300,6 +304,11 @@ namespace RevitAIPlugin.Commands
                     using (Transaction txProfile = new Transaction(doc, "Analyze title block for CW sheets"))
                     {
                         txProfile.Start();
+                        if (!titleBlock.IsActive)
+                        {
+                            titleBlock.Activate();
+                            doc.Regenerate();
+                        }
                         // A temporary sheet is needed because the title block can only be measured
                         // once an instance is placed; it is deleted in the same transaction.
                         ViewSheet probeSheet = ViewSheet.Create(doc, titleBlock.Id);
@@ -501,6 +510,15 @@ namespace RevitAIPlugin.Commands
                                     deferred,
                                     moveCandidates);
                             }
+                        }
+
+                        // Curtain walls that fit no allowed scale in their shared cell get no
+                        // oversize sheet here, so they are recorded as failed.
+                        foreach (CurtainWallPresentationItem unplaced in deferred)
+                        {
+                            unplaced.FailureReason = "OversizedInSharedCell";
+                            result.FailedCount++;
+                            AppendItemLog(log, unplaced);
                         }
                         txPlace.Commit();
                     }
