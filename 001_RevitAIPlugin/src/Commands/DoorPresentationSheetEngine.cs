@@ -177,6 +177,11 @@ namespace RevitAIPlugin.Commands
                     using (var txAnalyze = new Transaction(doc, "Analyze title block for door sheets"))
                     {
                         txAnalyze.Start();
+                        if (!titleBlock.IsActive)
+                        {
+                            titleBlock.Activate();
+                            doc.Regenerate();
+                        }
                         // A temporary sheet is created only to measure the title block and is
                         // deleted in the same transaction. Real sheets are analysed again after
                         // creation.
@@ -333,6 +338,16 @@ namespace RevitAIPlugin.Commands
                                     cellW, cellH, noTitleViewportTypeIdDoor, cell.CellIndex,
                                     item, settings, runResult, log, assignedItems, textPlacements, viewportWatch);
                             }
+                        }
+
+                        // Doors that fit no allowed scale in their shared cell get no oversize
+                        // sheet here, so they are recorded as failed.
+                        foreach (DoorPresentationItem unplaced in assignedItems)
+                        {
+                            unplaced.PlacementPassed = false;
+                            unplaced.FailureReason = "OversizedInSharedCell";
+                            runResult.FailedCount++;
+                            AppendPresentationItemDiagnostic(log, unplaced);
                         }
 
                         tx.Commit();
@@ -1116,6 +1131,7 @@ namespace RevitAIPlugin.Commands
                                 // That is why the heading is drawn again right below, before the
                                 // panels are placed again.
                                 grossDeleted += DeletePresentationElementsOnSheet(doc, sheet, out grossViewports, out grossLines, out grossText, out grossFills);
+                                oversizedItems.RemoveAll(o => batchItems.Contains(o));
                                 finalColumns = Math.Max(1, finalColumns - 1);
                                 // Rows are recomputed from the batch size, not from the plan, so
                                 // every door still gets a cell once there are fewer columns. For
