@@ -283,9 +283,9 @@ namespace RevitAIPlugin.Commands
             ElevAIDedicatedItem candidate = null;
             try { candidate = CreateDedicatedPhysicalElevation(doc, sourcePlan, phys, side, report); }
             catch (Exception ex) { report.Warnings.Add(side.Id + " candidate create failed: " + ex.Message); return false; }
-            // A candidate without visible geometry is deleted along with its views and the
-            // existing view is kept, so a repair never swaps one blank view for another.
-            if (candidate == null || !candidate.HasVisibleGeometry) { if (candidate != null && candidate.MarkerId != ElementId.InvalidElementId) { ElevationMarker m2=doc.GetElement(candidate.MarkerId) as ElevationMarker; if(m2!=null) TryDeleteAiMarkerAndViews(doc,m2);} report.Warnings.Add(side.Id + ": candidate blank; keeping existing view."); return false; }
+            // A candidate without visible geometry or a verified status is deleted along with its
+            // views and the existing view is kept, so a repair never swaps in a blank or unverified view.
+            if (candidate == null || !candidate.HasVisibleGeometry || candidate.Status != "CreatedVerified") { if (candidate != null && candidate.MarkerId != ElementId.InvalidElementId) { ElevationMarker m2=doc.GetElement(candidate.MarkerId) as ElevationMarker; if(m2!=null) TryDeleteAiMarkerAndViews(doc,m2);} report.Warnings.Add(side.Id + ": candidate blank or unverified; keeping existing view."); return false; }
             // The old view is removed through its marker when one is found, so the marker goes
             // with it; otherwise only the view is deleted.
             if(existingItem.ViewId!=candidate.ViewId){ ElevationMarker old=null; if(existingItem.MarkerId!=ElementId.InvalidElementId) old=doc.GetElement(existingItem.MarkerId) as ElevationMarker; if(old==null && existingItem.ViewId!=ElementId.InvalidElementId) old=FindHostMarker(doc,doc.GetElement(existingItem.ViewId) as View); if(old!=null) TryDeleteAiMarkerAndViews(doc,old); else if(existingItem.ViewId!=ElementId.InvalidElementId){ try{doc.Delete(existingItem.ViewId);}catch{} } report.ReplacedViews += 1;}
