@@ -249,6 +249,7 @@ namespace RevitAIPlugin.Commands
                 try { maxViews = marker.MaximumViewCount; } catch { }
 
                 List<ElementId> aiViewIds = new List<ElementId>();
+                bool hostsOtherViews = false;
                 for (int j = 0; j < maxViews; ++j)
                 {
                     ElementId viewId = ElementId.InvalidElementId;
@@ -260,6 +261,10 @@ namespace RevitAIPlugin.Commands
                     if (IsPluginAiElevation(v) || IsAiTaggedElement(v))
                     {
                         aiViewIds.Add(viewId);
+                    }
+                    else
+                    {
+                        hostsOtherViews = true;
                     }
                 }
 
@@ -282,8 +287,9 @@ namespace RevitAIPlugin.Commands
                     catch { }
                 }
 
-                // The marker is deleted after its AI views. The counter is incremented even if
-                // this delete threw.
+                // The marker is deleted after its AI views, unless it still hosts other views. The
+                // counter is incremented even if this delete threw.
+                if (hostsOtherViews) continue;
                 try { doc.Delete(marker.Id); } catch { }
                 if (report != null)
                 {
@@ -353,16 +359,20 @@ namespace RevitAIPlugin.Commands
             int maxViews = 4;
             try { maxViews = marker.MaximumViewCount; } catch { }
 
+            bool hostsOtherViews = false;
             for (int i = 0; i < maxViews; ++i)
             {
                 ElementId viewId = ElementId.InvalidElementId;
                 try { viewId = marker.GetViewId(i); } catch { continue; }
                 if (viewId == null || viewId == ElementId.InvalidElementId) continue;
-                // All hosted views are deleted regardless of AI status, then the marker; each
-                // failure is swallowed individually.
+                // Hosted AI views are deleted, then the marker unless it still hosts other views;
+                // each failure is swallowed individually.
+                View v = doc.GetElement(viewId) as View;
+                if (v != null && !IsPluginAiElevation(v) && !IsAiTaggedElement(v)) { hostsOtherViews = true; continue; }
                 try { doc.Delete(viewId); } catch { }
             }
 
+            if (hostsOtherViews) return;
             try { doc.Delete(marker.Id); } catch { }
         }
 
