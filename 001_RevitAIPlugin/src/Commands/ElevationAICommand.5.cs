@@ -623,7 +623,7 @@ namespace RevitAIPlugin.Commands
                     && actualCrop.Max != null
                     && (actualCrop.Max.Y + 1e-6) >= verticalTopFinite;
                 item.cropTopLocal = topCrop;
-                item.cropBottomLocal = verticalTopFinite;
+                item.cropBottomLocal = bottomCrop;
                 // Example: local house extents of 0 to 40 ft give a projected width of 40 ×
                 // MmPerFoot mm.
                 item.projectedWidth = (houseRight - houseLeft) * MmPerFoot;
