@@ -662,7 +662,7 @@ namespace RevitAIPlugin.Commands
                 localGroundVertical = minVerticalFt + PlanCropHelper.MmToFeet(1000);
 
             result.CalculatedSiteGroundLevelMm = siteGroundZ * MmPerFoot;
-            result.FinalGroundLineVerticalMm = localGroundVertical;
+            result.FinalGroundLineVerticalMm = localGroundVertical * MmPerFoot;
 
             // An earlier tagged region and its top lines are deleted first, so each view keeps at
             // most one ground fill from this code.
