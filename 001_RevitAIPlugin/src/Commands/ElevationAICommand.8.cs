@@ -307,12 +307,12 @@ namespace RevitAIPlugin.Commands
             Transform t = bb.Transform;
             if (t == null) t = Transform.Identity;
 
-            // The label point is the centre of the box in local X and Z, but at its maximum local
-            // Y. It is then moved into model coordinates by the box transform.
+            // The label point is the centre of the box in local X and Y, but at its maximum local
+            // Z. It is then moved into model coordinates by the box transform.
             var local = new XYZ(
                 (bb.Min.X + bb.Max.X) * 0.5,
-                bb.Max.Y,
-                (bb.Min.Z + bb.Max.Z) * 0.5);
+                (bb.Min.Y + bb.Max.Y) * 0.5,
+                bb.Max.Z);
             return t.OfPoint(local);
         }
 
