@@ -247,7 +247,7 @@ namespace RevitAIPlugin.Commands
                     catch { childTransform = accumulatedTransform; }
                     GeometryElement childGeom = null;
                     try { childGeom = gi.GetInstanceGeometry(); } catch { childGeom = null; }
-                    CollectSolidsRecursiveV4(childGeom, childTransform, results, seenSolidKeys);
+                    CollectSolidsRecursiveV4(childGeom, accumulatedTransform, results, seenSolidKeys);
                     // Symbol geometry is read only when instance geometry could not be obtained;
                     // the accumulated transform is applied so results still land in model space.
                     if (childGeom == null)
