@@ -181,10 +181,13 @@ namespace RevitAIPlugin.Commands
                 }
             }
 
+            // The terminal at the lower station takes the minimum face as outside, whichever of
+            // the V5 start or end lies there.
+            bool v5StartIsMin = v5Terminals.StartStation <= v5Terminals.EndStation;
             var startPhysTerm = ResolveV2PhysicalTerminal(
                 doc,
                 v5Terminals.SideName,
-                "Start",
+                v5StartIsMin ? "Start" : "End",
                 v5Terminals.StartMarkerReference,
                 v5Terminals.StartMarkerId,
                 v5Terminals.StartStation,
@@ -195,7 +198,7 @@ namespace RevitAIPlugin.Commands
             var endPhysTerm = ResolveV2PhysicalTerminal(
                 doc,
                 v5Terminals.SideName,
-                "End",
+                v5StartIsMin ? "End" : "Start",
                 v5Terminals.EndMarkerReference,
                 v5Terminals.EndMarkerId,
                 v5Terminals.EndStation,
@@ -203,6 +206,8 @@ namespace RevitAIPlugin.Commands
                 perpDir,
                 acceptedWallIds);
 
+            startPhysTerm.TerminalRole = "Start";
+            endPhysTerm.TerminalRole = "End";
             v5Terminals.ResolvedStartPhysicalTerminal = startPhysTerm;
             v5Terminals.ResolvedEndPhysicalTerminal = endPhysTerm;
 
@@ -325,8 +330,8 @@ namespace RevitAIPlugin.Commands
             // After sorting, an internal face can still share a station with the terminal, so the
             // resolved outside face is forced to the first and last slot so each chain ends on the
             // real outer face.
-            ForceTerminalOutsideToEnd(doc, inRange, startPhysTerm, asStart: true, perpDir, oneMm);
-            ForceTerminalOutsideToEnd(doc, inRange, endPhysTerm, asStart: false, perpDir, oneMm);
+            ForceTerminalOutsideToEnd(doc, inRange, startPhysTerm, asStart: v5StartIsMin, perpDir, oneMm);
+            ForceTerminalOutsideToEnd(doc, inRange, endPhysTerm, asStart: !v5StartIsMin, perpDir, oneMm);
 
             chainFaces.Clear();
             chainFaces.AddRange(inRange);
