@@ -325,12 +325,12 @@ namespace RevitAIPlugin.Commands
             if (runs == null || runs.Count == 0)
                 return;
 
-            // The main line is taken from the first opening wall. Runs within
+            // The main line is taken from the outermost opening wall. Runs within
             // FACADE_LINE_MATCH_TOL_FT of it are the main facade already dimensioned and are
             // skipped.
             double? mainLine = openingWallsRaw == null || openingWallsRaw.Count <= 0
                 ? (double?)null
-                : WallFacadeCoordinate(openingWallsRaw[0], side);
+                : OuterFacadeCoordinate(openingWallsRaw, side);
             int candidateWalls = runs.Sum(r => r.Count);
             int runIndex = 0;
             bool headerWritten = false;
@@ -2809,7 +2809,7 @@ namespace RevitAIPlugin.Commands
                 .OfCategory(BuiltInCategory.OST_Walls)
                 .WhereElementIsNotElementType();
 
-            foreach (Wall w in col.Cast<Wall>())
+            foreach (Wall w in col.OfType<Wall>())
             {
                 if (w == null) continue;
                 if (w.LevelId != levelId) continue;
