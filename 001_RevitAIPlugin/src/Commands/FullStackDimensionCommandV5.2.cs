@@ -535,7 +535,10 @@ namespace RevitAIPlugin.Commands
                         report.AppendLine("overallCreationAttempted=no");
                         report.AppendLine("reason=overall creation not requested for this call");
                     }
-                    tx.Commit();
+                    if (tx.Commit() != TransactionStatus.Committed)
+                    {
+                        throw new Exception("Transaction did not commit.");
+                    }
                 }
                 catch (Exception ex)
                 {
