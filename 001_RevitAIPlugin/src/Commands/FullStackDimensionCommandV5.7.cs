@@ -672,10 +672,9 @@ namespace RevitAIPlugin.Commands
                 if (instance == null) continue;
 
                 GeometryElement symbolGeom = null;
-                // GetInstanceGeometry already returns geometry placed by this instance's
-                // transform. Composing instance.Transform again applies that placement on top of
-                // it.
-                try { symbolGeom = instance.GetInstanceGeometry(); } catch { symbolGeom = null; }
+                // GetSymbolGeometry returns geometry in the symbol's own coordinates, so this
+                // instance's transform is composed below to place it.
+                try { symbolGeom = instance.GetSymbolGeometry(); } catch { symbolGeom = null; }
                 if (symbolGeom == null) continue;
 
                 var childTransform = accumulatedTransform;
