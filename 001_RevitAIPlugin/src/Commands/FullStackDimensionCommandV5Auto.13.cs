@@ -65,7 +65,7 @@ namespace RevitAIPlugin.Commands
 
             // Visible opening cut faces are sorted by centre station, so candidates are produced
             // along the station axis.
-            List<InteriorFaceEntryV5> openingCutFaces = visibility.FacesV5
+            List<InteriorFaceEntryV5> openingCutFaces = (visibility.FacesV5 ?? Enumerable.Empty<InteriorFaceEntryV5>())
                 .Where(f => f != null && f.IsVisibleOpeningCut)
                 .OrderBy(f => f.CenterStation)
                 .ToList();
@@ -443,20 +443,22 @@ namespace RevitAIPlugin.Commands
                     }
                     // Candidates are grouped by station rounded to whole millimetres, since 304.8
                     // mm make one foot. A station of 3.2808 ft becomes 1000 mm, so starts and ends
-                    // that land within half a millimetre of each other fall into one group. A
-                    // group only joins the chain when it holds both an OpeningStart and an
-                    // OpeningEnd. Each opening adds its start and end at different stations, so
-                    // they usually land in separate groups, and such an opening adds no edges
-                    // here.
+                    // that land within half a millimetre of each other fall into one group. Each
+                    // group adds the OpeningStart and OpeningEnd it holds, whichever are present,
+                    // so an opening whose start and end land in separate groups still adds both
+                    // edges here.
                     foreach (IGrouping<long, OpeningChainReferenceCandidateAuto> group in candidates
                         .GroupBy(c => Math.Abs(c.Station) < 1e-6 ? 0L : (long)Math.Round(c.Station * 304.8))
                         .OrderBy(g => g.Average(c => c.Station)))
                     {
                         OpeningChainReferenceCandidateAuto start = group.FirstOrDefault(c => string.Equals(c.Role, "OpeningStart", StringComparison.OrdinalIgnoreCase));
                         OpeningChainReferenceCandidateAuto end = group.FirstOrDefault(c => string.Equals(c.Role, "OpeningEnd", StringComparison.OrdinalIgnoreCase));
-                        if (start != null && end != null)
+                        if (start != null)
                         {
                             chain.Add(start);
+                        }
+                        if (end != null)
+                        {
                             chain.Add(end);
                         }
                     }
