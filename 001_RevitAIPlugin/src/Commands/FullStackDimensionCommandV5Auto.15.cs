@@ -337,10 +337,11 @@ namespace RevitAIPlugin.Commands
                         continue;
 
                     // Face stations are compared against bounding-box stations in the same
-                    // min/max, so StationMm has to be in the same unit as the dot products above.
+                    // min/max, so StationMm is converted to feet to match the dot products above.
                     // Otherwise the extent mixes scales.
-                    if (face.StationMm < minStation) minStation = face.StationMm;
-                    if (face.StationMm > maxStation) maxStation = face.StationMm;
+                    double faceStation = face.StationMm / 304.8;
+                    if (faceStation < minStation) minStation = faceStation;
+                    if (faceStation > maxStation) maxStation = faceStation;
                 }
             }
 
