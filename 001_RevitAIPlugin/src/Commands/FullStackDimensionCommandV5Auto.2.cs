@@ -777,6 +777,15 @@ namespace RevitAIPlugin.Commands
                                 openingWalls = selectedWall2OpeningWalls.ToList();
                                 report.AppendLine("extendedNorthFailed=yes");
                                 report.AppendLine("baselineNorthFallbackUsed=yes");
+                                placementContext = FullStackSidePlacementContext.Resolve(
+                                    doc,
+                                    activePlan,
+                                    sideContext.Name,
+                                    sideContext.StationAxis,
+                                    sideContext.OutwardDirection,
+                                    chainWalls.Concat(openingWalls).ToList(),
+                                    report);
+                                v2SidePlacementContextsBySide[sideContext.Name] = placementContext;
                                 logger.Flush();
 
                                 // If the retry baseline cannot be built, result keeps the failed
@@ -913,6 +922,15 @@ namespace RevitAIPlugin.Commands
                                 openingWalls = selectedWall2OpeningWalls.ToList();
                                 report.AppendLine("extendedSouthFailed=yes");
                                 report.AppendLine("baselineSouthFallbackUsed=yes");
+                                placementContext = FullStackSidePlacementContext.Resolve(
+                                    doc,
+                                    activePlan,
+                                    sideContext.Name,
+                                    sideContext.StationAxis,
+                                    sideContext.OutwardDirection,
+                                    chainWalls.Concat(openingWalls).ToList(),
+                                    report);
+                                v2SidePlacementContextsBySide[sideContext.Name] = placementContext;
                                 logger.Flush();
 
                                 if (TryBuildExteriorBaseLineAuto(
@@ -1056,6 +1074,15 @@ namespace RevitAIPlugin.Commands
                                 report.AppendLine("extendedWestFailed=yes");
                                 report.AppendLine("westEnvelopeBranchFixFailed=yes");
                                 report.AppendLine("baselineWestFallbackUsed=yes");
+                                placementContext = FullStackSidePlacementContext.Resolve(
+                                    doc,
+                                    activePlan,
+                                    sideContext.Name,
+                                    sideContext.StationAxis,
+                                    sideContext.OutwardDirection,
+                                    chainWalls.Concat(openingWalls).ToList(),
+                                    report);
+                                v2SidePlacementContextsBySide[sideContext.Name] = placementContext;
                                 logger.Flush();
 
                                 if (TryBuildExteriorBaseLineAuto(
