@@ -398,7 +398,7 @@ namespace RevitAIPlugin.Commands
                 Representative = bestExterior.ExteriorCorner ?? bestExterior.Pair.FaceCentroid ?? bestExterior.Pair.Candidate.Representative ?? XYZ.Zero,
                 SourceWallId = GalroLiaElementIdCompat.GetValue(bestExterior.Pair.Wall.Id),
                 IsExteriorFace = true,
-                IsInteriorFace = bestExterior.OnExteriorOutline && !bestExterior.InteriorCornerRejected,
+                IsInteriorFace = bestExterior.InteriorCornerRejected,
                 FacadeDepthFt = run.HostFacadeDepth,
                 Reason = "exterior-face-continuity with host façade exterior face"
             };
