@@ -216,7 +216,7 @@ namespace RevitAIPlugin.Commands
                 projected = projected - normal * o;
             }
             s.bkc = projected;
-            double depth = hostExt.B.DistanceTo(projected);
+            double depth = Flatten(hostExt.B).DistanceTo(projected);
             // The allowed plane distance is the smaller of the opening tolerance and a quarter of
             // the wall thickness. For example, a 0.8 ft wall allows at most 0.2 ft.
             double maxDepth = c.bjq > 1e-9 ? Math.Min(OpeningWidthTolFt, c.bjq * 0.25) : OpeningWidthTolFt;
