@@ -55,12 +55,14 @@ namespace RevitAIPlugin.Commands
             double chainMinS = double.MaxValue, chainMaxS = double.MinValue;
             ExpandStationRangeFromWalls(chainWalls, stationAxis, ref chainMinS, ref chainMaxS);
             ExpandStationRangeFromWalls(openingWalls, stationAxis, ref chainMinS, ref chainMaxS);
-            // With no chain or opening walls the range stays at its sentinels. It is pinned to 0
-            // so later Min and Max merges are not poisoned by MaxValue.
+            // With no chain or opening walls the range stays at its sentinels. It is pinned to the
+            // facade run's range (or 0 without a valid run) so later Min and Max merges are not
+            // poisoned by MaxValue.
             if (chainMinS == double.MaxValue)
             {
-                chainMinS = 0;
-                chainMaxS = 0;
+                bool hasFacadeRange = facade != null && facade.IsValid;
+                chainMinS = hasFacadeRange ? Math.Min(facade.StartStation, facade.EndStation) : 0;
+                chainMaxS = hasFacadeRange ? Math.Max(facade.StartStation, facade.EndStation) : 0;
             }
 
             // Min and Max keep the range ordered even if the expansion helper left it reversed.
