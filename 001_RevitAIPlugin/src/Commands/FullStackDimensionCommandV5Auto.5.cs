@@ -267,8 +267,8 @@ namespace RevitAIPlugin.Commands
         }
 
         /// <summary>
-        /// Keeps candidates whose station span is not fully covered by another parallel wall in the
-        /// set; the computed outer value is passed on but the coverage test does not read it.
+        /// Keeps candidates whose station span is not fully covered by a parallel wall further out
+        /// in the set; the computed outer value is passed on but the coverage test does not read it.
         /// </summary>
         private static List<FacadeWallInfo> FilterChainByOutermostBand(List<FacadeWallInfo> candidates, FacadeSideContext side)
         {
@@ -288,9 +288,13 @@ namespace RevitAIPlugin.Commands
             FacadeSideContext side,
             double outer)
         {
-            // Filters to walls whose X-direction flag equals side.IsVertical. Each candidate is
-            // also in this list and covers itself, which bears on what survives the filter.
-            var parallel = all.Where(w => w.IsXDirection == side.IsVertical).ToList();
+            // Filters to the other walls that run along the side, as chain discovery does, and lie
+            // further out; the candidate itself is left out so it cannot cover its own span, and
+            // of two walls on one span only the inner one is dropped.
+            double cDepth = candidate.Midpoint.DotProduct(side.OutwardDirection);
+            var parallel = all.Where(w => !ReferenceEquals(w, candidate) &&
+                (side.IsVertical ? w.IsYDirection : w.IsXDirection) &&
+                w.Midpoint.DotProduct(side.OutwardDirection) > cDepth).ToList();
             double cd0 = candidate.Line.GetEndPoint(0).DotProduct(side.StationAxis);
             double cd1 = candidate.Line.GetEndPoint(1).DotProduct(side.StationAxis);
             double cMin = Math.Min(cd0, cd1);
