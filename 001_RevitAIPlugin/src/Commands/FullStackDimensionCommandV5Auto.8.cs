@@ -231,10 +231,9 @@ namespace RevitAIPlugin.Commands
             if (exteriorVirtual != null)
             {
                 d.SelectedExteriorWallId = exteriorVirtual.WallId;
-                // The exterior wall's id goes into the interior-continuation set, so the chain
-                // pass below removes it as well. The log line reports this wall as
-                // ignoredInteriorContinuationWallId.
-                d.ExplicitInteriorContinuationWallIds.Add(exteriorVirtual.WallId);
+                // The exterior wall's id is kept out of the interior-continuation set, so the
+                // chain pass below does not remove it on that ground.
+                d.ExplicitInteriorContinuationWallIds.Remove(exteriorVirtual.WallId);
             }
             else if (d.GiWallId > 0 && d.ExplicitInteriorContinuationWallIds.Contains(d.GiWallId))
             {
@@ -311,7 +310,7 @@ namespace RevitAIPlugin.Commands
             log.AppendLine("selectedExteriorBranchWallId=" + d.SelectedExteriorBranchWallId);
             log.AppendLine("selectedExteriorIntervalStartMm=" + FtToMm(d.ExteriorIntervalStart));
             log.AppendLine("selectedExteriorIntervalEndMm=" + FtToMm(d.ExteriorIntervalEnd));
-            log.AppendLine("ignoredInteriorContinuationWallId=" + (d.SelectedExteriorWallId > 0 ? d.SelectedExteriorWallId.ToString() : "n/a"));
+            log.AppendLine("ignoredInteriorContinuationWallId=" + (d.SelectedExteriorWallId > 0 && d.ExplicitInteriorContinuationWallIds.Contains(d.SelectedExteriorWallId) ? d.SelectedExteriorWallId.ToString() : "n/a"));
             log.AppendLine("finalWestTerminalWallId=" + (d.FinalWestTerminalWallId > 0 ? d.FinalWestTerminalWallId.ToString() : "n/a"));
             log.AppendLine("finalWestTerminalStationMm=" + (d.FinalWestTerminalWallId > 0 ? FtToMm(d.FinalWestTerminalStation).ToString() : "n/a"));
             log.AppendLine("removedInteriorControllingChainWallIds=" + string.Join(",", removedIds));
