@@ -382,12 +382,6 @@ namespace RevitAIPlugin.Commands
                 }
                 startStation = Math.Min(startStation, ownership.FarthestProfileLowStationFt);
                 endStation = Math.Max(endStation, ownership.FarthestProfileHighStationFt);
-                if (ownership.ExteriorDepthFt != 0.0)
-                {
-                    // ExteriorDepthFt is a depth, yet it is merged into the station end here; any
-                    // nonzero value can stretch the end station.
-                    endStation = Math.Max(endStation, ownership.ExteriorDepthFt);
-                }
             }
 
             // Wall extents are merged after ownership so their endpoints are always covered, even
@@ -565,11 +559,6 @@ namespace RevitAIPlugin.Commands
                 s1 = Math.Max(s1, ownership.GlobalEndStationFt);
                 s0 = Math.Min(s0, ownership.FarthestProfileLowStationFt);
                 s1 = Math.Max(s1, ownership.FarthestProfileHighStationFt);
-                if (ownership.ExteriorDepthFt != 0.0)
-                {
-                    // Mirrors the caller: a nonzero ExteriorDepthFt widens the station end s1.
-                    s1 = Math.Max(s1, ownership.ExteriorDepthFt);
-                }
             }
 
             // Same 100 mm floor as the caller, checked again because the span here is rebuilt
