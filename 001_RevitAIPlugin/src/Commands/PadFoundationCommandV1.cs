@@ -67,7 +67,7 @@ namespace RevitAIPlugin.Commands
                     return Result.Failed;
                 }
 
-                ElementId dimTypeId = doc.GetDefaultElementTypeId(ElementTypeGroup.LinearDimensionType);
+                ElementId dimTypeId = doc.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType);
 
                 int created = 0;
                 int skipped = 0;
