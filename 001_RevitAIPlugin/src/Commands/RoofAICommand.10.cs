@@ -420,13 +420,20 @@ namespace RevitAIPlugin.Commands
             }
 
             DrawMonoSideTrussFromRoofCut(doc, view, left, right, topLeft, topRight, bottomLeft, bottomRight);
-            result.Valid = true;
+            result.Valid = monoSideTrussDrawn;
+            if (!result.Valid)
+            {
+                result.Message = "Side repeat truss could not be drawn from the roof cut.";
+                return result;
+            }
             result.ChordCount = 2;
             result.TopChordLineSource = result.TopChordLineSource ?? "Side roof-cut rectangle";
             result.TopChordDetectMethod = "DrawMonoSideRepeatView";
             result.TopChordStatus = "Along slope";
             return result;
         }
+
+        private bool monoSideTrussDrawn;
 
         private void DrawMonoSideTrussFromRoofCut(
             Document doc,
@@ -439,6 +446,7 @@ namespace RevitAIPlugin.Commands
             XYZ bottomRight)
         {
             const double monoSideSpacingMm = SideFrameSpacingMm;
+            monoSideTrussDrawn = false;
 
             XYZ uOriginMain = view.Origin;
             XYZ uRightMain = view.RightDirection.Normalize();
@@ -460,7 +468,7 @@ namespace RevitAIPlugin.Commands
             double bearingChordTopV = bearingChordV + cutBandThickness;
 
             // If any of the three horizontal spans cannot be found, the method returns without
-            // drawing anything, and the caller still reports success.
+            // drawing anything, and the caller reports failure.
             if (!TryGetHorizontalSpanAtV(uOriginMain, uRightMain, vUpMain, bottomLeft, topLeft, bottomRight, topRight, originV, out double topLeftU, out double topRightU))
                 return;
             if (!TryGetHorizontalSpanAtV(uOriginMain, uRightMain, vUpMain, bottomLeft, topLeft, bottomRight, topRight, bottomChordCenterlineV, out double innerLeftU, out double innerRightU))
@@ -473,6 +481,7 @@ namespace RevitAIPlugin.Commands
                 || bearingInnerClearRightU <= bearingInnerClearLeftU + MmToFeet(MonoPickInsetBelowTopMm))
                 return;
 
+            monoSideTrussDrawn = true;
             double bearingSpanAlongV = bearingInnerClearRightU - bearingInnerClearLeftU;
             double frameSpacing = MmToFeet(monoSideSpacingMm);
             // Same frame layout rule as Mono Section 01: floor(span / spacing) + 1 frames, centred
