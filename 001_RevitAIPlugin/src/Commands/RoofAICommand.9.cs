@@ -385,7 +385,7 @@ namespace RevitAIPlugin.Commands
             GableSectionViewKind effective = ClassifyGableSectionView(view, roof, left, right, out tOut, out uOut, out vOut);
             if (forceSection.HasValue)
                 effective = forceSection.Value;
-            else if (effective == GableSectionViewKind.Uncertain)
+            else if (effective == GableSectionViewKind.Uncertain && !suppressInternalClassificationUi)
                 effective = PromptGableSectionView();
 
             int gPhysTpc;
