@@ -506,6 +506,18 @@ namespace RevitAIPlugin.Commands
             if (!anyStripped || work.Count < 4) return false;
             repairedLines = new List<Line>();
             for (int i = 0; i < work.Count; i++) repairedLines.Add(work[i].Curve);
+            // Close the gaps the removed returns leave: each line is made to start where the one
+            // before it ends, and a line parallel to that one moves with its start.
+            for (int k = 1, n = repairedLines.Count; k <= 2 * n; k++)
+            {
+                Line prev = repairedLines[(k - 1) % n], cur = repairedLines[k % n];
+                XYZ joint = prev.GetEndPoint(1), start = cur.GetEndPoint(0);
+                if (joint.IsAlmostEqualTo(start, 0.0001)) continue;
+                XYZ dPrev = Get2DDirection(prev), dCur = Get2DDirection(cur);
+                bool parallel = dPrev != null && dCur != null && dPrev.DotProduct(dCur) >= 0.999;
+                try { repairedLines[k % n] = Line.CreateBound(joint, cur.GetEndPoint(1) + (parallel ? joint - start : XYZ.Zero)); }
+                catch { }
+            }
             return true;
         }
 
