@@ -169,6 +169,7 @@ namespace RevitAIPlugin.Commands
                             selectedSlabEffectiveMaxU = evaluationMaxU;
                         }
                     }
+                    continue;
                 }
                 else if (TryGetFloorSolidIntervalAlongSection(doc, view, axes, floor, spanToleranceFeet, out var floorInterval))
                 {
