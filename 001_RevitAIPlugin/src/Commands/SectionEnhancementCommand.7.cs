@@ -40,10 +40,10 @@ namespace RevitAIPlugin.Commands
 				t = (worldZ - origin.Z) / denomZ;
 			}
 			XYZ wLinePt = origin + up * t;
-			double uMinBox = (worldMin - origin).DotProduct(right);
-			double uMaxBox = (worldMax - origin).DotProduct(right);
-			// Projected box corners can come out reversed when right points toward negative X or
-			// Y, so they are swapped to keep uMinBox <= uMaxBox.
+			double uMinBox;
+			double uMaxBox;
+			ProjectBoxCornersOnAxis(Transform.Identity, worldMin, worldMax, origin, right, out uMinBox, out uMaxBox);
+			// The projected range is kept ordered so that uMinBox <= uMaxBox.
 			if (uMaxBox < uMinBox)
 			{
 				double swapTmp = uMinBox;
@@ -337,8 +337,6 @@ namespace RevitAIPlugin.Commands
 					return false;
 				}
 				Transform tW = bb.Transform ?? Transform.Identity;
-				XYZ mnW = tW.OfPoint(bb.Min);
-				XYZ mxW = tW.OfPoint(bb.Max);
 				double denomZ = up.Z;
 				double t;
 				if (Math.Abs(denomZ) < 1E-06)
@@ -350,8 +348,9 @@ namespace RevitAIPlugin.Commands
 					t = (worldZ - origin.Z) / denomZ;
 				}
 				XYZ wLinePt = origin + up * t;
-				double uMin = (mnW - origin).DotProduct(right);
-				double uMax = (mxW - origin).DotProduct(right);
+				double uMin;
+				double uMax;
+				ProjectBoxCornersOnAxis(tW, bb.Min, bb.Max, origin, right, out uMin, out uMax);
 				if (uMax < uMin)
 				{
 					double swapTmp = uMin;
@@ -431,6 +430,24 @@ namespace RevitAIPlugin.Commands
 		private static double MmToFeetStaticLocal(double mm)
 		{
 			return mm / 304.8;
+		}
+		private static void ProjectBoxCornersOnAxis(Transform tW, XYZ mn, XYZ mx, XYZ origin, XYZ axis, out double uMin, out double uMax)
+		{
+			uMin = double.MaxValue;
+			uMax = double.MinValue;
+			for (int i = 0; i < 8; i++)
+			{
+				XYZ p = new XYZ(((i & 1) == 0) ? mn.X : mx.X, ((i & 2) == 0) ? mn.Y : mx.Y, ((i & 4) == 0) ? mn.Z : mx.Z);
+				double u = (tW.OfPoint(p) - origin).DotProduct(axis);
+				if (u < uMin)
+				{
+					uMin = u;
+				}
+				if (u > uMax)
+				{
+					uMax = u;
+				}
+			}
 		}
 		/// <summary>
 		/// Prefers the lowest Z of solids near the section plane and falls back to the whole
