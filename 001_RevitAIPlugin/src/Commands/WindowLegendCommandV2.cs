@@ -334,6 +334,23 @@ public class WindowLegendCommandV2 : IExternalCommand
                             // either prefix keeps its current name.
                             var existingView = FindExistingWindowLegendView(doc, group.DisplayMark);
 
+                            // A view found by code is reused only if it still frames this group's
+                            // representative window; a view left from the type that held the code
+                            // before is replaced.
+                            var reuseWindow = doc.GetElement(group.RepresentativeWindowId) as FamilyInstance;
+                            if (existingView != null && !WindowLegendViewFramesWindow(existingView, reuseWindow))
+                            {
+                                bool ownedView = (existingView.Name != null
+                                        && existingView.Name.StartsWith(LegendViewPrefix, StringComparison.OrdinalIgnoreCase))
+                                    || RevitAIPlugin.Shared.GalroLiaOutputRegistry.IsGalroLiaOwned(existingView);
+                                if (ownedView)
+                                {
+                                    SafeDeleteGalroLiaWindowLegendView(doc, existingView, log);
+                                }
+
+                                existingView = null;
+                            }
+
                             if (existingView != null)
                             {
                                 group.SourceViewId = existingView.Id;
@@ -2526,6 +2543,25 @@ public class WindowLegendCommandV2 : IExternalCommand
         }
 
         return extracted.ToUpperInvariant();
+    }
+
+    private static bool WindowLegendViewFramesWindow(ViewSection view, FamilyInstance window)
+    {
+        if (view == null || window == null)
+        {
+            return true;
+        }
+
+        BoundingBoxXYZ crop = view.CropBox;
+        BoundingBoxXYZ bb = window.get_BoundingBox(null);
+        if (crop == null || crop.Transform == null || bb == null)
+        {
+            return true;
+        }
+
+        XYZ local = crop.Transform.Inverse.OfPoint((bb.Min + bb.Max) * 0.5);
+        return local.X >= crop.Min.X && local.X <= crop.Max.X
+            && local.Y >= crop.Min.Y && local.Y <= crop.Max.Y;
     }
 
     private static ViewSection FindExistingWindowLegendView(Document doc, string displayMark)
