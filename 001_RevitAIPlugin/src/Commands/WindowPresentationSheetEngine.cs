@@ -197,6 +197,11 @@ namespace RevitAIPlugin.Commands
                     using (Transaction txAnalyze = new Transaction(doc, "Analyze title block for window sheets"))
                     {
                         txAnalyze.Start();
+                        if (!titleBlock.IsActive)
+                        {
+                            titleBlock.Activate();
+                            doc.Regenerate();
+                        }
                         // A temporary sheet is created so the analyzer can measure a placed title
                         // block instance. The sheet is deleted in the same transaction.
                         ViewSheet probe = ViewSheet.Create(doc, titleBlock.Id);
@@ -370,6 +375,15 @@ namespace RevitAIPlugin.Commands
                                     textEntries,
                                     viewportStopwatch);
                             }
+                        }
+
+                        // Windows that fit no allowed scale in their shared cell get no oversize
+                        // sheet here, so they are recorded as failed.
+                        foreach (WindowPresentationItem unplaced in oversized)
+                        {
+                            unplaced.FailureReason = "OversizedInSharedCell";
+                            result.FailedCount++;
+                            AppendItemLog(log, unplaced);
                         }
                         txPlace.Commit();
                     }
