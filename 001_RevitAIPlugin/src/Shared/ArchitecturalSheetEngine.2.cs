@@ -130,7 +130,7 @@ namespace RevitAIPlugin.Shared
                         Reused = true
                     };
                     currentInfo = existingInfo;
-                    sheetOutlines = new List<Outline>();
+                    sheetOutlines.Clear();
                 }
                 else
                 {
@@ -138,7 +138,7 @@ namespace RevitAIPlugin.Shared
                     // time. With 3 owned sheets the next sheet gets the number prefix followed by
                     // "04".
                     int nextNumber = FindPluginOwnedSheetsByNamePrefix(doc, sheetNamePrefix).Count + 1;
-                    string newSheetName = SheetNameSections + " " + nextNumber.ToString("00");
+                    string newSheetName = sheetNamePrefix + " " + nextNumber.ToString("00");
                     string sequenceNumber = sheetNumberPrefix + nextNumber.ToString("00");
                     currentSheet = CreateSheet(doc, titleBlock, sequenceNumber, newSheetName, out currentInfo);
                 }
@@ -164,7 +164,16 @@ namespace RevitAIPlugin.Shared
                 cursorX = usable.MinX + marginFt;
                 cursorY = usable.MaxY - marginFt;
                 rowHeight = 0;
-                sheetOutlines = new List<Outline>();
+                sheetOutlines.Clear();
+                if (currentSheet != null)
+                {
+                    foreach (ElementId existingVpId in currentSheet.GetAllViewports())
+                    {
+                        var existingVp = doc.GetElement(existingVpId) as Viewport;
+                        if (existingVp == null) continue;
+                        try { sheetOutlines.Add(existingVp.GetBoxOutline()); } catch { }
+                    }
+                }
             };
 
             for (int i = 0; i < views.Count; i++)
@@ -193,6 +202,7 @@ namespace RevitAIPlugin.Shared
 
                 TryPlaceViewOnCurrentSheet(doc, ref currentSheet, ref currentInfo, ref usable, ref cursorX, ref cursorY, ref rowHeight, sheetOutlines, titleBlock, tbSelection, view, sheetNamePrefix, sheetNumberPrefix, marginFt, sheetsOut, placementsOut, skipLog, regenerate, createNewSheet);
             }
+            if (currentInfo != null) { sheetsOut.Add(currentInfo); }
         }
 
         /// <summary>Places each enhanced section on its own section sheet at the centre of the usable area, keeping its scale, and writes a sheeting audit.</summary>
@@ -557,6 +567,7 @@ namespace RevitAIPlugin.Shared
                     // keeping it would block placing the same view on the next sheet.
                     try { doc.Delete(vpForPlace.Id); } catch { }
                     // Force a fresh sheet and retry this view there.
+                    if (info != null) { sheetsOut.Add(info); }
                     sheet = null;
                     info = null;
                     usable = null;
