@@ -978,11 +978,11 @@ namespace RevitAIPlugin.Shared
             if (t == null)
                 t = Transform.Identity;
 
-            // X and Z are centred, and Y is taken at Max, the top of the box in its local frame.
+            // X and Y are centred, and Z is taken at Max, the top of the box in its local frame.
             XYZ localMid = new XYZ(
                 (box.Min.X + box.Max.X) * 0.5,
-                box.Max.Y,
-                (box.Min.Z + box.Max.Z) * 0.5);
+                (box.Min.Y + box.Max.Y) * 0.5,
+                box.Max.Z);
             return t.OfPoint(localMid);
         }
 
