@@ -515,7 +515,17 @@ namespace RevitAIPlugin.Shared
         private static void DeleteChainDimension(Document doc, ElementId id)
         {
             if (doc == null || id == null || id == ElementId.InvalidElementId) return;
-            try { doc.Delete(id); } catch { }
+            try
+            {
+                if (doc.IsModifiable) { doc.Delete(id); return; }
+                using (var tx = new Transaction(doc, "GALROLIA Facade Dime — Reject"))
+                {
+                    tx.Start();
+                    doc.Delete(id);
+                    tx.Commit();
+                }
+            }
+            catch { }
         }
     }
 }
