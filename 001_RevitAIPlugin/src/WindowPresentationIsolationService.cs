@@ -73,7 +73,7 @@ namespace RevitAIPlugin
             {
                 // The view itself is skipped because the collector for a view can return the view
                 // element.
-                if (element == null || windowKeepSet.Contains(element.Id) || element.Id == view.Id)
+                if (element == null || windowKeepSet.Contains(element.Id) || element.Id == view.Id || element is Dimension)
                 {
                     continue;
                 }
