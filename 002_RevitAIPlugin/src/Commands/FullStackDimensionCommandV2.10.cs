@@ -810,7 +810,7 @@ namespace RevitAIPlugin.Commands
             foreach (Wall wall in new FilteredElementCollector(doc, view.Id)
                          .OfCategory(BuiltInCategory.OST_Walls)
                          .WhereElementIsNotElementType()
-                         .Cast<Wall>())
+                         .OfType<Wall>())
             {
                 if (wall == null || wall.LevelId != levelId)
                 {
