@@ -83,7 +83,7 @@ namespace RevitAIPlugin.Commands
 					{
 						geometryElement = null;
 					}
-					FullStackDimensionCommandV2.CollectSolids(geometryElement, instanceTransform, solids, seen);
+					FullStackDimensionCommandV2.CollectSolids(geometryElement, transform, solids, seen);
 					// Symbol geometry is read only when instance geometry could not be obtained,
 					// so solids are not collected twice.
 					bool flag = geometryElement == null;
