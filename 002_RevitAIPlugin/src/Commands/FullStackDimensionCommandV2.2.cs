@@ -712,6 +712,19 @@ namespace RevitAIPlugin.Commands
                     existingResult.OverallDimensionId = retryOverallDimensionId;
                     result.OverallDimensionsCreated++;
                 }
+                // A retry dimension the normal pass already had is a duplicate and is deleted.
+                bool dropRetryWall = normalWallCreated && retryWallCreated;
+                bool dropRetryOverall = normalOverallCreated && retryOverallCreated;
+                if (dropRetryWall || dropRetryOverall)
+                {
+                    using (var tx = new Transaction(doc, "FullStack Dim V2 Retry Duplicates - " + sideName))
+                    {
+                        tx.Start();
+                        if (dropRetryWall) doc.Delete(retryWallDimensionId);
+                        if (dropRetryOverall) doc.Delete(retryOverallDimensionId);
+                        tx.Commit();
+                    }
+                }
                 // Any successful retry clears the old failure reason. If the retry fails without a
                 // reason of its own, the failure reason from the normal pass is kept.
                 if (retryWallCreated || retryOverallCreated)
