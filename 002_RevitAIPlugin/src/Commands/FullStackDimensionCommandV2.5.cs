@@ -130,29 +130,32 @@ namespace RevitAIPlugin.Commands
                         // edges then share one station and will merge during deduplication.
                         XYZ leftPerp = TryGetRoughOpeningFaceUv(leftRef) ?? probe.ParentUv;
                         XYZ rightPerp = TryGetRoughOpeningFaceUv(rightRef) ?? probe.ParentUv;
-                        orderedRefs.Add(new SideOpeningRef
+                        if (leftPerp != null && rightPerp != null)
                         {
-                            Reference = leftRef,
-                            Station = leftPerp.DotProduct(alongDir),
-                            RoleName = probe.Role ?? "door",
-                            SourceElementId = probe.SourceRunId,
-                            ParentPanelId = 0,
-                            ReferenceKind = "family-left-reference",
-                            OpeningIndex = probe.OpeningIndex
-                        });
-                        orderedRefs.Add(new SideOpeningRef
-                        {
-                            Reference = rightRef,
-                            Station = rightPerp.DotProduct(alongDir),
-                            RoleName = probe.Role ?? "door",
-                            SourceElementId = probe.SourceRunId,
-                            ParentPanelId = 0,
-                            ReferenceKind = "family-right-reference",
-                            OpeningIndex = probe.OpeningIndex
-                        });
-                        topLeftSegmentCount += 2;
-                        openingInsertRefs += 2;
-                        continue;
+                            orderedRefs.Add(new SideOpeningRef
+                            {
+                                Reference = leftRef,
+                                Station = leftPerp.DotProduct(alongDir),
+                                RoleName = probe.Role ?? "door",
+                                SourceElementId = probe.SourceRunId,
+                                ParentPanelId = 0,
+                                ReferenceKind = "family-left-reference",
+                                OpeningIndex = probe.OpeningIndex
+                            });
+                            orderedRefs.Add(new SideOpeningRef
+                            {
+                                Reference = rightRef,
+                                Station = rightPerp.DotProduct(alongDir),
+                                RoleName = probe.Role ?? "door",
+                                SourceElementId = probe.SourceRunId,
+                                ParentPanelId = 0,
+                                ReferenceKind = "family-right-reference",
+                                OpeningIndex = probe.OpeningIndex
+                            });
+                            topLeftSegmentCount += 2;
+                            openingInsertRefs += 2;
+                            continue;
+                        }
                     }
 
                     double openingExtent = TryGetOpeningExtent(probe.SourceElement);
@@ -433,7 +436,7 @@ namespace RevitAIPlugin.Commands
                         interiorRows = interiorRows.OrderBy(r => r.Station).ToList();
                         foreach (var r in interiorRows)
                             appendUnassigned(r);
-                        if (pRight != null) appendUnassigned(pRight);
+                        if (pRight != null && !ReferenceEquals(pRight, pLeft)) appendUnassigned(pRight);
                 }
 
                 SideOpeningRef lastPanelRight = null;
