@@ -111,14 +111,15 @@ namespace RevitAIPlugin.Commands
 
                 foreach (ElementId id in ids)
                 {
-                    // An insert reported by more than one wall is handled only for the first wall
-                    // that lists it.
-                    if (id == null || !seenInsertIds.Add(GalroLiaElementIdCompat.GetValue(id)))
+                    // An insert reported by more than one wall is handled only once, for the wall
+                    // that hosts it.
+                    if (id == null)
                         continue;
 
                     FamilyInstance instance = doc.GetElement(id) as FamilyInstance;
                     // Only inserts whose host is this wall are kept.
-                    if (instance == null || instance.Host == null || instance.Host.Id != wall.Id)
+                    if (instance == null || instance.Host == null || instance.Host.Id != wall.Id ||
+                        !seenInsertIds.Add(GalroLiaElementIdCompat.GetValue(id)))
                         continue;
 
                     Category category = instance.Category;
