@@ -551,7 +551,7 @@ namespace RevitAIPlugin.Commands
                 GeometryElement? instanceGeometry = null;
                 try
                 {
-                    instanceGeometry = instance.GetInstanceGeometry();
+                    instanceGeometry = instance.GetSymbolGeometry();
                 }
                 catch
                 {
