@@ -81,7 +81,7 @@ namespace RevitAIPlugin.Commands
             FacadeTerminalTraceV5Auto? end;
             // Each end is applied on its own. If only one terminal resolves, that end is still
             // written, even though the method reports failure.
-            if (TryResolveOpeningFacadeTerminalReferences(doc, plan, sideName, stationAxis, outwardDirection, facadeInput, visibility, log, out start, out end))
+            TryResolveOpeningFacadeTerminalReferences(doc, plan, sideName, stationAxis, outwardDirection, facadeInput, visibility, log, out start, out end);
             {
                 if (start != null && start.Reference != null)
                 {
