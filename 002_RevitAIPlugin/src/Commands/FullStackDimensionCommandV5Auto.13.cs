@@ -369,18 +369,19 @@ namespace RevitAIPlugin.Commands
                 }
                 return;
             }
-            // The old dimension is deleted before the new one is created, and delete errors are
-            // swallowed, so both may exist afterwards. If NewDimension then returns null, the side
-            // has no opening dimension and sideResult still holds the deleted id.
+            // The new dimension is created before the old one is deleted, and delete errors are
+            // swallowed, so both may exist afterwards. If NewDimension fails, the old dimension
+            // and the id in sideResult are left as they were.
             Autodesk.Revit.DB.ElementId oldDimensionId = ((Autodesk.Revit.DB.Element)dimension).Id;
+            Autodesk.Revit.DB.Dimension repaired = null;
             try
             {
-                closure.akn.Delete(oldDimensionId);
+                repaired = closure.akn.Create.NewDimension((Autodesk.Revit.DB.View)plan, line, newRefs);
             }
             catch
             {
+                repaired = null;
             }
-            Autodesk.Revit.DB.Dimension repaired = closure.akn.Create.NewDimension((Autodesk.Revit.DB.View)plan, line, newRefs);
             if ((object)repaired == null)
             {
                 if (log != null)
@@ -388,6 +389,13 @@ namespace RevitAIPlugin.Commands
                     log.AppendLine("openingDimensionTerminalRepairFailed=NewDimension-null");
                 }
                 return;
+            }
+            try
+            {
+                closure.akn.Delete(oldDimensionId);
+            }
+            catch
+            {
             }
             if (keepType != null)
             {
