@@ -560,6 +560,8 @@ namespace RevitAIPlugin.Commands
             ElementId oldEndMarkerId = sideResult.OpeningFacadeEndMarkerId;
 
             // Delete the old opening dimension before creating its replacement.
+            SubTransaction replaceDimSt = new SubTransaction(doc);
+            replaceDimSt.Start();
             try { doc.Delete(oldDimId); } catch { }
 
             Dimension newDim = null;
@@ -569,6 +571,7 @@ namespace RevitAIPlugin.Commands
             }
             catch (Exception ex)
             {
+                replaceDimSt.RollBack();
                 if (log != null)
                 {
                     log.AppendLine("failureReason=NewDimensionFailed");
@@ -580,6 +583,7 @@ namespace RevitAIPlugin.Commands
 
             if (newDim == null)
             {
+                replaceDimSt.RollBack();
                 if (log != null)
                 {
                     log.AppendLine("failureReason=NewDimensionNull");
@@ -587,6 +591,8 @@ namespace RevitAIPlugin.Commands
 
                 return;
             }
+
+            replaceDimSt.Commit();
 
             // This applies the old dimension's type. If the assignment fails, the new dimension
             // keeps the default type.
