@@ -252,6 +252,9 @@ namespace RevitAIPlugin.Commands
         {
             const double farTol = SideDepthTolFt;
 
+            if (Math.Abs(candidate.SideAxisValue - outer) <= farTol)
+                return true;
+
             var speakingRow = all
                 .Where(w => Math.Abs(w.SideAxisValue - outer) <= farTol)
                 .ToList();
@@ -268,8 +271,8 @@ namespace RevitAIPlugin.Commands
                 double oMin = Math.Min(a, b);
                 double oMax = Math.Max(a, b);
                 // A span counts as covered when it lies entirely within one outer-row wall's
-                // station span, with 1e-6 ft of slack for rounding. A candidate inside the outer
-                // row also matches its own span here.
+                // station span, with 1e-6 ft of slack for rounding. Candidates inside the outer
+                // row are kept before this check.
                 if (candMin >= oMin - 1e-6 && candMax <= oMax + 1e-6)
                     return false;
             }
