@@ -563,8 +563,6 @@ namespace RevitAIPlugin.Commands
             HashSet<long> rejectIds = ownership != null && ownership.RejectedWallIds != null
                 ? new HashSet<long>(ownership.RejectedWallIds)
                 : new HashSet<long>();
-            rejectIds.Add(3467010);
-            rejectIds.Add(3380950);
 
             // ---- determine exterior envelope depth ----
             var depthCandidates = new List<double>();
