@@ -484,7 +484,7 @@ namespace RevitAIPlugin.Commands
             double gw11Depth)
         {
             // Three interior samples at 20%, 50% and 80% give scores of 0, 1/3, 2/3 or 1. With the
-            // 0.67 and 0.33 cut-offs, 2 of 3 exposed samples make an interval exterior and at most
+            // 2/3 and 1/3 cut-offs, 2 of 3 exposed samples make an interval exterior and at most
             // 1 of 3 make it interior, so Ambiguous cannot arise from these samples.
             var samples = new[] { 0.2, 0.5, 0.8 };
             var score = 0;
@@ -506,12 +506,12 @@ namespace RevitAIPlugin.Commands
             interval.TotalSamples = total;
             interval.ExteriorScore = total > 0 ? (double)score / total : 0.0;
 
-            if (interval.ExteriorScore >= 0.67)
+            if (interval.ExteriorScore >= 2.0 / 3.0)
             {
                 interval.Classification = "ExteriorEnvelopeInterval";
                 interval.Reason = "outward exposure score >= 0.67";
             }
-            else if (interval.ExteriorScore <= 0.33)
+            else if (interval.ExteriorScore <= 1.0 / 3.0)
             {
                 interval.Classification = "InteriorContinuation";
                 interval.Reason = "outward exposure score <= 0.33";
@@ -525,7 +525,7 @@ namespace RevitAIPlugin.Commands
             var depthAverage = (interval.DepthStart + interval.DepthEnd) * 0.5;
             // An interval whose mean depth lies more than NorthConnectTolFt inward of the envelope
             // becomes interior unless it scored as exterior.
-            if (depthAverage < gw11Depth - NorthConnectTolFt && interval.ExteriorScore < 0.67)
+            if (depthAverage < gw11Depth - NorthConnectTolFt && interval.ExteriorScore < 2.0 / 3.0)
             {
                 interval.Classification = "InteriorContinuation";
                 interval.Reason = "moves materially inward from West envelope depth";
