@@ -54,16 +54,16 @@ namespace RevitAIPlugin.Commands
             }
 
             // The sentinels stay in place when neither list yields a station. That case is
-            // detected by the start alone and collapsed to 0..0, which the later unions then treat
-            // as a real range that includes 0.
+            // detected by the start alone and collapsed to the valid façade run, or else to 0..0,
+            // which the later unions then treat as a real range that includes 0.
             double explicitSta = double.MaxValue;
             double explicitEnd = double.MinValue;
             ExpandStationRangeFromWalls(chainWalls, stationAxis, ref explicitSta, ref explicitEnd);
             ExpandStationRangeFromWalls(openingWalls, stationAxis, ref explicitSta, ref explicitEnd);
             if (explicitSta == double.MaxValue)
             {
-                explicitSta = 0.0;
-                explicitEnd = 0.0;
+                explicitSta = facade != null && facade.IsValid ? facade.StartStation : 0.0;
+                explicitEnd = facade != null && facade.IsValid ? facade.EndStation : 0.0;
             }
 
             result.ExplicitStationStart = Math.Min(explicitSta, explicitEnd);
