@@ -483,7 +483,8 @@ namespace RevitAIPlugin.Commands
                         });
                     }
 
-                    // Edges are grouped by rounded station, and a group is kept only when it holds
+                    // Edges are grouped by the rounded station of their pair's start edge (edges are
+                    // added in start/end pairs), and a group is kept only when it holds
                     // at least one OpeningStart and one OpeningEnd. Only the first of each role is
                     // added, so other edges in that group are dropped. Groups are emitted in
                     // ascending order of their smallest station, which places them between the
@@ -491,7 +492,7 @@ namespace RevitAIPlugin.Commands
                     foreach (IGrouping<long, DimensionEdgeCandidateV5> group in openingEdges
                         .GroupBy(delegate (DimensionEdgeCandidateV5 item)
                         {
-                            return RoundedStationKeyAuto(item.Station);
+                            return RoundedStationKeyAuto(openingEdges[openingEdges.IndexOf(item) / 2 * 2].Station);
                         })
                         .OrderBy(delegate (IGrouping<long, DimensionEdgeCandidateV5> item)
                         {
