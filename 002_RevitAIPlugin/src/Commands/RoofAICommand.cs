@@ -443,13 +443,18 @@ namespace RevitAIPlugin.Commands
                 rectBottomLeft,
                 rectBottomRight);
 
-            result.Created = true;
-            result.RafterMembersCreated = 2;
+            result.Created = monoSideTrussChordsDrawn;
+            result.RafterMembersCreated = result.Created ? 2 : 0;
+            if (!result.Created)
+                result.Reason = "Essential mono side chords were not created.";
             result.SlopeSource = result.SlopeSource ?? "Side roof-cut rectangle";
             result.PitchDirectionSource = "DrawMonoSideRepeatView";
             result.ChordAxisSource = "Along slope";
             return result;
         }
+
+        // Set by DrawMonoSideTrussFromRoofCut once both chords have been drawn.
+        private bool monoSideTrussChordsDrawn;
 
         /// <summary>
         /// Mono side elevation built from the roof-cut rectangle: repeated webs between the bottom
@@ -465,6 +470,7 @@ namespace RevitAIPlugin.Commands
             XYZ bottomLeft,
             XYZ bottomRight)
         {
+            monoSideTrussChordsDrawn = false;
             XYZ refOrigin = view.Origin;
             XYZ refU = view.RightDirection.Normalize();
             XYZ refV = view.UpDirection.Normalize();
@@ -562,6 +568,7 @@ namespace RevitAIPlugin.Commands
             XYZ zl = PointFromViewUv(refOrigin, refU, refV, uBottomLInner, vTopWc);
             XYZ zr = PointFromViewUv(refOrigin, refU, refV, uBottomRInner, vTopWc);
             CreateTimberOpaqueMember(doc, view, zl, zr, bcHalf);
+            monoSideTrussChordsDrawn = true;
 
             // thin outlines along the roof-cut top and the purlin line
             XYZ tcEndA = PointFromViewUv(refOrigin, refU, refV, uTopL, vTopBc);
