@@ -199,6 +199,18 @@ namespace RevitAIPlugin.Migration2026
                                 group.LegendViewName = preferredLegendViewName;
 
                                 ViewSection reusedLegendView = FindExistingDoorLegendView(doc, group.DisplayMark);
+                                // When door data changed, an existing view for this code may show
+                                // a different door type; a view that no longer frames this group's
+                                // door is replaced by a new section.
+                                if (reusedLegendView != null && requiresRebuild
+                                    && !DoorLegendViewFramesDoor(reusedLegendView, doc.GetElement(group.RepresentativeDoor) as FamilyInstance))
+                                {
+                                    if (GalroLiaOutputRegistry.IsGalroLiaOwned(reusedLegendView)
+                                        || (reusedLegendView.Name != null && reusedLegendView.Name.StartsWith(LegendViewPrefix, StringComparison.OrdinalIgnoreCase)))
+                                        SafeDeleteGalroLiaLegendView(doc, reusedLegendView, auditLog);
+                                    reusedLegendView = null;
+                                }
+
                                 if (reusedLegendView != null)
                                 {
                                     group.SourceViewId = reusedLegendView.Id;
@@ -2133,6 +2145,21 @@ namespace RevitAIPlugin.Migration2026
                 return baseMatch.Groups[1].Value.ToUpperInvariant();
 
             return code.ToUpperInvariant();
+        }
+
+        private static bool DoorLegendViewFramesDoor(ViewSection view, FamilyInstance door)
+        {
+            if (view == null || door == null)
+                return true;
+
+            BoundingBoxXYZ crop = view.CropBox;
+            BoundingBoxXYZ bb = door.get_BoundingBox(null);
+            if (crop == null || crop.Transform == null || bb == null)
+                return true;
+
+            XYZ local = crop.Transform.Inverse.OfPoint((bb.Min + bb.Max) * 0.5);
+            return local.X >= crop.Min.X && local.X <= crop.Max.X
+                && local.Y >= crop.Min.Y && local.Y <= crop.Max.Y;
         }
 
         private static ViewSection FindExistingDoorLegendView(Document doc, string displayMark)
