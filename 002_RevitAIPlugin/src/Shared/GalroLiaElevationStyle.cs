@@ -108,7 +108,7 @@ namespace RevitAIPlugin.Shared
                     // Standard keeps the stored baseline blob and only flips the style field. A
                     // later switch to Presentation can then restore from the same baseline instead
                     // of re-capturing a view that is already styled.
-                    PersistStyleState(view, StyleStandard, PreservePersistedBaseline(view), true, PresentationVersion);
+                    PersistStyleState(view, StyleStandard, PreservePersistedBaseline(view), HasStoredBaseline(view), PresentationVersion);
                     sb.AppendLine("Result=StandardRestored");
                 }
                 else
