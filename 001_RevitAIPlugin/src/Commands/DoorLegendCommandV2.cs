@@ -180,6 +180,16 @@ namespace RevitAIPlugin.Commands
                                 // An existing view for the code is reused with its current name,
                                 // which keeps sheet placements that depend on it.
                                 ViewSection existingView = FindExistingDoorLegendView(doc, g.Code);
+                                // A view found by code is reused only if it still frames this
+                                // group's representative door; a view left from the type that held
+                                // the code before is replaced.
+                                if (existingView != null && !DoorLegendViewFramesDoor(existingView, doc.GetElement(g.RepresentativeDoorId) as FamilyInstance))
+                                {
+                                    if (GalroLiaOutputRegistry.IsGalroLiaOwned(existingView)
+                                        || (existingView.Name != null && existingView.Name.StartsWith(LegendViewPrefix, StringComparison.OrdinalIgnoreCase)))
+                                        SafeDeleteGalroLiaLegendView(doc, existingView, log);
+                                    existingView = null;
+                                }
                                 if (existingView != null)
                                 {
                                     g.SourceViewId = existingView.Id;
@@ -2058,6 +2068,21 @@ namespace RevitAIPlugin.Commands
             if (suffixMatch.Success)
                 return suffixMatch.Groups[1].Value.ToUpperInvariant();
             return managedCode.ToUpperInvariant();
+        }
+
+        private static bool DoorLegendViewFramesDoor(ViewSection view, FamilyInstance door)
+        {
+            if (view == null || door == null)
+                return true;
+
+            BoundingBoxXYZ crop = view.CropBox;
+            BoundingBoxXYZ bb = door.get_BoundingBox(null);
+            if (crop == null || crop.Transform == null || bb == null)
+                return true;
+
+            XYZ local = crop.Transform.Inverse.OfPoint((bb.Min + bb.Max) * 0.5);
+            return local.X >= crop.Min.X && local.X <= crop.Max.X
+                && local.Y >= crop.Min.Y && local.Y <= crop.Max.Y;
         }
 
         private static ViewSection FindExistingDoorLegendView(Document doc, string displayMark)
