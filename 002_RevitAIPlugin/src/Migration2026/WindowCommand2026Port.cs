@@ -337,6 +337,18 @@ namespace RevitAIPlugin.Migration2026
                                 ViewSection existingLegendView =
                                     FindExistingWindowLegendView(doc, group.DisplayMark);
 
+                                // A view found by code is reused only if it still frames this
+                                // group's representative window; a view left from the type that
+                                // held the code before is replaced.
+                                if (existingLegendView != null && !WindowLegendViewFramesWindow(existingLegendView,
+                                        doc.GetElement(group.RepresentativeInstanceId) as FamilyInstance))
+                                {
+                                    if (GalroLiaOutputRegistry.IsGalroLiaOwned(existingLegendView)
+                                        || (existingLegendView.Name != null && existingLegendView.Name.StartsWith(LegendViewPrefix, StringComparison.OrdinalIgnoreCase)))
+                                        SafeDeleteGalroLiaWindowLegendView(doc, existingLegendView, sb);
+                                    existingLegendView = null;
+                                }
+
                                 // Reused views keep their existing crop and name. They still pass
                                 // through crop refinement and isolation below, so a rerun
                                 // re-tightens them.
@@ -2284,6 +2296,21 @@ namespace RevitAIPlugin.Migration2026
                 return matchBase.Groups[1].Value.ToUpperInvariant();
 
             return canonical.ToUpperInvariant();
+        }
+
+        private static bool WindowLegendViewFramesWindow(ViewSection view, FamilyInstance window)
+        {
+            if (view == null || window == null)
+                return true;
+
+            BoundingBoxXYZ crop = view.CropBox;
+            BoundingBoxXYZ bb = window.get_BoundingBox(null);
+            if (crop == null || crop.Transform == null || bb == null)
+                return true;
+
+            XYZ local = crop.Transform.Inverse.OfPoint((bb.Min + bb.Max) * 0.5);
+            return local.X >= crop.Min.X && local.X <= crop.Max.X
+                && local.Y >= crop.Min.Y && local.Y <= crop.Max.Y;
         }
 
         private static ViewSection FindExistingWindowLegendView(Document doc, string displayMark)
