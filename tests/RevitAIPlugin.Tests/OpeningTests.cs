@@ -71,6 +71,29 @@ namespace RevitAIPlugin.Tests
         }
 
         [Fact]
+        public void AfterANewWindowTypeShiftsTheCodesEachSectionShowsItsOwnWindow()
+        {
+            var m = new TestModel("openings.json", "Level 1");
+            Run(new WindowLegendCommandV2(), m, 1);   // 600 x 600 (west wall) is W1, 1200 x 1200 (south wall) W2
+
+            // A 400 x 400 type on the south wall takes W1, so 600 x 600 becomes W2 and 1200 x 1200 W3.
+            using (Transaction tx = new Transaction(m.Doc, "Add a smaller window type"))
+            {
+                tx.Start();
+                FamilySymbol large = new FilteredElementCollector(m.Doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().First(s => s.Name == "1200 x 1200");
+                var small = (FamilySymbol)large.Duplicate("400 x 400");
+                small.LookupParameter("Width").Set(400 / 304.8);
+                small.LookupParameter("Height").Set(400 / 304.8);
+                new FilteredElementCollector(m.Doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
+                    .First(w => w.Symbol.Id == large.Id && TestModel.Mm(((LocationPoint)w.Location).Point.X) == 9000).Symbol = small;
+                tx.Commit();
+            }
+            Run(new WindowLegendCommandV2(), m, 1);
+
+            Assert.Equal(new[] { "CD WINDOW - W1: W1", "CD WINDOW - W2: W2", "CD WINDOW - W3: W3" }, Sections(m, "CD WINDOW - "));
+        }
+
+        [Fact]
         public void PreserveModeKeepsValidMarksAndASecondRunReusesTheViews()
         {
             var m = new TestModel("openings.json", "Level 1");
