@@ -94,6 +94,28 @@ namespace RevitAIPlugin.Tests
         }
 
         [Fact]
+        public void AfterANewDoorTypeShiftsTheCodesEachSectionShowsItsOwnDoor()
+        {
+            var m = new TestModel("openings.json", "Level 1");
+            Run(new DoorLegendCommandV2(), m, 1);   // 800 x 2100 (east wall) is D1, 900 x 2100 (north wall) D2
+
+            // A 700 x 2100 type on the north wall takes D1, so 800 x 2100 becomes D2 and 900 x 2100 D3.
+            using (Transaction tx = new Transaction(m.Doc, "Add a narrower door type"))
+            {
+                tx.Start();
+                FamilySymbol wide = new FilteredElementCollector(m.Doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().First(s => s.Name == "900 x 2100");
+                var narrow = (FamilySymbol)wide.Duplicate("700 x 2100");
+                narrow.LookupParameter("Width").Set(700 / 304.8);
+                new FilteredElementCollector(m.Doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
+                    .First(d => d.Symbol.Id == wide.Id && TestModel.Mm(((LocationPoint)d.Location).Point.X) == 9000).Symbol = narrow;
+                tx.Commit();
+            }
+            Run(new DoorLegendCommandV2(), m, 1);
+
+            Assert.Equal(new[] { "CD DOOR - D1: D1", "CD DOOR - D2: D2", "CD DOOR - D3: D3" }, Sections(m, "CD DOOR - "));
+        }
+
+        [Fact]
         public void PreserveModeKeepsValidMarksAndASecondRunReusesTheViews()
         {
             var m = new TestModel("openings.json", "Level 1");
