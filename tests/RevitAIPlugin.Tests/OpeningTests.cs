@@ -94,6 +94,29 @@ namespace RevitAIPlugin.Tests
         }
 
         [Fact]
+        public void ADimensionInAWindowSectionStaysVisibleOnARerun()
+        {
+            var m = new TestModel("openings.json", "Level 1");
+            Run(new WindowLegendCommandV2(), m, 1);
+            View section = m.View("CD WINDOW - W1");
+            FamilyInstance window = new FilteredElementCollector(m.Doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().First(w => w.Symbol.Name == "600 x 600");
+            Dimension width;
+            using (Transaction tx = new Transaction(m.Doc, "Dimension the window width"))
+            {
+                tx.Start();
+                var refs = new ReferenceArray();
+                refs.Append(window.GetReferences(FamilyInstanceReferenceType.Left)[0]);
+                refs.Append(window.GetReferences(FamilyInstanceReferenceType.Right)[0]);
+                XYZ c = ((LocationPoint)window.Location).Point;
+                width = m.Doc.Create.NewDimension(section, Line.CreateBound(c, c + section.RightDirection), refs);
+                tx.Commit();
+            }
+            Run(new WindowLegendCommandV2(), m, 1);
+
+            Assert.False(width.IsHidden(section));
+        }
+
+        [Fact]
         public void AfterANewDoorTypeShiftsTheCodesEachSectionShowsItsOwnDoor()
         {
             var m = new TestModel("openings.json", "Level 1");
