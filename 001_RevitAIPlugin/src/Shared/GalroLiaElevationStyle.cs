@@ -157,10 +157,10 @@ namespace RevitAIPlugin.Shared
                 if (string.Equals(req, StyleStandard, StringComparison.OrdinalIgnoreCase))
                 {
                     RestoreOrFallback(doc, view, sb);
-                    // Persist the Standard state with the existing blob so a later Presentation
-                    // run finds the baseline again and reuses it instead of recapturing from
-                    // presented graphics.
-                    WriteVersionedState(view, StyleStandard, GetBaselineBlob(view), true, 2);
+                    // Persist the Standard state with the existing blob and stored flag, so a later
+                    // Presentation run finds a real baseline again and reuses it instead of
+                    // recapturing from presented graphics, and captures one where none is stored.
+                    WriteVersionedState(view, StyleStandard, GetBaselineBlob(view), HasBaseline(view), 2);
                     sb.AppendLine("Result=StandardRestored");
                 }
                 else
