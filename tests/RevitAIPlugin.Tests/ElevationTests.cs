@@ -87,6 +87,18 @@ namespace RevitAIPlugin.Tests
         }
 
         [Fact]
+        public void OpeningTagsSitAboveTheHeadsOfTheirDoorAndWindow()
+        {
+            var m = new TestModel("elevations.json", "Level 1");
+            Assert.Equal(Result.Succeeded, RunElevations(m));
+
+            // Door and window heads are at 2100 mm; each tag is placed above its opening's top.
+            var tags = new FilteredElementCollector(m.Doc).OfClass(typeof(IndependentTag)).Cast<IndependentTag>().ToList();
+            Assert.Equal(2, tags.Count);
+            Assert.All(tags, t => Assert.True(TestModel.Mm(t.TagHeadPosition.Z) > 2100, t.TagText + " at " + TestModel.Mm(t.TagHeadPosition.Z)));
+        }
+
+        [Fact]
         public void ElevationsNeedAFloorPlanAndABuildingAndChangeNothingWithout()
         {
             var m = new TestModel("elevations.json", "Level 1");
@@ -107,6 +119,28 @@ namespace RevitAIPlugin.Tests
             Assert.Contains("GALROLIA Elevations: Could not determine a reliable building envelope from model geometry.", TaskDialog.Shown);
             Assert.Equal(0, new FilteredElementCollector(empty.Doc).OfClass(typeof(ElevationMarker)).GetElementCount());
             Assert.Equal(before, new FilteredElementCollector(m.Doc).WhereElementIsNotElementType().GetElementCount());
+        }
+
+        [Fact]
+        public void ElevationStyleRestoresAnElevationFirstSwitchedToStandardWithoutABaseline()
+        {
+            var m = new TestModel("elevations.json", "Level 1");
+            Assert.Equal(Result.Succeeded, RunElevations(m));
+            string message = "";
+            Func<Result> style = () => RunSilently(() => new ElevationStyleCommand().ExecuteLicensed(m.CommandData, ref message, new ElementSet()));
+
+            // The elevation a plan run takes its style from goes to Presentation alone, so from the plan the others
+            // (with no baseline yet) go to Standard first, then to Presentation and back.
+            m.UiApp.ActiveUIDocument.ActiveView = new FilteredElementCollector(m.Doc).OfClass(typeof(View)).Cast<View>()
+                .First(v => !v.IsTemplate && GalroLiaElevationStyle.IsGalroLiaElevation(v));
+            Assert.Equal(Result.Succeeded, style());
+            m.UiApp.ActiveUIDocument.ActiveView = m.View("Level 1");
+            Assert.Equal(Result.Succeeded, style());
+            Assert.Equal(Result.Succeeded, style());
+            Assert.All(Elevations(m), v => Assert.Equal(DisplayStyle.ShadingWithEdges, v.DisplayStyle));
+            Assert.Equal(Result.Succeeded, style());
+            Assert.All(Elevations(m), v => Assert.Equal(GalroLiaElevationStyle.StyleStandard, GalroLiaElevationStyle.GetCurrentStyle(v)));
+            Assert.All(Elevations(m), v => Assert.Equal(DisplayStyle.HLR, v.DisplayStyle));
         }
 
         private static View RegisteredSection(TestModel m)
