@@ -68,6 +68,26 @@ namespace RevitAIPlugin.Tests
         }
 
         [Fact]
+        public void ASilentRunOnASectionAskewToTheGableRidgeDrawsTheFrontTrussWithoutAsking()
+        {
+            // At 50 degrees to the ridge the view's kind is uncertain; ONE CLICK asks nothing and draws the front truss.
+            var m = new TestModel("roofs.json", "Skew Gable Section");
+            RevitAIPlugin.Shared.GalroLiaOneClickContext.Begin(null, true);
+            try
+            {
+                Assert.Equal(Result.Succeeded, Run(m, out _));
+            }
+            finally
+            {
+                RevitAIPlugin.Shared.GalroLiaOneClickContext.End();
+            }
+            Assert.Empty(TaskDialog.Shown);
+            Assert.Contains("ClassifierKind=Uncertain", RoofAICommand.LastMultiRoofAudit);
+            Assert.Contains("FinalRoute=FrontFink", RoofAICommand.LastMultiRoofAudit);
+            Assert.NotEmpty(Regions(m));
+        }
+
+        [Fact]
         public void ASectionThatCutsNoRoofCreatesNothingAndSaysSo()
         {
             var m = new TestModel("roofs.json", "Open Section");
