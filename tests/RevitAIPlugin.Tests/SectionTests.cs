@@ -80,6 +80,20 @@ namespace RevitAIPlugin.Tests
         }
 
         [Fact]
+        public void GroundSlabOnASectionAt45DegreesCoversTheWholeSlabBetweenTheFoundationWalls()
+        {
+            // A building turned 45 degrees, cut along its length: the slab runs 5800 mm between the walls' inner faces.
+            var m = new TestModel("skewslab.json", "Section D");
+            var section = (ViewSection)m.View("Section D");
+            SectionEnhancementCommand.ExecuteStandaloneGroundSlab(m.UiApp.ActiveUIDocument, section);
+
+            Assert.True(SectionEnhancementCommand.LastGroundSlabEngineOk);
+            FilledRegion[] regions = new FilteredElementCollector(m.Doc, section.Id).OfClass(typeof(FilledRegion)).Cast<FilledRegion>().ToArray();
+            Assert.Equal(2, regions.Length);
+            Assert.All(regions, r => Assert.Equal(5800.0, TestModel.Mm(r.get_BoundingBox(null).Max.X - r.get_BoundingBox(null).Min.X) * System.Math.Sqrt(2), 1));
+        }
+
+        [Fact]
         public void GroundSlabRefusesAPlanView()
         {
             var m = new TestModel("section.json", "Level 1");
