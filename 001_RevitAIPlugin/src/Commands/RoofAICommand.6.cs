@@ -694,10 +694,10 @@ namespace RevitAIPlugin.Commands
             Autodesk.Revit.DB.XYZ dominantHipPeak = c.DominantApexForPolylines;
             if (forceHipKind.HasValue)
                 hipChoice = forceHipKind.Value;
-            else if (hipChoice == DetailPolylineProducer.HipSection02Choice)
+            else if (hipChoice == DetailPolylineProducer.HipSection02Choice && !suppressInternalClassificationUi)
             {
-                // An ambiguous classification asks the user. A forced kind from the plan skips the
-                // prompt entirely.
+                // An ambiguous classification asks the user; with prompts suppressed it draws
+                // Section 01. A forced kind from the plan skips the prompt entirely.
                 if (PromptHipSection01Versus02Truss())
                 {
                     hipChoice = DetailPolylineProducer.HipSection02;
