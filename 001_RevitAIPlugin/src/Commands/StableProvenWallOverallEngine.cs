@@ -4843,7 +4843,9 @@ namespace RevitAIPlugin.Commands
                     GeometryElement inner = null;
                     try
                     {
-                        inner = instance.GetInstanceGeometry();
+                        // Symbol geometry is in the symbol's own coordinates; the instance
+                        // transform composed below places it.
+                        inner = instance.GetSymbolGeometry();
                     }
                     catch
                     {
