@@ -832,7 +832,7 @@ namespace A
             {
                 return list;
             }
-            foreach (Wall wall in new FilteredElementCollector(f, g.Id).OfCategory(BuiltInCategory.OST_Walls).WhereElementIsNotElementType().Cast<Wall>())
+            foreach (Wall wall in new FilteredElementCollector(f, g.Id).OfCategory(BuiltInCategory.OST_Walls).WhereElementIsNotElementType().OfType<Wall>())
             {
                 if (wall != null)
                 {
