@@ -40,6 +40,18 @@ namespace RevitAIPlugin.Tests
         }
 
         [Fact]
+        public void FacadeDimeTopologyPassesOverAnInPlaceWall()
+        {
+            // facadeinplace.json: the facade.json rectangle without windows, and an in-place wall (a family instance in the
+            // walls category) inside it.
+            var m = new TestModel("facadeinplace.json", "Level 1");
+            var topology = global::A.C.A(m.Doc, (ViewPlan)m.View("Level 1"));
+
+            Assert.Equal("", topology.FailureReason);
+            Assert.Equal(new[] { "West", "South", "East", "North" }, topology.Components.Single().FacadeGroups.Select(g => g.Orientation).ToArray());
+        }
+
+        [Fact]
         public void WallOverallEngineGivesEachSideAWallChainAndAnOverallOfTheMeasuredLength()
         {
             var m = new TestModel("facade.json", "Level 1");
