@@ -256,8 +256,8 @@ namespace RevitAIPlugin.Commands
                 foreach (FacadeWallEndFaceAuto vf in vertical)
                 {
                     if (vf == null) continue;
-                    if (vf.UStation < minStation) minStation = vf.UStation;
-                    if (vf.UStation > maxStation) maxStation = vf.UStation;
+                    if (vf.Station < minStation) minStation = vf.Station;
+                    if (vf.Station > maxStation) maxStation = vf.Station;
                 }
             }
 
