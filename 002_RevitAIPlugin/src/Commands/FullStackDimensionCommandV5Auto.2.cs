@@ -728,9 +728,9 @@ namespace RevitAIPlugin.Commands
                             allSideWalls.AddRange(sideOpeningWalls);
                         }
 
-                        // The placement context is resolved once, from the walls current after the
-                        // first fallback stage. The post-creation fallbacks below do not resolve
-                        // it again.
+                        // The placement context is resolved from the walls current after the first
+                        // fallback stage; the post-creation fallbacks below resolve it again from
+                        // the restored walls.
                         FullStackSidePlacementContext placementContext = FullStackSidePlacementContext.Resolve(
                             doc,
                             activePlan,
@@ -796,6 +796,15 @@ namespace RevitAIPlugin.Commands
                             sideOpeningWalls = baselineOpeningWalls.ToList();
                             log.AppendLine("extendedNorthFailed=yes");
                             log.AppendLine("baselineNorthFallbackUsed=yes");
+                            placementContext = FullStackSidePlacementContext.Resolve(
+                                doc,
+                                activePlan,
+                                side.Name,
+                                side.StationAxis,
+                                side.OutwardDirection,
+                                sideWalls.Concat(sideOpeningWalls).ToList(),
+                                log);
+                            sidePlacementContexts[side.Name] = placementContext;
                             logger.Flush();
 
                             if (TryBuildExteriorBaseLineAuto(
@@ -931,6 +940,15 @@ namespace RevitAIPlugin.Commands
                             sideOpeningWalls = baselineOpeningWalls.ToList();
                             log.AppendLine("extendedSouthFailed=yes");
                             log.AppendLine("baselineSouthFallbackUsed=yes");
+                            placementContext = FullStackSidePlacementContext.Resolve(
+                                doc,
+                                activePlan,
+                                side.Name,
+                                side.StationAxis,
+                                side.OutwardDirection,
+                                sideWalls.Concat(sideOpeningWalls).ToList(),
+                                log);
+                            sidePlacementContexts[side.Name] = placementContext;
                             logger.Flush();
 
                             if (TryBuildExteriorBaseLineAuto(
@@ -1082,6 +1100,15 @@ namespace RevitAIPlugin.Commands
                             log.AppendLine("extendedWestFailed=yes");
                             log.AppendLine("westEnvelopeBranchFixFailed=yes");
                             log.AppendLine("baselineWestFallbackUsed=yes");
+                            placementContext = FullStackSidePlacementContext.Resolve(
+                                doc,
+                                activePlan,
+                                side.Name,
+                                side.StationAxis,
+                                side.OutwardDirection,
+                                sideWalls.Concat(sideOpeningWalls).ToList(),
+                                log);
+                            sidePlacementContexts[side.Name] = placementContext;
                             logger.Flush();
 
                             if (TryBuildExteriorBaseLineAuto(
