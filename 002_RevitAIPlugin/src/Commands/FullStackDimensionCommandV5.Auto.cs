@@ -198,7 +198,7 @@ namespace RevitAIPlugin.Commands
 
             r.AnchorOnAxis = anchorOnAx;
 
-            double outs = hostExt.Point.DistanceTo(anchorOnAx);
+            double outs = Flatten(hostExt.Point).DistanceTo(anchorOnAx);
             // The depth tolerance is capped at a quarter of the wall thickness. This keeps the far
             // face of a thin wall from passing as on-station.
             double depthTol = c.WallThickness > 1e-9 ? Math.Min(OpeningWidthTolFt, c.WallThickness * 0.25) : OpeningWidthTolFt;
