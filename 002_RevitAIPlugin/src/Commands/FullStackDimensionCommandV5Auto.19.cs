@@ -440,7 +440,7 @@ namespace RevitAIPlugin.Commands
                 sk = primary.vf ?? primary.A.a ?? primary.A.uq.xo ?? XYZ.Zero,
                 sl = GalroLiaElementIdCompat.GetValue(primary.A.A.Id),
                 sq = true,
-                ss = primary.b && !primary.C,
+                ss = primary.C,
                 sr = run.B,
                 b = "exterior-face-continuity with host façade exterior face"
             };
