@@ -322,11 +322,10 @@ namespace RevitAIPlugin.Commands
                 return;
             }
 
-            // The old dimension is deleted before the new one is created, and any delete failure
-            // is ignored. If NewDimension then returns null, the side is left without an opening
-            // dimension, and sideResult still holds the deleted id.
+            // The new dimension is created before the old one is deleted, and any delete failure
+            // is ignored. If NewDimension returns null, the old dimension and the id in
+            // sideResult are left as they were.
             ElementId deleteId = actualDim.Id;
-            try { doc.Delete(deleteId); } catch { }
 
             Dimension rebuilt = doc.Create.NewDimension(plan, rebuildLine, ra2);
             if (rebuilt == null)
@@ -334,6 +333,7 @@ namespace RevitAIPlugin.Commands
                 if (log != null) log.AppendLine("openingDimensionTerminalRepairFailed=NewDimension-null");
                 return;
             }
+            try { doc.Delete(deleteId); } catch { }
             if (keepType != null)
             {
                 try { rebuilt.DimensionType = keepType; } catch { }
