@@ -460,11 +460,8 @@ namespace RevitAIPlugin.Commands
             ElementId oldScanMarkerStart = sideResult.OpeningFacadeStartMarkerId;
             ElementId oldScanMarkerEnd = sideResult.OpeningFacadeEndMarkerId;
 
-            // The old dimension is deleted before the new one is created. If creation then fails,
-            // the side is left without an opening dimension inside this transaction, and
-            // sideResult still holds the deleted id.
-            try { doc.Delete(oldOpeningDimId); } catch { }
-
+            // The new dimension is created before the old one is deleted. If creation fails, the
+            // old dimension and the id in sideResult are left as they were.
             Dimension newDim = null;
             try
             {
@@ -487,6 +484,8 @@ namespace RevitAIPlugin.Commands
                     log.AppendLine("failureReason=NewDimensionNull");
                 return;
             }
+
+            try { doc.Delete(oldOpeningDimId); } catch { }
 
             if (openingDimType != null)
             {
