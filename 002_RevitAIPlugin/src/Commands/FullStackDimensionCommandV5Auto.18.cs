@@ -116,13 +116,9 @@ namespace RevitAIPlugin.Commands
 
             refs.Append(endTerm.sa);
 
-            // The id is captured before deletion so the old chain is removed even when the
-            // replacement cannot be built; a failure after this point leaves the side with no
-            // opening dimension.
+            // The old dimension is deleted only after the replacement is created, so a failure
+            // to build it leaves the old opening dimension in place.
             ElementId oldDimId = openingDim.Id;
-            // The old dimension is deleted before the new one is created, so its type is read
-            // above while the element still exists.
-            try { doc.Delete(oldDimId); } catch { }
 
             Dimension replacement = null;
             try
@@ -148,6 +144,8 @@ namespace RevitAIPlugin.Commands
 
                 return;
             }
+
+            try { doc.Delete(oldDimId); } catch { }
 
             if (dimType != null)
             {
