@@ -147,15 +147,6 @@ namespace RevitAIPlugin.Commands
             recreated.Append(end.bhc);
 
             ElementId oldDimId = openingDim.Id;
-            try
-            {
-                // A failed delete is ignored, so a stale opening dimension may sit alongside the
-                // new one.
-                doc.Delete(oldDimId);
-            }
-            catch
-            {
-            }
 
             Dimension newDim = null;
             try
@@ -180,6 +171,16 @@ namespace RevitAIPlugin.Commands
                 }
 
                 return;
+            }
+
+            try
+            {
+                // The old dimension is deleted only once its replacement exists. A failed delete
+                // is ignored, so a stale opening dimension may sit alongside the new one.
+                doc.Delete(oldDimId);
+            }
+            catch
+            {
             }
 
             // Reapplying the old style is best effort; if it fails, the new dimension keeps the
