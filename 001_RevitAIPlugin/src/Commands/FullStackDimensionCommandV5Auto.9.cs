@@ -484,10 +484,6 @@ namespace RevitAIPlugin.Commands
             var rejectIds = ownership != null && ownership.RejectWallIds != null
                 ? new HashSet<long>(ownership.RejectWallIds)
                 : new HashSet<long>();
-            // These two ids are always rejected, in addition to any ownership rejects, for both
-            // depth candidates and coverage expansion.
-            rejectIds.Add(3467010L);
-            rejectIds.Add(3380950L);
             var depthCandidates = new List<double>();
             CollectExteriorDepthCandidates(chainWalls, stationAxis, outwardDirection, rejectIds, depthCandidates);
             CollectExteriorDepthCandidates(openingWalls, stationAxis, outwardDirection, rejectIds, depthCandidates);
