@@ -448,9 +448,8 @@ namespace RevitAIPlugin.Commands
             double gw11Depth)
         {
             // Samples at 20%, 50% and 80% of the piece, so the score is always 0, 1/3, 2/3 or 1.
-            // 2/3 (0.667) reaches the exterior threshold of 0.67, and 1/3 (0.333) falls within the
-            // interior threshold of 0.33. As a result, Ambiguous is never produced with three
-            // samples.
+            // 2/3 reaches the exterior threshold of 2/3, and 1/3 falls within the interior
+            // threshold of 1/3. As a result, Ambiguous is never produced with three samples.
             var ts = new[] { 0.2, 0.5, 0.8 };
             var exposed = 0;
             var total = ts.Length;
@@ -466,12 +465,12 @@ namespace RevitAIPlugin.Commands
             iv.ExposedSampleCount = exposed;
             iv.TotalSampleCount = total;
             iv.OutwardExposureScore = total > 0 ? (double)exposed / total : 0d;
-            if (iv.OutwardExposureScore >= 0.67)
+            if (iv.OutwardExposureScore >= 2.0 / 3.0)
             {
                 iv.ClassificationLabel = "ExteriorEnvelopeInterval";
                 iv.ClassificationReason = "outward exposure score >= 0.67";
             }
-            else if (iv.OutwardExposureScore <= 0.33)
+            else if (iv.OutwardExposureScore <= 1.0 / 3.0)
             {
                 iv.ClassificationLabel = "InteriorContinuation";
                 iv.ClassificationReason = "outward exposure score <= 0.33";
@@ -484,7 +483,7 @@ namespace RevitAIPlugin.Commands
 
             // A piece whose mid-depth lies more than NorthConnectTolFt inward of the opening depth
             // becomes interior, unless it is already exterior.
-            if (((iv.StartDepth + iv.EndDepth) * 0.5) < gw11Depth - NorthConnectTolFt && iv.OutwardExposureScore < 0.67)
+            if (((iv.StartDepth + iv.EndDepth) * 0.5) < gw11Depth - NorthConnectTolFt && iv.OutwardExposureScore < 2.0 / 3.0)
             {
                 iv.ClassificationLabel = "InteriorContinuation";
                 iv.ClassificationReason = "moves materially inward from West envelope depth";
