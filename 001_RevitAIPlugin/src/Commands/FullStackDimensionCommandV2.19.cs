@@ -569,6 +569,19 @@ namespace RevitAIPlugin.Commands
                     sideResult.OverallDimensionId = retryOverallCommittedId;
                     run.OverallDimensionsCreated++;
                 }
+                // A retry dimension the first pass already had is a duplicate and is deleted.
+                bool dropRetryWall = normalWallCreated && retryWallCreated;
+                bool dropRetryOverall = normalOverallCreated && retryOverallCreated;
+                if (dropRetryWall || dropRetryOverall)
+                {
+                    using (var tx = new Transaction(doc, "FullStack Dim V2 Retry Duplicates — " + side))
+                    {
+                        tx.Start();
+                        if (dropRetryWall) doc.Delete(retryWallCommittedId);
+                        if (dropRetryOverall) doc.Delete(retryOverallCommittedId);
+                        tx.Commit();
+                    }
+                }
                 // Any retry success clears the failure reason. A failed retry with no reason of
                 // its own keeps the first-pass reason.
                 if (retryWallCreated || retryOverallCreated)
