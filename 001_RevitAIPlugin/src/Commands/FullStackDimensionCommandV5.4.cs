@@ -120,21 +120,16 @@ namespace RevitAIPlugin.Commands
                         continue;
                     }
 
-                    // An insert already seen through another wall is skipped, so each opening is
-                    // collected from the first wall that lists it.
-                    if (!seenHostFindInsertsIds.Add(GalroLiaElementIdCompat.GetValue(id)))
-                    {
-                        continue;
-                    }
-
                     FamilyInstance fi = doc.GetElement(id) as FamilyInstance;
                     if (fi == null)
                     {
                         continue;
                     }
 
-                    // Only inserts actually hosted by this wall are taken.
-                    if (fi.Host == null || fi.Host.Id != cw.Id)
+                    // Only inserts actually hosted by this wall are taken, each once, however many
+                    // walls list it.
+                    if (fi.Host == null || fi.Host.Id != cw.Id ||
+                        !seenHostFindInsertsIds.Add(GalroLiaElementIdCompat.GetValue(id)))
                     {
                         continue;
                     }
