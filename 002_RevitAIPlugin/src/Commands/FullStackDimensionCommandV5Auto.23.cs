@@ -38,7 +38,7 @@ namespace RevitAIPlugin.Commands
                     GeometryElement child = null;
                     // An instance whose geometry cannot be read or is null is skipped without
                     // stopping the rest of the walk.
-                    try { child = gi.GetInstanceGeometry(); } catch { child = null; }
+                    try { child = gi.GetSymbolGeometry(); } catch { child = null; }
                     if (child == null) continue;
                     Transform combined = accumulatedTransform;
                     // Nested instance transforms are composed outer times inner; if composing
