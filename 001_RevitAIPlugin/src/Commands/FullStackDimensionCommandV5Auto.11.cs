@@ -691,7 +691,7 @@ namespace RevitAIPlugin.Commands
                     GeometryElement symbol = null;
                     try
                     {
-                        symbol = instance.GetInstanceGeometry();
+                        symbol = instance.GetSymbolGeometry();
                     }
                     catch
                     {
