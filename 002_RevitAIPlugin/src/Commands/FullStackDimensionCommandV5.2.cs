@@ -529,7 +529,10 @@ namespace RevitAIPlugin.Commands
                         sb.AppendLine("reason=overall creation not requested for this call");
                     }
 
-                    tx.Commit();
+                    if (tx.Commit() != TransactionStatus.Committed)
+                    {
+                        throw new Exception("Transaction did not commit.");
+                    }
                 }
                 catch (Exception ex)
                 {
