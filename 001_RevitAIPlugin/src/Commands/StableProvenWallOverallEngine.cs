@@ -1677,15 +1677,16 @@ namespace RevitAIPlugin.Commands
 
                 foreach (var insertId in insertIds)
                 {
-                    if (insertId == null || !visited.Add(GalroLiaElementIdCompat.GetValue(insertId)))
+                    if (insertId == null)
                     {
                         continue;
                     }
 
                     var fi = doc.GetElement(insertId) as FamilyInstance;
                     // Only instances actually hosted by this wall are accepted. FindInserts can
-                    // also return elements that merely cut the wall.
-                    if (fi == null || fi.Host == null || fi.Host.Id != wall.Id || fi.Category == null)
+                    // also return elements that merely cut the wall. Each is taken once, at its host.
+                    if (fi == null || fi.Host == null || fi.Host.Id != wall.Id || fi.Category == null ||
+                        !visited.Add(GalroLiaElementIdCompat.GetValue(insertId)))
                     {
                         continue;
                     }
