@@ -520,7 +520,13 @@ namespace RevitAIPlugin.Commands
             {
                 if (doc.GetElement(dimId) is Dimension)
                 {
-                    doc.Delete(dimId);
+                    if (doc.IsModifiable) { doc.Delete(dimId); return; }
+                    using (var tx = new Transaction(doc, "FullStack Dim V2 Delete Dimension"))
+                    {
+                        tx.Start();
+                        doc.Delete(dimId);
+                        tx.Commit();
+                    }
                 }
             }
             catch
