@@ -27,7 +27,7 @@ namespace RevitAIPlugin.Commands
             if (doc == null || facadeInput == null || !facadeInput.IsValid) return;
             OpeningTerminalResolutionV5Fixed startTerm;
             OpeningTerminalResolutionV5Fixed endTerm;
-            if (TryResolveOpeningFacadeTerminalReferences(doc, plan, sideName, stationAxis, outwardDirection, facadeInput, visibility, log, out startTerm, out endTerm))
+            TryResolveOpeningFacadeTerminalReferences(doc, plan, sideName, stationAxis, outwardDirection, facadeInput, visibility, log, out startTerm, out endTerm);
             {
                 if (startTerm != null && startTerm.Reference != null)
                 {
