@@ -73,10 +73,10 @@ namespace RevitAIPlugin.Commands
             List<Wall> facadeParallel = CollectFacadeParallelWallsForSideStableV2(exteriorWalls, side);
             string facadeDiag;
             BuildVisibleFacadeSetStableV2(facadeParallel, exteriorWalls, side, out visibleFacade, out hiddenFacade, out facadeDiag);
-            // The visibleFacade computed on line 73 is overwritten here by the filter's own
-            // result; the filter recomputes the facade split from the same walls and side, so the
-            // logged visible set is the one actually used for acceptance, while hiddenFacade still
-            // comes from line 73.
+            // The visibleFacade computed by BuildVisibleFacadeSetStableV2 is overwritten here by the
+            // filter's own result; the filter recomputes the facade split from the same walls and
+            // side, so the logged visible set is the one actually used for acceptance, while
+            // hiddenFacade still comes from BuildVisibleFacadeSetStableV2.
             List<Wall> stableInput = FilterReferenceWallsByVisibleFacadeConnectivityStableV2(
                 allExterior, exteriorWalls, side, out allDebug, out rejectedCount, out visibleFacade);
 
