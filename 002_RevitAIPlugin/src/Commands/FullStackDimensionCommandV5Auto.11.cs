@@ -360,9 +360,9 @@ namespace RevitAIPlugin.Commands
             XYZ stationAxis,
             XYZ outwardDirection,
             Line openingsLine,
-            List<e> edges,
-            E startTerm,
-            E endTerm,
+            List<DimensionEdgeCandidateV5> edges,
+            FacadeTerminalTraceV5Auto startTerm,
+            FacadeTerminalTraceV5Auto endTerm,
             int postPreparationMutationCount,
             StringBuilder log)
         {
@@ -378,48 +378,48 @@ namespace RevitAIPlugin.Commands
             {
                 for (int i = 0; i < edges.Count; i++)
                 {
-                    e edge = edges[i];
-                    // Edges that are null or have a null si are skipped. The three lists then stay
+                    DimensionEdgeCandidateV5 edge = edges[i];
+                    // Edges that are null or have a null Ref are skipped. The three lists then stay
                     // index-aligned but may be shorter than edges.
-                    if (edge == null || edge.si == null)
+                    if (edge == null || edge.Ref == null)
                     {
                         continue;
                     }
 
-                    long erid = edge.si.ElementId != null
-                        ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(edge.si.ElementId)
+                    long erid = edge.Ref.ElementId != null
+                        ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(edge.Ref.ElementId)
                         : 0L;
                     idsList.Add(erid);
-                    // Edges tagged "FacadeStart" or "FacadeEnd" take the matching terminal's a
+                    // Edges tagged "FacadeStart" or "FacadeEnd" take the matching terminal's Stable
                     // value when that value is not empty, so they compare equal to the planned
                     // start and end. All other edges use StableRefAuto.
-                    string stableKey = (!string.IsNullOrEmpty(edge.A)
-                        && (string.Equals(edge.A, "FacadeStart", StringComparison.Ordinal)
-                            || string.Equals(edge.A, "FacadeEnd", StringComparison.Ordinal)))
-                        ? (startTerm != null && string.Equals(edge.A, "FacadeStart", StringComparison.Ordinal) && !string.IsNullOrEmpty(startTerm.a)
-                            ? startTerm.a
-                            : (endTerm != null && string.Equals(edge.A, "FacadeEnd", StringComparison.Ordinal) && !string.IsNullOrEmpty(endTerm.a)
-                                ? endTerm.a
-                                : StableRefAuto(doc, edge.si)))
-                        : StableRefAuto(doc, edge.si);
+                    string stableKey = (!string.IsNullOrEmpty(edge.Source)
+                        && (string.Equals(edge.Source, "FacadeStart", StringComparison.Ordinal)
+                            || string.Equals(edge.Source, "FacadeEnd", StringComparison.Ordinal)))
+                        ? (startTerm != null && string.Equals(edge.Source, "FacadeStart", StringComparison.Ordinal) && !string.IsNullOrEmpty(startTerm.Stable)
+                            ? startTerm.Stable
+                            : (endTerm != null && string.Equals(edge.Source, "FacadeEnd", StringComparison.Ordinal) && !string.IsNullOrEmpty(endTerm.Stable)
+                                ? endTerm.Stable
+                                : StableRefAuto(doc, edge.Ref)))
+                        : StableRefAuto(doc, edge.Ref);
                     // If the terminal value and the first StableRefAuto call both give an empty
                     // key, StableRefAuto is called again and a null result becomes empty. The
                     // lists therefore never hold null.
                     if (string.IsNullOrEmpty(stableKey))
                     {
-                        stableKey = StableRefAuto(doc, edge.si) ?? string.Empty;
+                        stableKey = StableRefAuto(doc, edge.Ref) ?? string.Empty;
                     }
 
                     stableList.Add(stableKey ?? string.Empty);
-                    stationList.Add(FtToMm(edge.sj).ToString());
+                    stationList.Add(FtToMm(edge.Station).ToString());
                 }
             }
 
             string startStable = startTerm != null
-                ? (!string.IsNullOrEmpty(startTerm.a) ? startTerm.a : StableRefAuto(doc, startTerm.sa))
+                ? (!string.IsNullOrEmpty(startTerm.Stable) ? startTerm.Stable : StableRefAuto(doc, startTerm.Ref))
                 : string.Empty;
             string endStable = endTerm != null
-                ? (!string.IsNullOrEmpty(endTerm.a) ? endTerm.a : StableRefAuto(doc, endTerm.sa))
+                ? (!string.IsNullOrEmpty(endTerm.Stable) ? endTerm.Stable : StableRefAuto(doc, endTerm.Ref))
                 : string.Empty;
             // Blank planned keys are normalised to empty, so the check below reports them as blank
             // rather than as a mismatch.
@@ -432,11 +432,11 @@ namespace RevitAIPlugin.Commands
                 endStable = string.Empty;
             }
 
-            long startId = startTerm != null && startTerm.sa != null && startTerm.sa.ElementId != null
-                ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(startTerm.sa.ElementId)
+            long startId = startTerm != null && startTerm.Ref != null && startTerm.Ref.ElementId != null
+                ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(startTerm.Ref.ElementId)
                 : 0L;
-            long endId = endTerm != null && endTerm.sa != null && endTerm.sa.ElementId != null
-                ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(endTerm.sa.ElementId)
+            long endId = endTerm != null && endTerm.Ref != null && endTerm.Ref.ElementId != null
+                ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(endTerm.Ref.ElementId)
                 : 0L;
 
             double depthMm = double.NaN;
@@ -502,10 +502,10 @@ namespace RevitAIPlugin.Commands
             log.AppendLine("preparedReferenceStationsMm=" + string.Join(",", stationList));
             log.AppendLine("plannedStartReferenceElementId=" + startId);
             log.AppendLine("plannedStartStableRepresentation=" + startStable);
-            log.AppendLine("plannedStartStationMm=" + (startTerm != null ? FtToMm(startTerm.sc).ToString() : "n/a"));
+            log.AppendLine("plannedStartStationMm=" + (startTerm != null ? FtToMm(startTerm.Station).ToString() : "n/a"));
             log.AppendLine("plannedEndReferenceElementId=" + endId);
             log.AppendLine("plannedEndStableRepresentation=" + endStable);
-            log.AppendLine("plannedEndStationMm=" + (endTerm != null ? FtToMm(endTerm.sc).ToString() : "n/a"));
+            log.AppendLine("plannedEndStationMm=" + (endTerm != null ? FtToMm(endTerm.Station).ToString() : "n/a"));
             log.AppendLine("firstPreparedReferenceElementId=" + (idsList.Count > 0 ? idsList[0].ToString() : string.Empty));
             log.AppendLine("firstPreparedStableRepresentation=" + (stableList.Count > 0 ? stableList[0] : string.Empty));
             log.AppendLine("firstPreparedStationMm=" + (stationList.Count > 0 ? stationList[0] : string.Empty));
@@ -530,9 +530,9 @@ namespace RevitAIPlugin.Commands
             string sideName,
             XYZ stationAxis,
             Dimension dim,
-            List<e> edges,
-            E startTerm,
-            E endTerm,
+            List<DimensionEdgeCandidateV5> edges,
+            FacadeTerminalTraceV5Auto startTerm,
+            FacadeTerminalTraceV5Auto endTerm,
             StringBuilder log)
         {
             if (log == null)
@@ -594,8 +594,8 @@ namespace RevitAIPlugin.Commands
                 }
             }
 
-            double expectedStartFt = startTerm != null ? startTerm.sc : double.NaN;
-            double expectedEndFt = endTerm != null ? endTerm.sc : double.NaN;
+            double expectedStartFt = startTerm != null ? startTerm.Station : double.NaN;
+            double expectedEndFt = endTerm != null ? endTerm.Station : double.NaN;
             double expectedSpanMm = !double.IsNaN(expectedStartFt) && !double.IsNaN(expectedEndFt)
                 ? Math.Abs(expectedEndFt - expectedStartFt) * 304.8
                 : double.NaN;

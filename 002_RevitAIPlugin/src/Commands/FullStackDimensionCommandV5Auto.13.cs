@@ -6,21 +6,21 @@ namespace RevitAIPlugin.Commands
 {
     public partial class FullStackDimensionCommandV5Auto : Autodesk.Revit.UI.IExternalCommand
     {
-        private static System.Collections.Generic.List<FullStackDimensionCommandV5Auto.f> CollectSideWallBboxStationsAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, Autodesk.Revit.DB.XYZ stationAxis, System.Collections.Generic.IList<Autodesk.Revit.DB.Wall> chainWalls, System.Collections.Generic.IList<Autodesk.Revit.DB.Wall> openingWalls)
+        private static System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto> CollectSideWallBboxStationsAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, Autodesk.Revit.DB.XYZ stationAxis, System.Collections.Generic.IList<Autodesk.Revit.DB.Wall> chainWalls, System.Collections.Generic.IList<Autodesk.Revit.DB.Wall> openingWalls)
         {
-            FullStackDimensionCommandV5Auto.q closure = new FullStackDimensionCommandV5Auto.q();
-            closure.akg = doc;
-            closure.akh = plan;
-            closure.aki = stationAxis;
-            closure.akj = new System.Collections.Generic.List<FullStackDimensionCommandV5Auto.f>();
-            closure.akf = new System.Collections.Generic.HashSet<long>();
+            FullStackDimensionCommandV5Auto.CollectSideWallBboxStationsClosure closure = new FullStackDimensionCommandV5Auto.CollectSideWallBboxStationsClosure();
+            closure.doc = doc;
+            closure.plan = plan;
+            closure.stationAxis = stationAxis;
+            closure.result = new System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto>();
+            closure.seenWallIds = new System.Collections.Generic.HashSet<long>();
             // One closure serves both lists, so the result list and the set of long values are
             // shared across the two calls. Chain walls are visited first, so their entries come
             // first.
-            System.Action<System.Collections.Generic.IList<Autodesk.Revit.DB.Wall>> collect = new System.Action<System.Collections.Generic.IList<Autodesk.Revit.DB.Wall>>(closure.A);
+            System.Action<System.Collections.Generic.IList<Autodesk.Revit.DB.Wall>> collect = new System.Action<System.Collections.Generic.IList<Autodesk.Revit.DB.Wall>>(closure.Collect);
             collect(chainWalls);
             collect(openingWalls);
-            return closure.akj;
+            return closure.result;
         }
         /// <summary>
         /// Projects a wall's location curve ends and bounding box extremes onto the station axis.
@@ -77,9 +77,9 @@ namespace RevitAIPlugin.Commands
             }
             return true;
         }
-        private static System.Collections.Generic.List<FullStackDimensionCommandV5Auto.f> SelectTerminalWallGroupAuto(System.Collections.Generic.List<FullStackDimensionCommandV5Auto.f> sideWalls, double logicalTerminal, bool isStart)
+        private static System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto> SelectTerminalWallGroupAuto(System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto> sideWalls, double logicalTerminal, bool isStart)
         {
-            System.Collections.Generic.List<FullStackDimensionCommandV5Auto.f> group = new System.Collections.Generic.List<FullStackDimensionCommandV5Auto.f>();
+            System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto> group = new System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto>();
             // With a NaN terminal every comparison below would be false and every wall would pass,
             // so an empty group is returned instead.
             if (sideWalls == null || double.IsNaN(logicalTerminal))
@@ -90,13 +90,13 @@ namespace RevitAIPlugin.Commands
             double upper = logicalTerminal + PhysicalTerminalGroupTolFt;
             for (int i = 0; i < sideWalls.Count; i++)
             {
-                FullStackDimensionCommandV5Auto.f candidate = sideWalls[i];
-                // Keeps a wall when its range from ti to a (logged as location min and max)
+                FullStackDimensionCommandV5Auto.SideWallStationAuto candidate = sideWalls[i];
+                // Keeps a wall when its range from LocationMin to LocationMax
                 // overlaps the window logicalTerminal ± PhysicalTerminalGroupTolFt, with the ends
                 // included. For example, a wall spanning 12 to 20 ft is kept for a terminal at
                 // 20.05 ft whenever the tolerance is at least 0.05 ft. A NaN bound never excludes
                 // a wall.
-                if (candidate != null && !(candidate.a < lower) && !(candidate.ti > upper))
+                if (candidate != null && !(candidate.LocationMax < lower) && !(candidate.LocationMin > upper))
                 {
                     group.Add(candidate);
                 }
@@ -107,17 +107,17 @@ namespace RevitAIPlugin.Commands
         /// Places a marker at the given physical envelope station, replaces the term's previous
         /// marker, and records the new marker, its station and a wall id in term.
         /// </summary>
-        private static void PlacePhysicalEnvelopeTerminalMarkerAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, string role, bool isStart, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.XYZ outwardDirection, Autodesk.Revit.DB.Line dimLine, System.Collections.Generic.List<FullStackDimensionCommandV5Auto.f> terminalGroup, double logicalStation, double selectedPhysicalStation, System.Collections.Generic.List<Autodesk.Revit.DB.ElementId> markerIds, System.Text.StringBuilder log, ref FullStackDimensionCommandV5Auto.E term)
+        private static void PlacePhysicalEnvelopeTerminalMarkerAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, string role, bool isStart, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.XYZ outwardDirection, Autodesk.Revit.DB.Line dimLine, System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto> terminalGroup, double logicalStation, double selectedPhysicalStation, System.Collections.Generic.List<Autodesk.Revit.DB.ElementId> markerIds, System.Text.StringBuilder log, ref FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto term)
         {
-            // A missing term is created here so a marker can still be placed; A becomes "Start" or
+            // A missing term is created here so a marker can still be placed; Role becomes "Start" or
             // "End" from isStart.
             if (term == null)
             {
-                FullStackDimensionCommandV5Auto.E created = new FullStackDimensionCommandV5Auto.E();
-                created.A = (isStart ? "Start" : "End");
-                created.sf = true;
-                created.sg = false;
-                created.sh = false;
+                FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto created = new FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto();
+                created.Role = (isStart ? "Start" : "End");
+                created.IsResolved = true;
+                created.IsWallFace = false;
+                created.IsVirtual = false;
                 term = created;
             }
             if (log != null)
@@ -128,20 +128,20 @@ namespace RevitAIPlugin.Commands
                 log.AppendLine("side=" + sideName);
                 log.AppendLine("role=" + role);
                 log.AppendLine("logicalTerminalStationMm=" + (double.IsNaN(logicalStation) ? "n/a" : FtToMm(logicalStation).ToString("0.###")));
-                log.AppendLine("terminalCandidateWallIds=" + string.Join(",", Enumerable.Select<FullStackDimensionCommandV5Auto.f, long>(terminalGroup ?? new System.Collections.Generic.List<FullStackDimensionCommandV5Auto.f>(), (System.Func<FullStackDimensionCommandV5Auto.f, long>)((FullStackDimensionCommandV5Auto.f c) => c.A))));
+                log.AppendLine("terminalCandidateWallIds=" + string.Join(",", Enumerable.Select<FullStackDimensionCommandV5Auto.SideWallStationAuto, long>(terminalGroup ?? new System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto>(), (System.Func<FullStackDimensionCommandV5Auto.SideWallStationAuto, long>)((FullStackDimensionCommandV5Auto.SideWallStationAuto c) => c.WallId))));
                 if (terminalGroup != null)
                 {
                     for (int i = 0; i < terminalGroup.Count; i++)
                     {
-                        FullStackDimensionCommandV5Auto.f candidate = terminalGroup[i];
+                        FullStackDimensionCommandV5Auto.SideWallStationAuto candidate = terminalGroup[i];
                         if (candidate != null)
                         {
-                            log.AppendLine("wallId=" + candidate.A);
-                            log.AppendLine("locationMinMm=" + FtToMm(candidate.ti));
-                            log.AppendLine("locationMaxMm=" + FtToMm(candidate.a));
-                            log.AppendLine("bboxMinMm=" + FtToMm(candidate.B));
-                            log.AppendLine("bboxMaxMm=" + FtToMm(candidate.b));
-                            log.AppendLine("wallWidthMm=" + FtToMm(candidate.C));
+                            log.AppendLine("wallId=" + candidate.WallId);
+                            log.AppendLine("locationMinMm=" + FtToMm(candidate.LocationMin));
+                            log.AppendLine("locationMaxMm=" + FtToMm(candidate.LocationMax));
+                            log.AppendLine("bboxMinMm=" + FtToMm(candidate.BboxMin));
+                            log.AppendLine("bboxMaxMm=" + FtToMm(candidate.BboxMax));
+                            log.AppendLine("wallWidthMm=" + FtToMm(candidate.WallWidthFt));
                         }
                     }
                 }
@@ -150,7 +150,7 @@ namespace RevitAIPlugin.Commands
             }
             // The old marker id is taken before the new marker is created. If creation fails, the
             // method returns with term still holding its previous marker.
-            Autodesk.Revit.DB.ElementId oldMarkerId = ((term.sa != null) ? term.sa.ElementId : Autodesk.Revit.DB.ElementId.InvalidElementId);
+            Autodesk.Revit.DB.ElementId oldMarkerId = ((term.MarkerRef != null) ? term.MarkerRef.ElementId : Autodesk.Revit.DB.ElementId.InvalidElementId);
             if (!TryCreateFacadeTerminalMarkerAtStationAuto(doc, plan, dimLine, stationAxis, outwardDirection, selectedPhysicalStation, markerIds, out var marker, out var markerPoint) || marker == null)
             {
                 if (log != null)
@@ -172,21 +172,21 @@ namespace RevitAIPlugin.Commands
                 {
                 }
             }
-            term.sa = marker;
-            term.sc = selectedPhysicalStation;
-            term.se = markerPoint;
-            term.a = StableRefAuto(doc, marker);
-            term.b = "physical-bbox-envelope-marker";
-            term.sg = false;
+            term.MarkerRef = marker;
+            term.Station = selectedPhysicalStation;
+            term.MarkerPoint = markerPoint;
+            term.StableRef = StableRefAuto(doc, marker);
+            term.Method = "physical-bbox-envelope-marker";
+            term.IsWallFace = false;
             if (terminalGroup != null && terminalGroup.Count > 0)
             {
-                // The start takes the group entry with the lowest c and the end the entry with the
-                // highest D. On ties the earliest entry wins, because OrderBy and
+                // The start takes the group entry with the lowest BBoxMinStation and the end the entry
+                // with the highest BBoxMaxStation. On ties the earliest entry wins, because OrderBy and
                 // OrderByDescending are stable.
-                FullStackDimensionCommandV5Auto.f face = (isStart ? Enumerable.FirstOrDefault(Enumerable.OrderBy(terminalGroup, (System.Func<FullStackDimensionCommandV5Auto.f, double>)((FullStackDimensionCommandV5Auto.f c) => c.c))) : Enumerable.FirstOrDefault(Enumerable.OrderByDescending(terminalGroup, (System.Func<FullStackDimensionCommandV5Auto.f, double>)((FullStackDimensionCommandV5Auto.f c) => c.D))));
+                FullStackDimensionCommandV5Auto.SideWallStationAuto face = (isStart ? Enumerable.FirstOrDefault(Enumerable.OrderBy(terminalGroup, (System.Func<FullStackDimensionCommandV5Auto.SideWallStationAuto, double>)((FullStackDimensionCommandV5Auto.SideWallStationAuto c) => c.BBoxMinStation))) : Enumerable.FirstOrDefault(Enumerable.OrderByDescending(terminalGroup, (System.Func<FullStackDimensionCommandV5Auto.SideWallStationAuto, double>)((FullStackDimensionCommandV5Auto.SideWallStationAuto c) => c.BBoxMaxStation))));
                 if (face != null)
                 {
-                    term.rz = face.A;
+                    term.oppositeFaceWallId = face.WallId;
                 }
             }
             double actualMarkerStation = selectedPhysicalStation;
@@ -211,11 +211,11 @@ namespace RevitAIPlugin.Commands
         /// markers with the opening references kept inside. Nothing changes when either marker is
         /// missing or no dimension can be found.
         /// </summary>
-        private static void VerifyAndRepairOpeningDimensionTerminalMarkersAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.Line openingLine, Autodesk.Revit.DB.DimensionType keepType, System.Collections.Generic.List<FullStackDimensionCommandV5Auto.e> edges, FullStackDimensionCommandV5Auto.E startTerm, FullStackDimensionCommandV5Auto.E endTerm, FullStackDimensionCommandV5.SideDimensionResultV5 sideResult, Autodesk.Revit.DB.Dimension createdDim, System.Text.StringBuilder log)
+        private static void VerifyAndRepairOpeningDimensionTerminalMarkersAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.Line openingLine, Autodesk.Revit.DB.DimensionType keepType, System.Collections.Generic.List<FullStackDimensionCommandV5Auto.EdgeRefAuto> edges, FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto startTerm, FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto endTerm, FullStackDimensionCommandV5.SideDimensionResultV5 sideResult, Autodesk.Revit.DB.Dimension createdDim, System.Text.StringBuilder log)
         {
-            FullStackDimensionCommandV5Auto.s closure = new FullStackDimensionCommandV5Auto.s();
-            closure.akn = doc;
-            if ((object)closure.akn == null || sideResult == null || startTerm == null || endTerm == null || startTerm.sa == null || endTerm.sa == null)
+            FullStackDimensionCommandV5Auto.VerifyTerminalMarkersClosure closure = new FullStackDimensionCommandV5Auto.VerifyTerminalMarkersClosure();
+            closure.doc = doc;
+            if ((object)closure.doc == null || sideResult == null || startTerm == null || endTerm == null || startTerm.MarkerRef == null || endTerm.MarkerRef == null)
             {
                 return;
             }
@@ -224,16 +224,16 @@ namespace RevitAIPlugin.Commands
             // passed in.
             if (dimension == null && sideResult.OpeningDimensionId != (Autodesk.Revit.DB.ElementId)null && sideResult.OpeningDimensionId != Autodesk.Revit.DB.ElementId.InvalidElementId)
             {
-                dimension = closure.akn.GetElement(sideResult.OpeningDimensionId) as Autodesk.Revit.DB.Dimension;
+                dimension = closure.doc.GetElement(sideResult.OpeningDimensionId) as Autodesk.Revit.DB.Dimension;
             }
             if (dimension == null)
             {
                 return;
             }
-            string startRef = StableRefAuto(closure.akn, startTerm.sa) ?? "";
-            string endRef = StableRefAuto(closure.akn, endTerm.sa) ?? "";
-            long startMarkerId = ((startTerm.sa.ElementId != (Autodesk.Revit.DB.ElementId)null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(startTerm.sa.ElementId) : 0);
-            long endMarkerId = ((endTerm.sa.ElementId != (Autodesk.Revit.DB.ElementId)null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(endTerm.sa.ElementId) : 0);
+            string startRef = StableRefAuto(closure.doc, startTerm.MarkerRef) ?? "";
+            string endRef = StableRefAuto(closure.doc, endTerm.MarkerRef) ?? "";
+            long startMarkerId = ((startTerm.MarkerRef.ElementId != (Autodesk.Revit.DB.ElementId)null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(startTerm.MarkerRef.ElementId) : 0);
+            long endMarkerId = ((endTerm.MarkerRef.ElementId != (Autodesk.Revit.DB.ElementId)null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(endTerm.MarkerRef.ElementId) : 0);
             System.Collections.Generic.List<Autodesk.Revit.DB.Reference> actualRefs = new System.Collections.Generic.List<Autodesk.Revit.DB.Reference>();
             System.Collections.Generic.List<string> actualStableRefs = new System.Collections.Generic.List<string>();
             try
@@ -246,7 +246,7 @@ namespace RevitAIPlugin.Commands
                         if (item != null)
                         {
                             actualRefs.Add(item);
-                            actualStableRefs.Add(StableRefAuto(closure.akn, item) ?? "");
+                            actualStableRefs.Add(StableRefAuto(closure.doc, item) ?? "");
                         }
                     }
                 }
@@ -273,17 +273,17 @@ namespace RevitAIPlugin.Commands
             double lastStation = double.NaN;
             if (actualRefs.Count > 0)
             {
-                TryGetReferenceStationAuto(closure.akn, stationAxis, actualRefs[0], out firstStation);
+                TryGetReferenceStationAuto(closure.doc, stationAxis, actualRefs[0], out firstStation);
             }
             if (actualRefs.Count > 0)
             {
-                TryGetReferenceStationAuto(closure.akn, stationAxis, actualRefs[actualRefs.Count - 1], out lastStation);
+                TryGetReferenceStationAuto(closure.doc, stationAxis, actualRefs[actualRefs.Count - 1], out lastStation);
             }
             // Every condition must hold. Both ends must be the marker references, and both end
             // stations must be readable and lie within OuterFaceTerminalMarkerTolFt of the
             // stations stored in the terms. A dimension whose references cannot be read never
             // passes and is always rebuilt.
-            bool passed = firstIsStart && lastIsEnd && !double.IsNaN(firstStation) && !double.IsNaN(lastStation) && Math.Abs(firstStation - startTerm.sc) <= OuterFaceTerminalMarkerTolFt && Math.Abs(lastStation - endTerm.sc) <= OuterFaceTerminalMarkerTolFt;
+            bool passed = firstIsStart && lastIsEnd && !double.IsNaN(firstStation) && !double.IsNaN(lastStation) && Math.Abs(firstStation - startTerm.Station) <= OuterFaceTerminalMarkerTolFt && Math.Abs(lastStation - endTerm.Station) <= OuterFaceTerminalMarkerTolFt;
             if (log != null)
             {
                 log.AppendLine();
@@ -301,8 +301,8 @@ namespace RevitAIPlugin.Commands
                 log.AppendLine("lastRefIsEndMarker=" + (lastIsEnd ? "yes" : "no"));
                 log.AppendLine("actualDimensionFirstStationMm=" + (double.IsNaN(firstStation) ? "n/a" : FtToMm(firstStation).ToString("0.###")));
                 log.AppendLine("actualDimensionLastStationMm=" + (double.IsNaN(lastStation) ? "n/a" : FtToMm(lastStation).ToString("0.###")));
-                log.AppendLine("expectedPhysicalStartMm=" + FtToMm(startTerm.sc));
-                log.AppendLine("expectedPhysicalEndMm=" + FtToMm(endTerm.sc));
+                log.AppendLine("expectedPhysicalStartMm=" + FtToMm(startTerm.Station));
+                log.AppendLine("expectedPhysicalEndMm=" + FtToMm(endTerm.Station));
                 log.AppendLine("PASS=" + (passed ? "yes" : "no"));
             }
             if (passed)
@@ -314,26 +314,26 @@ namespace RevitAIPlugin.Commands
             {
                 for (int i = 0; i < edges.Count; i++)
                 {
-                    FullStackDimensionCommandV5Auto.e edge = edges[i];
-                    // Edges with no reference or with sp set are dropped. Of the rest, only edges
-                    // flagged so or named OpeningStart or OpeningEnd are carried over, so any
+                    FullStackDimensionCommandV5Auto.EdgeRefAuto edge = edges[i];
+                    // Edges with no reference or with IsTerminal set are dropped. Of the rest, only edges
+                    // flagged IsInterior or named OpeningStart or OpeningEnd are carried over, so any
                     // other reference on the old dimension is lost in the rebuild.
-                    if (edge == null || edge.si == null || edge.sp)
+                    if (edge == null || edge.Ref == null || edge.IsTerminal)
                     {
                         continue;
                     }
-                    if (edge.so || string.Equals(edge.A, "OpeningStart", StringComparison.Ordinal) || string.Equals(edge.A, "OpeningEnd", StringComparison.Ordinal))
+                    if (edge.IsInterior || string.Equals(edge.Kind, "OpeningStart", StringComparison.Ordinal) || string.Equals(edge.Kind, "OpeningEnd", StringComparison.Ordinal))
                     {
-                        interiorRefs.Add(edge.si);
+                        interiorRefs.Add(edge.Ref);
                     }
                 }
             }
-            List<string> beforeInterior = Enumerable.ToList(Enumerable.Select(interiorRefs, (Autodesk.Revit.DB.Reference r) => StableRefAuto(closure.akn, r) ?? ""));
+            List<string> beforeInterior = Enumerable.ToList(Enumerable.Select(interiorRefs, (Autodesk.Revit.DB.Reference r) => StableRefAuto(closure.doc, r) ?? ""));
             // The rebuilt order is fixed: start marker, then the interior references in edge
             // order, then end marker. The proof above tests only the first and last entries, so
             // the markers must stay at the two ends.
             Autodesk.Revit.DB.ReferenceArray newRefs = new Autodesk.Revit.DB.ReferenceArray();
-            newRefs.Append(startTerm.sa);
+            newRefs.Append(startTerm.MarkerRef);
             for (int j = 0; j < interiorRefs.Count; j++)
             {
                 if (interiorRefs[j] != null)
@@ -341,7 +341,7 @@ namespace RevitAIPlugin.Commands
                     newRefs.Append(interiorRefs[j]);
                 }
             }
-            newRefs.Append(endTerm.sa);
+            newRefs.Append(endTerm.MarkerRef);
             // The fallback line is read from the existing dimension's curve, so this must happen
             // before that dimension is deleted below. A bound curve that is not a line is replaced
             // by the straight line between its two endpoints.
@@ -376,7 +376,7 @@ namespace RevitAIPlugin.Commands
             Autodesk.Revit.DB.Dimension repaired = null;
             try
             {
-                repaired = closure.akn.Create.NewDimension((Autodesk.Revit.DB.View)plan, line, newRefs);
+                repaired = closure.doc.Create.NewDimension((Autodesk.Revit.DB.View)plan, line, newRefs);
             }
             catch
             {
@@ -392,7 +392,7 @@ namespace RevitAIPlugin.Commands
             }
             try
             {
-                closure.akn.Delete(oldDimensionId);
+                closure.doc.Delete(oldDimensionId);
             }
             catch
             {
@@ -409,7 +409,7 @@ namespace RevitAIPlugin.Commands
             }
             try
             {
-                closure.akn.Regenerate();
+                closure.doc.Regenerate();
             }
             catch
             {
@@ -427,7 +427,7 @@ namespace RevitAIPlugin.Commands
                     {
                         if (item2 != null)
                         {
-                            allRefs.Add(StableRefAuto(closure.akn, item2) ?? "");
+                            allRefs.Add(StableRefAuto(closure.doc, item2) ?? "");
                         }
                     }
                     // Skips the first and last references, which are the markers. With five
@@ -497,7 +497,7 @@ namespace RevitAIPlugin.Commands
         /// Moves the start and end markers to the outermost faces of their terminal walls, then
         /// makes the extent follow the corrected stations.
         /// </summary>
-        private static void CorrectFacadeTerminalMarkersToOuterFaceStationsAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.XYZ outwardDirection, Autodesk.Revit.DB.Line dimLine, FullStackDimensionCommandV5Auto.N extent, System.Collections.Generic.List<Autodesk.Revit.DB.ElementId> markerIds, System.Text.StringBuilder log, ref FullStackDimensionCommandV5Auto.E startTerm, ref FullStackDimensionCommandV5Auto.E endTerm)
+        private static void CorrectFacadeTerminalMarkersToOuterFaceStationsAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.XYZ outwardDirection, Autodesk.Revit.DB.Line dimLine, FullStackDimensionCommandV5Auto.CompleteFacadeExtentResult extent, System.Collections.Generic.List<Autodesk.Revit.DB.ElementId> markerIds, System.Text.StringBuilder log, ref FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto startTerm, ref FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto endTerm)
         {
             if ((object)doc == null || (object)plan == null || (object)stationAxis == null || (Autodesk.Revit.DB.GeometryObject)dimLine == (Autodesk.Revit.DB.GeometryObject)null)
             {
@@ -507,24 +507,24 @@ namespace RevitAIPlugin.Commands
             // side.
             CorrectOneFacadeTerminalMarkerToOutermostStationAuto(doc, plan, sideName, "Start", isStart: true, stationAxis, outwardDirection, dimLine, extent, markerIds, log, ref startTerm);
             CorrectOneFacadeTerminalMarkerToOutermostStationAuto(doc, plan, sideName, "End", isStart: false, stationAxis, outwardDirection, dimLine, extent, markerIds, log, ref endTerm);
-            // yc and yd take the stations stored in the terms even when a term was not changed. A
+            // StartStation and EndStation take the stations stored in the terms even when a term was not changed. A
             // null term leaves its side of the extent as it was.
             if (extent != null)
             {
                 if (startTerm != null)
                 {
-                    extent.yc = startTerm.sc;
+                    extent.StartStation = startTerm.Station;
                 }
                 if (endTerm != null)
                 {
-                    extent.yd = endTerm.sc;
+                    extent.EndStation = endTerm.Station;
                 }
             }
         }
-        private static void CorrectOneFacadeTerminalMarkerToOutermostStationAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, string role, bool isStart, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.XYZ outwardDirection, Autodesk.Revit.DB.Line dimLine, FullStackDimensionCommandV5Auto.N extent, System.Collections.Generic.List<Autodesk.Revit.DB.ElementId> markerIds, System.Text.StringBuilder log, ref FullStackDimensionCommandV5Auto.E term)
+        private static void CorrectOneFacadeTerminalMarkerToOutermostStationAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, string role, bool isStart, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.XYZ outwardDirection, Autodesk.Revit.DB.Line dimLine, FullStackDimensionCommandV5Auto.CompleteFacadeExtentResult extent, System.Collections.Generic.List<Autodesk.Revit.DB.ElementId> markerIds, System.Text.StringBuilder log, ref FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto term)
         {
             // Only a term that already has a marker is corrected.
-            if (term == null || term.sa == null)
+            if (term == null || term.MarkerRef == null)
             {
                 return;
             }
@@ -545,8 +545,8 @@ namespace RevitAIPlugin.Commands
             }
             // The existing marker's station is read before any change, so the tolerance test below
             // compares that marker with the newly resolved station.
-            double actualMarkerStation = term.sc;
-            TryReadMarkerStationAuto(doc, stationAxis, term.sa, out actualMarkerStation);
+            double actualMarkerStation = term.Station;
+            TryReadMarkerStationAuto(doc, stationAxis, term.MarkerRef, out actualMarkerStation);
             bool resolved = TryResolveOutermostTerminalStation(doc, plan, terminalWall, stationAxis, isStart, out var selectedStation, out var terminalStationMethod, out var candidates);
             double minStation = double.NaN;
             double maxStation = double.NaN;
@@ -580,7 +580,7 @@ namespace RevitAIPlugin.Commands
             {
                 return;
             }
-            Autodesk.Revit.DB.ElementId oldMarkerId = term.sa.ElementId;
+            Autodesk.Revit.DB.ElementId oldMarkerId = term.MarkerRef.ElementId;
             // The marker is rebuilt only when it lies more than OuterFaceTerminalMarkerTolFt from
             // the resolved station. Inside that tolerance the existing marker is kept.
             if (Math.Abs(actualMarkerStation - selectedStation) > OuterFaceTerminalMarkerTolFt)
@@ -603,22 +603,22 @@ namespace RevitAIPlugin.Commands
                     {
                     }
                 }
-                term.sa = marker;
-                term.se = markerPoint;
-                term.a = StableRefAuto(doc, marker);
+                term.MarkerRef = marker;
+                term.MarkerPoint = markerPoint;
+                term.StableRef = StableRefAuto(doc, marker);
             }
-            // sc takes the resolved station whether or not the marker moved, so sc can differ from
+            // Station takes the resolved station whether or not the marker moved, so it can differ from
             // the marker's real station by up to the tolerance.
-            term.sc = selectedStation;
-            term.b = "geometric-outermost-" + (terminalStationMethod ?? "marker");
-            term.sg = false;
+            term.Station = selectedStation;
+            term.Method = "geometric-outermost-" + (terminalStationMethod ?? "marker");
+            term.IsWallFace = false;
             if ((object)terminalWall != null)
             {
-                term.rz = RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(((Autodesk.Revit.DB.Element)terminalWall).Id);
+                term.oppositeFaceWallId = RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(((Autodesk.Revit.DB.Element)terminalWall).Id);
             }
             double actualMarkerStation2 = selectedStation;
-            TryReadMarkerStationAuto(doc, stationAxis, term.sa, out actualMarkerStation2);
-            long markerIdValue = ((term.sa != null && term.sa.ElementId != (Autodesk.Revit.DB.ElementId)null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(term.sa.ElementId) : 0);
+            TryReadMarkerStationAuto(doc, stationAxis, term.MarkerRef, out actualMarkerStation2);
+            long markerIdValue = ((term.MarkerRef != null && term.MarkerRef.ElementId != (Autodesk.Revit.DB.ElementId)null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(term.MarkerRef.ElementId) : 0);
             double difference = Math.Abs(actualMarkerStation2 - selectedStation);
             // Logged for comparison with expectedApproxHalfWidthMm above; a 300 mm wall shows 150
             // mm there.
@@ -627,7 +627,7 @@ namespace RevitAIPlugin.Commands
             if (log != null)
             {
                 log.AppendLine("markerElementId=" + markerIdValue);
-                log.AppendLine("markerReferenceStableRepresentation=" + (term.a ?? StableRefAuto(doc, term.sa)));
+                log.AppendLine("markerReferenceStableRepresentation=" + (term.StableRef ?? StableRefAuto(doc, term.MarkerRef)));
                 log.AppendLine("actualMarkerStationMm=" + FtToMm(actualMarkerStation2));
                 log.AppendLine("differenceMarkerVsSelectedMm=" + FtToMm(difference));
                 log.AppendLine("distanceFromWallCentreMm=" + (double.IsNaN(distanceFromCentre) ? "n/a" : FtToMm(distanceFromCentre).ToString("0.###")));

@@ -116,7 +116,7 @@ namespace RevitAIPlugin.Commands
                 {
                     List<Reference> beforeRefs = CollectDimensionReferencesAuto(beforeDim);
                     beforeCount = beforeRefs.Count;
-                    List<G> beforeStationed = ResolveStationedReferencesAuto(doc, stationAxis, beforeRefs);
+                    List<StationedReferenceAuto> beforeStationed = ResolveStationedReferencesAuto(doc, stationAxis, beforeRefs);
                     List<Reference> beforeInteriorRefs;
                     List<long> beforeIds;
                     List<string> beforeStableIds;
@@ -130,10 +130,10 @@ namespace RevitAIPlugin.Commands
                         // Sorting by station puts the two terminals at the ends. Interior stations
                         // are then compared index by index with the post-move list, which is built
                         // the same way.
-                        List<G> ordered = beforeStationed.OrderBy(x => x.tj).ToList();
+                        List<StationedReferenceAuto> ordered = beforeStationed.OrderBy(x => x.Station).ToList();
                         for (int vi = 1; vi < ordered.Count - 1; vi++)
                         {
-                            beforeInteriorStations.Add(ordered[vi].tj);
+                            beforeInteriorStations.Add(ordered[vi].Station);
                         }
                     }
                 }
@@ -201,11 +201,11 @@ namespace RevitAIPlugin.Commands
             {
                 List<Reference> afterRefs = CollectDimensionReferencesAuto(afterDim);
                 afterCount = afterRefs.Count;
-                List<G> afterStationed = ResolveStationedReferencesAuto(doc, stationAxis, afterRefs);
+                List<StationedReferenceAuto> afterStationed = ResolveStationedReferencesAuto(doc, stationAxis, afterRefs);
                 if (afterStationed != null && afterStationed.Count > 0)
                 {
-                    afterFirstStation = afterStationed.Min(x => x.tj);
-                    afterLastStation = afterStationed.Max(x => x.tj);
+                    afterFirstStation = afterStationed.Min(x => x.Station);
+                    afterLastStation = afterStationed.Max(x => x.Station);
                 }
 
                 List<Reference> afterInteriorRefs;
@@ -216,10 +216,10 @@ namespace RevitAIPlugin.Commands
 
                 if (afterStationed != null && afterStationed.Count > 2)
                 {
-                    List<G> orderedAfter = afterStationed.OrderBy(x => x.tj).ToList();
+                    List<StationedReferenceAuto> orderedAfter = afterStationed.OrderBy(x => x.Station).ToList();
                     for (int vi = 1; vi < orderedAfter.Count - 1; vi++)
                     {
-                        afterInteriorStations.Add(orderedAfter[vi].tj);
+                        afterInteriorStations.Add(orderedAfter[vi].Station);
                     }
                 }
             }
@@ -441,8 +441,8 @@ namespace RevitAIPlugin.Commands
             double beforeLastStation = double.NaN;
             if (beforeStationed.Count > 0)
             {
-                beforeFirstStation = beforeStationed.Min(x => x.tj);
-                beforeLastStation = beforeStationed.Max(x => x.tj);
+                beforeFirstStation = beforeStationed.Min(x => x.Station);
+                beforeLastStation = beforeStationed.Max(x => x.Station);
             }
 
             ExtractInteriorOpeningReferencesAuto(
@@ -456,8 +456,8 @@ namespace RevitAIPlugin.Commands
 
             string candidateSource = null;
             ElementId v2DimensionId = ElementId.InvalidElementId;
-            G startRef = null;
-            G endRef = null;
+            StationedReferenceAuto startRef = null;
+            StationedReferenceAuto endRef = null;
             int v2CandidateCount = 0;
             Dimension overallDim = null;
             Dimension wallChainDim = null;
@@ -520,7 +520,7 @@ namespace RevitAIPlugin.Commands
             // The line and terminals are resolved before anything is deleted. If either is
             // missing, the method returns with the old opening dimension still in place.
             Line lineToUse = ResolveOpeningDimensionLineForHandoffAuto(doc, plan, sideResult, sideDef, sidePlacements, openingDim);
-            if (lineToUse == null || startRef == null || endRef == null || startRef.A == null || endRef.A == null)
+            if (lineToUse == null || startRef == null || endRef == null || startRef.Reference == null || endRef.Reference == null)
             {
                 if (log != null)
                 {
@@ -532,9 +532,9 @@ namespace RevitAIPlugin.Commands
 
             /// <summary>
             /// Build the replacement opening-dimension ReferenceArray as:
-            ///   1. startRef.A  (V2 exterior terminal)
+            ///   1. startRef.Reference  (V2 exterior terminal)
             ///   2. the previous interior opening references (unchanged)
-            ///   3. endRef.A    (V2 exterior terminal)
+            ///   3. endRef.Reference    (V2 exterior terminal)
             ///
             /// The V2 terminals are reused directly. The old opening dimension is deleted and
             /// replaced with NewDimension in the same plan view, keeping the previous DimensionType.
@@ -543,7 +543,7 @@ namespace RevitAIPlugin.Commands
             /// after the new dimension has been created.
             /// </summary>
             ReferenceArray refArr = new ReferenceArray();
-            refArr.Append(startRef.A);
+            refArr.Append(startRef.Reference);
             foreach (Reference beforeRef in beforeInterior)
             {
                 if (beforeRef != null)
@@ -552,7 +552,7 @@ namespace RevitAIPlugin.Commands
                 }
             }
 
-            refArr.Append(endRef.A);
+            refArr.Append(endRef.Reference);
 
             // Ids are captured before the delete, since openingDim is no longer usable afterwards.
             ElementId oldDimId = openingDim.Id;
@@ -609,22 +609,22 @@ namespace RevitAIPlugin.Commands
             sideResult.OpeningDimensionCreated = true;
             // This counts only interior references, not the two terminals.
             sideResult.OpeningReferenceCount = beforeInterior.Count;
-            sideResult.OpeningFacadeStartMarkerReference = startRef.A;
-            sideResult.OpeningFacadeStartMarkerId = startRef.A.ElementId != null
-                ? startRef.A.ElementId
+            sideResult.OpeningFacadeStartMarkerReference = startRef.Reference;
+            sideResult.OpeningFacadeStartMarkerId = startRef.Reference.ElementId != null
+                ? startRef.Reference.ElementId
                 : ElementId.InvalidElementId;
-            sideResult.OpeningFacadeStartStation = startRef.tj;
+            sideResult.OpeningFacadeStartStation = startRef.Station;
 
-            sideResult.OpeningFacadeEndMarkerReference = endRef.A;
-            sideResult.OpeningFacadeEndMarkerId = endRef.A.ElementId != null
-                ? endRef.A.ElementId
+            sideResult.OpeningFacadeEndMarkerReference = endRef.Reference;
+            sideResult.OpeningFacadeEndMarkerId = endRef.Reference.ElementId != null
+                ? endRef.Reference.ElementId
                 : ElementId.InvalidElementId;
-            sideResult.OpeningFacadeEndStation = endRef.tj;
+            sideResult.OpeningFacadeEndStation = endRef.Station;
 
             // The new terminal's element id is passed alongside the old marker id, so the helper
             // can compare them before removing the old curve.
-            TryDeleteObsoleteOpeningTerminalDetailCurveAuto(doc, oldStartMarkerId, startRef.A.ElementId);
-            TryDeleteObsoleteOpeningTerminalDetailCurveAuto(doc, oldEndMarkerId, endRef.A.ElementId);
+            TryDeleteObsoleteOpeningTerminalDetailCurveAuto(doc, oldStartMarkerId, startRef.Reference.ElementId);
+            TryDeleteObsoleteOpeningTerminalDetailCurveAuto(doc, oldEndMarkerId, endRef.Reference.ElementId);
 
             /// <summary>
             /// Post-mutation proof: interior opening references should remain at the same
@@ -655,16 +655,16 @@ namespace RevitAIPlugin.Commands
             double afterLastStation = double.NaN;
             if (afterStationed.Count > 0)
             {
-                afterFirstStation = afterStationed.Min(x => x.tj);
-                afterLastStation = afterStationed.Max(x => x.tj);
+                afterFirstStation = afterStationed.Min(x => x.Station);
+                afterLastStation = afterStationed.Max(x => x.Station);
             }
 
             // A NaN on either side propagates, so a missing station makes the terminal check fail
             // rather than pass.
-            double afterFirstDiff = !double.IsNaN(afterFirstStation) && !double.IsNaN(startRef.tj)
-                ? Math.Abs(afterFirstStation - startRef.tj) : double.NaN;
-            double afterLastDiff = !double.IsNaN(afterLastStation) && !double.IsNaN(endRef.tj)
-                ? Math.Abs(afterLastStation - endRef.tj) : double.NaN;
+            double afterFirstDiff = !double.IsNaN(afterFirstStation) && !double.IsNaN(startRef.Station)
+                ? Math.Abs(afterFirstStation - startRef.Station) : double.NaN;
+            double afterLastDiff = !double.IsNaN(afterLastStation) && !double.IsNaN(endRef.Station)
+                ? Math.Abs(afterLastStation - endRef.Station) : double.NaN;
             // This uses the handoff tolerance constant, not the 1 mm marker-move band.
             bool terminalsMatchV2 = !double.IsNaN(afterFirstDiff) && !double.IsNaN(afterLastDiff)
                 && afterFirstDiff <= V5OpeningTerminalHandoffTolFt && afterLastDiff <= V5OpeningTerminalHandoffTolFt;
@@ -673,14 +673,14 @@ namespace RevitAIPlugin.Commands
             {
                 // This logs how far each terminal shifted from the old dimension's extreme
                 // station, before the replacement.
-                if (!double.IsNaN(beforeFirstStation) && !double.IsNaN(startRef.tj))
+                if (!double.IsNaN(beforeFirstStation) && !double.IsNaN(startRef.Station))
                 {
-                    log.AppendLine("START.differenceMm=" + FtToMm(Math.Abs(startRef.tj - beforeFirstStation)).ToString("0.###"));
+                    log.AppendLine("START.differenceMm=" + FtToMm(Math.Abs(startRef.Station - beforeFirstStation)).ToString("0.###"));
                 }
 
-                if (!double.IsNaN(beforeLastStation) && !double.IsNaN(endRef.tj))
+                if (!double.IsNaN(beforeLastStation) && !double.IsNaN(endRef.Station))
                 {
-                    log.AppendLine("END.differenceMm=" + FtToMm(Math.Abs(endRef.tj - beforeLastStation)).ToString("0.###"));
+                    log.AppendLine("END.differenceMm=" + FtToMm(Math.Abs(endRef.Station - beforeLastStation)).ToString("0.###"));
                 }
 
                 log.AppendLine();
@@ -704,8 +704,8 @@ namespace RevitAIPlugin.Commands
                     ? "n/a"
                     : FtToMm(afterLastStation).ToString("0.###");
                 log.AppendLine("lastReferenceStationMm=" + lastRefToken);
-                log.AppendLine("v2ExteriorStartStationMm=" + FtToMm(startRef.tj).ToString("0.###"));
-                log.AppendLine("v2ExteriorEndStationMm=" + FtToMm(endRef.tj).ToString("0.###"));
+                log.AppendLine("v2ExteriorStartStationMm=" + FtToMm(startRef.Station).ToString("0.###"));
+                log.AppendLine("v2ExteriorEndStationMm=" + FtToMm(endRef.Station).ToString("0.###"));
                 string startErrToken = double.IsNaN(afterFirstDiff) ? "n/a" : FtToMm(afterFirstDiff).ToString("0.###");
                 log.AppendLine("startErrorMm=" + startErrToken);
                 string endErrToken = double.IsNaN(afterLastDiff) ? "n/a" : FtToMm(afterLastDiff).ToString("0.###");
