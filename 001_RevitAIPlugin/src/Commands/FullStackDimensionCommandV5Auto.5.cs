@@ -337,7 +337,7 @@ namespace RevitAIPlugin.Commands
             {
                 // Only the first FindInserts flag is set, so open areas are counted while shadows,
                 // embedded walls and shared embedded inserts are not.
-                var inserts = ((HostObject)wall).FindInserts(true, false, false, false);
+                var inserts = wall.FindInserts(true, false, false, false);
                 if (inserts != null && inserts.Count > 0)
                     return true;
             }

@@ -6,18 +6,18 @@ namespace RevitAIPlugin.Commands
 {
     public partial class FullStackDimensionCommandV5Auto : Autodesk.Revit.UI.IExternalCommand
     {
-        private static System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto> CollectSideWallBboxStationsAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, Autodesk.Revit.DB.XYZ stationAxis, System.Collections.Generic.IList<Autodesk.Revit.DB.Wall> chainWalls, System.Collections.Generic.IList<Autodesk.Revit.DB.Wall> openingWalls)
+        private static List<SideWallStationAuto> CollectSideWallBboxStationsAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, Autodesk.Revit.DB.XYZ stationAxis, IList<Autodesk.Revit.DB.Wall> chainWalls, IList<Autodesk.Revit.DB.Wall> openingWalls)
         {
-            FullStackDimensionCommandV5Auto.CollectSideWallBboxStationsClosure closure = new FullStackDimensionCommandV5Auto.CollectSideWallBboxStationsClosure();
+            CollectSideWallBboxStationsClosure closure = new CollectSideWallBboxStationsClosure();
             closure.doc = doc;
             closure.plan = plan;
             closure.stationAxis = stationAxis;
-            closure.result = new System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto>();
-            closure.seenWallIds = new System.Collections.Generic.HashSet<long>();
+            closure.result = new List<SideWallStationAuto>();
+            closure.seenWallIds = new HashSet<long>();
             // One closure serves both lists, so the result list and the set of long values are
             // shared across the two calls. Chain walls are visited first, so their entries come
             // first.
-            System.Action<System.Collections.Generic.IList<Autodesk.Revit.DB.Wall>> collect = new System.Action<System.Collections.Generic.IList<Autodesk.Revit.DB.Wall>>(closure.Collect);
+            Action<IList<Autodesk.Revit.DB.Wall>> collect = new Action<IList<Autodesk.Revit.DB.Wall>>(closure.Collect);
             collect(chainWalls);
             collect(openingWalls);
             return closure.result;
@@ -48,9 +48,9 @@ namespace RevitAIPlugin.Commands
             }
             try
             {
-                Autodesk.Revit.DB.Location location = ((Autodesk.Revit.DB.Element)wall).Location;
+                Autodesk.Revit.DB.Location location = wall.Location;
                 Autodesk.Revit.DB.LocationCurve locationCurve = location as Autodesk.Revit.DB.LocationCurve;
-                if ((object)locationCurve != null && (Autodesk.Revit.DB.GeometryObject)locationCurve.Curve != (Autodesk.Revit.DB.GeometryObject)null)
+                if ((object)locationCurve != null && locationCurve.Curve != null)
                 {
                     // Stations are sorted after projection because a location curve can run either
                     // way along the axis; ends at stations 10 and 4 give min 4 and max 10.
@@ -77,9 +77,9 @@ namespace RevitAIPlugin.Commands
             }
             return true;
         }
-        private static System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto> SelectTerminalWallGroupAuto(System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto> sideWalls, double logicalTerminal, bool isStart)
+        private static List<SideWallStationAuto> SelectTerminalWallGroupAuto(List<SideWallStationAuto> sideWalls, double logicalTerminal, bool isStart)
         {
-            System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto> group = new System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto>();
+            List<SideWallStationAuto> group = new List<SideWallStationAuto>();
             // With a NaN terminal every comparison below would be false and every wall would pass,
             // so an empty group is returned instead.
             if (sideWalls == null || double.IsNaN(logicalTerminal))
@@ -90,7 +90,7 @@ namespace RevitAIPlugin.Commands
             double upper = logicalTerminal + PhysicalTerminalGroupTolFt;
             for (int i = 0; i < sideWalls.Count; i++)
             {
-                FullStackDimensionCommandV5Auto.SideWallStationAuto candidate = sideWalls[i];
+                SideWallStationAuto candidate = sideWalls[i];
                 // Keeps a wall when its range from LocationMin to LocationMax
                 // overlaps the window logicalTerminal ± PhysicalTerminalGroupTolFt, with the ends
                 // included. For example, a wall spanning 12 to 20 ft is kept for a terminal at
@@ -107,13 +107,13 @@ namespace RevitAIPlugin.Commands
         /// Places a marker at the given physical envelope station, replaces the term's previous
         /// marker, and records the new marker, its station and a wall id in term.
         /// </summary>
-        private static void PlacePhysicalEnvelopeTerminalMarkerAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, string role, bool isStart, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.XYZ outwardDirection, Autodesk.Revit.DB.Line dimLine, System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto> terminalGroup, double logicalStation, double selectedPhysicalStation, System.Collections.Generic.List<Autodesk.Revit.DB.ElementId> markerIds, System.Text.StringBuilder log, ref FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto term)
+        private static void PlacePhysicalEnvelopeTerminalMarkerAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, string role, bool isStart, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.XYZ outwardDirection, Autodesk.Revit.DB.Line dimLine, List<SideWallStationAuto> terminalGroup, double logicalStation, double selectedPhysicalStation, List<Autodesk.Revit.DB.ElementId> markerIds, System.Text.StringBuilder log, ref FacadeTerminalTraceV5Auto term)
         {
             // A missing term is created here so a marker can still be placed; Role becomes "Start" or
             // "End" from isStart.
             if (term == null)
             {
-                FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto created = new FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto();
+                FacadeTerminalTraceV5Auto created = new FacadeTerminalTraceV5Auto();
                 created.Role = (isStart ? "Start" : "End");
                 created.IsResolved = true;
                 created.IsWallFace = false;
@@ -128,12 +128,12 @@ namespace RevitAIPlugin.Commands
                 log.AppendLine("side=" + sideName);
                 log.AppendLine("role=" + role);
                 log.AppendLine("logicalTerminalStationMm=" + (double.IsNaN(logicalStation) ? "n/a" : FtToMm(logicalStation).ToString("0.###")));
-                log.AppendLine("terminalCandidateWallIds=" + string.Join(",", Enumerable.Select<FullStackDimensionCommandV5Auto.SideWallStationAuto, long>(terminalGroup ?? new System.Collections.Generic.List<FullStackDimensionCommandV5Auto.SideWallStationAuto>(), (System.Func<FullStackDimensionCommandV5Auto.SideWallStationAuto, long>)((FullStackDimensionCommandV5Auto.SideWallStationAuto c) => c.WallId))));
+                log.AppendLine("terminalCandidateWallIds=" + string.Join(",", Enumerable.Select<SideWallStationAuto, long>(terminalGroup ?? new List<SideWallStationAuto>(), (Func<SideWallStationAuto, long>)((SideWallStationAuto c) => c.WallId))));
                 if (terminalGroup != null)
                 {
                     for (int i = 0; i < terminalGroup.Count; i++)
                     {
-                        FullStackDimensionCommandV5Auto.SideWallStationAuto candidate = terminalGroup[i];
+                        SideWallStationAuto candidate = terminalGroup[i];
                         if (candidate != null)
                         {
                             log.AppendLine("wallId=" + candidate.WallId);
@@ -162,7 +162,7 @@ namespace RevitAIPlugin.Commands
             // The old marker is deleted only when its id differs from the new one and it is still
             // a DetailCurve. This way a creator that hands back the same element does not delete
             // it, and an id now pointing at another kind of element is left alone.
-            if (oldMarkerId != (Autodesk.Revit.DB.ElementId)null && oldMarkerId != Autodesk.Revit.DB.ElementId.InvalidElementId && (marker.ElementId == (Autodesk.Revit.DB.ElementId)null || RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(oldMarkerId) != RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(marker.ElementId)) && doc.GetElement(oldMarkerId) is Autodesk.Revit.DB.DetailCurve)
+            if (oldMarkerId != null && oldMarkerId != Autodesk.Revit.DB.ElementId.InvalidElementId && (marker.ElementId == null || RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(oldMarkerId) != RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(marker.ElementId)) && doc.GetElement(oldMarkerId) is Autodesk.Revit.DB.DetailCurve)
             {
                 try
                 {
@@ -183,7 +183,7 @@ namespace RevitAIPlugin.Commands
                 // The start takes the group entry with the lowest BBoxMinStation and the end the entry
                 // with the highest BBoxMaxStation. On ties the earliest entry wins, because OrderBy and
                 // OrderByDescending are stable.
-                FullStackDimensionCommandV5Auto.SideWallStationAuto face = (isStart ? Enumerable.FirstOrDefault(Enumerable.OrderBy(terminalGroup, (System.Func<FullStackDimensionCommandV5Auto.SideWallStationAuto, double>)((FullStackDimensionCommandV5Auto.SideWallStationAuto c) => c.BBoxMinStation))) : Enumerable.FirstOrDefault(Enumerable.OrderByDescending(terminalGroup, (System.Func<FullStackDimensionCommandV5Auto.SideWallStationAuto, double>)((FullStackDimensionCommandV5Auto.SideWallStationAuto c) => c.BBoxMaxStation))));
+                SideWallStationAuto face = (isStart ? Enumerable.FirstOrDefault(Enumerable.OrderBy(terminalGroup, (Func<SideWallStationAuto, double>)((SideWallStationAuto c) => c.BBoxMinStation))) : Enumerable.FirstOrDefault(Enumerable.OrderByDescending(terminalGroup, (Func<SideWallStationAuto, double>)((SideWallStationAuto c) => c.BBoxMaxStation))));
                 if (face != null)
                 {
                     term.oppositeFaceWallId = face.WallId;
@@ -191,7 +191,7 @@ namespace RevitAIPlugin.Commands
             }
             double actualMarkerStation = selectedPhysicalStation;
             TryReadMarkerStationAuto(doc, stationAxis, marker, out actualMarkerStation);
-            long markerIdValue = ((marker.ElementId != (Autodesk.Revit.DB.ElementId)null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(marker.ElementId) : 0);
+            long markerIdValue = ((marker.ElementId != null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(marker.ElementId) : 0);
             double difference = Math.Abs(actualMarkerStation - selectedPhysicalStation);
             // The result is only logged; a marker outside OuterFaceTerminalMarkerTolFt is still
             // kept in term.
@@ -211,9 +211,9 @@ namespace RevitAIPlugin.Commands
         /// markers with the opening references kept inside. Nothing changes when either marker is
         /// missing or no dimension can be found.
         /// </summary>
-        private static void VerifyAndRepairOpeningDimensionTerminalMarkersAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.Line openingLine, Autodesk.Revit.DB.DimensionType keepType, System.Collections.Generic.List<FullStackDimensionCommandV5Auto.EdgeRefAuto> edges, FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto startTerm, FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto endTerm, FullStackDimensionCommandV5.SideDimensionResultV5 sideResult, Autodesk.Revit.DB.Dimension createdDim, System.Text.StringBuilder log)
+        private static void VerifyAndRepairOpeningDimensionTerminalMarkersAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.Line openingLine, Autodesk.Revit.DB.DimensionType keepType, List<EdgeRefAuto> edges, FacadeTerminalTraceV5Auto startTerm, FacadeTerminalTraceV5Auto endTerm, FullStackDimensionCommandV5.SideDimensionResultV5 sideResult, Autodesk.Revit.DB.Dimension createdDim, System.Text.StringBuilder log)
         {
-            FullStackDimensionCommandV5Auto.VerifyTerminalMarkersClosure closure = new FullStackDimensionCommandV5Auto.VerifyTerminalMarkersClosure();
+            VerifyTerminalMarkersClosure closure = new VerifyTerminalMarkersClosure();
             closure.doc = doc;
             if ((object)closure.doc == null || sideResult == null || startTerm == null || endTerm == null || startTerm.MarkerRef == null || endTerm.MarkerRef == null)
             {
@@ -222,7 +222,7 @@ namespace RevitAIPlugin.Commands
             Autodesk.Revit.DB.Dimension dimension = createdDim;
             // createdDim wins; the id stored in sideResult is used only when no dimension was
             // passed in.
-            if (dimension == null && sideResult.OpeningDimensionId != (Autodesk.Revit.DB.ElementId)null && sideResult.OpeningDimensionId != Autodesk.Revit.DB.ElementId.InvalidElementId)
+            if (dimension == null && sideResult.OpeningDimensionId != null && sideResult.OpeningDimensionId != Autodesk.Revit.DB.ElementId.InvalidElementId)
             {
                 dimension = closure.doc.GetElement(sideResult.OpeningDimensionId) as Autodesk.Revit.DB.Dimension;
             }
@@ -232,10 +232,10 @@ namespace RevitAIPlugin.Commands
             }
             string startRef = StableRefAuto(closure.doc, startTerm.MarkerRef) ?? "";
             string endRef = StableRefAuto(closure.doc, endTerm.MarkerRef) ?? "";
-            long startMarkerId = ((startTerm.MarkerRef.ElementId != (Autodesk.Revit.DB.ElementId)null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(startTerm.MarkerRef.ElementId) : 0);
-            long endMarkerId = ((endTerm.MarkerRef.ElementId != (Autodesk.Revit.DB.ElementId)null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(endTerm.MarkerRef.ElementId) : 0);
-            System.Collections.Generic.List<Autodesk.Revit.DB.Reference> actualRefs = new System.Collections.Generic.List<Autodesk.Revit.DB.Reference>();
-            System.Collections.Generic.List<string> actualStableRefs = new System.Collections.Generic.List<string>();
+            long startMarkerId = ((startTerm.MarkerRef.ElementId != null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(startTerm.MarkerRef.ElementId) : 0);
+            long endMarkerId = ((endTerm.MarkerRef.ElementId != null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(endTerm.MarkerRef.ElementId) : 0);
+            List<Autodesk.Revit.DB.Reference> actualRefs = new List<Autodesk.Revit.DB.Reference>();
+            List<string> actualStableRefs = new List<string>();
             try
             {
                 Autodesk.Revit.DB.ReferenceArray references = dimension.References;
@@ -261,11 +261,11 @@ namespace RevitAIPlugin.Commands
             // when the strings disagree.
             bool firstIsStart = !string.IsNullOrEmpty(startRef) && string.Equals(firstRef, startRef, StringComparison.Ordinal);
             bool lastIsEnd = !string.IsNullOrEmpty(endRef) && string.Equals(lastRef, endRef, StringComparison.Ordinal);
-            if (!firstIsStart && actualRefs.Count > 0 && actualRefs[0].ElementId != (Autodesk.Revit.DB.ElementId)null)
+            if (!firstIsStart && actualRefs.Count > 0 && actualRefs[0].ElementId != null)
             {
                 firstIsStart = RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(actualRefs[0].ElementId) == startMarkerId;
             }
-            if (!lastIsEnd && actualRefs.Count > 0 && actualRefs[actualRefs.Count - 1].ElementId != (Autodesk.Revit.DB.ElementId)null)
+            if (!lastIsEnd && actualRefs.Count > 0 && actualRefs[actualRefs.Count - 1].ElementId != null)
             {
                 lastIsEnd = RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(actualRefs[actualRefs.Count - 1].ElementId) == endMarkerId;
             }
@@ -290,7 +290,7 @@ namespace RevitAIPlugin.Commands
                 log.AppendLine("OPENING DIMENSION TERMINAL REFERENCE PROOF");
                 log.AppendLine("------------------------------------------");
                 log.AppendLine("side=" + sideName);
-                log.AppendLine("dimensionId=" + RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(((Autodesk.Revit.DB.Element)dimension).Id));
+                log.AppendLine("dimensionId=" + RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(dimension.Id));
                 log.AppendLine("startMarkerId=" + startMarkerId);
                 log.AppendLine("endMarkerId=" + endMarkerId);
                 log.AppendLine("startMarkerStableReference=" + startRef);
@@ -314,7 +314,7 @@ namespace RevitAIPlugin.Commands
             {
                 for (int i = 0; i < edges.Count; i++)
                 {
-                    FullStackDimensionCommandV5Auto.EdgeRefAuto edge = edges[i];
+                    EdgeRefAuto edge = edges[i];
                     // Edges with no reference or with IsTerminal set are dropped. Of the rest, only edges
                     // flagged IsInterior or named OpeningStart or OpeningEnd are carried over, so any
                     // other reference on the old dimension is lost in the rebuild.
@@ -346,12 +346,12 @@ namespace RevitAIPlugin.Commands
             // before that dimension is deleted below. A bound curve that is not a line is replaced
             // by the straight line between its two endpoints.
             Autodesk.Revit.DB.Line line = openingLine;
-            if ((Autodesk.Revit.DB.GeometryObject)line == (Autodesk.Revit.DB.GeometryObject)null)
+            if (line == null)
             {
                 try
                 {
                     Autodesk.Revit.DB.Curve curve = dimension.Curve;
-                    if ((Autodesk.Revit.DB.GeometryObject)curve != (Autodesk.Revit.DB.GeometryObject)null && curve.IsBound)
+                    if (curve != null && curve.IsBound)
                     {
                         line = (curve as Autodesk.Revit.DB.Line) ?? Autodesk.Revit.DB.Line.CreateBound(curve.GetEndPoint(0), curve.GetEndPoint(1));
                     }
@@ -361,7 +361,7 @@ namespace RevitAIPlugin.Commands
                     line = null;
                 }
             }
-            if ((Autodesk.Revit.DB.GeometryObject)line == (Autodesk.Revit.DB.GeometryObject)null || !((Autodesk.Revit.DB.Curve)line).IsBound)
+            if (line == null || !line.IsBound)
             {
                 if (log != null)
                 {
@@ -372,11 +372,11 @@ namespace RevitAIPlugin.Commands
             // The new dimension is created before the old one is deleted, and delete errors are
             // swallowed, so both may exist afterwards. If NewDimension fails, the old dimension
             // and the id in sideResult are left as they were.
-            Autodesk.Revit.DB.ElementId oldDimensionId = ((Autodesk.Revit.DB.Element)dimension).Id;
+            Autodesk.Revit.DB.ElementId oldDimensionId = dimension.Id;
             Autodesk.Revit.DB.Dimension repaired = null;
             try
             {
-                repaired = closure.doc.Create.NewDimension((Autodesk.Revit.DB.View)plan, line, newRefs);
+                repaired = closure.doc.Create.NewDimension(plan, line, newRefs);
             }
             catch
             {
@@ -414,7 +414,7 @@ namespace RevitAIPlugin.Commands
             catch
             {
             }
-            sideResult.OpeningDimensionId = ((Autodesk.Revit.DB.Element)repaired).Id;
+            sideResult.OpeningDimensionId = repaired.Id;
             sideResult.OpeningDimensionCreated = true;
             List<string> afterInterior = new List<string>();
             try
@@ -422,7 +422,7 @@ namespace RevitAIPlugin.Commands
                 Autodesk.Revit.DB.ReferenceArray repairedReferences = repaired.References;
                 if (repairedReferences != null)
                 {
-                    System.Collections.Generic.List<string> allRefs = new System.Collections.Generic.List<string>();
+                    List<string> allRefs = new List<string>();
                     foreach (Autodesk.Revit.DB.Reference item2 in repairedReferences)
                     {
                         if (item2 != null)
@@ -453,7 +453,7 @@ namespace RevitAIPlugin.Commands
                 log.AppendLine("openingInteriorStableRefsAfter=" + string.Join("|", afterInterior));
                 log.AppendLine("openingInteriorRefsUnchanged=" + (unchanged ? "yes" : "no"));
                 log.AppendLine("openingDimensionTerminalRepairApplied=yes");
-                log.AppendLine("repairedDimensionId=" + RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(((Autodesk.Revit.DB.Element)repaired).Id));
+                log.AppendLine("repairedDimensionId=" + RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(repaired.Id));
             }
         }
         /// <summary>
@@ -481,7 +481,7 @@ namespace RevitAIPlugin.Commands
                 }
                 // This uses the centre of the whole element's model box with no view, not the
                 // referenced face. A box from station 2 to 4 gives 3.
-                Autodesk.Revit.DB.BoundingBoxXYZ boundingBoxXYZ = element.get_BoundingBox((Autodesk.Revit.DB.View)null);
+                Autodesk.Revit.DB.BoundingBoxXYZ boundingBoxXYZ = element.get_BoundingBox(null);
                 if ((object)boundingBoxXYZ != null)
                 {
                     station = Flatten((boundingBoxXYZ.Min + boundingBoxXYZ.Max) * 0.5).DotProduct(stationAxis);
@@ -497,9 +497,9 @@ namespace RevitAIPlugin.Commands
         /// Moves the start and end markers to the outermost faces of their terminal walls, then
         /// makes the extent follow the corrected stations.
         /// </summary>
-        private static void CorrectFacadeTerminalMarkersToOuterFaceStationsAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.XYZ outwardDirection, Autodesk.Revit.DB.Line dimLine, FullStackDimensionCommandV5Auto.CompleteFacadeExtentResult extent, System.Collections.Generic.List<Autodesk.Revit.DB.ElementId> markerIds, System.Text.StringBuilder log, ref FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto startTerm, ref FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto endTerm)
+        private static void CorrectFacadeTerminalMarkersToOuterFaceStationsAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.XYZ outwardDirection, Autodesk.Revit.DB.Line dimLine, CompleteFacadeExtentResult extent, List<Autodesk.Revit.DB.ElementId> markerIds, System.Text.StringBuilder log, ref FacadeTerminalTraceV5Auto startTerm, ref FacadeTerminalTraceV5Auto endTerm)
         {
-            if ((object)doc == null || (object)plan == null || (object)stationAxis == null || (Autodesk.Revit.DB.GeometryObject)dimLine == (Autodesk.Revit.DB.GeometryObject)null)
+            if ((object)doc == null || (object)plan == null || (object)stationAxis == null || dimLine == null)
             {
                 return;
             }
@@ -521,7 +521,7 @@ namespace RevitAIPlugin.Commands
                 }
             }
         }
-        private static void CorrectOneFacadeTerminalMarkerToOutermostStationAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, string role, bool isStart, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.XYZ outwardDirection, Autodesk.Revit.DB.Line dimLine, FullStackDimensionCommandV5Auto.CompleteFacadeExtentResult extent, System.Collections.Generic.List<Autodesk.Revit.DB.ElementId> markerIds, System.Text.StringBuilder log, ref FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto term)
+        private static void CorrectOneFacadeTerminalMarkerToOutermostStationAuto(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, string sideName, string role, bool isStart, Autodesk.Revit.DB.XYZ stationAxis, Autodesk.Revit.DB.XYZ outwardDirection, Autodesk.Revit.DB.Line dimLine, CompleteFacadeExtentResult extent, List<Autodesk.Revit.DB.ElementId> markerIds, System.Text.StringBuilder log, ref FacadeTerminalTraceV5Auto term)
         {
             // Only a term that already has a marker is corrected.
             if (term == null || term.MarkerRef == null)
@@ -562,11 +562,11 @@ namespace RevitAIPlugin.Commands
                 log.AppendLine("-------------------------------");
                 log.AppendLine("side=" + sideName);
                 log.AppendLine("role=" + role);
-                log.AppendLine("terminalWallId=" + ((terminalWall != null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(((Autodesk.Revit.DB.Element)terminalWall).Id).ToString() : "0"));
+                log.AppendLine("terminalWallId=" + ((terminalWall != null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(terminalWall.Id).ToString() : "0"));
                 log.AppendLine("wallWidthMm=" + FtToMm(wallWidth));
                 log.AppendLine("wallLocationCurveStationMm=" + (double.IsNaN(wallCentreStation) ? "n/a" : FtToMm(wallCentreStation).ToString("0.###")));
                 log.AppendLine("candidatePhysicalFaceCount=" + ((candidates != null) ? candidates.Count : 0));
-                log.AppendLine("candidatePhysicalFaceStationsMm=" + ((candidates != null) ? string.Join(",", Enumerable.Select(candidates, (System.Func<double, string>)((double s) => s.ToString("0.###")))) : ""));
+                log.AppendLine("candidatePhysicalFaceStationsMm=" + ((candidates != null) ? string.Join(",", Enumerable.Select(candidates, (Func<double, string>)((double s) => s.ToString("0.###")))) : ""));
                 log.AppendLine("minPhysicalStationMm=" + (double.IsNaN(minStation) ? "n/a" : FtToMm(minStation).ToString("0.###")));
                 log.AppendLine("maxPhysicalStationMm=" + (double.IsNaN(maxStation) ? "n/a" : FtToMm(maxStation).ToString("0.###")));
                 log.AppendLine("selectionRule=" + (isStart ? "MIN" : "MAX"));
@@ -593,7 +593,7 @@ namespace RevitAIPlugin.Commands
                     }
                     return;
                 }
-                if (oldMarkerId != (Autodesk.Revit.DB.ElementId)null && oldMarkerId != Autodesk.Revit.DB.ElementId.InvalidElementId && (marker.ElementId == (Autodesk.Revit.DB.ElementId)null || RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(oldMarkerId) != RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(marker.ElementId)) && doc.GetElement(oldMarkerId) is Autodesk.Revit.DB.DetailCurve)
+                if (oldMarkerId != null && oldMarkerId != Autodesk.Revit.DB.ElementId.InvalidElementId && (marker.ElementId == null || RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(oldMarkerId) != RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(marker.ElementId)) && doc.GetElement(oldMarkerId) is Autodesk.Revit.DB.DetailCurve)
                 {
                     try
                     {
@@ -614,11 +614,11 @@ namespace RevitAIPlugin.Commands
             term.IsWallFace = false;
             if ((object)terminalWall != null)
             {
-                term.oppositeFaceWallId = RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(((Autodesk.Revit.DB.Element)terminalWall).Id);
+                term.oppositeFaceWallId = RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(terminalWall.Id);
             }
             double actualMarkerStation2 = selectedStation;
             TryReadMarkerStationAuto(doc, stationAxis, term.MarkerRef, out actualMarkerStation2);
-            long markerIdValue = ((term.MarkerRef != null && term.MarkerRef.ElementId != (Autodesk.Revit.DB.ElementId)null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(term.MarkerRef.ElementId) : 0);
+            long markerIdValue = ((term.MarkerRef != null && term.MarkerRef.ElementId != null) ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(term.MarkerRef.ElementId) : 0);
             double difference = Math.Abs(actualMarkerStation2 - selectedStation);
             // Logged for comparison with expectedApproxHalfWidthMm above; a 300 mm wall shows 150
             // mm there.
@@ -639,11 +639,11 @@ namespace RevitAIPlugin.Commands
         /// stations first and bounding box extremes as the fallback. Returns false when the wall is
         /// missing or neither source gives a station.
         /// </summary>
-        private static bool TryResolveOutermostTerminalStation(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, Autodesk.Revit.DB.Wall terminalWall, Autodesk.Revit.DB.XYZ stationAxis, bool isStart, out double selectedStation, out string terminalStationMethod, out System.Collections.Generic.List<double> candidates)
+        private static bool TryResolveOutermostTerminalStation(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ViewPlan plan, Autodesk.Revit.DB.Wall terminalWall, Autodesk.Revit.DB.XYZ stationAxis, bool isStart, out double selectedStation, out string terminalStationMethod, out List<double> candidates)
         {
             selectedStation = double.NaN;
             terminalStationMethod = "unresolved";
-            candidates = new System.Collections.Generic.List<double>();
+            candidates = new List<double>();
             if ((object)doc == null || (object)stationAxis == null || (object)terminalWall == null)
             {
                 return false;
