@@ -41,9 +41,9 @@ namespace RevitAIPlugin.Commands
         /// side reads the same as a failed one. Null entries in report.A are skipped, and the first
         /// match wins if a name repeats.
         /// </summary>
-        static bool TrySideCreatedDimensionsOk(string name, ref FullStackDimensionCommandV5Auto.z report)
+        static bool TrySideCreatedDimensionsOk(string name, ref FullStackDimensionCommandV5Auto.SideResultsReport report)
         {
-            var r = System.Linq.Enumerable.FirstOrDefault(report.A, (FullStackDimensionCommandV5.SideDimensionResultV5 x) => x != null && x.SideName == name);
+            var r = System.Linq.Enumerable.FirstOrDefault(report.SideResults, (FullStackDimensionCommandV5.SideDimensionResultV5 x) => x != null && x.SideName == name);
             return r != null && r.Success;
         }
 

@@ -401,13 +401,13 @@ namespace RevitAIPlugin.Commands
                     bool outsideValid = ValidateOutsideTestPoint(doc, plan, stationAxis, outwardDirection, wall, face.xn, centroid, normal, wantMinimumStation, out var outsideResult);
                     list.Add(new ExteriorWallFaceCandidateRecord
                     {
-                        A = wall,
-                        uq = face,
-                        ur = normal,
-                        a = centroid,
-                        ut = width,
-                        uu = outsideResult,
-                        uv = outsideValid
+                        Wall = wall,
+                        EndFace = face,
+                        FaceNormal = normal,
+                        FaceCentroid = centroid,
+                        WallThickness = width,
+                        OutsideTestResult = outsideResult,
+                        OutsideTestPassed = outsideValid
                     });
                 }
             }
@@ -417,30 +417,30 @@ namespace RevitAIPlugin.Commands
             }
             // The extreme station wins. OrderBy is stable, so ties keep the first candidate in
             // collection order.
-            ExteriorWallFaceCandidateRecord exteriorWallFaceCandidateRecord = (wantMinimumStation ? list.OrderBy((ExteriorWallFaceCandidateRecord z) => z.uq.xn).First() : list.OrderByDescending((ExteriorWallFaceCandidateRecord z) => z.uq.xn).First());
+            ExteriorWallFaceCandidateRecord exteriorWallFaceCandidateRecord = (wantMinimumStation ? list.OrderBy((ExteriorWallFaceCandidateRecord z) => z.EndFace.xn).First() : list.OrderByDescending((ExteriorWallFaceCandidateRecord z) => z.EndFace.xn).First());
             // Two faces of the same wall exactly one wall thickness apart, within tolerance, are
             // the two sides of that wall end. The more outward one is kept. For example, with a
             // 200 mm thickness, faces at 0 and 200 mm and a minimum wanted, the face at 0 stays
             // selected.
             foreach (ExteriorWallFaceCandidateRecord other in list)
             {
-                if (other.A == null || exteriorWallFaceCandidateRecord.A == null || GalroLiaElementIdCompat.GetValue(other.A.Id) != GalroLiaElementIdCompat.GetValue(exteriorWallFaceCandidateRecord.A.Id) || other == exteriorWallFaceCandidateRecord)
+                if (other.Wall == null || exteriorWallFaceCandidateRecord.Wall == null || GalroLiaElementIdCompat.GetValue(other.Wall.Id) != GalroLiaElementIdCompat.GetValue(exteriorWallFaceCandidateRecord.Wall.Id) || other == exteriorWallFaceCandidateRecord)
                 {
                     continue;
                 }
-                double separation = Math.Abs(other.uq.xn - exteriorWallFaceCandidateRecord.uq.xn);
+                double separation = Math.Abs(other.EndFace.xn - exteriorWallFaceCandidateRecord.EndFace.xn);
                 // Thickness is taken from the other candidate, falling back to the selected one.
                 // If both are zero, no demotion happens.
-                double thickness = ((other.ut > 1E-09) ? other.ut : exteriorWallFaceCandidateRecord.ut);
+                double thickness = ((other.WallThickness > 1E-09) ? other.WallThickness : exteriorWallFaceCandidateRecord.WallThickness);
                 if (!(thickness <= 1E-09) && Math.Abs(separation - thickness) <= WallThicknessMatchTolFt)
                 {
-                    if (wantMinimumStation ? (other.uq.xn > exteriorWallFaceCandidateRecord.uq.xn) : (other.uq.xn < exteriorWallFaceCandidateRecord.uq.xn))
+                    if (wantMinimumStation ? (other.EndFace.xn > exteriorWallFaceCandidateRecord.EndFace.xn) : (other.EndFace.xn < exteriorWallFaceCandidateRecord.EndFace.xn))
                     {
-                        other.uw = "terminal candidate lies one wall thickness inside the exterior façade end";
+                        other.RejectionReason = "terminal candidate lies one wall thickness inside the exterior façade end";
                     }
                     else
                     {
-                        exteriorWallFaceCandidateRecord.uw = "terminal candidate lies one wall thickness inside the exterior façade end";
+                        exteriorWallFaceCandidateRecord.RejectionReason = "terminal candidate lies one wall thickness inside the exterior façade end";
                         // Switching the selection mid-loop means later candidates are compared
                         // against the new choice.
                         exteriorWallFaceCandidateRecord = other;
@@ -450,7 +450,7 @@ namespace RevitAIPlugin.Commands
             foreach (ExteriorWallFaceCandidateRecord candidate in list)
             {
                 bool selected = candidate == exteriorWallFaceCandidateRecord;
-                string reason = candidate.uw;
+                string reason = candidate.RejectionReason;
                 if (!selected && string.IsNullOrEmpty(reason))
                 {
                     reason = (wantMinimumStation ? "not the minimum exterior end-face station" : "not the maximum exterior end-face station");
@@ -462,18 +462,18 @@ namespace RevitAIPlugin.Commands
                     log.AppendLine("-----------------------------------------");
                     log.AppendLine("side=" + (sideName ?? string.Empty));
                     log.AppendLine("terminalRole=" + role);
-                    log.AppendLine("candidateWallId=" + GalroLiaElementIdCompat.GetValue(candidate.A.Id));
-                    log.AppendLine("candidateReferenceElementId=" + GalroLiaElementIdCompat.GetValue(candidate.uq.A.ElementId));
-                    log.AppendLine("candidateStableRepresentation=" + StableRefAuto(doc, candidate.uq.A));
-                    log.AppendLine("candidateStationMm=" + FtToMm(candidate.uq.xn));
-                    log.AppendLine("candidateFaceNormal=" + ((candidate.ur != null) ? FormatXyz(candidate.ur) : "n/a"));
-                    log.AppendLine("candidateFaceCentroid=" + ((candidate.a != null) ? FormatXyz(candidate.a) : "n/a"));
-                    log.AppendLine("wallThicknessMm=" + FtToMm(candidate.ut));
+                    log.AppendLine("candidateWallId=" + GalroLiaElementIdCompat.GetValue(candidate.Wall.Id));
+                    log.AppendLine("candidateReferenceElementId=" + GalroLiaElementIdCompat.GetValue(candidate.EndFace.A.ElementId));
+                    log.AppendLine("candidateStableRepresentation=" + StableRefAuto(doc, candidate.EndFace.A));
+                    log.AppendLine("candidateStationMm=" + FtToMm(candidate.EndFace.xn));
+                    log.AppendLine("candidateFaceNormal=" + ((candidate.FaceNormal != null) ? FormatXyz(candidate.FaceNormal) : "n/a"));
+                    log.AppendLine("candidateFaceCentroid=" + ((candidate.FaceCentroid != null) ? FormatXyz(candidate.FaceCentroid) : "n/a"));
+                    log.AppendLine("wallThicknessMm=" + FtToMm(candidate.WallThickness));
                     // These two flags are constant because opening references were filtered out
                     // above.
                     log.AppendLine("candidateIsWallReference=yes");
                     log.AppendLine("candidateIsOpeningReference=no");
-                    log.AppendLine("outsideTestResult=" + (candidate.uu ?? string.Empty));
+                    log.AppendLine("outsideTestResult=" + (candidate.OutsideTestResult ?? string.Empty));
                     log.AppendLine("selected=" + (selected ? "yes" : "no"));
                     // This flag appears only when the rejection came from the wall-thickness rule.
                     if (!selected && !string.IsNullOrEmpty(reason) && reason.IndexOf("wall thickness", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -486,14 +486,14 @@ namespace RevitAIPlugin.Commands
             return new FacadeTerminalTraceV5Auto
             {
                 A = role,
-                rz = GalroLiaElementIdCompat.GetValue(exteriorWallFaceCandidateRecord.A.Id),
-                sa = exteriorWallFaceCandidateRecord.uq.A,
-                a = StableRefAuto(doc, exteriorWallFaceCandidateRecord.uq.A),
-                sc = exteriorWallFaceCandidateRecord.uq.xn,
-                sd = exteriorWallFaceCandidateRecord.ur,
-                se = exteriorWallFaceCandidateRecord.a,
+                rz = GalroLiaElementIdCompat.GetValue(exteriorWallFaceCandidateRecord.Wall.Id),
+                sa = exteriorWallFaceCandidateRecord.EndFace.A,
+                a = StableRefAuto(doc, exteriorWallFaceCandidateRecord.EndFace.A),
+                sc = exteriorWallFaceCandidateRecord.EndFace.xn,
+                FaceNormal = exteriorWallFaceCandidateRecord.FaceNormal,
+                se = exteriorWallFaceCandidateRecord.FaceCentroid,
                 sf = true,
-                B = exteriorWallFaceCandidateRecord.uu,
+                OutsideTestResult = exteriorWallFaceCandidateRecord.OutsideTestResult,
                 b = "extreme-exterior-end-face-station",
                 sg = true,
                 sh = false
@@ -503,26 +503,26 @@ namespace RevitAIPlugin.Commands
         private static List<OpeningRunV5Auto> BuildOpeningBearingRunsAuto(PerimeterVisibilityResultV5 visibility, StringBuilder log, string sideName)
         {
             List<OpeningRunV5Auto> runs = new List<OpeningRunV5Auto>();
-            if (visibility == null || visibility.ww == null)
+            if (visibility == null || visibility.Runs == null)
             {
                 return runs;
             }
             int runIndex = 0;
             // Runs are ordered by their lower station and numbered from 1 in that order. Null runs
             // are skipped without using a number.
-            foreach (VisibilityRunRecord projection in visibility.ww.Where((VisibilityRunRecord r) => r != null).OrderBy((VisibilityRunRecord r) => Math.Min(r.C, r.c)))
+            foreach (VisibilityRunRecord projection in visibility.Runs.Where((VisibilityRunRecord r) => r != null).OrderBy((VisibilityRunRecord r) => Math.Min(r.StartStation, r.EndStation)))
             {
                 runIndex++;
-                double runStart = Math.Min(projection.C, projection.c);
-                double runEnd = Math.Max(projection.C, projection.c);
+                double runStart = Math.Min(projection.StartStation, projection.EndStation);
+                double runEnd = Math.Max(projection.StartStation, projection.EndStation);
                 List<long> openingIds = new List<long>();
-                if (visibility.wx != null)
+                if (visibility.Openings != null)
                 {
-                    foreach (OpeningVisibilityItem opening in visibility.wx)
+                    foreach (OpeningVisibilityItem opening in visibility.Openings)
                     {
                         // Only openings flagged wi whose host matches the run's projection element
                         // are considered.
-                        if (opening != null && opening.wi && opening.a == projection.A)
+                        if (opening != null && opening.wi && opening.a == projection.WallId)
                         {
                             double openingStart = Math.Min(opening.we, opening.wf);
                             double openingEnd = Math.Max(opening.we, opening.wf);
@@ -540,11 +540,11 @@ namespace RevitAIPlugin.Commands
                 OpeningRunV5Auto run = new OpeningRunV5Auto
                 {
                     A = runIndex,
-                    tz = sideName,
-                    ua = new List<long> { projection.A },
+                    SideName = sideName,
+                    ua = new List<long> { projection.WallId },
                     ub = runStart,
                     a = runEnd,
-                    B = projection.D,
+                    B = projection.Depth,
                     uc = openingIds.Distinct().ToList(),
                     ud = openingIds.Distinct().Count(),
                     ul = true,
@@ -552,20 +552,20 @@ namespace RevitAIPlugin.Commands
                 };
                 if (run.ud > 0)
                 {
-                    // wx cannot be null here, because a positive count requires the opening loop
+                    // Openings cannot be null here, because a positive count requires the opening loop
                     // to have run. The run's opening span is the outer station extent of the
                     // carried openings.
-                    List<OpeningVisibilityItem> carried = visibility.wx.Where((OpeningVisibilityItem x) => x != null && run.uc.Contains(x.A)).ToList();
+                    List<OpeningVisibilityItem> carried = visibility.Openings.Where((OpeningVisibilityItem x) => x != null && run.uc.Contains(x.A)).ToList();
                     run.c = carried.Min((OpeningVisibilityItem x) => Math.Min(x.we, x.wf));
                     run.D = carried.Max((OpeningVisibilityItem x) => Math.Max(x.we, x.wf));
                     run.b = run.c;
                     run.C = run.D;
-                    run.um = true;
+                    run.CarriesAcceptedOpenings = true;
                     run.uo = "run carries accepted FullyVisible opening(s)";
                 }
                 else
                 {
-                    run.um = false;
+                    run.CarriesAcceptedOpenings = false;
                     run.uo = "projection carries no accepted visible opening";
                 }
                 runs.Add(run);

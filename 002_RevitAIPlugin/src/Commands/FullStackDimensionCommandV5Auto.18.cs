@@ -240,10 +240,10 @@ namespace RevitAIPlugin.Commands
 
             log.AppendLine();
             log.AppendLine(role);
-            log.AppendLine("sourceReferenceIndex=" + terminal.tk);
-            log.AppendLine("sourceElementId=" + (terminal.tm != null ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(terminal.tm).ToString() : "0"));
-            log.AppendLine("sourceReferenceType=" + (terminal.a ?? string.Empty));
-            log.AppendLine("sourceStableRepresentation=" + (terminal.B ?? string.Empty));
+            log.AppendLine("sourceReferenceIndex=" + terminal.SourceReferenceIndex);
+            log.AppendLine("sourceElementId=" + (terminal.SourceElementId != null ? RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(terminal.SourceElementId).ToString() : "0"));
+            log.AppendLine("sourceReferenceType=" + (terminal.ReferenceType ?? string.Empty));
+            log.AppendLine("sourceStableRepresentation=" + (terminal.StableRepresentation ?? string.Empty));
             log.AppendLine("sourceStationMm=" + FtToMm(terminal.tj).ToString("0.###"));
             log.AppendLine("oldV5TerminalStationMm=" + (double.IsNaN(oldV5TerminalStation) ? "n/a" : FtToMm(oldV5TerminalStation).ToString("0.###")));
             log.AppendLine("newV5TerminalStationMm=" + FtToMm(terminal.tj).ToString("0.###"));
@@ -340,9 +340,9 @@ namespace RevitAIPlugin.Commands
         }
 
         /// <summary>
-        /// Pairs each resolvable reference with its station along the axis; tk keeps the position
-        /// in the input list so callers can map back after sorting. Unresolvable or null entries
-        /// are dropped, so tk values can have gaps.
+        /// Pairs each resolvable reference with its station along the axis; SourceReferenceIndex
+        /// keeps the position in the input list so callers can map back after sorting.
+        /// Unresolvable or null entries are dropped, so SourceReferenceIndex values can have gaps.
         /// </summary>
         private static List<StationedReferenceAuto> ResolveStationedReferencesAuto(
             Document doc,
@@ -374,11 +374,11 @@ namespace RevitAIPlugin.Commands
                 {
                     A = r,
                     tj = st,
-                    tk = i,
-                    tl = method,
-                    tm = r.ElementId,
-                    a = DescribeReferenceTypeAuto(doc, r),
-                    B = StableRefAuto(doc, r)
+                    SourceReferenceIndex = i,
+                    StationMethod = method,
+                    SourceElementId = r.ElementId,
+                    ReferenceType = DescribeReferenceTypeAuto(doc, r),
+                    StableRepresentation = StableRefAuto(doc, r)
                 });
             }
 
@@ -614,12 +614,12 @@ namespace RevitAIPlugin.Commands
                 StationedReferenceAuto last = stationed.OrderBy(z => z.tj).Last();
                 if (first != null)
                 {
-                    excludeIndices.Add(first.tk);
+                    excludeIndices.Add(first.SourceReferenceIndex);
                 }
 
                 if (last != null)
                 {
-                    excludeIndices.Add(last.tk);
+                    excludeIndices.Add(last.SourceReferenceIndex);
                 }
             }
             else if (excludeIndices.Count < 2 && allRefs.Count >= 2)

@@ -162,14 +162,14 @@ namespace RevitAIPlugin.Commands
 
         private class ExteriorWallFaceCandidateRecord
         {
-            public XYZ a;
-            public Wall A;
-            public FacadeWallEndFaceAuto uq;
-            public XYZ ur;
-            public double ut;
-            public string uu;
-            public bool uv;
-            public string uw;
+            public XYZ FaceCentroid;
+            public Wall Wall;
+            public FacadeWallEndFaceAuto EndFace;
+            public XYZ FaceNormal;
+            public double WallThickness;
+            public string OutsideTestResult;
+            public bool OutsideTestPassed;
+            public string RejectionReason;
         }
 
         private class FacadeCandidateAuto
@@ -259,8 +259,8 @@ namespace RevitAIPlugin.Commands
             public string FaceDescription;
             public FullStackDimensionCommandV5.AutoFacadeRunV5 Facade;
             public string Diagnostics;
-            public string B;
-            public XYZ sd;
+            public string OutsideTestResult;
+            public XYZ FaceNormal;
             public XYZ se;
             public string a;
             public string A;
@@ -559,13 +559,13 @@ namespace RevitAIPlugin.Commands
             public double D;
             public double a;
             public int A;
-            public string tz;
+            public string SideName;
             public List<long> ua = new List<long>();
             public double ub;
             public List<long> uc = new List<long>();
             public int ud;
             public bool ul;
-            public bool um;
+            public bool CarriesAcceptedOpenings;
             public string un;
             public string uo;
         }
@@ -669,8 +669,8 @@ namespace RevitAIPlugin.Commands
 
         private class PerimeterVisibilityResultV5
         {
-            public List<VisibilityRunRecord> ww = new List<VisibilityRunRecord>();
-            public List<OpeningVisibilityItem> wx = new List<OpeningVisibilityItem>();
+            public List<VisibilityRunRecord> Runs = new List<VisibilityRunRecord>();
+            public List<OpeningVisibilityItem> Openings = new List<OpeningVisibilityItem>();
         }
 
         private class PlannedDimensionReferenceV53
@@ -828,15 +828,15 @@ namespace RevitAIPlugin.Commands
 
         private class StationedReferenceAuto
         {
-            public string a;
+            public string ReferenceType;
             public Reference A;
-            public string B;
+            public string StableRepresentation;
             public Reference Reference;
             public double Station;
             public double tj;
-            public int tk;
-            public string tl;
-            public ElementId tm;
+            public int SourceReferenceIndex;
+            public string StationMethod;
+            public ElementId SourceElementId;
         }
 
         private class V5FacadeEdge
@@ -864,10 +864,10 @@ namespace RevitAIPlugin.Commands
 
         private class VisibilityRunRecord
         {
-            public double D;
-            public long A;
-            public double c;
-            public double C;
+            public double Depth;
+            public long WallId;
+            public double EndStation;
+            public double StartStation;
         }
 
         private class WestIntervalInfo
@@ -1259,9 +1259,9 @@ namespace RevitAIPlugin.Commands
         }
 
         /// <summary>A run's report: the side results it holds.</summary>
-        private class z
+        private class SideResultsReport
         {
-            public List<FullStackDimensionCommandV5.SideDimensionResultV5> A = new List<FullStackDimensionCommandV5.SideDimensionResultV5>();
+            public List<FullStackDimensionCommandV5.SideDimensionResultV5> SideResults = new List<FullStackDimensionCommandV5.SideDimensionResultV5>();
         }
 
     }
