@@ -17,9 +17,9 @@ namespace RevitAIPlugin.Commands
         /// outward direction, tagging each with its station along that direction. Returns an empty
         /// list, never null, when the wall, the direction or the geometry is missing.
         /// </summary>
-        private static List<H> CollectFacadeLongFacesAuto(Document doc, ViewPlan plan, Wall wall, XYZ outwardDirection)
+        private static List<FacadeFaceCandidate> CollectFacadeLongFacesAuto(Document doc, ViewPlan plan, Wall wall, XYZ outwardDirection)
         {
-            var faces = new List<H>();
+            var faces = new List<FacadeFaceCandidate>();
             if (wall == null || outwardDirection == null)
             {
                 return faces;
@@ -105,14 +105,14 @@ namespace RevitAIPlugin.Commands
 
                     // The station is the flattened origin's offset along the outward direction, so
                     // two faces of one wall differ in station by about the wall thickness.
-                    faces.Add(new H
+                    faces.Add(new FacadeFaceCandidate
                     {
-                        A = r,
-                        bgx = fp.DotProduct(outwardDirection),
-                        bgy = fp,
-                        a = area,
-                        bgz = Shared.GalroLiaElementIdCompat.GetValue(wall.Id),
-                        bha = wall
+                        Reference = r,
+                        OutwardStation = fp.DotProduct(outwardDirection),
+                        Origin = fp,
+                        Area = area,
+                        WallId = Shared.GalroLiaElementIdCompat.GetValue(wall.Id),
+                        Wall = wall
                     });
                 }
             }
@@ -125,7 +125,7 @@ namespace RevitAIPlugin.Commands
         /// the host exterior point loses its interior hint and the farther face is marked
         /// "InteriorFace". Fewer than two candidates, or no host, leaves all hints untouched.
         /// </summary>
-        private static void ClassifyReturnWallFacePairAuto(List<L> wallCands, l hostExt, XYZ stationAxis, XYZ outwardDirection, Document doc, ViewPlan plan)
+        private static void ClassifyReturnWallFacePairAuto(List<ReturnFaceCandidate> wallCands, HostFacadeExteriorV5Auto hostExt, XYZ stationAxis, XYZ outwardDirection, Document doc, ViewPlan plan)
         {
             if (wallCands == null || wallCands.Count < 2 || hostExt == null)
             {
@@ -134,36 +134,36 @@ namespace RevitAIPlugin.Commands
 
             // Sorting by station only orders the pairs; the gap is taken as an absolute value, so
             // pair order does not affect the result.
-            var sorted = wallCands.OrderBy(c => c.bjo.bgx).ToList();
+            var sorted = wallCands.OrderBy(c => c.Face.OutwardStation).ToList();
             for (int i = 0; i < sorted.Count; i++)
             {
                 for (int j = i + 1; j < sorted.Count; j++)
                 {
                     var a = sorted[i];
                     var b = sorted[j];
-                    double gap = Math.Abs(a.bjo.bgx - b.bjo.bgx);
+                    double gap = Math.Abs(a.Face.OutwardStation - b.Face.OutwardStation);
                     // The first candidate's thickness is used when set, otherwise the second
                     // one's; if neither is set, the pair is skipped.
-                    double wt = a.bjq > 1e-9 ? a.bjq : b.bjq;
+                    double wt = a.WallThickness > 1e-9 ? a.WallThickness : b.WallThickness;
                     if (wt <= 1e-9 || Math.Abs(gap - wt) > WallThicknessMatchTolFt)
                     {
                         continue;
                     }
 
-                    double daToExt = DistancePointToFacePlaneAuto(hostExt.B, a.a, a.bjp);
-                    double dbToExt = DistancePointToFacePlaneAuto(hostExt.B, b.a, b.bjp);
+                    double daToExt = DistancePointToFacePlaneAuto(hostExt.Point, a.Centroid, a.Normal);
+                    double dbToExt = DistancePointToFacePlaneAuto(hostExt.Point, b.Centroid, b.Normal);
                     // On a tie the earlier face in station order becomes the exterior face.
                     if (daToExt <= dbToExt)
                     {
                         // A face matched in several pairs ends up with the label from the last
                         // pair that touched it.
-                        a.bjt = null;
-                        b.bjt = "InteriorFace";
+                        a.FaceClassification = null;
+                        b.FaceClassification = "InteriorFace";
                     }
                     else
                     {
-                        b.bjt = null;
-                        a.bjt = "InteriorFace";
+                        b.FaceClassification = null;
+                        a.FaceClassification = "InteriorFace";
                     }
                 }
             }
@@ -174,25 +174,25 @@ namespace RevitAIPlugin.Commands
         /// point, a depth check at the face's station and probes on both sides of the face. It
         /// returns "Unresolved" with no score when the inputs are missing.
         /// </summary>
-        private static M ScoreReturnFaceExteriorContinuityAuto(
+        private static ReturnFaceExteriorContinuity ScoreReturnFaceExteriorContinuityAuto(
             Document doc,
             ViewPlan plan,
-            L c,
-            l hostExt,
+            ReturnFaceCandidate c,
+            HostFacadeExteriorV5Auto hostExt,
             XYZ stationAxis,
             XYZ outwardDirection,
             double boundaryStation)
         {
-            var s = new M { A = c, bkf = "Unresolved" };
-            if (c == null || c.bjo == null || hostExt == null)
+            var s = new ReturnFaceExteriorContinuity { Candidate = c, Classification = "Unresolved" };
+            if (c == null || c.Face == null || hostExt == null)
             {
                 return s;
             }
 
             // Falls back from the candidate point to the face origin and then to the model origin,
             // so a distance is always computed.
-            var centroid = c.a ?? c.bjo.bgy ?? XYZ.Zero;
-            var normal = c.bjp;
+            var centroid = c.Centroid ?? c.Face.Origin ?? XYZ.Zero;
+            var normal = c.Normal;
             if (normal != null)
             {
                 var flatNormal = new XYZ(normal.X, normal.Y, 0);
@@ -204,75 +204,75 @@ namespace RevitAIPlugin.Commands
 
             // This is the perpendicular plan distance from the host exterior point to the face
             // plane.
-            s.bkb = DistancePointToFacePlaneAuto(hostExt.B, centroid, normal);
+            s.PlaneDistance = DistancePointToFacePlaneAuto(hostExt.Point, centroid, normal);
 
-            double stationFace = c.bjo.bgx;
+            double stationFace = c.Face.OutwardStation;
             // Moves the host point along the station axis until it sits at the face's station,
             // then drops it onto the face plane below.
-            var projected = Flatten(hostExt.B) + stationAxis * (stationFace - hostExt.B.DotProduct(stationAxis));
+            var projected = Flatten(hostExt.Point) + stationAxis * (stationFace - hostExt.Point.DotProduct(stationAxis));
             if (normal != null)
             {
                 double o = (projected - centroid).DotProduct(normal);
                 projected = projected - normal * o;
             }
-            s.bkc = projected;
-            double depth = Flatten(hostExt.B).DistanceTo(projected);
+            s.AnchorOnAxis = projected;
+            double depth = Flatten(hostExt.Point).DistanceTo(projected);
             // The allowed plane distance is the smaller of the opening tolerance and a quarter of
             // the wall thickness. For example, a 0.8 ft wall allows at most 0.2 ft.
-            double maxDepth = c.bjq > 1e-9 ? Math.Min(OpeningWidthTolFt, c.bjq * 0.25) : OpeningWidthTolFt;
-            s.bkd = depth <= SideDepthTolFt && s.bkb <= maxDepth;
+            double maxDepth = c.WallThickness > 1e-9 ? Math.Min(OpeningWidthTolFt, c.WallThickness * 0.25) : OpeningWidthTolFt;
+            s.IsOnActiveStation = depth <= SideDepthTolFt && s.PlaneDistance <= maxDepth;
 
             bool sideExt, sideOpp;
-            SampleReturnFaceSidesAuto(doc, plan, centroid, normal, c.A, out sideExt, out sideOpp);
-            s.a = sideExt;
-            s.B = sideOpp;
+            SampleReturnFaceSidesAuto(doc, plan, centroid, normal, c.SourceWall, out sideExt, out sideOpp);
+            s.ExteriorSideClear = sideExt;
+            s.OppositeInterior = sideOpp;
 
-            bool hintInterior = string.Equals(c.bjt, "InteriorFace", StringComparison.Ordinal);
+            bool hintInterior = string.Equals(c.FaceClassification, "InteriorFace", StringComparison.Ordinal);
             // An interior hint forces the interior label. Otherwise a face is interior only when
             // the depth check fails and the face lies more than 40% of a thickness from the host.
-            s.C = hintInterior || (!s.bkd && s.bkb > (c.bjq > 1e-9 ? c.bjq * 0.4 : OpeningWidthTolFt));
+            s.IsInterior = hintInterior || (!s.IsOnActiveStation && s.PlaneDistance > (c.WallThickness > 1e-9 ? c.WallThickness * 0.4 : OpeningWidthTolFt));
             // Interior wins over exterior; the exterior label needs the depth check, clear probes
             // on both sides, or a distance within 35% of the thickness.
-            s.b = !s.C && (s.bkd || (sideExt && sideOpp) || s.bkb <= (c.bjq > 1e-9 ? c.bjq * 0.35 : OpeningWidthTolFt));
+            s.IsExterior = !s.IsInterior && (s.IsOnActiveStation || (sideExt && sideOpp) || s.PlaneDistance <= (c.WallThickness > 1e-9 ? c.WallThickness * 0.35 : OpeningWidthTolFt));
 
-            if (s.b)
+            if (s.IsExterior)
             {
-                s.bkf = "ExteriorFace";
+                s.Classification = "ExteriorFace";
             }
-            else if (s.C)
+            else if (s.IsInterior)
             {
-                s.bkf = "InteriorFace";
+                s.Classification = "InteriorFace";
             }
             else
             {
-                s.bkf = "Unresolved";
+                s.Classification = "Unresolved";
             }
 
             // The score adds 100 for depth, 50 for exterior and 20 for each side probe, and
             // subtracts 200 for interior. A distance penalty of 0.05 per mm is capped at 80, so
             // 1000 mm costs 50.
-            s.bke = 0;
-            if (s.bkd)
+            s.Score = 0;
+            if (s.IsOnActiveStation)
             {
-                s.bke += 100;
+                s.Score += 100;
             }
-            if (s.b)
+            if (s.IsExterior)
             {
-                s.bke += 50;
+                s.Score += 50;
             }
-            if (s.C)
+            if (s.IsInterior)
             {
-                s.bke -= 200;
+                s.Score -= 200;
             }
             if (sideExt)
             {
-                s.bke += 20;
+                s.Score += 20;
             }
             if (sideOpp)
             {
-                s.bke += 20;
+                s.Score += 20;
             }
-            s.bke -= Math.Min(80, FtToMm(s.bkb) * 0.05);
+            s.Score -= Math.Min(80, FtToMm(s.PlaneDistance) * 0.05);
             return s;
         }
 
@@ -346,15 +346,16 @@ namespace RevitAIPlugin.Commands
 
         /// <summary>
         /// Picks the perpendicular items outside the run that touch the boundary station, either at
-        /// an end or by spanning it within tolerance, and whose value C lies within 3.937 of the
-        /// run's value B. The nearest end comes first, with ties broken by bdb in descending order.
+        /// an end or by spanning it within tolerance, and whose Offset lies within 3.937 of the
+        /// run's AxisOffset. The nearest end comes first, with ties broken by Length in descending
+        /// order.
         /// </summary>
-        private static List<b> FindPerpendicularReturnsNearBoundaryAuto(
-            List<b> lookup,
-            k run,
+        private static List<WallExteriorEdgeLookupItem> FindPerpendicularReturnsNearBoundaryAuto(
+            List<WallExteriorEdgeLookupItem> lookup,
+            OpeningRunV5Auto run,
             double boundaryStation)
         {
-            var returns = new List<b>();
+            var returns = new List<WallExteriorEdgeLookupItem>();
             if (lookup == null || run == null)
             {
                 return returns;
@@ -362,13 +363,13 @@ namespace RevitAIPlugin.Commands
 
             foreach (var item in lookup)
             {
-                if (item == null || !item.bdc || run.biz.Contains(item.bcv))
+                if (item == null || !item.IsPerpendicular || run.WallIds.Contains(item.WallId))
                 {
                     continue;
                 }
 
-                double lo = Math.Min(item.bcx, item.bcy);
-                double hi = Math.Max(item.bcx, item.bcy);
+                double lo = Math.Min(item.StartStation, item.EndStation);
+                double hi = Math.Max(item.StartStation, item.EndStation);
                 bool nearTerminal = Math.Abs(lo - boundaryStation) <= NorthConnectTolFt
                     || Math.Abs(hi - boundaryStation) <= NorthConnectTolFt
                     || (boundaryStation >= lo - NorthConnectTolFt && boundaryStation <= hi + NorthConnectTolFt);
@@ -377,7 +378,7 @@ namespace RevitAIPlugin.Commands
                     continue;
                 }
                 // 3.9370078740157477 ft equals 1200 mm.
-                if (Math.Abs(item.C - run.B) > 3.9370078740157477)
+                if (Math.Abs(item.Offset - run.AxisOffset) > 3.9370078740157477)
                 {
                     continue;
                 }
@@ -386,8 +387,8 @@ namespace RevitAIPlugin.Commands
             }
 
             return returns
-                .OrderBy(r => Math.Min(Math.Abs(r.bcx - boundaryStation), Math.Abs(r.bcy - boundaryStation)))
-                .ThenByDescending(r => r.bdb)
+                .OrderBy(r => Math.Min(Math.Abs(r.StartStation - boundaryStation), Math.Abs(r.EndStation - boundaryStation)))
+                .ThenByDescending(r => r.Length)
                 .ToList();
         }
 
@@ -396,21 +397,21 @@ namespace RevitAIPlugin.Commands
         /// exactly one wall thickness apart, drops one of the pair, logging an audit for each drop.
         /// Null edges are removed, and null input gives an empty list.
         /// </summary>
-        private static List<I> FilterWallThicknessPairsInOpeningChainAuto(
+        private static List<OpeningChainEdge> FilterWallThicknessPairsInOpeningChainAuto(
             Document doc,
             string sideName,
-            List<I> edges,
+            List<OpeningChainEdge> edges,
             StringBuilder log)
         {
             if (edges == null)
             {
-                return new List<I>();
+                return new List<OpeningChainEdge>();
             }
 
             var ordered = edges
                 .Where(x => x != null)
-                .OrderBy(x => x.bhk)
-                .ThenBy(x => x.bhs ? 0 : 1)
+                .OrderBy(x => x.Station)
+                .ThenBy(x => x.IsExteriorFace ? 0 : 1)
                 .ToList();
 
             var remove = new HashSet<long>();
@@ -422,17 +423,17 @@ namespace RevitAIPlugin.Commands
             {
                 var ta = ordered[i];
                 var tb = ordered[i + 1];
-                // Edges flagged bho and references without an element are never paired.
-                if (ta.bho || tb.bho || ta.bhj.ElementId == null || tb.bhj.ElementId == null)
+                // Edges flagged IsSuppressed and references without an element are never paired.
+                if (ta.IsSuppressed || tb.IsSuppressed || ta.Reference.ElementId == null || tb.Reference.ElementId == null)
                 {
                     continue;
                 }
-                if (Shared.GalroLiaElementIdCompat.GetValue(ta.bhj.ElementId) != Shared.GalroLiaElementIdCompat.GetValue(tb.bhj.ElementId))
+                if (Shared.GalroLiaElementIdCompat.GetValue(ta.Reference.ElementId) != Shared.GalroLiaElementIdCompat.GetValue(tb.Reference.ElementId))
                 {
                     continue;
                 }
 
-                var w = doc.GetElement(ta.bhj.ElementId) as Wall;
+                var w = doc.GetElement(ta.Reference.ElementId) as Wall;
                 if (w == null)
                 {
                     continue;
@@ -444,46 +445,46 @@ namespace RevitAIPlugin.Commands
                     continue;
                 }
 
-                double gap = Math.Abs(tb.bhk - ta.bhk);
+                double gap = Math.Abs(tb.Station - ta.Station);
                 if (Math.Abs(gap - thick) > WallThicknessMatchTolFt)
                 {
                     continue;
                 }
 
-                // The preference goes to the bhs edge. When the flags are equal, every branch
+                // The preference goes to the IsExteriorFace edge. When the flags are equal, every branch
                 // yields true, so the first edge is kept unless the corner rule below applies.
                 bool keepFirst;
-                if (ta.bhs && !tb.bhs)
+                if (ta.IsExteriorFace && !tb.IsExteriorFace)
                 {
                     keepFirst = true;
                 }
-                else if (tb.bhs && !ta.bhs)
+                else if (tb.IsExteriorFace && !ta.IsExteriorFace)
                 {
                     keepFirst = false;
                 }
-                else if (string.Equals(ta.A, "ExteriorRunStartCorner", StringComparison.Ordinal)
-                    || string.Equals(ta.A, "FacadeStart", StringComparison.Ordinal))
+                else if (string.Equals(ta.Role, "ExteriorRunStartCorner", StringComparison.Ordinal)
+                    || string.Equals(ta.Role, "FacadeStart", StringComparison.Ordinal))
                 {
-                    keepFirst = ta.bhs || !tb.bhs;
+                    keepFirst = ta.IsExteriorFace || !tb.IsExteriorFace;
                 }
-                else if (string.Equals(tb.A, "ExteriorRunEndCorner", StringComparison.Ordinal)
-                    || string.Equals(ta.A, "ExteriorRunEndCorner", StringComparison.Ordinal)
-                    || string.Equals(tb.A, "FacadeEnd", StringComparison.Ordinal))
+                else if (string.Equals(tb.Role, "ExteriorRunEndCorner", StringComparison.Ordinal)
+                    || string.Equals(ta.Role, "ExteriorRunEndCorner", StringComparison.Ordinal)
+                    || string.Equals(tb.Role, "FacadeEnd", StringComparison.Ordinal))
                 {
-                    keepFirst = ta.bhs || !tb.bhs;
+                    keepFirst = ta.IsExteriorFace || !tb.IsExteriorFace;
                 }
                 else
                 {
-                    keepFirst = ta.bhs || !tb.bhs;
+                    keepFirst = ta.IsExteriorFace || !tb.IsExteriorFace;
                 }
 
-                // When both edges share bhs, a run-corner edge is kept over a non-corner edge.
-                if (ta.bhs == tb.bhs)
+                // When both edges share IsExteriorFace, a run-corner edge is kept over a non-corner edge.
+                if (ta.IsExteriorFace == tb.IsExteriorFace)
                 {
-                    bool aIsRunCorner = string.Equals(ta.A, "ExteriorRunStartCorner", StringComparison.Ordinal)
-                        || string.Equals(ta.A, "ExteriorRunEndCorner", StringComparison.Ordinal);
-                    bool bIsRunCorner = string.Equals(tb.A, "ExteriorRunStartCorner", StringComparison.Ordinal)
-                        || string.Equals(tb.A, "ExteriorRunEndCorner", StringComparison.Ordinal);
+                    bool aIsRunCorner = string.Equals(ta.Role, "ExteriorRunStartCorner", StringComparison.Ordinal)
+                        || string.Equals(ta.Role, "ExteriorRunEndCorner", StringComparison.Ordinal);
+                    bool bIsRunCorner = string.Equals(tb.Role, "ExteriorRunStartCorner", StringComparison.Ordinal)
+                        || string.Equals(tb.Role, "ExteriorRunEndCorner", StringComparison.Ordinal);
                     if (aIsRunCorner && !bIsRunCorner)
                     {
                         keepFirst = true;
@@ -512,10 +513,10 @@ namespace RevitAIPlugin.Commands
                     log.AppendLine("side=" + (sideName ?? string.Empty));
                     log.AppendLine("wallThicknessPairDetected=yes");
                     log.AppendLine("returnWallId=" + Shared.GalroLiaElementIdCompat.GetValue(w.Id));
-                    log.AppendLine("insideReferenceElementId=" + Shared.GalroLiaElementIdCompat.GetValue(insideEdge.bhj.ElementId));
-                    log.AppendLine("outsideReferenceElementId=" + Shared.GalroLiaElementIdCompat.GetValue(outsideEdge.bhj.ElementId));
-                    log.AppendLine("insideStationMm=" + FtToMm(insideEdge.bhk));
-                    log.AppendLine("outsideStationMm=" + FtToMm(outsideEdge.bhk));
+                    log.AppendLine("insideReferenceElementId=" + Shared.GalroLiaElementIdCompat.GetValue(insideEdge.Reference.ElementId));
+                    log.AppendLine("outsideReferenceElementId=" + Shared.GalroLiaElementIdCompat.GetValue(outsideEdge.Reference.ElementId));
+                    log.AppendLine("insideStationMm=" + FtToMm(insideEdge.Station));
+                    log.AppendLine("outsideStationMm=" + FtToMm(outsideEdge.Station));
                     log.AppendLine("stationDifferenceMm=" + FtToMm(gap));
                     log.AppendLine("wallThicknessMm=" + FtToMm(thick));
                     log.AppendLine("insideReferenceRemoved=yes");
@@ -531,7 +532,7 @@ namespace RevitAIPlugin.Commands
             }
 
             // Rebuilds the list in station order, leaving out the removed indexes.
-            var result = new List<I>();
+            var result = new List<OpeningChainEdge>();
             for (int i = 0; i < ordered.Count; i++)
             {
                 if (!remove.Contains(i))
@@ -558,7 +559,7 @@ namespace RevitAIPlugin.Commands
             string sideName,
             XYZ stationAxis,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            List<K> widthAuths,
+            List<OpeningWidthAuthorityRecord> widthAuths,
             StringBuilder log)
         {
             if (log == null || widthAuths == null)
@@ -603,8 +604,8 @@ namespace RevitAIPlugin.Commands
                     continue;
                 }
 
-                double plannedStart = w.E;
-                double plannedEnd = w.e;
+                double plannedStart = w.PlannedStartStation;
+                double plannedEnd = w.PlannedEndStation;
 
                 Tuple<long, double> matchStart = null;
                 Tuple<long, double> matchEnd = null;
@@ -631,23 +632,23 @@ namespace RevitAIPlugin.Commands
                 double actualStart = matchStart != null ? matchStart.Item2 : 0;
                 double actualEnd = matchEnd != null ? matchEnd.Item2 : 0;
                 double actualWidth = Math.Abs(actualEnd - actualStart);
-                double widthDiff = Math.Abs(actualWidth - w.F);
+                double widthDiff = Math.Abs(actualWidth - w.Width);
                 bool paired = matchStart != null && matchEnd != null
                     && bestDs <= OpeningWidthTolFt * 4
                     && bestDe <= OpeningWidthTolFt * 4;
-                // An opening flagged bit with a width off by more than the tolerance is reported
+                // An opening flagged HasFrameGeometry with a width off by more than the tolerance is reported
                 // as measuring frame geometry, which fails it.
-                bool usesFrame = w.bit && widthDiff > OpeningWidthTolFt;
+                bool usesFrame = w.HasFrameGeometry && widthDiff > OpeningWidthTolFt;
                 bool passed = paired && widthDiff <= OpeningWidthTolFt && !usesFrame;
 
                 log.AppendLine();
                 log.AppendLine("ACTUAL OPENING WIDTH AUDIT");
                 log.AppendLine("--------------------------");
                 log.AppendLine("side=" + (sideName ?? string.Empty));
-                log.AppendLine("openingElementId=" + w.A);
-                log.AppendLine("openingMark=" + (w.bio ?? string.Empty));
-                log.AppendLine("openingType=" + (w.a ?? string.Empty));
-                log.AppendLine("authoritativeWidthMm=" + FtToMm(w.F));
+                log.AppendLine("openingElementId=" + w.OpeningId);
+                log.AppendLine("openingMark=" + (w.Mark ?? string.Empty));
+                log.AppendLine("openingType=" + (w.TypeName ?? string.Empty));
+                log.AppendLine("authoritativeWidthMm=" + FtToMm(w.Width));
                 log.AppendLine("plannedStartStationMm=" + FtToMm(plannedStart));
                 log.AppendLine("plannedEndStationMm=" + FtToMm(plannedEnd));
                 log.AppendLine("actualStartReferenceElementId=" + (matchStart != null ? matchStart.Item1.ToString() : "n/a"));
@@ -672,8 +673,8 @@ namespace RevitAIPlugin.Commands
             string sideName,
             XYZ stationAxis,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            h startTerm,
-            h endTerm,
+            FacadeTerminalTraceV5Auto startTerm,
+            FacadeTerminalTraceV5Auto endTerm,
             StringBuilder log)
         {
             if (log == null)
@@ -746,20 +747,20 @@ namespace RevitAIPlugin.Commands
                 }
             }
 
-            bool startMatch = startTerm != null && Math.Abs(actualFirstStation - startTerm.bhd) <= OpeningWidthTolFt * 2;
-            bool endMatch = endTerm != null && Math.Abs(actualLastStation - endTerm.bhd) <= OpeningWidthTolFt * 2;
+            bool startMatch = startTerm != null && Math.Abs(actualFirstStation - startTerm.Station) <= OpeningWidthTolFt * 2;
+            bool endMatch = endTerm != null && Math.Abs(actualLastStation - endTerm.Station) <= OpeningWidthTolFt * 2;
             bool startInner = false;
             bool endInner = false;
             // A miss of more than the tolerance but under 2 ft is reported as landing on an inner
             // face, likely one wall thickness in; larger misses only fail the match.
             if (startTerm != null && !startMatch)
             {
-                double ds = Math.Abs(actualFirstStation - startTerm.bhd);
+                double ds = Math.Abs(actualFirstStation - startTerm.Station);
                 startInner = ds > OpeningWidthTolFt && ds < 2.0;
             }
             if (endTerm != null && !endMatch)
             {
-                double de = Math.Abs(actualLastStation - endTerm.bhd);
+                double de = Math.Abs(actualLastStation - endTerm.Station);
                 endInner = de > OpeningWidthTolFt && de < 2.0;
             }
 
@@ -778,17 +779,17 @@ namespace RevitAIPlugin.Commands
             log.AppendLine("ACTUAL OPENING TERMINAL AUDIT");
             log.AppendLine("-----------------------------");
             log.AppendLine("side=" + (sideName ?? string.Empty));
-            log.AppendLine("plannedStartWallId=" + (startTerm != null ? startTerm.bhb.ToString() : "n/a"));
-            log.AppendLine("plannedStartStableRepresentation=" + (startTerm != null ? (startTerm.a ?? string.Empty) : string.Empty));
-            log.AppendLine("plannedStartStationMm=" + (startTerm != null ? FtToMm(startTerm.bhd).ToString() : "n/a"));
+            log.AppendLine("plannedStartWallId=" + (startTerm != null ? startTerm.WallId.ToString() : "n/a"));
+            log.AppendLine("plannedStartStableRepresentation=" + (startTerm != null ? (startTerm.StableRepresentation ?? string.Empty) : string.Empty));
+            log.AppendLine("plannedStartStationMm=" + (startTerm != null ? FtToMm(startTerm.Station).ToString() : "n/a"));
             log.AppendLine("actualFirstReferenceElementId=" + actualFirstId);
             log.AppendLine("actualFirstStableRepresentation=" + actualFirstRef);
             log.AppendLine("actualFirstStationMm=" + FtToMm(actualFirstStation));
             log.AppendLine("startIsExtremeExteriorEndFace=" + (startMatch ? "yes" : "no"));
             log.AppendLine("startIsInnerFace=" + (startInner ? "yes" : "no"));
-            log.AppendLine("plannedEndWallId=" + (endTerm != null ? endTerm.bhb.ToString() : "n/a"));
-            log.AppendLine("plannedEndStableRepresentation=" + (endTerm != null ? (endTerm.a ?? string.Empty) : string.Empty));
-            log.AppendLine("plannedEndStationMm=" + (endTerm != null ? FtToMm(endTerm.bhd).ToString() : "n/a"));
+            log.AppendLine("plannedEndWallId=" + (endTerm != null ? endTerm.WallId.ToString() : "n/a"));
+            log.AppendLine("plannedEndStableRepresentation=" + (endTerm != null ? (endTerm.StableRepresentation ?? string.Empty) : string.Empty));
+            log.AppendLine("plannedEndStationMm=" + (endTerm != null ? FtToMm(endTerm.Station).ToString() : "n/a"));
             log.AppendLine("actualLastReferenceElementId=" + actualLastId);
             log.AppendLine("actualLastStableRepresentation=" + actualLastRef);
             log.AppendLine("actualLastStationMm=" + FtToMm(actualLastStation));
