@@ -24,7 +24,7 @@ namespace RevitAIPlugin.Commands
             ViewPlan plan,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
             FullStackDimensionV2WallOverallEngine.V2SideWallOverallResult v2Side,
-            FullStackDimensionCommandV5Auto.a sideDef,
+            FullStackDimensionCommandV5Auto.FacadeSideContext sideDef,
             Dimension openingDim,
             List<Reference> interiorRefs,
             List<long> interiorElementIdsBefore,
@@ -72,14 +72,14 @@ namespace RevitAIPlugin.Commands
 
             // Seeds each terminal with whatever the earlier stage recorded; an absent marker id
             // becomes 0. The helper below takes these by ref and may replace or clear them.
-            FullStackDimensionCommandV5Auto.h start = new FullStackDimensionCommandV5Auto.h
+            FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto start = new FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto
             {
                 A = "FacadeStart",
                 bhc = sideResult.OpeningFacadeStartMarkerReference,
                 bhd = sideResult.OpeningFacadeStartStation,
                 bhb = sideResult.OpeningFacadeStartMarkerId != null ? GalroLiaElementIdCompat.GetValue(sideResult.OpeningFacadeStartMarkerId) : 0L
             };
-            FullStackDimensionCommandV5Auto.h end = new FullStackDimensionCommandV5Auto.h
+            FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto end = new FullStackDimensionCommandV5Auto.FacadeTerminalTraceV5Auto
             {
                 A = "FacadeEnd",
                 bhc = sideResult.OpeningFacadeEndMarkerReference,
@@ -214,14 +214,14 @@ namespace RevitAIPlugin.Commands
             // Stations are read back from the new dimension's own references, so the proof
             // reflects what was actually created. References whose station cannot be resolved are
             // left out of the min and max.
-            List<FullStackDimensionCommandV5Auto.j> afterStationed = ResolveStationedReferencesAuto(doc, stationAxis, afterRefs);
+            List<FullStackDimensionCommandV5Auto.StationedReferenceAuto> afterStationed = ResolveStationedReferencesAuto(doc, stationAxis, afterRefs);
             double firstMm = double.NaN;
             double lastMm = double.NaN;
             // With no resolvable stations, both values stay NaN and are written to the log as n/a.
             if (afterStationed.Count > 0)
             {
-                firstMm = afterStationed.Min((FullStackDimensionCommandV5Auto.j s) => s.bik);
-                lastMm = afterStationed.Max((FullStackDimensionCommandV5Auto.j s) => s.bik);
+                firstMm = afterStationed.Min((FullStackDimensionCommandV5Auto.StationedReferenceAuto s) => s.bik);
+                lastMm = afterStationed.Max((FullStackDimensionCommandV5Auto.StationedReferenceAuto s) => s.bik);
             }
 
             if (log != null)
@@ -284,7 +284,7 @@ namespace RevitAIPlugin.Commands
             StringBuilder log,
             Document doc,
             string role,
-            FullStackDimensionCommandV5Auto.j terminal,
+            FullStackDimensionCommandV5Auto.StationedReferenceAuto terminal,
             double oldV5TerminalStation)
         {
             // A null terminal writes nothing, so the role heading is absent rather than empty.
@@ -295,10 +295,10 @@ namespace RevitAIPlugin.Commands
 
             log.AppendLine();
             log.AppendLine(role);
-            log.AppendLine("sourceReferenceIndex=" + terminal.bil.ToString());
-            log.AppendLine("sourceElementId=" + (terminal.bin != null ? GalroLiaElementIdCompat.GetValue(terminal.bin).ToString() : "0"));
-            log.AppendLine("sourceReferenceType=" + (terminal.a ?? string.Empty));
-            log.AppendLine("sourceStableRepresentation=" + (terminal.B ?? string.Empty));
+            log.AppendLine("sourceReferenceIndex=" + terminal.SourceReferenceIndex.ToString());
+            log.AppendLine("sourceElementId=" + (terminal.SourceElementId != null ? GalroLiaElementIdCompat.GetValue(terminal.SourceElementId).ToString() : "0"));
+            log.AppendLine("sourceReferenceType=" + (terminal.ReferenceType ?? string.Empty));
+            log.AppendLine("sourceStableRepresentation=" + (terminal.StableRepresentation ?? string.Empty));
             log.AppendLine("sourceStationMm=" + FtToMm(terminal.bik).ToString("0.###"));
             // NaN marks "no previous terminal"; the difference line then reads n/a instead of a
             // number.
@@ -324,8 +324,8 @@ namespace RevitAIPlugin.Commands
             Document doc,
             XYZ stationAxis,
             Dimension sourceDim,
-            out FullStackDimensionCommandV5Auto.j start,
-            out FullStackDimensionCommandV5Auto.j end,
+            out FullStackDimensionCommandV5Auto.StationedReferenceAuto start,
+            out FullStackDimensionCommandV5Auto.StationedReferenceAuto end,
             out int sourceRefCount)
         {
             start = null;
@@ -338,7 +338,7 @@ namespace RevitAIPlugin.Commands
 
             List<Reference> refs = CollectDimensionReferencesAuto(sourceDim);
             sourceRefCount = refs.Count;
-            List<FullStackDimensionCommandV5Auto.j> stationed = ResolveStationedReferencesAuto(doc, stationAxis, refs);
+            List<FullStackDimensionCommandV5Auto.StationedReferenceAuto> stationed = ResolveStationedReferencesAuto(doc, stationAxis, refs);
             // Two distinct stations are needed to form a span; references that cannot be stationed
             // do not count.
             if (stationed.Count < 2)
@@ -348,8 +348,8 @@ namespace RevitAIPlugin.Commands
 
             // Ties at the same station resolve to the first in reference order for start and the
             // last for end, since OrderBy is stable.
-            start = stationed.OrderBy((FullStackDimensionCommandV5Auto.j s) => s.bik).First();
-            end = stationed.OrderBy((FullStackDimensionCommandV5Auto.j s) => s.bik).Last();
+            start = stationed.OrderBy((FullStackDimensionCommandV5Auto.StationedReferenceAuto s) => s.bik).First();
+            end = stationed.OrderBy((FullStackDimensionCommandV5Auto.StationedReferenceAuto s) => s.bik).Last();
             if (start == null || end == null || start.A == null || end.A == null)
             {
                 return false;
@@ -399,15 +399,15 @@ namespace RevitAIPlugin.Commands
         }
 
         /// <summary>
-        /// Each result keeps its index in refs (bil), so callers can map back to positions in the
+        /// Each result keeps its index in refs (SourceReferenceIndex), so callers can map back to positions in the
         /// original reference array even after unresolved entries are skipped.
         /// </summary>
-        private static List<FullStackDimensionCommandV5Auto.j> ResolveStationedReferencesAuto(
+        private static List<FullStackDimensionCommandV5Auto.StationedReferenceAuto> ResolveStationedReferencesAuto(
             Document doc,
             XYZ stationAxis,
             IList<Reference> refs)
         {
-            List<FullStackDimensionCommandV5Auto.j> list = new List<FullStackDimensionCommandV5Auto.j>();
+            List<FullStackDimensionCommandV5Auto.StationedReferenceAuto> list = new List<FullStackDimensionCommandV5Auto.StationedReferenceAuto>();
             if (refs == null)
             {
                 return list;
@@ -420,14 +420,14 @@ namespace RevitAIPlugin.Commands
                 string m;
                 if (r != null && TryResolveTrueReferenceStationAlongAxisAuto(doc, stationAxis, r, out st, out m))
                 {
-                    FullStackDimensionCommandV5Auto.j j = new FullStackDimensionCommandV5Auto.j();
+                    FullStackDimensionCommandV5Auto.StationedReferenceAuto j = new FullStackDimensionCommandV5Auto.StationedReferenceAuto();
                     j.A = r;
                     j.bik = st;
-                    j.bil = i;
-                    j.bim = m;
-                    j.bin = r.ElementId;
-                    j.a = DescribeReferenceTypeAuto(doc, r);
-                    j.B = StableRefAuto(doc, r);
+                    j.SourceReferenceIndex = i;
+                    j.StationMethod = m;
+                    j.SourceElementId = r.ElementId;
+                    j.ReferenceType = DescribeReferenceTypeAuto(doc, r);
+                    j.StableRepresentation = StableRefAuto(doc, r);
                     list.Add(j);
                 }
             }
@@ -628,7 +628,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
             IList<Reference> allRefs,
-            IList<FullStackDimensionCommandV5Auto.j> stationed,
+            IList<FullStackDimensionCommandV5Auto.StationedReferenceAuto> stationed,
             out List<Reference> interiorRefs,
             out List<long> interiorElementIds,
             out List<string> interiorStables)
@@ -672,16 +672,16 @@ namespace RevitAIPlugin.Commands
             // the interiors.
             if (terminalIndices.Count < 2 && stationed != null && stationed.Count >= 2)
             {
-                FullStackDimensionCommandV5Auto.j p = stationed.OrderBy((FullStackDimensionCommandV5Auto.j s) => s.bik).First();
-                FullStackDimensionCommandV5Auto.j q = stationed.OrderBy((FullStackDimensionCommandV5Auto.j s) => s.bik).Last();
+                FullStackDimensionCommandV5Auto.StationedReferenceAuto p = stationed.OrderBy((FullStackDimensionCommandV5Auto.StationedReferenceAuto s) => s.bik).First();
+                FullStackDimensionCommandV5Auto.StationedReferenceAuto q = stationed.OrderBy((FullStackDimensionCommandV5Auto.StationedReferenceAuto s) => s.bik).Last();
                 if (p != null)
                 {
-                    terminalIndices.Add(p.bil);
+                    terminalIndices.Add(p.SourceReferenceIndex);
                 }
 
                 if (q != null)
                 {
-                    terminalIndices.Add(q.bil);
+                    terminalIndices.Add(q.SourceReferenceIndex);
                 }
             }
             else if (terminalIndices.Count < 2 && allRefs.Count >= 2)
@@ -721,7 +721,7 @@ namespace RevitAIPlugin.Commands
             Document doc,
             ViewPlan plan,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
-            FullStackDimensionCommandV5Auto.a sideDef,
+            FullStackDimensionCommandV5Auto.FacadeSideContext sideDef,
             IDictionary<string, FullStackSidePlacementContext> sidePlacements,
             Dimension openingDim)
         {
@@ -794,7 +794,7 @@ namespace RevitAIPlugin.Commands
         private static bool TryResolveOpeningEdgePairAuto(
             Document doc,
             ViewPlan plan,
-            FullStackDimensionCommandV5Auto.G ov,
+            FullStackDimensionCommandV5Auto.OpeningVisibilityItem ov,
             XYZ stationAxis,
             XYZ outwardDirection,
             List<ElementId> markerIds,
@@ -805,7 +805,7 @@ namespace RevitAIPlugin.Commands
             out XYZ p0,
             out XYZ p1,
             out string method,
-            out FullStackDimensionCommandV5Auto.K widthAuth)
+            out FullStackDimensionCommandV5Auto.OpeningWidthAuthorityRecord widthAuth)
         {
             r0 = null;
             r1 = null;

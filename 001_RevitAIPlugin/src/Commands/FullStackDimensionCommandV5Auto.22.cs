@@ -17,7 +17,7 @@ namespace RevitAIPlugin.Commands
         private static bool TryResolveCurtainOpeningPairAuto(
             Document doc,
             ViewPlan plan,
-            G ov,
+            OpeningVisibilityItem ov,
             XYZ stationAxis,
             XYZ outwardDirection,
             List<ElementId> markerIds,
@@ -26,10 +26,10 @@ namespace RevitAIPlugin.Commands
             out XYZ p0,
             out XYZ p1,
             out string method,
-            out K widthAuth)
+            out OpeningWidthAuthorityRecord widthAuth)
         {
             r0 = null; r1 = null; p0 = null; p1 = null; method = null;
-            widthAuth = new K { A = ov.A, bio = GetOpeningMarkAuto(doc, ov.A), a = "CurtainWall", biq = ov.a };
+            widthAuth = new OpeningWidthAuthorityRecord { A = ov.A, bio = GetOpeningMarkAuto(doc, ov.A), a = "CurtainWall", biq = ov.a };
 
             // Curtain host: the host's two terminal FACE references win when they match
             // the curtain LocationCurve width.
@@ -51,7 +51,7 @@ namespace RevitAIPlugin.Commands
                     xMaxC = Math.Max(ce0.DotProduct(stationAxis), ce1.DotProduct(stationAxis));
                 }
 
-                H cFaceMin, cFaceMax;
+                FacadeWallEndFaceAuto cFaceMin, cFaceMax;
                 string cFaceResult;
                 if (TryGetWallStationEndFacesAuto(doc, plan, curtainHost, stationAxis, outwardDirection, xMinC, xMaxC, out cFaceMin, out cFaceMax, out cFaceResult) &&
                     cFaceMin != null && cFaceMax != null)
@@ -97,7 +97,7 @@ namespace RevitAIPlugin.Commands
         private static bool TryResolveOrdinaryOpeningPairAuto(
             Document doc,
             ViewPlan plan,
-            G ov,
+            OpeningVisibilityItem ov,
             XYZ stationAxis,
             XYZ outwardDirection,
             List<ElementId> markerIds,
@@ -108,7 +108,7 @@ namespace RevitAIPlugin.Commands
             out XYZ p0,
             out XYZ p1,
             out string method,
-            out K widthAuth)
+            out OpeningWidthAuthorityRecord widthAuth)
         {
             r0 = null; r1 = null; p0 = null; p1 = null; method = null;
             widthAuth = BuildOpeningWidthAuthorityAuto(doc, ov, stationAxis);
@@ -155,9 +155,9 @@ namespace RevitAIPlugin.Commands
             return false;
         }
 
-        private static K BuildOpeningWidthAuthorityAuto(Document doc, G visibilityOwner, XYZ stationAxis)
+        private static OpeningWidthAuthorityRecord BuildOpeningWidthAuthorityAuto(Document doc, OpeningVisibilityItem visibilityOwner, XYZ stationAxis)
         {
-            K auth = new K();
+            OpeningWidthAuthorityRecord auth = new OpeningWidthAuthorityRecord();
             auth.A = visibilityOwner.A;
             auth.bio = GetOpeningMarkAuto(doc, visibilityOwner.A);
             auth.a = visibilityOwner.bfn;
@@ -273,7 +273,7 @@ namespace RevitAIPlugin.Commands
             }
         }
 
-        private static void FillWidthAuthFromStations(K auth, double authStart, double authEnd, double selStart, double selEnd, string method)
+        private static void FillWidthAuthFromStations(OpeningWidthAuthorityRecord auth, double authStart, double authEnd, double selStart, double selEnd, string method)
         {
             if (auth == null)
             {
@@ -372,7 +372,7 @@ namespace RevitAIPlugin.Commands
         private static void LogOpeningWidthAuthority(
             StringBuilder log,
             string sideName,
-            K auth)
+            OpeningWidthAuthorityRecord auth)
         {
             if (log == null || auth == null)
             {
@@ -412,7 +412,7 @@ namespace RevitAIPlugin.Commands
         // ------------------------------
         // Opening pair exterior face selection
         // ------------------------------
-        private static h SelectExteriorTerminalFace(
+        private static FacadeTerminalTraceV5Auto SelectExteriorTerminalFace(
             Document doc,
             ViewPlan plan,
             string sideName,
@@ -427,7 +427,7 @@ namespace RevitAIPlugin.Commands
         {
             // Each candidate keeps its wall, face, normal, centroid, thickness and outside-test
             // result for the log.
-            var candidates = new List<L>();
+            var candidates = new List<ExteriorWallFaceCandidateRecord>();
             if (candidateWalls == null)
             {
                 return null;
@@ -498,14 +498,14 @@ namespace RevitAIPlugin.Commands
                         wantMinimumStation,
                         out outsideResult);
 
-                    candidates.Add(new L
+                    candidates.Add(new ExteriorWallFaceCandidateRecord
                     {
-                        A = wall,
-                        bjo = f,
-                        bjp = normal,
-                        a = centroid,
-                        bjq = wallThickness,
-                        bjr = outsideResult,
+                        Wall = wall,
+                        EndFace = f,
+                        FaceNormal = normal,
+                        FaceCentroid = centroid,
+                        WallThickness = wallThickness,
+                        OutsideTestResult = outsideResult,
                         bjs = cleanOutside
                     });
                 }
@@ -520,33 +520,33 @@ namespace RevitAIPlugin.Commands
             // A face of the selected wall lying one wall thickness away from the current pick
             // is that wall's inner face; the exterior-most of the two is kept.
             L selected = wantMinimumStation
-                ? candidates.OrderBy(f => f.bjo.bgx).First()
-                : candidates.OrderByDescending(f => f.bjo.bgx).First();
+                ? candidates.OrderBy(f => f.EndFace.bgx).First()
+                : candidates.OrderByDescending(f => f.EndFace.bgx).First();
             // Only faces on the same wall as the current pick are compared; faces from other walls
             // never displace it.
             foreach (var face in candidates)
             {
-                if (face.A == null || selected.A == null) continue;
-                long faceWallId = GalroLiaElementIdCompat.GetValue(face.A.Id);
-                long selectedWallId = GalroLiaElementIdCompat.GetValue(selected.A.Id);
+                if (face.Wall == null || selected.Wall == null) continue;
+                long faceWallId = GalroLiaElementIdCompat.GetValue(face.Wall.Id);
+                long selectedWallId = GalroLiaElementIdCompat.GetValue(selected.Wall.Id);
 
                 if (faceWallId == selectedWallId && face != selected)
                 {
-                    double dx = Math.Abs(face.bjo.bgx - selected.bjo.bgx);
+                    double dx = Math.Abs(face.EndFace.bgx - selected.EndFace.bgx);
                     // Uses this face's wall thickness, falling back to the selected face's when
                     // unknown.
-                    double epsilon = (face.bjq > 1e-9 ? face.bjq : selected.bjq);
+                    double epsilon = (face.WallThickness > 1e-9 ? face.WallThickness : selected.WallThickness);
                     if (epsilon > 1e-9 && Math.Abs(dx - epsilon) <= WallThicknessMatchTolFt)
                     {
-                        if (wantMinimumStation ? face.bjo.bgx > selected.bjo.bgx : face.bjo.bgx < selected.bjo.bgx)
+                        if (wantMinimumStation ? face.EndFace.bgx > selected.EndFace.bgx : face.EndFace.bgx < selected.EndFace.bgx)
                         {
-                            face.bjt = "terminal candidate lies one wall thickness inside the exterior façade end";
+                            face.RejectionReason = "terminal candidate lies one wall thickness inside the exterior façade end";
                         }
                         else
                         {
                             // The same-wall candidate is the true exterior terminal; demote the
                             // previous selection and prefer the new one.
-                            selected.bjt = "terminal candidate lies one wall thickness inside the exterior façade end";
+                            selected.RejectionReason = "terminal candidate lies one wall thickness inside the exterior façade end";
                             selected = face;
                         }
                     }
@@ -557,7 +557,7 @@ namespace RevitAIPlugin.Commands
             foreach (var face in candidates)
             {
                 bool isSelected = object.ReferenceEquals(face, selected);
-                string reason = face.bjt;
+                string reason = face.RejectionReason;
                 if (!isSelected && string.IsNullOrEmpty(reason))
                 {
                     reason = wantMinimumStation
@@ -572,13 +572,13 @@ namespace RevitAIPlugin.Commands
                     log.AppendLine("-----------------------------------------");
                     log.AppendLine("side=" + sideName);
                     log.AppendLine("terminalRole=" + role);
-                    log.AppendLine("candidateWallId=" + GalroLiaElementIdCompat.GetValue(face.A.Id));
-                    log.AppendLine("candidateReferenceElementId=" + GalroLiaElementIdCompat.GetValue(face.bjo.A.ElementId));
-                    log.AppendLine("candidateStableRepresentation=" + StableRefAuto(doc, face.bjo.A));
-                    log.AppendLine("candidateStationMm=" + FtToMm(face.bjo.bgx));
-                    log.AppendLine("candidateFaceNormal=" + (face.bjp != null ? FormatXyz(face.bjp) : "n/a"));
-                    log.AppendLine("candidateFaceCentroid=" + (face.a != null ? FormatXyz(face.a) : "n/a"));
-                    log.AppendLine("wallThicknessMm=" + FtToMm(face.bjq));
+                    log.AppendLine("candidateWallId=" + GalroLiaElementIdCompat.GetValue(face.Wall.Id));
+                    log.AppendLine("candidateReferenceElementId=" + GalroLiaElementIdCompat.GetValue(face.EndFace.A.ElementId));
+                    log.AppendLine("candidateStableRepresentation=" + StableRefAuto(doc, face.EndFace.A));
+                    log.AppendLine("candidateStationMm=" + FtToMm(face.EndFace.bgx));
+                    log.AppendLine("candidateFaceNormal=" + (face.FaceNormal != null ? FormatXyz(face.FaceNormal) : "n/a"));
+                    log.AppendLine("candidateFaceCentroid=" + (face.FaceCentroid != null ? FormatXyz(face.FaceCentroid) : "n/a"));
+                    log.AppendLine("wallThicknessMm=" + FtToMm(face.WallThickness));
                     log.AppendLine("candidateIsWallReference=yes");
                     log.AppendLine("candidateIsOpeningReference=no");
                     log.AppendLine("outsideTestResult=" + face.bjr);
@@ -592,17 +592,17 @@ namespace RevitAIPlugin.Commands
             }
 
             // The result is always the extreme exterior station pick after the inner-face pass.
-            h outFace = new h
+            FacadeTerminalTraceV5Auto outFace = new FacadeTerminalTraceV5Auto
             {
                 A = role,
-                bhb = GalroLiaElementIdCompat.GetValue(selected.A.Id),
-                bhc = selected.bjo.A,
-                a = StableRefAuto(doc, selected.bjo.A),
-                bhd = selected.bjo.bgx,
-                bhe = selected.bjp,
-                bhf = selected.a,
+                bhb = GalroLiaElementIdCompat.GetValue(selected.Wall.Id),
+                bhc = selected.EndFace.A,
+                a = StableRefAuto(doc, selected.EndFace.A),
+                bhd = selected.EndFace.bgx,
+                FaceNormal = selected.FaceNormal,
+                bhf = selected.FaceCentroid,
                 bhg = true,
-                B = selected.bjr,
+                OutsideTestResult = selected.OutsideTestResult,
                 b = "extreme-exterior-end-face-station",
                 bhh = true,
                 bhi = false
@@ -614,13 +614,13 @@ namespace RevitAIPlugin.Commands
         // ------------------------------
         // BEARING COMPOSITION FOR OPENING PROJECTIONS
         // ------------------------------
-        private static List<k> BuildOpeningBearingRunsAuto(
-            g visibility,
+        private static List<OpeningRunV5Auto> BuildOpeningBearingRunsAuto(
+            PerimeterVisibilityResultV5 visibility,
             StringBuilder log,
             string sideName)
         {
-            var runs = new List<k>();
-            if (visibility == null || visibility.bgg == null)
+            var runs = new List<OpeningRunV5Auto>();
+            if (visibility == null || visibility.Runs == null)
             {
                 return runs;
             }
@@ -628,7 +628,7 @@ namespace RevitAIPlugin.Commands
             int runId = 0;
             // Only facades with the d flag are considered, sorted by E so run ids follow that
             // order starting at 1.
-            var normalFacades = visibility.bgg
+            var normalFacades = visibility.Runs
                 .Where(f => f != null && f.d)
                 .OrderBy(f => f.E)
                 .ToList();
@@ -637,18 +637,18 @@ namespace RevitAIPlugin.Commands
             {
                 runId++;
 
-                double stationMin = Math.Min(facade.C, facade.c);
-                double stationMax = Math.Max(facade.C, facade.c);
+                double stationMin = Math.Min(facade.StartStation, facade.EndStation);
+                double stationMax = Math.Max(facade.StartStation, facade.EndStation);
 
                 List<long> hostDeps = new List<long>();
-                if (visibility.bgh != null)
+                if (visibility.Openings != null)
                 {
-                    foreach (var op in visibility.bgh)
+                    foreach (var op in visibility.Openings)
                     {
                         if (op == null || !op.bfs) continue;
                         // Openings count only when hosted on this facade's wall and their centre
                         // lies within the facade span plus OrthoVisibilityTolFt.
-                        if (op.a != facade.A) continue;
+                        if (op.a != facade.WallId) continue;
 
                         double opStart = Math.Min(op.bfo, op.bfp);
                         double opEnd = Math.Max(op.bfo, op.bfp);
@@ -665,14 +665,14 @@ namespace RevitAIPlugin.Commands
                 // Normal wall facades are bearing ONLY when at least one accepted opening is
                 // fully visible and host-dependent. Do not synthesise bearing from visibility-only,
                 // wall side, or wall bounds evidence.
-                var run = new k
+                var run = new OpeningRunV5Auto
                 {
                     A = runId,
-                    biy = sideName,
-                    biz = new List<long> { facade.A },
+                    SideName = sideName,
+                    biz = new List<long> { facade.WallId },
                     bja = stationMin,
                     a = stationMax,
-                    B = facade.D,
+                    B = facade.Depth,
                     bjb = hostDeps.Distinct().ToList(),
                     bjc = hostDeps.Distinct().Count(),
                     bjk = true,
@@ -683,17 +683,17 @@ namespace RevitAIPlugin.Commands
                 {
                     // The opening span runs from the smallest opening start to the largest opening
                     // end among the hosted openings, not the facade bounds.
-                    var hostedOpenings = visibility.bgh.Where(op => op != null && run.bjb.Contains(op.A)).ToList();
+                    var hostedOpenings = visibility.Openings.Where(op => op != null && run.bjb.Contains(op.A)).ToList();
                     run.c = hostedOpenings.Min(op => Math.Min(op.bfo, op.bfp));
                     run.D = hostedOpenings.Max(op => Math.Max(op.bfo, op.bfp));
                     run.b = run.c;
                     run.C = run.D;
-                    run.bjl = true;
+                    run.CarriesAcceptedOpenings = true;
                     run.bjn = "run carries accepted FullyVisible opening(s)";
                 }
                 else
                 {
-                    run.bjl = false;
+                    run.CarriesAcceptedOpenings = false;
                     run.bjn = "projection carries no accepted visible opening";
                 }
 
