@@ -16,8 +16,8 @@ namespace RevitAIPlugin.Commands
 
         private static void LogOpeningChainFacadeRunCompletionAuto(
             string sideName,
-            N extent,
-            List<I> edges,
+            CompleteFacadeExtentResult extent,
+            List<DimensionEdgeCandidateV5> edges,
             StringBuilder log)
         {
             if (log == null || extent == null)
@@ -42,7 +42,7 @@ namespace RevitAIPlugin.Commands
 
                 // Only edges whose bed equals A count as accepted openings for the first start and
                 // last end.
-                List<I> acceptedOpenings =
+                List<DimensionEdgeCandidateV5> acceptedOpenings =
                     edges.Where(e => e.bed == e.A).ToList();
 
                 if (acceptedOpenings.Count > 0)
@@ -328,7 +328,7 @@ namespace RevitAIPlugin.Commands
         private static void LogWallChainFacadeRunCompletionAuto(
             Document doc,
             string sideName,
-            N extent,
+            CompleteFacadeExtentResult extent,
             FullStackDimensionCommandV5.SideDimensionResultV5 sideResult,
             StringBuilder log)
         {
@@ -548,7 +548,7 @@ namespace RevitAIPlugin.Commands
             string sideName,
             string dimensionRole,
             ElementId dimensionId,
-            N extent,
+            CompleteFacadeExtentResult extent,
             XYZ stationAxis,
             StringBuilder log)
         {
@@ -703,12 +703,12 @@ namespace RevitAIPlugin.Commands
         private static void ApplyRecessedExteriorOpeningExceptionsAuto(
             Document doc,
             ViewPlan plan,
-            a side,
+            FacadeSideContext side,
             XYZ stationAxis,
             XYZ outwardDirection,
-            List<B> allStraightWalls,
-            N completeFacadeExtent,
-            g visibility,
+            List<FacadeWallInfo> allStraightWalls,
+            CompleteFacadeExtentResult completeFacadeExtent,
+            OpeningVisibilityClassification visibility,
             StringBuilder log)
         {
             // Nothing to do without openings; visibility is left untouched.
@@ -725,7 +725,7 @@ namespace RevitAIPlugin.Commands
             }
 
             // Walls are collected from the plan only when no list is passed in.
-            List<b> facadeWalls =
+            List<WallExteriorEdgeLookupItem> facadeWalls =
                 BuildFacadeWallLookup(
                     allStraightWalls ?? CollectStraightWallsAuto(doc, plan),
                     stationAxis,
@@ -820,7 +820,7 @@ namespace RevitAIPlugin.Commands
                 // below still see the value it entered with.
                 string originalStatus = opening.bfq.ToString();
 
-                n audit = new n
+                RecessedExteriorOpeningAudit audit = new RecessedExteriorOpeningAudit
                 {
                     A = side.A ?? "",
                     bls = opening.A,
