@@ -39,14 +39,14 @@ namespace RevitAIPlugin.Commands
                     // the smallest accepted station is used instead, so the start is always
                     // defined once any edge is accepted.
                     firstOpeningStart = acceptedTops
-                        .Where(ed => ed.opening != null && ed.opening.n == 0)
+                        .Where(ed => ed.opening != null && ed.opening.EdgeIndex == 0)
                         .Select(ed => ed.x)
                         .DefaultIfEmpty(acceptedTops.Min(ed => ed.x))
                         .Min();
                     // This mirrors the start: references whose n is 1 give the end, and the
                     // largest accepted station is the fallback.
                     lastOpeningEnd = acceptedTops
-                        .Where(ed => ed.opening != null && ed.opening.n == 1)
+                        .Where(ed => ed.opening != null && ed.opening.EdgeIndex == 1)
                         .Select(ed => ed.x)
                         .DefaultIfEmpty(acceptedTops.Max(ed => ed.x))
                         .Max();

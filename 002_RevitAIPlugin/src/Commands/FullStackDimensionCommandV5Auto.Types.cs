@@ -1212,7 +1212,7 @@ namespace RevitAIPlugin.Commands
         private class EdgeOpeningAuto
         {
             public long id;
-            public int n;
+            public int EdgeIndex;
             public bool isComplete;
         }
 
