@@ -9,46 +9,36 @@ namespace RevitAIPlugin.Commands
 {
     public partial class RoofAICommand : IExternalCommand
     {
-        internal sealed class C
+        internal sealed class SupportWallCandidate
         {
             public string cje = "";
             public string cjf = "";
             public double c;
-            public double a;
-            public double B;
+            public double BaseZ;
+            public double TopZ;
             public double b;
             public double cjg;
-            public Wall A;
+            public Wall Wall;
             public bool cjh;
             public bool cji;
             public bool cjj;
             public bool cjk;
             public string cjl = "";
             public string cjm = "";
-            public bool cjn;
-            public double D;
-            public string cjo = "";
-            public string cjp = "";
-            public long cjc;
-            public double cjd;
+            public bool InsideRoofDomain;
+            public double NearestWallFaceToRoofEndMm;
+            public string BearingAuthority = "";
+            public string FaceBearingRoofEnd = "";
+            public long WallId;
+            public double CenterU;
 
-            // The names the other pieces give this support-wall record. The face-bearing piece fills and reads
-            // the fields above, the others the names below, so the shared ones are the same storage.
-            public Wall Wall { get => A; set => A = value; }
-            public long WallId { get => cjc; set => cjc = value; }
-            public long WallIdValue { get => cjc; set => cjc = value; }
-            public double U { get => cjd; set => cjd = value; }
-            public double CenterU { get => cjd; set => cjd = value; }
-            public double WallU { get => cjd; set => cjd = value; }
-            public double BaseZ { get => a; set => a = value; }
-            public double BaseZFeet { get => a; set => a = value; }
-            public double TopZ { get => B; set => B = value; }
-            public double TopZFeet { get => B; set => B = value; }
-            public double WallPlateTopZ { get => B; set => B = value; }
-            public bool InsideRoofDomain { get => cjn; set => cjn = value; }
-            public string BearingAuthority { get => cjo; set => cjo = value; }
-            public string FaceBearingRoofEnd { get => cjp; set => cjp = value; }
-            public double NearestWallFaceToRoofEndMm { get => D; set => D = value; }
+            // The other names the pieces give some of the fields above; they are the same storage.
+            public long WallIdValue { get => WallId; set => WallId = value; }
+            public double U { get => CenterU; set => CenterU = value; }
+            public double WallU { get => CenterU; set => CenterU = value; }
+            public double BaseZFeet { get => BaseZ; set => BaseZ = value; }
+            public double TopZFeet { get => TopZ; set => TopZ = value; }
+            public double WallPlateTopZ { get => TopZ; set => TopZ = value; }
             public string Role { get; set; } = "";
             public string BaseLevelName { get; set; } = "";
             public string TopLevelName { get; set; } = "";
@@ -76,41 +66,31 @@ namespace RevitAIPlugin.Commands
             public double b;
             public bool cjr;
         }
-        internal sealed class D
+        internal sealed class SupportWallDiagnostic
         {
             public string cjs = "";
             public long A;
             public long a;
             public double cjt;
             public double cju;
-            public double B;
+            public double WallTopZmm;
             public double b;
             public double C;
-            public double c;
-            public bool cjv;
-            public bool cjw;
-            public bool cjx;
-            public bool cjy;
-            public double cjz;
-            public double d;
+            public double SectionDist;
+            public bool InsideSection;
+            public bool InsideDomain;
+            public bool InMinZone;
+            public bool InMaxZone;
+            public double RoofUndersideZmm;
+            public double GapMm;
             public bool cka;
             public bool ckb;
-            public bool ckc;
+            public bool Physical;
             public bool ckd;
             public string cke = "";
             public string ckf = "";
 
-            // The names the rejected-wall audit gives this record; the root-cause check reads the fields above,
-            // so the shared ones are the same storage.
-            public bool InsideSection { get => cjv; set => cjv = value; }
-            public double SectionDist { get => c; set => c = value; }
-            public bool InsideDomain { get => cjw; set => cjw = value; }
-            public bool InMinZone { get => cjx; set => cjx = value; }
-            public bool InMaxZone { get => cjy; set => cjy = value; }
-            public double WallTopZmm { get => B; set => B = value; }
-            public double RoofUndersideZmm { get => cjz; set => cjz = value; }
-            public double GapMm { get => d; set => d = value; }
-            public bool Physical { get => ckc; set => ckc = value; }
+            // The rejected-wall audit's own values; the root-cause check reads the fields above.
             public long RoofId { get; set; }
             public long WallId { get; set; }
             public string WallTypeName { get; set; } = "";
@@ -126,7 +106,7 @@ namespace RevitAIPlugin.Commands
         }
         private sealed class E
         {
-            public g ckg;
+            public RoofShape ckg;
             public H? ckh;
             public e? cki;
             public bool a;
@@ -142,7 +122,7 @@ namespace RevitAIPlugin.Commands
             public bool ckm;
             public double ckn;
         }
-        private class f : ISelectionFilter
+        private class RoofSelectionFilter : ISelectionFilter
         {
             public bool AllowElement(Element elem)
             {
@@ -159,7 +139,7 @@ namespace RevitAIPlugin.Commands
             public bool AllowReference(Reference reference, XYZ position) { return true; }
         }
 
-        private static class G
+        private static class RoofTypeClassifier
         {
             /// <summary>
             /// Classifies the roof from its 3D geometry: every sloped planar face
@@ -168,36 +148,36 @@ namespace RevitAIPlugin.Commands
             /// are counted by area. The view-based profile is used as a secondary
             /// check that adjusts the confidence but does not override the 3D result.
             /// </summary>
-            public static RoofTypeClassification A(Element roof, View view)
+            public static RoofTypeClassification Classify(Element roof, View view)
             {
                 // The view-based profile is computed before the 3D pass so that every return path,
                 // including the fallback, can report it as the secondary profile.
-                RoofAICommand.g viewProfile = a(roof, view);
+                RoofAICommand.RoofShape viewProfile = ClassifyFromView(roof, view);
                 List<SlopeGroup> groups;
                 double usableArea;
                 string reason;
                 bool collected = CollectSlopeGroups(roof, out groups, out usableArea, out reason);
                 RoofTypeClassification result = new RoofTypeClassification();
-                result.cig = viewProfile;
-                result.B = false;
-                result.cif = false;
-                result.b = false;
-                result.C = false;
+                result.ViewProfile = viewProfile;
+                result.IsManualOverride = false;
+                result.UsedFallback = false;
+                result.DominantOpposingPlanesDetected = false;
+                result.IsEffectivelyFlat = false;
                 // Any failure of the 3D pass (null roof, no geometry, no sloped faces, an
                 // exception) lands here, and the view profile becomes the whole answer at a fixed
                 // low confidence of 0.45.
                 if (!collected || groups == null || groups.Count == 0 || usableArea <= 1e-9)
                 {
-                    result.chz = viewProfile;
-                    result.a = viewProfile;
-                    // The plane count is inferred from the profile value: 1 for g.a, 2 for the
-                    // default value of g, and 3 otherwise.
-                    result.cie = viewProfile == g.a ? 1 : viewProfile == default(g) ? 2 : 3;
-                    result.cia = 0.45;
-                    result.cib = false;
-                    result.cif = true;
-                    result.cic = "fallback";
-                    result.cid = "3D roof-plane classification unavailable" + (string.IsNullOrEmpty(reason) ? string.Empty : " (" + reason + ")") + "; secondary profile=" + FormatTrussSafetyRoofLabel((RoofTypeV2)viewProfile) + ".";
+                    result.DetectedShape = viewProfile;
+                    result.ClassifiedShape = viewProfile;
+                    // The plane count is inferred from the profile value: 1 for Mono, 2 for the
+                    // default value of RoofShape (Gable), and 3 otherwise.
+                    result.DominantSlopeGroupCount = viewProfile == RoofShape.Mono ? 1 : viewProfile == default(RoofShape) ? 2 : 3;
+                    result.ClassificationConfidence = 0.45;
+                    result.IsConfident = false;
+                    result.UsedFallback = true;
+                    result.DetectionMethod = "fallback";
+                    result.Evidence = "3D roof-plane classification unavailable" + (string.IsNullOrEmpty(reason) ? string.Empty : " (" + reason + ")") + "; secondary profile=" + FormatTrussSafetyRoofLabel((RoofTypeV2)viewProfile) + ".";
                     return result;
                 }
 
@@ -211,43 +191,43 @@ namespace RevitAIPlugin.Commands
                 // give (5 + 18) / 40 = 0.575 rad.
                 double pitchRad = dominant.Area > 1e-12 ? dominant.WeightedTilt / dominant.Area : 0.0;
                 double pitchDeg = pitchRad * 180.0 / Math.PI;
-                result.cih = pitchRad;
-                result.cii = pitchDeg;
-                result.cij = dominant.Direction;
+                result.MonoPitchRad = pitchRad;
+                result.PitchDegrees = pitchDeg;
+                result.DominantSlopeDirectionXY = dominant.Direction;
                 if (dominant.Area > 1e-12)
                 {
                     XYZ averageNormal = new XYZ(dominant.WeightedNormalX / dominant.Area, dominant.WeightedNormalY / dominant.Area, dominant.WeightedNormalZ / dominant.Area);
                     // Opposite normals inside one group could cancel out, so the average normal is
                     // stored only when it has length.
-                    if (!averageNormal.IsZeroLength()) result.cik = averageNormal.Normalize();
+                    if (!averageNormal.IsZeroLength()) result.AverageNormal = averageNormal.Normalize();
                 }
 
                 // A dominant pitch under 0.5° stops classification, and no single-slope result is
                 // produced for a flat roof.
                 if (pitchDeg < 0.5)
                 {
-                    result.C = true;
-                    result.chz = g.B;
-                    result.a = g.B;
-                    result.cie = groups.Count;
-                    result.cia = 0.35;
-                    result.cib = false;
-                    result.cic = "3D roof planes";
-                    result.cid = "Dominant pitch " + Math.Round(pitchDeg, 2) + "° is below 0.5° — flat/unsupported roof (no automatic Mono truss).";
+                    result.IsEffectivelyFlat = true;
+                    result.DetectedShape = RoofShape.Hip;
+                    result.ClassifiedShape = RoofShape.Hip;
+                    result.DominantSlopeGroupCount = groups.Count;
+                    result.ClassificationConfidence = 0.35;
+                    result.IsConfident = false;
+                    result.DetectionMethod = "3D roof planes";
+                    result.Evidence = "Dominant pitch " + Math.Round(pitchDeg, 2) + "° is below 0.5° — flat/unsupported roof (no automatic Mono truss).";
                     return result;
                 }
 
                 int groupCount = groups.Count;
 
-                result.cie = groupCount;
+                result.DominantSlopeGroupCount = groupCount;
                 bool opposing = false;
-                g roofType;
+                RoofShape roofType;
                 double confidence;
                 string summary;
 
                 if (groupCount == 1)
                 {
-                    roofType = g.a;
+                    roofType = RoofShape.Mono;
                     // usableArea is the total area of the significant groups only. With one group,
                     // share is therefore 1, and confidence comes out at 0.82 + 0.15 = 0.97.
                     double share = groups[0].Area / usableArea;
@@ -268,10 +248,10 @@ namespace RevitAIPlugin.Commands
                 {
                     double angle = AngleBetweenDeg(groups[0].Direction, groups[1].Direction);
                     opposing = angle >= MonoStackStationTolMm;
-                    result.b = opposing;
+                    result.DominantOpposingPlanesDetected = opposing;
                     if (opposing)
                     {
-                        roofType = g.A;
+                        roofType = RoofShape.Gable;
                         double firstShare = groups[0].Area / usableArea;
                         double secondShare = groups[1].Area / usableArea;
                         // The two shares add up to 1 of the significant area, which gives 0.90. A
@@ -282,14 +262,14 @@ namespace RevitAIPlugin.Commands
                     }
                     else
                     {
-                        roofType = g.B;
+                        roofType = RoofShape.Hip;
                         confidence = 0.7;
                         summary = "Two significant slope groups that are not opposing (angle " + Math.Round(angle, 0) + "°) — Hip / Complex.";
                     }
                 }
                 else
                 {
-                    roofType = g.B;
+                    roofType = RoofShape.Hip;
                     // Three groups give 0.82 and five give 0.88. From seven groups on, the bonus
                     // is capped at 0.12, for 0.94.
                     confidence = 0.82 + Math.Min(0.12, (groupCount - 3) * 0.03);
@@ -314,17 +294,17 @@ namespace RevitAIPlugin.Commands
                 if (confidence < 0.0) confidence = 0.0;
                 if (confidence > 1.0) confidence = 1.0;
 
-                result.chz = roofType;
-                result.a = roofType;
-                result.cia = confidence;
-                // 0.6 is the threshold for cib. The fallback and flat cases always leave cib
-                // false.
-                result.cib = confidence >= 0.6;
-                result.cic = "3D roof planes";
-                result.cid = summary;
-                // This rewrites the same value set at line 193, and stays false on every path
-                // except an opposing pair.
-                result.b = opposing;
+                result.DetectedShape = roofType;
+                result.ClassifiedShape = roofType;
+                result.ClassificationConfidence = confidence;
+                // 0.6 is the threshold for IsConfident. The fallback and flat cases always leave
+                // it false.
+                result.IsConfident = confidence >= 0.6;
+                result.DetectionMethod = "3D roof planes";
+                result.Evidence = summary;
+                // This rewrites the same value set in the two-group branch, and stays false on
+                // every path except an opposing pair.
+                result.DominantOpposingPlanesDetected = opposing;
                 return result;
             }
 
@@ -470,15 +450,15 @@ namespace RevitAIPlugin.Commands
             }
 
             /// <summary>
-            /// Zero or one visible sloped side maps to g.a, two sides map to g.A, and more map to
-            /// g.B. CountViewSlopeSides never returns more than 2.
+            /// Zero or one visible sloped side maps to Mono, two sides map to Gable, and more map to
+            /// Hip. CountViewSlopeSides never returns more than 2.
             /// </summary>
-            public static g a(Element t, View u)
+            public static RoofShape ClassifyFromView(Element roof, View view)
             {
-                int sides = CountViewSlopeSides(t, u);
-                if (sides <= 1) return RoofAICommand.g.a;
-                if (sides == 2) return RoofAICommand.g.A;
-                return RoofAICommand.g.B;
+                int sides = CountViewSlopeSides(roof, view);
+                if (sides <= 1) return RoofAICommand.RoofShape.Mono;
+                if (sides == 2) return RoofAICommand.RoofShape.Gable;
+                return RoofAICommand.RoofShape.Hip;
             }
 
             /// <summary>
@@ -486,19 +466,19 @@ namespace RevitAIPlugin.Commands
             /// direction. It gives 1 when no face qualifies, when there is no geometry, or on any
             /// exception.
             /// </summary>
-            public static int B(Element t, View u)
+            public static int GetViewSlopeSign(Element roof, View view)
             {
                 try
                 {
-                    GeometryElement geometry = t.get_Geometry(new Options
+                    GeometryElement geometry = roof.get_Geometry(new Options
                     {
                         DetailLevel = ViewDetailLevel.Medium,
                         IncludeNonVisibleObjects = false,
                         ComputeReferences = false,
-                        View = u
+                        View = view
                     });
                     if (geometry == null) return 1;
-                    XYZ right = u.RightDirection.Normalize();
+                    XYZ right = view.RightDirection.Normalize();
                     double largestArea = 0.0;
                     double facing = 1.0;
 
@@ -532,15 +512,15 @@ namespace RevitAIPlugin.Commands
             /// The slope parameter is tried first, then measured geometry. A null element, a
             /// failure, or an exception all fall back to DefaultPitchDeg in radians.
             /// </summary>
-            public static double b(Element t, View u)
+            public static double GetPitchRadians(Element roof, View view)
             {
-                if (t == null) return DegToRad(RoofAICommand.DefaultPitchDeg);
+                if (roof == null) return DegToRad(RoofAICommand.DefaultPitchDeg);
                 try
                 {
                     double pitch;
-                    if (TryGetSlopeParameter(t, out pitch)) return pitch;
+                    if (TryGetSlopeParameter(roof, out pitch)) return pitch;
                     double measured;
-                    if (TryGetPitchFromGeometry(t, u, out measured)) return measured;
+                    if (TryGetPitchFromGeometry(roof, view, out measured)) return measured;
                 }
                 catch
                 {

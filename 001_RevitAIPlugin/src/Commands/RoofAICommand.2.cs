@@ -5,7 +5,7 @@ using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
-using GalroLiaWallStackCandidate = RevitAIPlugin.Commands.RoofAICommand.C;
+using GalroLiaWallStackCandidate = RevitAIPlugin.Commands.RoofAICommand.SupportWallCandidate;
 using MonoRoofEndSupport = RevitAIPlugin.Commands.RoofAICommand.MonoWallBearingTuple;
 
 namespace RevitAIPlugin.Commands

@@ -15,7 +15,7 @@ using System.Text;
 
 using RevitAIPlugin.Shared;
 using RevitAIPlugin.Strategies;
-using BearingWallInfo = RevitAIPlugin.Commands.RoofAICommand.C;
+using BearingWallInfo = RevitAIPlugin.Commands.RoofAICommand.SupportWallCandidate;
 using WallPickData = RevitAIPlugin.Commands.RoofAICommand.MonoWallBearingTuple;
 
 namespace RevitAIPlugin.Commands

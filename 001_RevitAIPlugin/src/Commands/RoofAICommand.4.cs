@@ -232,11 +232,11 @@ namespace RevitAIPlugin.Commands
             XYZ up,
             double roofMinU,
             double roofMaxU,
-            List<RoofAICommand.C> existingTouching,
+            List<RoofAICommand.SupportWallCandidate> existingTouching,
             StringBuilder sb,
-            out List<RoofAICommand.C> added)
+            out List<RoofAICommand.SupportWallCandidate> added)
         {
-            added = new List<RoofAICommand.C>();
+            added = new List<RoofAICommand.SupportWallCandidate>();
             if (doc == null || view == null || roof == null)
             {
                 return;
@@ -264,7 +264,7 @@ namespace RevitAIPlugin.Commands
             {
                 for (int i = 0; i < existingTouching.Count; i++)
                 {
-                    exclude.Add(existingTouching[i].cjc);
+                    exclude.Add(existingTouching[i].WallId);
                 }
             }
 
@@ -275,8 +275,8 @@ namespace RevitAIPlugin.Commands
             // supports, both ends are searched.
             if (existingTouching != null && existingTouching.Count == 1)
             {
-                double dMinU = Math.Abs(existingTouching[0].cjd - roofMinU);
-                double dMaxU = Math.Abs(existingTouching[0].cjd - roofMaxU);
+                double dMinU = Math.Abs(existingTouching[0].CenterU - roofMinU);
+                double dMaxU = Math.Abs(existingTouching[0].CenterU - roofMaxU);
                 if (dMinU <= dMaxU)
                 {
                     needMinEnd = false;
@@ -292,14 +292,14 @@ namespace RevitAIPlugin.Commands
 
             if (needMinEnd)
             {
-                RoofAICommand.C faceMin;
+                RoofAICommand.SupportWallCandidate faceMin;
                 if (TryFindMonoFaceBearingWallAtEnd(
                     doc, view, roof, origin, right, up, roofMinU, roofMaxU, lowerTrace, exclude, isMinEnd: true, sb, out faceMin))
                 {
                     added.Add(faceMin);
                     // The min-end pick is excluded before the max-end search, so one wall cannot
                     // be added for both ends.
-                    exclude.Add(faceMin.cjc);
+                    exclude.Add(faceMin.WallId);
                 }
 
                 // faceMin is always assigned by the out parameter, so it is null exactly when
@@ -309,7 +309,7 @@ namespace RevitAIPlugin.Commands
 
             if (needMaxEnd)
             {
-                RoofAICommand.C faceMax;
+                RoofAICommand.SupportWallCandidate faceMax;
                 if (TryFindMonoFaceBearingWallAtEnd(
                     doc, view, roof, origin, right, up, roofMinU, roofMaxU, lowerTrace, exclude, isMinEnd: false, sb, out faceMax))
                 {
@@ -335,7 +335,7 @@ namespace RevitAIPlugin.Commands
             HashSet<long> excludeWallIds,
             bool isMinEnd,
             StringBuilder sb,
-            out RoofAICommand.C best)
+            out RoofAICommand.SupportWallCandidate best)
         {
             best = null;
             if (doc == null || view == null || roof == null)
@@ -367,7 +367,7 @@ namespace RevitAIPlugin.Commands
             /* FaceBearingToleranceMm — allow face-before-end by at most this amount. */
             double faceBearingTolMm = MonoFaceBearingToleranceMm;
 
-            RoofAICommand.C bestFn = null;
+            RoofAICommand.SupportWallCandidate bestFn = null;
             double bestDistMm = double.MaxValue;
 
             double roofUndersideZFaceBearing = TrySampleRoofUndersideZAtU(lowerTrace, origin, right, roofEndU);
@@ -481,16 +481,16 @@ namespace RevitAIPlugin.Commands
                 }
 
                 bestDistMm = distToRoofEndMmProbe;
-                bestFn = new RoofAICommand.C();
-                bestFn.A = wall;
-                bestFn.cjc = wallLongId;
-                bestFn.cjd = wallCenterU;
-                bestFn.a = bot;
-                bestFn.B = top;
-                bestFn.cjn = true;
-                bestFn.cjo = "FaceContactFallback";
-                bestFn.cjp = roofEndLabel;
-                bestFn.D = distToRoofEndMmProbe;
+                bestFn = new RoofAICommand.SupportWallCandidate();
+                bestFn.Wall = wall;
+                bestFn.WallId = wallLongId;
+                bestFn.CenterU = wallCenterU;
+                bestFn.BaseZ = bot;
+                bestFn.TopZ = top;
+                bestFn.InsideRoofDomain = true;
+                bestFn.BearingAuthority = "FaceContactFallback";
+                bestFn.FaceBearingRoofEnd = roofEndLabel;
+                bestFn.NearestWallFaceToRoofEndMm = distToRoofEndMmProbe;
                 FillWallConstraintDiagnostics(wall, bestFn);
             }
 
@@ -504,14 +504,14 @@ namespace RevitAIPlugin.Commands
             double widthMm;
             // The width was read successfully for this wall during the loop, so the return value
             // is not rechecked here.
-            TryGetWallWidthMm(best.A, out widthMm);
+            TryGetWallWidthMm(best.Wall, out widthMm);
             double halfWidthMm2 = 0.5 * widthMm;
-            double wallCenterMm2 = FeetToMmTrace(best.cjd);
+            double wallCenterMm2 = FeetToMmTrace(best.CenterU);
             GetWallFaceStationUMm(wallCenterMm2, halfWidthMm2, out double face1, out double face2);
 
             sb.AppendLine("--- FACE BEARING SELECTED ---");
             sb.AppendLine("RoofId=" + GalroLiaElementIdCompat.GetValue(roof.Id).ToString());
-            sb.AppendLine("WallId=" + best.cjc.ToString());
+            sb.AppendLine("WallId=" + best.WallId.ToString());
             sb.AppendLine("RoofEnd=" + roofEndLabel);
             sb.AppendLine("WallWidthMm=" + widthMm.ToString("0.###"));
             sb.AppendLine("HalfWallWidthMm=" + halfWidthMm2.ToString("0.###"));
@@ -520,7 +520,7 @@ namespace RevitAIPlugin.Commands
             sb.AppendLine("NearestWallFaceU1=" + face1.ToString("0.###"));
             sb.AppendLine("NearestWallFaceU2=" + face2.ToString("0.###"));
             sb.AppendLine("WallCentreToRoofEndMm=" + Math.Abs(wallCenterMm2 - roofEndMm).ToString("0.###"));
-            sb.AppendLine("NearestWallFaceToRoofEndMm=" + best.D.ToString("0.###"));
+            sb.AppendLine("NearestWallFaceToRoofEndMm=" + best.NearestWallFaceToRoofEndMm.ToString("0.###"));
             sb.AppendLine("CentricFaceBearingOffsetMm=" + CentricFaceBearingOffsetMm(wallCenterMm2, halfWidthMm2, roofEndMm).ToString("0.###"));
             sb.AppendLine("VerticalSupportPassed=yes");
             sb.AppendLine("FaceBearingAccepted=yes");
@@ -874,7 +874,7 @@ namespace RevitAIPlugin.Commands
             return ElementBoundingBoxesOverlap(roof, wall, MmToFeet(5000.0));
         }
 
-        private static string ClassifyMissingSupportRootCause(RoofAICommand.D nearest, bool missingAtMinEnd)
+        private static string ClassifyMissingSupportRootCause(RoofAICommand.SupportWallDiagnostic nearest, bool missingAtMinEnd)
         {
             if (nearest == null)
             {
@@ -884,30 +884,30 @@ namespace RevitAIPlugin.Commands
             // The checks run in priority order, so a nearest candidate gets the first code that
             // matches. The 75 and 600 thresholds are compared directly against the candidate's
             // fields.
-            if (!nearest.cjv && nearest.c > 75.0)
+            if (!nearest.InsideSection && nearest.SectionDist > 75.0)
             {
                 return "D";
             }
 
-            if (!nearest.cjw)
+            if (!nearest.InsideDomain)
             {
                 return "E";
             }
 
-            bool endOk = missingAtMinEnd ? nearest.cjx : nearest.cjy;
+            bool endOk = missingAtMinEnd ? nearest.InMinZone : nearest.InMaxZone;
             if (!endOk)
             {
                 return "A";
             }
 
-            if (nearest.d > 600.0 && nearest.B + 0.01 < nearest.cjz)
+            if (nearest.GapMm > 600.0 && nearest.WallTopZmm + 0.01 < nearest.RoofUndersideZmm)
             {
                 return "C";
             }
 
-            if (!nearest.ckc)
+            if (!nearest.Physical)
             {
-                if (nearest.d > 600.0)
+                if (nearest.GapMm > 600.0)
                 {
                     return "C";
                 }

@@ -1,8 +1,8 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
-using MonoWallSupportDiag = RevitAIPlugin.Commands.RoofAICommand.D;
-using WallCandidate = RevitAIPlugin.Commands.RoofAICommand.C;
+using MonoWallSupportDiag = RevitAIPlugin.Commands.RoofAICommand.SupportWallDiagnostic;
+using WallCandidate = RevitAIPlugin.Commands.RoofAICommand.SupportWallCandidate;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,7 +6,7 @@ using Autodesk.Revit.UI;
 using RevitAIPlugin.Shared;
 using HipSection02ClassifyResult = RevitAIPlugin.Commands.RoofAICommand.HipSection02ValidationResult;
 using MonoDrawResult = RevitAIPlugin.Commands.RoofAICommand.MonoSectionDrawResult;
-using MonoWallStartCandidateAudit = RevitAIPlugin.Commands.RoofAICommand.C;
+using MonoWallStartCandidateAudit = RevitAIPlugin.Commands.RoofAICommand.SupportWallCandidate;
 
 namespace RevitAIPlugin.Commands
 {
@@ -286,8 +286,8 @@ namespace RevitAIPlugin.Commands
         private Result ExecuteRoofGraphicsForElement(Document doc, View view, UIDocument uidoc, Element roof,
             Autodesk.Revit.DB.XYZ leftRaw, Autodesk.Revit.DB.XYZ rightRaw, bool allowInteractivePicks, bool snapToNearestWall, ref string message)
         {
-            double pitchRad = G.b(roof, view);
-            RoofTypeClassification classifiedType = G.A(roof, view);
+            double pitchRad = RoofTypeClassifier.GetPitchRadians(roof, view);
+            RoofTypeClassification classifiedType = RoofTypeClassifier.Classify(roof, view);
             _roofTypeClassification = classifiedType;
             _lastMonoDrawResult = null;
             // The mono pitch from classification replaces the level-based pitch only when it

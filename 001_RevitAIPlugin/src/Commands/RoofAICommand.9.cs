@@ -541,7 +541,7 @@ namespace RevitAIPlugin.Commands
             // flipped when the roof descends the other way.
             if (dirXY == null || dirXY.GetLength() < 1e-9)
             {
-                int slopeSign = G.B(roof, view);
+                int slopeSign = RoofTypeClassifier.GetViewSlopeSign(roof, view);
                 XYZ db = FlattenHorizontal(view.RightDirection);
                 dirXY = (slopeSign >= 0) ? db : (-db);
             }

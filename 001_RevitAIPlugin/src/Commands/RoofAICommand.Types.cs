@@ -12,46 +12,36 @@ namespace RevitAIPlugin.Commands
     /// </summary>
     public partial class RoofAICommand : IExternalCommand
     {
-        /// <summary>Roof type; Gable comes first, as in R.15's g, whose values line up with these.</summary>
+        /// <summary>Roof type; Gable comes first, as in RoofShape, whose values line up with these.</summary>
         internal enum RoofTypeV2 { Gable, Mono, Hip }
 
-        /// <summary>R.15's roof type, as its classifier G gives it.</summary>
-        private enum g { A = RoofTypeV2.Gable, a = RoofTypeV2.Mono, B = RoofTypeV2.Hip }
+        /// <summary>The roof type as RoofTypeClassifier gives it.</summary>
+        private enum RoofShape { Gable = RoofTypeV2.Gable, Mono = RoofTypeV2.Mono, Hip = RoofTypeV2.Hip }
 
-        /// <summary>The kinds R.15's records E and F hold.</summary>
+        /// <summary>The kinds the records E and F hold.</summary>
         private enum H { }
         private enum e { }
 
         /// <summary>
-        /// G.A's result: the fields it fills, and the names the other pieces read them by. Type and
-        /// ClassifiedRoofType start equal; a manual override changes ClassifiedRoofType.
+        /// RoofTypeClassifier.Classify's result: the fields it fills, and the names the other pieces read
+        /// them by. Type and ClassifiedRoofType start equal; a manual override changes ClassifiedRoofType.
         /// </summary>
         private sealed class RoofTypeClassification
         {
-            public g cig, chz, a;
-            public bool B, cif, b, C, cib;
-            public int cie;
-            public double cia, cih, cii;
-            public string cic, cid;
-            public XYZ cij, cik;
+            public RoofShape ViewProfile, DetectedShape, ClassifiedShape;
+            public bool IsManualOverride, UsedFallback, DominantOpposingPlanesDetected, IsEffectivelyFlat, IsConfident;
+            public int DominantSlopeGroupCount;
+            public double ClassificationConfidence, MonoPitchRad, PitchDegrees;
+            public string DetectionMethod, Evidence;
+            public XYZ DominantSlopeDirectionXY, AverageNormal;
 
-            public RoofTypeV2 Type => (RoofTypeV2)chz;
-            public RoofTypeV2 ClassifiedRoofType { get => (RoofTypeV2)a; set => a = (g)value; }
+            public RoofTypeV2 Type => (RoofTypeV2)DetectedShape;
+            public RoofTypeV2 ClassifiedRoofType { get => (RoofTypeV2)ClassifiedShape; set => ClassifiedShape = (RoofShape)value; }
             /// <summary>The view-based (secondary) profile.</summary>
-            public RoofTypeV2 Family => (RoofTypeV2)cig;
-            public double ClassificationConfidence => cia;
-            public string DetectionMethod => cic;
-            public string Evidence => cid;
-            public double MonoPitchRad => cih;
-            public double SlopeAngleRadiansXY => cih;
-            public double PitchDegrees => cii;
-            public double RoofPitchDeg => cii;
-            public XYZ DominantSlopeDirectionXY => cij;
-            public XYZ RoofFallDirection => cij;
-            public int DominantSlopeGroupCount => cie;
-            public bool DominantOpposingPlanesDetected => b;
-            public bool IsEffectivelyFlat => C;
-            public bool IsManualOverride { get => B; set => B = value; }
+            public RoofTypeV2 Family => (RoofTypeV2)ViewProfile;
+            public double SlopeAngleRadiansXY => MonoPitchRad;
+            public double RoofPitchDeg => PitchDegrees;
+            public XYZ RoofFallDirection => DominantSlopeDirectionXY;
         }
 
         internal sealed class CutRoofEntry

@@ -138,7 +138,7 @@ namespace RevitAIPlugin.Commands
 
                 // Pressing Esc during the pick throws an OperationCanceledException, which the
                 // handlers below turn into Cancelled rather than Failed.
-                var pickReference = uidoc.Selection.PickObject(ObjectType.Element, new f(), "Pick roof");
+                var pickReference = uidoc.Selection.PickObject(ObjectType.Element, new RoofSelectionFilter(), "Pick roof");
                 var picked = doc.GetElement(pickReference.ElementId);
                 if (picked == null)
                     return Result.Cancelled;
@@ -228,7 +228,7 @@ namespace RevitAIPlugin.Commands
                 audit.AppendLine("RoofId=" + roofId);
                 audit.AppendLine("GeometryIntersectsSection=" + (entry.GeometryIntersectsSection ? "yes" : "no"));
                 audit.AppendLine("IndependentClassification=yes");
-                var silentClassification = G.A(roof, view);
+                var silentClassification = RoofTypeClassifier.Classify(roof, view);
                 // A roof counts as mono if either its family or its type classifies as mono.
                 bool monoClassified = silentClassification != null
                     && (silentClassification.Family == DetectedRoofType.Mono
@@ -558,7 +558,7 @@ namespace RevitAIPlugin.Commands
 
                 if (physicalCutAccepted)
                 {
-                    var classification = G.A(roof, view);
+                    var classification = RoofTypeClassifier.Classify(roof, view);
                     string detType = classification != null ? classification.Type.ToString() : "";
                     string pitchStr = "";
                     string fallStr = "";
