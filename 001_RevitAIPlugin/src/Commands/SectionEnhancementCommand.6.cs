@@ -6,30 +6,23 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using RevitAIPlugin.Shared;
-using C = RevitAIPlugin.Commands.SectionEnhancementCommand.ViewAxes;
-using E = RevitAIPlugin.Commands.SectionEnhancementCommand.FloorCandidate;
-using a = RevitAIPlugin.Commands.SectionEnhancementCommand.StationInterval;
-using c = RevitAIPlugin.Commands.SectionEnhancementCommand.ProjectedBox;
-using e = RevitAIPlugin.Commands.SectionEnhancementCommand.WallCandidate;
-using F = RevitAIPlugin.Commands.SectionEnhancementCommand.FoundationWallStation;
-using b = RevitAIPlugin.Commands.SectionEnhancementCommand.FloorSelectionFilter;
 
 namespace RevitAIPlugin.Commands
 {
     public partial class SectionEnhancementCommand : IExternalCommand
     {
-        private bool TryBuildFloorCand(Document doc, View view, C axes, Floor floor, double planeTol, double minSeg, out E candidate)
+        private bool TryBuildFloorCand(Document doc, View view, ViewAxes axes, Floor floor, double planeTol, double minSeg, out FloorCandidate candidate)
         {
             // The candidate is created before any early return, so the out value is never null
             // even when the method reports false.
-            candidate = new E();
-            candidate.A = floor;
-            candidate.cqd = GalroLiaElementIdCompat.GetValue(((Element) floor).Id);
+            candidate = new FloorCandidate();
+            candidate.Floor = floor;
+            candidate.FloorId = GalroLiaElementIdCompat.GetValue(((Element) floor).Id);
             try
             {
                 if ((object) floor.FloorType != null)
                 {
-                    candidate.cqe = ((Element) floor.FloorType).Name ?? "";
+                    candidate.TypeName = ((Element) floor.FloorType).Name ?? "";
                 }
             }
             catch
@@ -52,41 +45,41 @@ namespace RevitAIPlugin.Commands
                 return false;
             }
 
-            candidate.cqf = box.Min.Z;
-            candidate.a = box.Max.Z;
-            a interval;
+            candidate.BottomZ = box.Min.Z;
+            candidate.TopZ = box.Max.Z;
+            StationInterval interval;
             // The solid interval along the section is preferred over the box. It is accepted only
             // when it is at least minSeg long; with the caller's 300 mm that is about 0.984 ft.
-            if (TryGetFloorSolidIntervalAlongSection(doc, view, axes, floor, planeTol, out interval) && interval != null && interval.cpr - interval.A >= minSeg)
+            if (TryGetFloorSolidIntervalAlongSection(doc, view, axes, floor, planeTol, out interval) && interval != null && interval.End - interval.Start >= minSeg)
             {
-                candidate.B = interval.A;
-                candidate.b = interval.cpr;
-                candidate.cqg = true;
+                candidate.MinU = interval.Start;
+                candidate.MaxU = interval.End;
+                candidate.IsPhysicalCut = true;
                 return true;
             }
 
             // Fallback: the model bounding box projected onto the view axes gives a coarser U
             // extent.
-            c projected = GetProjectedBox(box, axes);
-            // A projection shorter than minSeg still returns true, but cqg is false, so callers
-            // skip the floor.
-            if (projected.a - projected.A < minSeg)
+            ProjectedBox projected = GetProjectedBox(box, axes);
+            // A projection shorter than minSeg still returns true, but IsPhysicalCut is false, so
+            // callers skip the floor.
+            if (projected.MaxU - projected.MinU < minSeg)
             {
-                candidate.cqg = false;
+                candidate.IsPhysicalCut = false;
                 return true;
             }
 
             // The box projection is trusted only when the segment analysis confirms the floor;
             // otherwise the candidate is marked not cut.
-            if (!AnalyzeFloorSegment(doc, view, axes, floor, planeTol).cpo)
+            if (!AnalyzeFloorSegment(doc, view, axes, floor, planeTol).IsFloorSegment)
             {
-                candidate.cqg = false;
+                candidate.IsPhysicalCut = false;
                 return true;
             }
 
-            candidate.B = projected.A;
-            candidate.b = projected.a;
-            candidate.cqg = true;
+            candidate.MinU = projected.MinU;
+            candidate.MaxU = projected.MaxU;
+            candidate.IsPhysicalCut = true;
             return true;
         }
 
@@ -149,7 +142,7 @@ namespace RevitAIPlugin.Commands
                 return audit.ToString().TrimEnd();
             }
 
-            C axes = GetViewAxes(view);
+            ViewAxes axes = GetViewAxes(view);
             int result = 0;
             int skipped = 0;
             string engineReport;
@@ -235,7 +228,7 @@ namespace RevitAIPlugin.Commands
             sb.AppendLine("GroundDatumZMm=" + (groundZ * 304.8).ToString("0.###"));
             sb.AppendLine("GroundDatumSource=" + gSrc.ToString());
 
-            C axes = GetViewAxes(view);
+            ViewAxes axes = GetViewAxes(view);
             // The 150 mm plane tolerance and 300 mm minimum segment must match the values used
             // when a picked floor is rebuilt below.
             double planeTol = MmToFeet(150.0);
@@ -243,7 +236,7 @@ namespace RevitAIPlugin.Commands
             double groundBand = MmToFeet(GroundCandidateVerticalBandMm);
 
             // ---- Gather physically cut Floors overlapping the current view ----
-            List<E> physical = new List<E>();
+            List<FloorCandidate> physical = new List<FloorCandidate>();
             FilteredElementCollector col = new FilteredElementCollector(doc)
                 .OfClass(typeof(Floor))
                 .WhereElementIsNotElementType();
@@ -252,27 +245,27 @@ namespace RevitAIPlugin.Commands
                 Floor floor = elem as Floor;
                 if (floor == null)
                     continue;
-                E cand;
+                FloorCandidate cand;
                 // Floors with no bounding box are skipped here. Floors that built but are not
-                // physically cut are skipped next, through cqg.
+                // physically cut are skipped next, through IsPhysicalCut.
                 if (!TryBuildFloorCand(doc, view, axes, floor, planeTol, minSeg, out cand))
                     continue;
-                if (!cand.cqg)
+                if (!cand.IsPhysicalCut)
                     continue;
                 physical.Add(cand);
             }
 
             // ---- Keep candidates whose Z band overlaps the ground plane ----
-            List<E> candidates = new List<E>();
+            List<FloorCandidate> candidates = new List<FloorCandidate>();
             for (int i = 0; i < physical.Count; i++)
             {
-                E c = physical[i];
-                // This keeps a floor whose Z range (cqf to a) overlaps the band groundZ ±
+                FloorCandidate c = physical[i];
+                // This keeps a floor whose Z range (BottomZ to TopZ) overlaps the band groundZ ±
                 // groundBand. For example, with groundZ 0 and a 500 mm band, a floor from -300 to
                 // -50 mm is kept and one from 900 to 1100 mm is not.
-                if (c.cqf <= groundZ + groundBand && c.a >= groundZ - groundBand)
+                if (c.BottomZ <= groundZ + groundBand && c.TopZ >= groundZ - groundBand)
                 {
-                    if (c.cqf > groundZ + groundBand)
+                    if (c.BottomZ > groundZ + groundBand)
                         continue;
                     candidates.Add(c);
                 }
@@ -282,12 +275,12 @@ namespace RevitAIPlugin.Commands
             // physical cut floor so a single, plausible result still proceeds.
             if (candidates.Count == 0 && physical.Count > 0)
             {
-                // The fallback picks the floor with the lowest cqf. On a tie, the first one
+                // The fallback picks the floor with the lowest BottomZ. On a tie, the first one
                 // collected wins. Exactly one floor is added, so this path never leads to a
                 // prompt.
-                E lowest = physical[0];
+                FloorCandidate lowest = physical[0];
                 for (int i = 1; i < physical.Count; i++)
-                    if (physical[i].cqf < lowest.cqf)
+                    if (physical[i].BottomZ < lowest.BottomZ)
                         lowest = physical[i];
                 candidates.Add(lowest);
                 sb.AppendLine("CandidateFallback=LowestPhysicalCutFloor");
@@ -306,16 +299,16 @@ namespace RevitAIPlugin.Commands
 
             for (int i = 0; i < candidates.Count; i++)
             {
-                E c = candidates[i];
+                FloorCandidate c = candidates[i];
                 sb.AppendLine("Candidate:");
-                sb.AppendLine("FloorId=" + c.cqd.ToString());
-                sb.AppendLine("FloorType=" + (c.cqe ?? ""));
-                sb.AppendLine("FloorMinUMm=" + (c.B * 304.8).ToString("0.###"));
-                sb.AppendLine("FloorMaxUMm=" + (c.b * 304.8).ToString("0.###"));
+                sb.AppendLine("FloorId=" + c.FloorId.ToString());
+                sb.AppendLine("FloorType=" + (c.TypeName ?? ""));
+                sb.AppendLine("FloorMinUMm=" + (c.MinU * 304.8).ToString("0.###"));
+                sb.AppendLine("FloorMaxUMm=" + (c.MaxU * 304.8).ToString("0.###"));
             }
 
             // ---- Selection: auto-pick a single credible candidate, else prompt the user ----
-            E chosen = null;
+            FloorCandidate chosen = null;
             // A single candidate is taken without asking, even when it came from the lowest-floor
             // fallback.
             if (candidates.Count == 1)
@@ -337,8 +330,8 @@ namespace RevitAIPlugin.Commands
                 }
                 try
                 {
-                    G pick = new G();
-                    Reference r = uidoc.Selection.PickObject(ObjectType.Element, new b(),
+                    PickedFloorMatch pick = new PickedFloorMatch();
+                    Reference r = uidoc.Selection.PickObject(ObjectType.Element, new FloorSelectionFilter(),
                         "Select the ground slab Floor for this section.");
                     if (r == null)
                     {
@@ -347,20 +340,20 @@ namespace RevitAIPlugin.Commands
                         audit = sb.ToString();
                         return null;
                     }
-                    pick.crm = doc.GetElement(r);
+                    pick.Picked = doc.GetElement(r);
 
                     // A pick that none of the candidates match leaves chosen null and falls
                     // through to the rebuild below.
-                    chosen = candidates.FirstOrDefault(pick.A);
-                    if (chosen == null && pick.crm is Floor)
+                    chosen = candidates.FirstOrDefault(pick.Matches);
+                    if (chosen == null && pick.Picked is Floor)
                     {
                         // Picked Floor is physically cut but ranked outside the ground cluster.
-                        E fallback;
+                        FloorCandidate fallback;
                         // A picked floor outside the candidate list is accepted only if it is
                         // itself physically cut in this view. It must pass the same test as the
                         // collected floors.
-                        if (TryBuildFloorCand(doc, view, axes, pick.crm as Floor, planeTol, minSeg, out fallback)
-                            && fallback.cqg)
+                        if (TryBuildFloorCand(doc, view, axes, pick.Picked as Floor, planeTol, minSeg, out fallback)
+                            && fallback.IsPhysicalCut)
                         {
                             chosen = fallback;
                             sb.AppendLine("PickedFloorOutsideCandidateCluster=yes");
@@ -369,7 +362,7 @@ namespace RevitAIPlugin.Commands
 
                     // Reached when the pick was not a Floor, or was a Floor not cut by the
                     // section.
-                    if (chosen == null || chosen.A == null)
+                    if (chosen == null || chosen.Floor == null)
                     {
                         sb.AppendLine("FailureReason=PickedElementNotCredibleGroundFloor");
                         sb.AppendLine("SelectedGroundSlabId=");
@@ -393,14 +386,14 @@ namespace RevitAIPlugin.Commands
 
             // chosen is non-null on every path that reaches this line. The selection is recorded
             // against the view id before the floor is returned.
-            OneClickGround.CacheResult(GalroLiaElementIdCompat.GetValue(view.Id), chosen.cqd, chosen.cqf,
-                chosen.cqe ?? "");
+            OneClickGround.CacheResult(GalroLiaElementIdCompat.GetValue(view.Id), chosen.FloorId, chosen.BottomZ,
+                chosen.TypeName ?? "");
 
-            sb.AppendLine("SelectedGroundSlabId=" + chosen.cqd.ToString());
-            sb.AppendLine("SelectedGroundSlabType=" + (chosen.cqe ?? ""));
+            sb.AppendLine("SelectedGroundSlabId=" + chosen.FloorId.ToString());
+            sb.AppendLine("SelectedGroundSlabType=" + (chosen.TypeName ?? ""));
             sb.AppendLine("ManualClickEquivalent=no");
             audit = sb.ToString();
-            return chosen.A;
+            return chosen.Floor;
         }
 
         /// <summary>
@@ -408,7 +401,7 @@ namespace RevitAIPlugin.Commands
         /// qualifying wall stations in the current section, clipped to the slab's physical
         /// intervals and drawn as two 150 mm layers (300 mm total) below the slab underside.
         /// </summary>
-        private int PlaceNativeSlabCompaction(Document doc, View view, C axes, Floor selectedGroundSlab,
+        private int PlaceNativeSlabCompaction(Document doc, View view, ViewAxes axes, Floor selectedGroundSlab,
             ref int placed, ref int skipped, out string coverageReport, out string failureReason)
         {
             StringBuilder audit = new StringBuilder();
@@ -490,7 +483,7 @@ namespace RevitAIPlugin.Commands
             int intervalQualifyingSolidCount;
             int intervalRawLooseCount;
             string intervalMethod;
-            List<a> slabSolids;
+            List<StationInterval> slabSolids;
             // The intervals are both the coverage clip for bays and the U extent used to filter
             // walls below.
             TryGetFloorPhysicalIntervalsForCompaction(doc, view, axes, selectedGroundSlab, undersideZ,
@@ -499,7 +492,7 @@ namespace RevitAIPlugin.Commands
             // A null result is treated as no intervals. Bays then get no coverage, and the wall
             // filter uses the slab bounding box instead.
             if (slabSolids == null)
-                slabSolids = new List<a>();
+                slabSolids = new List<StationInterval>();
             audit.AppendLine("FloorSolidCount=" + intervalSolidCount.ToString());
             audit.AppendLine("FloorSolidsAcceptedNearSection=" + intervalQualifyingSolidCount.ToString());
             audit.AppendLine("RawPhysicalIntervalCount=" + intervalRawLooseCount.ToString());
@@ -509,25 +502,25 @@ namespace RevitAIPlugin.Commands
             audit.AppendLine("PhysicalSlabIntervalsMm=" + FormatIntervalsMm(slabSolids));
             for (int s = 0; s < slabSolids.Count; s++)
             {
-                double len = slabSolids[s].cpr - slabSolids[s].A;
+                double len = slabSolids[s].End - slabSolids[s].Start;
                 audit.AppendLine("PhysicalSlabInterval[" + s.ToString() + "] MinUMm=" +
-                    FeetToMm(slabSolids[s].A).ToString("0.###") +
-                    " MaxUMm=" + FeetToMm(slabSolids[s].cpr).ToString("0.###") +
+                    FeetToMm(slabSolids[s].Start).ToString("0.###") +
+                    " MaxUMm=" + FeetToMm(slabSolids[s].End).ToString("0.###") +
                     " LengthMm=" + FeetToMm(len).ToString("0.###") +
                     " source/method=" + intervalMethod);
             }
 
-            List<e> qualifying = CollectQualifyingCompactionWalls(
+            List<WallCandidate> qualifying = CollectQualifyingCompactionWalls(
                 doc, view, axes, selectedGroundSlab, undersideZ, groundDatumZ, slabSolids, audit);
 
             int rawWallCount = qualifying.Count;
             int groundWallCount = 0;
             for (int qi = 0; qi < qualifying.Count; qi++)
             {
-                if (qualifying[qi].cqr)
+                if (qualifying[qi].IsGroundFoundation)
                     groundWallCount++;
             }
-            List<F> stations = BuildProductionBoundaryStations(qualifying, audit);
+            List<FoundationWallStation> stations = BuildProductionBoundaryStations(qualifying, audit);
             audit.AppendLine("RawQualifyingWallCount=" + rawWallCount.ToString());
             audit.AppendLine("FinalGroundFoundationWallCount=" + groundWallCount.ToString());
             audit.AppendLine("ProposedGroundFoundationWallCount=" + groundWallCount.ToString());
@@ -549,18 +542,18 @@ namespace RevitAIPlugin.Commands
             int candidateBays = 0;
             int baysTooNarrow = 0;
             int baysNoSlab = 0;
-            List<a> coveredBaySegments = new List<a>();
+            List<StationInterval> coveredBaySegments = new List<StationInterval>();
 
-            // Bays run between neighbouring stations and span from the left station's a to the
-            // right station's cqu. For example, left a 10.2 ft and right cqu 20.0 ft give a raw
+            // Bays run between neighbouring stations and span from the left station's MaxU to the
+            // right station's MinU. For example, left MaxU 10.2 ft and right MinU 20.0 ft give a raw
             // bay of 9.8 ft.
             for (int b = 0; b + 1 < stations.Count; b++)
             {
                 candidateBays++;
-                F left = stations[b];
-                F right = stations[b + 1];
-                double rawUMin = left.a;
-                double rawUMax = right.cqu;
+                FoundationWallStation left = stations[b];
+                FoundationWallStation right = stations[b + 1];
+                double rawUMin = left.MaxU;
+                double rawUMax = right.MinU;
 
                 audit.AppendLine("Bay[" + b.ToString() + "]");
                 audit.AppendLine("  RawMinUMm=" + FeetToMm(rawUMin).ToString("0.###"));
@@ -580,7 +573,7 @@ namespace RevitAIPlugin.Commands
 
                 // One bay can give several covered pieces when the slab has gaps. A bay with no
                 // piece at least minBay long is dropped.
-                List<a> covered = IntersectBayWithPhysicalSlab(rawUMin, rawUMax, slabSolids, minBay);
+                List<StationInterval> covered = IntersectBayWithPhysicalSlab(rawUMin, rawUMax, slabSolids, minBay);
                 if (covered.Count < 1)
                 {
                     baysNoSlab++;
@@ -594,8 +587,8 @@ namespace RevitAIPlugin.Commands
                 for (int ci = 0; ci < covered.Count; ci++)
                 {
                     coveredBaySegments.Add(covered[ci]);
-                    audit.AppendLine("  CoveredMinUMm=" + FeetToMm(covered[ci].A).ToString("0.###"));
-                    audit.AppendLine("  CoveredMaxUMm=" + FeetToMm(covered[ci].cpr).ToString("0.###"));
+                    audit.AppendLine("  CoveredMinUMm=" + FeetToMm(covered[ci].Start).ToString("0.###"));
+                    audit.AppendLine("  CoveredMaxUMm=" + FeetToMm(covered[ci].End).ToString("0.###"));
                 }
             }
 
@@ -640,8 +633,8 @@ namespace RevitAIPlugin.Commands
             int regionFailures = 0;
             for (int si = 0; si < coveredBaySegments.Count; si++)
             {
-                a seg = coveredBaySegments[si];
-                int n = TryCreateCompactionLayerPair(doc, view, axes, regionType, seg.A, seg.cpr, undersideZ);
+                StationInterval seg = coveredBaySegments[si];
+                int n = TryCreateCompactionLayerPair(doc, view, axes, regionType, seg.Start, seg.End, undersideZ);
                 // Only a complete two-layer pair counts. Any other result adds one failure and
                 // nothing to created or placed.
                 if (n == 2)
@@ -708,10 +701,10 @@ namespace RevitAIPlugin.Commands
         /// underside, with a thickness interval along the section near the selected slab's
         /// U extent. The result is sorted along U and classified against the ground datum.
         /// </summary>
-        private List<e> CollectQualifyingCompactionWalls(Document doc, View view, C axes, Floor slab, double undersideZ,
-            double groundDatumZ, List<a> slabSolids, StringBuilder audit)
+        private List<WallCandidate> CollectQualifyingCompactionWalls(Document doc, View view, ViewAxes axes, Floor slab, double undersideZ,
+            double groundDatumZ, List<StationInterval> slabSolids, StringBuilder audit)
         {
-            List<e> walls = new List<e>();
+            List<WallCandidate> walls = new List<WallCandidate>();
             int scanned = 0;
             int notCut = 0;
             int outsideZone = 0;
@@ -731,22 +724,22 @@ namespace RevitAIPlugin.Commands
             double zoneMaxZ = undersideZ + MmToFeet(400.0);
             double slabMinU = double.NaN;
             double slabMaxU = double.NaN;
-            // The slab U extent is the union span of the physical intervals, from the lowest A to
-            // the highest cpr, gaps included.
+            // The slab U extent is the union span of the physical intervals, from the lowest Start to
+            // the highest End, gaps included.
             if (slabSolids != null && slabSolids.Count > 0)
             {
-                slabMinU = slabSolids[0].A;
-                slabMaxU = slabSolids[0].cpr;
+                slabMinU = slabSolids[0].Start;
+                slabMaxU = slabSolids[0].End;
                 for (int i = 1; i < slabSolids.Count; i++)
                 {
-                    if (slabSolids[i].A < slabMinU)
+                    if (slabSolids[i].Start < slabMinU)
                     {
-                        slabMinU = slabSolids[i].A;
+                        slabMinU = slabSolids[i].Start;
                     }
 
-                    if (slabSolids[i].cpr > slabMaxU)
+                    if (slabSolids[i].End > slabMaxU)
                     {
-                        slabMaxU = slabSolids[i].cpr;
+                        slabMaxU = slabSolids[i].End;
                     }
                 }
             }
@@ -763,11 +756,11 @@ namespace RevitAIPlugin.Commands
                 {
                 }
 
-                c projected = GetProjectedBox(slabBox, axes);
-                if (projected.a > projected.A)
+                ProjectedBox projected = GetProjectedBox(slabBox, axes);
+                if (projected.MaxU > projected.MinU)
                 {
-                    slabMinU = projected.A;
-                    slabMaxU = projected.a;
+                    slabMinU = projected.MinU;
+                    slabMaxU = projected.MaxU;
                 }
             }
 
@@ -823,22 +816,22 @@ namespace RevitAIPlugin.Commands
                     continue;
                 }
 
-                e cand = new e
+                WallCandidate cand = new WallCandidate
                 {
-                    A = wall,
-                    cqh = GalroLiaElementIdCompat.GetValue(wall.Id),
-                    cqi = minU,
-                    a = maxU,
-                    B = centerU,
-                    cqj = thicknessSource ?? "",
-                    D = cutFirst,
-                    d = cutSecond
+                    Wall = wall,
+                    Id = GalroLiaElementIdCompat.GetValue(wall.Id),
+                    MinU = minU,
+                    MaxU = maxU,
+                    CentreU = centerU,
+                    ThicknessSource = thicknessSource ?? "",
+                    MinSignedDistance = cutFirst,
+                    MaxSignedDistance = cutSecond
                 };
                 // Width, type name, end points and Z extent are only extra data. Reading them may
                 // throw without dropping the wall.
                 try
                 {
-                    cand.b = wall.Width;
+                    cand.Width = wall.Width;
                 }
                 catch
                 {
@@ -848,7 +841,7 @@ namespace RevitAIPlugin.Commands
                 {
                     if ((object) wall.WallType != null)
                     {
-                        cand.cqk = wall.WallType.Name ?? "";
+                        cand.WallTypeName = wall.WallType.Name ?? "";
                     }
                 }
                 catch
@@ -860,8 +853,8 @@ namespace RevitAIPlugin.Commands
                     if (wall.Location is LocationCurve && ((LocationCurve) wall.Location).Curve != null &&
                         ((LocationCurve) wall.Location).Curve.IsBound)
                     {
-                        cand.cql = ((LocationCurve) wall.Location).Curve.GetEndPoint(0);
-                        cand.cqm = ((LocationCurve) wall.Location).Curve.GetEndPoint(1);
+                        cand.StartPoint = ((LocationCurve) wall.Location).Curve.GetEndPoint(0);
+                        cand.EndPoint = ((LocationCurve) wall.Location).Curve.GetEndPoint(1);
                     }
                 }
                 catch
@@ -873,35 +866,35 @@ namespace RevitAIPlugin.Commands
                     BoundingBoxXYZ boundingBox = wall.get_BoundingBox((View) null);
                     if (boundingBox != null)
                     {
-                        cand.C = boundingBox.Min.Z;
-                        cand.c = boundingBox.Max.Z;
+                        cand.MinZ = boundingBox.Min.Z;
+                        cand.MaxZ = boundingBox.Max.Z;
                     }
                     else
                     {
                         // NaN marks an unknown Z extent, so an unread value is never taken for
                         // zero.
-                        cand.C = double.NaN;
-                        cand.c = double.NaN;
+                        cand.MinZ = double.NaN;
+                        cand.MaxZ = double.NaN;
                     }
                 }
                 catch
                 {
-                    cand.C = double.NaN;
-                    cand.c = double.NaN;
+                    cand.MinZ = double.NaN;
+                    cand.MaxZ = double.NaN;
                 }
 
-                cand.cqn = WallSolidIntersectsSectionPlane(wall, view, axes, undersideZ, planeTol);
+                cand.IsCutBySectionSolid = WallSolidIntersectsSectionPlane(wall, view, axes, undersideZ, planeTol);
                 walls.Add(cand);
             }
 
             // The sort is by centre U and then by id. Walls with equal centres therefore always
             // come out in the same order.
-            walls.Sort(delegate(e p, e q)
+            walls.Sort(delegate(WallCandidate p, WallCandidate q)
             {
-                int u = p.B.CompareTo(q.B);
+                int u = p.CentreU.CompareTo(q.CentreU);
                 if (u != 0)
                     return u;
-                return p.cqh.CompareTo(q.cqh);
+                return p.Id.CompareTo(q.Id);
             });
             // Classification runs after the sort, so it sees the walls in U order.
             ClassifyQualifyingCompactionWalls(walls, undersideZ, slab, groundDatumZ, audit);

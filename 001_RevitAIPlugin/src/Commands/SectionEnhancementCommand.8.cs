@@ -293,14 +293,6 @@ namespace RevitAIPlugin.Commands
             public double RightMismatchMm;
             public double TotalMismatchMm;
 
-            public Floor A { get { return Floor; } set { Floor = value; } }
-            public long cqd { get { return FloorId; } set { FloorId = value; } }
-            public string cqe { get { return TypeName; } set { TypeName = value; } }
-            public double cqf { get { return BottomZ; } set { BottomZ = value; } }
-            public double a { get { return TopZ; } set { TopZ = value; } }
-            public double B { get { return MinU; } set { MinU = value; } }
-            public double b { get { return MaxU; } set { MaxU = value; } }
-            public bool cqg { get { return IsPhysicalCut; } set { IsPhysicalCut = value; } }
         }
 
         private class WallSegment

@@ -90,7 +90,7 @@ namespace RevitAIPlugin.Commands
             if (walls == null)
                 return stations;
             double mergeTol = MmToFeet(SlabCompactionSolidMergeMm);
-            foreach (WallCandidate w in walls.Where(x => x != null && x.cqr).OrderBy(x => x.MinU))
+            foreach (WallCandidate w in walls.Where(x => x != null && x.IsGroundFoundation).OrderBy(x => x.MinU))
             {
                 FoundationWallStation last = stations.Count > 0 ? stations[stations.Count - 1] : null;
                 if (last != null && w.MinU <= last.MaxU + mergeTol)
@@ -185,9 +185,9 @@ namespace RevitAIPlugin.Commands
             for (int i = 0; i < walls.Count; i++)
             {
                 WallCandidate w = walls[i];
-                if (!w.cqn)
+                if (!w.IsCutBySectionSolid)
                     w.Kind = "NotCutBySectionSolid";
-                else if (double.IsNaN(w.C) || w.C > groundDatumZ - minDepth)
+                else if (double.IsNaN(w.MinZ) || w.MinZ > groundDatumZ - minDepth)
                     w.Kind = "AboveFoundationDepth";
                 else
                     w.Kind = "GroundFoundation";
@@ -195,7 +195,7 @@ namespace RevitAIPlugin.Commands
                 {
                     audit.AppendLine("QualifyingWall[" + i + "] Id=" + w.Id +
                         " Kind=" + w.Kind +
-                        " BottomZMm=" + (double.IsNaN(w.C) ? "" : FeetToMm(w.C).ToString("0.###")) +
+                        " BottomZMm=" + (double.IsNaN(w.MinZ) ? "" : FeetToMm(w.MinZ).ToString("0.###")) +
                         " MinUMm=" + FeetToMm(w.MinU).ToString("0.###") +
                         " MaxUMm=" + FeetToMm(w.MaxU).ToString("0.###"));
                 }

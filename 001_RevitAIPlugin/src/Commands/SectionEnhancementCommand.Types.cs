@@ -6,8 +6,8 @@ namespace RevitAIPlugin.Commands
 {
     /// <summary>
     /// The section command's helper types. The pieces spell each of them several ways; each is
-    /// defined once here (FloorCandidate and FloorSelectionFilter in .8) and the other spellings
-    /// are aliases in the pieces that use them, with the members those pieces read.
+    /// defined once here (FloorCandidate and FloorSelectionFilter with the wall records) and the
+    /// other spellings are aliases in the pieces that use them, with the members those pieces read.
     /// </summary>
     public partial class SectionEnhancementCommand : IExternalCommand
     {
@@ -30,8 +30,6 @@ namespace RevitAIPlugin.Commands
             public double MinU { get { return U0; } }
             public double MaxU { get { return U1; } }
             public double MinV { get { return V0; } }
-            public double A { get { return U0; } }
-            public double a { get { return U1; } }
         }
 
         /// <summary>A span along the section's right axis (U), in feet; a gap keeps the reason it was made.</summary>
@@ -43,8 +41,6 @@ namespace RevitAIPlugin.Commands
 
             public double MinU { get { return Start; } set { Start = value; } }
             public double MaxU { get { return End; } set { End = value; } }
-            public double A { get { return Start; } set { Start = value; } }
-            public double cpr { get { return End; } set { End = value; } }
         }
 
         /// <summary>
@@ -66,8 +62,6 @@ namespace RevitAIPlugin.Commands
             public double AnchorU { get { return Station; } set { Station = value; } }
             public double ProjectedHalfHeight { get { return Width; } set { Width = value; } }
             public double InnerFaceStation { get { return Station; } }
-            public double a { get { return MaxU; } }
-            public double cqu { get { return MinU; } }
         }
 
         /// <summary>One candidate wall of the build-up cutout filter and why it was used or rejected.</summary>
@@ -113,7 +107,6 @@ namespace RevitAIPlugin.Commands
             public string Failure = "";
 
             public bool IsFloorSegment { get { return PlaneCrossed; } }
-            public bool cpo { get { return PlaneCrossed; } }
         }
 
         /// <summary>A wall that may bound a compaction bay, with its extent along the section and its kind.</summary>
@@ -125,33 +118,28 @@ namespace RevitAIPlugin.Commands
             public double CentreU;
             public double Width;
             public string Kind = "";
-            public Wall A;
-            public string cqj = "";
-            public double D;
-            public double d;
-            public string cqk = "";
-            public XYZ cql;
-            public XYZ cqm;
-            public double C;
-            public double c;
-            public bool cqn;
+            public Wall Wall;
+            public string ThicknessSource = "";
+            public double MinSignedDistance;
+            public double MaxSignedDistance;
+            public string WallTypeName = "";
+            public XYZ StartPoint;
+            public XYZ EndPoint;
+            public double MinZ;
+            public double MaxZ;
+            public bool IsCutBySectionSolid;
 
-            public long cqh { get { return Id; } set { Id = value; } }
-            public double cqi { get { return MinU; } set { MinU = value; } }
-            public double a { get { return MaxU; } set { MaxU = value; } }
-            public double B { get { return CentreU; } set { CentreU = value; } }
-            public double b { get { return Width; } set { Width = value; } }
-            public bool cqr { get { return Kind == "GroundFoundation"; } }
+            public bool IsGroundFoundation { get { return Kind == "GroundFoundation"; } }
         }
 
         /// <summary>The floor a ground slab pick names: true when the candidate holds the picked element.</summary>
-        internal sealed class G
+        internal sealed class PickedFloorMatch
         {
-            public Element crm;
+            public Element Picked;
 
-            public bool A(FloorCandidate candidate)
+            public bool Matches(FloorCandidate candidate)
             {
-                return candidate != null && candidate.Floor != null && crm != null && candidate.Floor.Id == crm.Id;
+                return candidate != null && candidate.Floor != null && Picked != null && candidate.Floor.Id == Picked.Id;
             }
         }
     }
