@@ -373,8 +373,8 @@ namespace RevitAIPlugin.Shared
 
             for (int i = 0; i < Cats.Length; i++)
             {
-                CS c = Cats[i];
-                Category cat = Category.GetCategory(doc, c.C);
+                CategoryStyle c = Cats[i];
+                Category cat = Category.GetCategory(doc, c.Category);
                 if (cat == null) continue;
 
                 if (c.Mode == Treat.Hide)
@@ -386,7 +386,7 @@ namespace RevitAIPlugin.Shared
                             // Hidden categories get no overrides and no visibility flags; only the
                             // furniture flag is recorded.
                             v.SetCategoryHidden(cat.Id, true);
-                            if (c.C == BuiltInCategory.OST_Furniture || c.C == BuiltInCategory.OST_FurnitureSystems) furnitureHidden = true;
+                            if (c.Category == BuiltInCategory.OST_Furniture || c.Category == BuiltInCategory.OST_FurnitureSystems) furnitureHidden = true;
                         }
                     }
                     catch { }
@@ -414,21 +414,21 @@ namespace RevitAIPlugin.Shared
                         ogs.SetSurfaceBackgroundPatternId(solidFillId);
                         ogs.SetSurfaceBackgroundPatternColor(glassBlue);
                         string col = GlassColorR + "," + GlassColorG + "," + GlassColorB;
-                        if (c.C == BuiltInCategory.OST_Windows) winGlassColor = col;
-                        if (c.C == BuiltInCategory.OST_CurtainWallPanels) panelGlassColor = col;
+                        if (c.Category == BuiltInCategory.OST_Windows) winGlassColor = col;
+                        if (c.Category == BuiltInCategory.OST_CurtainWallPanels) panelGlassColor = col;
                     }
 
                     v.SetCategoryOverrides(cat.Id, ogs);
 
-                    if (c.C == BuiltInCategory.OST_Walls) wallsOn = true;
-                    if (c.C == BuiltInCategory.OST_Roofs) roofsOn = true;
-                    if (c.C == BuiltInCategory.OST_Levels) levelsOn = true;
-                    if (c.C == BuiltInCategory.OST_Grids) gridsOn = true;
-                    if (c.C == BuiltInCategory.OST_Windows) glassCount = c.Transparency;
-                    if (c.C == BuiltInCategory.OST_CurtainWallPanels) curtainCount = c.Transparency;
-                    if (c.C == BuiltInCategory.OST_Planting) plantingHf = c.Halftone;
-                    if (c.C == BuiltInCategory.OST_Entourage) entHf = c.Halftone;
-                    if (c.C == BuiltInCategory.OST_Topography || c.C == BuiltInCategory.OST_Site) siteOn = true;
+                    if (c.Category == BuiltInCategory.OST_Walls) wallsOn = true;
+                    if (c.Category == BuiltInCategory.OST_Roofs) roofsOn = true;
+                    if (c.Category == BuiltInCategory.OST_Levels) levelsOn = true;
+                    if (c.Category == BuiltInCategory.OST_Grids) gridsOn = true;
+                    if (c.Category == BuiltInCategory.OST_Windows) glassCount = c.Transparency;
+                    if (c.Category == BuiltInCategory.OST_CurtainWallPanels) curtainCount = c.Transparency;
+                    if (c.Category == BuiltInCategory.OST_Planting) plantingHf = c.Halftone;
+                    if (c.Category == BuiltInCategory.OST_Entourage) entHf = c.Halftone;
+                    if (c.Category == BuiltInCategory.OST_Topography || c.Category == BuiltInCategory.OST_Site) siteOn = true;
                 }
                 catch { }
             }
@@ -696,8 +696,8 @@ namespace RevitAIPlugin.Shared
 
             for (int i = 0; i < Cats.Length; i++)
             {
-                CS c = Cats[i];
-                Category cat = Category.GetCategory(doc, c.C);
+                CategoryStyle c = Cats[i];
+                Category cat = Category.GetCategory(doc, c.Category);
                 if (cat == null) continue;
 
                 int hidden = 0;
@@ -726,7 +726,7 @@ namespace RevitAIPlugin.Shared
                 // Record format per category: "Cat=OST_Walls|lw=-1|tr=-1|hid=0|had=0|hf=0".
                 // RestoreCategory needs at least four '|' parts, and keys are matched by prefix,
                 // so their order does not matter.
-                sb.AppendLine("Cat=" + c.C + "|lw=" + lw + "|tr=" + tr + "|hid=" + hidden +
+                sb.AppendLine("Cat=" + c.Category + "|lw=" + lw + "|tr=" + tr + "|hid=" + hidden +
                               "|had=" + hadOverride + "|hf=" + hf);
             }
             return sb.ToString();
@@ -1040,9 +1040,9 @@ namespace RevitAIPlugin.Shared
 
         private enum Treat { Primary, Glazing, SiteCon, Hide, ShowWithOverride }
 
-        private sealed class CS
+        private sealed class CategoryStyle
         {
-            public BuiltInCategory C;
+            public BuiltInCategory Category;
             public Treat Mode;
             public int LineWeight;
             public int Transparency;
@@ -1054,31 +1054,31 @@ namespace RevitAIPlugin.Shared
         /// apply walk the same list, so the same set is saved and restored. A category missing from
         /// the document is skipped in both.
         /// </summary>
-        private static readonly CS[] Cats = new CS[]
+        private static readonly CategoryStyle[] Cats = new CategoryStyle[]
         {
-            new CS { C = BuiltInCategory.OST_Walls,           Mode = Treat.Primary,           LineWeight = 3 },
-            new CS { C = BuiltInCategory.OST_Roofs,           Mode = Treat.Primary,           LineWeight = 3 },
-            new CS { C = BuiltInCategory.OST_StructuralColumns, Mode = Treat.Primary,         LineWeight = 2 },
-            new CS { C = BuiltInCategory.OST_Doors,           Mode = Treat.Primary,           LineWeight = 2 },
-            new CS { C = BuiltInCategory.OST_CurtainWallMullions, Mode = Treat.Primary,       LineWeight = 2 },
-            new CS { C = BuiltInCategory.OST_Windows,         Mode = Treat.Glazing,           LineWeight = 2, Transparency = GlazingTransparency },
-            new CS { C = BuiltInCategory.OST_CurtainWallPanels, Mode = Treat.Glazing,         LineWeight = 1, Transparency = GlazingTransparency },
-            new CS { C = BuiltInCategory.OST_Levels,          Mode = Treat.ShowWithOverride,  LineWeight = 2 },
-            new CS { C = BuiltInCategory.OST_Grids,           Mode = Treat.ShowWithOverride,  LineWeight = 1 },
-            new CS { C = BuiltInCategory.OST_Planting,        Mode = Treat.SiteCon,           LineWeight = 1, Transparency = ContextTransparency, Halftone = true },
-            new CS { C = BuiltInCategory.OST_Entourage,       Mode = Treat.SiteCon,           LineWeight = 1, Transparency = ContextTransparency, Halftone = true },
-            new CS { C = BuiltInCategory.OST_Topography,      Mode = Treat.SiteCon,           LineWeight = 1, Halftone = true },
-            new CS { C = BuiltInCategory.OST_Site,            Mode = Treat.SiteCon,           LineWeight = 1, Halftone = true },
-            new CS { C = BuiltInCategory.OST_Furniture,       Mode = Treat.Hide },
-            new CS { C = BuiltInCategory.OST_FurnitureSystems, Mode = Treat.Hide },
-            new CS { C = BuiltInCategory.OST_Rooms,           Mode = Treat.Hide },
-            new CS { C = BuiltInCategory.OST_RoomTags,        Mode = Treat.Hide },
-            new CS { C = BuiltInCategory.OST_RoomSeparationLines, Mode = Treat.Hide },
-            new CS { C = BuiltInCategory.OST_CLines,          Mode = Treat.Hide },
-            new CS { C = (BuiltInCategory)(-2009645),         Mode = Treat.Hide },
-            new CS { C = (BuiltInCategory)(-2009630),         Mode = Treat.Hide },
-            new CS { C = (BuiltInCategory)(-2009636),         Mode = Treat.Hide },
-            new CS { C = (BuiltInCategory)(-2009639),         Mode = Treat.Hide },
+            new CategoryStyle { Category = BuiltInCategory.OST_Walls,           Mode = Treat.Primary,           LineWeight = 3 },
+            new CategoryStyle { Category = BuiltInCategory.OST_Roofs,           Mode = Treat.Primary,           LineWeight = 3 },
+            new CategoryStyle { Category = BuiltInCategory.OST_StructuralColumns, Mode = Treat.Primary,         LineWeight = 2 },
+            new CategoryStyle { Category = BuiltInCategory.OST_Doors,           Mode = Treat.Primary,           LineWeight = 2 },
+            new CategoryStyle { Category = BuiltInCategory.OST_CurtainWallMullions, Mode = Treat.Primary,       LineWeight = 2 },
+            new CategoryStyle { Category = BuiltInCategory.OST_Windows,         Mode = Treat.Glazing,           LineWeight = 2, Transparency = GlazingTransparency },
+            new CategoryStyle { Category = BuiltInCategory.OST_CurtainWallPanels, Mode = Treat.Glazing,         LineWeight = 1, Transparency = GlazingTransparency },
+            new CategoryStyle { Category = BuiltInCategory.OST_Levels,          Mode = Treat.ShowWithOverride,  LineWeight = 2 },
+            new CategoryStyle { Category = BuiltInCategory.OST_Grids,           Mode = Treat.ShowWithOverride,  LineWeight = 1 },
+            new CategoryStyle { Category = BuiltInCategory.OST_Planting,        Mode = Treat.SiteCon,           LineWeight = 1, Transparency = ContextTransparency, Halftone = true },
+            new CategoryStyle { Category = BuiltInCategory.OST_Entourage,       Mode = Treat.SiteCon,           LineWeight = 1, Transparency = ContextTransparency, Halftone = true },
+            new CategoryStyle { Category = BuiltInCategory.OST_Topography,      Mode = Treat.SiteCon,           LineWeight = 1, Halftone = true },
+            new CategoryStyle { Category = BuiltInCategory.OST_Site,            Mode = Treat.SiteCon,           LineWeight = 1, Halftone = true },
+            new CategoryStyle { Category = BuiltInCategory.OST_Furniture,       Mode = Treat.Hide },
+            new CategoryStyle { Category = BuiltInCategory.OST_FurnitureSystems, Mode = Treat.Hide },
+            new CategoryStyle { Category = BuiltInCategory.OST_Rooms,           Mode = Treat.Hide },
+            new CategoryStyle { Category = BuiltInCategory.OST_RoomTags,        Mode = Treat.Hide },
+            new CategoryStyle { Category = BuiltInCategory.OST_RoomSeparationLines, Mode = Treat.Hide },
+            new CategoryStyle { Category = BuiltInCategory.OST_CLines,          Mode = Treat.Hide },
+            new CategoryStyle { Category = (BuiltInCategory)(-2009645),         Mode = Treat.Hide },
+            new CategoryStyle { Category = (BuiltInCategory)(-2009630),         Mode = Treat.Hide },
+            new CategoryStyle { Category = (BuiltInCategory)(-2009636),         Mode = Treat.Hide },
+            new CategoryStyle { Category = (BuiltInCategory)(-2009639),         Mode = Treat.Hide },
         };
     }
 }
