@@ -17,12 +17,12 @@ namespace RevitAIPlugin.Commands
             // even when the method reports false.
             candidate = new FloorCandidate();
             candidate.Floor = floor;
-            candidate.FloorId = GalroLiaElementIdCompat.GetValue(((Element) floor).Id);
+            candidate.FloorId = GalroLiaElementIdCompat.GetValue(floor.Id);
             try
             {
-                if ((object) floor.FloorType != null)
+                if (floor.FloorType != null)
                 {
-                    candidate.TypeName = ((Element) floor.FloorType).Name ?? "";
+                    candidate.TypeName = floor.FloorType.Name ?? "";
                 }
             }
             catch
@@ -32,13 +32,13 @@ namespace RevitAIPlugin.Commands
             BoundingBoxXYZ box = null;
             try
             {
-                box = ((Element) floor).get_BoundingBox((View) null);
+                box = floor.get_BoundingBox(null);
             }
             catch
             {
             }
 
-            if ((object) box == null)
+            if (box == null)
             {
                 // Without a bounding box the floor cannot be placed in Z, so it is rejected
                 // outright. This is the only path that returns false.
@@ -710,7 +710,7 @@ namespace RevitAIPlugin.Commands
             int outsideZone = 0;
             int noThickness = 0;
             int outsideSlab = 0;
-            if ((object) doc == null || (object) view == null || axes == null || (object) slab == null)
+            if (doc == null || view == null || axes == null || slab == null)
             {
                 AppendWallRejectCounters(audit, scanned, notCut, outsideZone, noThickness, outsideSlab, 0);
                 return walls;
@@ -750,7 +750,7 @@ namespace RevitAIPlugin.Commands
                 BoundingBoxXYZ slabBox = null;
                 try
                 {
-                    slabBox = ((Element) slab).get_BoundingBox((View) null);
+                    slabBox = slab.get_BoundingBox(null);
                 }
                 catch
                 {
@@ -769,7 +769,7 @@ namespace RevitAIPlugin.Commands
             foreach (Wall wall in new FilteredElementCollector(doc).OfClass(typeof(Wall)).WhereElementIsNotElementType()
                          .OfType<Wall>())
             {
-                if ((object) wall == null)
+                if (wall == null)
                 {
                     continue;
                 }
@@ -839,7 +839,7 @@ namespace RevitAIPlugin.Commands
 
                 try
                 {
-                    if ((object) wall.WallType != null)
+                    if (wall.WallType != null)
                     {
                         cand.WallTypeName = wall.WallType.Name ?? "";
                     }
@@ -863,7 +863,7 @@ namespace RevitAIPlugin.Commands
 
                 try
                 {
-                    BoundingBoxXYZ boundingBox = wall.get_BoundingBox((View) null);
+                    BoundingBoxXYZ boundingBox = wall.get_BoundingBox(null);
                     if (boundingBox != null)
                     {
                         cand.MinZ = boundingBox.Min.Z;
