@@ -67,7 +67,7 @@ namespace RevitAIPlugin.Commands
             double midU = 0.5 * (minU + maxU);
             // The offset is 20% of the projected width, capped at 300 mm (300 / 304.8 ft). For
             // example, a 1 m wide wall gives 200 mm, and a 3 m wall is capped at 300 mm.
-            double shift = Math.Min(wr * 0.2, 300.0 / 304.8);
+            double shift = Math.Min(wr * 0.2, 300.0 / MmPerFoot);
 
             XYZ candidate = origin + right * (midR - shift) + up * midU;
             // ClampPointNearCrop returns null only when given null, so in practice the left

@@ -332,8 +332,8 @@ namespace RevitAIPlugin.Commands
             if (doc == null || phys == null || report == null || report.Items == null) return;
             // Markers between 500 mm and 5000 mm outside are left alone; others are moved back to
             // the side's intended point.
-            double minOut = 500d / MmPerFoot;
-            double maxOut = 5000d / MmPerFoot;
+            double minOut = ElevationMarkerMinOutsideMm / MmPerFoot;
+            double maxOut = ElevationMarkerMaxOutsideMm / MmPerFoot;
             for (int i = 0; i < report.Items.Count; i++)
             {
                 ElevAIDedicatedItem it = report.Items[i]; if (it == null) continue;

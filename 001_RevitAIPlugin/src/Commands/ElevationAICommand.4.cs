@@ -30,7 +30,7 @@ namespace RevitAIPlugin.Commands
 
             // 1 mm expressed in feet, the internal length unit. It is the slack allowed when
             // testing whether a roof's plan box touches the building envelope.
-            double tolFt = 1.0 / 304.8d;
+            double tolFt = 1.0 / MmPerFoot;
             IList<Element> roofElems;
             try
             {
@@ -101,7 +101,7 @@ namespace RevitAIPlugin.Commands
                 BuiltInCategory.OST_Stairs
             };
             // 1 mm in feet, the same overlap slack as the roof filter.
-            double tolFt = 1.0 / 304.8d;
+            double tolFt = 1.0 / MmPerFoot;
             for (int c = 0; c < cats.Length; c++)
             {
                 IList<Element> elems;
@@ -208,7 +208,7 @@ namespace RevitAIPlugin.Commands
             if (crop == null || crop.Max == null) return false;
             // The margin is given in mm and converted to feet. With a margin of 0, the crop top
             // only has to reach the roof's highest local Y.
-            double needY = highestRoofLocalY + (requiredMarginMm / 304.8d);
+            double needY = highestRoofLocalY + (requiredMarginMm / MmPerFoot);
             // A 1e-6 ft tolerance absorbs round-off after Revit regenerates and re-stores the
             // crop.
             return crop.Max.Y + 1e-6d >= needY;
@@ -265,10 +265,10 @@ namespace RevitAIPlugin.Commands
             double bottomLocal = hasBld ? lyMin : roofMinY;
             if (hasRoof && roofMinY < bottomLocal) bottomLocal = roofMinY;
 
-            double topBufferMm = 600d;
+            double topBufferMm = ElevationRoofTopMarginMm;
             // The bottom sits 300 mm below the lowest building or roof point, and the top sits 600
             // mm above the highest.
-            double cropMinY = bottomLocal - (300d / MmPerFoot);
+            double cropMinY = bottomLocal - (ElevationBottomMarginMm / MmPerFoot);
             double cropMaxY = highestLocalY + (topBufferMm / MmPerFoot);
             // xPad is applied twice per side. For example, 375 mm becomes 750 mm each side, so a
             // 20 000 mm wide facade gets a 21 500 mm crop.
@@ -302,7 +302,7 @@ namespace RevitAIPlugin.Commands
                 containsRoof = CropContainsRoofTop(updated, highestRoofLocalY, 0d);
                 if (!containsRoof)
                 {
-                    topBufferMm = 1000d;
+                    topBufferMm = ElevationRoofTopMarginFallbackMm;
                     cropMaxY = highestLocalY + (topBufferMm / MmPerFoot);
                     // The retry builds on the crop as stored after the first assignment when it
                     // could be read back, falling back to the original crop.

@@ -484,11 +484,11 @@ namespace RevitAIPlugin.Commands
                 return;
             }
 
-            double outsideTol = PlanCropHelper.MmToFeet(2000.0);
+            double outsideTol = PlanCropHelper.MmToFeet(CleanupSideMarginMm);
             // The vertical grid span runs from 500 mm below ground to 1000 mm above the highest
             // roof, both given in crop-local Y.
-            double gridBottom = groundLocalY - PlanCropHelper.MmToFeet(500.0);
-            double gridTop = highestRoofLocalY + PlanCropHelper.MmToFeet(1000.0);
+            double gridBottom = groundLocalY - PlanCropHelper.MmToFeet(CleanupGridBottomExtraMm);
+            double gridTop = highestRoofLocalY + PlanCropHelper.MmToFeet(CleanupGridTopExtraMm);
 
             for (int i = 0; i < grids.Count; i++)
             {

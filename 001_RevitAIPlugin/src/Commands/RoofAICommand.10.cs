@@ -260,7 +260,7 @@ namespace RevitAIPlugin.Commands
             XYZ     purlinDatum       = topChordClampLeft + nVerBare * (chordHalfDepth + halfPurlin);
 
             // Spacing along the top chord between successive purlin centres
-            double purlinSpacingA      = MmToFeet(600.0);
+            double purlinSpacingA      = MmToFeet(PurlinSpacingMm);
 
             var visiblePurlinIds = new List<ElementId>();
 

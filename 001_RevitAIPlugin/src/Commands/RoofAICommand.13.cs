@@ -415,7 +415,7 @@ namespace RevitAIPlugin.Commands
             DetailCurve dc = doc.Create.NewDetailCurve(view, Line.CreateBound(p1, p2));
             _detailLinesCreated++;
             OverrideGraphicSettings ogs = new OverrideGraphicSettings();
-            ogs.SetProjectionLineColor(new Color(145, 145, 145));
+            ogs.SetProjectionLineColor(new Color(BackPurlinLineGray, BackPurlinLineGray, BackPurlinLineGray));
             // The grey colour and halftone set back purlins apart from the black members. No cut
             // colour is set.
             ogs.SetHalftone(true);

@@ -137,7 +137,7 @@ namespace RevitAIPlugin.Commands
         {
             double purlinSize = MmToFeet(PurlinSizeMm);
             double half = purlinSize * 0.5;
-            double spacing = MmToFeet(600.0);
+            double spacing = MmToFeet(PurlinSpacingMm);
             double roofBuildUpOffset = GetRoofBelowWrapThickness(roof);
 
             DrawPurlinsOnChordSegment(

@@ -243,7 +243,7 @@ namespace RevitAIPlugin.Commands
             sb.AppendLine("-----------------------------------");
             sb.AppendLine("FaceBasedEndOwnership=yes");
             sb.AppendLine("CentrelineEndZoneGateUsed=no");
-            sb.AppendLine($"MaxSupportZoneDepthMm={600.0:0.###}");
+            sb.AppendLine($"MaxSupportZoneDepthMm={MonoMaxSupportZoneDepthMm:0.###}");
             if (!TryBuildLowerRoofSectionTrace(roof, view, out List<RAPI.XYZ> lowerTrace, out _, out _) ||
                 lowerTrace == null ||
                 lowerTrace.Count < 2)

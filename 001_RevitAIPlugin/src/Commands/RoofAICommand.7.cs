@@ -365,7 +365,7 @@ namespace RevitAIPlugin.Commands
                 && peakIdx < chain.Count - 1;
 
             double purlinHalfSize = MmToFeet(PurlinSizeMm) * 0.5;
-            var verticalSpacing = MmToFeet(600.0);
+            var verticalSpacing = MmToFeet(PurlinSpacingMm);
             var roofBelowThickness = GetRoofBelowWrapThickness(roof);
 
             // The loops split at the peak, one for each slope. Together they cover every chain
@@ -659,7 +659,7 @@ namespace RevitAIPlugin.Commands
                 CreateTimberOpaqueMember(doc, view, bottomChordLeft, bottomChordRight, chordDepth);
 
                 var purlinHalfSize = MmToFeet(PurlinSizeMm) * 0.5;
-                var purlinSpacing = MmToFeet(600.0);
+                var purlinSpacing = MmToFeet(PurlinSpacingMm);
                 var chordFinishThickness = MmToFeet(40.0);
                 var minPurlinRise = MmToFeet(3.0);
                 var purlinIds = new List<ElementId>();

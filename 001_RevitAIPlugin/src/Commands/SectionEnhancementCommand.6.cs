@@ -231,7 +231,7 @@ namespace RevitAIPlugin.Commands
             ViewAxes axes = GetViewAxes(view);
             // The 150 mm plane tolerance and 300 mm minimum segment must match the values used
             // when a picked floor is rebuilt below.
-            double planeTol = MmToFeet(150.0);
+            double planeTol = MmToFeet(SlabCompactionPlaneTolMm);
             double minSeg = MmToFeet(300.0);
             double groundBand = MmToFeet(GroundCandidateVerticalBandMm);
 
@@ -477,8 +477,8 @@ namespace RevitAIPlugin.Commands
             audit.AppendLine("PhysicalCoverageProbe=BoundedIntersectWithCurve");
             AppendSectionFrameDiagnostics(audit, view, axes);
 
-            double thickness = MmToFeet(150.0);
-            double minBay = MmToFeet(50.0);
+            double thickness = MmToFeet(SlabCompactionLayerMm);
+            double minBay = MmToFeet(SlabCompactionMinBayMm);
             int intervalSolidCount;
             int intervalQualifyingSolidCount;
             int intervalRawLooseCount;
@@ -716,7 +716,7 @@ namespace RevitAIPlugin.Commands
                 return walls;
             }
 
-            double planeTol = MmToFeet(150.0);
+            double planeTol = MmToFeet(SlabCompactionPlaneTolMm);
             double proximity = MmToFeet(SlabCompactionProximityMm);
             // The vertical zone runs from 350 mm below to 400 mm above the underside. For example,
             // an underside at 0 ft gives about -1.148 ft to 1.312 ft.

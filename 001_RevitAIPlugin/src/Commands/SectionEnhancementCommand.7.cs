@@ -575,7 +575,7 @@ namespace RevitAIPlugin.Commands
 			{
 				return 0;
 			}
-			double layerFt = MmToFeet(150);
+			double layerFt = MmToFeet(SlabCompactionLayerMm);
 			double vTop = WorldZToSectionV(axes, u0, undersideZ);
 			double vMid = WorldZToSectionV(axes, u0, undersideZ - layerFt);
 			double vBot = WorldZToSectionV(axes, u0, undersideZ - layerFt * 2);
@@ -642,7 +642,7 @@ namespace RevitAIPlugin.Commands
 				}
 				// The instance comment tags the region so it can be identified as a compaction
 				// element later.
-				RevitAIPlugin.Shared.SiteGroundHelper.TrySetElementComment(fr, "GALROLIA_SLAB_COMPACTION_V1");
+				RevitAIPlugin.Shared.SiteGroundHelper.TrySetElementComment(fr, SlabCompactionCommentMarker);
 				return true;
 			}
 			catch
@@ -667,7 +667,7 @@ namespace RevitAIPlugin.Commands
 			for (int ai = 0; ai < all.Count; ai++)
 			{
 				FilledRegionType h = all[ai];
-				if (!(h == null) && RevitAIPlugin.Shared.GalroLiaNamedIdentities.NameEqualsAny(h.Name, "GALROLIA_SLAB_COMPACTION_V1"))
+				if (!(h == null) && RevitAIPlugin.Shared.GalroLiaNamedIdentities.NameEqualsAny(h.Name, SlabCompactionRegionTypeName))
 				{
 					ApplySlabCompactionVisualStyle(doc, h);
 					return h;
@@ -698,7 +698,7 @@ namespace RevitAIPlugin.Commands
 			}
 			// Duplicate throws if the name is already in use; the earlier name lookup avoids that
 			// case here.
-			FilledRegionType nt = template.Duplicate("GALROLIA_SLAB_COMPACTION_V1") as FilledRegionType;
+			FilledRegionType nt = template.Duplicate(SlabCompactionRegionTypeName) as FilledRegionType;
 			if (nt == null)
 			{
 				return template;
@@ -708,7 +708,7 @@ namespace RevitAIPlugin.Commands
 		}
 		private static Color GetSlabCompactionHatchColor()
 		{
-			return new Color(150, 150, 150);
+			return new Color(SlabCompactionHatchGreyRgb, SlabCompactionHatchGreyRgb, SlabCompactionHatchGreyRgb);
 		}
 		private static void ApplySlabCompactionVisualStyle(Document doc, FilledRegionType t)
 		{

@@ -75,7 +75,7 @@ namespace RevitAIPlugin.Commands
 
                     // Only regions carrying this comment marker are removed. Hand-drawn filled
                     // regions in the view are left untouched.
-                    bool mark = HasComment(fr, "GALROLIA_SLAB_COMPACTION_V1");
+                    bool mark = HasComment(fr, SlabCompactionCommentMarker);
                     if (!mark)
                         continue;
 
@@ -144,7 +144,7 @@ namespace RevitAIPlugin.Commands
                     bool hasCurrentOrLegacyMarker =
                         HasComment(fi, GroundSlabCommentMarker) ||
                         HasComment(fi, GroundSlabCommentMarkerLegacy) ||
-                        HasComment(fi, "GALROLIA_SLAB_COMPACTION_V1");
+                        HasComment(fi, SlabCompactionCommentMarker);
 
                     // Either test is enough on its own. This also removes instances with a marker
                     // whose family name no longer matches.

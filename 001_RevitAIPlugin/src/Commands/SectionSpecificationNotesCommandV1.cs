@@ -804,11 +804,11 @@ namespace RevitAIPlugin.Commands
 			}
 			if (val3 == TaskDialogResult.CommandLink1 || val3 == TaskDialogResult.CommandLink3)
 			{
-				return "Roof covering on 50x50mm purlins @ 600mm c/c fixed to timber trusses.\r\nTimber trusses/rafters to specialist design and engineer's approval.\r\nCeiling finish and insulation to client's/specification requirements.";
+				return RoofGableOrHipText;
 			}
 			if (val3 == TaskDialogResult.CommandLink2)
 			{
-				return "Roof covering on 50x50mm purlins @ 600mm c/c fixed to mono-pitch rafters/trusses.\r\nAll timber members to specialist/engineer's design.\r\nProvide insulation and ceiling finish as specified.";
+				return RoofMonoText;
 			}
 			return string.Empty;
 		}
@@ -836,15 +836,15 @@ namespace RevitAIPlugin.Commands
 			}
 			if (val3 == TaskDialogResult.CommandLink1)
 			{
-				return "Concrete strip footing under load-bearing walls.\r\nFooting size, founding depth and reinforcement to engineer's specification and soil conditions.";
+				return FoundationStripText;
 			}
 			if (val3 == TaskDialogResult.CommandLink2)
 			{
-				return "Isolated reinforced concrete pad footing centered below column/support.\r\nPad size, depth and reinforcement to engineer's specification.";
+				return FoundationPadText;
 			}
 			if (val3 == TaskDialogResult.CommandLink3)
 			{
-				return "Reinforced concrete raft slab with thickened edge beams as indicated.\r\nConcrete thickness, reinforcement, DPM and sub-base to engineer's specification.";
+				return FoundationRaftText;
 			}
 			return string.Empty;
 		}
@@ -870,7 +870,7 @@ namespace RevitAIPlugin.Commands
 			}
 			if (val3 == TaskDialogResult.CommandLink1)
 			{
-				return "Floor finish on screed over reinforced concrete slab on DPM over compacted hardcore/fill.\r\nConcrete thickness and reinforcement to engineer's specification.";
+				return SlabGroundConcreteText;
 			}
 			return string.Empty;
 		}
@@ -897,11 +897,11 @@ namespace RevitAIPlugin.Commands
 			}
 			if (val3 == TaskDialogResult.CommandLink1)
 			{
-				return "Reinforced concrete suspended slab with beams/supports as indicated.\r\nThickness, reinforcement and bearing to engineer's specification.";
+				return SlabSuspendedConcreteText;
 			}
 			if (val3 == TaskDialogResult.CommandLink2)
 			{
-				return "Structural timber joists or engineered timber floor as indicated.\r\nFlooring, acoustic treatment and ceiling finish to client's/specification requirements.";
+				return SlabTimberFloorText;
 			}
 			return string.Empty;
 		}
@@ -1527,9 +1527,9 @@ namespace RevitAIPlugin.Commands
 				using (Transaction val2 = new Transaction(doc, "GALROLIA Spec Notes"))
 				{
 					val2.Start();
-					TextNoteType orCreateSpecTextType = GetOrCreateSpecTextType(doc, val, "GALROLIA Spec Notes V1 3.25mm", 0.01066272965879265, "AI Spec Notes V1 3.25mm");
-					TextNoteType orCreateSpecTextType2 = GetOrCreateSpecTextType(doc, val, "GALROLIA Spec Bubble Number V1", 0.011942257217847769, "AI Spec Bubble Number V1");
-					TextNoteType orCreateSpecTextType3 = GetOrCreateSpecTextType(doc, val, "GALROLIA Spec Section Marker Digit V1", 0.01066272965879265, "AI Spec Section Marker Digit V1");
+					TextNoteType orCreateSpecTextType = GetOrCreateSpecTextType(doc, val, TextTypeName, TextSizeFeet, TextTypeNameLegacy);
+					TextNoteType orCreateSpecTextType2 = GetOrCreateSpecTextType(doc, val, BubbleTextTypeName, BubbleTextSizeFeet, BubbleTextTypeNameLegacy);
+					TextNoteType orCreateSpecTextType3 = GetOrCreateSpecTextType(doc, val, MarkerDigitTextTypeName, TextSizeFeet, MarkerDigitTextTypeNameLegacy);
 					if (orCreateSpecTextType == null || orCreateSpecTextType2 == null || orCreateSpecTextType3 == null)
 					{
 						val2.RollBack();
@@ -1539,9 +1539,9 @@ namespace RevitAIPlugin.Commands
 					}
 					TryMakeBoldishFont(orCreateSpecTextType2);
 					// Widths are paper-space feet; 65 mm of paper is about 0.213 ft.
-					double num2 = ClampNoteWidth(doc, orCreateSpecTextType.Id, 65.0 / 304.8);
+					double num2 = ClampNoteWidth(doc, orCreateSpecTextType.Id, NoteWidthPaperMm / 304.8);
 					double num3 = ClampNoteWidth(doc, orCreateSpecTextType2.Id, 0.12);
-					double num4 = ClampNoteWidth(doc, orCreateSpecTextType3.Id, 0.055);
+					double num4 = ClampNoteWidth(doc, orCreateSpecTextType3.Id, MarkerBubbleWidthPaperFeet);
 					Level val3 = architecturalBaseLevel;
 					XYZ origin = view.Origin;
 					XYZ val4 = view.RightDirection.Normalize();
@@ -1562,13 +1562,13 @@ namespace RevitAIPlugin.Commands
 						sb.AppendLine("FailureReason=CropTooSmall");
 						return Result.Failed;
 					}
-					double modelFeet = GetBubbleRadiusModelFeet(view, 4.0);
-					double modelFeet2 = GetBubbleRadiusModelFeet(view, 4.0);
-					double modelFeet3 = PaperMmToModelFeet(view, 12.0);
-					double modelFeet4 = PaperMmToModelFeet(view, 65.0);
-					double modelFeet5 = PaperMmToModelFeet(view, 3.0);
-					double modelFeet6 = PaperMmToModelFeet(view, 8.0);
-					double tol = PaperMmToModelFeet(view, 1.5);
+					double modelFeet = GetBubbleRadiusModelFeet(view, NoteColumnBubbleDiameterPaperMm);
+					double modelFeet2 = GetBubbleRadiusModelFeet(view, PickedMarkerDiameterPaperMm);
+					double modelFeet3 = PaperMmToModelFeet(view, NoteGapFromCropPaperMm);
+					double modelFeet4 = PaperMmToModelFeet(view, NoteWidthPaperMm);
+					double modelFeet5 = PaperMmToModelFeet(view, BubbleToTextGapPaperMm);
+					double modelFeet6 = PaperMmToModelFeet(view, VerticalBlockGapPaperMm);
+					double tol = PaperMmToModelFeet(view, ArcMatchTolerancePaperMm);
 					// The left edge of the note column is the crop's left edge, minus the gap,
 					// minus the note width. At scale 100, for example, 12 mm and 65 mm of paper
 					// give 3.94 ft and 21.33 ft of model distance.
@@ -1732,38 +1732,38 @@ namespace RevitAIPlugin.Commands
 			// that kind.
 			if (string.Equals(setup.SpecNoteRoof, "Mono", StringComparison.OrdinalIgnoreCase))
 			{
-				text = "Roof covering on 50x50mm purlins @ 600mm c/c fixed to mono-pitch rafters/trusses.\r\nAll timber members to specialist/engineer's design.\r\nProvide insulation and ceiling finish as specified.";
+				text = RoofMonoText;
 			}
 			else if (string.Equals(setup.SpecNoteRoof, "GableHip", StringComparison.OrdinalIgnoreCase) || string.Equals(setup.SpecNoteRoof, "Gable", StringComparison.OrdinalIgnoreCase) || string.Equals(setup.SpecNoteRoof, "Hip", StringComparison.OrdinalIgnoreCase))
 			{
-				text = "Roof covering on 50x50mm purlins @ 600mm c/c fixed to timber trusses.\r\nTimber trusses/rafters to specialist design and engineer's approval.\r\nCeiling finish and insulation to client's/specification requirements.";
+				text = RoofGableOrHipText;
 			}
 			string text2 = "";
 			if (string.Equals(setup.SpecNoteFoundation, "Strip", StringComparison.OrdinalIgnoreCase))
 			{
-				text2 = "Concrete strip footing under load-bearing walls.\r\nFooting size, founding depth and reinforcement to engineer's specification and soil conditions.";
+				text2 = FoundationStripText;
 			}
 			else if (string.Equals(setup.SpecNoteFoundation, "Pad", StringComparison.OrdinalIgnoreCase))
 			{
-				text2 = "Isolated reinforced concrete pad footing centered below column/support.\r\nPad size, depth and reinforcement to engineer's specification.";
+				text2 = FoundationPadText;
 			}
 			else if (string.Equals(setup.SpecNoteFoundation, "Raft", StringComparison.OrdinalIgnoreCase))
 			{
-				text2 = "Reinforced concrete raft slab with thickened edge beams as indicated.\r\nConcrete thickness, reinforcement, DPM and sub-base to engineer's specification.";
+				text2 = FoundationRaftText;
 			}
 			string text3 = "";
 			if (string.Equals(setup.SpecNoteGround, "Concrete", StringComparison.OrdinalIgnoreCase))
 			{
-				text3 = "Floor finish on screed over reinforced concrete slab on DPM over compacted hardcore/fill.\r\nConcrete thickness and reinforcement to engineer's specification.";
+				text3 = SlabGroundConcreteText;
 			}
 			string text4 = "";
 			if (string.Equals(setup.SpecNoteUpper, "Suspended", StringComparison.OrdinalIgnoreCase))
 			{
-				text4 = "Reinforced concrete suspended slab with beams/supports as indicated.\r\nThickness, reinforcement and bearing to engineer's specification.";
+				text4 = SlabSuspendedConcreteText;
 			}
 			else if (string.Equals(setup.SpecNoteUpper, "Timber", StringComparison.OrdinalIgnoreCase))
 			{
-				text4 = "Structural timber joists or engineered timber floor as indicated.\r\nFlooring, acoustic treatment and ceiling finish to client's/specification requirements.";
+				text4 = SlabTimberFloorText;
 			}
 			if (!string.IsNullOrEmpty(text))
 			{
