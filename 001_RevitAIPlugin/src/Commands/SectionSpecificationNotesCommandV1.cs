@@ -158,21 +158,21 @@ namespace RevitAIPlugin.Commands
 			GalroLiaOneClickContext.SetupChoices setupChoices = new GalroLiaOneClickContext.SetupChoices();
 			setupChoices.SpecNotesEnabled = true;
 			string report;
-			Result x = ExecuteForOneClick(document, viewSection, setupChoices, out report);
+			Result result = ExecuteForOneClick(document, viewSection, setupChoices, out report);
 			if (!GalroLiaOneClickContext.SilentExecution)
 			{
-				if (x == Result.Succeeded)
+				if (result == Result.Succeeded)
 				{
 					GalroLiaUi.ShowTransient("Section notes complete");
 				}
-				else if (x != Result.Cancelled)
+				else if (result != Result.Cancelled)
 				{
 					// The report is preferred over the message, so the detailed failure reason is
 					// shown.
 					GalroLiaUi.ShowFailure("Section Notes", "Could not place specification notes.\n" + (!string.IsNullOrEmpty(report) ? report : (message ?? "")));
 				}
 			}
-			return x;
+			return result;
 		}
 
 		private static string BuildSpecBlockText(SpecKind kind, string body)
@@ -199,17 +199,17 @@ namespace RevitAIPlugin.Commands
 
 		private static double PaperMmToModelFeet(View view, double paperMm)
 		{
-			int num = 100;
+			int scale = 100;
 			try
 			{
 				// The view scale is floored at 1 and defaults to 100 if it cannot be read. At
 				// 1:50, for example, 12 paper mm becomes 12 × 50 / 304.8 ≈ 1.97 ft.
-				num = Math.Max(1, view.Scale);
+				scale = Math.Max(1, view.Scale);
 			}
 			catch
 			{
 			}
-			return paperMm * (double)num / 304.8;
+			return paperMm * (double)scale / 304.8;
 		}
 
 		private static void DeleteExistingAiSpecElementsForKinds(Document doc, View view, List<SpecEntry> entries, ElementId bodyTypeId, ElementId bubbleTypeId, ElementId markerDigitTypeId, double noteColumnBubbleRadius, double pickedMarkerRadius, double arcTolModel, ref int replacedBlocks, ref int replacedMarkers)
@@ -230,24 +230,24 @@ namespace RevitAIPlugin.Commands
 			{
 				return;
 			}
-			List<TextNote> list = (from h in new FilteredElementCollector(doc, view.Id).OfClass(typeof(TextNote)).WhereElementIsNotElementType().Cast<TextNote>()
+			List<TextNote> textNotes = (from h in new FilteredElementCollector(doc, view.Id).OfClass(typeof(TextNote)).WhereElementIsNotElementType().Cast<TextNote>()
 				where h != null
 				select h).ToList();
-			List<ElementId> list2 = new List<ElementId>();
-			List<XYZ> list3 = new List<XYZ>();
-			List<double> list4 = new List<double>();
-			foreach (TextNote item2 in list)
+			List<ElementId> deleteIds = new List<ElementId>();
+			List<XYZ> bubbleCenters = new List<XYZ>();
+			List<double> bubbleRadii = new List<double>();
+			foreach (TextNote note in textNotes)
 			{
-				ElementId val2 = item2.GetTypeId();
-				string text = item2.Text ?? string.Empty;
-				if (val2 == bodyTypeId)
+				ElementId typeId = note.GetTypeId();
+				string text = note.Text ?? string.Empty;
+				if (typeId == bodyTypeId)
 				{
-					foreach (SpecKind item3 in kinds)
+					foreach (SpecKind specKind in kinds)
 					{
-						string headingNeedle = GetHeadingNeedle(item3);
+						string headingNeedle = GetHeadingNeedle(specKind);
 						if (text.IndexOf(headingNeedle, StringComparison.OrdinalIgnoreCase) >= 0)
 						{
-							list2.Add(item2.Id);
+							deleteIds.Add(note.Id);
 							replacedBlocks++;
 							break;
 						}
@@ -256,63 +256,63 @@ namespace RevitAIPlugin.Commands
 					// CONSTRUCTION:" suffix, so a block whose heading was for the other floor kind
 					// is also replaced. The Contains check keeps a block already matched above
 					// from being counted twice.
-					if ((kinds.Contains(SpecKind.GroundFloor) || kinds.Contains(SpecKind.UpperFloor)) && text.IndexOf("FLOOR / SLAB CONSTRUCTION:", StringComparison.OrdinalIgnoreCase) >= 0 && !list2.Contains(item2.Id))
+					if ((kinds.Contains(SpecKind.GroundFloor) || kinds.Contains(SpecKind.UpperFloor)) && text.IndexOf("FLOOR / SLAB CONSTRUCTION:", StringComparison.OrdinalIgnoreCase) >= 0 && !deleteIds.Contains(note.Id))
 					{
-						list2.Add(item2.Id);
+						deleteIds.Add(note.Id);
 						replacedBlocks++;
 					}
 				}
-				else if (val2 == bubbleTypeId || val2 == markerDigitTypeId)
+				else if (typeId == bubbleTypeId || typeId == markerDigitTypeId)
 				{
-					string text2 = (text ?? string.Empty).Trim();
+					string digit = (text ?? string.Empty).Trim();
 					// Old digits are mapped to a kind by the numbers just assigned in this run,
 					// not by the numbers they were drawn with. A digit belonging to a kind that is
 					// not being replaced is left in place.
-					if (!TryMatchDisplayDigit(text2, entries, out var kind) || !kinds.Contains(kind))
+					if (!TryMatchDisplayDigit(digit, entries, out var kind) || !kinds.Contains(kind))
 					{
 						continue;
 					}
-					XYZ textNoteCenter = GetTextNoteCenter(item2, view);
+					XYZ textNoteCenter = GetTextNoteCenter(note, view);
 					if (textNoteCenter != null)
 					{
-						list3.Add(textNoteCenter);
+						bubbleCenters.Add(textNoteCenter);
 						// The radius is chosen by digit type so the circle match below uses the
 						// size that kind of bubble was drawn with.
-						list4.Add((val2 == bubbleTypeId) ? noteColumnBubbleRadius : pickedMarkerRadius);
+						bubbleRadii.Add((typeId == bubbleTypeId) ? noteColumnBubbleRadius : pickedMarkerRadius);
 					}
-					list2.Add(item2.Id);
-					if (val2 == markerDigitTypeId)
+					deleteIds.Add(note.Id);
+					if (typeId == markerDigitTypeId)
 					{
 						replacedMarkers++;
 					}
 				}
 			}
-			if (list3.Count > 0)
+			if (bubbleCenters.Count > 0)
 			{
-				List<DetailCurve> list5 = new FilteredElementCollector(doc, view.Id).OfClass(typeof(CurveElement)).WhereElementIsNotElementType()
+				List<DetailCurve> detailCurves = new FilteredElementCollector(doc, view.Id).OfClass(typeof(CurveElement)).WhereElementIsNotElementType()
 					.OfType<DetailCurve>()
 					.ToList();
-				for (int i = 0; i < list3.Count; i++)
+				for (int i = 0; i < bubbleCenters.Count; i++)
 				{
-					XYZ center = list3[i];
-					double radius = list4[i];
-					foreach (DetailCurve item4 in list5)
+					XYZ center = bubbleCenters[i];
+					double radius = bubbleRadii[i];
+					foreach (DetailCurve detailCurve in detailCurves)
 					{
-						if (item4 == null || list2.Contains(item4.Id) || !(item4.Location is LocationCurve locationCurve) || locationCurve.Curve == null || !(locationCurve.Curve is Arc arc) || !arc.IsBound || Math.Abs(arc.Length - Math.PI * 2.0 * arc.Radius) > Math.Max(0.01, arc.Radius * 0.15) || center.DistanceTo(arc.Center) > arcTolModel || Math.Abs(arc.Radius - radius) > arcTolModel)
+						if (detailCurve == null || deleteIds.Contains(detailCurve.Id) || !(detailCurve.Location is LocationCurve locationCurve) || locationCurve.Curve == null || !(locationCurve.Curve is Arc arc) || !arc.IsBound || Math.Abs(arc.Length - Math.PI * 2.0 * arc.Radius) > Math.Max(0.01, arc.Radius * 0.15) || center.DistanceTo(arc.Center) > arcTolModel || Math.Abs(arc.Radius - radius) > arcTolModel)
 						{
 							continue;
 						}
-						list2.Add(item4.Id);
+						deleteIds.Add(detailCurve.Id);
 					}
 				}
 			}
-			if (list2.Count <= 0)
+			if (deleteIds.Count <= 0)
 			{
 				return;
 			}
 			try
 			{
-				doc.Delete(list2);
+				doc.Delete(deleteIds);
 			}
 			catch
 			{
@@ -352,13 +352,13 @@ namespace RevitAIPlugin.Commands
 			}
 			// Blank entries receive no number. Numbering follows the enum order Roof, UpperFloor,
 			// GroundFloor, Foundation, not list order.
-			List<SpecEntry> list = (from e in entries
+			List<SpecEntry> numbered = (from e in entries
 				where e != null && !string.IsNullOrWhiteSpace(e.Body)
 				orderby (int)e.Kind
 				select e).ToList();
-			for (int i = 0; i < list.Count; i++)
+			for (int i = 0; i < numbered.Count; i++)
 			{
-				list[i].DisplayNumber = i + 1;
+				numbered[i].DisplayNumber = i + 1;
 			}
 		}
 
@@ -401,18 +401,18 @@ namespace RevitAIPlugin.Commands
 			{
 				return;
 			}
-			double num = uCropMin - gapModel;
+			double targetRightU = uCropMin - gapModel;
 			double boundingBoxMaxU = GetBoundingBoxMaxU(body.get_BoundingBox(view), origin, right);
 			if (!double.IsNaN(boundingBoxMaxU))
 			{
 				// A positive overlap moves the block left and a negative one moves it right, so
 				// the right edge always lands on the target line.
-				double num2 = boundingBoxMaxU - num;
+				double overlap = boundingBoxMaxU - targetRightU;
 				// Shifts below 1e-9 ft are ignored, which avoids a needless move and regenerate.
-				if (!(Math.Abs(num2) < 1E-09))
+				if (!(Math.Abs(overlap) < 1E-09))
 				{
-					XYZ xYZ = right.Negate() * num2;
-					MoveSpecBlock(doc, body, bubbleNumber, bubbleCircle, xYZ);
+					XYZ move = right.Negate() * overlap;
+					MoveSpecBlock(doc, body, bubbleNumber, bubbleCircle, move);
 					try
 					{
 						doc.Regenerate();
@@ -431,14 +431,14 @@ namespace RevitAIPlugin.Commands
 				GetSpecBlockVExtents(view, origin, up, body, bubbleNumber, bubbleCircle, out var _, out var maxV);
 				if (!double.IsNaN(maxV))
 				{
-					double num = previousBlockMinV - verticalGapModel;
+					double limitV = previousBlockMinV - verticalGapModel;
 					// A block is moved down only when its top intrudes into the gap below the
 					// previous block. The move distance is exactly the overlap.
-					if (!(maxV <= num))
+					if (!(maxV <= limitV))
 					{
-						double num2 = maxV - num;
-						XYZ xYZ = up.Negate() * num2;
-						MoveSpecBlock(doc, body, bubbleNumber, bubbleCircle, xYZ);
+						double overlap = maxV - limitV;
+						XYZ move = up.Negate() * overlap;
+						MoveSpecBlock(doc, body, bubbleNumber, bubbleCircle, move);
 						try
 						{
 							doc.Regenerate();
@@ -475,8 +475,8 @@ namespace RevitAIPlugin.Commands
 			}
 			// A null box transform is treated as identity, so a box given in world coordinates
 			// projects correctly.
-			Transform val = bb.Transform ?? Transform.Identity;
-			foreach (XYZ item in new XYZ[8]
+			Transform transform = bb.Transform ?? Transform.Identity;
+			foreach (XYZ corner in new XYZ[8]
 			{
 				new XYZ(bb.Min.X, bb.Min.Y, bb.Min.Z),
 				new XYZ(bb.Max.X, bb.Min.Y, bb.Min.Z),
@@ -488,14 +488,14 @@ namespace RevitAIPlugin.Commands
 				new XYZ(bb.Min.X, bb.Max.Y, bb.Max.Z)
 			})
 			{
-				double num = (val.OfPoint(item) - origin).DotProduct(up);
-				if (num < minV)
+				double v = (transform.OfPoint(corner) - origin).DotProduct(up);
+				if (v < minV)
 				{
-					minV = num;
+					minV = v;
 				}
-				if (num > maxV)
+				if (v > maxV)
 				{
-					maxV = num;
+					maxV = v;
 				}
 			}
 		}
@@ -510,22 +510,22 @@ namespace RevitAIPlugin.Commands
 			}
 			try
 			{
-				List<ElementId> list = new List<ElementId>();
+				List<ElementId> ids = new List<ElementId>();
 				if (body != null)
 				{
-					list.Add(body.Id);
+					ids.Add(body.Id);
 				}
 				if (bubbleNumber != null)
 				{
-					list.Add(bubbleNumber.Id);
+					ids.Add(bubbleNumber.Id);
 				}
 				if (bubbleCircle != null)
 				{
-					list.Add(bubbleCircle.Id);
+					ids.Add(bubbleCircle.Id);
 				}
-				if (list.Count > 0)
+				if (ids.Count > 0)
 				{
-					ElementTransformUtils.MoveElements(doc, list, move);
+					ElementTransformUtils.MoveElements(doc, ids, move);
 				}
 			}
 			catch
@@ -537,26 +537,26 @@ namespace RevitAIPlugin.Commands
 		{
 			try
 			{
-				XYZ normalize = right.Normalize();
-				XYZ normalize2 = up.Normalize();
-				double num = 6.282185307179586;
-				Arc arc = Arc.Create(center, radius, 0.0, num, normalize, normalize2);
-				DetailCurve val = doc.Create.NewDetailCurve(view, arc);
-				if (val != null && lineStyleId != null && lineStyleId != ElementId.InvalidElementId)
+				XYZ xAxis = right.Normalize();
+				XYZ yAxis = up.Normalize();
+				double endAngle = 6.282185307179586;
+				Arc arc = Arc.Create(center, radius, 0.0, endAngle, xAxis, yAxis);
+				DetailCurve detailCurve = doc.Create.NewDetailCurve(view, arc);
+				if (detailCurve != null && lineStyleId != null && lineStyleId != ElementId.InvalidElementId)
 				{
 					try
 					{
-						GraphicsStyle val2 = doc.GetElement(lineStyleId) as GraphicsStyle;
-						if (val2 != null)
+						GraphicsStyle lineStyle = doc.GetElement(lineStyleId) as GraphicsStyle;
+						if (lineStyle != null)
 						{
-							val.LineStyle = val2;
+							detailCurve.LineStyle = lineStyle;
 						}
 					}
 					catch
 					{
 					}
 				}
-				return val;
+				return detailCurve;
 			}
 			catch
 			{
@@ -572,11 +572,11 @@ namespace RevitAIPlugin.Commands
 			}
 			try
 			{
-				TextNoteOptions val = new TextNoteOptions(bubbleTypeId);
-				val.HorizontalAlignment = HorizontalTextAlignment.Center;
-				val.VerticalAlignment = VerticalTextAlignment.Middle;
-				val.Rotation = 0.0;
-				return TextNote.Create(doc, view.Id, center, widthPaper, digit, val);
+				TextNoteOptions options = new TextNoteOptions(bubbleTypeId);
+				options.HorizontalAlignment = HorizontalTextAlignment.Center;
+				options.VerticalAlignment = VerticalTextAlignment.Middle;
+				options.Rotation = 0.0;
+				return TextNote.Create(doc, view.Id, center, widthPaper, digit, options);
 			}
 			catch
 			{
@@ -592,14 +592,14 @@ namespace RevitAIPlugin.Commands
 			}
 			try
 			{
-				Parameter val2 = t.get_Parameter(BuiltInParameter.TEXT_FONT);
-				if (val2 != null && !val2.IsReadOnly && val2.StorageType == StorageType.String)
+				Parameter fontParam = t.get_Parameter(BuiltInParameter.TEXT_FONT);
+				if (fontParam != null && !fontParam.IsReadOnly && fontParam.StorageType == StorageType.String)
 				{
-					string text = val2.AsString() ?? string.Empty;
+					string font = fontParam.AsString() ?? string.Empty;
 					// A font already named with Black or Bold is kept. Any other font is replaced.
-					if (text.IndexOf("Black", StringComparison.OrdinalIgnoreCase) < 0 && text.IndexOf("Bold", StringComparison.OrdinalIgnoreCase) < 0)
+					if (font.IndexOf("Black", StringComparison.OrdinalIgnoreCase) < 0 && font.IndexOf("Bold", StringComparison.OrdinalIgnoreCase) < 0)
 					{
-						val2.Set("Arial Black");
+						fontParam.Set("Arial Black");
 					}
 				}
 			}
@@ -612,29 +612,29 @@ namespace RevitAIPlugin.Commands
 		{
 			// Preference order: exactly "Medium Lines", then any name containing "Medium", then
 			// the first line style. InvalidElementId means the default style is kept.
-			List<GraphicsStyle> list = (from e in new FilteredElementCollector(doc).OfClass(typeof(GraphicsStyle)).Cast<GraphicsStyle>()
+			List<GraphicsStyle> lineStyles = (from e in new FilteredElementCollector(doc).OfClass(typeof(GraphicsStyle)).Cast<GraphicsStyle>()
 				where e != null && e.Category != null && (e.Category.Name ?? string.Empty).IndexOf("Line", StringComparison.OrdinalIgnoreCase) >= 0
 				select e).ToList();
-			foreach (GraphicsStyle item in list)
+			foreach (GraphicsStyle style in lineStyles)
 			{
-				if (string.Equals(item.Name ?? string.Empty, "Medium Lines", StringComparison.OrdinalIgnoreCase))
+				if (string.Equals(style.Name ?? string.Empty, "Medium Lines", StringComparison.OrdinalIgnoreCase))
 				{
-					return item.Id;
+					return style.Id;
 				}
 			}
-			foreach (GraphicsStyle item2 in list)
+			foreach (GraphicsStyle style in lineStyles)
 			{
-				if ((item2.Name ?? string.Empty).IndexOf("Medium", StringComparison.OrdinalIgnoreCase) >= 0)
+				if ((style.Name ?? string.Empty).IndexOf("Medium", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
-					return item2.Id;
+					return style.Id;
 				}
 			}
-			GraphicsStyle val = list.FirstOrDefault();
-			if (val == null)
+			GraphicsStyle first = lineStyles.FirstOrDefault();
+			if (first == null)
 			{
 				return ElementId.InvalidElementId;
 			}
-			return val.Id;
+			return first.Id;
 		}
 
 		private static bool TryPickSpecificationEntries(out List<SpecEntry> entries)
@@ -642,41 +642,41 @@ namespace RevitAIPlugin.Commands
 			entries = new List<SpecEntry>();
 			// Dialog order is roof, foundation, upper floor, ground. Cancel at any step (null)
 			// aborts everything, while "none" (empty) just omits that kind.
-			string text = PickRoofBlock();
-			if (text == null)
+			string roofText = PickRoofBlock();
+			if (roofText == null)
 			{
 				return false;
 			}
-			string text2 = PickFoundationBlock();
-			if (text2 == null)
+			string foundationText = PickFoundationBlock();
+			if (foundationText == null)
 			{
 				return false;
 			}
-			string text3 = PickUpperFloorBlock();
-			if (text3 == null)
+			string upperFloorText = PickUpperFloorBlock();
+			if (upperFloorText == null)
 			{
 				return false;
 			}
-			string text4 = PickGroundFloorBlock();
-			if (text4 == null)
+			string groundFloorText = PickGroundFloorBlock();
+			if (groundFloorText == null)
 			{
 				return false;
 			}
-			if (!string.IsNullOrEmpty(text))
+			if (!string.IsNullOrEmpty(roofText))
 			{
-				entries.Add(new SpecEntry(SpecKind.Roof, text));
+				entries.Add(new SpecEntry(SpecKind.Roof, roofText));
 			}
-			if (!string.IsNullOrEmpty(text3))
+			if (!string.IsNullOrEmpty(upperFloorText))
 			{
-				entries.Add(new SpecEntry(SpecKind.UpperFloor, text3));
+				entries.Add(new SpecEntry(SpecKind.UpperFloor, upperFloorText));
 			}
-			if (!string.IsNullOrEmpty(text4))
+			if (!string.IsNullOrEmpty(groundFloorText))
 			{
-				entries.Add(new SpecEntry(SpecKind.GroundFloor, text4));
+				entries.Add(new SpecEntry(SpecKind.GroundFloor, groundFloorText));
 			}
-			if (!string.IsNullOrEmpty(text2))
+			if (!string.IsNullOrEmpty(foundationText))
 			{
-				entries.Add(new SpecEntry(SpecKind.Foundation, text2));
+				entries.Add(new SpecEntry(SpecKind.Foundation, foundationText));
 			}
 			return true;
 		}
@@ -697,13 +697,13 @@ namespace RevitAIPlugin.Commands
 				{
 					return true;
 				}
-				using (Transaction val = new Transaction(doc, "Spec Notes — Ensure section work plane"))
+				using (Transaction transaction = new Transaction(doc, "Spec Notes — Ensure section work plane"))
 				{
-					val.Start();
+					transaction.Start();
 					// The plane passes through the view origin with the view direction as its
 					// normal, so picked points fall on the section plane.
-					Plane val2 = Plane.CreateByNormalAndOrigin(view.ViewDirection, view.Origin);
-					SketchPlane sketchPlane = SketchPlane.Create(doc, val2);
+					Plane plane = Plane.CreateByNormalAndOrigin(view.ViewDirection, view.Origin);
+					SketchPlane sketchPlane = SketchPlane.Create(doc, plane);
 					view.SketchPlane = sketchPlane;
 					try
 					{
@@ -712,7 +712,7 @@ namespace RevitAIPlugin.Commands
 					catch
 					{
 					}
-					val.Commit();
+					transaction.Commit();
 				}
 				if (view.SketchPlane == null)
 				{
@@ -743,18 +743,18 @@ namespace RevitAIPlugin.Commands
 					where e != null && !string.IsNullOrWhiteSpace(e.Body)
 					orderby (int)e.Kind
 					select e;
-				foreach (SpecEntry item in orderedEnumerable.ToList())
+				foreach (SpecEntry entry in orderedEnumerable.ToList())
 				{
 					string promptText;
-					if (item.Kind == SpecKind.Roof)
+					if (entry.Kind == SpecKind.Roof)
 					{
 						promptText = "Roof";
 					}
-					else if (item.Kind == SpecKind.UpperFloor)
+					else if (entry.Kind == SpecKind.UpperFloor)
 					{
 						promptText = "Upper floor / suspended slab";
 					}
-					else if (item.Kind == SpecKind.GroundFloor)
+					else if (entry.Kind == SpecKind.GroundFloor)
 					{
 						promptText = "Ground floor / slab";
 					}
@@ -762,9 +762,9 @@ namespace RevitAIPlugin.Commands
 					{
 						promptText = "Foundation";
 					}
-					string promptText2 = "Pick location for marker " + item.DisplayNumber.ToString() + ": " + promptText;
-					XYZ val = uidoc.Selection.PickPoint(promptText2);
-					pickedByKind[item.Kind] = val;
+					string promptText2 = "Pick location for marker " + entry.DisplayNumber.ToString() + ": " + promptText;
+					XYZ point = uidoc.Selection.PickPoint(promptText2);
+					pickedByKind[entry.Kind] = point;
 				}
 				return true;
 			}
@@ -783,30 +783,30 @@ namespace RevitAIPlugin.Commands
 
 		private static string PickRoofBlock()
 		{
-			TaskDialog val = new TaskDialog("Spec Notes — Roof");
-			val.MainInstruction = "Roof type";
-			val.MainContent = "Choose the roof specification note to add (or none).";
-			val.CommonButtons = TaskDialogCommonButtons.Cancel;
-			val.DefaultButton = TaskDialogResult.Cancel;
-			TaskDialog val2 = val;
+			TaskDialog dialog = new TaskDialog("Spec Notes — Roof");
+			dialog.MainInstruction = "Roof type";
+			dialog.MainContent = "Choose the roof specification note to add (or none).";
+			dialog.CommonButtons = TaskDialogCommonButtons.Cancel;
+			dialog.DefaultButton = TaskDialogResult.Cancel;
+			TaskDialog val2 = dialog;
 			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Gable timber truss roof");
 			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Mono-pitch timber roof");
 			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Hip timber truss roof");
 			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink4, "No roof note");
-			TaskDialogResult val3 = val2.Show();
-			if (val3 == TaskDialogResult.Cancel)
+			TaskDialogResult choice = val2.Show();
+			if (choice == TaskDialogResult.Cancel)
 			{
 				return null;
 			}
-			if (val3 == TaskDialogResult.CommandLink4)
+			if (choice == TaskDialogResult.CommandLink4)
 			{
 				return string.Empty;
 			}
-			if (val3 == TaskDialogResult.CommandLink1 || val3 == TaskDialogResult.CommandLink3)
+			if (choice == TaskDialogResult.CommandLink1 || choice == TaskDialogResult.CommandLink3)
 			{
 				return RoofGableOrHipText;
 			}
-			if (val3 == TaskDialogResult.CommandLink2)
+			if (choice == TaskDialogResult.CommandLink2)
 			{
 				return RoofMonoText;
 			}
@@ -815,34 +815,34 @@ namespace RevitAIPlugin.Commands
 
 		private static string PickFoundationBlock()
 		{
-			TaskDialog val = new TaskDialog("Spec Notes — Foundation");
-			val.MainInstruction = "Foundation type";
-			val.MainContent = "Choose the foundation specification note to add (or none).";
-			val.CommonButtons = TaskDialogCommonButtons.Cancel;
-			val.DefaultButton = TaskDialogResult.Cancel;
-			TaskDialog val2 = val;
+			TaskDialog dialog = new TaskDialog("Spec Notes — Foundation");
+			dialog.MainInstruction = "Foundation type";
+			dialog.MainContent = "Choose the foundation specification note to add (or none).";
+			dialog.CommonButtons = TaskDialogCommonButtons.Cancel;
+			dialog.DefaultButton = TaskDialogResult.Cancel;
+			TaskDialog val2 = dialog;
 			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Strip foundation");
 			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Pad foundation");
 			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Raft foundation");
 			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink4, "No foundation note");
-			TaskDialogResult val3 = val2.Show();
-			if (val3 == TaskDialogResult.Cancel)
+			TaskDialogResult choice = val2.Show();
+			if (choice == TaskDialogResult.Cancel)
 			{
 				return null;
 			}
-			if (val3 == TaskDialogResult.CommandLink4)
+			if (choice == TaskDialogResult.CommandLink4)
 			{
 				return string.Empty;
 			}
-			if (val3 == TaskDialogResult.CommandLink1)
+			if (choice == TaskDialogResult.CommandLink1)
 			{
 				return FoundationStripText;
 			}
-			if (val3 == TaskDialogResult.CommandLink2)
+			if (choice == TaskDialogResult.CommandLink2)
 			{
 				return FoundationPadText;
 			}
-			if (val3 == TaskDialogResult.CommandLink3)
+			if (choice == TaskDialogResult.CommandLink3)
 			{
 				return FoundationRaftText;
 			}
@@ -851,24 +851,24 @@ namespace RevitAIPlugin.Commands
 
 		private static string PickGroundFloorBlock()
 		{
-			TaskDialog val = new TaskDialog("Spec Notes — Ground Floor / Ground Slab");
-			val.MainInstruction = "Ground floor / ground slab";
-			val.MainContent = "Choose the ground-bearing slab note (or none).";
-			val.CommonButtons = TaskDialogCommonButtons.Cancel;
-			val.DefaultButton = TaskDialogResult.Cancel;
-			TaskDialog val2 = val;
+			TaskDialog dialog = new TaskDialog("Spec Notes — Ground Floor / Ground Slab");
+			dialog.MainInstruction = "Ground floor / ground slab";
+			dialog.MainContent = "Choose the ground-bearing slab note (or none).";
+			dialog.CommonButtons = TaskDialogCommonButtons.Cancel;
+			dialog.DefaultButton = TaskDialogResult.Cancel;
+			TaskDialog val2 = dialog;
 			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Ground concrete slab");
 			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "No ground-floor slab note");
-			TaskDialogResult val3 = val2.Show();
-			if (val3 == TaskDialogResult.Cancel)
+			TaskDialogResult choice = val2.Show();
+			if (choice == TaskDialogResult.Cancel)
 			{
 				return null;
 			}
-			if (val3 == TaskDialogResult.CommandLink2)
+			if (choice == TaskDialogResult.CommandLink2)
 			{
 				return string.Empty;
 			}
-			if (val3 == TaskDialogResult.CommandLink1)
+			if (choice == TaskDialogResult.CommandLink1)
 			{
 				return SlabGroundConcreteText;
 			}
@@ -877,29 +877,29 @@ namespace RevitAIPlugin.Commands
 
 		private static string PickUpperFloorBlock()
 		{
-			TaskDialog val = new TaskDialog("Spec Notes — Upper Floor / Suspended Floor");
-			val.MainInstruction = "Upper floor / suspended floor";
-			val.MainContent = "Choose the typical Level 2+ / suspended floor construction note (or none).";
-			val.CommonButtons = TaskDialogCommonButtons.Cancel;
-			val.DefaultButton = TaskDialogResult.Cancel;
-			TaskDialog val2 = val;
+			TaskDialog dialog = new TaskDialog("Spec Notes — Upper Floor / Suspended Floor");
+			dialog.MainInstruction = "Upper floor / suspended floor";
+			dialog.MainContent = "Choose the typical Level 2+ / suspended floor construction note (or none).";
+			dialog.CommonButtons = TaskDialogCommonButtons.Cancel;
+			dialog.DefaultButton = TaskDialogResult.Cancel;
+			TaskDialog val2 = dialog;
 			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Suspended concrete slab");
 			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Timber floor");
 			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "No upper-floor note");
-			TaskDialogResult val3 = val2.Show();
-			if (val3 == TaskDialogResult.Cancel)
+			TaskDialogResult choice = val2.Show();
+			if (choice == TaskDialogResult.Cancel)
 			{
 				return null;
 			}
-			if (val3 == TaskDialogResult.CommandLink3)
+			if (choice == TaskDialogResult.CommandLink3)
 			{
 				return string.Empty;
 			}
-			if (val3 == TaskDialogResult.CommandLink1)
+			if (choice == TaskDialogResult.CommandLink1)
 			{
 				return SlabSuspendedConcreteText;
 			}
-			if (val3 == TaskDialogResult.CommandLink2)
+			if (choice == TaskDialogResult.CommandLink2)
 			{
 				return SlabTimberFloorText;
 			}
@@ -915,8 +915,8 @@ namespace RevitAIPlugin.Commands
 				TrySetTextSize(textNoteType, textSizeFeet);
 				return textNoteType;
 			}
-			ElementType val = baseType.Duplicate(typeName);
-			if (!(val is TextNoteType textNoteType2))
+			ElementType duplicate = baseType.Duplicate(typeName);
+			if (!(duplicate is TextNoteType textNoteType2))
 			{
 				return null;
 			}
@@ -932,10 +932,10 @@ namespace RevitAIPlugin.Commands
 			}
 			try
 			{
-				Parameter val2 = t.get_Parameter(BuiltInParameter.TEXT_SIZE);
-				if (val2 != null && !val2.IsReadOnly)
+				Parameter sizeParam = t.get_Parameter(BuiltInParameter.TEXT_SIZE);
+				if (sizeParam != null && !sizeParam.IsReadOnly)
 				{
-					val2.Set(textSizeFeet);
+					sizeParam.Set(textSizeFeet);
 				}
 			}
 			catch
@@ -983,7 +983,7 @@ namespace RevitAIPlugin.Commands
 				uMax = double.MinValue;
 				vMin = double.MaxValue;
 				vMax = double.MinValue;
-				foreach (XYZ item in new XYZ[8]
+				foreach (XYZ corner in new XYZ[8]
 				{
 					new XYZ(x, y, z),
 					new XYZ(x2, y, z),
@@ -997,35 +997,35 @@ namespace RevitAIPlugin.Commands
 				{
 					// Crop box corners are in the box's own frame, so they are transformed to
 					// world coordinates before being projected onto right and up.
-					XYZ val = transform.OfPoint(item);
-					double num = (val - origin).DotProduct(right);
-					double num2 = (val - origin).DotProduct(up);
-					if (num < uMin)
+					XYZ world = transform.OfPoint(corner);
+					double u = (world - origin).DotProduct(right);
+					double v = (world - origin).DotProduct(up);
+					if (u < uMin)
 					{
-						uMin = num;
+						uMin = u;
 					}
-					if (num > uMax)
+					if (u > uMax)
 					{
-						uMax = num;
+						uMax = u;
 					}
-					if (num2 < vMin)
+					if (v < vMin)
 					{
-						vMin = num2;
+						vMin = v;
 					}
-					if (num2 > vMax)
+					if (v > vMax)
 					{
-						vMax = num2;
+						vMax = v;
 					}
 				}
 				return;
 			}
 			// Without an active crop box, a ±20 m square around the view origin stands in for the
 			// crop.
-			double num3 = MmToFeet(20000.0);
-			uMin = 0.0 - num3;
-			uMax = num3;
-			vMin = 0.0 - num3;
-			vMax = num3;
+			double halfSize = MmToFeet(20000.0);
+			uMin = 0.0 - halfSize;
+			uMax = halfSize;
+			vMin = 0.0 - halfSize;
+			vMax = halfSize;
 		}
 
 		private static XYZ UvToWorld(XYZ origin, XYZ right, XYZ up, double u, double v)
@@ -1035,22 +1035,22 @@ namespace RevitAIPlugin.Commands
 
 		private static double GetBubbleRadiusModelFeet(View view, double diameterPaperMm)
 		{
-			int num = 100;
+			int scale = 100;
 			try
 			{
-				num = Math.Max(1, view.Scale);
+				scale = Math.Max(1, view.Scale);
 			}
 			catch
 			{
 			}
 			// The radius is half the paper diameter times the scale. A 4 mm bubble at 1:100 gives
 			// a 200 mm radius, about 0.656 ft.
-			return MmToFeet(diameterPaperMm * 0.5 * (double)num);
+			return MmToFeet(diameterPaperMm * 0.5 * (double)scale);
 		}
 
 		private static List<XYZ> ResolveUpperFloorMarkerCenters(Document doc, View view, XYZ representativePick, ElementId resolvedUpperSlabId, ElementId selectedGroundSlabId, Level architecturalBaseLevel, out string report)
 		{
-			List<XYZ> list = new List<XYZ>();
+			List<XYZ> centers = new List<XYZ>();
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.AppendLine("UPPER FLOOR SPEC MARKER REPLICATION");
 			stringBuilder.AppendLine("-----------------------------------");
@@ -1059,33 +1059,33 @@ namespace RevitAIPlugin.Commands
 			stringBuilder.AppendLine("resolvedUpperSlabId=" + ((resolvedUpperSlabId != null) ? GalroLiaElementIdCompat.GetValue(resolvedUpperSlabId).ToString() : "0"));
 			stringBuilder.AppendLine("SelectedGroundSlabId=" + ((selectedGroundSlabId != null) ? GalroLiaElementIdCompat.GetValue(selectedGroundSlabId).ToString() : "0"));
 			stringBuilder.AppendLine("representativePick=" + ((representativePick != null) ? (representativePick.X.ToString("0.###") + "," + representativePick.Y.ToString("0.###") + "," + representativePick.Z.ToString("0.###")) : "null"));
-			ElementId val = ElementId.InvalidElementId;
-			ElementId val2 = ElementId.InvalidElementId;
-			List<ElementId> list2 = new List<ElementId>();
-			int num = 0;
-			bool flag = false;
+			ElementId representativeFloorId = ElementId.InvalidElementId;
+			ElementId representativeTypeId = ElementId.InvalidElementId;
+			List<ElementId> markedFloorIds = new List<ElementId>();
+			int groundBaseRejected = 0;
+			bool resolvedUpperUsed = false;
 			try
 			{
 				XYZ origin = view.Origin;
-				XYZ val3 = view.RightDirection.Normalize();
+				XYZ right = view.RightDirection.Normalize();
 				XYZ up = view.UpDirection.Normalize();
-				double num2 = MmToFeet(75.0);
-				Floor val4 = null;
+				double cutTol = MmToFeet(75.0);
+				Floor representative = null;
 				if (resolvedUpperSlabId != null && resolvedUpperSlabId != ElementId.InvalidElementId)
 				{
-					val4 = doc.GetElement(resolvedUpperSlabId) as Floor;
+					representative = doc.GetElement(resolvedUpperSlabId) as Floor;
 					// The resolved upper slab is rejected if it is the selected ground slab. This
 					// keeps any ground floor from carrying the upper marker.
-					if (val4 != null && (selectedGroundSlabId == null || selectedGroundSlabId == ElementId.InvalidElementId || val4.Id != selectedGroundSlabId))
+					if (representative != null && (selectedGroundSlabId == null || selectedGroundSlabId == ElementId.InvalidElementId || representative.Id != selectedGroundSlabId))
 					{
-						flag = true;
+						resolvedUpperUsed = true;
 					}
 					else
 					{
-						val4 = null;
+						representative = null;
 					}
 				}
-				if (val4 == null || val4.FloorType == null)
+				if (representative == null || representative.FloorType == null)
 				{
 					stringBuilder.AppendLine("representativeUpperFloorId=0");
 					stringBuilder.AppendLine("UpperSlabMarkerFloorIds=");
@@ -1095,37 +1095,37 @@ namespace RevitAIPlugin.Commands
 					stringBuilder.AppendLine("fallbackSingleMarkerUsed=no");
 					stringBuilder.AppendLine("UpperSlabAuthority=MissingResolvedUpperSlab");
 					report = stringBuilder.ToString().TrimEnd(Array.Empty<char>());
-					return list;
+					return centers;
 				}
-				val = val4.Id;
-				val2 = val4.FloorType.Id;
-				List<Floor> list3 = (from e in new FilteredElementCollector(doc, view.Id).OfClass(typeof(Floor)).WhereElementIsNotElementType()
+				representativeFloorId = representative.Id;
+				representativeTypeId = representative.FloorType.Id;
+				List<Floor> floors = (from e in new FilteredElementCollector(doc, view.Id).OfClass(typeof(Floor)).WhereElementIsNotElementType()
 					.Cast<Floor>()
 					where e != null
 					select e).ToList();
 				// The marker-point preference is: a point above the bounding-box centre, then the
 				// box centre, then the caller's point.
-				XYZ val6 = DeriveUpperFloorMarkerPoint(val4, view, origin, val3, up);
-				if (val6 == null)
+				XYZ markerPoint = DeriveUpperFloorMarkerPoint(representative, view, origin, right, up);
+				if (markerPoint == null)
 				{
-					val6 = GetFloorCentrePoint(val4, view);
+					markerPoint = GetFloorCentrePoint(representative, view);
 				}
-				if (val6 == null)
+				if (markerPoint == null)
 				{
-					val6 = representativePick;
+					markerPoint = representativePick;
 				}
-				if (val6 != null)
+				if (markerPoint != null)
 				{
-					list.Add(val6);
-					list2.Add(val4.Id);
+					centers.Add(markerPoint);
+					markedFloorIds.Add(representative.Id);
 				}
-				for (int i = 0; i < list3.Count; i++)
+				for (int i = 0; i < floors.Count; i++)
 				{
-					Floor val7 = list3[i];
-					string text = (val7.FloorType != null) ? (val7.FloorType.Name ?? "") : "";
-					string role = ClassifyFloorStoreyRole(doc, val7, architecturalBaseLevel, out var floorLevel, out var floorLevelElevMm, out var rejectReason);
-					bool isResolvedUpper = resolvedUpperSlabId != null && val7.Id == resolvedUpperSlabId;
-					bool isSelectedGround = selectedGroundSlabId != null && selectedGroundSlabId != ElementId.InvalidElementId && val7.Id == selectedGroundSlabId;
+					Floor floor = floors[i];
+					string typeName = (floor.FloorType != null) ? (floor.FloorType.Name ?? "") : "";
+					string role = ClassifyFloorStoreyRole(doc, floor, architecturalBaseLevel, out var floorLevel, out var floorLevelElevMm, out var rejectReason);
+					bool isResolvedUpper = resolvedUpperSlabId != null && floor.Id == resolvedUpperSlabId;
+					bool isSelectedGround = selectedGroundSlabId != null && selectedGroundSlabId != ElementId.InvalidElementId && floor.Id == selectedGroundSlabId;
 					bool eligible = false;
 					if (isResolvedUpper)
 					{
@@ -1140,12 +1140,12 @@ namespace RevitAIPlugin.Commands
 					{
 						role = "GroundBase";
 						rejectReason = "SelectedGroundSlabId";
-						num++;
+						groundBaseRejected++;
 					}
 					else if (string.Equals(role, "GroundBase", StringComparison.Ordinal))
 					{
 						rejectReason = "FloorAtOrBelowArchitecturalBaseLevel";
-						num++;
+						groundBaseRejected++;
 					}
 					else if (!string.Equals(role, "UpperSuspended", StringComparison.Ordinal))
 					{
@@ -1154,11 +1154,11 @@ namespace RevitAIPlugin.Commands
 							rejectReason = "FloorRoleUnknown";
 						}
 					}
-					else if (val7.FloorType == null || val7.FloorType.Id != val2)
+					else if (floor.FloorType == null || floor.FloorType.Id != representativeTypeId)
 					{
 						rejectReason = "FloorTypeMismatch";
 					}
-					else if (!FloorIntersectsSectionCut(val7, view, num2))
+					else if (!FloorIntersectsSectionCut(floor, view, cutTol))
 					{
 						rejectReason = "NoPhysicalSectionIntersection";
 					}
@@ -1167,8 +1167,8 @@ namespace RevitAIPlugin.Commands
 						eligible = true;
 						rejectReason = "";
 					}
-					stringBuilder.AppendLine("FloorId=" + GalroLiaElementIdCompat.GetValue(val7.Id).ToString());
-					stringBuilder.AppendLine("FloorType=" + text);
+					stringBuilder.AppendLine("FloorId=" + GalroLiaElementIdCompat.GetValue(floor.Id).ToString());
+					stringBuilder.AppendLine("FloorType=" + typeName);
 					stringBuilder.AppendLine("FloorLevel=" + ((floorLevel != null) ? (floorLevel.Name ?? "") : ""));
 					stringBuilder.AppendLine("FloorLevelElevationMm=" + floorLevelElevMm.ToString("0.###"));
 					stringBuilder.AppendLine("ClassifiedRole=" + role);
@@ -1176,49 +1176,49 @@ namespace RevitAIPlugin.Commands
 					stringBuilder.AppendLine("RejectReason=" + rejectReason);
 					// A floor already holding a marker is skipped, so the representative slab is
 					// never marked twice.
-					if (!eligible || list2.Contains(val7.Id))
+					if (!eligible || markedFloorIds.Contains(floor.Id))
 					{
 						continue;
 					}
-					XYZ floorCentrePoint2 = GetFloorCentrePoint(val7, view);
-					XYZ xYZ2 = DeriveUpperFloorMarkerPoint(val7, view, origin, val3, up);
-					if (xYZ2 == null)
+					XYZ floorCentre = GetFloorCentrePoint(floor, view);
+					XYZ floorMarker = DeriveUpperFloorMarkerPoint(floor, view, origin, right, up);
+					if (floorMarker == null)
 					{
-						xYZ2 = floorCentrePoint2;
+						floorMarker = floorCentre;
 					}
-					if (xYZ2 != null)
+					if (floorMarker != null)
 					{
-						list.Add(xYZ2);
-						list2.Add(val7.Id);
+						centers.Add(floorMarker);
+						markedFloorIds.Add(floor.Id);
 					}
 				}
 			}
 			catch
 			{
-				list.Clear();
-				list2.Clear();
+				centers.Clear();
+				markedFloorIds.Clear();
 			}
-			bool flag3 = false;
+			bool usesGroundFloor = false;
 			if (selectedGroundSlabId != null && selectedGroundSlabId != ElementId.InvalidElementId)
 			{
-				foreach (ElementId item in list2)
+				foreach (ElementId id in markedFloorIds)
 				{
-					if (item == selectedGroundSlabId)
+					if (id == selectedGroundSlabId)
 					{
-						flag3 = true;
+						usesGroundFloor = true;
 						break;
 					}
 				}
 			}
-			stringBuilder.AppendLine("representativeUpperFloorId=" + GalroLiaElementIdCompat.GetValue(val).ToString());
-			stringBuilder.AppendLine("representativeFloorTypeId=" + GalroLiaElementIdCompat.GetValue(val2).ToString());
-			stringBuilder.AppendLine("UpperSlabMarkerFloorIds=" + string.Join(",", list2.Select((ElementId e) => GalroLiaElementIdCompat.GetValue(e).ToString())));
-			stringBuilder.AppendLine("GroundBaseFloorsRejected=" + num.ToString());
-			stringBuilder.AppendLine("UpperSlabMarkerUsesAnyGroundFloor=" + (flag3 ? "yes" : "no"));
-			stringBuilder.AppendLine("markersCreated=" + list.Count.ToString());
-			stringBuilder.AppendLine("UpperSlabAuthority=" + (flag ? "ResolvedUpperSlabTarget" : "None"));
+			stringBuilder.AppendLine("representativeUpperFloorId=" + GalroLiaElementIdCompat.GetValue(representativeFloorId).ToString());
+			stringBuilder.AppendLine("representativeFloorTypeId=" + GalroLiaElementIdCompat.GetValue(representativeTypeId).ToString());
+			stringBuilder.AppendLine("UpperSlabMarkerFloorIds=" + string.Join(",", markedFloorIds.Select((ElementId e) => GalroLiaElementIdCompat.GetValue(e).ToString())));
+			stringBuilder.AppendLine("GroundBaseFloorsRejected=" + groundBaseRejected.ToString());
+			stringBuilder.AppendLine("UpperSlabMarkerUsesAnyGroundFloor=" + (usesGroundFloor ? "yes" : "no"));
+			stringBuilder.AppendLine("markersCreated=" + centers.Count.ToString());
+			stringBuilder.AppendLine("UpperSlabAuthority=" + (resolvedUpperUsed ? "ResolvedUpperSlabTarget" : "None"));
 			report = stringBuilder.ToString().TrimEnd(Array.Empty<char>());
-			return list;
+			return centers;
 		}
 
 		private static XYZ GetFloorCentrePoint(Floor floor, View view)
@@ -1265,10 +1265,10 @@ namespace RevitAIPlugin.Commands
 				return false;
 			}
 			XYZ origin = view.Origin;
-			XYZ val = view.ViewDirection.Normalize();
-			double num = double.MaxValue;
-			double num2 = double.MinValue;
-			XYZ[] array = new XYZ[8]
+			XYZ viewDir = view.ViewDirection.Normalize();
+			double minDepth = double.MaxValue;
+			double maxDepth = double.MinValue;
+			XYZ[] corners = new XYZ[8]
 			{
 				new XYZ(boundingBox.Min.X, boundingBox.Min.Y, boundingBox.Min.Z),
 				new XYZ(boundingBox.Min.X, boundingBox.Min.Y, boundingBox.Max.Z),
@@ -1279,21 +1279,21 @@ namespace RevitAIPlugin.Commands
 				new XYZ(boundingBox.Max.X, boundingBox.Max.Y, boundingBox.Min.Z),
 				new XYZ(boundingBox.Max.X, boundingBox.Max.Y, boundingBox.Max.Z)
 			};
-			foreach (XYZ val2 in array)
+			foreach (XYZ corner in corners)
 			{
-				double num3 = (val2 - origin).DotProduct(val);
-				if (num3 < num)
+				double depth = (corner - origin).DotProduct(viewDir);
+				if (depth < minDepth)
 				{
-					num = num3;
+					minDepth = depth;
 				}
-				if (num3 > num2)
+				if (depth > maxDepth)
 				{
-					num2 = num3;
+					maxDepth = depth;
 				}
 			}
 			// The bounding-box corners are projected onto the view direction. The floor counts as
 			// cut only if that depth range reaches within tol of the plane from both sides.
-			if (num > tol || num2 < 0.0 - tol)
+			if (minDepth > tol || maxDepth < 0.0 - tol)
 			{
 				return false;
 			}
@@ -1324,11 +1324,11 @@ namespace RevitAIPlugin.Commands
 			{
 				return null;
 			}
-			double num = double.MaxValue;
-			double num2 = double.MinValue;
-			double num3 = double.MaxValue;
-			double num4 = double.MinValue;
-			XYZ[] array = new XYZ[8]
+			double minU = double.MaxValue;
+			double maxU = double.MinValue;
+			double minV = double.MaxValue;
+			double maxV = double.MinValue;
+			XYZ[] corners = new XYZ[8]
 			{
 				new XYZ(boundingBoxXYZ.Min.X, boundingBoxXYZ.Min.Y, boundingBoxXYZ.Min.Z),
 				new XYZ(boundingBoxXYZ.Min.X, boundingBoxXYZ.Min.Y, boundingBoxXYZ.Max.Z),
@@ -1339,32 +1339,32 @@ namespace RevitAIPlugin.Commands
 				new XYZ(boundingBoxXYZ.Max.X, boundingBoxXYZ.Max.Y, boundingBoxXYZ.Min.Z),
 				new XYZ(boundingBoxXYZ.Max.X, boundingBoxXYZ.Max.Y, boundingBoxXYZ.Max.Z)
 			};
-			foreach (XYZ val in array)
+			foreach (XYZ corner in corners)
 			{
-				double num5 = (val - origin).DotProduct(right);
-				double num6 = (val - origin).DotProduct(up);
-				if (num5 < num)
+				double u = (corner - origin).DotProduct(right);
+				double v = (corner - origin).DotProduct(up);
+				if (u < minU)
 				{
-					num = num5;
+					minU = u;
 				}
-				if (num5 > num2)
+				if (u > maxU)
 				{
-					num2 = num5;
+					maxU = u;
 				}
-				if (num6 < num3)
+				if (v < minV)
 				{
-					num3 = num6;
+					minV = v;
 				}
-				if (num6 > num4)
+				if (v > maxV)
 				{
-					num4 = num6;
+					maxV = v;
 				}
 			}
-			double num7 = 0.5 * (num + num2);
+			double centreU = 0.5 * (minU + maxU);
 			// The marker is centred horizontally on the floor's extent and lifted 40 mm above its
 			// vertical midpoint.
-			double num8 = 0.5 * (num3 + num4) + MmToFeet(40.0);
-			return origin + right * num7 + up * num8;
+			double markerV = 0.5 * (minV + maxV) + MmToFeet(40.0);
+			return origin + right * centreU + up * markerV;
 		}
 
 		private static double GetBlockTopV(SpecKind kind, double vMin, double vMax, double spanV)
@@ -1390,8 +1390,8 @@ namespace RevitAIPlugin.Commands
 			{
 				return double.NaN;
 			}
-			Transform val = bb.Transform ?? Transform.Identity;
-			XYZ[] array = new XYZ[8]
+			Transform transform = bb.Transform ?? Transform.Identity;
+			XYZ[] corners = new XYZ[8]
 			{
 				new XYZ(bb.Min.X, bb.Min.Y, bb.Min.Z),
 				new XYZ(bb.Max.X, bb.Min.Y, bb.Min.Z),
@@ -1402,17 +1402,17 @@ namespace RevitAIPlugin.Commands
 				new XYZ(bb.Max.X, bb.Max.Y, bb.Max.Z),
 				new XYZ(bb.Min.X, bb.Max.Y, bb.Max.Z)
 			};
-			double num = double.MinValue;
-			XYZ[] array2 = array;
-			foreach (XYZ val10 in array2)
+			double maxU = double.MinValue;
+			XYZ[] array2 = corners;
+			foreach (XYZ corner in array2)
 			{
-				double num2 = (val.OfPoint(val10) - origin).DotProduct(right);
-				if (num2 > num)
+				double u = (transform.OfPoint(corner) - origin).DotProduct(right);
+				if (u > maxU)
 				{
-					num = num2;
+					maxU = u;
 				}
 			}
-			return num;
+			return maxU;
 		}
 
 		private static double MmToFeet(double mm)
@@ -1461,8 +1461,8 @@ namespace RevitAIPlugin.Commands
 
 		private Result ExecuteOneClickCore(Document doc, ViewSection view, GalroLiaOneClickContext.SetupChoices setup, StringBuilder sb)
 		{
-			List<SpecEntry> list = BuildEntriesFromSetup(setup);
-			if (list == null || list.Count == 0)
+			List<SpecEntry> entries = BuildEntriesFromSetup(setup);
+			if (entries == null || entries.Count == 0)
 			{
 				sb.AppendLine("Result=Skipped");
 				sb.AppendLine("FailureReason=NoNotesSelected");
@@ -1471,13 +1471,13 @@ namespace RevitAIPlugin.Commands
 			Level architecturalBaseLevel;
 			string method;
 			string planSummary;
-			bool num = TryResolveSpecNotesArchitecturalBaseLevel(doc, setup, out architecturalBaseLevel, out method, out planSummary);
+			bool baseLevelResolved = TryResolveSpecNotesArchitecturalBaseLevel(doc, setup, out architecturalBaseLevel, out method, out planSummary);
 			// Run mode is reported as OneClick when running silently or when floor plans were
 			// selected.
-			bool flag = GalroLiaOneClickContext.SilentExecution || (setup != null && setup.SelectedFloorPlanIds != null && setup.SelectedFloorPlanIds.Count > 0);
-			sb.AppendLine("ExecutionMode=" + (flag ? "OneClick" : "Manual"));
+			bool oneClickMode = GalroLiaOneClickContext.SilentExecution || (setup != null && setup.SelectedFloorPlanIds != null && setup.SelectedFloorPlanIds.Count > 0);
+			sb.AppendLine("ExecutionMode=" + (oneClickMode ? "OneClick" : "Manual"));
 			sb.AppendLine("PreviousGalroLiaCommandRequired=no");
-			sb.AppendLine("FloorRoleResolutionSucceeded=" + (num ? "yes" : "no"));
+			sb.AppendLine("FloorRoleResolutionSucceeded=" + (baseLevelResolved ? "yes" : "no"));
 			sb.AppendLine("ArchitecturalBaseLevel=" + ((architecturalBaseLevel != null) ? (architecturalBaseLevel.Name ?? "") : ""));
 			sb.AppendLine("ArchitecturalBaseElevationMm=" + ((architecturalBaseLevel != null) ? (architecturalBaseLevel.Elevation * 304.8).ToString("0.###") : ""));
 			sb.AppendLine("TargetLevelResolutionMethod=" + method);
@@ -1485,12 +1485,12 @@ namespace RevitAIPlugin.Commands
 			sb.AppendLine();
 			// This may remove the UpperFloor entry when no upper slab resolves, so every later
 			// count and number depends on it running first.
-			ApplyUpperSlabRoleEligibility(doc, view, list, sb, architecturalBaseLevel);
+			ApplyUpperSlabRoleEligibility(doc, view, entries, sb, architecturalBaseLevel);
 			// Numbers are assigned after the upper-floor filter has run, so a dropped upper-floor
 			// note leaves no gap. For example, Roof, Ground and Foundation become 1, 2 and 3.
-			AssignSequentialDisplayNumbers(list);
-			AppendSpecNoteRoleNumbersAudit(list, sb);
-			if (list.Count == 0)
+			AssignSequentialDisplayNumbers(entries);
+			AppendSpecNoteRoleNumbersAudit(entries, sb);
+			if (entries.Count == 0)
 			{
 				sb.AppendLine("Result=Skipped");
 				sb.AppendLine("FailureReason=NoEligibleNotesAfterRoleFilter");
@@ -1503,8 +1503,8 @@ namespace RevitAIPlugin.Commands
 				sb.AppendLine("FailureReason=NoDefaultTextNoteType");
 				return Result.Failed;
 			}
-			TextNoteType val = doc.GetElement(defaultElementTypeId) as TextNoteType;
-			if (val == null)
+			TextNoteType defaultTextType = doc.GetElement(defaultElementTypeId) as TextNoteType;
+			if (defaultTextType == null)
 			{
 				sb.AppendLine("Result=Failed");
 				sb.AppendLine("FailureReason=NoTextNoteType");
@@ -1516,7 +1516,7 @@ namespace RevitAIPlugin.Commands
 				sb.AppendLine("FailureReason=WorkPlane:" + failureReason);
 				return Result.Failed;
 			}
-			Dictionary<SpecKind, XYZ> pickedMarkerByKind = BuildAutoMarkerPoints(doc, view, list, sb, architecturalBaseLevel);
+			Dictionary<SpecKind, XYZ> pickedMarkerByKind = BuildAutoMarkerPoints(doc, view, entries, sb, architecturalBaseLevel);
 			try
 			{
 				int created = 0;
@@ -1524,91 +1524,91 @@ namespace RevitAIPlugin.Commands
 				int markersPlaced = 0;
 				int replacedMarkers = 0;
 				string failureReason2 = "";
-				using (Transaction val2 = new Transaction(doc, "GALROLIA Spec Notes"))
+				using (Transaction transaction = new Transaction(doc, "GALROLIA Spec Notes"))
 				{
-					val2.Start();
-					TextNoteType orCreateSpecTextType = GetOrCreateSpecTextType(doc, val, TextTypeName, TextSizeFeet, TextTypeNameLegacy);
-					TextNoteType orCreateSpecTextType2 = GetOrCreateSpecTextType(doc, val, BubbleTextTypeName, BubbleTextSizeFeet, BubbleTextTypeNameLegacy);
-					TextNoteType orCreateSpecTextType3 = GetOrCreateSpecTextType(doc, val, MarkerDigitTextTypeName, TextSizeFeet, MarkerDigitTextTypeNameLegacy);
-					if (orCreateSpecTextType == null || orCreateSpecTextType2 == null || orCreateSpecTextType3 == null)
+					transaction.Start();
+					TextNoteType bodyType = GetOrCreateSpecTextType(doc, defaultTextType, TextTypeName, TextSizeFeet, TextTypeNameLegacy);
+					TextNoteType bubbleType = GetOrCreateSpecTextType(doc, defaultTextType, BubbleTextTypeName, BubbleTextSizeFeet, BubbleTextTypeNameLegacy);
+					TextNoteType markerDigitType = GetOrCreateSpecTextType(doc, defaultTextType, MarkerDigitTextTypeName, TextSizeFeet, MarkerDigitTextTypeNameLegacy);
+					if (bodyType == null || bubbleType == null || markerDigitType == null)
 					{
-						val2.RollBack();
+						transaction.RollBack();
 						sb.AppendLine("Result=Failed");
 						sb.AppendLine("FailureReason=TextTypeCreateFailed");
 						return Result.Failed;
 					}
-					TryMakeBoldishFont(orCreateSpecTextType2);
+					TryMakeBoldishFont(bubbleType);
 					// Widths are paper-space feet; 65 mm of paper is about 0.213 ft.
-					double num2 = ClampNoteWidth(doc, orCreateSpecTextType.Id, NoteWidthPaperMm / 304.8);
-					double num3 = ClampNoteWidth(doc, orCreateSpecTextType2.Id, 0.12);
-					double num4 = ClampNoteWidth(doc, orCreateSpecTextType3.Id, MarkerBubbleWidthPaperFeet);
+					double noteWidthPaper = ClampNoteWidth(doc, bodyType.Id, NoteWidthPaperMm / 304.8);
+					double bubbleWidthPaper = ClampNoteWidth(doc, bubbleType.Id, 0.12);
+					double markerWidthPaper = ClampNoteWidth(doc, markerDigitType.Id, MarkerBubbleWidthPaperFeet);
 					Level val3 = architecturalBaseLevel;
 					XYZ origin = view.Origin;
-					XYZ val4 = view.RightDirection.Normalize();
-					XYZ val5 = view.UpDirection.Normalize();
+					XYZ right = view.RightDirection.Normalize();
+					XYZ up = view.UpDirection.Normalize();
 					double uMin;
 					double uMax;
 					double vMin;
 					double vMax;
-					GetCropUvExtents(view, origin, val4, val5, out uMin, out uMax, out vMin, out vMax);
-					double num5 = uMax - uMin;
-					double num6 = vMax - vMin;
+					GetCropUvExtents(view, origin, right, up, out uMin, out uMax, out vMin, out vMax);
+					double spanU = uMax - uMin;
+					double spanV = vMax - vMin;
 					// A crop under 50 mm of model size in either direction aborts the run with a
 					// rollback, so nothing is deleted.
-					if (num5 < MmToFeet(50.0) || num6 < MmToFeet(50.0))
+					if (spanU < MmToFeet(50.0) || spanV < MmToFeet(50.0))
 					{
-						val2.RollBack();
+						transaction.RollBack();
 						sb.AppendLine("Result=Failed");
 						sb.AppendLine("FailureReason=CropTooSmall");
 						return Result.Failed;
 					}
-					double modelFeet = GetBubbleRadiusModelFeet(view, NoteColumnBubbleDiameterPaperMm);
-					double modelFeet2 = GetBubbleRadiusModelFeet(view, PickedMarkerDiameterPaperMm);
-					double modelFeet3 = PaperMmToModelFeet(view, NoteGapFromCropPaperMm);
-					double modelFeet4 = PaperMmToModelFeet(view, NoteWidthPaperMm);
-					double modelFeet5 = PaperMmToModelFeet(view, BubbleToTextGapPaperMm);
-					double modelFeet6 = PaperMmToModelFeet(view, VerticalBlockGapPaperMm);
+					double noteBubbleRadius = GetBubbleRadiusModelFeet(view, NoteColumnBubbleDiameterPaperMm);
+					double markerBubbleRadius = GetBubbleRadiusModelFeet(view, PickedMarkerDiameterPaperMm);
+					double noteGapModel = PaperMmToModelFeet(view, NoteGapFromCropPaperMm);
+					double noteWidthModel = PaperMmToModelFeet(view, NoteWidthPaperMm);
+					double bubbleGapModel = PaperMmToModelFeet(view, BubbleToTextGapPaperMm);
+					double blockGapModel = PaperMmToModelFeet(view, VerticalBlockGapPaperMm);
 					double tol = PaperMmToModelFeet(view, ArcMatchTolerancePaperMm);
 					// The left edge of the note column is the crop's left edge, minus the gap,
 					// minus the note width. At scale 100, for example, 12 mm and 65 mm of paper
 					// give 3.94 ft and 21.33 ft of model distance.
-					double num7 = uMin - modelFeet3 - modelFeet4;
+					double noteLeftU = uMin - noteGapModel - noteWidthModel;
 					// The bubble centre sits one bubble-to-text gap plus one radius further left,
 					// so the circle's right edge just meets the text gap.
-					double num8 = num7 - modelFeet5 - modelFeet;
+					double bubbleU = noteLeftU - bubbleGapModel - noteBubbleRadius;
 					ElementId lineStyleId = ResolveMediumLineStyleIdForDetailCurves(doc);
 					// Old blocks and markers must be deleted after the types are resolved and
 					// before new ones are created. Otherwise the new digits and circles would
 					// match the deletion filters and be removed in the same transaction.
-					DeleteExistingAiSpecElementsForKinds(doc, view, list, orCreateSpecTextType.Id, orCreateSpecTextType2.Id, orCreateSpecTextType3.Id, modelFeet, modelFeet2, tol, ref replacedBlocks, ref replacedMarkers);
-					List<SpecEntry> selectedEntries = (from e in list
+					DeleteExistingAiSpecElementsForKinds(doc, view, entries, bodyType.Id, bubbleType.Id, markerDigitType.Id, noteBubbleRadius, markerBubbleRadius, tol, ref replacedBlocks, ref replacedMarkers);
+					List<SpecEntry> selectedEntries = (from e in entries
 						where e != null && !string.IsNullOrWhiteSpace(e.Body)
 						orderby (int)e.Kind
 						select e).ToList();
-					double num9 = double.NaN;
-					foreach (SpecEntry item in selectedEntries)
+					double previousBlockMinV = double.NaN;
+					foreach (SpecEntry entry in selectedEntries)
 					{
 						// If no display number has been assigned, the enum value (1 to 4) is used
 						// as the digit.
-						int num10 = (item.DisplayNumber > 0) ? item.DisplayNumber : (int)item.Kind;
-						string value = BuildSpecBlockText(item.Kind, item.Body.Trim());
+						int number = (entry.DisplayNumber > 0) ? entry.DisplayNumber : (int)entry.Kind;
+						string blockText = BuildSpecBlockText(entry.Kind, entry.Body.Trim());
 						// Each kind is given a default top position at a fixed fraction of the
 						// crop height: 20%, 40%, 60% or 80% down from the top. The overlap pass
 						// may push it lower.
-						double blockTopV = GetBlockTopV(item.Kind, vMin, vMax, num6);
+						double blockTopV = GetBlockTopV(entry.Kind, vMin, vMax, spanV);
 						// The bubble centre is dropped by one radius so the top of the circle
 						// lines up with the top of the text block.
-						double v = blockTopV - modelFeet;
-						XYZ val6 = UvToWorld(origin, val4, val5, num8, v);
-						DetailCurve bubbleCircle = TryCreateCircleDetailCurve(doc, view, val6, modelFeet, val4, val5, lineStyleId);
-						TextNote val7 = TryCreateBubbleNumberText(doc, view, val6, num10.ToString(), orCreateSpecTextType2.Id, num3);
-						XYZ move = UvToWorld(origin, val4, val5, num7, blockTopV);
-						TextNoteOptions val8 = new TextNoteOptions(orCreateSpecTextType.Id);
-						val8.HorizontalAlignment = HorizontalTextAlignment.Left;
-						val8.VerticalAlignment = VerticalTextAlignment.Top;
-						val8.Rotation = 0.0;
-						TextNote val9 = TextNote.Create(doc, view.Id, move, num2, value, val8);
-						if (val9 == null)
+						double v = blockTopV - noteBubbleRadius;
+						XYZ bubbleCenter = UvToWorld(origin, right, up, bubbleU, v);
+						DetailCurve bubbleCircle = TryCreateCircleDetailCurve(doc, view, bubbleCenter, noteBubbleRadius, right, up, lineStyleId);
+						TextNote bubbleNumber = TryCreateBubbleNumberText(doc, view, bubbleCenter, number.ToString(), bubbleType.Id, bubbleWidthPaper);
+						XYZ notePoint = UvToWorld(origin, right, up, noteLeftU, blockTopV);
+						TextNoteOptions options = new TextNoteOptions(bodyType.Id);
+						options.HorizontalAlignment = HorizontalTextAlignment.Left;
+						options.VerticalAlignment = VerticalTextAlignment.Top;
+						options.Rotation = 0.0;
+						TextNote body = TextNote.Create(doc, view.Id, notePoint, noteWidthPaper, blockText, options);
+						if (body == null)
 						{
 							continue;
 						}
@@ -1617,84 +1617,84 @@ namespace RevitAIPlugin.Commands
 						// needed to measure how far it overhangs the gap line.
 						doc.Regenerate();
 						// Blocks are first pushed horizontally so their right edge sits exactly
-						// modelFeet3 left of the crop. Only then are they pushed down clear of the
+						// noteGapModel left of the crop. Only then are they pushed down clear of the
 						// block above.
-						AlignSpecBlockToLeftOfCrop(doc, view, origin, val4, val5, uMin, modelFeet3, val9, val7, bubbleCircle);
-						if (!double.IsNaN(num9))
+						AlignSpecBlockToLeftOfCrop(doc, view, origin, right, up, uMin, noteGapModel, body, bubbleNumber, bubbleCircle);
+						if (!double.IsNaN(previousBlockMinV))
 						{
-							ResolveVerticalOverlapWithNoteAbove(doc, view, origin, val4, val5, num9, modelFeet6, val9, val7, bubbleCircle);
+							ResolveVerticalOverlapWithNoteAbove(doc, view, origin, right, up, previousBlockMinV, blockGapModel, body, bubbleNumber, bubbleCircle);
 						}
 						// The lowest extent of this block, including its bubble, becomes the limit
 						// that the next block must stay below. The entries are sorted by kind, so
 						// blocks stack top-down from Roof to Foundation.
-						GetSpecBlockVExtents(view, origin, val5, val9, val7, bubbleCircle, out var minV, out var _);
+						GetSpecBlockVExtents(view, origin, up, body, bubbleNumber, bubbleCircle, out var minV, out var _);
 						if (!double.IsNaN(minV))
 						{
-							num9 = minV;
+							previousBlockMinV = minV;
 						}
 					}
-					foreach (SpecEntry item2 in selectedEntries)
+					foreach (SpecEntry entry in selectedEntries)
 					{
-						XYZ value2;
-						if (!pickedMarkerByKind.TryGetValue(item2.Kind, out value2))
+						XYZ markerPoint;
+						if (!pickedMarkerByKind.TryGetValue(entry.Kind, out markerPoint))
 						{
 							continue;
 						}
-						int num11 = (item2.DisplayNumber > 0) ? item2.DisplayNumber : (int)item2.Kind;
-						List<XYZ> list2 = new List<XYZ>();
-						if (item2.Kind == SpecKind.UpperFloor)
+						int number = (entry.DisplayNumber > 0) ? entry.DisplayNumber : (int)entry.Kind;
+						List<XYZ> centers = new List<XYZ>();
+						if (entry.Kind == SpecKind.UpperFloor)
 						{
 							// The selected ground slab is looked up for this section first,
 							// falling back to the last selection, the same way as in eligibility
 							// and target resolution. This keeps all three consistent.
-							long num12 = OneClickGround.GetReusableManualGroundSlabElementId(GalroLiaElementIdCompat.GetValue(view.Id));
-							if (num12 <= 0)
+							long groundSlabId = OneClickGround.GetReusableManualGroundSlabElementId(GalroLiaElementIdCompat.GetValue(view.Id));
+							if (groundSlabId <= 0)
 							{
-								num12 = OneClickGround.GetLastConsumedResultId();
+								groundSlabId = OneClickGround.GetLastConsumedResultId();
 							}
-							SectionTarget b = ResolveUpperSlabTarget(doc, view, num12, val3);
-							ElementId val10 = ElementId.InvalidElementId;
-							if (b != null && b.Passed && b.ElementIdValue > 0)
+							SectionTarget target = ResolveUpperSlabTarget(doc, view, groundSlabId, val3);
+							ElementId upperSlabId = ElementId.InvalidElementId;
+							if (target != null && target.Passed && target.ElementIdValue > 0)
 							{
-								val10 = GalroLiaElementIdCompat.Create(b.ElementIdValue);
+								upperSlabId = GalroLiaElementIdCompat.Create(target.ElementIdValue);
 							}
-							ElementId val11 = ((num12 > 0) ? GalroLiaElementIdCompat.Create(num12) : ElementId.InvalidElementId);
+							ElementId groundSlabElementId = ((groundSlabId > 0) ? GalroLiaElementIdCompat.Create(groundSlabId) : ElementId.InvalidElementId);
 							string report;
-							List<XYZ> list3 = ResolveUpperFloorMarkerCenters(doc, view, value2, val10, val11, val3, out report);
+							List<XYZ> replicated = ResolveUpperFloorMarkerCenters(doc, view, markerPoint, upperSlabId, groundSlabElementId, val3, out report);
 							if (!string.IsNullOrEmpty(report))
 							{
 								failureReason2 = report;
 							}
-							list2 = list3;
+							centers = replicated;
 						}
 						else
 						{
-							list2.Add(value2);
+							centers.Add(markerPoint);
 						}
 						// If replication yields no centres, a single marker is placed at the
 						// resolved target point, so an upper-floor note always gets at least one
 						// marker.
-						if (list2 == null || list2.Count == 0)
+						if (centers == null || centers.Count == 0)
 						{
-							list2 = new List<XYZ>
+							centers = new List<XYZ>
 							{
-								value2
+								markerPoint
 							};
 						}
-						for (int i = 0; i < list2.Count; i++)
+						for (int i = 0; i < centers.Count; i++)
 						{
-							XYZ val12 = list2[i];
-							DetailCurve val13 = TryCreateCircleDetailCurve(doc, view, val12, modelFeet2, val4, val5, lineStyleId);
-							TextNote val14 = TryCreateBubbleNumberText(doc, view, val12, num11.ToString(), orCreateSpecTextType3.Id, num4);
+							XYZ center = centers[i];
+							DetailCurve circle = TryCreateCircleDetailCurve(doc, view, center, markerBubbleRadius, right, up, lineStyleId);
+							TextNote digit = TryCreateBubbleNumberText(doc, view, center, number.ToString(), markerDigitType.Id, markerWidthPaper);
 							// A marker counts as placed if either its circle or its digit was
 							// created.
-							if (val13 != null || val14 != null)
+							if (circle != null || digit != null)
 							{
 								markersPlaced++;
 							}
 						}
 					}
-					val2.Commit();
+					transaction.Commit();
 				}
 				if (!string.IsNullOrEmpty(failureReason2))
 				{
@@ -1722,66 +1722,66 @@ namespace RevitAIPlugin.Commands
 
 		private static List<SpecEntry> BuildEntriesFromSetup(GalroLiaOneClickContext.SetupChoices setup)
 		{
-			List<SpecEntry> list = new List<SpecEntry>();
+			List<SpecEntry> entries = new List<SpecEntry>();
 			if (setup == null)
 			{
-				return list;
+				return entries;
 			}
-			string text = "";
+			string roofText = "";
 			// Setup strings are matched case-insensitively. Unrecognised values add no note for
 			// that kind.
 			if (string.Equals(setup.SpecNoteRoof, "Mono", StringComparison.OrdinalIgnoreCase))
 			{
-				text = RoofMonoText;
+				roofText = RoofMonoText;
 			}
 			else if (string.Equals(setup.SpecNoteRoof, "GableHip", StringComparison.OrdinalIgnoreCase) || string.Equals(setup.SpecNoteRoof, "Gable", StringComparison.OrdinalIgnoreCase) || string.Equals(setup.SpecNoteRoof, "Hip", StringComparison.OrdinalIgnoreCase))
 			{
-				text = RoofGableOrHipText;
+				roofText = RoofGableOrHipText;
 			}
-			string text2 = "";
+			string foundationText = "";
 			if (string.Equals(setup.SpecNoteFoundation, "Strip", StringComparison.OrdinalIgnoreCase))
 			{
-				text2 = FoundationStripText;
+				foundationText = FoundationStripText;
 			}
 			else if (string.Equals(setup.SpecNoteFoundation, "Pad", StringComparison.OrdinalIgnoreCase))
 			{
-				text2 = FoundationPadText;
+				foundationText = FoundationPadText;
 			}
 			else if (string.Equals(setup.SpecNoteFoundation, "Raft", StringComparison.OrdinalIgnoreCase))
 			{
-				text2 = FoundationRaftText;
+				foundationText = FoundationRaftText;
 			}
-			string text3 = "";
+			string groundFloorText = "";
 			if (string.Equals(setup.SpecNoteGround, "Concrete", StringComparison.OrdinalIgnoreCase))
 			{
-				text3 = SlabGroundConcreteText;
+				groundFloorText = SlabGroundConcreteText;
 			}
-			string text4 = "";
+			string upperFloorText = "";
 			if (string.Equals(setup.SpecNoteUpper, "Suspended", StringComparison.OrdinalIgnoreCase))
 			{
-				text4 = SlabSuspendedConcreteText;
+				upperFloorText = SlabSuspendedConcreteText;
 			}
 			else if (string.Equals(setup.SpecNoteUpper, "Timber", StringComparison.OrdinalIgnoreCase))
 			{
-				text4 = SlabTimberFloorText;
+				upperFloorText = SlabTimberFloorText;
 			}
-			if (!string.IsNullOrEmpty(text))
+			if (!string.IsNullOrEmpty(roofText))
 			{
-				list.Add(new SpecEntry(SpecKind.Roof, text));
+				entries.Add(new SpecEntry(SpecKind.Roof, roofText));
 			}
-			if (!string.IsNullOrEmpty(text4))
+			if (!string.IsNullOrEmpty(upperFloorText))
 			{
-				list.Add(new SpecEntry(SpecKind.UpperFloor, text4));
+				entries.Add(new SpecEntry(SpecKind.UpperFloor, upperFloorText));
 			}
-			if (!string.IsNullOrEmpty(text3))
+			if (!string.IsNullOrEmpty(groundFloorText))
 			{
-				list.Add(new SpecEntry(SpecKind.GroundFloor, text3));
+				entries.Add(new SpecEntry(SpecKind.GroundFloor, groundFloorText));
 			}
-			if (!string.IsNullOrEmpty(text2))
+			if (!string.IsNullOrEmpty(foundationText))
 			{
-				list.Add(new SpecEntry(SpecKind.Foundation, text2));
+				entries.Add(new SpecEntry(SpecKind.Foundation, foundationText));
 			}
-			return list;
+			return entries;
 		}
 
 		private static void ApplyUpperSlabRoleEligibility(Document doc, ViewSection view, List<SpecEntry> entries, StringBuilder sb, Level architecturalBaseLevel)
@@ -1790,57 +1790,57 @@ namespace RevitAIPlugin.Commands
 			{
 				return;
 			}
-			long num = OneClickGround.GetReusableManualGroundSlabElementId((view != null) ? GalroLiaElementIdCompat.GetValue(view.Id) : 0);
-			if (num <= 0)
+			long groundSlabId = OneClickGround.GetReusableManualGroundSlabElementId((view != null) ? GalroLiaElementIdCompat.GetValue(view.Id) : 0);
+			if (groundSlabId <= 0)
 			{
-				num = OneClickGround.GetLastConsumedResultId();
+				groundSlabId = OneClickGround.GetLastConsumedResultId();
 			}
-			SectionTarget b = ResolveUpperSlabTarget(doc, view, num, architecturalBaseLevel);
-			bool flag = b != null && b.Passed && b.ElementIdValue > 0;
-			List<long> list = new List<long>();
-			if (flag)
+			SectionTarget target = ResolveUpperSlabTarget(doc, view, groundSlabId, architecturalBaseLevel);
+			bool hasUpperSlab = target != null && target.Passed && target.ElementIdValue > 0;
+			List<long> upperSlabIds = new List<long>();
+			if (hasUpperSlab)
 			{
-				list.Add(b.ElementIdValue);
+				upperSlabIds.Add(target.ElementIdValue);
 			}
 			// Without a passed upper slab target, every UpperFloor entry is removed, so that note
 			// is dropped entirely.
-			if (!flag)
+			if (!hasUpperSlab)
 			{
-				for (int num2 = entries.Count - 1; num2 >= 0; num2--)
+				for (int i = entries.Count - 1; i >= 0; i--)
 				{
-					if (entries[num2] != null && entries[num2].Kind == SpecKind.UpperFloor)
+					if (entries[i] != null && entries[i].Kind == SpecKind.UpperFloor)
 					{
-						entries.RemoveAt(num2);
+						entries.RemoveAt(i);
 					}
 				}
 			}
-			List<string> list2 = new List<string>();
+			List<string> roles = new List<string>();
 			if (entries.Any((SpecEntry e) => e != null && e.Kind == SpecKind.Roof))
 			{
-				list2.Add("Roof");
+				roles.Add("Roof");
 			}
 			if (entries.Any((SpecEntry e) => e != null && e.Kind == SpecKind.UpperFloor))
 			{
-				list2.Add("UpperSlab");
+				roles.Add("UpperSlab");
 			}
 			if (entries.Any((SpecEntry e) => e != null && e.Kind == SpecKind.GroundFloor))
 			{
-				list2.Add("GroundSlab");
+				roles.Add("GroundSlab");
 			}
 			if (entries.Any((SpecEntry e) => e != null && e.Kind == SpecKind.Foundation))
 			{
-				list2.Add("Foundation");
+				roles.Add("Foundation");
 			}
 			if (sb != null)
 			{
 				sb.AppendLine("SPEC NOTE ROLE ELIGIBILITY");
 				sb.AppendLine("--------------------------");
 				sb.AppendLine("Section=" + ((view != null) ? (view.Name ?? "") : ""));
-				sb.AppendLine("GroundSlabId=" + num.ToString());
-				sb.AppendLine("UpperSlabCandidateCount=" + list.Count.ToString());
-				sb.AppendLine("UpperSlabIds=" + string.Join(",", list.Select((long x) => x.ToString()).ToArray()));
-				sb.AppendLine("HasUpperSuspendedSlab=" + (flag ? "yes" : "no"));
-				sb.AppendLine("RequestedRoles=" + string.Join(",", list2.ToArray()));
+				sb.AppendLine("GroundSlabId=" + groundSlabId.ToString());
+				sb.AppendLine("UpperSlabCandidateCount=" + upperSlabIds.Count.ToString());
+				sb.AppendLine("UpperSlabIds=" + string.Join(",", upperSlabIds.Select((long x) => x.ToString()).ToArray()));
+				sb.AppendLine("HasUpperSuspendedSlab=" + (hasUpperSlab ? "yes" : "no"));
+				sb.AppendLine("RequestedRoles=" + string.Join(",", roles.ToArray()));
 				sb.AppendLine("FinalNoteCount=" + entries.Count((SpecEntry e) => e != null).ToString());
 			}
 		}
@@ -1854,26 +1854,26 @@ namespace RevitAIPlugin.Commands
 			{
 				return false;
 			}
-			List<ViewPlan> list = new List<ViewPlan>();
+			List<ViewPlan> plans = new List<ViewPlan>();
 			if (setup != null && setup.SelectedFloorPlanIds != null)
 			{
 				for (int i = 0; i < setup.SelectedFloorPlanIds.Count; i++)
 				{
 					if (doc.GetElement(setup.SelectedFloorPlanIds[i]) is ViewPlan viewPlan && !viewPlan.IsTemplate && !GalroLiaOneClickPreflight.IsSitePlanView(viewPlan))
 					{
-						list.Add(viewPlan);
+						plans.Add(viewPlan);
 					}
 				}
 			}
-			string text;
+			string error;
 			// Selected floor plans (excluding templates and site plans) take priority. The manual
 			// lowest-level rule is used only when that fails.
-			if (list.Count > 0 && FoundationModelCommand.TryResolveOneClickFoundationTargetBaseLevel(doc, list, out baseLevel, out planSummary, out text) && baseLevel != null)
+			if (plans.Count > 0 && FoundationModelCommand.TryResolveOneClickFoundationTargetBaseLevel(doc, plans, out baseLevel, out planSummary, out error) && baseLevel != null)
 			{
 				method = "OneClickLowestSelectedArchitecturalLevel";
 				return true;
 			}
-			if (FoundationModelCommand.TryResolveManualFoundationTargetBaseLevel(doc, out baseLevel, out planSummary, out text) && baseLevel != null)
+			if (FoundationModelCommand.TryResolveManualFoundationTargetBaseLevel(doc, out baseLevel, out planSummary, out error) && baseLevel != null)
 			{
 				method = "ManualLowestEligibleArchitecturalLevel";
 				return true;
@@ -1916,10 +1916,10 @@ namespace RevitAIPlugin.Commands
 				return "Unknown";
 			}
 			floorLevelElevMm = floorLevel.Elevation * 304.8;
-			double num = architecturalBaseLevel.Elevation * 304.8;
+			double baseElevMm = architecturalBaseLevel.Elevation * 304.8;
 			// A floor counts as upper only if its host level is more than 50 mm above the base
 			// level. A level at exactly base or base + 50 mm is treated as GroundBase.
-			if (floorLevelElevMm > num + 50.0)
+			if (floorLevelElevMm > baseElevMm + 50.0)
 			{
 				rejectReason = "";
 				return "UpperSuspended";
@@ -1934,14 +1934,14 @@ namespace RevitAIPlugin.Commands
 			{
 				return;
 			}
-			bool flag = false;
-			bool flag2 = false;
-			bool flag3 = false;
-			bool flag4 = false;
-			int num = 0;
-			int num2 = 0;
-			int num3 = 0;
-			int num4 = 0;
+			bool hasUpper = false;
+			bool hasRoof = false;
+			bool hasGround = false;
+			bool hasFoundation = false;
+			int roofNumber = 0;
+			int upperNumber = 0;
+			int groundNumber = 0;
+			int foundationNumber = 0;
 			foreach (SpecEntry entry in entries)
 			{
 				if (entry == null)
@@ -1950,71 +1950,71 @@ namespace RevitAIPlugin.Commands
 				}
 				if (entry.Kind == SpecKind.Roof)
 				{
-					flag2 = true;
-					num = entry.DisplayNumber;
+					hasRoof = true;
+					roofNumber = entry.DisplayNumber;
 				}
 				else if (entry.Kind == SpecKind.UpperFloor)
 				{
-					flag = true;
-					num2 = entry.DisplayNumber;
+					hasUpper = true;
+					upperNumber = entry.DisplayNumber;
 				}
 				else if (entry.Kind == SpecKind.GroundFloor)
 				{
-					flag3 = true;
-					num3 = entry.DisplayNumber;
+					hasGround = true;
+					groundNumber = entry.DisplayNumber;
 				}
 				else if (entry.Kind == SpecKind.Foundation)
 				{
-					flag4 = true;
-					num4 = entry.DisplayNumber;
+					hasFoundation = true;
+					foundationNumber = entry.DisplayNumber;
 				}
 			}
-			if (flag2)
+			if (hasRoof)
 			{
 				sb.AppendLine("Role=Roof");
-				sb.AppendLine("Number=" + num.ToString());
+				sb.AppendLine("Number=" + roofNumber.ToString());
 			}
 			// UpperSlab is always logged with an Included flag, because it is the one role that
 			// can be filtered out.
 			sb.AppendLine("Role=UpperSlab");
-			sb.AppendLine("Included=" + (flag ? "yes" : "no"));
-			if (flag)
+			sb.AppendLine("Included=" + (hasUpper ? "yes" : "no"));
+			if (hasUpper)
 			{
-				sb.AppendLine("Number=" + num2.ToString());
+				sb.AppendLine("Number=" + upperNumber.ToString());
 			}
-			if (flag3)
+			if (hasGround)
 			{
 				sb.AppendLine("Role=GroundSlab");
-				sb.AppendLine("Number=" + num3.ToString());
+				sb.AppendLine("Number=" + groundNumber.ToString());
 			}
-			if (flag4)
+			if (hasFoundation)
 			{
 				sb.AppendLine("Role=Foundation");
-				sb.AppendLine("Number=" + num4.ToString());
+				sb.AppendLine("Number=" + foundationNumber.ToString());
 			}
-			List<int> list = (from e in entries
+			List<int> numbers = (from e in entries
 				where e != null && e.DisplayNumber > 0
 				orderby e.DisplayNumber
 				select e.DisplayNumber).ToList();
 			// Checks that the numbers run 1..n without gaps. An empty list counts as sequential.
-			bool num5 = true;
-			for (int i = 0; i < list.Count; i++)
+			bool sequential = true;
+			for (int i = 0; i < numbers.Count; i++)
 			{
-				if (list[i] != i + 1)
+				if (numbers[i] != i + 1)
 				{
-					num5 = false;
+					sequential = false;
 					break;
 				}
 			}
-			sb.AppendLine("NumberingSequential=" + (num5 ? "yes" : "no"));
+			sb.AppendLine("NumberingSequential=" + (sequential ? "yes" : "no"));
 		}
 
 		private static Dictionary<SpecKind, XYZ> BuildAutoMarkerPoints(Document doc, ViewSection view, List<SpecEntry> entries, StringBuilder audit, Level architecturalBaseLevel)
 		{
-			Dictionary<SpecKind, XYZ> dictionary = new Dictionary<SpecKind, XYZ>();
+			Dictionary<SpecKind, XYZ> points = new Dictionary<SpecKind, XYZ>();
 			if (doc == null || view == null || entries == null)
 			{
-				return dictionary;
+				return points;
 			}
 			if (audit != null)
 			{
@@ -2022,54 +2022,54 @@ namespace RevitAIPlugin.Commands
 				audit.AppendLine("----------------------");
 				audit.AppendLine("Section=" + view.Name);
 			}
-			long num = OneClickGround.GetReusableManualGroundSlabElementId(GalroLiaElementIdCompat.GetValue(view.Id));
-			if (num <= 0)
+			long groundSlabId = OneClickGround.GetReusableManualGroundSlabElementId(GalroLiaElementIdCompat.GetValue(view.Id));
+			if (groundSlabId <= 0)
 			{
-				num = OneClickGround.GetLastConsumedResultId();
+				groundSlabId = OneClickGround.GetLastConsumedResultId();
 			}
-			foreach (SpecEntry item in entries)
+			foreach (SpecEntry entry in entries)
 			{
-				if (item == null || string.IsNullOrWhiteSpace(item.Body))
+				if (entry == null || string.IsNullOrWhiteSpace(entry.Body))
 				{
 					continue;
 				}
-				SectionTarget b = null;
-				if (item.Kind == SpecKind.Roof)
+				SectionTarget target = null;
+				if (entry.Kind == SpecKind.Roof)
 				{
-					b = ResolveRoofTarget(doc, view);
+					target = ResolveRoofTarget(doc, view);
 				}
-				else if (item.Kind == SpecKind.UpperFloor)
+				else if (entry.Kind == SpecKind.UpperFloor)
 				{
-					b = ResolveUpperSlabTarget(doc, view, num, architecturalBaseLevel);
+					target = ResolveUpperSlabTarget(doc, view, groundSlabId, architecturalBaseLevel);
 				}
-				else if (item.Kind == SpecKind.GroundFloor)
+				else if (entry.Kind == SpecKind.GroundFloor)
 				{
-					b = ResolveGroundSlabTarget(doc, view, num, architecturalBaseLevel);
+					target = ResolveGroundSlabTarget(doc, view, groundSlabId, architecturalBaseLevel);
 				}
-				else if (item.Kind == SpecKind.Foundation)
+				else if (entry.Kind == SpecKind.Foundation)
 				{
-					b = ResolveFoundationTarget(doc, view);
+					target = ResolveFoundationTarget(doc, view);
 				}
-				AppendSpecNoteTargetAudit(audit, item, num, b);
+				AppendSpecNoteTargetAudit(audit, entry, groundSlabId, target);
 				// A resolved foundation carries its own handoff audit. Otherwise the parked static
 				// text is written once and reset, so it cannot leak into a later run.
-				if (b != null && item.Kind == SpecKind.Foundation && !string.IsNullOrEmpty(b.HandoffAudit))
+				if (target != null && entry.Kind == SpecKind.Foundation && !string.IsNullOrEmpty(target.HandoffAudit))
 				{
-					audit.AppendLine(b.HandoffAudit);
+					audit.AppendLine(target.HandoffAudit);
 				}
-				else if (item.Kind == SpecKind.Foundation && !string.IsNullOrEmpty(LastFoundationNoteHandoffAudit))
+				else if (entry.Kind == SpecKind.Foundation && !string.IsNullOrEmpty(LastFoundationNoteHandoffAudit))
 				{
 					audit.AppendLine(LastFoundationNoteHandoffAudit);
 					LastFoundationNoteHandoffAudit = "";
 				}
 				// Only passed targets get an automatic marker point. Kinds with no entry here get
 				// a note block but no section marker.
-				if (b != null && b.Point != null && b.Passed)
+				if (target != null && target.Point != null && target.Passed)
 				{
-					dictionary[item.Kind] = b.Point;
+					points[entry.Kind] = target.Point;
 				}
 			}
-			return dictionary;
+			return points;
 		}
 
 		private static void AppendSpecNoteTargetAudit(StringBuilder audit, SpecEntry entry, long selectedGroundId, SectionTarget hit)
@@ -2078,26 +2078,26 @@ namespace RevitAIPlugin.Commands
 			{
 				return;
 			}
-			int num = (entry.DisplayNumber > 0) ? entry.DisplayNumber : (int)entry.Kind;
-			string text = "Unknown";
+			int number = (entry.DisplayNumber > 0) ? entry.DisplayNumber : (int)entry.Kind;
+			string role = "Unknown";
 			if (entry.Kind == SpecKind.Roof)
 			{
-				text = "Roof";
+				role = "Roof";
 			}
 			else if (entry.Kind == SpecKind.UpperFloor)
 			{
-				text = "UpperSlab";
+				role = "UpperSlab";
 			}
 			else if (entry.Kind == SpecKind.GroundFloor)
 			{
-				text = "GroundSlab";
+				role = "GroundSlab";
 			}
 			else if (entry.Kind == SpecKind.Foundation)
 			{
-				text = "Foundation";
+				role = "Foundation";
 			}
-			audit.AppendLine("Note=" + num.ToString());
-			audit.AppendLine("Role=" + text);
+			audit.AppendLine("Note=" + number.ToString());
+			audit.AppendLine("Role=" + role);
 			audit.AppendLine("TargetElementId=" + ((hit != null) ? hit.ElementIdValue.ToString() : ""));
 			if (entry.Kind == SpecKind.GroundFloor)
 			{
@@ -2141,11 +2141,11 @@ namespace RevitAIPlugin.Commands
 
 		private static SectionTarget ResolveRoofTarget(Document doc, ViewSection view)
 		{
-			SectionTarget b = null;
-			double num = double.MaxValue;
-			foreach (Element item in new FilteredElementCollector(doc).OfClass(typeof(RoofBase)).WhereElementIsNotElementType())
+			SectionTarget best = null;
+			double bestU = double.MaxValue;
+			foreach (Element candidate in new FilteredElementCollector(doc).OfClass(typeof(RoofBase)).WhereElementIsNotElementType())
 			{
-				if (!(item is RoofBase element))
+				if (!(candidate is RoofBase element))
 				{
 					continue;
 				}
@@ -2155,21 +2155,21 @@ namespace RevitAIPlugin.Commands
 				}
 				// Roofs are compared by leftmost cut station, and the first hit always wins over
 				// an empty result.
-				if (b != null && !(uStation < num))
+				if (best != null && !(uStation < bestU))
 				{
 					continue;
 				}
-				num = uStation;
-				SectionTarget b2 = new SectionTarget();
-				b2.Point = point;
-				b2.ElementIdValue = GalroLiaElementIdCompat.GetValue(element.Id);
-				b2.Category = "Roofs";
-				b2.PhysicalIntersection = true;
-				b2.Passed = true;
-				b2.Role = "Roof";
-				b = b2;
+				bestU = uStation;
+				SectionTarget target = new SectionTarget();
+				target.Point = point;
+				target.ElementIdValue = GalroLiaElementIdCompat.GetValue(element.Id);
+				target.Category = "Roofs";
+				target.PhysicalIntersection = true;
+				target.Passed = true;
+				target.Role = "Roof";
+				best = target;
 			}
-			return b;
+			return best;
 		}
 
 		private static SectionTarget ResolveUpperSlabTarget(Document doc, ViewSection view, long selectedGroundId, Level architecturalBaseLevel)
@@ -2178,65 +2178,65 @@ namespace RevitAIPlugin.Commands
 			{
 				return null;
 			}
-			Floor val = ((selectedGroundId > 0) ? (doc.GetElement(GalroLiaElementIdCompat.Create(selectedGroundId)) as Floor) : null);
-			double num = double.MinValue;
-			if (val != null)
+			Floor groundSlab = ((selectedGroundId > 0) ? (doc.GetElement(GalroLiaElementIdCompat.Create(selectedGroundId)) as Floor) : null);
+			double groundTopZ = double.MinValue;
+			if (groundSlab != null)
 			{
-				BoundingBoxXYZ boundingBoxXYZ = null;
+				BoundingBoxXYZ groundBox = null;
 				try
 				{
-					boundingBoxXYZ = val.get_BoundingBox(null);
+					groundBox = groundSlab.get_BoundingBox(null);
 				}
 				catch
 				{
 				}
-				if (boundingBoxXYZ != null)
+				if (groundBox != null)
 				{
-					num = boundingBoxXYZ.Max.Z;
+					groundTopZ = groundBox.Max.Z;
 				}
 			}
-			SectionTarget b = null;
-			double num2 = double.MaxValue;
-			foreach (Floor item in new FilteredElementCollector(doc).OfClass(typeof(Floor)).WhereElementIsNotElementType()
+			SectionTarget best = null;
+			double bestMinZ = double.MaxValue;
+			foreach (Floor floor in new FilteredElementCollector(doc).OfClass(typeof(Floor)).WhereElementIsNotElementType()
 				.Cast<Floor>())
 			{
 				// Candidates exclude the selected ground slab itself and any floor not classified
 				// as UpperSuspended. This means no upper target can resolve without a base level.
-				if (item == null || (selectedGroundId > 0 && GalroLiaElementIdCompat.GetValue(item.Id) == selectedGroundId) || !string.Equals(ClassifyFloorStoreyRole(doc, item, architecturalBaseLevel, out var _, out var _, out var _), "UpperSuspended", StringComparison.Ordinal))
+				if (floor == null || (selectedGroundId > 0 && GalroLiaElementIdCompat.GetValue(floor.Id) == selectedGroundId) || !string.Equals(ClassifyFloorStoreyRole(doc, floor, architecturalBaseLevel, out var _, out var _, out var _), "UpperSuspended", StringComparison.Ordinal))
 				{
 					continue;
 				}
-				BoundingBoxXYZ boundingBoxXYZ2 = null;
+				BoundingBoxXYZ box = null;
 				try
 				{
-					boundingBoxXYZ2 = item.get_BoundingBox(null);
+					box = floor.get_BoundingBox(null);
 				}
 				catch
 				{
 				}
 				// The ground slab's top plus 80 mm is the floor an upper slab must clear. This
 				// stops a slab at ground height from being taken as the upper slab.
-				if (boundingBoxXYZ2 == null || (num > double.MinValue && boundingBoxXYZ2.Min.Z < num + MmToFeet(80.0)) || !TryElementSectionHitPoint(doc, view, item, out var point, out var _))
+				if (box == null || (groundTopZ > double.MinValue && box.Min.Z < groundTopZ + MmToFeet(80.0)) || !TryElementSectionHitPoint(doc, view, floor, out var point, out var _))
 				{
 					continue;
 				}
 				// Among the candidates, the one with the lowest underside wins, which is the first
 				// suspended storey above ground.
-				if (b != null && !(boundingBoxXYZ2.Min.Z < num2))
+				if (best != null && !(box.Min.Z < bestMinZ))
 				{
 					continue;
 				}
-				num2 = boundingBoxXYZ2.Min.Z;
-				SectionTarget b2 = new SectionTarget();
-				b2.Point = point;
-				b2.ElementIdValue = GalroLiaElementIdCompat.GetValue(item.Id);
-				b2.Category = "Floor";
-				b2.PhysicalIntersection = true;
-				b2.Passed = true;
-				b2.Role = "UpperSlab";
-				b = b2;
+				bestMinZ = box.Min.Z;
+				SectionTarget target = new SectionTarget();
+				target.Point = point;
+				target.ElementIdValue = GalroLiaElementIdCompat.GetValue(floor.Id);
+				target.Category = "Floor";
+				target.PhysicalIntersection = true;
+				target.Passed = true;
+				target.Role = "UpperSlab";
+				best = target;
 			}
-			return b;
+			return best;
 		}
 
 		private static SectionTarget ResolveGroundSlabTarget(Document doc, ViewSection view, long selectedGroundId, Level architecturalBaseLevel)
@@ -2249,11 +2249,11 @@ namespace RevitAIPlugin.Commands
 				}
 				XYZ point;
 				double uStation;
-				bool flag = TryElementSectionHitPoint(doc, view, floor, out point, out uStation);
+				bool hit = TryElementSectionHitPoint(doc, view, floor, out point, out uStation);
 				// The selected ground slab is used even if the probe misses it. Its bounding-box
 				// centre is projected onto the section plane and PhysicalIntersection is reported
 				// as false.
-				if (!flag || point == null)
+				if (!hit || point == null)
 				{
 					XYZ floorCentrePoint = GetFloorCentrePoint(floor, view);
 					if (floorCentrePoint == null)
@@ -2261,50 +2261,50 @@ namespace RevitAIPlugin.Commands
 						return null;
 					}
 					point = ProjectPointToSectionPlane(view, floorCentrePoint);
-					flag = false;
+					hit = false;
 				}
-				SectionTarget b = new SectionTarget();
-				b.Point = point;
-				b.ElementIdValue = selectedGroundId;
-				b.Category = "Floor";
-				b.PhysicalIntersection = flag;
-				b.Passed = point != null;
-				b.Role = "GroundSlab";
-				return b;
+				SectionTarget target = new SectionTarget();
+				target.Point = point;
+				target.ElementIdValue = selectedGroundId;
+				target.Category = "Floor";
+				target.PhysicalIntersection = hit;
+				target.Passed = point != null;
+				target.Role = "GroundSlab";
+				return target;
 			}
 			if (architecturalBaseLevel == null)
 			{
 				return null;
 			}
-			SectionTarget b2 = null;
-			double num = double.MaxValue;
-			foreach (Floor item in new FilteredElementCollector(doc).OfClass(typeof(Floor)).WhereElementIsNotElementType()
+			SectionTarget best = null;
+			double bestU = double.MaxValue;
+			foreach (Floor candidate in new FilteredElementCollector(doc).OfClass(typeof(Floor)).WhereElementIsNotElementType()
 				.Cast<Floor>())
 			{
-				if (item != null && string.Equals(ClassifyFloorStoreyRole(doc, item, architecturalBaseLevel, out var _, out var _, out var _), "GroundBase", StringComparison.Ordinal) && TryElementSectionHitPoint(doc, view, item, out var point2, out var uStation2))
+				if (candidate != null && string.Equals(ClassifyFloorStoreyRole(doc, candidate, architecturalBaseLevel, out var _, out var _, out var _), "GroundBase", StringComparison.Ordinal) && TryElementSectionHitPoint(doc, view, candidate, out var cutPoint, out var cutU))
 				{
 					// With no selected ground slab, the leftmost cut GroundBase floor is used.
-					if (b2 != null && !(uStation2 < num))
+					if (best != null && !(cutU < bestU))
 					{
 						continue;
 					}
-					num = uStation2;
-					SectionTarget b3 = new SectionTarget();
-					b3.Point = point2;
-					b3.ElementIdValue = GalroLiaElementIdCompat.GetValue(item.Id);
-					b3.Category = "Floor";
-					b3.PhysicalIntersection = true;
-					b3.Passed = true;
-					b3.Role = "GroundSlab";
-					b2 = b3;
+					bestU = cutU;
+					SectionTarget target = new SectionTarget();
+					target.Point = cutPoint;
+					target.ElementIdValue = GalroLiaElementIdCompat.GetValue(candidate.Id);
+					target.Category = "Floor";
+					target.PhysicalIntersection = true;
+					target.Passed = true;
+					target.Role = "GroundSlab";
+					best = target;
 				}
 			}
-			return b2;
+			return best;
 		}
 
 		private static SectionTarget ResolveFoundationTarget(Document doc, ViewSection view)
 		{
-			SectionTarget b = null;
+			SectionTarget best = null;
 			if (doc == null || view == null)
 			{
 				return null;
@@ -2316,12 +2316,12 @@ namespace RevitAIPlugin.Commands
 			IList<GalroLiaFoundationSectionVisibility.PreservedCutFoundationRecord> preservedCutSystemsForSection = GalroLiaFoundationSectionVisibility.GetPreservedCutSystemsForSection(GalroLiaElementIdCompat.GetValue(view.Id));
 			stringBuilder.AppendLine("PreservedFoundationCount=" + ((preservedCutSystemsForSection != null) ? preservedCutSystemsForSection.Count : 0).ToString());
 			XYZ origin = view.Origin;
-			XYZ val = view.RightDirection.Normalize();
-			double num = double.MaxValue;
-			long num2 = 0L;
-			bool flag = false;
-			bool flag2 = false;
-			XYZ val2 = null;
+			XYZ right = view.RightDirection.Normalize();
+			double bestU = double.MaxValue;
+			long selectedFoundationId = 0L;
+			bool solidHit = false;
+			bool boxFallback = false;
+			XYZ selectedPoint = null;
 			if (preservedCutSystemsForSection != null)
 			{
 				for (int i = 0; i < preservedCutSystemsForSection.Count; i++)
@@ -2334,7 +2334,7 @@ namespace RevitAIPlugin.Commands
 					{
 						continue;
 					}
-					if (!(doc.GetElement(GalroLiaElementIdCompat.Create(record.WallFoundationId)) is WallFoundation val3))
+					if (!(doc.GetElement(GalroLiaElementIdCompat.Create(record.WallFoundationId)) is WallFoundation footing))
 					{
 						stringBuilder.AppendLine("SourceWallId=" + record.SourceWallId.ToString());
 						stringBuilder.AppendLine("WallFoundationId=" + record.WallFoundationId.ToString());
@@ -2345,87 +2345,87 @@ namespace RevitAIPlugin.Commands
 					}
 					XYZ point;
 					double uStation;
-					bool flag3 = TryElementSectionHitPoint(doc, view, val3, out point, out uStation);
-					bool flag4 = false;
-					if (!flag3 || point == null)
+					bool hit = TryElementSectionHitPoint(doc, view, footing, out point, out uStation);
+					bool usedBox = false;
+					if (!hit || point == null)
 					{
-						BoundingBoxXYZ boundingBoxXYZ = null;
+						BoundingBoxXYZ box = null;
 						try
 						{
-							boundingBoxXYZ = val3.get_BoundingBox(view);
+							box = footing.get_BoundingBox(view);
 						}
 						catch
 						{
 						}
-						if (boundingBoxXYZ == null)
+						if (box == null)
 						{
 							try
 							{
-								boundingBoxXYZ = val3.get_BoundingBox(null);
+								box = footing.get_BoundingBox(null);
 							}
 							catch
 							{
 							}
 						}
-						if (boundingBoxXYZ != null)
+						if (box != null)
 						{
-							XYZ val4 = (boundingBoxXYZ.Min + boundingBoxXYZ.Max) * 0.5;
+							XYZ boxPoint = (box.Min + box.Max) * 0.5;
 							// Bounding-box fallback: the point is placed a quarter of the box
 							// height below its top, then projected onto the cut plane.
-							val4 = new XYZ(val4.X, val4.Y, boundingBoxXYZ.Max.Z - 0.25 * (boundingBoxXYZ.Max.Z - boundingBoxXYZ.Min.Z));
-							point = ProjectPointToSectionPlane(view, val4);
-							uStation = (point - origin).DotProduct(val);
-							flag3 = true;
-							flag4 = true;
+							boxPoint = new XYZ(boxPoint.X, boxPoint.Y, box.Max.Z - 0.25 * (box.Max.Z - box.Min.Z));
+							point = ProjectPointToSectionPlane(view, boxPoint);
+							uStation = (point - origin).DotProduct(right);
+							hit = true;
+							usedBox = true;
 						}
 					}
 					stringBuilder.AppendLine("SourceWallId=" + record.SourceWallId.ToString());
 					stringBuilder.AppendLine("WallFoundationId=" + record.WallFoundationId.ToString());
 					stringBuilder.AppendLine("FootingVisibleAfter=" + (record.FootingVisibleAfter ? "yes" : "no"));
-					stringBuilder.AppendLine("FootingSectionU=" + (flag3 ? (uStation * 304.8).ToString("0.###") : ""));
-					stringBuilder.AppendLine("CandidateForNote4=" + ((flag3 && point != null) ? "yes" : "no"));
-					if (!flag3 || point == null)
+					stringBuilder.AppendLine("FootingSectionU=" + (hit ? (uStation * 304.8).ToString("0.###") : ""));
+					stringBuilder.AppendLine("CandidateForNote4=" + ((hit && point != null) ? "yes" : "no"));
+					if (!hit || point == null)
 					{
 						continue;
 					}
 					// The leftmost footing wins, matching the logged SelectionReason.
-					if (b != null && !(uStation < num))
+					if (best != null && !(uStation < bestU))
 					{
 						continue;
 					}
-					num = uStation;
-					num2 = record.WallFoundationId;
-					flag = !flag4;
-					flag2 = flag4;
-					val2 = point;
-					SectionTarget b3 = new SectionTarget();
-					b3.Point = point;
-					b3.ElementIdValue = record.WallFoundationId;
-					b3.Category = "Structural Foundations";
-					b3.PhysicalIntersection = true;
-					b3.SourceWallId = record.SourceWallId;
-					b3.VisibleInSection = true;
-					b3.Passed = true;
-					b3.Role = "Foundation";
-					b = b3;
+					bestU = uStation;
+					selectedFoundationId = record.WallFoundationId;
+					solidHit = !usedBox;
+					boxFallback = usedBox;
+					selectedPoint = point;
+					SectionTarget target = new SectionTarget();
+					target.Point = point;
+					target.ElementIdValue = record.WallFoundationId;
+					target.Category = "Structural Foundations";
+					target.PhysicalIntersection = true;
+					target.SourceWallId = record.SourceWallId;
+					target.VisibleInSection = true;
+					target.Passed = true;
+					target.Role = "Foundation";
+					best = target;
 				}
 			}
-			stringBuilder.AppendLine("SelectedWallFoundationId=" + num2.ToString());
+			stringBuilder.AppendLine("SelectedWallFoundationId=" + selectedFoundationId.ToString());
 			stringBuilder.AppendLine("SelectionReason=LeftmostVisibleCutFooting");
-			stringBuilder.AppendLine("SolidIntersectionSucceeded=" + (flag ? "yes" : "no"));
-			stringBuilder.AppendLine("BBoxFallbackUsed=" + (flag2 ? "yes" : "no"));
-			if (val2 != null)
+			stringBuilder.AppendLine("SolidIntersectionSucceeded=" + (solidHit ? "yes" : "no"));
+			stringBuilder.AppendLine("BBoxFallbackUsed=" + (boxFallback ? "yes" : "no"));
+			if (selectedPoint != null)
 			{
-				stringBuilder.AppendLine("TargetPointXYZ=" + val2.X.ToString("0.###") + "," + val2.Y.ToString("0.###") + "," + val2.Z.ToString("0.###"));
+				stringBuilder.AppendLine("TargetPointXYZ=" + selectedPoint.X.ToString("0.###") + "," + selectedPoint.Y.ToString("0.###") + "," + selectedPoint.Z.ToString("0.###"));
 			}
 			else
 			{
 				stringBuilder.AppendLine("TargetPointXYZ=");
 			}
-			stringBuilder.AppendLine("TargetResolved=" + ((b != null && b.Passed) ? "yes" : "no"));
-			if (b != null)
+			stringBuilder.AppendLine("TargetResolved=" + ((best != null && best.Passed) ? "yes" : "no"));
+			if (best != null)
 			{
-				b.HandoffAudit = stringBuilder.ToString().TrimEnd(Array.Empty<char>());
+				best.HandoffAudit = stringBuilder.ToString().TrimEnd(Array.Empty<char>());
 			}
 			else
 			{
@@ -2433,7 +2433,7 @@ namespace RevitAIPlugin.Commands
 				// BuildAutoMarkerPoints can still print it. It is cleared there once written.
 				LastFoundationNoteHandoffAudit = stringBuilder.ToString().TrimEnd(Array.Empty<char>());
 			}
-			return b;
+			return best;
 		}
 
 		private static bool TryElementSectionHitPoint(Document doc, View view, Element element, out XYZ point, out double uStation)
@@ -2445,99 +2445,99 @@ namespace RevitAIPlugin.Commands
 				return false;
 			}
 			XYZ origin = view.Origin;
-			XYZ val = view.RightDirection.Normalize();
-			XYZ val2 = view.ViewDirection.Normalize();
-			BoundingBoxXYZ val3 = null;
+			XYZ right = view.RightDirection.Normalize();
+			XYZ viewDir = view.ViewDirection.Normalize();
+			BoundingBoxXYZ box = null;
 			try
 			{
-				val3 = element.get_BoundingBox(null);
+				box = element.get_BoundingBox(null);
 			}
 			catch
 			{
 			}
-			if (val3 == null)
+			if (box == null)
 			{
 				return false;
 			}
 			// The probe line runs at the element's mid-height and spans 80 m on each side of the
 			// view origin along the view's right direction. It is flattened into the section
 			// plane, so only geometry that the cut plane actually passes through is hit.
-			double num = 0.5 * (val3.Min.Z + val3.Max.Z);
-			Line val4 = null;
+			double midZ = 0.5 * (box.Min.Z + box.Max.Z);
+			Line probe = null;
 			try
 			{
-				XYZ val5 = origin + val * -MmToFeet(80000.0);
-				XYZ val6 = origin + val * MmToFeet(80000.0);
-				val5 = new XYZ(val5.X, val5.Y, num);
-				val6 = new XYZ(val6.X, val6.Y, num);
-				val5 -= val2 * (val5 - origin).DotProduct(val2);
-				val6 -= val2 * (val6 - origin).DotProduct(val2);
+				XYZ start = origin + right * -MmToFeet(80000.0);
+				XYZ end = origin + right * MmToFeet(80000.0);
+				start = new XYZ(start.X, start.Y, midZ);
+				end = new XYZ(end.X, end.Y, midZ);
+				start -= viewDir * (start - origin).DotProduct(viewDir);
+				end -= viewDir * (end - origin).DotProduct(viewDir);
 				// A line shorter than 10 mm cannot be created as a bound line, so the element is
 				// treated as not cut.
-				if (val5.DistanceTo(val6) > MmToFeet(10.0))
+				if (start.DistanceTo(end) > MmToFeet(10.0))
 				{
-					val4 = Line.CreateBound(val5, val6);
+					probe = Line.CreateBound(start, end);
 				}
 			}
 			catch
 			{
 				return false;
 			}
-			if (val4 == null)
+			if (probe == null)
 			{
 				return false;
 			}
-			List<Solid> list = CollectElementSolids(element);
-			SolidCurveIntersectionOptions val7 = new SolidCurveIntersectionOptions();
-			double num2 = double.MaxValue;
-			double num3 = double.MinValue;
-			XYZ val8 = null;
-			int num4 = 0;
-			for (int i = 0; i < list.Count; i++)
+			List<Solid> solids = CollectElementSolids(element);
+			SolidCurveIntersectionOptions options = new SolidCurveIntersectionOptions();
+			double minU = double.MaxValue;
+			double maxU = double.MinValue;
+			XYZ firstHit = null;
+			int segmentCount = 0;
+			for (int i = 0; i < solids.Count; i++)
 			{
-				Solid val9 = list[i];
-				if (val9 == null || val9.Volume <= 1E-12)
+				Solid solid = solids[i];
+				if (solid == null || solid.Volume <= 1E-12)
 				{
 					continue;
 				}
 				try
 				{
-					SolidCurveIntersection val10 = val9.IntersectWithCurve(val4, val7);
-					if (val10 == null)
+					SolidCurveIntersection intersection = solid.IntersectWithCurve(probe, options);
+					if (intersection == null)
 					{
 						continue;
 					}
-					for (int j = 0; j < val10.SegmentCount; j++)
+					for (int j = 0; j < intersection.SegmentCount; j++)
 					{
-						Curve curveSegment = val10.GetCurveSegment(j);
+						Curve curveSegment = intersection.GetCurveSegment(j);
 						if (curveSegment == null || !curveSegment.IsBound)
 						{
 							continue;
 						}
-						num4++;
+						segmentCount++;
 						XYZ endPoint = curveSegment.GetEndPoint(0);
 						XYZ endPoint2 = curveSegment.GetEndPoint(1);
-						double num5 = (endPoint - origin).DotProduct(val);
-						double num6 = (endPoint2 - origin).DotProduct(val);
-						if (num5 < num2)
+						double u0 = (endPoint - origin).DotProduct(right);
+						double u1 = (endPoint2 - origin).DotProduct(right);
+						if (u0 < minU)
 						{
-							num2 = num5;
+							minU = u0;
 						}
-						if (num5 > num3)
+						if (u0 > maxU)
 						{
-							num3 = num5;
+							maxU = u0;
 						}
-						if (num6 < num2)
+						if (u1 < minU)
 						{
-							num2 = num6;
+							minU = u1;
 						}
-						if (num6 > num3)
+						if (u1 > maxU)
 						{
-							num3 = num6;
+							maxU = u1;
 						}
-						if (val8 == null)
+						if (firstHit == null)
 						{
-							val8 = endPoint;
+							firstHit = endPoint;
 						}
 					}
 				}
@@ -2545,70 +2545,70 @@ namespace RevitAIPlugin.Commands
 				{
 				}
 			}
-			if (num4 == 0 || val8 == null)
+			if (segmentCount == 0 || firstHit == null)
 			{
 				return false;
 			}
 			// uStation is the leftmost hit along the view's right direction. Callers use it to
 			// prefer the leftmost element.
-			uStation = num2;
+			uStation = minU;
 			try
 			{
-				double num7 = 0.15;
-				point = val8;
+				double inset = 0.15;
+				point = firstHit;
 				// The marker is placed 15% of the way into the cut span from its left end, at
 				// mid-height. For example, a span from u=2 to u=12 puts it at u=3.5.
-				XYZ val11 = origin + val * (num2 + num7 * Math.Max(0.0, num3 - num2));
-				val11 = new XYZ(val11.X, val11.Y, num);
-				val11 -= val2 * (val11 - origin).DotProduct(val2);
-				point = val11;
+				XYZ insetPoint = origin + right * (minU + inset * Math.Max(0.0, maxU - minU));
+				insetPoint = new XYZ(insetPoint.X, insetPoint.Y, midZ);
+				insetPoint -= viewDir * (insetPoint - origin).DotProduct(viewDir);
+				point = insetPoint;
 			}
 			catch
 			{
 				// If building the inset point throws, the first raw segment end point is used
 				// instead.
-				point = val8;
+				point = firstHit;
 			}
 			return point != null;
 		}
 
 		private static List<Solid> CollectElementSolids(Element element)
 		{
-			List<Solid> list = new List<Solid>();
+			List<Solid> solids = new List<Solid>();
 			if (element == null)
 			{
-				return list;
+				return solids;
 			}
 			try
 			{
-				Options val = new Options();
-				val.ComputeReferences = false;
-				val.IncludeNonVisibleObjects = false;
-				GeometryElement val2 = element.get_Geometry(val);
-				if (val2 == null)
+				Options options = new Options();
+				options.ComputeReferences = false;
+				options.IncludeNonVisibleObjects = false;
+				GeometryElement geometry = element.get_Geometry(options);
+				if (geometry == null)
 				{
-					return list;
+					return solids;
 				}
-				foreach (GeometryObject item in val2)
+				foreach (GeometryObject geometryObject in geometry)
 				{
-					Solid val3 = item as Solid;
+					Solid solid = geometryObject as Solid;
 					// Empty solids are dropped. Instance geometry is expanded one level so family
 					// content is also probed.
-					if (val3 != null && val3.Volume > 1E-12)
+					if (solid != null && solid.Volume > 1E-12)
 					{
-						list.Add(val3);
+						solids.Add(solid);
 					}
-					GeometryInstance val4 = item as GeometryInstance;
-					if (val4 != null)
+					GeometryInstance instance = geometryObject as GeometryInstance;
+					if (instance != null)
 					{
-						GeometryElement instanceGeometry = val4.GetInstanceGeometry();
+						GeometryElement instanceGeometry = instance.GetInstanceGeometry();
 						if (instanceGeometry != null)
 						{
-							foreach (GeometryObject item2 in instanceGeometry)
+							foreach (GeometryObject nested in instanceGeometry)
 							{
-								if (item2 is Solid val5 && val5.Volume > 1E-12)
+								if (nested is Solid nestedSolid && nestedSolid.Volume > 1E-12)
 								{
-									list.Add(val5);
+									solids.Add(nestedSolid);
 								}
 							}
 						}
@@ -2618,7 +2618,7 @@ namespace RevitAIPlugin.Commands
 			catch
 			{
 			}
-			return list;
+			return solids;
 		}
 
 		private static XYZ ProjectPointToSectionPlane(View view, XYZ world)
@@ -2629,11 +2629,11 @@ namespace RevitAIPlugin.Commands
 			}
 			try
 			{
-				XYZ val = view.ViewDirection.Normalize();
-				double num = (world - view.Origin).DotProduct(val);
+				XYZ viewDir = view.ViewDirection.Normalize();
+				double depth = (world - view.Origin).DotProduct(viewDir);
 				// Removes the component along the view direction, putting the point on the plane
 				// through the view origin.
-				return world - val * num;
+				return world - viewDir * depth;
 			}
 			catch
 			{
