@@ -209,7 +209,7 @@ namespace RevitAIPlugin.Commands
 			catch
 			{
 			}
-			return paperMm * (double)scale / 304.8;
+			return paperMm * scale / 304.8;
 		}
 
 		private static void DeleteExistingAiSpecElementsForKinds(Document doc, View view, List<SpecEntry> entries, ElementId bodyTypeId, ElementId bubbleTypeId, ElementId markerDigitTypeId, double noteColumnBubbleRadius, double pickedMarkerRadius, double arcTolModel, ref int replacedBlocks, ref int replacedMarkers)
@@ -788,12 +788,11 @@ namespace RevitAIPlugin.Commands
 			dialog.MainContent = "Choose the roof specification note to add (or none).";
 			dialog.CommonButtons = TaskDialogCommonButtons.Cancel;
 			dialog.DefaultButton = TaskDialogResult.Cancel;
-			TaskDialog val2 = dialog;
-			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Gable timber truss roof");
-			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Mono-pitch timber roof");
-			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Hip timber truss roof");
-			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink4, "No roof note");
-			TaskDialogResult choice = val2.Show();
+			dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Gable timber truss roof");
+			dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Mono-pitch timber roof");
+			dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Hip timber truss roof");
+			dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink4, "No roof note");
+			TaskDialogResult choice = dialog.Show();
 			if (choice == TaskDialogResult.Cancel)
 			{
 				return null;
@@ -820,12 +819,11 @@ namespace RevitAIPlugin.Commands
 			dialog.MainContent = "Choose the foundation specification note to add (or none).";
 			dialog.CommonButtons = TaskDialogCommonButtons.Cancel;
 			dialog.DefaultButton = TaskDialogResult.Cancel;
-			TaskDialog val2 = dialog;
-			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Strip foundation");
-			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Pad foundation");
-			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Raft foundation");
-			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink4, "No foundation note");
-			TaskDialogResult choice = val2.Show();
+			dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Strip foundation");
+			dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Pad foundation");
+			dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Raft foundation");
+			dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink4, "No foundation note");
+			TaskDialogResult choice = dialog.Show();
 			if (choice == TaskDialogResult.Cancel)
 			{
 				return null;
@@ -856,10 +854,9 @@ namespace RevitAIPlugin.Commands
 			dialog.MainContent = "Choose the ground-bearing slab note (or none).";
 			dialog.CommonButtons = TaskDialogCommonButtons.Cancel;
 			dialog.DefaultButton = TaskDialogResult.Cancel;
-			TaskDialog val2 = dialog;
-			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Ground concrete slab");
-			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "No ground-floor slab note");
-			TaskDialogResult choice = val2.Show();
+			dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Ground concrete slab");
+			dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "No ground-floor slab note");
+			TaskDialogResult choice = dialog.Show();
 			if (choice == TaskDialogResult.Cancel)
 			{
 				return null;
@@ -882,11 +879,10 @@ namespace RevitAIPlugin.Commands
 			dialog.MainContent = "Choose the typical Level 2+ / suspended floor construction note (or none).";
 			dialog.CommonButtons = TaskDialogCommonButtons.Cancel;
 			dialog.DefaultButton = TaskDialogResult.Cancel;
-			TaskDialog val2 = dialog;
-			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Suspended concrete slab");
-			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Timber floor");
-			val2.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "No upper-floor note");
-			TaskDialogResult choice = val2.Show();
+			dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Suspended concrete slab");
+			dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Timber floor");
+			dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "No upper-floor note");
+			TaskDialogResult choice = dialog.Show();
 			if (choice == TaskDialogResult.Cancel)
 			{
 				return null;
@@ -1045,7 +1041,7 @@ namespace RevitAIPlugin.Commands
 			}
 			// The radius is half the paper diameter times the scale. A 4 mm bubble at 1:100 gives
 			// a 200 mm radius, about 0.656 ft.
-			return MmToFeet(diameterPaperMm * 0.5 * (double)scale);
+			return MmToFeet(diameterPaperMm * 0.5 * scale);
 		}
 
 		private static List<XYZ> ResolveUpperFloorMarkerCenters(Document doc, View view, XYZ representativePick, ElementId resolvedUpperSlabId, ElementId selectedGroundSlabId, Level architecturalBaseLevel, out string report)
@@ -1403,8 +1399,7 @@ namespace RevitAIPlugin.Commands
 				new XYZ(bb.Min.X, bb.Max.Y, bb.Max.Z)
 			};
 			double maxU = double.MinValue;
-			XYZ[] array2 = corners;
-			foreach (XYZ corner in array2)
+			foreach (XYZ corner in corners)
 			{
 				double u = (transform.OfPoint(corner) - origin).DotProduct(right);
 				if (u > maxU)
@@ -1542,7 +1537,6 @@ namespace RevitAIPlugin.Commands
 					double noteWidthPaper = ClampNoteWidth(doc, bodyType.Id, NoteWidthPaperMm / 304.8);
 					double bubbleWidthPaper = ClampNoteWidth(doc, bubbleType.Id, 0.12);
 					double markerWidthPaper = ClampNoteWidth(doc, markerDigitType.Id, MarkerBubbleWidthPaperFeet);
-					Level val3 = architecturalBaseLevel;
 					XYZ origin = view.Origin;
 					XYZ right = view.RightDirection.Normalize();
 					XYZ up = view.UpDirection.Normalize();
@@ -1652,7 +1646,7 @@ namespace RevitAIPlugin.Commands
 							{
 								groundSlabId = OneClickGround.GetLastConsumedResultId();
 							}
-							SectionTarget target = ResolveUpperSlabTarget(doc, view, groundSlabId, val3);
+							SectionTarget target = ResolveUpperSlabTarget(doc, view, groundSlabId, architecturalBaseLevel);
 							ElementId upperSlabId = ElementId.InvalidElementId;
 							if (target != null && target.Passed && target.ElementIdValue > 0)
 							{
@@ -1660,7 +1654,7 @@ namespace RevitAIPlugin.Commands
 							}
 							ElementId groundSlabElementId = ((groundSlabId > 0) ? GalroLiaElementIdCompat.Create(groundSlabId) : ElementId.InvalidElementId);
 							string report;
-							List<XYZ> replicated = ResolveUpperFloorMarkerCenters(doc, view, markerPoint, upperSlabId, groundSlabElementId, val3, out report);
+							List<XYZ> replicated = ResolveUpperFloorMarkerCenters(doc, view, markerPoint, upperSlabId, groundSlabElementId, architecturalBaseLevel, out report);
 							if (!string.IsNullOrEmpty(report))
 							{
 								failureReason2 = report;
