@@ -1507,7 +1507,7 @@ namespace RevitAIPlugin.Commands
             }
 
             int scale = Math.Max(1, sourceView.Scale);
-            double minClearancePaperFt = MinHorizontalClearancePaperMm / 304.8;
+            double minClearancePaperFt = MinHorizontalClearancePaperMm / MmPerFoot;
             // Enforces at least 3 mm of paper on each side. At 1:50 that is 3 × 50 = 150 mm in the
             // model, which is below the 200 mm margin, so it only matters at scales above 1:66.
             double minClearanceModelFt = minClearancePaperFt * scale;
@@ -1842,12 +1842,12 @@ namespace RevitAIPlugin.Commands
 
             CreateText(doc, view, titleType, new XYZ(left + 0.15, top - 0.55, 0), "DOOR LEGEND");
 
-            DrawLine(doc, view, new XYZ(left, top - 1.0, 0), new XYZ(x3, top - 1.0, 0));
+            DrawLine(doc, view, new XYZ(left, top - TitleHeight, 0), new XYZ(x3, top - TitleHeight, 0));
 
             for (int i = 0; i < groups.Count; i++)
             {
                 DoorGroup g = groups[i];
-                double rowTop = top - 1.0 - (i * RowHeight);
+                double rowTop = top - TitleHeight - (i * RowHeight);
                 double rowBottom = rowTop - RowHeight;
                 double rowCenterY = rowTop - 1.3;
 

@@ -2974,8 +2974,8 @@ public class WindowLegendCommandV2 : IExternalCommand
             return false;
 
         // Feet are converted to whole millimetres. For example, 3.9370 ft × 304.8 = 1200 mm.
-        widthMm = (int)Math.Round(widthFt.Value * 304.8);
-        heightMm = (int)Math.Round(heightFt.Value * 304.8);
+        widthMm = (int)Math.Round(widthFt.Value * MmPerFoot);
+        heightMm = (int)Math.Round(heightFt.Value * MmPerFoot);
 
         return widthMm > 0 && heightMm > 0;
     }

@@ -136,7 +136,7 @@ namespace RevitAIPlugin.Shared
                 }
             }
 
-            double gapFt = MmToFt(8.0);
+            double gapFt = MmToFt(FloorPlanHorizontalGapMm);
             var measures = new List<EElevationGridPending>();
             for (int i = 0; i < ordered.Count; i++)
             {
@@ -309,10 +309,10 @@ namespace RevitAIPlugin.Shared
                 measures.Add(measure);
             }
 
-            double gapH = MmToFt(30.0);
+            double gapH = MmToFt(ElevationHorizontalGapPreferredMm);
             double gapVPreferred = MmToFt(ElevationVerticalGapPreferredMm);
             double gapVMin = MmToFt(ElevationHorizontalGapMinMm);
-            double marginGap = MmToFt(30.0);
+            double marginGap = MmToFt(ElevationVerticalGapMinMm);
             bool placed2x2 = false;
 
             EElevationGridPending[] vpRef;

@@ -361,7 +361,7 @@ namespace RevitAIPlugin.Shared
             if (alignmentOut == null) alignmentOut = new List<FloorPlanRowAlignmentRow>();
             if (skipLog == null) skipLog = new List<string>();
 
-            double gapFt = MmToFt(8.0);
+            double gapFt = MmToFt(FloorPlanHorizontalGapMm);
             List<View> ordered = FloorPlanViewsForHorizontalRow(doc, views);
             int floorPlanViewsConsidered = ordered.Count;
             List<View> pending = new List<View>(ordered);

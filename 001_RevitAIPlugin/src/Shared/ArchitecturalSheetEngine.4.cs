@@ -192,10 +192,10 @@ namespace RevitAIPlugin.Shared
             int pageIndex = 0;
             List<string> elevationLayoutLogs = new List<string>();
 
-            double horizGap = MmToFt(30.0);
+            double horizGap = MmToFt(ElevationHorizontalGapPreferredMm);
             double preferredVertGap = MmToFt(ElevationVerticalGapPreferredMm);
             double minHorizGap = MmToFt(ElevationHorizontalGapMinMm);
-            double minVertGap = MmToFt(30.0);
+            double minVertGap = MmToFt(ElevationVerticalGapMinMm);
 
             while (remaining.Count > 0)
             {

@@ -317,9 +317,9 @@ namespace RevitAIPlugin.Shared
             // The zone width is clamped to the range [MinimumLogoWidthMm, 120] mm. The 0.1 mm
             // tolerance lets a zone of 120.05 mm keep its width, while a 130 mm zone gives 120 mm.
             double widthMm = zoneResult.Width * MmPerFoot;
-            if (widthMm > 120.0 + 0.1)
+            if (widthMm > PreferredLogoWidthMm + 0.1)
             {
-                widthMm = 120.0;
+                widthMm = PreferredLogoWidthMm;
             }
 
             // The gate above accepts zones down to 98% of the minimum, so a zone in that margin
@@ -923,7 +923,7 @@ namespace RevitAIPlugin.Shared
             // width of 120 mm is assumed.
             if (sizedSheets == 0 && branded > 0)
             {
-                lastActualW = 120.0;
+                lastActualW = PreferredLogoWidthMm;
             }
 
             log.AppendLine("SheetsBranded=" + branded);

@@ -70,7 +70,7 @@ namespace RevitAIPlugin.Shared
 
             // Only sizes that measured successfully are joined, so a view that fails to measure
             // adds neither its width nor a gap.
-            double gap = MmToFt(8.0);
+            double gap = MmToFt(FloorPlanHorizontalGapMm);
             double widthFt = 0;
             double heightFt = 0;
             for (int i = 0; i < sizes.Count; i++)
@@ -146,10 +146,10 @@ namespace RevitAIPlugin.Shared
                 return gm;
             }
 
-            double gap = MmToFt(30.0);
+            double gap = MmToFt(ElevationHorizontalGapPreferredMm);
             double stackGap = MmToFt(ElevationVerticalGapPreferredMm);
             double horizontalGapMin = MmToFt(ElevationHorizontalGapMinMm);
-            double secondRowGap = MmToFt(30.0);
+            double secondRowGap = MmToFt(ElevationVerticalGapMinMm);
 
             // mode and the out arrays are set by whichever TryPackElevationSlots call succeeds.
             // They are read only when placedForMeasurement is true.

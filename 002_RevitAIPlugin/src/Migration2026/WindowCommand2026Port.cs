@@ -2029,7 +2029,7 @@ namespace RevitAIPlugin.Migration2026
             double y0 = 0;
             double tableWidth = 7.8;
             // The table height is 1 ft for the title row plus 2.6 ft for each group.
-            int rowCount = groups.Count; double tableHeight = 1.0 + rowCount * RowHeight;
+            int rowCount = groups.Count; double tableHeight = TitleHeight + rowCount * RowHeight;
 
             double colMarkX1 = x0;
             double colMarkX2 = x0 + ColMark;
@@ -2044,12 +2044,12 @@ namespace RevitAIPlugin.Migration2026
             DrawLine(doc, view, new XYZ(colGraphicX2, y0, 0), new XYZ(colGraphicX2, y0 - tableHeight, 0));
 
             CreateText(doc, view, titleType, new XYZ(x0 + 0.15, y0 - 0.55, 0), "WINDOW LEGEND");
-            DrawLine(doc, view, new XYZ(x0, y0 - 1.0, 0), new XYZ(colInfoX2, y0 - 1.0, 0));
+            DrawLine(doc, view, new XYZ(x0, y0 - TitleHeight, 0), new XYZ(colInfoX2, y0 - TitleHeight, 0));
 
             for (int i = 0; i < groups.Count; i++)
             {
                 var row = groups[i];
-                double rowTop = y0 - 1.0 - i * RowHeight;
+                double rowTop = y0 - TitleHeight - i * RowHeight;
                 double rowBottom = rowTop - RowHeight;
                 double rowCenterY = rowTop - (RowHeight / 2.0);
                 double centerX = colMarkX2 + (ColGraphic / 2.0);
