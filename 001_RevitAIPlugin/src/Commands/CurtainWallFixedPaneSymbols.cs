@@ -39,7 +39,7 @@ namespace RevitAIPlugin.Commands
         {
             sheetPoint = null;
             failureReason = null;
-            if ((object)view == null || (object)viewport == null || (object)modelPoint == null)
+            if (view == null || viewport == null || modelPoint == null)
             {
                 failureReason = "NullInputs";
                 return false;
@@ -50,7 +50,7 @@ namespace RevitAIPlugin.Commands
                 XYZ origin = view.Origin;
                 XYZ right = view.RightDirection;
                 XYZ up = view.UpDirection;
-                if ((object)origin == null || (object)right == null || (object)up == null)
+                if (origin == null || right == null || up == null)
                 {
                     failureReason = "MissingViewBasis";
                     return false;
@@ -63,7 +63,7 @@ namespace RevitAIPlugin.Commands
                 double pointV = (modelPoint - origin).DotProduct(up);
 
                 BoundingBoxXYZ cropBox = view.CropBox;
-                if ((object)cropBox == null || (object)cropBox.Transform == null)
+                if (cropBox == null || cropBox.Transform == null)
                 {
                     failureReason = "MissingCropBox";
                     return false;
@@ -106,7 +106,7 @@ namespace RevitAIPlugin.Commands
                 sheetPoint = new XYZ(boxCentre.X + rotatedU, boxCentre.Y + rotatedV, 0);
 
                 Outline outline = viewport.GetBoxOutline();
-                if ((object)outline == null)
+                if (outline == null)
                 {
                     failureReason = "MissingViewportOutline";
                     return false;
@@ -148,7 +148,7 @@ namespace RevitAIPlugin.Commands
             minY = 0;
             maxY = 0;
             failureReason = null;
-            if ((object)modelBox == null)
+            if (modelBox == null)
             {
                 failureReason = "MissingModelBox";
                 return false;
@@ -190,7 +190,7 @@ namespace RevitAIPlugin.Commands
             }
 
             BoundingBoxXYZ cropBox = view.CropBox;
-            if ((object)cropBox == null || (object)cropBox.Transform == null)
+            if (cropBox == null || cropBox.Transform == null)
             {
                 failureReason = "MissingCropBox";
                 return false;
@@ -272,7 +272,7 @@ namespace RevitAIPlugin.Commands
             item.FixedPaneAuditPassed = true;
             item.FixedPaneFailureReason = string.Empty;
 
-            if ((object)wall == null || (object)wall.CurtainGrid == null)
+            if (wall == null || wall.CurtainGrid == null)
             {
                 item.FixedPaneFailureReason = "NoCurtainGrid";
                 item.FixedPaneAuditPassed = false;
@@ -303,7 +303,7 @@ namespace RevitAIPlugin.Commands
                 // The header is written before any check, so every panel id, even an unreadable
                 // one, gets its own audit block.
                 AppendPanelHeader(audit, item, wall, panelId);
-                if ((object)panel == null)
+                if (panel == null)
                 {
                     item.FixedPaneSkippedCount++;
                     AppendSkippedPanel(audit, item, panel, null, null, false, "PanelMissing", null, null, false, ElementId.InvalidElementId, false, false, true);
@@ -313,11 +313,11 @@ namespace RevitAIPlugin.Commands
                 string familyName = string.Empty;
                 string typeName = string.Empty;
                 ElementType panelType = doc.GetElement(panel.GetTypeId()) as ElementType;
-                if ((object)panelType != null)
+                if (panelType != null)
                 {
                     typeName = panelType.Name ?? string.Empty;
                     Parameter familyParameter = panelType.get_Parameter(BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM);
-                    if ((object)familyParameter != null)
+                    if (familyParameter != null)
                     {
                         familyName = familyParameter.AsString() ?? string.Empty;
                     }
@@ -327,7 +327,7 @@ namespace RevitAIPlugin.Commands
                 // The view-specific box is tried first. The model box is the fallback, for example
                 // when the panel is not visible in the section.
                 BoundingBoxXYZ panelBox = panel.get_BoundingBox(section) ?? panel.get_BoundingBox(null);
-                if ((object)panelBox == null)
+                if (panelBox == null)
                 {
                     item.FixedPaneSkippedCount++;
                     AppendSkippedPanel(audit, item, panel, familyName, typeName, false, "NoBoundingBox", null, null, false, ElementId.InvalidElementId, false, false, false);
@@ -458,7 +458,7 @@ namespace RevitAIPlugin.Commands
                 }
 
                 TextNote symbol = GalroLiaOperations.CreateTextNote(doc, sheet, sheetPoint, "F", textType);
-                if ((object)symbol == null)
+                if (symbol == null)
                 {
                     item.FixedPaneSkippedCount++;
                     item.FixedPaneAuditPassed = false;
@@ -559,7 +559,7 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static bool IsFixedPanel(Element panel, string familyName, string typeName, BoundingBoxXYZ panelBox, ViewSection section, List<Element> openings, List<ElementId> doorIds, List<ElementId> windowIds, out string reason)
         {
-            if ((object)panel.Category != null)
+            if (panel.Category != null)
             {
                 long categoryId = GalroLiaElementIdCompat.GetValue(panel.Category.Id);
                 if (categoryId == (long)BuiltInCategory.OST_Doors)
@@ -594,13 +594,13 @@ namespace RevitAIPlugin.Commands
             for (int openingIndex = 0; openingIndex < openings.Count; openingIndex++)
             {
                 Element opening = openings[openingIndex];
-                if ((object)opening == null || (object)opening.Category == null)
+                if (opening == null || opening.Category == null)
                 {
                     continue;
                 }
 
                 BoundingBoxXYZ openingBox = opening.get_BoundingBox(section);
-                if ((object)openingBox == null || !OverlapsSignificantly(panelBox, openingBox))
+                if (openingBox == null || !OverlapsSignificantly(panelBox, openingBox))
                 {
                     continue;
                 }
@@ -634,7 +634,7 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static bool OverlapsSignificantly(BoundingBoxXYZ first, BoundingBoxXYZ second)
         {
-            if ((object)first == null || (object)second == null)
+            if (first == null || second == null)
             {
                 return false;
             }
@@ -714,13 +714,13 @@ namespace RevitAIPlugin.Commands
                 foreach (ElementId mullionId in mullionIds)
                 {
                     Element mullion = doc.GetElement(mullionId);
-                    if ((object)mullion == null)
+                    if (mullion == null)
                     {
                         continue;
                     }
 
                     BoundingBoxXYZ mullionBox = mullion.get_BoundingBox(section);
-                    if ((object)mullionBox == null)
+                    if (mullionBox == null)
                     {
                         continue;
                     }
@@ -835,7 +835,7 @@ namespace RevitAIPlugin.Commands
                 }
             }
 
-            if ((object)bestPoint == null)
+            if (bestPoint == null)
             {
                 return false;
             }
@@ -850,14 +850,14 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static bool IsNearAny(XYZ point, List<XYZ> points, double tolerance)
         {
-            if ((object)point == null || points == null)
+            if (point == null || points == null)
             {
                 return false;
             }
 
             for (int index = 0; index < points.Count; index++)
             {
-                if ((object)points[index] != null && point.DistanceTo(points[index]) <= tolerance)
+                if (points[index] != null && point.DistanceTo(points[index]) <= tolerance)
                 {
                     return true;
                 }
@@ -875,7 +875,7 @@ namespace RevitAIPlugin.Commands
             try
             {
                 BoundingBoxXYZ noteBox = note.get_BoundingBox(sheet);
-                if ((object)noteBox == null)
+                if (noteBox == null)
                 {
                     return;
                 }
@@ -979,7 +979,7 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static string FormatPoint(XYZ point)
         {
-            if ((object)point == null)
+            if (point == null)
             {
                 return string.Empty;
             }

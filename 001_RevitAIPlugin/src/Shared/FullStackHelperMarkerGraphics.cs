@@ -101,7 +101,7 @@ namespace RevitAIPlugin.Shared
                 if (detailCurve is CurveElement cv)
                     cv.LineStyle = style;
                 else
-                    ((CurveElement)detailCurve).LineStyle = style;
+                    detailCurve.LineStyle = style;
                 return true;
             }
             catch
