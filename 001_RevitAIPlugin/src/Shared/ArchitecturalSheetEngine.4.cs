@@ -510,13 +510,13 @@ namespace RevitAIPlugin.Shared
         }
 
         /// <summary>
-        /// Here "log" is the usable sheet rectangle in feet, not a text log. Unused cells come back
+        /// The grid is fitted into the usable sheet rectangle, in feet. Unused cells come back
         /// null, with row and column set to -1.
         /// </summary>
         private static bool TryElevationGridAttempt(
             List<EElevationGridPending> pending,
             int count,
-            SheetRectFt log,
+            SheetRectFt usable,
             double horizGap,
             double preferredVertGap,
             double minHorizGap,
@@ -534,7 +534,7 @@ namespace RevitAIPlugin.Shared
             cols = new[] { 0, 1, 0, 1 };
             chosenLayout = layoutLabel;
 
-            if (pending == null || pending.Count < count || log == null)
+            if (pending == null || pending.Count < count || usable == null)
                 return false;
 
             for (int i = 0; i < count; i += 1)
@@ -564,7 +564,7 @@ namespace RevitAIPlugin.Shared
 
                 // If the preferred gaps overflow either direction, both gaps drop to their
                 // minimums before the final fit test.
-                if (totalW > log.Width || totalH > log.Height)
+                if (totalW > usable.Width || totalH > usable.Height)
                 {
                     horiz = minHorizGap;
                     vert = minVertGap;
@@ -574,16 +574,16 @@ namespace RevitAIPlugin.Shared
 
                 // The 1e-6 ft tolerance lets a grid that exactly fills the rectangle pass despite
                 // rounding.
-                if (totalW > log.Width + 1e-6 || totalH > log.Height + 1e-6)
+                if (totalW > usable.Width + 1e-6 || totalH > usable.Height + 1e-6)
                     return false;
 
                 // This centres the whole grid in the rectangle. Example: columns 0.9 and 1.0 ft
                 // with a 0.1 ft gap give totalW 2.0. In a 2.4 ft wide rect at MinX 0, startX is
                 // 0.2 and cell 0 centres at x 0.65. The Max(0, ...) stops a within-tolerance
                 // overshoot from shifting the start outward.
-                double startX = log.MinX + Math.Max(0, (log.Width - totalW) * 0.5);
+                double startX = usable.MinX + Math.Max(0, (usable.Width - totalW) * 0.5);
                 // Y runs downward from the top edge, so rows are laid out top to bottom.
-                double startY = log.MaxY - Math.Max(0, (log.Height - totalH) * 0.5);
+                double startY = usable.MaxY - Math.Max(0, (usable.Height - totalH) * 0.5);
 
                 centres[0] = new XYZ(startX + col0W * 0.5, startY - row0H * 0.5, 0);
                 centres[1] = new XYZ(startX + col0W + horiz + col1W * 0.5, startY - row0H * 0.5, 0);
@@ -609,17 +609,17 @@ namespace RevitAIPlugin.Shared
 
                 // Only the vertical gap can shrink in a single column. The width is the widest
                 // view with no gap.
-                if (totalH > log.Height)
+                if (totalH > usable.Height)
                 {
                     vert = minVertGap;
                     totalH = c0h + vert + c1h;
                 }
 
-                if (totalW > log.Width + 1e-6 || totalH > log.Height + 1e-6)
+                if (totalW > usable.Width + 1e-6 || totalH > usable.Height + 1e-6)
                     return false;
 
-                double startX = log.MinX + Math.Max(0, (log.Width - totalW) * 0.5);
-                double startY = log.MaxY - Math.Max(0, (log.Height - totalH) * 0.5);
+                double startX = usable.MinX + Math.Max(0, (usable.Width - totalW) * 0.5);
+                double startY = usable.MaxY - Math.Max(0, (usable.Height - totalH) * 0.5);
 
                 centres[0] = new XYZ(startX + colW * 0.5, startY - c0h * 0.5, 0);
                 centres[1] = new XYZ(startX + colW * 0.5, startY - c0h - vert - c1h * 0.5, 0);
@@ -642,17 +642,17 @@ namespace RevitAIPlugin.Shared
                 double totalH = rowH;
 
                 // Only the horizontal gap can shrink in a single row.
-                if (totalW > log.Width)
+                if (totalW > usable.Width)
                 {
                     horiz = minHorizGap;
                     totalW = c0w + horiz + c1w;
                 }
 
-                if (totalW > log.Width + 1e-6 || totalH > log.Height + 1e-6)
+                if (totalW > usable.Width + 1e-6 || totalH > usable.Height + 1e-6)
                     return false;
 
-                double startX = log.MinX + Math.Max(0, (log.Width - totalW) * 0.5);
-                double startY = log.MaxY - Math.Max(0, (log.Height - totalH) * 0.5);
+                double startX = usable.MinX + Math.Max(0, (usable.Width - totalW) * 0.5);
+                double startY = usable.MaxY - Math.Max(0, (usable.Height - totalH) * 0.5);
 
                 centres[0] = new XYZ(startX + c0w * 0.5, startY - rowH * 0.5, 0);
                 centres[1] = new XYZ(startX + c0w + horiz + c1w * 0.5, startY - rowH * 0.5, 0);
@@ -669,12 +669,12 @@ namespace RevitAIPlugin.Shared
                 cells[3] = null;
 
                 double c0w = cells[0].UnshrunkW, c0h = cells[0].ViewportHeight;
-                if (c0w > log.Width + 1e-6 || c0h > log.Height + 1e-6)
+                if (c0w > usable.Width + 1e-6 || c0h > usable.Height + 1e-6)
                     return false;
 
                 // A single view is centred on the rectangle directly. Its own size only matters
                 // for the fit test.
-                centres[0] = log.Centre;
+                centres[0] = usable.Centre;
                 return true;
             }
 
@@ -684,7 +684,7 @@ namespace RevitAIPlugin.Shared
         private static bool CreateElevationSlot(
             Document doc,
             ViewSheet sheet,
-            SheetRectFt log,
+            SheetRectFt usable,
             View view,
             Action regenerate,
             out EElevationGridPending pending,
@@ -695,7 +695,7 @@ namespace RevitAIPlugin.Shared
             string placeError;
             // The view is first dropped at the rectangle centre only so its real size can be
             // measured. The grid moves it afterwards.
-            if (!TryPlaceViewAtCentre(doc, sheet, view, log.Centre, out placed, out placeError))
+            if (!TryPlaceViewAtCentre(doc, sheet, view, usable.Centre, out placed, out placeError))
             {
                 if (skipLog != null)
                     skipLog.Add("viewId=" + GalroLiaElementIdCompat.GetValue(view.Id).ToString() + " skipped=" + (placeError ?? "placeFailed"));
@@ -740,8 +740,8 @@ namespace RevitAIPlugin.Shared
                 ViewName = view.Name ?? "",
                 UnshrunkW = w,
                 ViewportHeight = h,
-                CentreX = centre != null ? centre.X : log.Centre.X,
-                CentreY = centre != null ? centre.Y : log.Centre.Y
+                CentreX = centre != null ? centre.X : usable.Centre.X,
+                CentreY = centre != null ? centre.Y : usable.Centre.Y
             };
             return true;
         }

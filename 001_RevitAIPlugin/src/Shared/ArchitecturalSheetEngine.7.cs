@@ -20,7 +20,7 @@ namespace RevitAIPlugin.Shared
             ViewSheet? sheetContext,
             SheetRectFt safeRect,
             IList<RevitView> plans,
-            Action log,
+            Action regenerate,
             StringBuilder sb)
         {
             var gm = new GroupMeasurement { Name = "FloorPlans" };
@@ -53,7 +53,7 @@ namespace RevitAIPlugin.Shared
                 // Null entries are skipped without breaking the loop, so a gap in the list only
                 // shrinks the row.
                 if (hv == null) continue;
-                if (TryMeasureSelectedOrCreateHypothetical(doc, sheetContext, safeRect, hv, log, out var s, hypotheticalIds))
+                if (TryMeasureSelectedOrCreateHypothetical(doc, sheetContext, safeRect, hv, regenerate, out var s, hypotheticalIds))
                     sizes.Add(s);
             }
 
@@ -103,7 +103,7 @@ namespace RevitAIPlugin.Shared
             ViewSheet? sheetContext,
             SheetRectFt safeRect,
             IList<RevitView> elevs,
-            Action log,
+            Action regenerate,
             StringBuilder sb)
         {
             var gm = new GroupMeasurement { Name = "Elevations" };
@@ -132,7 +132,7 @@ namespace RevitAIPlugin.Shared
             int take = Math.Min(4, list.Count);
             for (int i = 0; i < take; i++)
             {
-                if (TryMeasureSelectedOrCreateHypothetical(doc, sheetContext, safeRect, list[i], log, out var s, hypotheticalIds))
+                if (TryMeasureSelectedOrCreateHypothetical(doc, sheetContext, safeRect, list[i], regenerate, out var s, hypotheticalIds))
                     sizes.Add(s);
             }
 
@@ -269,7 +269,7 @@ namespace RevitAIPlugin.Shared
             ViewSheet? sheetContext,
             SheetRectFt safeRect,
             IList<RevitView> sections,
-            Action log,
+            Action regenerate,
             StringBuilder sb)
         {
             var gm = new GroupMeasurement { Name = "Sections" };
@@ -297,7 +297,7 @@ namespace RevitAIPlugin.Shared
             var hypotheticalIds = new List<ElementId>();
             for (int i = 0; i < ord.Count; i++)
             {
-                if (TryMeasureSelectedOrCreateHypothetical(doc, sheetContext, safeRect, ord[i], log, out var s, hypotheticalIds))
+                if (TryMeasureSelectedOrCreateHypothetical(doc, sheetContext, safeRect, ord[i], regenerate, out var s, hypotheticalIds))
                     sizes.Add(s);
             }
 
@@ -443,7 +443,7 @@ namespace RevitAIPlugin.Shared
             ViewSheet? contextSheet,
             SheetRectFt safeRect,
             RevitView sourceView,
-            Action log,
+            Action regenerate,
             out EElevationGridPending size,
             ICollection<ElementId>? hypotheticalIds)
         {
@@ -473,7 +473,7 @@ namespace RevitAIPlugin.Shared
 
             // Not on a sheet yet: measure through a temporary viewport.
             var hypoLog = new List<string>();
-            if (!CreateElevationSlot(doc, contextSheet, safeRect, sourceView, log, out size, hypoLog))
+            if (!CreateElevationSlot(doc, contextSheet, safeRect, sourceView, regenerate, out size, hypoLog))
                 return false;
 
             // Only valid temporary viewport ids are recorded, so cleanup never receives an invalid
