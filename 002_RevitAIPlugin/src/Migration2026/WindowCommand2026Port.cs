@@ -64,86 +64,86 @@ namespace RevitAIPlugin.Migration2026
         {
             public string DisplayMark
             {
-                get; // lint-suppress: L022
-                set; // lint-suppress: L022
+                get;
+                set;
             }
 
             public string ViewName
             {
-                get; // lint-suppress: L022
-                set; // lint-suppress: L022
+                get;
+                set;
             }
 
             public int WidthMm
             {
-                get; // lint-suppress: L022
-                set; // lint-suppress: L022
+                get;
+                set;
             }
 
             public int HeightMm
             {
-                get; // lint-suppress: L022
-                set; // lint-suppress: L022
+                get;
+                set;
             }
 
             public int Quantity
             {
-                get; // lint-suppress: L022
-                set; // lint-suppress: L022
+                get;
+                set;
             }
 
             public string FamilyName
             {
-                get; // lint-suppress: L022
-                set; // lint-suppress: L022
+                get;
+                set;
             }
 
             public string TypeName
             {
-                get; // lint-suppress: L022
-                set; // lint-suppress: L022
+                get;
+                set;
             }
 
             public bool UsedSymbolicFallback
             {
-                get; // lint-suppress: L022
-                set; // lint-suppress: L022
+                get;
+                set;
             }
 
             public string FallbackReason
             {
-                get; // lint-suppress: L022
-                set; // lint-suppress: L022
+                get;
+                set;
             }
 
             public ElementId SymbolElementId
             {
-                get; // lint-suppress: L022
-                set; // lint-suppress: L022
+                get;
+                set;
             }
 
             public ElementId RepresentativeInstanceId
             {
-                get; // lint-suppress: L022
-                set; // lint-suppress: L022
+                get;
+                set;
             }
 
             public List<ElementId> InstanceIds
             {
-                get; // lint-suppress: L022
-                set; // lint-suppress: L022
+                get;
+                set;
             }
 
             public bool SymbolFailed
             {
-                get; // lint-suppress: L022
-                set; // lint-suppress: L022
+                get;
+                set;
             }
 
             public ElementId SourceViewId
             {
-                get; // lint-suppress: L022 (initialised to InvalidElementId)
-                set; // lint-suppress: L022 (initialised to InvalidElementId)
+                get;
+                set;
             } = ElementId.InvalidElementId;
         }
 
