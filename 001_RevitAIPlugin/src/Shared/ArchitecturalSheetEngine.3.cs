@@ -50,7 +50,7 @@ namespace RevitAIPlugin.Shared
             double sMinU = so.Min.U, sMinV = so.Min.V, sMaxU = so.Max.U, sMaxV = so.Max.V;
 
             double clr = MmToFt(BrandingClearOfTitleBlockMm);
-            double mTbStripMm = MmToFt(10), leftPad = MmToFt(10);
+            double bottomClear = MmToFt(10), rightPad = MmToFt(10);
             double logoW = MmToFt(120);
             double logoH = logoW * LogoAspectHeightOverWidth;
 
@@ -72,7 +72,7 @@ namespace RevitAIPlugin.Shared
                 // Its bottom sits a fixed 10 mm above the sheet bottom.
                 double drawingMaxX = innerTbEdgeMaxX - clr;
                 double mLeft = drawingMaxX - logoW;
-                double mBottom = sMinV + mTbStripMm;
+                double mBottom = sMinV + bottomClear;
                 double mTop = mBottom + logoH;
                 double floorMinX = usable != null ? usable.MinX : sMinU + MmToFt(10);
                 // The logo keeps at least 2 mm from the left floor. If it would cross that, it is
@@ -113,7 +113,7 @@ namespace RevitAIPlugin.Shared
                 // right-aligned to the drawing area.
                 double mBottom = innerEdgeMinY + clr;
                 double mTop = mBottom + logoH;
-                double drawingMaxX = sMaxU - leftPad;
+                double drawingMaxX = sMaxU - rightPad;
                 // The extra clearance is taken only when the usable area ends left of the 10 mm
                 // sheet pad.
                 if (usable != null && usable.MaxX < drawingMaxX)

@@ -340,10 +340,10 @@ namespace RevitAIPlugin.Shared
 
             List<Outline> blockers = CollectSheetExclusionOutlines(doc, sheet);
             // Blockers are padded by 15 mm on every side so new content keeps a margin from
-            // existing viewports, schedules and bands. The name excludeMm holds a value already in
+            // existing viewports, schedules and bands; excludeFt holds that margin in
             // feet.
-            double excludeMm = ArchitecturalSheetEngine.MmToFt(15.0);
-            ArchitecturalSheetEngine.SheetRectFt usable = SubtractOutlinesFromInner(inner, blockers, excludeMm);
+            double excludeFt = ArchitecturalSheetEngine.MmToFt(15.0);
+            ArchitecturalSheetEngine.SheetRectFt usable = SubtractOutlinesFromInner(inner, blockers, excludeFt);
             if (usable == null || usable.Width < 1e-6 || usable.Height < 1e-6)
                 return null;
 
@@ -364,7 +364,7 @@ namespace RevitAIPlugin.Shared
         private static ArchitecturalSheetEngine.SheetRectFt SubtractOutlinesFromInner(
             ArchitecturalSheetEngine.SheetRectFt outer,
             List<Outline> blockers,
-            double excludeMm)
+            double excludeFt)
         {
             if (outer == null)
                 return null;
@@ -383,10 +383,10 @@ namespace RevitAIPlugin.Shared
                         // to zero or negative size and is dropped.
                         ArchitecturalSheetEngine.SheetRectFt br = new ArchitecturalSheetEngine.SheetRectFt
                         {
-                            MinX = Math.Max(outer.MinX, o.MinimumPoint.X - excludeMm),
-                            MaxX = Math.Min(outer.MaxX, o.MaximumPoint.X + excludeMm),
-                            MinY = Math.Max(outer.MinY, o.MinimumPoint.Y - excludeMm),
-                            MaxY = Math.Min(outer.MaxY, o.MaximumPoint.Y + excludeMm)
+                            MinX = Math.Max(outer.MinX, o.MinimumPoint.X - excludeFt),
+                            MaxX = Math.Min(outer.MaxX, o.MaximumPoint.X + excludeFt),
+                            MinY = Math.Max(outer.MinY, o.MinimumPoint.Y - excludeFt),
+                            MaxY = Math.Min(outer.MaxY, o.MaximumPoint.Y + excludeFt)
                         };
                         if (br.Width <= 1e-9 || br.Height <= 1e-9)
                             continue;
@@ -953,12 +953,12 @@ namespace RevitAIPlugin.Shared
                 return false;
             }
 
-            // clearMm holds feet. The box may overshoot the free rectangle by a quarter of 10 mm
+            // The box may overshoot the free rectangle by a quarter of 10 mm
             // but must keep a full 10 mm from blockers.
-            double clearMm = ArchitecturalSheetEngine.MmToFt(10.0);
+            double clearFt = ArchitecturalSheetEngine.MmToFt(10.0);
             // A schedule that does not fit is deleted inside the caller's transaction, so the next
             // selected sheet can be tried.
-            if (!OutlineInside(actual, rect, clearMm * 0.25) || ArchitecturalSheetEngine.OutlinesCollide(actual, blockers, clearMm))
+            if (!OutlineInside(actual, rect, clearFt * 0.25) || ArchitecturalSheetEngine.OutlinesCollide(actual, blockers, clearFt))
             {
                 TryDeleteElement(doc, instance.Id);
                 return false;
