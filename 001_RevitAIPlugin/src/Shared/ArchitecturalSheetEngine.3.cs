@@ -50,8 +50,8 @@ namespace RevitAIPlugin.Shared
             double sMinU = so.Min.U, sMinV = so.Min.V, sMaxU = so.Max.U, sMaxV = so.Max.V;
 
             double clr = MmToFt(BrandingClearOfTitleBlockMm);
-            double bottomClear = MmToFt(10), rightPad = MmToFt(10);
-            double logoW = MmToFt(120);
+            double bottomClear = MmToFt(BrandingClearOfBottomBorderMm), rightPad = MmToFt(BrandingClearOfRightBorderMm);
+            double logoW = MmToFt(PreferredLogoWidthMm);
             double logoH = logoW * LogoAspectHeightOverWidth;
 
             if (string.Equals(orientation, "Right", StringComparison.OrdinalIgnoreCase))
@@ -227,8 +227,8 @@ namespace RevitAIPlugin.Shared
             // The title block box is grown by the safety pad on every side before it is cut out of
             // the margin rectangle.
             double tbPadFt = MmToFt(TitleBlockSafetyPadMm);
-            double mLeftFt = MmToFt(15);
-            double mRightFt = MmToFt(15);
+            double mLeftFt = MmToFt(LeftMarginMm);
+            double mRightFt = MmToFt(RightMarginMm);
             double mTopFt = MmToFt(TopMarginMm);
             double mBotFt = MmToFt(10);
 
