@@ -498,12 +498,12 @@ namespace RevitAIPlugin.Shared
                 }
 
                 double maxH = row.Max(r => r.ViewportHeight);
-                // Despite its name, this is the common top edge of the row, half a gap below the
+                // This is the common top edge of the row, half a gap below the
                 // usable top. It is pulled up if the tallest view would drop below the usable
                 // bottom. For example, with an 8 mm gap, the top starts 4 mm below MaxY.
-                double commonBottom = usable.MaxY - gapFt * 0.5;
-                if (commonBottom - maxH < usable.MinY + gapFt * 0.5)
-                    commonBottom = usable.MinY + gapFt * 0.5 + maxH;
+                double commonTop = usable.MaxY - gapFt * 0.5;
+                if (commonTop - maxH < usable.MinY + gapFt * 0.5)
+                    commonTop = usable.MinY + gapFt * 0.5 + maxH;
 
                 double totalWidth = row.Sum(r => r.UnshrunkW) + gapFt * Math.Max(0, row.Count - 1);
                 // The row is centred horizontally. A row wider than the usable area starts at MinX
@@ -520,7 +520,7 @@ namespace RevitAIPlugin.Shared
 
                     double topBefore = p.CentreY + p.ViewportHeight * 0.5;
                     double desiredCenterX = xStart + p.UnshrunkW * 0.5;
-                    double desiredCenterY = commonBottom - p.ViewportHeight * 0.5;
+                    double desiredCenterY = commonTop - p.ViewportHeight * 0.5;
 
                     try
                     {
@@ -557,9 +557,9 @@ namespace RevitAIPlugin.Shared
                         ViewportHeightMm = vh * MmPerFoot,
                         TopBeforeMm = topBefore * MmPerFoot,
                         TopAfterMm = topAfter * MmPerFoot,
-                        CommonTopMm = commonBottom * MmPerFoot,
+                        CommonTopMm = commonTop * MmPerFoot,
                         HorizontalGapToPreviousMm = double.IsNaN(gapFromPrev) ? 0.0 : gapFromPrev * MmPerFoot,
-                        Aligned = Math.Abs(topAfter - commonBottom) * MmPerFoot <= 1.0
+                        Aligned = Math.Abs(topAfter - commonTop) * MmPerFoot <= 1.0
                     };
                     alignmentOut.Add(alignRow);
 

@@ -11,9 +11,9 @@ namespace RevitAIPlugin.Shared
     public static class GalroLiaStandardSheetService
     {
         /// <summary>
-        /// Always returns the default profile; there is no failure path despite the Try prefix.
+        /// Always returns the default profile.
         /// </summary>
-        public static GalroLiaStandardSheetProfile TryGetProfile()
+        public static GalroLiaStandardSheetProfile GetProfile()
         {
             return GalroLiaStandardSheetProfile.Default;
         }

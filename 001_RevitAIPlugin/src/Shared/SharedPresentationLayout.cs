@@ -219,10 +219,10 @@ namespace RevitAIPlugin.Shared
 
                 // Edge windows: need MORE concentration on reserved side.
                 double rightWindowMinX = sw * 0.72;
-                // Despite its name this is the left-edge window: points with X at or below 28% of
+                // This is the left-edge window: points with X at or below 28% of
                 // the sheet width count toward a left reserved strip. For an 841 mm sheet that is
                 // 235.48 mm; the right window starts at 605.52 mm.
-                double rightWindowMaxX = sw * 0.28;
+                double leftWindowMaxX = sw * 0.28;
                 double bottomWindowMaxY = sh * 0.28;
                 double topWindowMinY    = sh * 0.72;
 
@@ -241,7 +241,7 @@ namespace RevitAIPlugin.Shared
                     if (Math.Abs(p.X) < 50.0 && Math.Abs(p.Y) < 50.0) { xMm = p.X * FeetToMmLocal; yMm = p.Y * FeetToMmLocal; }
 
                     if (xMm >= rightWindowMinX) { rightCnt++; if (xMm < rightMinX)  rightMinX = xMm; }
-                    if (xMm <= rightWindowMaxX) { leftCnt++;  if (xMm > leftMaxX)   leftMaxX  = xMm; }
+                    if (xMm <= leftWindowMaxX) { leftCnt++;  if (xMm > leftMaxX)   leftMaxX  = xMm; }
                     if (yMm <= bottomWindowMaxY) { botCnt++;  if (yMm > botMaxY)    botMaxY   = yMm; }
                     if (yMm >= topWindowMinY)   { topCnt++;   if (yMm < topMinY)   topMinY   = yMm; }
                 }
