@@ -156,7 +156,7 @@ namespace RevitAIPlugin.Commands
                 return result;
             }
 
-            var textEntries = new List<WindowTextNuanceRecord>();
+            var textEntries = new List<WindowTextPlacement>();
             Stopwatch viewportStopwatch = new Stopwatch();
             Stopwatch textStopwatch = new Stopwatch();
 
@@ -301,7 +301,7 @@ namespace RevitAIPlugin.Commands
             // composer must index with the same ordering.
             List<WindowPresentationItem> placeable = SortForSheetPlacement(doc, items, result, log);
             result.Items.AddRange(items);
-            var textEntries = new List<WindowTextNuanceRecord>();
+            var textEntries = new List<WindowTextPlacement>();
             Stopwatch viewportStopwatch = new Stopwatch();
 
             using (TransactionGroup group = new TransactionGroup(doc, "Place Window Panels On Shared Openings"))
@@ -969,7 +969,7 @@ namespace RevitAIPlugin.Commands
             WindowPresentationSettings settings,
             WindowPresentationRunResult result,
             StringBuilder log,
-            List<WindowTextNuanceRecord> textEntries,
+            List<WindowTextPlacement> textEntries,
             Stopwatch viewportStopwatch,
             string sheetNamePrefix,
             string sheetNumberPrefix,
@@ -1384,7 +1384,7 @@ namespace RevitAIPlugin.Commands
             WindowPresentationRunResult result,
             StringBuilder log,
             List<WindowPresentationItem> oversized,
-            List<WindowTextNuanceRecord> textEntries,
+            List<WindowTextPlacement> textEntries,
             Stopwatch viewportStopwatch)
         {
             item.SheetId = sheet.Id;
@@ -1553,7 +1553,7 @@ namespace RevitAIPlugin.Commands
             WindowPresentationSettings settings,
             int sheetIndex,
             WindowPresentationRunResult result,
-            List<WindowTextNuanceRecord> textEntries)
+            List<WindowTextPlacement> textEntries)
         {
             TextNoteType headingType = FindTextNoteType(doc, "GALROLIA Sheet Heading 4.0mm", "AI Sheet Heading 4.0mm");
             string heading = "WINDOW SCHEDULE AND ELEVATIONS";
@@ -1616,7 +1616,7 @@ namespace RevitAIPlugin.Commands
             WindowPresentationSettings settings,
             WindowPresentationRunResult result,
             ElementId fillId,
-            List<WindowTextNuanceRecord> textEntries)
+            List<WindowTextPlacement> textEntries)
         {
             TextNoteType codeType = FindTextNoteType(doc, "GALROLIA Cell Code 3.5mm", "AI Cell Code 3.5mm");
             TextNoteType textType = FindTextNoteType(doc, "GALROLIA Cell Text 2.5mm", "AI Cell Text 2.5mm");
@@ -1738,7 +1738,7 @@ namespace RevitAIPlugin.Commands
             WindowPresentationItem item,
             WindowPresentationSettings settings,
             WindowPresentationRunResult result,
-            List<WindowTextNuanceRecord> textEntries)
+            List<WindowTextPlacement> textEntries)
         {
             TextNoteType textType = FindTextNoteType(doc, "GALROLIA Cell Text 2.5mm", "AI Cell Text 2.5mm");
             const int rowCount = 4;
@@ -1814,7 +1814,7 @@ namespace RevitAIPlugin.Commands
         }
 
         private static void RecordTextEntry(
-            List<WindowTextNuanceRecord> entries,
+            List<WindowTextPlacement> entries,
             TextNote note,
             ViewSheet sheet,
             WindowSheetRectFt target,
@@ -1827,7 +1827,7 @@ namespace RevitAIPlugin.Commands
             if (entries == null || note == null || sheet == null || target == null)
                 return;
 
-            entries.Add(new WindowTextNuanceRecord
+            entries.Add(new WindowTextPlacement
             {
                 TextNoteId = note.Id,
                 SheetId = sheet.Id,
@@ -1842,7 +1842,7 @@ namespace RevitAIPlugin.Commands
 
         private static void BatchCentreStandardTextNotes(
             Document doc,
-            List<WindowTextNuanceRecord> entries,
+            List<WindowTextPlacement> entries,
             WindowPresentationRunResult result,
             StringBuilder log,
             WindowPresentationSettings settings)
@@ -1856,7 +1856,7 @@ namespace RevitAIPlugin.Commands
             Regenerate(doc, result, "textBatchMeasure");
 
             var moves = new List<KeyValuePair<ElementId, XYZ>>();
-            foreach (WindowTextNuanceRecord entry in entries)
+            foreach (WindowTextPlacement entry in entries)
             {
                 TextNote note = doc.GetElement(entry.TextNoteId) as TextNote;
                 ViewSheet sheet = doc.GetElement(entry.SheetId) as ViewSheet;
@@ -2670,7 +2670,7 @@ namespace RevitAIPlugin.Commands
             log.AppendLine();
         }
 
-        private sealed class WindowTextNuanceRecord
+        private sealed class WindowTextPlacement
         {
             public ElementId TextNoteId;
             public ElementId SheetId;
