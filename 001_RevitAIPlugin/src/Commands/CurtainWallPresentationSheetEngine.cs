@@ -1621,8 +1621,8 @@ namespace RevitAIPlugin.Commands
                         QueueCentredHeaderText(doc, sheet, header, item, settings,
                             result, log, oversizeFillId, textCandidates);
 
-                        ViewSection ovdx = doc.GetElement(item.SourceViewId) as ViewSection;
-                        if (ovdx == null || !Viewport.CanAddViewToSheet(doc, sheet.Id, ovdx.Id))
+                        ViewSection ovView = doc.GetElement(item.SourceViewId) as ViewSection;
+                        if (ovView == null || !Viewport.CanAddViewToSheet(doc, sheet.Id, ovView.Id))
                         {
                             item.FailureReason = "OversizedPlacementBlocked";
                             result.FailedCount++;
@@ -1632,17 +1632,17 @@ namespace RevitAIPlugin.Commands
                             continue;
                         }
 
-                        Viewport ovVp = Viewport.Create(doc, sheet.Id, ovdx.Id, graphicZone.Centre);
+                        Viewport ovVp = Viewport.Create(doc, sheet.Id, ovView.Id, graphicZone.Centre);
 
                         item.ViewportId = ovVp.Id;
                         SetViewportTypeById(ovVp, FindNoTitleViewportTypeId(doc), item);
                         viewportCount++;
-                        item.OriginalScale = ovdx.Scale;
+                        item.OriginalScale = ovView.Scale;
                         // Oversized views are always shown at 1:100 here, with no scale search,
                         // and the legend view's own scale is changed to match.
-                        if (ovdx.Scale != 100)
+                        if (ovView.Scale != 100)
                         {
-                            ovdx.Scale = 100;
+                            ovView.Scale = 100;
                             item.ScaleChanged = true;
                         }
                         item.SelectedScale = 100;
@@ -1669,7 +1669,7 @@ namespace RevitAIPlugin.Commands
                             item.ViewportActualHeightMm <= item.AvailableGraphicHeightMm + settings.ViewportFitToleranceMm + 0.000001;
 
                         DrawDataZoneText(doc, sheet, dataZone, item, settings, result, log, textCandidates);
-                        DrawFixedPaperNoteIfAddedRoom(doc, sheet, ovdx, ovVp, graphicZone, oversizeCell, item, settings, result, log);
+                        DrawFixedPaperNoteIfAddedRoom(doc, sheet, ovView, ovVp, graphicZone, oversizeCell, item, settings, result, log);
 
                         item.PlacementPassed = true;
                         item.FailureReason = string.Empty;
@@ -1842,8 +1842,8 @@ namespace RevitAIPlugin.Commands
             QueueCentredHeaderText(doc, sheet, header, item, settings,
                 result, log, fillId, textCandidates);
 
-            ViewSection ds = doc.GetElement(item.SourceViewId) as ViewSection;
-            if (ds == null)
+            ViewSection view = doc.GetElement(item.SourceViewId) as ViewSection;
+            if (view == null)
             {
                 item.FailureReason = "SourceViewMissing";
                 result.FailedCount++;
@@ -1856,7 +1856,7 @@ namespace RevitAIPlugin.Commands
                 return;
             }
 
-            if (!Viewport.CanAddViewToSheet(doc, sheet.Id, ds.Id))
+            if (!Viewport.CanAddViewToSheet(doc, sheet.Id, view.Id))
             {
                 item.FailureReason = "CanAddViewToSheet=false";
                 result.FailedCount++;
@@ -1869,7 +1869,7 @@ namespace RevitAIPlugin.Commands
                 return;
             }
 
-            Viewport vp = Viewport.Create(doc, sheet.Id, ds.Id, graphicZone.Centre);
+            Viewport vp = Viewport.Create(doc, sheet.Id, view.Id, graphicZone.Centre);
             if (vp == null)
             {
                 item.FailureReason = "ViewportCreateFailed";
@@ -1888,7 +1888,7 @@ namespace RevitAIPlugin.Commands
             // Apply NO TITLE viewport type + read diagnostics.
             SetViewportTypeById(vp, noTitleTypeId, item);
 
-            if (!SelectScaleAndCreateLocalCrop(doc, sheet, ds, vp, graphicZone, item, settings, result))
+            if (!SelectScaleAndCreateLocalCrop(doc, sheet, view, vp, graphicZone, item, settings, result))
             {
                 // Does not fit the cell at any allowed scale -> deferred to an oversized sheet.
                 try { doc.Delete(vp.Id); } catch { }
@@ -1902,7 +1902,7 @@ namespace RevitAIPlugin.Commands
 
             CentreViewportInGraphicZone(doc, vp, graphicZone, item, settings, result);
             DrawDataZoneText(doc, sheet, dataZone, item, settings, result, log, textCandidates);
-            DrawFixedPaperNoteIfAddedRoom(doc, sheet, ds, vp, graphicZone, cell, item,
+            DrawFixedPaperNoteIfAddedRoom(doc, sheet, view, vp, graphicZone, cell, item,
                 settings, result, log);
 
             item.PlacementPassed = true;
