@@ -4,20 +4,6 @@ using System.Linq;
 using System.Text;
 using Autodesk.Revit.DB;
 using RevitAIPlugin.Shared;
-using AutodeskDocument = Autodesk.Revit.DB.Document;
-using AutodeskElementId = Autodesk.Revit.DB.ElementId;
-using AutodeskFace = Autodesk.Revit.DB.Face;
-using AutodeskFilteredElementCollector = Autodesk.Revit.DB.FilteredElementCollector;
-using AutodeskGeometryElement = Autodesk.Revit.DB.GeometryElement;
-using AutodeskGeometryObject = Autodesk.Revit.DB.GeometryObject;
-using AutodeskLine = Autodesk.Revit.DB.Line;
-using AutodeskLocationCurve = Autodesk.Revit.DB.LocationCurve;
-using AutodeskMesh = Autodesk.Revit.DB.Mesh;
-using AutodeskPlanView = Autodesk.Revit.DB.ViewPlan;
-using AutodeskSolid = Autodesk.Revit.DB.Solid;
-using AutodeskWall = Autodesk.Revit.DB.Wall;
-using AutodeskWallKind = Autodesk.Revit.DB.WallKind;
-using AutodeskXYZ = Autodesk.Revit.DB.XYZ;
 
 namespace RevitAIPlugin.Commands
 {
@@ -527,15 +513,15 @@ namespace RevitAIPlugin.Commands
         /// dropped.
         /// </summary>
         private static List<FacadeParallelWall> CollectFacadeParallelWalls(
-            AutodeskDocument doc,
-            AutodeskPlanView plan,
-            AutodeskXYZ sa,
-            AutodeskXYZ od)
+            Document doc,
+            ViewPlan plan,
+            XYZ sa,
+            XYZ od)
         {
             List<FacadeParallelWall> result = new List<FacadeParallelWall>();
-            AutodeskElementId levelId = plan.GenLevel != null ? plan.GenLevel.Id : AutodeskElementId.InvalidElementId;
+            ElementId levelId = plan.GenLevel != null ? plan.GenLevel.Id : ElementId.InvalidElementId;
 
-            foreach (Autodesk.Revit.DB.Wall wall in new AutodeskFilteredElementCollector(doc, plan.Id).OfClass(typeof(AutodeskWall)).Cast<AutodeskWall>())
+            foreach (Autodesk.Revit.DB.Wall wall in new FilteredElementCollector(doc, plan.Id).OfClass(typeof(Wall)).Cast<Wall>())
             {
                 if (wall == null)
                 {
@@ -544,7 +530,7 @@ namespace RevitAIPlugin.Commands
 
                 // If reading WallType throws, kind stays Basic, so the wall is treated as a basic
                 // wall and not skipped.
-                AutodeskWallKind kind = AutodeskWallKind.Basic;
+                WallKind kind = WallKind.Basic;
                 try
                 {
                     if (wall.WallType != null)
@@ -552,7 +538,7 @@ namespace RevitAIPlugin.Commands
                         kind = wall.WallType.Kind;
                     }
 
-                    if (kind != AutodeskWallKind.Basic && kind != AutodeskWallKind.Curtain)
+                    if (kind != WallKind.Basic && kind != WallKind.Curtain)
                     {
                         continue;
                     }
@@ -561,19 +547,19 @@ namespace RevitAIPlugin.Commands
                 {
                 }
 
-                AutodeskLocationCurve lc = wall.Location as AutodeskLocationCurve;
+                LocationCurve lc = wall.Location as LocationCurve;
                 if (lc == null || lc.Curve == null)
                 {
                     continue;
                 }
 
-                Autodesk.Revit.DB.Line line = lc.Curve as AutodeskLine;
+                Autodesk.Revit.DB.Line line = lc.Curve as Line;
                 if (line != null)
                 {
                     // The axis is flattened to plan before normalizing, so a sloped location line
                     // is judged by its horizontal direction only. A vertical line has zero plan
                     // length and is skipped.
-                    Autodesk.Revit.DB.XYZ axis = new AutodeskXYZ(line.Direction.X, line.Direction.Y, 0.0);
+                    Autodesk.Revit.DB.XYZ axis = new XYZ(line.Direction.X, line.Direction.Y, 0.0);
                     if (axis.GetLength() < 1e-9)
                     {
                         continue;
@@ -630,7 +616,7 @@ namespace RevitAIPlugin.Commands
                     continue;
                 }
 
-                if (kind == AutodeskWallKind.Curtain)
+                if (kind == WallKind.Curtain)
                 {
                     FacadeParallelWall curved;
                     if (TryCollectCurvedCurtainOcclusionFootprint(doc, plan, wall, sa, od, levelId, out curved)
@@ -651,12 +637,12 @@ namespace RevitAIPlugin.Commands
         /// vertices, then Curve.Tessellate, then uniform parameter sampling.
         /// </summary>
         private static bool TryCollectCurvedCurtainOcclusionFootprint(
-            AutodeskDocument doc,
-            AutodeskPlanView plan,
-            AutodeskWall wall,
-            AutodeskXYZ sa,
-            AutodeskXYZ od,
-            AutodeskElementId levelId,
+            Document doc,
+            ViewPlan plan,
+            Wall wall,
+            XYZ sa,
+            XYZ od,
+            ElementId levelId,
             out FacadeParallelWall footprint)
         {
             footprint = null;
@@ -665,7 +651,7 @@ namespace RevitAIPlugin.Commands
                 return false;
             }
 
-            AutodeskLocationCurve lc = wall.Location as AutodeskLocationCurve;
+            LocationCurve lc = wall.Location as LocationCurve;
             if (lc == null || lc.Curve == null)
             {
                 return false;
@@ -697,20 +683,20 @@ namespace RevitAIPlugin.Commands
                     geometryOptions.View = plan;
                 }
 
-                AutodeskGeometryElement geometry = wall.get_Geometry(geometryOptions);
+                GeometryElement geometry = wall.get_Geometry(geometryOptions);
                 if (geometry != null)
                 {
-                    foreach (AutodeskGeometryObject geometryObject in geometry)
+                    foreach (GeometryObject geometryObject in geometry)
                     {
-                        AutodeskSolid solid = geometryObject as AutodeskSolid;
+                        Solid solid = geometryObject as Solid;
                         if (solid == null || solid.Faces == null || solid.Faces.Size == 0)
                         {
                             continue;
                         }
 
-                        foreach (AutodeskFace face in solid.Faces)
+                        foreach (Face face in solid.Faces)
                         {
-                            AutodeskMesh mesh = null;
+                            Mesh mesh = null;
                             try
                             {
                                 mesh = face.Triangulate();
@@ -727,7 +713,7 @@ namespace RevitAIPlugin.Commands
 
                             for (int i = 0; i < mesh.Vertices.Count; i++)
                             {
-                                AutodeskXYZ point = ProjectToPlanXY(mesh.Vertices[i]);
+                                XYZ point = ProjectToPlanXY(mesh.Vertices[i]);
                                 if (point != null)
                                 {
                                     sampledPoints.Add(point);
@@ -756,10 +742,10 @@ namespace RevitAIPlugin.Commands
                 double targetSegmentLength = 0.25 * 0.32808398950131235;
                 try
                 {
-                    IList<AutodeskXYZ> tess = curve.Tessellate();
+                    IList<XYZ> tess = curve.Tessellate();
                     if (tess != null)
                     {
-                        foreach (AutodeskXYZ point in tess)
+                        foreach (XYZ point in tess)
                         {
                             if (point != null)
                             {
@@ -820,10 +806,10 @@ namespace RevitAIPlugin.Commands
             double dMax = double.MinValue;
             // The first and last samples are used as the chord ends. For solid-footprint samples
             // this is mesh vertex order, not curve order.
-            AutodeskXYZ bestStart = sampledPoints[0];
-            AutodeskXYZ bestEnd = sampledPoints[sampledPoints.Count - 1];
+            XYZ bestStart = sampledPoints[0];
+            XYZ bestEnd = sampledPoints[sampledPoints.Count - 1];
 
-            foreach (AutodeskXYZ point in sampledPoints)
+            foreach (XYZ point in sampledPoints)
             {
                 if (point == null)
                 {
@@ -865,7 +851,7 @@ namespace RevitAIPlugin.Commands
             // For solid samples the wall faces are already included, so the thickness is counted
             // twice.
             double exteriorDepth = dMax + Math.Max(0.0, physicalThickness * 0.5);
-            AutodeskXYZ chord = bestEnd - bestStart;
+            XYZ chord = bestEnd - bestStart;
             if (chord.GetLength() < 1e-9)
             {
                 // A degenerate chord falls back to the station axis, so later projections still
@@ -874,7 +860,7 @@ namespace RevitAIPlugin.Commands
             }
             else
             {
-                chord = new AutodeskXYZ(chord.X, chord.Y, 0.0).Normalize();
+                chord = new XYZ(chord.X, chord.Y, 0.0).Normalize();
             }
 
             footprint = new FacadeParallelWall
@@ -1138,14 +1124,14 @@ namespace RevitAIPlugin.Commands
         /// envelope. A WallType read failure keeps the wall.
         /// </summary>
         private static List<PerpendicularCandidate> CollectPerpendicularCandidates(
-            AutodeskDocument doc,
-            AutodeskPlanView plan,
-            AutodeskXYZ sa,
+            Document doc,
+            ViewPlan plan,
+            XYZ sa,
             HashSet<long> originalIds)
         {
             List<PerpendicularCandidate> result = new List<PerpendicularCandidate>();
 
-            foreach (AutodeskWall wall in new AutodeskFilteredElementCollector(doc, plan.Id).OfClass(typeof(AutodeskWall)).Cast<AutodeskWall>())
+            foreach (Wall wall in new FilteredElementCollector(doc, plan.Id).OfClass(typeof(Wall)).Cast<Wall>())
             {
                 if (wall == null)
                 {
@@ -1155,8 +1141,8 @@ namespace RevitAIPlugin.Commands
                 try
                 {
                     if (wall.WallType != null
-                        && wall.WallType.Kind != AutodeskWallKind.Basic
-                        && wall.WallType.Kind != AutodeskWallKind.Curtain)
+                        && wall.WallType.Kind != WallKind.Basic
+                        && wall.WallType.Kind != WallKind.Curtain)
                     {
                         continue;
                     }
@@ -1165,19 +1151,19 @@ namespace RevitAIPlugin.Commands
                 {
                 }
 
-                AutodeskLocationCurve lc = wall.Location as AutodeskLocationCurve;
+                LocationCurve lc = wall.Location as LocationCurve;
                 if (lc == null || lc.Curve == null)
                 {
                     continue;
                 }
 
-                AutodeskLine line = lc.Curve as AutodeskLine;
+                Line line = lc.Curve as Line;
                 if (line == null)
                 {
                     continue;
                 }
 
-                AutodeskXYZ axis = new AutodeskXYZ(line.Direction.X, line.Direction.Y, 0.0);
+                XYZ axis = new XYZ(line.Direction.X, line.Direction.Y, 0.0);
                 if (axis.GetLength() < 1e-9)
                 {
                     continue;
@@ -1189,8 +1175,8 @@ namespace RevitAIPlugin.Commands
                     continue;
                 }
 
-                AutodeskXYZ start = ProjectToPlanXY(line.GetEndPoint(0));
-                AutodeskXYZ end = ProjectToPlanXY(line.GetEndPoint(1));
+                XYZ start = ProjectToPlanXY(line.GetEndPoint(0));
+                XYZ end = ProjectToPlanXY(line.GetEndPoint(1));
 
                 double width = 0.0;
                 try
@@ -1231,8 +1217,8 @@ namespace RevitAIPlugin.Commands
             PerpendicularCandidate candidate,
             List<FirstHitEnvelopeInterval> intervals,
             List<FacadeParallelWall> wallsByExteriority,
-            AutodeskXYZ stationAxis,
-            AutodeskXYZ outwardDirection)
+            XYZ stationAxis,
+            XYZ outwardDirection)
         {
             FirstHitCandidateEvaluation evaluation = new FirstHitCandidateEvaluation();
             evaluation.BoundaryToleranceMm = 1.0;
@@ -1247,7 +1233,7 @@ namespace RevitAIPlugin.Commands
             XYZ od = outwardDirection;
             if (od.GetLength() > 1e-9)
             {
-                od = new AutodeskXYZ(od.X, od.Y, 0.0).Normalize();
+                od = new XYZ(od.X, od.Y, 0.0).Normalize();
             }
             else
             {
@@ -1258,7 +1244,7 @@ namespace RevitAIPlugin.Commands
             XYZ sa = stationAxis;
             if (sa.GetLength() > 1e-9)
             {
-                sa = new AutodeskXYZ(sa.X, sa.Y, 0.0).Normalize();
+                sa = new XYZ(sa.X, sa.Y, 0.0).Normalize();
             }
             else
             {
@@ -1492,8 +1478,8 @@ namespace RevitAIPlugin.Commands
                 return evaluation;
             }
 
-            AutodeskXYZ interiorPoint;
-            AutodeskXYZ extensionDirection;
+            XYZ interiorPoint;
+            XYZ extensionDirection;
             double interiorShortfall;
             // Reached when no straight owner was physically hit. Measures how far the candidate's
             // outer end falls short of the deepest first-hit owner's exterior face.
@@ -1518,7 +1504,7 @@ namespace RevitAIPlugin.Commands
                 // The probe extends 100 mm outward from the candidate's outer end. A contact
                 // counts if the probe crosses the owner's exterior face or comes within 1 mm of
                 // it.
-                AutodeskXYZ extensionEnd = interiorPoint + extensionDirection * ContactToleranceFeet;
+                XYZ extensionEnd = interiorPoint + extensionDirection * ContactToleranceFeet;
 
                 foreach (long ownerId in evaluation.FirstHitOwnerIds)
                 {
@@ -1529,8 +1515,8 @@ namespace RevitAIPlugin.Commands
                         continue;
                     }
 
-                    AutodeskXYZ faceStart;
-                    AutodeskXYZ faceEnd;
+                    XYZ faceStart;
+                    XYZ faceEnd;
                     GetExteriorFaceSegment(owner, interiorPoint, out faceStart, out faceEnd);
                     double contactDistance = DistanceToSegment2D(interiorPoint, faceStart, faceEnd);
                     if (SegmentsIntersect2D(interiorPoint, extensionEnd, faceStart, faceEnd)
@@ -1693,7 +1679,7 @@ namespace RevitAIPlugin.Commands
         private static void ApplyOwnerHit(
             FirstHitCandidateEvaluation evaluation,
             FirstHitOwnerHit ownerHit,
-            AutodeskXYZ outwardDirection)
+            XYZ outwardDirection)
         {
             evaluation.EnvelopeIntersectionOwnerId = ownerHit.WallId;
             evaluation.EnvelopeIntersectionPoint = ownerHit.Point;
@@ -1720,10 +1706,10 @@ namespace RevitAIPlugin.Commands
         /// exterior at 10.4 ft gives an overrun of 0.2 ft, which is 61 mm.
         /// </summary>
         private static bool TryIntersectCandidateWithOwner(
-            AutodeskXYZ candidateStart,
-            AutodeskXYZ candidateEnd,
-            AutodeskXYZ candidateAxis,
-            AutodeskXYZ outwardDirection,
+            XYZ candidateStart,
+            XYZ candidateEnd,
+            XYZ candidateAxis,
+            XYZ outwardDirection,
             FacadeParallelWall wall,
             out FirstHitOwnerHit ownerHit)
         {
@@ -1733,9 +1719,9 @@ namespace RevitAIPlugin.Commands
                 return false;
             }
 
-            AutodeskXYZ midpoint = (candidateStart + candidateEnd) * 0.5;
-            AutodeskXYZ faceStart;
-            AutodeskXYZ faceEnd;
+            XYZ midpoint = (candidateStart + candidateEnd) * 0.5;
+            XYZ faceStart;
+            XYZ faceEnd;
             GetExteriorFaceSegment(wall, midpoint, out faceStart, out faceEnd);
             // GetExteriorFaceSegment never returns null for a non-null wall, so this fallback
             // never changes the face.
@@ -1745,7 +1731,7 @@ namespace RevitAIPlugin.Commands
                 faceEnd = wall.End;
             }
 
-            AutodeskXYZ hitPoint;
+            XYZ hitPoint;
             double parameterOnCandidate;
             bool intersects = TryIntersectSegments2D(candidateStart, candidateEnd, faceStart, faceEnd, out hitPoint, out parameterOnCandidate);
             if (!intersects)
@@ -1755,7 +1741,7 @@ namespace RevitAIPlugin.Commands
                     return false;
                 }
 
-                AutodeskXYZ candidateSegment = candidateEnd - candidateStart;
+                XYZ candidateSegment = candidateEnd - candidateStart;
                 // The hit parameter is the face midpoint projected onto the candidate and clamped
                 // to [0, 1]. The 1e-18 floor avoids dividing by zero for a degenerate candidate.
                 parameterOnCandidate = Clamp01(
@@ -1785,8 +1771,8 @@ namespace RevitAIPlugin.Commands
 
             double outwardOverrun = Math.Max(0.0, outerDepth - exteriorDepth);
             // The visible part runs from the shallower (inner) end to the hit point.
-            AutodeskXYZ visibleStart = startDepth <= endDepth ? candidateStart : candidateEnd;
-            AutodeskXYZ visibleEnd = hitPoint;
+            XYZ visibleStart = startDepth <= endDepth ? candidateStart : candidateEnd;
+            XYZ visibleEnd = hitPoint;
             double visibleLength = visibleStart.DistanceTo(visibleEnd);
 
             ownerHit = new FirstHitOwnerHit
@@ -1811,10 +1797,10 @@ namespace RevitAIPlugin.Commands
         /// among the façade walls resolve to null and are skipped.
         /// </summary>
         private static bool IntersectsAnyOwner(
-            AutodeskXYZ candidateStart,
-            AutodeskXYZ candidateEnd,
-            AutodeskXYZ candidateAxis,
-            AutodeskXYZ outwardDirection,
+            XYZ candidateStart,
+            XYZ candidateEnd,
+            XYZ candidateAxis,
+            XYZ outwardDirection,
             List<long> ownerIds,
             List<FacadeParallelWall> wallsByExteriority)
         {
@@ -1844,14 +1830,14 @@ namespace RevitAIPlugin.Commands
         /// is the candidate axis flipped to point outward.
         /// </summary>
         private static bool TryMeasureInteriorShortfall(
-            AutodeskXYZ candidateStart,
-            AutodeskXYZ candidateEnd,
-            AutodeskXYZ candidateAxis,
-            AutodeskXYZ outwardDirection,
+            XYZ candidateStart,
+            XYZ candidateEnd,
+            XYZ candidateAxis,
+            XYZ outwardDirection,
             List<long> ownerIds,
             List<FacadeParallelWall> wallsByExteriority,
-            out AutodeskXYZ interiorPoint,
-            out AutodeskXYZ extensionDirection,
+            out XYZ interiorPoint,
+            out XYZ extensionDirection,
             out double shortfallFeet)
         {
             interiorPoint = null;
@@ -1908,7 +1894,7 @@ namespace RevitAIPlugin.Commands
             PerpendicularCandidate candidate,
             FirstHitOwnerHit ownerHit,
             List<FacadeParallelWall> wallsByExteriority,
-            AutodeskXYZ outwardDirection,
+            XYZ outwardDirection,
             bool intersectsDeeperLayer)
         {
             if (evaluation == null || ownerHit == null || candidate == null)
@@ -1926,8 +1912,8 @@ namespace RevitAIPlugin.Commands
                 return false;
             }
 
-            AutodeskXYZ rayStart = evaluation.VisibleCandidateStart ?? candidate.Start;
-            AutodeskXYZ rayEnd = evaluation.VisibleCandidateEnd ?? ownerHit.Point;
+            XYZ rayStart = evaluation.VisibleCandidateStart ?? candidate.Start;
+            XYZ rayEnd = evaluation.VisibleCandidateEnd ?? ownerHit.Point;
             if (rayStart == null || rayEnd == null || outwardDirection == null)
             {
                 return false;
@@ -1938,7 +1924,7 @@ namespace RevitAIPlugin.Commands
             for (int rayIndex = 0; rayIndex < 5; rayIndex++)
             {
                 double fraction = (rayIndex + 0.5) / 5.0;
-                AutodeskXYZ samplePoint = rayStart + (rayEnd - rayStart) * fraction;
+                XYZ samplePoint = rayStart + (rayEnd - rayStart) * fraction;
                 double sampleDepth = samplePoint.DotProduct(outwardDirection);
                 bool blocked = false;
 
@@ -1970,7 +1956,7 @@ namespace RevitAIPlugin.Commands
                             break;
                         }
 
-                        AutodeskWallKind kind = AutodeskWallKind.Basic;
+                        WallKind kind = WallKind.Basic;
                         try
                         {
                             if (wall.Wall != null && wall.Wall.WallType != null)
@@ -1982,7 +1968,7 @@ namespace RevitAIPlugin.Commands
                         {
                         }
 
-                        if (kind == AutodeskWallKind.Curtain)
+                        if (kind == WallKind.Curtain)
                         {
                             if (!evaluation.TransitionOccludingStraightCurtainIds.Contains(wall.WallId))
                             {
@@ -2107,11 +2093,11 @@ namespace RevitAIPlugin.Commands
         /// clamped.
         /// </summary>
         private static bool TryIntersectSegments2D(
-            AutodeskXYZ a0,
-            AutodeskXYZ a1,
-            AutodeskXYZ b0,
-            AutodeskXYZ b1,
-            out AutodeskXYZ hitPoint,
+            XYZ a0,
+            XYZ a1,
+            XYZ b0,
+            XYZ b1,
+            out XYZ hitPoint,
             out double parameterOnA)
         {
             hitPoint = null;
@@ -2121,10 +2107,10 @@ namespace RevitAIPlugin.Commands
                 return false;
             }
 
-            AutodeskXYZ directionA = a1 - a0;
-            AutodeskXYZ directionB = b1 - b0;
+            XYZ directionA = a1 - a0;
+            XYZ directionB = b1 - b0;
             double denominator = Cross2D(directionA, directionB);
-            AutodeskXYZ offset = b0 - a0;
+            XYZ offset = b0 - a0;
 
             if (Math.Abs(denominator) < 1e-14)
             {
@@ -2235,14 +2221,14 @@ namespace RevitAIPlugin.Commands
             return result;
         }
 
-        private static bool IsJoinedToWallAtEnd(AutodeskWall wall, int endIndex, long otherWallId)
+        private static bool IsJoinedToWallAtEnd(Wall wall, int endIndex, long otherWallId)
         {
             if (wall == null)
             {
                 return false;
             }
 
-            AutodeskLocationCurve lc = wall.Location as AutodeskLocationCurve;
+            LocationCurve lc = wall.Location as LocationCurve;
             if (lc == null)
             {
                 return false;
@@ -2277,7 +2263,7 @@ namespace RevitAIPlugin.Commands
             return false;
         }
 
-        private static List<long> GetJoinedFacadeWallIdsAtEnd(AutodeskWall wall, int endIndex, List<FacadeParallelWall> facadeWalls)
+        private static List<long> GetJoinedFacadeWallIdsAtEnd(Wall wall, int endIndex, List<FacadeParallelWall> facadeWalls)
         {
             List<long> result = new List<long>();
             if (wall == null || facadeWalls == null)
@@ -2291,7 +2277,7 @@ namespace RevitAIPlugin.Commands
                     return w.WallId;
                 }));
 
-            AutodeskLocationCurve lc = wall.Location as AutodeskLocationCurve;
+            LocationCurve lc = wall.Location as LocationCurve;
             if (lc == null)
             {
                 return result;
@@ -2330,8 +2316,8 @@ namespace RevitAIPlugin.Commands
         }
 
         private static bool TryFindExtensionContact(
-            AutodeskXYZ interiorPoint,
-            AutodeskXYZ extensionDirection,
+            XYZ interiorPoint,
+            XYZ extensionDirection,
             FacadeParallelWall wall,
             double maximumDistance,
             out double contactDistance,
@@ -2344,8 +2330,8 @@ namespace RevitAIPlugin.Commands
                 return false;
             }
 
-            AutodeskXYZ faceStart;
-            AutodeskXYZ faceEnd;
+            XYZ faceStart;
+            XYZ faceEnd;
             GetExteriorFaceSegment(wall, interiorPoint, out faceStart, out faceEnd);
             contactDistance = DistanceToSegment2D(interiorPoint, faceStart, faceEnd);
             if (contactDistance > maximumDistance + 1e-9)
@@ -2353,17 +2339,17 @@ namespace RevitAIPlugin.Commands
                 return false;
             }
 
-            AutodeskXYZ direction = extensionDirection;
+            XYZ direction = extensionDirection;
             if (direction.GetLength() > 1e-9)
             {
-                direction = new AutodeskXYZ(direction.X, direction.Y, 0.0).Normalize();
+                direction = new XYZ(direction.X, direction.Y, 0.0).Normalize();
             }
             else
             {
                 return false;
             }
 
-            AutodeskXYZ extensionEnd = interiorPoint + direction * maximumDistance;
+            XYZ extensionEnd = interiorPoint + direction * maximumDistance;
             if (SegmentsIntersect2D(interiorPoint, extensionEnd, faceStart, faceEnd))
             {
                 contactFound = true;
@@ -2392,9 +2378,9 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static void GetExteriorFaceSegment(
             FacadeParallelWall wall,
-            AutodeskXYZ towardPoint,
-            out AutodeskXYZ faceStart,
-            out AutodeskXYZ faceEnd)
+            XYZ towardPoint,
+            out XYZ faceStart,
+            out XYZ faceEnd)
         {
             faceStart = wall.Start;
             faceEnd = wall.End;
@@ -2409,8 +2395,8 @@ namespace RevitAIPlugin.Commands
                 return;
             }
 
-            AutodeskXYZ center = (wall.Start + wall.End) * 0.5;
-            AutodeskXYZ offset = towardPoint - center;
+            XYZ center = (wall.Start + wall.End) * 0.5;
+            XYZ offset = towardPoint - center;
             if (wall.Axis != null)
             {
                 offset -= wall.Axis * offset.DotProduct(wall.Axis);
@@ -2418,7 +2404,7 @@ namespace RevitAIPlugin.Commands
 
             if (offset.GetLength() > 1e-9)
             {
-                AutodeskXYZ normal = offset.Normalize();
+                XYZ normal = offset.Normalize();
                 faceStart = wall.Start + normal * halfWidth;
                 faceEnd = wall.End + normal * halfWidth;
             }
@@ -2427,8 +2413,8 @@ namespace RevitAIPlugin.Commands
         private static void AppendFirstHitEnvelopeMap(
             StringBuilder log,
             string sideName,
-            AutodeskXYZ sa,
-            AutodeskXYZ od,
+            XYZ sa,
+            XYZ od,
             double completeStartStation,
             double completeEndStation,
             List<FirstHitEnvelopeInterval> intervals,
@@ -2536,7 +2522,7 @@ namespace RevitAIPlugin.Commands
             log.AppendLine("failureReason=" + (evaluation.FailureReason ?? string.Empty));
         }
 
-        private static string VectorFormat(AutodeskXYZ point)
+        private static string VectorFormat(XYZ point)
         {
             if (point == null)
             {
@@ -2712,7 +2698,7 @@ namespace RevitAIPlugin.Commands
             return (long)Math.Round(feet * 304.8, MidpointRounding.AwayFromZero);
         }
 
-        private static double DistanceToSegment2D(AutodeskXYZ point, AutodeskXYZ start, AutodeskXYZ end)
+        private static double DistanceToSegment2D(XYZ point, XYZ start, XYZ end)
         {
             if (point == null || start == null || end == null)
             {
@@ -2744,7 +2730,7 @@ namespace RevitAIPlugin.Commands
         /// Exact for non-crossing segments in 2D, because the minimum distance then occurs at one
         /// of the four endpoints.
         /// </summary>
-        private static double SegmentToSegmentDistance2D(AutodeskXYZ a0, AutodeskXYZ a1, AutodeskXYZ b0, AutodeskXYZ b1)
+        private static double SegmentToSegmentDistance2D(XYZ a0, XYZ a1, XYZ b0, XYZ b1)
         {
             if (SegmentsIntersect2D(a0, a1, b0, b1))
             {
@@ -2760,12 +2746,12 @@ namespace RevitAIPlugin.Commands
         /// Only proper crossings count: touching or collinear overlap returns false. Callers add
         /// distance tests to catch contact.
         /// </summary>
-        private static bool SegmentsIntersect2D(AutodeskXYZ a0, AutodeskXYZ a1, AutodeskXYZ b0, AutodeskXYZ b1)
+        private static bool SegmentsIntersect2D(XYZ a0, XYZ a1, XYZ b0, XYZ b1)
         {
             return SegmentsIntersectStrict2D(a0, a1, b0, b1) && SegmentsIntersectStrict2D(b0, b1, a0, a1);
         }
 
-        private static bool SegmentsIntersectStrict2D(AutodeskXYZ a, AutodeskXYZ b, AutodeskXYZ c, AutodeskXYZ d)
+        private static bool SegmentsIntersectStrict2D(XYZ a, XYZ b, XYZ c, XYZ d)
         {
             double d1 = Cross2D(b - a, c - a);
             double d2 = Cross2D(b - a, d - a);
@@ -2780,7 +2766,7 @@ namespace RevitAIPlugin.Commands
             return false;
         }
 
-        private static double Cross2D(AutodeskXYZ left, AutodeskXYZ right)
+        private static double Cross2D(XYZ left, XYZ right)
         {
             return (left.X * right.Y) - (left.Y * right.X);
         }
