@@ -48,12 +48,12 @@ namespace RevitAIPlugin.Commands
         }
 
         public static void RunSideDiagnostic(
-            Autodesk.Revit.DB.Document doc,
-            Autodesk.Revit.DB.ViewPlan plan,
+            Document doc,
+            ViewPlan plan,
             string sideName,
             int sideIndex,
-            Autodesk.Revit.DB.XYZ stationAxis,
-            Autodesk.Revit.DB.XYZ outwardDirection,
+            XYZ stationAxis,
+            XYZ outwardDirection,
             double completeStartStation,
             double completeEndStation,
             ICollection<long> originalV2InputWallIds,
@@ -80,12 +80,12 @@ namespace RevitAIPlugin.Commands
         /// logging.
         /// </summary>
         public static FirstHitWallSelectionResult SelectWallsForSide(
-            Autodesk.Revit.DB.Document doc,
-            Autodesk.Revit.DB.ViewPlan plan,
+            Document doc,
+            ViewPlan plan,
             string sideName,
             int sideIndex,
-            Autodesk.Revit.DB.XYZ stationAxis,
-            Autodesk.Revit.DB.XYZ outwardDirection,
+            XYZ stationAxis,
+            XYZ outwardDirection,
             double completeStartStation,
             double completeEndStation,
             ICollection<long> originalV2InputWallIds,
@@ -428,9 +428,9 @@ namespace RevitAIPlugin.Commands
         /// Ids that no longer resolve to a Wall in doc are dropped silently, so the returned list
         /// can be shorter than AcceptedWallIds. Duplicate ids are collapsed first.
         /// </summary>
-        public static List<Autodesk.Revit.DB.Wall> ResolveAcceptedWalls(Autodesk.Revit.DB.Document doc, FirstHitWallSelectionResult selection)
+        public static List<Wall> ResolveAcceptedWalls(Document doc, FirstHitWallSelectionResult selection)
         {
-            List<Autodesk.Revit.DB.Wall> walls = new List<Autodesk.Revit.DB.Wall>();
+            List<Wall> walls = new List<Wall>();
             if (doc == null || selection == null || selection.AcceptedWallIds == null)
             {
                 return walls;
@@ -438,7 +438,7 @@ namespace RevitAIPlugin.Commands
 
             foreach (long wid in selection.AcceptedWallIds.Distinct())
             {
-                Autodesk.Revit.DB.Wall w = doc.GetElement(GalroLiaElementIdCompat.Create(wid)) as Autodesk.Revit.DB.Wall;
+                Wall w = doc.GetElement(GalroLiaElementIdCompat.Create(wid)) as Wall;
                 if (w != null)
                 {
                     walls.Add(w);
@@ -490,14 +490,14 @@ namespace RevitAIPlugin.Commands
         /// Returns 0 for a null or invalid id, a non-dimension element, or a dimension with no
         /// reference array. Callers cannot tell these cases apart from an empty dimension.
         /// </summary>
-        public static int CountDimensionReferences(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.ElementId dimId)
+        public static int CountDimensionReferences(Document doc, ElementId dimId)
         {
             if (doc == null || dimId == null || dimId == ElementId.InvalidElementId)
             {
                 return 0;
             }
 
-            Autodesk.Revit.DB.Dimension dim = doc.GetElement(dimId) as Autodesk.Revit.DB.Dimension;
+            Dimension dim = doc.GetElement(dimId) as Dimension;
             if (dim == null || dim.References == null)
             {
                 return 0;
@@ -521,7 +521,7 @@ namespace RevitAIPlugin.Commands
             List<FacadeParallelWall> result = new List<FacadeParallelWall>();
             ElementId levelId = plan.GenLevel != null ? plan.GenLevel.Id : ElementId.InvalidElementId;
 
-            foreach (Autodesk.Revit.DB.Wall wall in new FilteredElementCollector(doc, plan.Id).OfClass(typeof(Wall)).Cast<Wall>())
+            foreach (Wall wall in new FilteredElementCollector(doc, plan.Id).OfClass(typeof(Wall)).Cast<Wall>())
             {
                 if (wall == null)
                 {
@@ -553,13 +553,13 @@ namespace RevitAIPlugin.Commands
                     continue;
                 }
 
-                Autodesk.Revit.DB.Line line = lc.Curve as Line;
+                Line line = lc.Curve as Line;
                 if (line != null)
                 {
                     // The axis is flattened to plan before normalizing, so a sloped location line
                     // is judged by its horizontal direction only. A vertical line has zero plan
                     // length and is skipped.
-                    Autodesk.Revit.DB.XYZ axis = new XYZ(line.Direction.X, line.Direction.Y, 0.0);
+                    XYZ axis = new XYZ(line.Direction.X, line.Direction.Y, 0.0);
                     if (axis.GetLength() < 1e-9)
                     {
                         continue;
@@ -571,13 +571,13 @@ namespace RevitAIPlugin.Commands
                         continue;
                     }
 
-                    Autodesk.Revit.DB.XYZ ss0 = ProjectToPlanXY(line.GetEndPoint(0));
-                    Autodesk.Revit.DB.XYZ ss1 = ProjectToPlanXY(line.GetEndPoint(1));
+                    XYZ ss0 = ProjectToPlanXY(line.GetEndPoint(0));
+                    XYZ ss1 = ProjectToPlanXY(line.GetEndPoint(1));
 
                     double station0 = ss0.DotProduct(sa);
                     double station1 = ss1.DotProduct(sa);
 
-                    Autodesk.Revit.DB.XYZ mid = (ss0 + ss1) * 0.5;
+                    XYZ mid = (ss0 + ss1) * 0.5;
                     double centerDepth = mid.DotProduct(od);
 
                     double width = 0.0;
@@ -657,7 +657,7 @@ namespace RevitAIPlugin.Commands
                 return false;
             }
 
-            Autodesk.Revit.DB.Curve curve = lc.Curve;
+            Curve curve = lc.Curve;
             string geometryMethod = "tessellated-fallback";
             int tessellatedSegmentCount = 0;
 
@@ -671,7 +671,7 @@ namespace RevitAIPlugin.Commands
                 physicalThickness = 0.0;
             }
 
-            List<Autodesk.Revit.DB.XYZ> sampledPoints = new List<Autodesk.Revit.DB.XYZ>();
+            List<XYZ> sampledPoints = new List<XYZ>();
 
             try
             {
@@ -2534,10 +2534,10 @@ namespace RevitAIPlugin.Commands
 
         private static bool ValidatePassedSideVectors(
             string sideName,
-            Autodesk.Revit.DB.XYZ stationAxis,
-            Autodesk.Revit.DB.XYZ outwardDirection,
-            out Autodesk.Revit.DB.XYZ canonicalStationAxis,
-            out Autodesk.Revit.DB.XYZ canonicalOutwardDirection,
+            XYZ stationAxis,
+            XYZ outwardDirection,
+            out XYZ canonicalStationAxis,
+            out XYZ canonicalOutwardDirection,
             out string failureReason)
         {
             canonicalStationAxis = null;
@@ -2584,7 +2584,7 @@ namespace RevitAIPlugin.Commands
         /// outward vector must point that way and be dominant on that axis; a 45-degree vector
         /// passes both adjacent sides. Unknown or empty labels always agree.
         /// </summary>
-        private static bool SideAndOutwardDirectionAgree(string sideName, Autodesk.Revit.DB.XYZ outwardDirection)
+        private static bool SideAndOutwardDirectionAgree(string sideName, XYZ outwardDirection)
         {
             if (outwardDirection == null || string.IsNullOrWhiteSpace(sideName))
             {
@@ -2628,10 +2628,10 @@ namespace RevitAIPlugin.Commands
             StringBuilder log,
             string sideName,
             int sideIndex,
-            Autodesk.Revit.DB.XYZ passedStationAxis,
-            Autodesk.Revit.DB.XYZ passedOutwardDirection,
-            Autodesk.Revit.DB.XYZ normalizedStationAxis,
-            Autodesk.Revit.DB.XYZ normalizedOutwardDirection,
+            XYZ passedStationAxis,
+            XYZ passedOutwardDirection,
+            XYZ normalizedStationAxis,
+            XYZ normalizedOutwardDirection,
             bool vectorHandoffPassed,
             string vectorHandoffFailure)
         {
@@ -2666,17 +2666,17 @@ namespace RevitAIPlugin.Commands
         /// A null point becomes the origin instead of failing, so later depth and station values
         /// are computed from (0, 0).
         /// </summary>
-        private static Autodesk.Revit.DB.XYZ ProjectToPlanXY(Autodesk.Revit.DB.XYZ point)
+        private static XYZ ProjectToPlanXY(XYZ point)
         {
             if (point == null)
             {
-                return Autodesk.Revit.DB.XYZ.Zero;
+                return XYZ.Zero;
             }
 
-            return new Autodesk.Revit.DB.XYZ(point.X, point.Y, 0.0);
+            return new XYZ(point.X, point.Y, 0.0);
         }
 
-        private static string FormatVectorForLog(Autodesk.Revit.DB.XYZ value)
+        private static string FormatVectorForLog(XYZ value)
         {
             if (value == null)
             {
@@ -2705,7 +2705,7 @@ namespace RevitAIPlugin.Commands
                 return double.MaxValue;
             }
 
-            Autodesk.Revit.DB.XYZ segment = end - start;
+            XYZ segment = end - start;
             double len2 = segment.DotProduct(segment);
             if (len2 < 1e-18)
             {
@@ -2722,7 +2722,7 @@ namespace RevitAIPlugin.Commands
                 t = 1.0;
             }
 
-            Autodesk.Revit.DB.XYZ projected = start + segment * t;
+            XYZ projected = start + segment * t;
             return point.DistanceTo(projected);
         }
 
@@ -2773,8 +2773,8 @@ namespace RevitAIPlugin.Commands
 
         public sealed class FirstHitWallSelectionResult
         {
-            public Autodesk.Revit.DB.XYZ StationAxis;
-            public Autodesk.Revit.DB.XYZ OutwardDirection;
+            public XYZ StationAxis;
+            public XYZ OutwardDirection;
             public bool SelectionSucceeded;
             public string SideName = string.Empty;
             public List<long> AllCandidateWallIds = new List<long>();
@@ -2813,16 +2813,16 @@ namespace RevitAIPlugin.Commands
         private class FacadeParallelWall
         {
             public long WallId;
-            public Autodesk.Revit.DB.Wall Wall;
-            public Autodesk.Revit.DB.XYZ Start;
-            public Autodesk.Revit.DB.XYZ End;
-            public Autodesk.Revit.DB.XYZ Axis;
+            public Wall Wall;
+            public XYZ Start;
+            public XYZ End;
+            public XYZ Axis;
             public double StationMin;
             public double StationMax;
             public double CenterDepth;
             public double ExteriorDepth;
             public double PlanarWidth;
-            public Autodesk.Revit.DB.ElementId LevelId;
+            public ElementId LevelId;
             public bool IsOcclusionFootprint;
             public bool IsCurvedCurtain;
             public int TessellatedSegmentCount;
@@ -2845,10 +2845,10 @@ namespace RevitAIPlugin.Commands
         private class PerpendicularCandidate
         {
             public long WallId;
-            public Autodesk.Revit.DB.Wall Wall;
-            public Autodesk.Revit.DB.XYZ Start;
-            public Autodesk.Revit.DB.XYZ End;
-            public Autodesk.Revit.DB.XYZ Axis;
+            public Wall Wall;
+            public XYZ Start;
+            public XYZ End;
+            public XYZ Axis;
             public double Width;
             public bool WasInOriginalV2Input;
         }
@@ -2856,14 +2856,14 @@ namespace RevitAIPlugin.Commands
         private class FirstHitCandidateEvaluation
         {
             public bool ExpectedByFirstHitRule;
-            public Autodesk.Revit.DB.XYZ CandidateStart;
-            public Autodesk.Revit.DB.XYZ CandidateEnd;
-            public Autodesk.Revit.DB.XYZ CandidateAxis;
+            public XYZ CandidateStart;
+            public XYZ CandidateEnd;
+            public XYZ CandidateAxis;
             public double CandidateLengthMm;
             public bool IsPerpendicular;
             public double CandidateStationMm;
             public long EnvelopeIntersectionOwnerId;
-            public Autodesk.Revit.DB.XYZ EnvelopeIntersectionPoint;
+            public XYZ EnvelopeIntersectionPoint;
             public bool IntersectionOnFiniteFacadeRun;
             public double IntersectionParameterOnCandidate;
             public bool CandidateCrossesEnvelope;
@@ -2872,8 +2872,8 @@ namespace RevitAIPlugin.Commands
             public double OutwardOverrunMm;
             public bool OutwardOverrunIgnored;
             public bool TrimmedAtEnvelope;
-            public Autodesk.Revit.DB.XYZ VisibleCandidateStart;
-            public Autodesk.Revit.DB.XYZ VisibleCandidateEnd;
+            public XYZ VisibleCandidateStart;
+            public XYZ VisibleCandidateEnd;
             public double VisibleCandidateLengthMm;
             public double HiddenCandidateLengthMm;
             public long NextEnvelopeOwnerId;
@@ -2887,8 +2887,8 @@ namespace RevitAIPlugin.Commands
             public bool TransitionHasValidNextOwner;
             public bool TransitionPhysicalContinuityPassed;
             public bool VisibilityGapOnlyRejected;
-            public Autodesk.Revit.DB.XYZ InteriorPoint;
-            public Autodesk.Revit.DB.XYZ ExteriorPoint;
+            public XYZ InteriorPoint;
+            public XYZ ExteriorPoint;
             public double StartDepth;
             public double EndDepth;
             public double CandidateStationFeet;
@@ -2897,7 +2897,7 @@ namespace RevitAIPlugin.Commands
             public long ControllingOwnerId;
             public double ControllingDepth;
             public bool TransitionAtBoundary;
-            public Autodesk.Revit.DB.XYZ IntersectionDirection;
+            public XYZ IntersectionDirection;
             public bool ContactToleranceMatched;
             public string Classification = "UnresolvedGeometry";
             public string FailureReason = string.Empty;
@@ -2919,7 +2919,7 @@ namespace RevitAIPlugin.Commands
         private class FirstHitOwnerHit
         {
             public long WallId;
-            public Autodesk.Revit.DB.XYZ Point;
+            public XYZ Point;
             public double ParameterOnCandidate;
             public bool OnFiniteFacadeRun;
             public bool CrossesEnvelope;
@@ -2927,8 +2927,8 @@ namespace RevitAIPlugin.Commands
             public double VisibleLengthFeet;
             public double TieBreakDistance;
             public double ExteriorDepth;
-            public Autodesk.Revit.DB.XYZ VisibleStart;
-            public Autodesk.Revit.DB.XYZ VisibleEnd;
+            public XYZ VisibleStart;
+            public XYZ VisibleEnd;
         }
     }
 }
