@@ -739,7 +739,7 @@ namespace RevitAIPlugin.Commands
             if (sampledPoints.Count < 2)
             {
                 // The target segment length is 0.25 × 100 mm in feet, which is 25 mm.
-                double targetSegmentLength = 0.25 * 0.32808398950131235;
+                double targetSegmentLength = 0.25 * ContactToleranceFeet;
                 try
                 {
                     IList<XYZ> tess = curve.Tessellate();
