@@ -1326,7 +1326,7 @@ namespace RevitAIPlugin.Commands
                 if (seenOwnerIds.Add(firstHit.ControllingWallId))
                 {
                     evaluation.FirstHitOwnerIds.Add(firstHit.ControllingWallId);
-                    evaluation.FirstHitOwnerDepthsMm.Add((double)Mm(firstHit.ControllingDepth));
+                    evaluation.FirstHitOwnerDepthsMm.Add(Mm(firstHit.ControllingDepth));
                 }
             }
 

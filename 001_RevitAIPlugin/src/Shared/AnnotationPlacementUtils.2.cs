@@ -1213,7 +1213,7 @@ namespace RevitAIPlugin.Shared
             var list = new List<AnnotationCandidate>();
             if (view == null || window == null) return list;
 
-            XYZ c = GetElementPoint((Element)window);
+            XYZ c = GetElementPoint(window);
             XYZ facing = window.FacingOrientation;
             XYZ hand = window.HandOrientation;
             if (facing == null || facing.IsZeroLength()) facing = XYZ.BasisY;
