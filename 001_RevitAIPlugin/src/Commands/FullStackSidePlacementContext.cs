@@ -327,7 +327,7 @@ namespace RevitAIPlugin.Commands
                     if (!seen.Add(id)) continue;
                     // The parallel test is against the station axis, so this first pass keeps only
                     // walls running along the facade and measures their exterior face.
-                    if (IsParallelToOutward(wall, scope.StationAxis) &&
+                    if (IsParallelToDirection(wall, scope.StationAxis) &&
                         TryProjectExteriorFace(wall, dir, out double depth, out string source) &&
                         depth > bestExterior)
                     {
@@ -426,7 +426,7 @@ namespace RevitAIPlugin.Commands
         /// Returns true when the wall's straight location line is parallel (or anti-parallel)
         /// to the given direction in plan.
         /// </summary>
-        private static bool IsParallelToOutward(Wall wall, XYZ? dir)
+        private static bool IsParallelToDirection(Wall wall, XYZ? dir)
         {
             if (wall == null || dir == null) return false;
             var lc = wall.Location as LocationCurve;
@@ -440,13 +440,13 @@ namespace RevitAIPlugin.Commands
             if (d.GetLength() < 1e-9) return false;
             d = d.Normalize();
 
-            XYZ out2 = new XYZ(dir.X, dir.Y, 0.0);
-            if (out2.GetLength() < 1e-9) return false;
-            out2 = out2.Normalize();
+            XYZ flatDir = new XYZ(dir.X, dir.Y, 0.0);
+            if (flatDir.GetLength() < 1e-9) return false;
+            flatDir = flatDir.Normalize();
 
             // |cos| ≥ 0.95 accepts lines within about 18 degrees of the direction, pointing either
             // way.
-            return Math.Abs(d.DotProduct(out2)) >= 0.95;
+            return Math.Abs(d.DotProduct(flatDir)) >= 0.95;
         }
 
         private static bool TryProjectExteriorFace(Wall wall, XYZ? dir, XYZ stationAxis, out double depth, out string source)
@@ -454,7 +454,7 @@ namespace RevitAIPlugin.Commands
             depth = 0.0;
             source = string.Empty;
             if (wall == null || dir == null) return false;
-            if (IsParallelToOutward(wall, stationAxis))
+            if (IsParallelToDirection(wall, stationAxis))
             {
                 if (!TryProjectExteriorFace(wall, dir, out depth, out source)) return false;
                 source = "parallel-" + source;

@@ -382,8 +382,8 @@ namespace RevitAIPlugin.Shared
                 return false;
             }
 
-            ElementType no = Ensure(vp.Document);
-            if (no == null)
+            ElementType noTitleType = Ensure(vp.Document);
+            if (noTitleType == null)
             {
                 return false;
             }
@@ -392,9 +392,9 @@ namespace RevitAIPlugin.Shared
             {
                 // Type is changed only when different, so repeated calls make no model change
                 // here.
-                if (vp.GetTypeId() != no.Id)
+                if (vp.GetTypeId() != noTitleType.Id)
                 {
-                    vp.ChangeTypeId(no.Id);
+                    vp.ChangeTypeId(noTitleType.Id);
                 }
             }
             catch
@@ -424,18 +424,18 @@ namespace RevitAIPlugin.Shared
         /// Both built-in and named parameters are set, since either may be absent; each setter
         /// skips missing, read-only or wrongly typed parameters and swallows errors.
         /// </summary>
-        private static void PolishNoTitleType(ElementType no)
+        private static void PolishNoTitleType(ElementType noTitleType)
         {
-            if (no == null)
+            if (noTitleType == null)
             {
                 return;
             }
 
-            SetNoTitleBuiltInInt(no, BuiltInParameter.VIEWPORT_ATTR_SHOW_LABEL, 0);
-            SetNoTitleBuiltInInt(no, BuiltInParameter.VIEWPORT_ATTR_SHOW_EXTENSION_LINE, 0);
-            SetNoTitleBuiltInElementIdInvalid(no, BuiltInParameter.VIEWPORT_ATTR_LABEL_TAG);
-            SetNoTitleNamed(no, "Show Title", 0);
-            SetNoTitleNamed(no, "Show Extension Line", 0);
+            SetNoTitleBuiltInInt(noTitleType, BuiltInParameter.VIEWPORT_ATTR_SHOW_LABEL, 0);
+            SetNoTitleBuiltInInt(noTitleType, BuiltInParameter.VIEWPORT_ATTR_SHOW_EXTENSION_LINE, 0);
+            SetNoTitleBuiltInElementIdInvalid(noTitleType, BuiltInParameter.VIEWPORT_ATTR_LABEL_TAG);
+            SetNoTitleNamed(noTitleType, "Show Title", 0);
+            SetNoTitleNamed(noTitleType, "Show Extension Line", 0);
         }
 
         private static void PolishNoTitleViewport(Viewport vp)

@@ -81,8 +81,8 @@ namespace RevitAIPlugin.Shared
                 // Counts are still filled for site plans so the picker can show their contents
                 // even though they are never auto-selected.
                 ElementId siteLvl = plan.GenLevel != null ? plan.GenLevel.Id : ElementId.InvalidElementId;
-                item.BasicWalls = CountBasicWallsOnLevel(doc, siteLvl, false);
-                item.CurtainWalls = CountBasicWallsOnLevel(doc, siteLvl, true);
+                item.BasicWalls = CountWallsOnLevel(doc, siteLvl, false);
+                item.CurtainWalls = CountWallsOnLevel(doc, siteLvl, true);
                 item.Doors = CountByBic(doc, BuiltInCategory.OST_Doors, siteLvl);
                 item.Windows = CountByBic(doc, BuiltInCategory.OST_Windows, siteLvl);
                 item.Rooms = CountRoomsOnLevel(doc, siteLvl);
@@ -114,8 +114,8 @@ namespace RevitAIPlugin.Shared
             // With no generated level the id is invalid, and every counter then counts the whole
             // document instead of one level.
             ElementId lvl = plan.GenLevel != null ? plan.GenLevel.Id : ElementId.InvalidElementId;
-            item.BasicWalls = CountBasicWallsOnLevel(doc, lvl, false);
-            item.CurtainWalls = CountBasicWallsOnLevel(doc, lvl, true);
+            item.BasicWalls = CountWallsOnLevel(doc, lvl, false);
+            item.CurtainWalls = CountWallsOnLevel(doc, lvl, true);
             item.Doors = CountByBic(doc, BuiltInCategory.OST_Doors, lvl);
             item.Windows = CountByBic(doc, BuiltInCategory.OST_Windows, lvl);
             item.Rooms = CountRoomsOnLevel(doc, lvl);
@@ -262,13 +262,13 @@ namespace RevitAIPlugin.Shared
                 };
 
                 string outputKind;
-                string sourceRelPath;
+                string sourceCommand;
                 // Registry outputs of legend or schedule kinds are rejected before the name test,
                 // so they are excluded even if renamed.
                 bool isOurOutput = GalroLiaOutputRegistry.TryRead(
                     section,
                     out outputKind,
-                    out sourceRelPath);
+                    out sourceCommand);
                 item.OutputKind = outputKind ?? "";
 
                 if (isOurOutput)
@@ -323,7 +323,7 @@ namespace RevitAIPlugin.Shared
         /// The flag switches between mutually exclusive sets: basic-only or curtain-only, never
         /// both. An invalid level id counts every wall of that kind in the document.
         /// </summary>
-        private static int CountBasicWallsOnLevel(Document doc, ElementId levelId, bool curtainOnly)
+        private static int CountWallsOnLevel(Document doc, ElementId levelId, bool curtainOnly)
         {
             int n = 0;
             try
