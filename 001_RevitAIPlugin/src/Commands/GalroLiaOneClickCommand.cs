@@ -340,7 +340,7 @@ namespace RevitAIPlugin.Commands
                         report.AppendLine("Runs=0");
                     }
 
-                    // --- 5. FOUNDATIONS ---
+                    // --- FOUNDATIONS ---
                     report.AppendLine("FOUNDATIONS");
                     report.AppendLine("-----------");
                     report.AppendLine("Option=" + (choices.FoundationOption ?? "Existing"));
@@ -646,7 +646,7 @@ namespace RevitAIPlugin.Commands
                     report.AppendLine();
                     Flush(reportPath, report);
 
-                    // --- 3. DOORS ---
+                    // --- DOORS ---
                     report.AppendLine("DOORS");
                     report.AppendLine("-----");
                     if (!choices.DoorDocumentationEnabled)
@@ -672,7 +672,7 @@ namespace RevitAIPlugin.Commands
                     report.AppendLine();
                     Flush(reportPath, report);
 
-                    // --- 4. WINDOWS ---
+                    // --- WINDOWS ---
                     report.AppendLine("WINDOWS");
                     report.AppendLine("-------");
                     if (!choices.WindowDocumentationEnabled)
@@ -698,7 +698,7 @@ namespace RevitAIPlugin.Commands
                     report.AppendLine();
                     Flush(reportPath, report);
 
-                    // --- 6. CURTAIN WALLS ---
+                    // --- CURTAIN WALLS ---
                     report.AppendLine("CURTAIN WALLS");
                     report.AppendLine("-------------");
                     if (!choices.CurtainWallDocumentationEnabled)
@@ -848,7 +848,7 @@ namespace RevitAIPlugin.Commands
                     report.AppendLine();
                     Flush(reportPath, report);
 
-                    // --- 7. MARKER CLEANUP (COMBINED — one pass over eligible plan views) ---
+                    // --- MARKER CLEANUP (COMBINED — one pass over eligible plan views) ---
                     report.AppendLine("PRESENTATION MARKER CLEANUP (COMBINED)");
                     report.AppendLine("--------------------------------------");
                     try
@@ -877,7 +877,7 @@ namespace RevitAIPlugin.Commands
                     report.AppendLine();
                     Flush(reportPath, report);
 
-                    // --- 8. ELEVATION AI ---
+                    // --- ELEVATION AI ---
                     report.AppendLine("ELEVATIONS");
                     report.AppendLine("----------");
                     Result elRes = Result.Failed;
@@ -945,7 +945,7 @@ namespace RevitAIPlugin.Commands
                     report.AppendLine("FailureReason=" + (string.IsNullOrEmpty(elFail) ? "" : elFail));
                     report.AppendLine();
 
-                    // --- 8a-style. ELEVATION GALROLIA STYLE ---
+                    // --- ELEVATION GALROLIA STYLE ---
                     // Applies the elevation style chosen in setup to every GalroLia elevation.
                     report.AppendLine("ELEVATION STYLE");
                     report.AppendLine("---------------");
@@ -972,7 +972,7 @@ namespace RevitAIPlugin.Commands
                     }
                     report.AppendLine();
 
-                    // --- 8b) ELEVATION DOOR TAGGING ---
+                    // --- ELEVATION DOOR TAGGING ---
                     // Tags the doors shown in every GalroLia elevation view.
                     report.AppendLine("ELEVATION DOOR TAGGING");
                     report.AppendLine("---------------------");
@@ -997,7 +997,7 @@ namespace RevitAIPlugin.Commands
 
                     Flush(reportPath, report);
 
-                    // --- 9. SECTIONS / SECTION AI ---
+                    // --- SECTIONS / SECTION AI ---
                     report.AppendLine("SECTIONS");
                     report.AppendLine("--------");
                     report.AppendLine("SelectedArchitecturalSections=" + archSections.Count);
@@ -1215,7 +1215,7 @@ namespace RevitAIPlugin.Commands
                     List<SectionVerticalSnapshot> verticalSnaps =
                         CaptureSectionVerticalSnapshots(doc, archSections);
 
-                    // --- 5. FOUNDATIONS (create AFTER SectionAI + RoofAI) ---
+                    // --- FOUNDATIONS (create AFTER SectionAI + RoofAI) ---
                     report.AppendLine("FOUNDATION MODEL CREATION");
                     report.AppendLine("-------------------------");
                     report.AppendLine("SectionAIBeforeFoundationCreation=yes");
@@ -1338,7 +1338,7 @@ namespace RevitAIPlugin.Commands
                     }
 
                     // -------------------------------------------------------------------
-                    // 2. Foundation section visibility pass (AFTER creation, before recapture).
+                    // Foundation section visibility pass (AFTER creation, before recapture).
                     report.AppendLine("GALROLIA FOUNDATION SECTION VISIBILITY");
                     report.AppendLine("----------------------------------------");
                     try
@@ -1361,7 +1361,7 @@ namespace RevitAIPlugin.Commands
                     Flush(reportPath, report);
 
                     // -------------------------------------------------------------------
-                    // 3. Re-capture AFTER snapshot (final state geometry + visibility applied).
+                    // Re-capture AFTER snapshot (final state geometry + visibility applied).
                     // -------------------------------------------------------------------
                     List<SectionVerticalSnapshot> verticalSnapsAfter =
                         CaptureSectionVerticalSnapshots(doc, archSections);
@@ -1376,7 +1376,7 @@ namespace RevitAIPlugin.Commands
                     Flush(reportPath, report);
 
                     // -------------------------------------------------------------------
-                    // 4. Ground Slab Detail — per section, AFTER the foundation pass
+                    // Ground Slab Detail — per section, AFTER the foundation pass
                     //    and AFTER the post-creation snapshot exists.
                     report.AppendLine("GROUND SLAB PLACEMENT");
                     report.AppendLine("---------------------");
@@ -1497,7 +1497,7 @@ namespace RevitAIPlugin.Commands
                         Flush(reportPath, report);
                     }
 
-                    // --- 10. SHEETING ---
+                    // --- SHEETING ---
                     report.AppendLine("SHEETING");
                     report.AppendLine("--------");
                     // Sheets are counted again just before Sheet AI, so the delta covers only this
