@@ -3,6 +3,7 @@ using System.Text;
 using Autodesk.Revit.DB;
 using RevitAIPlugin.Commands;
 using RevitAIPlugin.Shared;
+using RevitAIPlugin.Shared.Facade;
 using Xunit;
 
 namespace RevitAIPlugin.Tests
@@ -24,11 +25,11 @@ namespace RevitAIPlugin.Tests
             // FacadeDimensionCommand's run after its settings window: topology, one scope per facade group, one chain each.
             var m = new TestModel("facade.json", "Level 1");
             var plan = (ViewPlan)m.View("Level 1");
-            var topology = global::A.C.A(m.Doc, plan);
+            var topology = FacadeTopologyBuilder.Build(m.Doc, plan);
             Assert.Equal("", topology.FailureReason);
             var groups = topology.Components.Single().FacadeGroups;
             var outcomes = groups.Select(g => SingleComponentFacadeDimeChain.TryExecute(m.Doc, plan,
-                global::A.C.A(g, FacadeDimeRuntimeContext.WallReferenceMode.ExteriorFace), new StringBuilder())).ToList();
+                FacadeTopologyBuilder.ResolveScope(g, FacadeDimeRuntimeContext.WallReferenceMode.ExteriorFace), new StringBuilder())).ToList();
 
             Assert.Equal(new[] { "West", "South", "East", "North" }, groups.Select(g => g.Orientation).ToArray());
             Assert.All(outcomes, o => Assert.True(o.OpeningCreated && o.WallCreated && o.OverallCreated && o.CrossInterferenceCount == 0));
@@ -45,7 +46,7 @@ namespace RevitAIPlugin.Tests
             // facadeinplace.json: the facade.json rectangle without windows, and an in-place wall (a family instance in the
             // walls category) inside it.
             var m = new TestModel("facadeinplace.json", "Level 1");
-            var topology = global::A.C.A(m.Doc, (ViewPlan)m.View("Level 1"));
+            var topology = FacadeTopologyBuilder.Build(m.Doc, (ViewPlan)m.View("Level 1"));
 
             Assert.Equal("", topology.FailureReason);
             Assert.Equal(new[] { "West", "South", "East", "North" }, topology.Components.Single().FacadeGroups.Select(g => g.Orientation).ToArray());

@@ -5,9 +5,9 @@ using System.Text;
 using Autodesk.Revit.DB;
 using RevitAIPlugin.Shared;
 
-namespace A
+namespace RevitAIPlugin.Shared.Facade
 {
-    internal static class C
+    internal static class FacadeTopologyBuilder
     {
         /// <summary>
         /// This is the depth in millimetres above which a facade is flagged as a deep split.
@@ -59,9 +59,9 @@ namespace A
         /// bigger ones. It then traces each body into facades. On any early failure, FailureReason
         /// is set and Components stays empty.
         /// </summary>
-        public static C.TopologyResult A(Document f, ViewPlan g)
+        public static TopologyResult Build(Document f, ViewPlan g)
         {
-            C.TopologyResult bResult = new C.TopologyResult();
+            TopologyResult bResult = new TopologyResult();
             if (f == null || g == null)
             {
                 bResult.FailureReason = "NullDocumentOrPlan";
@@ -100,7 +100,7 @@ namespace A
             // facades leaves a gap in the numbering.
             for (int i = 0; i < bodyGroups.Count; i++)
             {
-                C.ExteriorComponent topology = BuildTopologyForClosedBody(
+                ExteriorComponent topology = BuildTopologyForClosedBody(
                     f,
                     bodyGroups[i],
                     i + 1);
@@ -122,7 +122,7 @@ namespace A
         /// millimetres to feet, so 3048 mm becomes 10.0. The id lists are copied element by
         /// element, so later edits to the scope do not touch the facade lists.
         /// </summary>
-        public static FacadeDimeScope A(C.FacadeGroup f, RevitAIPlugin.Shared.FacadeDimeRuntimeContext.WallReferenceMode g)
+        public static FacadeDimeScope ResolveScope(FacadeGroup f, FacadeDimeRuntimeContext.WallReferenceMode g)
         {
             FacadeDimeScope facadeDimeScope = new FacadeDimeScope();
             facadeDimeScope.ComponentId = f.ComponentId;
@@ -167,12 +167,12 @@ namespace A
         /// This returns null when no wall has a usable straight centreline, or when fewer than
         /// three candidates survive for a perimeter. Callers skip null bodies.
         /// </summary>
-        private static C.ExteriorComponent BuildTopologyForClosedBody(Document f, List<Wall> g, int h)
+        private static ExteriorComponent BuildTopologyForClosedBody(Document f, List<Wall> g, int h)
         {
-            C.ExteriorComponent co = new C.ExteriorComponent();
+            ExteriorComponent co = new ExteriorComponent();
             co.ComponentId = h;
             co.Walls = g.ToList<Wall>();
-            C.ExteriorComponent co2 = co;
+            ExteriorComponent co2 = co;
             if (!TryGroupBox(g, out co2.MinX, out co2.MaxX, out co2.MinY, out co2.MaxY))
             {
                 return null;
@@ -180,7 +180,7 @@ namespace A
             // The box centre is the reference for choosing each wall's outward side. This only
             // holds for bodies that are roughly convex around their box centre.
             XYZ xyz = new XYZ((co2.MinX + co2.MaxX) * 0.5, (co2.MinY + co2.MaxY) * 0.5, 0.0);
-            List<C.WallCandidate> list;
+            List<WallCandidate> list;
             List<long> list2;
             bool flag;
             if (!TryBuildOrderedPerimeter(g, xyz, out list, out list2, out flag))
@@ -199,24 +199,24 @@ namespace A
             co2.PerimeterWallIds = co2.PerimeterWallIds.Distinct<long>().ToList<long>();
             co2.PerimeterWallIds.Sort();
 
-            List<C.FacadeGroup> list3 = BuildFacadeGroupsFromPerimeter(f, co2, list);
+            List<FacadeGroup> list3 = BuildFacadeGroupsFromPerimeter(f, co2, list);
             co2.FacadeGroups = list3;
             return co2;
         }
 
-        private static List<C.FacadeGroup> BuildFacadeGroupsFromPerimeter(Document f, C.ExteriorComponent g, List<C.WallCandidate> h)
+        private static List<FacadeGroup> BuildFacadeGroupsFromPerimeter(Document f, ExteriorComponent g, List<WallCandidate> h)
         {
-            List<C.FacadeGroup> list = new List<C.FacadeGroup>();
+            List<FacadeGroup> list = new List<FacadeGroup>();
             if (h == null || h.Count == 0)
             {
                 return list;
             }
-            List<List<C.WallCandidate>> list2 = new List<List<C.WallCandidate>>();
-            List<C.WallCandidate> list3 = new List<C.WallCandidate> { h[0] };
+            List<List<WallCandidate>> list2 = new List<List<WallCandidate>>();
+            List<WallCandidate> list3 = new List<WallCandidate> { h[0] };
             for (int i = 1; i < h.Count; i++)
             {
-                C.WallCandidate cm = h[i - 1];
-                C.WallCandidate cm2 = h[i];
+                WallCandidate cm = h[i - 1];
+                WallCandidate cm2 = h[i];
                 // Consecutive perimeter walls that are nearly perpendicular end a run. Shallower
                 // bends stay in the same run.
                 if (Math.Abs(cm.Direction.DotProduct(cm2.Direction)) <= CornerDotThreshold)
@@ -225,7 +225,7 @@ namespace A
                     {
                         list2.Add(list3);
                     }
-                    list3 = new List<C.WallCandidate> { cm2 };
+                    list3 = new List<WallCandidate> { cm2 };
                 }
                 else
                 {
@@ -241,22 +241,22 @@ namespace A
             // open perimeter keeps them apart because its ends do not meet.
             if (list2.Count >= 2 && g.PerimeterClosed)
             {
-                C.WallCandidate cm3 = h[h.Count - 1];
-                C.WallCandidate cm4 = h[0];
+                WallCandidate cm3 = h[h.Count - 1];
+                WallCandidate cm4 = h[0];
                 if (Math.Abs(cm3.Direction.DotProduct(cm4.Direction)) > ParallelDotThreshold)
                 {
-                    List<C.WallCandidate> list4 = new List<C.WallCandidate>();
+                    List<WallCandidate> list4 = new List<WallCandidate>();
                     list4.AddRange(list2[list2.Count - 1]);
                     list4.AddRange(list2[0]);
                     list2[0] = list4;
                     list2.RemoveAt(list2.Count - 1);
                 }
             }
-            List<List<C.WallCandidate>> list5 = MergeAdjacentFacadeGroupsWithSameOrientation(list2);
+            List<List<WallCandidate>> list5 = MergeAdjacentFacadeGroupsWithSameOrientation(list2);
             int num = 0;
             for (int j = 0; j < list5.Count; j++)
             {
-                C.FacadeGroup cn = BuildFacadeGroup(f, g, list5[j], ++num);
+                FacadeGroup cn = BuildFacadeGroup(f, g, list5[j], ++num);
                 if (cn != null)
                 {
                     list.Add(cn);
@@ -271,9 +271,9 @@ namespace A
         /// the seed run only and are not recomputed as runs are added. Merging repeats until
         /// nothing joins, so order in the input decides which seed absorbs a run.
         /// </summary>
-        private static List<List<C.WallCandidate>> MergeAdjacentFacadeGroupsWithSameOrientation(List<List<C.WallCandidate>> f)
+        private static List<List<WallCandidate>> MergeAdjacentFacadeGroupsWithSameOrientation(List<List<WallCandidate>> f)
         {
-            List<List<C.WallCandidate>> list = new List<List<C.WallCandidate>>();
+            List<List<WallCandidate>> list = new List<List<WallCandidate>>();
             if (f == null || f.Count == 0)
             {
                 return list;
@@ -283,7 +283,7 @@ namespace A
             {
                 if (!array[i] && f[i] != null && f[i].Count != 0)
                 {
-                    List<C.WallCandidate> list2 = f[i].ToList<C.WallCandidate>();
+                    List<WallCandidate> list2 = f[i].ToList<WallCandidate>();
                     array[i] = true;
                     string text = DetermineDominantOrientation(list2);
                     XYZ xyz = ComputeOutwardDirectionForGroup(list2);
@@ -326,7 +326,7 @@ namespace A
         /// perpendicular, lies within the face's station span, and touches a face wall. It returns
         /// null only when the group's outward direction has no length.
         /// </summary>
-        private static C.FacadeGroup BuildFacadeGroup(Document f, C.ExteriorComponent g, List<C.WallCandidate> h, int i)
+        private static FacadeGroup BuildFacadeGroup(Document f, ExteriorComponent g, List<WallCandidate> h, int i)
         {
             if (h == null || h.Count == 0)
             {
@@ -348,11 +348,11 @@ namespace A
                 xyz2 = XYZ.BasisX;
             }
             xyz2 = xyz2.Normalize();
-            List<C.WallCandidate> list = new List<C.WallCandidate>();
-            List<C.WallCandidate> list2 = new List<C.WallCandidate>();
+            List<WallCandidate> list = new List<WallCandidate>();
+            List<WallCandidate> list2 = new List<WallCandidate>();
             for (int j = 0; j < h.Count; j++)
             {
-                C.WallCandidate cm = h[j];
+                WallCandidate cm = h[j];
                 if (Math.Abs(cm.Direction.DotProduct(xyz2)) >= ParallelDotThreshold)
                 {
                     list.Add(cm);
@@ -393,7 +393,7 @@ namespace A
             }
             double num8 = (num3 - num4) * 304.8;
             bool flag = num8 > 15000.0;
-            C.FacadeGroup cn = new C.FacadeGroup
+            FacadeGroup cn = new FacadeGroup
             {
                 ComponentId = g.ComponentId,
                 FacadeGroupId = i,
@@ -407,7 +407,7 @@ namespace A
                 DeepSplitTriggered = flag,
                 RejectedInteriorContinuationIds = g.RejectedBranchIds.ToList<long>()
             };
-            C.FacadeGroup cn2 = cn;
+            FacadeGroup cn2 = cn;
             for (int m = 0; m < list.Count; m++)
             {
                 cn2.ParallelWalls.Add(list[m].Wall);
@@ -492,15 +492,15 @@ namespace A
         /// taken, and j whether the walk came back to the start. It returns false when fewer than
         /// three walls were walked.
         /// </summary>
-        private static bool TryBuildOrderedPerimeter(List<Wall> f, XYZ g, out List<C.WallCandidate> h, out List<long> i, out bool j)
+        private static bool TryBuildOrderedPerimeter(List<Wall> f, XYZ g, out List<WallCandidate> h, out List<long> i, out bool j)
         {
-            h = new List<C.WallCandidate>();
+            h = new List<WallCandidate>();
             i = new List<long>();
             j = false;
-            List<C.WallCandidate> list = new List<C.WallCandidate>();
+            List<WallCandidate> list = new List<WallCandidate>();
             for (int k = 0; k < f.Count; k++)
             {
-                C.WallCandidate cm;
+                WallCandidate cm;
                 if (TryMakeWallCandidate(f[k], g, out cm))
                 {
                     list.Add(cm);
@@ -512,9 +512,9 @@ namespace A
             }
             // The walk starts from the wall whose lower end has the smallest Y, with ties broken
             // by smallest X. This gives the same start for the same plan on every run.
-            C.WallCandidate cm2 = (from x in list
+            WallCandidate cm2 = (from x in list
                         orderby Math.Min(x.Start.Y, x.End.Y), Math.Min(x.Start.X, x.End.X)
-                        select x).First<C.WallCandidate>();
+                        select x).First<WallCandidate>();
             XYZ xyz = cm2.Direction;
             // Flip the start wall so its outward normal lies on the right of its direction. For
             // the lowest wall with outward (0,-1) and direction (1,0), the cross product is 1·(-1)
@@ -528,7 +528,7 @@ namespace A
                 cm2.Direction = (cm2.End - cm2.Start).Normalize();
             }
             HashSet<long> hashSet = new HashSet<long>();
-            C.WallCandidate cm3 = cm2;
+            WallCandidate cm3 = cm2;
             XYZ xyz2 = cm2.End;
             h.Add(CloneCandidate(cm3));
             hashSet.Add(cm3.WallId);
@@ -538,16 +538,16 @@ namespace A
             int num = list.Count * 3;
             while (num-- > 0)
             {
-                List<C.WallCandidate> list2 = new List<C.WallCandidate>();
+                List<WallCandidate> list2 = new List<WallCandidate>();
                 for (int k = 0; k < list.Count; k++)
                 {
-                    C.WallCandidate cm4 = list[k];
+                    WallCandidate cm4 = list[k];
                     // The start wall is allowed back in even though it is visited. This is the
                     // only way the walk can detect that it has closed the loop on the start wall
                     // itself.
                     if ((!hashSet.Contains(cm4.WallId) || cm4.WallId == cm2.WallId) && (DistanceXY(xyz2, cm4.Start) <= 0.24606299212598423 || DistanceXY(xyz2, cm4.End) <= 0.24606299212598423))
                     {
-                        C.WallCandidate cm5 = CloneCandidate(cm4);
+                        WallCandidate cm5 = CloneCandidate(cm4);
                         // Orient each touching candidate so its Start is the point joined to the
                         // current end. Only a wall that meets at its End and not at its Start is
                         // swapped.
@@ -582,11 +582,11 @@ namespace A
                 {
                     break;
                 }
-                C.WallCandidate cm6 = null;
+                WallCandidate cm6 = null;
                 double num2 = double.MaxValue;
                 for (int k = 0; k < list2.Count; k++)
                 {
-                    C.WallCandidate cm7 = list2[k];
+                    WallCandidate cm7 = list2[k];
                     // Score each candidate and keep the lowest. A left turn or straight step
                     // (cross product at or above -0.01) costs 0 and a right turn costs 2, which
                     // matches the counter-clockwise walk set up at the start. A candidate whose
@@ -648,7 +648,7 @@ namespace A
         /// Outward is whichever normal points away from the reference point g. If the midpoint sits
         /// exactly on g, the left normal is used.
         /// </summary>
-        private static bool TryMakeWallCandidate(Wall f, XYZ g, out C.WallCandidate h)
+        private static bool TryMakeWallCandidate(Wall f, XYZ g, out WallCandidate h)
         {
             h = null;
             Line line;
@@ -686,7 +686,7 @@ namespace A
             XYZ xyz6 = ((xyz3.DotProduct(xyz5) >= xyz4.DotProduct(xyz5)) ? xyz3 : xyz4);
             xyz6 = xyz6.Normalize();
             string text = DetermineOrientationCategory(xyz6);
-            C.WallCandidate obj = new C.WallCandidate();
+            WallCandidate obj = new WallCandidate();
             obj.Wall = f;
             obj.WallId = GalroLiaElementIdCompat.GetValue(f.Id);
             obj.Start = new XYZ(endPoint.X, endPoint.Y, 0.0);
@@ -704,9 +704,9 @@ namespace A
         /// or Direction on the copy leaves the list entry unchanged, which the perimeter walk
         /// relies on when flipping.
         /// </summary>
-        private static C.WallCandidate CloneCandidate(C.WallCandidate f)
+        private static WallCandidate CloneCandidate(WallCandidate f)
         {
-            C.WallCandidate obj = new C.WallCandidate();
+            WallCandidate obj = new WallCandidate();
             obj.Wall = f.Wall;
             obj.WallId = f.WallId;
             obj.Start = f.Start;
@@ -751,7 +751,7 @@ namespace A
         /// The label with the greatest total wall length wins. On equal totals the first label
         /// reached is kept, because the ordering sort is stable.
         /// </summary>
-        private static string DetermineDominantOrientation(List<C.WallCandidate> f)
+        private static string DetermineDominantOrientation(List<WallCandidate> f)
         {
             if (f == null || f.Count == 0)
             {
@@ -779,7 +779,7 @@ namespace A
         /// This is the length-weighted mean of the outward normals. It falls back to +Y for
         /// zero-length groups and to the first wall's normal when opposite normals cancel out.
         /// </summary>
-        private static XYZ ComputeOutwardDirectionForGroup(List<C.WallCandidate> f)
+        private static XYZ ComputeOutwardDirectionForGroup(List<WallCandidate> f)
         {
             XYZ sum = XYZ.Zero;
             double totalLength = 0.0;
@@ -805,7 +805,7 @@ namespace A
         /// This gives the farthest-out midpoint depth along the group's own outward direction. It
         /// is used to tell a front run from a deeply set-back run on the same side.
         /// </summary>
-        private static double ComputeMaxAlongDot(List<C.WallCandidate> f)
+        private static double ComputeMaxAlongDot(List<WallCandidate> f)
         {
             XYZ xyz = ComputeOutwardDirectionForGroup(f);
             double num = double.MinValue;
@@ -1302,7 +1302,7 @@ namespace A
         /// This appends a plain key=value report of the topology. Coordinates are in feet and
         /// stations and depths are in millimetres. Nothing is written when either argument is null.
         /// </summary>
-        public static void A(StringBuilder f, C.TopologyResult g)
+        public static void AppendTopologyAudit(StringBuilder f, TopologyResult g)
         {
             if (f == null || g == null)
             {
@@ -1321,7 +1321,7 @@ namespace A
             f.AppendLine("DeepFacadeSplitThresholdMm=" + 15000.0.ToString("0.###"));
             for (int i = 0; i < g.Components.Count; i++)
             {
-                C.ExteriorComponent co = g.Components[i];
+                ExteriorComponent co = g.Components[i];
                 f.AppendLine();
                 f.AppendLine("ComponentId=" + co.ComponentId.ToString());
                 f.AppendLine("BoundingEnvelope=" + co.MinX.ToString("0.###") + "," + co.MinY.ToString("0.###") + " -> " + co.MaxX.ToString("0.###") + "," + co.MaxY.ToString("0.###"));
@@ -1336,7 +1336,7 @@ namespace A
                 f.AppendLine("FacadeGroupCount=" + co.FacadeGroups.Count.ToString());
                 for (int j = 0; j < co.FacadeGroups.Count; j++)
                 {
-                    C.FacadeGroup cn = co.FacadeGroups[j];
+                    FacadeGroup cn = co.FacadeGroups[j];
                     f.AppendLine();
                     f.AppendLine("FacadeGroupId=" + cn.FacadeGroupId.ToString());
                     f.AppendLine("Orientation=" + cn.Orientation);
@@ -1457,7 +1457,7 @@ namespace A
 
             public List<long> RejectedBranchIds = new List<long>();
 
-            public List<C.FacadeGroup> FacadeGroups = new List<C.FacadeGroup>();
+            public List<FacadeGroup> FacadeGroups = new List<FacadeGroup>();
         }
 
         /// <summary>
@@ -1471,7 +1471,7 @@ namespace A
 
             public int PromotedInternalLoopCount;
 
-            public List<C.ExteriorComponent> Components = new List<C.ExteriorComponent>();
+            public List<ExteriorComponent> Components = new List<ExteriorComponent>();
 
             public string FailureReason = "";
         }

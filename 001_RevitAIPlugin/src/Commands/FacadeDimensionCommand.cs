@@ -9,7 +9,7 @@ using RevitAIPlugin.Commands;
 using RevitAIPlugin.Shared;
 using RevitAIPlugin.Shared.Licensing;
 using RevitAIPlugin.UI;
-using FacadeDimeRuntime = global::A.C;
+using FacadeDimeRuntime = RevitAIPlugin.Shared.Facade.FacadeTopologyBuilder;
 using FacadeDimeSummary = RevitAIPlugin.Diagnostics.A4CanonicalPlanProbe;
 using FacadeDimeOverall = RevitAIPlugin.Shared.SingleComponentFacadeDimeChain;
 
@@ -93,8 +93,8 @@ namespace RevitAIPlugin.Commands
             audit.AppendLine("GlobalCollectorUsedForFacadeDimePlacement=no");
 
             FacadeDimeSummary.AppendTargetPlanIsolation(audit, postDocument, targetPlan);
-            FacadeDimeRuntime.TopologyResult components = FacadeDimeRuntime.A(postDocument, targetPlan);
-            FacadeDimeRuntime.A(audit, components);
+            FacadeDimeRuntime.TopologyResult components = FacadeDimeRuntime.Build(postDocument, targetPlan);
+            FacadeDimeRuntime.AppendTopologyAudit(audit, components);
             FacadeDimeSummary.AppendReport(audit, postDocument, targetPlan, components);
             // The audit is flushed before the topology check, so the classification detail is
             // still on disk if the build fails.
@@ -137,7 +137,7 @@ namespace RevitAIPlugin.Commands
 
                     // Each run is dimensioned on its own scope. References are limited to that
                     // run's allowed exterior walls.
-                    FacadeDimeScope scope = FacadeDimeRuntime.A(run, referenceMode);
+                    FacadeDimeScope scope = FacadeDimeRuntime.ResolveScope(run, referenceMode);
                     audit.AppendLine();
                     audit.AppendLine("BEFORE_DIMENSION_CREATION=" + scope.GroupLabel);
                     audit.AppendLine("AllowedExteriorWallIds=" + string.Join(",", scope.AllowedExteriorWallIds.Select(a => a.ToString()).ToArray()));

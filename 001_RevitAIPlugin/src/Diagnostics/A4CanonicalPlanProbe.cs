@@ -6,8 +6,8 @@ using System.Text;
 using RevitAIPlugin.Commands;
 using RevitAIPlugin.Shared;
 using Autodesk.Revit.DB;
-using CanonicalFacadeComponent = A.C.ExteriorComponent;
-using FullStackSidePlacementContractSeed = A.C.TopologyResult;
+using CanonicalFacadeComponent = RevitAIPlugin.Shared.Facade.FacadeTopologyBuilder.ExteriorComponent;
+using FullStackSidePlacementContractSeed = RevitAIPlugin.Shared.Facade.FacadeTopologyBuilder.TopologyResult;
 
 namespace RevitAIPlugin.Diagnostics
 {
