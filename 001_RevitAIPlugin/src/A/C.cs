@@ -59,29 +59,29 @@ namespace RevitAIPlugin.Shared.Facade
         /// bigger ones. It then traces each body into facades. On any early failure, FailureReason
         /// is set and Components stays empty.
         /// </summary>
-        public static TopologyResult Build(Document f, ViewPlan g)
+        public static TopologyResult Build(Document doc, ViewPlan plan)
         {
-            TopologyResult bResult = new TopologyResult();
-            if (f == null || g == null)
+            TopologyResult result = new TopologyResult();
+            if (doc == null || plan == null)
             {
-                bResult.FailureReason = "NullDocumentOrPlan";
-                return bResult;
+                result.FailureReason = "NullDocumentOrPlan";
+                return result;
             }
-            if (g.GenLevel == null)
+            if (plan.GenLevel == null)
             {
-                bResult.FailureReason = "MissingGenLevel";
-                return bResult;
+                result.FailureReason = "MissingGenLevel";
+                return result;
             }
             List<Wall> shellWalls = GetShellWallsForExportView(
-                f,
-                g,
-                g.GenLevel.Id);
-            bResult.ShellWallCount = shellWalls.Count;
+                doc,
+                plan,
+                plan.GenLevel.Id);
+            result.ShellWallCount = shellWalls.Count;
             // Fewer than three walls cannot enclose a body, so the pipeline stops before grouping.
             if (shellWalls.Count < 3)
             {
-                bResult.FailureReason = "NotEnoughExteriorShellWalls";
-                return bResult;
+                result.FailureReason = "NotEnoughExteriorShellWalls";
+                return result;
             }
 
             List<List<Wall>> bodyGroups = GroupWallsByCenterline(shellWalls);
@@ -91,30 +91,30 @@ namespace RevitAIPlugin.Shared.Facade
             bodyGroups = MergeCollinearTouchingGroups(bodyGroups);
             int rejectedInternalCount;
             bodyGroups = RejectClearlyInteriorClosedBodies(bodyGroups, out rejectedInternalCount);
-            bResult.RejectedInternalLoopCount = rejectedInternalCount;
+            result.RejectedInternalLoopCount = rejectedInternalCount;
             // Interior bodies are never promoted in this path. The count is always 0, and the
             // report prints it for completeness.
-            bResult.PromotedInternalLoopCount = 0;
+            result.PromotedInternalLoopCount = 0;
 
             // Component ids are one-based and follow the sorted body order. A body that yields no
             // facades leaves a gap in the numbering.
             for (int i = 0; i < bodyGroups.Count; i++)
             {
                 ExteriorComponent topology = BuildTopologyForClosedBody(
-                    f,
+                    doc,
                     bodyGroups[i],
                     i + 1);
                 if (topology != null && topology.FacadeGroups.Count > 0)
                 {
-                    bResult.Components.Add(topology);
+                    result.Components.Add(topology);
                 }
             }
 
-            if (bResult.Components.Count == 0)
+            if (result.Components.Count == 0)
             {
-                bResult.FailureReason = "NoExteriorComponents";
+                result.FailureReason = "NoExteriorComponents";
             }
-            return bResult;
+            return result;
         }
 
         /// <summary>
@@ -122,43 +122,43 @@ namespace RevitAIPlugin.Shared.Facade
         /// millimetres to feet, so 3048 mm becomes 10.0. The id lists are copied element by
         /// element, so later edits to the scope do not touch the facade lists.
         /// </summary>
-        public static FacadeDimeScope ResolveScope(FacadeGroup f, FacadeDimeRuntimeContext.WallReferenceMode g)
+        public static FacadeDimeScope ResolveScope(FacadeGroup group, FacadeDimeRuntimeContext.WallReferenceMode referenceMode)
         {
             FacadeDimeScope facadeDimeScope = new FacadeDimeScope();
-            facadeDimeScope.ComponentId = f.ComponentId;
-            facadeDimeScope.FacadeGroupId = f.FacadeGroupId;
-            facadeDimeScope.Orientation = f.Orientation ?? "";
-            facadeDimeScope.StationAxis = f.StationAxis;
-            facadeDimeScope.OutwardDirection = f.OutwardDirection;
+            facadeDimeScope.ComponentId = group.ComponentId;
+            facadeDimeScope.FacadeGroupId = group.FacadeGroupId;
+            facadeDimeScope.Orientation = group.Orientation ?? "";
+            facadeDimeScope.StationAxis = group.StationAxis;
+            facadeDimeScope.OutwardDirection = group.OutwardDirection;
             // Stations are stored in millimetres on the facade but the scope works in feet, so
             // divide by 304.8 mm per foot.
-            facadeDimeScope.FacadeStartStation = f.StartStationMm / 304.8;
-            facadeDimeScope.FacadeEndStation = f.EndStationMm / 304.8;
-            facadeDimeScope.ExteriorPlacementAnchor = f.PlacementAnchor;
-            facadeDimeScope.WallReferenceMode = g;
-            facadeDimeScope.StartCornerWallId = f.StartCornerWallId;
-            facadeDimeScope.EndCornerWallId = f.EndCornerWallId;
-            facadeDimeScope.MaximumRecessDepthMm = f.MaximumRecessDepthMm;
-            facadeDimeScope.DeepSplitTriggered = f.DeepSplitTriggered;
-            for (int i = 0; i < f.AllowedExteriorWallIds.Count; i++)
+            facadeDimeScope.FacadeStartStation = group.StartStationMm / 304.8;
+            facadeDimeScope.FacadeEndStation = group.EndStationMm / 304.8;
+            facadeDimeScope.ExteriorPlacementAnchor = group.PlacementAnchor;
+            facadeDimeScope.WallReferenceMode = referenceMode;
+            facadeDimeScope.StartCornerWallId = group.StartCornerWallId;
+            facadeDimeScope.EndCornerWallId = group.EndCornerWallId;
+            facadeDimeScope.MaximumRecessDepthMm = group.MaximumRecessDepthMm;
+            facadeDimeScope.DeepSplitTriggered = group.DeepSplitTriggered;
+            for (int i = 0; i < group.AllowedExteriorWallIds.Count; i++)
             {
-                facadeDimeScope.AllowedExteriorWallIds.Add(f.AllowedExteriorWallIds[i]);
+                facadeDimeScope.AllowedExteriorWallIds.Add(group.AllowedExteriorWallIds[i]);
             }
-            for (int j = 0; j < f.AllowedOpeningHostWallIds.Count; j++)
+            for (int j = 0; j < group.AllowedOpeningHostWallIds.Count; j++)
             {
-                facadeDimeScope.AllowedOpeningHostWallIds.Add(f.AllowedOpeningHostWallIds[j]);
+                facadeDimeScope.AllowedOpeningHostWallIds.Add(group.AllowedOpeningHostWallIds[j]);
             }
-            for (int k = 0; k < f.ParallelWallIds.Count; k++)
+            for (int k = 0; k < group.ParallelWallIds.Count; k++)
             {
-                facadeDimeScope.ParallelExteriorWallIds.Add(f.ParallelWallIds[k]);
+                facadeDimeScope.ParallelExteriorWallIds.Add(group.ParallelWallIds[k]);
             }
-            for (int l = 0; l < f.ReturnConnectorIds.Count; l++)
+            for (int l = 0; l < group.ReturnConnectorIds.Count; l++)
             {
-                facadeDimeScope.ReturnConnectorIds.Add(f.ReturnConnectorIds[l]);
+                facadeDimeScope.ReturnConnectorIds.Add(group.ReturnConnectorIds[l]);
             }
-            for (int m = 0; m < f.RejectedInteriorContinuationIds.Count; m++)
+            for (int m = 0; m < group.RejectedInteriorContinuationIds.Count; m++)
             {
-                facadeDimeScope.RejectedInteriorContinuationIds.Add(f.RejectedInteriorContinuationIds[m]);
+                facadeDimeScope.RejectedInteriorContinuationIds.Add(group.RejectedInteriorContinuationIds[m]);
             }
             return facadeDimeScope;
         }
@@ -167,102 +167,100 @@ namespace RevitAIPlugin.Shared.Facade
         /// This returns null when no wall has a usable straight centreline, or when fewer than
         /// three candidates survive for a perimeter. Callers skip null bodies.
         /// </summary>
-        private static ExteriorComponent BuildTopologyForClosedBody(Document f, List<Wall> g, int h)
+        private static ExteriorComponent BuildTopologyForClosedBody(Document doc, List<Wall> walls, int componentId)
         {
-            ExteriorComponent co = new ExteriorComponent();
-            co.ComponentId = h;
-            co.Walls = g.ToList<Wall>();
-            ExteriorComponent co2 = co;
-            if (!TryGroupBox(g, out co2.MinX, out co2.MaxX, out co2.MinY, out co2.MaxY))
+            ExteriorComponent component = new ExteriorComponent();
+            component.ComponentId = componentId;
+            component.Walls = walls.ToList<Wall>();
+            if (!TryGroupBox(walls, out component.MinX, out component.MaxX, out component.MinY, out component.MaxY))
             {
                 return null;
             }
             // The box centre is the reference for choosing each wall's outward side. This only
             // holds for bodies that are roughly convex around their box centre.
-            XYZ xyz = new XYZ((co2.MinX + co2.MaxX) * 0.5, (co2.MinY + co2.MaxY) * 0.5, 0.0);
-            List<WallCandidate> list;
-            List<long> list2;
-            bool flag;
-            if (!TryBuildOrderedPerimeter(g, xyz, out list, out list2, out flag))
+            XYZ center = new XYZ((component.MinX + component.MaxX) * 0.5, (component.MinY + component.MaxY) * 0.5, 0.0);
+            List<WallCandidate> perimeter;
+            List<long> rejectedBranchIds;
+            bool closed;
+            if (!TryBuildOrderedPerimeter(walls, center, out perimeter, out rejectedBranchIds, out closed))
             {
                 return null;
             }
 
-            co2.PerimeterClosed = flag;
-            co2.RejectedBranchIds = ((list2 != null) ? list2 : new List<long>());
-            for (int i = 0; i < list.Count; i++)
+            component.PerimeterClosed = closed;
+            component.RejectedBranchIds = ((rejectedBranchIds != null) ? rejectedBranchIds : new List<long>());
+            for (int i = 0; i < perimeter.Count; i++)
             {
-                co2.PerimeterWallIds.Add(list[i].WallId);
+                component.PerimeterWallIds.Add(perimeter[i].WallId);
             }
             // The walk may pass a wall twice, so ids are de-duplicated and then sorted so the
             // report lists are stable.
-            co2.PerimeterWallIds = co2.PerimeterWallIds.Distinct<long>().ToList<long>();
-            co2.PerimeterWallIds.Sort();
+            component.PerimeterWallIds = component.PerimeterWallIds.Distinct<long>().ToList<long>();
+            component.PerimeterWallIds.Sort();
 
-            List<FacadeGroup> list3 = BuildFacadeGroupsFromPerimeter(f, co2, list);
-            co2.FacadeGroups = list3;
-            return co2;
+            component.FacadeGroups = BuildFacadeGroupsFromPerimeter(doc, component, perimeter);
+            return component;
         }
 
-        private static List<FacadeGroup> BuildFacadeGroupsFromPerimeter(Document f, ExteriorComponent g, List<WallCandidate> h)
+        private static List<FacadeGroup> BuildFacadeGroupsFromPerimeter(Document doc, ExteriorComponent component, List<WallCandidate> perimeter)
         {
-            List<FacadeGroup> list = new List<FacadeGroup>();
-            if (h == null || h.Count == 0)
+            List<FacadeGroup> groups = new List<FacadeGroup>();
+            if (perimeter == null || perimeter.Count == 0)
             {
-                return list;
+                return groups;
             }
-            List<List<WallCandidate>> list2 = new List<List<WallCandidate>>();
-            List<WallCandidate> list3 = new List<WallCandidate> { h[0] };
-            for (int i = 1; i < h.Count; i++)
+            List<List<WallCandidate>> runs = new List<List<WallCandidate>>();
+            List<WallCandidate> currentRun = new List<WallCandidate> { perimeter[0] };
+            for (int i = 1; i < perimeter.Count; i++)
             {
-                WallCandidate cm = h[i - 1];
-                WallCandidate cm2 = h[i];
+                WallCandidate previous = perimeter[i - 1];
+                WallCandidate current = perimeter[i];
                 // Consecutive perimeter walls that are nearly perpendicular end a run. Shallower
                 // bends stay in the same run.
-                if (Math.Abs(cm.Direction.DotProduct(cm2.Direction)) <= CornerDotThreshold)
+                if (Math.Abs(previous.Direction.DotProduct(current.Direction)) <= CornerDotThreshold)
                 {
-                    if (list3.Count > 0)
+                    if (currentRun.Count > 0)
                     {
-                        list2.Add(list3);
+                        runs.Add(currentRun);
                     }
-                    list3 = new List<WallCandidate> { cm2 };
+                    currentRun = new List<WallCandidate> { current };
                 }
                 else
                 {
-                    list3.Add(cm2);
+                    currentRun.Add(current);
                 }
             }
-            if (list3.Count > 0)
+            if (currentRun.Count > 0)
             {
-                list2.Add(list3);
+                runs.Add(currentRun);
             }
             // On a closed loop the walk usually starts mid-side, so the last and first runs belong
             // to one side. They are joined when the walls either side of the seam are parallel. An
             // open perimeter keeps them apart because its ends do not meet.
-            if (list2.Count >= 2 && g.PerimeterClosed)
+            if (runs.Count >= 2 && component.PerimeterClosed)
             {
-                WallCandidate cm3 = h[h.Count - 1];
-                WallCandidate cm4 = h[0];
-                if (Math.Abs(cm3.Direction.DotProduct(cm4.Direction)) > ParallelDotThreshold)
+                WallCandidate last = perimeter[perimeter.Count - 1];
+                WallCandidate first = perimeter[0];
+                if (Math.Abs(last.Direction.DotProduct(first.Direction)) > ParallelDotThreshold)
                 {
-                    List<WallCandidate> list4 = new List<WallCandidate>();
-                    list4.AddRange(list2[list2.Count - 1]);
-                    list4.AddRange(list2[0]);
-                    list2[0] = list4;
-                    list2.RemoveAt(list2.Count - 1);
+                    List<WallCandidate> joined = new List<WallCandidate>();
+                    joined.AddRange(runs[runs.Count - 1]);
+                    joined.AddRange(runs[0]);
+                    runs[0] = joined;
+                    runs.RemoveAt(runs.Count - 1);
                 }
             }
-            List<List<WallCandidate>> list5 = MergeAdjacentFacadeGroupsWithSameOrientation(list2);
-            int num = 0;
-            for (int j = 0; j < list5.Count; j++)
+            List<List<WallCandidate>> mergedRuns = MergeAdjacentFacadeGroupsWithSameOrientation(runs);
+            int groupId = 0;
+            for (int j = 0; j < mergedRuns.Count; j++)
             {
-                FacadeGroup cn = BuildFacadeGroup(f, g, list5[j], ++num);
-                if (cn != null)
+                FacadeGroup group = BuildFacadeGroup(doc, component, mergedRuns[j], ++groupId);
+                if (group != null)
                 {
-                    list.Add(cn);
+                    groups.Add(group);
                 }
             }
-            return list;
+            return groups;
         }
 
         /// <summary>
@@ -271,53 +269,53 @@ namespace RevitAIPlugin.Shared.Facade
         /// the seed run only and are not recomputed as runs are added. Merging repeats until
         /// nothing joins, so order in the input decides which seed absorbs a run.
         /// </summary>
-        private static List<List<WallCandidate>> MergeAdjacentFacadeGroupsWithSameOrientation(List<List<WallCandidate>> f)
+        private static List<List<WallCandidate>> MergeAdjacentFacadeGroupsWithSameOrientation(List<List<WallCandidate>> runs)
         {
-            List<List<WallCandidate>> list = new List<List<WallCandidate>>();
-            if (f == null || f.Count == 0)
+            List<List<WallCandidate>> merged = new List<List<WallCandidate>>();
+            if (runs == null || runs.Count == 0)
             {
-                return list;
+                return merged;
             }
-            bool[] array = new bool[f.Count];
-            for (int i = 0; i < f.Count; i++)
+            bool[] used = new bool[runs.Count];
+            for (int i = 0; i < runs.Count; i++)
             {
-                if (!array[i] && f[i] != null && f[i].Count != 0)
+                if (!used[i] && runs[i] != null && runs[i].Count != 0)
                 {
-                    List<WallCandidate> list2 = f[i].ToList<WallCandidate>();
-                    array[i] = true;
-                    string text = DetermineDominantOrientation(list2);
-                    XYZ xyz = ComputeOutwardDirectionForGroup(list2);
-                    double num = ComputeMaxAlongDot(list2);
-                    bool flag = true;
-                    while (flag)
+                    List<WallCandidate> group = runs[i].ToList<WallCandidate>();
+                    used[i] = true;
+                    string orientation = DetermineDominantOrientation(group);
+                    XYZ outward = ComputeOutwardDirectionForGroup(group);
+                    double depth = ComputeMaxAlongDot(group);
+                    bool changed = true;
+                    while (changed)
                     {
-                        flag = false;
-                        for (int j = 0; j < f.Count; j++)
+                        changed = false;
+                        for (int j = 0; j < runs.Count; j++)
                         {
-                            if (!array[j] && f[j] != null && f[j].Count != 0)
+                            if (!used[j] && runs[j] != null && runs[j].Count != 0)
                             {
-                                string text2 = DetermineDominantOrientation(f[j]);
-                                if (string.Equals(text, text2, StringComparison.OrdinalIgnoreCase))
+                                string otherOrientation = DetermineDominantOrientation(runs[j]);
+                                if (string.Equals(orientation, otherOrientation, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    XYZ xyz2 = ComputeOutwardDirectionForGroup(f[j]);
+                                    XYZ otherOutward = ComputeOutwardDirectionForGroup(runs[j]);
                                     // A merge needs an outward dot of at least 0.98 and a depth
                                     // gap of at most MaximumFacadeDepthGap. For example, two north
                                     // runs at depths 100 ft and 140 ft merge, but runs at 100 ft
                                     // and 160 ft stay apart.
-                                    if (!(xyz.DotProduct(xyz2) < ParallelDotThreshold) && !(Math.Abs(ComputeMaxAlongDot(f[j]) - num) > MaximumFacadeDepthGap))
+                                    if (!(outward.DotProduct(otherOutward) < ParallelDotThreshold) && !(Math.Abs(ComputeMaxAlongDot(runs[j]) - depth) > MaximumFacadeDepthGap))
                                     {
-                                        list2.AddRange(f[j]);
-                                        array[j] = true;
-                                        flag = true;
+                                        group.AddRange(runs[j]);
+                                        used[j] = true;
+                                        changed = true;
                                     }
                                 }
                             }
                         }
                     }
-                    list.Add(list2);
+                    merged.Add(group);
                 }
             }
-            return list;
+            return merged;
         }
 
         /// <summary>
@@ -326,333 +324,332 @@ namespace RevitAIPlugin.Shared.Facade
         /// perpendicular, lies within the face's station span, and touches a face wall. It returns
         /// null only when the group's outward direction has no length.
         /// </summary>
-        private static FacadeGroup BuildFacadeGroup(Document f, ExteriorComponent g, List<WallCandidate> h, int i)
+        private static FacadeGroup BuildFacadeGroup(Document doc, ExteriorComponent component, List<WallCandidate> run, int facadeGroupId)
         {
-            if (h == null || h.Count == 0)
+            if (run == null || run.Count == 0)
             {
                 return null;
             }
-            string text = DetermineDominantOrientation(h);
-            XYZ xyz = ComputeOutwardDirectionForGroup(h);
-            if (xyz.GetLength() < 1e-9)
+            string orientation = DetermineDominantOrientation(run);
+            XYZ outward = ComputeOutwardDirectionForGroup(run);
+            if (outward.GetLength() < 1e-9)
             {
                 return null;
             }
-            xyz = xyz.Normalize();
+            outward = outward.Normalize();
             // The station axis is the outward direction turned 90 degrees counter-clockwise, so
             // outward (0,1) gives axis (-1,0). Stations therefore increase leftward when facing
             // out.
-            XYZ xyz2 = new XYZ(-xyz.Y, xyz.X, 0.0);
-            if (xyz2.GetLength() < 1e-9)
+            XYZ stationAxis = new XYZ(-outward.Y, outward.X, 0.0);
+            if (stationAxis.GetLength() < 1e-9)
             {
-                xyz2 = XYZ.BasisX;
+                stationAxis = XYZ.BasisX;
             }
-            xyz2 = xyz2.Normalize();
-            List<WallCandidate> list = new List<WallCandidate>();
-            List<WallCandidate> list2 = new List<WallCandidate>();
-            for (int j = 0; j < h.Count; j++)
+            stationAxis = stationAxis.Normalize();
+            List<WallCandidate> faceWalls = new List<WallCandidate>();
+            List<WallCandidate> returnWalls = new List<WallCandidate>();
+            for (int j = 0; j < run.Count; j++)
             {
-                WallCandidate cm = h[j];
-                if (Math.Abs(cm.Direction.DotProduct(xyz2)) >= ParallelDotThreshold)
+                WallCandidate candidate = run[j];
+                if (Math.Abs(candidate.Direction.DotProduct(stationAxis)) >= ParallelDotThreshold)
                 {
-                    list.Add(cm);
+                    faceWalls.Add(candidate);
                 }
                 else
                 {
-                    list2.Add(cm);
+                    returnWalls.Add(candidate);
                 }
             }
             // If no wall runs along the axis, which can happen for a group merged from mixed runs,
             // every wall is treated as a face wall and there are no returns.
-            if (list.Count == 0)
+            if (faceWalls.Count == 0)
             {
-                for (int k = 0; k < h.Count; k++)
+                for (int k = 0; k < run.Count; k++)
                 {
-                    list.Add(h[k]);
+                    faceWalls.Add(run[k]);
                 }
-                list2.Clear();
+                returnWalls.Clear();
             }
-            double num = double.MaxValue;
-            double num2 = double.MinValue;
-            double num3 = double.MinValue;
-            double num4 = double.MaxValue;
-            for (int l = 0; l < list.Count; l++)
+            double minStation = double.MaxValue;
+            double maxStation = double.MinValue;
+            double maxDepth = double.MinValue;
+            double minDepth = double.MaxValue;
+            for (int l = 0; l < faceWalls.Count; l++)
             {
                 // The station span comes from face wall endpoints only. Depth is measured from
                 // face wall midpoints along the outward direction. For midpoints at depths 98.4 ft
                 // and 49.2 ft, the recess is 49.2 × 304.8 ≈ 15000 mm, which is not above the
                 // threshold, so the split is not triggered.
-                XYZ xyz3 = (list[l].Start + list[l].End) * 0.5;
-                double num5 = list[l].Start.DotProduct(xyz2);
-                double num6 = list[l].End.DotProduct(xyz2);
-                num = Math.Min(num, Math.Min(num5, num6));
-                num2 = Math.Max(num2, Math.Max(num5, num6));
-                double num7 = xyz3.DotProduct(xyz);
-                num3 = Math.Max(num3, num7);
-                num4 = Math.Min(num4, num7);
+                XYZ midpoint = (faceWalls[l].Start + faceWalls[l].End) * 0.5;
+                double startStation = faceWalls[l].Start.DotProduct(stationAxis);
+                double endStation = faceWalls[l].End.DotProduct(stationAxis);
+                minStation = Math.Min(minStation, Math.Min(startStation, endStation));
+                maxStation = Math.Max(maxStation, Math.Max(startStation, endStation));
+                double depth = midpoint.DotProduct(outward);
+                maxDepth = Math.Max(maxDepth, depth);
+                minDepth = Math.Min(minDepth, depth);
             }
-            double num8 = (num3 - num4) * 304.8;
-            bool flag = num8 > 15000.0;
-            FacadeGroup cn = new FacadeGroup
+            double recessDepthMm = (maxDepth - minDepth) * 304.8;
+            bool deepSplit = recessDepthMm > 15000.0;
+            FacadeGroup group = new FacadeGroup
             {
-                ComponentId = g.ComponentId,
-                FacadeGroupId = i,
-                Orientation = text,
-                StationAxis = xyz2,
-                OutwardDirection = xyz,
-                StartStationMm = num * 304.8,
-                EndStationMm = num2 * 304.8,
-                PlacementAnchor = num3,
-                MaximumRecessDepthMm = Math.Max(0.0, num8),
-                DeepSplitTriggered = flag,
-                RejectedInteriorContinuationIds = g.RejectedBranchIds.ToList<long>()
+                ComponentId = component.ComponentId,
+                FacadeGroupId = facadeGroupId,
+                Orientation = orientation,
+                StationAxis = stationAxis,
+                OutwardDirection = outward,
+                StartStationMm = minStation * 304.8,
+                EndStationMm = maxStation * 304.8,
+                PlacementAnchor = maxDepth,
+                MaximumRecessDepthMm = Math.Max(0.0, recessDepthMm),
+                DeepSplitTriggered = deepSplit,
+                RejectedInteriorContinuationIds = component.RejectedBranchIds.ToList<long>()
             };
-            FacadeGroup cn2 = cn;
-            for (int m = 0; m < list.Count; m++)
+            for (int m = 0; m < faceWalls.Count; m++)
             {
-                cn2.ParallelWalls.Add(list[m].Wall);
-                cn2.ParallelWallIds.Add(list[m].WallId);
-                cn2.AllowedExteriorWallIds.Add(list[m].WallId);
-                cn2.AllowedOpeningHostWallIds.Add(list[m].WallId);
+                group.ParallelWalls.Add(faceWalls[m].Wall);
+                group.ParallelWallIds.Add(faceWalls[m].WallId);
+                group.AllowedExteriorWallIds.Add(faceWalls[m].WallId);
+                group.AllowedOpeningHostWallIds.Add(faceWalls[m].WallId);
             }
-            if (list2.Count > 0)
+            if (returnWalls.Count > 0)
             {
-                for (int n = 0; n < list2.Count; n++)
+                for (int n = 0; n < returnWalls.Count; n++)
                 {
-                    cn2.ReturnWalls.Add(list2[n].Wall);
-                    cn2.ReturnConnectorIds.Add(list2[n].WallId);
-                    cn2.AllowedExteriorWallIds.Add(list2[n].WallId);
+                    group.ReturnWalls.Add(returnWalls[n].Wall);
+                    group.ReturnConnectorIds.Add(returnWalls[n].WallId);
+                    group.AllowedExteriorWallIds.Add(returnWalls[n].WallId);
                 }
             }
-            for (int num9 = 0; num9 < g.Walls.Count; num9++)
+            for (int wallIndex = 0; wallIndex < component.Walls.Count; wallIndex++)
             {
-                Wall wall = g.Walls[num9];
-                long value = GalroLiaElementIdCompat.GetValue(wall.Id);
+                Wall wall = component.Walls[wallIndex];
+                long wallId = GalroLiaElementIdCompat.GetValue(wall.Id);
                 Line line;
                 // The extra-return scan covers all walls of the body, not just this run. A wall
                 // only qualifies when it is nearly perpendicular to the face, its midpoint station
                 // lies within the face span widened by 75 mm at each end, and it touches a face
                 // wall.
-                if (!cn2.AllowedExteriorWallIds.Contains(value) && TryGetWallCenterlineLine(wall, out line))
+                if (!group.AllowedExteriorWallIds.Contains(wallId) && TryGetWallCenterlineLine(wall, out line))
                 {
-                    XYZ xyz4 = line.Direction.Normalize();
-                    if (!(Math.Abs(xyz4.DotProduct(xyz)) < ParallelDotThreshold))
+                    XYZ direction = line.Direction.Normalize();
+                    if (!(Math.Abs(direction.DotProduct(outward)) < ParallelDotThreshold))
                     {
-                        double num5 = ((line.GetEndPoint(0) + line.GetEndPoint(1)) * 0.5).DotProduct(xyz2);
-                        if (!(num5 < num - 0.24606299212598423) && !(num5 > num2 + 0.24606299212598423))
+                        double station = ((line.GetEndPoint(0) + line.GetEndPoint(1)) * 0.5).DotProduct(stationAxis);
+                        if (!(station < minStation - 0.24606299212598423) && !(station > maxStation + 0.24606299212598423))
                         {
-                            bool flag2 = false;
-                            for (int q = 0; q < cn2.ParallelWalls.Count; q++)
+                            bool touchesFaceWall = false;
+                            for (int q = 0; q < group.ParallelWalls.Count; q++)
                             {
-                                if (WallsTouchOrConnect(wall, cn2.ParallelWalls[q]))
+                                if (WallsTouchOrConnect(wall, group.ParallelWalls[q]))
                                 {
-                                    flag2 = true;
+                                    touchesFaceWall = true;
                                     break;
                                 }
                             }
-                            if (flag2)
+                            if (touchesFaceWall)
                             {
-                                cn2.ReturnWalls.Add(wall);
-                                cn2.ReturnConnectorIds.Add(value);
-                                cn2.AllowedExteriorWallIds.Add(value);
+                                group.ReturnWalls.Add(wall);
+                                group.ReturnConnectorIds.Add(wallId);
+                                group.AllowedExteriorWallIds.Add(wallId);
                             }
                         }
                     }
                 }
             }
-            cn2.ParallelWallIds = cn2.ParallelWallIds.Distinct<long>().ToList<long>();
-            cn2.ReturnConnectorIds = cn2.ReturnConnectorIds.Distinct<long>().ToList<long>();
-            cn2.AllowedExteriorWallIds = cn2.AllowedExteriorWallIds.Distinct<long>().ToList<long>();
-            cn2.AllowedOpeningHostWallIds = cn2.AllowedOpeningHostWallIds.Distinct<long>().ToList<long>();
-            cn2.ParallelWallIds.Sort();
-            cn2.ReturnConnectorIds.Sort();
-            cn2.AllowedExteriorWallIds.Sort();
+            group.ParallelWallIds = group.ParallelWallIds.Distinct<long>().ToList<long>();
+            group.ReturnConnectorIds = group.ReturnConnectorIds.Distinct<long>().ToList<long>();
+            group.AllowedExteriorWallIds = group.AllowedExteriorWallIds.Distinct<long>().ToList<long>();
+            group.AllowedOpeningHostWallIds = group.AllowedOpeningHostWallIds.Distinct<long>().ToList<long>();
+            group.ParallelWallIds.Sort();
+            group.ReturnConnectorIds.Sort();
+            group.AllowedExteriorWallIds.Sort();
             // Corner ids default to the first and last face walls in run order. They are then
             // overridden by the lowest and highest return ids, because the return list is sorted
             // by id, not by position. A single return replaces only the start corner.
-            if (cn2.ParallelWalls.Count > 0)
+            if (group.ParallelWalls.Count > 0)
             {
-                cn2.StartCornerWallId = GalroLiaElementIdCompat.GetValue(cn2.ParallelWalls[0].Id);
-                cn2.EndCornerWallId = GalroLiaElementIdCompat.GetValue(cn2.ParallelWalls[cn2.ParallelWalls.Count - 1].Id);
+                group.StartCornerWallId = GalroLiaElementIdCompat.GetValue(group.ParallelWalls[0].Id);
+                group.EndCornerWallId = GalroLiaElementIdCompat.GetValue(group.ParallelWalls[group.ParallelWalls.Count - 1].Id);
             }
-            if (cn2.ReturnConnectorIds.Count >= 1)
+            if (group.ReturnConnectorIds.Count >= 1)
             {
-                cn2.StartCornerWallId = cn2.ReturnConnectorIds[0];
+                group.StartCornerWallId = group.ReturnConnectorIds[0];
             }
-            if (cn2.ReturnConnectorIds.Count >= 2)
+            if (group.ReturnConnectorIds.Count >= 2)
             {
-                cn2.EndCornerWallId = cn2.ReturnConnectorIds[cn2.ReturnConnectorIds.Count - 1];
+                group.EndCornerWallId = group.ReturnConnectorIds[group.ReturnConnectorIds.Count - 1];
             }
-            return cn2;
+            return group;
         }
 
         /// <summary>
         /// This walks the body counter-clockwise from a fixed start wall, at each end picking the
-        /// best touching unvisited wall. h receives the ordered walk, i the ids of branches not
-        /// taken, and j whether the walk came back to the start. It returns false when fewer than
+        /// best touching unvisited wall. perimeter receives the ordered walk, rejectedBranchIds the ids
+        /// of branches not taken, and closed whether the walk came back to the start. It returns false when fewer than
         /// three walls were walked.
         /// </summary>
-        private static bool TryBuildOrderedPerimeter(List<Wall> f, XYZ g, out List<WallCandidate> h, out List<long> i, out bool j)
+        private static bool TryBuildOrderedPerimeter(List<Wall> walls, XYZ center, out List<WallCandidate> perimeter, out List<long> rejectedBranchIds, out bool closed)
         {
-            h = new List<WallCandidate>();
-            i = new List<long>();
-            j = false;
-            List<WallCandidate> list = new List<WallCandidate>();
-            for (int k = 0; k < f.Count; k++)
+            perimeter = new List<WallCandidate>();
+            rejectedBranchIds = new List<long>();
+            closed = false;
+            List<WallCandidate> candidates = new List<WallCandidate>();
+            for (int k = 0; k < walls.Count; k++)
             {
-                WallCandidate cm;
-                if (TryMakeWallCandidate(f[k], g, out cm))
+                WallCandidate candidate;
+                if (TryMakeWallCandidate(walls[k], center, out candidate))
                 {
-                    list.Add(cm);
+                    candidates.Add(candidate);
                 }
             }
-            if (list.Count < 3)
+            if (candidates.Count < 3)
             {
                 return false;
             }
             // The walk starts from the wall whose lower end has the smallest Y, with ties broken
             // by smallest X. This gives the same start for the same plan on every run.
-            WallCandidate cm2 = (from x in list
+            WallCandidate start = (from x in candidates
                         orderby Math.Min(x.Start.Y, x.End.Y), Math.Min(x.Start.X, x.End.X)
                         select x).First<WallCandidate>();
-            XYZ xyz = cm2.Direction;
+            XYZ startDirection = start.Direction;
             // Flip the start wall so its outward normal lies on the right of its direction. For
             // the lowest wall with outward (0,-1) and direction (1,0), the cross product is 1·(-1)
             // - 0·0 = -1, so it is kept and the walk runs east, which is counter-clockwise round
             // the body.
-            if (xyz.X * cm2.Outward.Y - xyz.Y * cm2.Outward.X > 0.0)
+            if (startDirection.X * start.Outward.Y - startDirection.Y * start.Outward.X > 0.0)
             {
-                XYZ bzj = cm2.Start;
-                cm2.Start = cm2.End;
-                cm2.End = bzj;
-                cm2.Direction = (cm2.End - cm2.Start).Normalize();
+                XYZ swap = start.Start;
+                start.Start = start.End;
+                start.End = swap;
+                start.Direction = (start.End - start.Start).Normalize();
             }
-            HashSet<long> hashSet = new HashSet<long>();
-            WallCandidate cm3 = cm2;
-            XYZ xyz2 = cm2.End;
-            h.Add(CloneCandidate(cm3));
-            hashSet.Add(cm3.WallId);
+            HashSet<long> visited = new HashSet<long>();
+            WallCandidate current = start;
+            XYZ currentEnd = start.End;
+            perimeter.Add(CloneCandidate(current));
+            visited.Add(current.WallId);
             // This caps the walk at three steps per candidate so a tangle of branches cannot loop
             // forever. If the cap is reached without returning to the start, the perimeter is
             // reported as open and is not an error.
-            int num = list.Count * 3;
-            while (num-- > 0)
+            int stepsLeft = candidates.Count * 3;
+            while (stepsLeft-- > 0)
             {
-                List<WallCandidate> list2 = new List<WallCandidate>();
-                for (int k = 0; k < list.Count; k++)
+                List<WallCandidate> touching = new List<WallCandidate>();
+                for (int k = 0; k < candidates.Count; k++)
                 {
-                    WallCandidate cm4 = list[k];
+                    WallCandidate other = candidates[k];
                     // The start wall is allowed back in even though it is visited. This is the
                     // only way the walk can detect that it has closed the loop on the start wall
                     // itself.
-                    if ((!hashSet.Contains(cm4.WallId) || cm4.WallId == cm2.WallId) && (DistanceXY(xyz2, cm4.Start) <= 0.24606299212598423 || DistanceXY(xyz2, cm4.End) <= 0.24606299212598423))
+                    if ((!visited.Contains(other.WallId) || other.WallId == start.WallId) && (DistanceXY(currentEnd, other.Start) <= 0.24606299212598423 || DistanceXY(currentEnd, other.End) <= 0.24606299212598423))
                     {
-                        WallCandidate cm5 = CloneCandidate(cm4);
+                        WallCandidate oriented = CloneCandidate(other);
                         // Orient each touching candidate so its Start is the point joined to the
                         // current end. Only a wall that meets at its End and not at its Start is
                         // swapped.
-                        if (DistanceXY(xyz2, cm4.End) <= 0.24606299212598423 && DistanceXY(xyz2, cm4.Start) > 0.24606299212598423)
+                        if (DistanceXY(currentEnd, other.End) <= 0.24606299212598423 && DistanceXY(currentEnd, other.Start) > 0.24606299212598423)
                         {
-                            XYZ bzj2 = cm5.Start;
-                            cm5.Start = cm5.End;
-                            cm5.End = bzj2;
-                            cm5.Direction = (cm5.End - cm5.Start).Normalize();
+                            XYZ swap = oriented.Start;
+                            oriented.Start = oriented.End;
+                            oriented.End = swap;
+                            oriented.Direction = (oriented.End - oriented.Start).Normalize();
                         }
-                        else if (DistanceXY(xyz2, cm5.Start) <= 0.24606299212598423)
+                        else if (DistanceXY(currentEnd, oriented.Start) <= 0.24606299212598423)
                         {
-                            cm5.Direction = (cm5.End - cm5.Start).Normalize();
+                            oriented.Direction = (oriented.End - oriented.Start).Normalize();
                         }
                         // A loop only counts as closed after at least three walls. This stops a
                         // two-wall back-and-forth from being taken as a perimeter.
-                        if (hashSet.Contains(cm4.WallId) && cm4.WallId == cm2.WallId)
+                        if (visited.Contains(other.WallId) && other.WallId == start.WallId)
                         {
-                            if (h.Count >= 3)
+                            if (perimeter.Count >= 3)
                             {
-                                j = true;
-                                return h.Count >= 3;
+                                closed = true;
+                                return perimeter.Count >= 3;
                             }
                         }
-                        else if (!hashSet.Contains(cm4.WallId))
+                        else if (!visited.Contains(other.WallId))
                         {
-                            list2.Add(cm5);
+                            touching.Add(oriented);
                         }
                     }
                 }
-                if (list2.Count == 0)
+                if (touching.Count == 0)
                 {
                     break;
                 }
-                WallCandidate cm6 = null;
-                double num2 = double.MaxValue;
-                for (int k = 0; k < list2.Count; k++)
+                WallCandidate best = null;
+                double bestScore = double.MaxValue;
+                for (int k = 0; k < touching.Count; k++)
                 {
-                    WallCandidate cm7 = list2[k];
+                    WallCandidate option = touching[k];
                     // Score each candidate and keep the lowest. A left turn or straight step
                     // (cross product at or above -0.01) costs 0 and a right turn costs 2, which
                     // matches the counter-clockwise walk set up at the start. A candidate whose
                     // midpoint lies in the direction of its own outward normal, seen from the body
                     // centre, gets up to 1 taken off. A near U-turn adds 10, so reversing onto a
                     // parallel wall only wins when nothing else touches.
-                    double num3 = ((cm3.Direction.X * cm7.Direction.Y - cm3.Direction.Y * cm7.Direction.X >= -0.01) ? 0.0 : 2.0);
-                    XYZ xyz3 = (cm7.Start + cm7.End) * 0.5 - g;
-                    if (xyz3.GetLength() > 1e-9)
+                    double turnCost = ((current.Direction.X * option.Direction.Y - current.Direction.Y * option.Direction.X >= -0.01) ? 0.0 : 2.0);
+                    XYZ toMidpoint = (option.Start + option.End) * 0.5 - center;
+                    if (toMidpoint.GetLength() > 1e-9)
                     {
-                        xyz3 = xyz3.Normalize();
+                        toMidpoint = toMidpoint.Normalize();
                     }
-                    double num4 = cm7.Outward.DotProduct(xyz3);
-                    double num5 = num3 - num4;
-                    if (cm7.Direction.DotProduct(cm3.Direction) < -ParallelDotThreshold)
+                    double outwardBonus = option.Outward.DotProduct(toMidpoint);
+                    double score = turnCost - outwardBonus;
+                    if (option.Direction.DotProduct(current.Direction) < -ParallelDotThreshold)
                     {
-                        num5 += 10.0;
+                        score += 10.0;
                     }
-                    if (num5 < num2)
+                    if (score < bestScore)
                     {
-                        num2 = num5;
-                        cm6 = cm7;
+                        bestScore = score;
+                        best = option;
                     }
                 }
                 // Every touching candidate that was not chosen is recorded once as a rejected
                 // branch. These ids are later copied into each facade as rejected interior
                 // continuations.
-                for (int k = 0; k < list2.Count; k++)
+                for (int k = 0; k < touching.Count; k++)
                 {
-                    if (cm6 == null || list2[k].WallId != cm6.WallId)
+                    if (best == null || touching[k].WallId != best.WallId)
                     {
-                        if (!i.Contains(list2[k].WallId))
+                        if (!rejectedBranchIds.Contains(touching[k].WallId))
                         {
-                            i.Add(list2[k].WallId);
+                            rejectedBranchIds.Add(touching[k].WallId);
                         }
                     }
                 }
-                if (cm6 == null)
+                if (best == null)
                 {
                     break;
                 }
-                h.Add(cm6);
-                hashSet.Add(cm6.WallId);
-                cm3 = cm6;
-                xyz2 = cm6.End;
+                perimeter.Add(best);
+                visited.Add(best.WallId);
+                current = best;
+                currentEnd = best.End;
                 // Closing is also detected by position: the new end has come within 75 mm (0.246
                 // ft × 304.8) of the start wall's start point.
-                if (DistanceXY(xyz2, cm2.Start) <= 0.24606299212598423 && h.Count >= 3)
+                if (DistanceXY(currentEnd, start.Start) <= 0.24606299212598423 && perimeter.Count >= 3)
                 {
-                    j = true;
+                    closed = true;
                     break;
                 }
             }
-            return h.Count >= 3;
+            return perimeter.Count >= 3;
         }
 
         /// <summary>
         /// This builds a flattened candidate for one wall, rejecting non-line and short walls.
-        /// Outward is whichever normal points away from the reference point g. If the midpoint sits
-        /// exactly on g, the left normal is used.
+        /// Outward is whichever normal points away from the reference point center. If the midpoint
+        /// sits exactly on center, the left normal is used.
         /// </summary>
-        private static bool TryMakeWallCandidate(Wall f, XYZ g, out WallCandidate h)
+        private static bool TryMakeWallCandidate(Wall wall, XYZ center, out WallCandidate candidate)
         {
-            h = null;
+            candidate = null;
             Line line;
-            if (!TryGetWallCenterlineLine(f, out line))
+            if (!TryGetWallCenterlineLine(wall, out line))
             {
                 return false;
             }
@@ -660,42 +657,41 @@ namespace RevitAIPlugin.Shared.Facade
             {
                 return false;
             }
-            XYZ endPoint = line.GetEndPoint(0);
-            XYZ endPoint2 = line.GetEndPoint(1);
-            XYZ xyz = endPoint2 - endPoint;
-            xyz = new XYZ(xyz.X, xyz.Y, 0.0);
-            if (xyz.GetLength() < 1e-9)
+            XYZ start = line.GetEndPoint(0);
+            XYZ end = line.GetEndPoint(1);
+            XYZ direction = end - start;
+            direction = new XYZ(direction.X, direction.Y, 0.0);
+            if (direction.GetLength() < 1e-9)
             {
                 return false;
             }
-            xyz = xyz.Normalize();
-            XYZ xyz2 = (endPoint + endPoint2) * 0.5;
-            XYZ xyz3 = new XYZ(-xyz.Y, xyz.X, 0.0);
-            XYZ xyz4 = new XYZ(xyz.Y, -xyz.X, 0.0);
-            XYZ xyz5 = xyz2 - g;
-            if (xyz5.GetLength() < 1e-9)
+            direction = direction.Normalize();
+            XYZ midpoint = (start + end) * 0.5;
+            XYZ leftNormal = new XYZ(-direction.Y, direction.X, 0.0);
+            XYZ rightNormal = new XYZ(direction.Y, -direction.X, 0.0);
+            XYZ toMidpoint = midpoint - center;
+            if (toMidpoint.GetLength() < 1e-9)
             {
-                xyz5 = xyz3;
+                toMidpoint = leftNormal;
             }
             else
             {
-                xyz5 = xyz5.Normalize();
+                toMidpoint = toMidpoint.Normalize();
             }
             // Whichever normal has the larger dot with the centre-to-midpoint vector is outward.
             // On a tie the left normal wins.
-            XYZ xyz6 = ((xyz3.DotProduct(xyz5) >= xyz4.DotProduct(xyz5)) ? xyz3 : xyz4);
-            xyz6 = xyz6.Normalize();
-            string text = DetermineOrientationCategory(xyz6);
-            WallCandidate obj = new WallCandidate();
-            obj.Wall = f;
-            obj.WallId = GalroLiaElementIdCompat.GetValue(f.Id);
-            obj.Start = new XYZ(endPoint.X, endPoint.Y, 0.0);
-            obj.End = new XYZ(endPoint2.X, endPoint2.Y, 0.0);
-            obj.Direction = xyz;
-            obj.Outward = xyz6;
-            obj.Orientation = text;
-            obj.OutwardOffset = xyz2.DotProduct(xyz6);
-            h = obj;
+            XYZ outward = ((leftNormal.DotProduct(toMidpoint) >= rightNormal.DotProduct(toMidpoint)) ? leftNormal : rightNormal);
+            outward = outward.Normalize();
+            string orientation = DetermineOrientationCategory(outward);
+            candidate = new WallCandidate();
+            candidate.Wall = wall;
+            candidate.WallId = GalroLiaElementIdCompat.GetValue(wall.Id);
+            candidate.Start = new XYZ(start.X, start.Y, 0.0);
+            candidate.End = new XYZ(end.X, end.Y, 0.0);
+            candidate.Direction = direction;
+            candidate.Outward = outward;
+            candidate.Orientation = orientation;
+            candidate.OutwardOffset = midpoint.DotProduct(outward);
             return true;
         }
 
@@ -704,34 +700,34 @@ namespace RevitAIPlugin.Shared.Facade
         /// or Direction on the copy leaves the list entry unchanged, which the perimeter walk
         /// relies on when flipping.
         /// </summary>
-        private static WallCandidate CloneCandidate(WallCandidate f)
+        private static WallCandidate CloneCandidate(WallCandidate source)
         {
-            WallCandidate obj = new WallCandidate();
-            obj.Wall = f.Wall;
-            obj.WallId = f.WallId;
-            obj.Start = f.Start;
-            obj.End = f.End;
-            obj.Direction = f.Direction;
-            obj.Outward = f.Outward;
-            obj.Orientation = f.Orientation;
-            obj.OutwardOffset = f.OutwardOffset;
-            obj.Marked = f.Marked;
-            return obj;
+            WallCandidate copy = new WallCandidate();
+            copy.Wall = source.Wall;
+            copy.WallId = source.WallId;
+            copy.Start = source.Start;
+            copy.End = source.End;
+            copy.Direction = source.Direction;
+            copy.Outward = source.Outward;
+            copy.Orientation = source.Orientation;
+            copy.OutwardOffset = source.OutwardOffset;
+            copy.Marked = source.Marked;
+            return copy;
         }
 
         /// <summary>
         /// The label is decided by the larger component, and on a diagonal tie Y wins. So (0.7071,
         /// 0.7071) is North and (-0.7071, -0.7071) is South.
         /// </summary>
-        private static string DetermineOrientationCategory(XYZ f)
+        private static string DetermineOrientationCategory(XYZ direction)
         {
-            if (f == null)
+            if (direction == null)
             {
                 return "Unknown";
             }
-            if (Math.Abs(f.Y) >= Math.Abs(f.X))
+            if (Math.Abs(direction.Y) >= Math.Abs(direction.X))
             {
-                if (!(f.Y >= 0.0))
+                if (!(direction.Y >= 0.0))
                 {
                     return "South";
                 }
@@ -739,7 +735,7 @@ namespace RevitAIPlugin.Shared.Facade
             }
             else
             {
-                if (!(f.X >= 0.0))
+                if (!(direction.X >= 0.0))
                 {
                     return "West";
                 }
@@ -751,26 +747,24 @@ namespace RevitAIPlugin.Shared.Facade
         /// The label with the greatest total wall length wins. On equal totals the first label
         /// reached is kept, because the ordering sort is stable.
         /// </summary>
-        private static string DetermineDominantOrientation(List<WallCandidate> f)
+        private static string DetermineDominantOrientation(List<WallCandidate> candidates)
         {
-            if (f == null || f.Count == 0)
+            if (candidates == null || candidates.Count == 0)
             {
                 return "Unknown";
             }
-            Dictionary<string, double> dictionary = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
-            for (int i = 0; i < f.Count; i++)
+            Dictionary<string, double> lengthByOrientation = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+            for (int i = 0; i < candidates.Count; i++)
             {
-                string text = f[i].Orientation ?? "Unknown";
-                double num = DistanceXY(f[i].Start, f[i].End);
-                if (!dictionary.ContainsKey(text))
+                string orientation = candidates[i].Orientation ?? "Unknown";
+                double length = DistanceXY(candidates[i].Start, candidates[i].End);
+                if (!lengthByOrientation.ContainsKey(orientation))
                 {
-                    dictionary[text] = 0.0;
+                    lengthByOrientation[orientation] = 0.0;
                 }
-                Dictionary<string, double> dictionary2 = dictionary;
-                string text2 = text;
-                dictionary2[text2] += num;
+                lengthByOrientation[orientation] += length;
             }
-            return (from x in dictionary
+            return (from x in lengthByOrientation
                     orderby x.Value descending
                     select x).First<KeyValuePair<string, double>>().Key;
         }
@@ -779,14 +773,14 @@ namespace RevitAIPlugin.Shared.Facade
         /// This is the length-weighted mean of the outward normals. It falls back to +Y for
         /// zero-length groups and to the first wall's normal when opposite normals cancel out.
         /// </summary>
-        private static XYZ ComputeOutwardDirectionForGroup(List<WallCandidate> f)
+        private static XYZ ComputeOutwardDirectionForGroup(List<WallCandidate> candidates)
         {
             XYZ sum = XYZ.Zero;
             double totalLength = 0.0;
-            for (int i = 0; i < f.Count; i++)
+            for (int i = 0; i < candidates.Count; i++)
             {
-                double length = DistanceXY(f[i].Start, f[i].End);
-                sum += f[i].Outward * length;
+                double length = DistanceXY(candidates[i].Start, candidates[i].End);
+                sum += candidates[i].Outward * length;
                 totalLength += length;
             }
             if (totalLength < 1e-9)
@@ -796,7 +790,7 @@ namespace RevitAIPlugin.Shared.Facade
             XYZ average = sum / totalLength;
             if (average.GetLength() < 1e-9)
             {
-                return f[0].Outward;
+                return candidates[0].Outward;
             }
             return average.Normalize();
         }
@@ -805,19 +799,19 @@ namespace RevitAIPlugin.Shared.Facade
         /// This gives the farthest-out midpoint depth along the group's own outward direction. It
         /// is used to tell a front run from a deeply set-back run on the same side.
         /// </summary>
-        private static double ComputeMaxAlongDot(List<WallCandidate> f)
+        private static double ComputeMaxAlongDot(List<WallCandidate> candidates)
         {
-            XYZ xyz = ComputeOutwardDirectionForGroup(f);
-            double num = double.MinValue;
-            for (int i = 0; i < f.Count; i++)
+            XYZ outward = ComputeOutwardDirectionForGroup(candidates);
+            double maxDepth = double.MinValue;
+            for (int i = 0; i < candidates.Count; i++)
             {
-                double num2 = ((f[i].Start + f[i].End) * 0.5).DotProduct(xyz);
-                if (num2 > num)
+                double depth = ((candidates[i].Start + candidates[i].End) * 0.5).DotProduct(outward);
+                if (depth > maxDepth)
                 {
-                    num = num2;
+                    maxDepth = depth;
                 }
             }
-            return num;
+            return maxDepth;
         }
 
         /// <summary>
@@ -825,18 +819,18 @@ namespace RevitAIPlugin.Shared.Facade
         /// location is a straight line of at least 150 mm, and whose plan direction is within about
         /// 11.5 degrees of the X or Y axis.
         /// </summary>
-        private static List<Wall> GetShellWallsForExportView(Document f, ViewPlan g, ElementId h)
+        private static List<Wall> GetShellWallsForExportView(Document doc, ViewPlan plan, ElementId levelId)
         {
-            List<Wall> list = new List<Wall>();
-            if (h == null)
+            List<Wall> walls = new List<Wall>();
+            if (levelId == null)
             {
-                return list;
+                return walls;
             }
-            foreach (Wall wall in new FilteredElementCollector(f, g.Id).OfCategory(BuiltInCategory.OST_Walls).WhereElementIsNotElementType().OfType<Wall>())
+            foreach (Wall wall in new FilteredElementCollector(doc, plan.Id).OfCategory(BuiltInCategory.OST_Walls).WhereElementIsNotElementType().OfType<Wall>())
             {
                 if (wall != null)
                 {
-                    WallType wallType = f.GetElement(wall.GetTypeId()) as WallType;
+                    WallType wallType = doc.GetElement(wall.GetTypeId()) as WallType;
                     if ((wallType != null) && (wallType.Function == WallFunction.Exterior))
                     {
                         LocationCurve locationCurve = wall.Location as LocationCurve;
@@ -845,13 +839,13 @@ namespace RevitAIPlugin.Shared.Facade
                             Line line = locationCurve.Curve as Line;
                             if (line != null && line.Length >= MinimumWallLength)
                             {
-                                XYZ xyz = new XYZ(line.Direction.X, line.Direction.Y, 0.0);
-                                if (!(xyz.GetLength() < 1e-09))
+                                XYZ direction = new XYZ(line.Direction.X, line.Direction.Y, 0.0);
+                                if (!(direction.GetLength() < 1e-09))
                                 {
-                                    xyz = xyz.Normalize();
-                                    if (!(Math.Abs(xyz.X) < ParallelDotThreshold) || !(Math.Abs(xyz.Y) < ParallelDotThreshold))
+                                    direction = direction.Normalize();
+                                    if (!(Math.Abs(direction.X) < ParallelDotThreshold) || !(Math.Abs(direction.Y) < ParallelDotThreshold))
                                     {
-                                        list.Add(wall);
+                                        walls.Add(wall);
                                     }
                                 }
                             }
@@ -859,7 +853,7 @@ namespace RevitAIPlugin.Shared.Facade
                     }
                 }
             }
-            return list;
+            return walls;
         }
 
         /// <summary>
@@ -867,14 +861,14 @@ namespace RevitAIPlugin.Shared.Facade
         /// 304.8) of each other or of the other's line. A pair is never merged when either box
         /// holds the other, so an inner body stays separate for the interior rejection step.
         /// </summary>
-        private static List<List<Wall>> MergeCollinearTouchingGroups(List<List<Wall>> f)
+        private static List<List<Wall>> MergeCollinearTouchingGroups(List<List<Wall>> groups)
         {
-            if (f == null || f.Count <= 1)
+            if (groups == null || groups.Count <= 1)
             {
-                return f ?? new List<List<Wall>>();
+                return groups ?? new List<List<Wall>>();
             }
             double tolerance = 1.9685039370078738;
-            int count = f.Count;
+            int count = groups.Count;
             int[] parent = Enumerable.Range(0, count).ToArray();
             int Find(int x)
             {
@@ -899,7 +893,7 @@ namespace RevitAIPlugin.Shared.Facade
             double[] maxY = new double[count];
             for (int i = 0; i < count; i++)
             {
-                if (!TryGroupBox(f[i], out minX[i], out maxX[i], out minY[i], out maxY[i]))
+                if (!TryGroupBox(groups[i], out minX[i], out maxX[i], out minY[i], out maxY[i]))
                 {
                     // A body with no usable centreline gets a zero box at the origin. It can then
                     // sit inside another box and be skipped for merging.
@@ -912,7 +906,7 @@ namespace RevitAIPlugin.Shared.Facade
                 {
                     if (!BoxesContain(minX[i], maxX[i], minY[i], maxY[i], minX[j], maxX[j], minY[j], maxY[j], 0.9842519685039369)
                         && !BoxesContain(minX[j], maxX[j], minY[j], maxY[j], minX[i], maxX[i], minY[i], maxY[i], 0.9842519685039369)
-                        && ShouldMergeGroupWithReference(f[i], f[j], tolerance))
+                        && ShouldMergeGroupWithReference(groups[i], groups[j], tolerance))
                     {
                         Union(i, j);
                     }
@@ -926,7 +920,7 @@ namespace RevitAIPlugin.Shared.Facade
                 {
                     dictionary[root] = new List<Wall>();
                 }
-                dictionary[root].AddRange(f[i]);
+                dictionary[root].AddRange(groups[i]);
             }
             // Sorting by the lowest wall centre X, then Y, keeps body order and component ids
             // stable across runs.
@@ -938,116 +932,116 @@ namespace RevitAIPlugin.Shared.Facade
 
         /// <summary>
         /// This drops a body when its box lies inside another body's box with 150 mm slack and its
-        /// area is under half of that box. The output count g says how many were dropped.
+        /// area is under half of that box. The output count rejectedCount says how many were dropped.
         /// </summary>
-        private static List<List<Wall>> RejectClearlyInteriorClosedBodies(List<List<Wall>> f, out int g)
+        private static List<List<Wall>> RejectClearlyInteriorClosedBodies(List<List<Wall>> groups, out int rejectedCount)
         {
-            g = 0;
-            if (f == null || f.Count <= 1)
+            rejectedCount = 0;
+            if (groups == null || groups.Count <= 1)
             {
-                return f ?? new List<List<Wall>>();
+                return groups ?? new List<List<Wall>>();
             }
-            int count = f.Count;
-            double[] array = new double[count];
-            double[] array2 = new double[count];
-            double[] array3 = new double[count];
-            double[] array4 = new double[count];
-            double[] array5 = new double[count];
-            bool[] array6 = new bool[count];
+            int count = groups.Count;
+            double[] minX = new double[count];
+            double[] maxX = new double[count];
+            double[] minY = new double[count];
+            double[] maxY = new double[count];
+            double[] area = new double[count];
+            bool[] hasBox = new bool[count];
             for (int i = 0; i < count; i++)
             {
-                array6[i] = TryGroupBox(f[i], out array[i], out array2[i], out array3[i], out array4[i]);
-                if (array6[i])
+                hasBox[i] = TryGroupBox(groups[i], out minX[i], out maxX[i], out minY[i], out maxY[i]);
+                if (hasBox[i])
                 {
-                    array5[i] = Math.Max(0.0, (array2[i] - array[i]) * (array4[i] - array3[i]));
+                    area[i] = Math.Max(0.0, (maxX[i] - minX[i]) * (maxY[i] - minY[i]));
                 }
             }
             double maxArea = 0.0;
             for (int i = 0; i < count; i++)
             {
-                if (array6[i] && array5[i] > maxArea)
+                if (hasBox[i] && area[i] > maxArea)
                 {
-                    maxArea = array5[i];
+                    maxArea = area[i];
                 }
             }
-            bool[] array7 = new bool[count];
+            bool[] rejected = new bool[count];
             for (int i = 0; i < count; i++)
             {
-                if (array6[i])
+                if (hasBox[i])
                 {
                     for (int j = 0; j < count; j++)
                     {
-                        if (i != j && array6[j])
+                        if (i != j && hasBox[j])
                         {
-                            bool flag = BoxesContain(array[j], array2[j], array3[j], array4[j], array[i], array2[i], array3[i], array4[i], 0.49212598425196846);
-                            // flag2 can only be true when flag is false, so it never blocks a
+                            bool contained = BoxesContain(minX[j], maxX[j], minY[j], maxY[j], minX[i], maxX[i], minY[i], maxY[i], 0.49212598425196846);
+                            // isLargest is only true when contained is false, so it never blocks a
                             // rejection. The 85% largest-area rule does not protect a contained
                             // body here.
-                            bool flag2 = !flag && array5[i] >= maxArea * 0.85;
-                            if (flag && !flag2 && array5[i] < array5[j] * 0.5)
+                            bool isLargest = !contained && area[i] >= maxArea * 0.85;
+                            if (contained && !isLargest && area[i] < area[j] * 0.5)
                             {
-                                array7[i] = true;
+                                rejected[i] = true;
                                 break;
                             }
                         }
                     }
                 }
             }
-            List<List<Wall>> list = new List<List<Wall>>();
+            List<List<Wall>> kept = new List<List<Wall>>();
             for (int i = 0; i < count; i++)
             {
-                if (array7[i])
+                if (rejected[i])
                 {
-                    g++;
+                    rejectedCount++;
                 }
                 else
                 {
-                    list.Add(f[i]);
+                    kept.Add(groups[i]);
                 }
             }
-            return list;
+            return kept;
         }
 
         /// <summary>
-        /// This is true when box (j..k, l..m) fits inside box (f..g, h..i) widened by n on every
+        /// This is true when the inner box fits inside the outer box widened by slack on every
         /// side and its area is under 98% of the outer box. The area rule stops two near-identical
         /// boxes from each counting as containing the other.
         /// </summary>
-        private static bool BoxesContain(double f, double g, double h, double i, double j, double k, double l, double m, double n)
+        private static bool BoxesContain(double outerMinX, double outerMaxX, double outerMinY, double outerMaxY, double innerMinX, double innerMaxX, double innerMinY, double innerMaxY, double slack)
         {
-            return j >= f - n && k <= g + n && l >= h - n && m <= i + n
-                && (k - j) * (m - l) < (g - f) * (i - h) * 0.98;
+            return innerMinX >= outerMinX - slack && innerMaxX <= outerMaxX + slack && innerMinY >= outerMinY - slack && innerMaxY <= outerMaxY + slack
+                && (innerMaxX - innerMinX) * (innerMaxY - innerMinY) < (outerMaxX - outerMinX) * (outerMaxY - outerMinY) * 0.98;
         }
 
         /// <summary>
-        /// This uses the same tests as WallsTouchOrConnect with the wider tolerance h. The direct
-        /// touch call at 75 mm comes first and then the same pairs are checked again at h.
+        /// This uses the same tests as WallsTouchOrConnect with the wider tolerance. The direct
+        /// touch call at 75 mm comes first and then the same pairs are checked again at tolerance.
         /// </summary>
-        private static bool ShouldMergeGroupWithReference(List<Wall> f, List<Wall> g, double h)
+        private static bool ShouldMergeGroupWithReference(List<Wall> first, List<Wall> second, double tolerance)
         {
-            if (f == null || g == null)
+            if (first == null || second == null)
             {
                 return false;
             }
-            for (int i = 0; i < f.Count; i++)
+            for (int i = 0; i < first.Count; i++)
             {
-                for (int j = 0; j < g.Count; j++)
+                for (int j = 0; j < second.Count; j++)
                 {
-                    if (WallsTouchOrConnect(f[i], g[j]))
+                    if (WallsTouchOrConnect(first[i], second[j]))
                     {
                         return true;
                     }
-                    Line line;
-                    Line line2;
-                    if (TryGetWallCenterlineLine(f[i], out line) && TryGetWallCenterlineLine(g[j], out line2))
+                    Line firstLine;
+                    Line secondLine;
+                    if (TryGetWallCenterlineLine(first[i], out firstLine) && TryGetWallCenterlineLine(second[j], out secondLine))
                     {
-                        XYZ[] array = new XYZ[] { line.GetEndPoint(0), line.GetEndPoint(1) };
-                        XYZ[] array2 = new XYZ[] { line2.GetEndPoint(0), line2.GetEndPoint(1) };
+                        XYZ[] firstEnds = new XYZ[] { firstLine.GetEndPoint(0), firstLine.GetEndPoint(1) };
+                        XYZ[] secondEnds = new XYZ[] { secondLine.GetEndPoint(0), secondLine.GetEndPoint(1) };
                         for (int k = 0; k < 2; k++)
                         {
                             for (int l = 0; l < 2; l++)
                             {
-                                if (DistanceXY(array[k], array2[l]) <= h)
+                                if (DistanceXY(firstEnds[k], secondEnds[l]) <= tolerance)
                                 {
                                     return true;
                                 }
@@ -1055,11 +1049,11 @@ namespace RevitAIPlugin.Shared.Facade
                             // Each endpoint of one wall is checked against the whole segment of
                             // the other, so T-junctions count as connected, not only end-to-end
                             // joins.
-                            if (DistanceXY(array[k], line2) <= h)
+                            if (DistanceXY(firstEnds[k], secondLine) <= tolerance)
                             {
                                 return true;
                             }
-                            if (DistanceXY(array2[k], line) <= h)
+                            if (DistanceXY(secondEnds[k], firstLine) <= tolerance)
                             {
                                 return true;
                             }
@@ -1074,14 +1068,14 @@ namespace RevitAIPlugin.Shared.Facade
         /// This groups walls into bodies by transitive touch through union-find with path
         /// compression. It is O(n²) in wall count.
         /// </summary>
-        private static List<List<Wall>> GroupWallsByCenterline(List<Wall> f)
+        private static List<List<Wall>> GroupWallsByCenterline(List<Wall> walls)
         {
-            List<List<Wall>> list = new List<List<Wall>>();
-            if (f == null || f.Count == 0)
+            List<List<Wall>> groups = new List<List<Wall>>();
+            if (walls == null || walls.Count == 0)
             {
-                return list;
+                return groups;
             }
-            int count = f.Count;
+            int count = walls.Count;
             int[] parent = Enumerable.Range(0, count).ToArray();
             int Find(int x)
             {
@@ -1104,7 +1098,7 @@ namespace RevitAIPlugin.Shared.Facade
             {
                 for (int l = k + 1; l < count; l++)
                 {
-                    if (WallsTouchOrConnect(f[k], f[l]))
+                    if (WallsTouchOrConnect(walls[k], walls[l]))
                     {
                         Union(k, l);
                     }
@@ -1118,7 +1112,7 @@ namespace RevitAIPlugin.Shared.Facade
                 {
                     dictionary[root] = new List<Wall>();
                 }
-                dictionary[root].Add(f[i]);
+                dictionary[root].Add(walls[i]);
             }
             return dictionary.Values
                 .OrderBy(x => x.Min(w => CenterX(w)))
@@ -1130,21 +1124,21 @@ namespace RevitAIPlugin.Shared.Facade
         /// Two walls connect when any pair of ends is within 75 mm, or when any end lies within 75
         /// mm of the other segment. Walls without a straight centreline never connect.
         /// </summary>
-        private static bool WallsTouchOrConnect(Wall f, Wall g)
+        private static bool WallsTouchOrConnect(Wall first, Wall second)
         {
-            Line line;
-            Line line2;
-            if (!TryGetWallCenterlineLine(f, out line) || !TryGetWallCenterlineLine(g, out line2))
+            Line firstLine;
+            Line secondLine;
+            if (!TryGetWallCenterlineLine(first, out firstLine) || !TryGetWallCenterlineLine(second, out secondLine))
             {
                 return false;
             }
-            XYZ[] array = { line.GetEndPoint(0), line.GetEndPoint(1) };
-            XYZ[] array2 = { line2.GetEndPoint(0), line2.GetEndPoint(1) };
+            XYZ[] firstEnds = { firstLine.GetEndPoint(0), firstLine.GetEndPoint(1) };
+            XYZ[] secondEnds = { secondLine.GetEndPoint(0), secondLine.GetEndPoint(1) };
             for (int i = 0; i < 2; i++)
             {
                 for (int j = 0; j < 2; j++)
                 {
-                    if (DistanceXY(array[i], array2[j]) <= EndpointTolerance)
+                    if (DistanceXY(firstEnds[i], secondEnds[j]) <= EndpointTolerance)
                     {
                         return true;
                     }
@@ -1152,11 +1146,11 @@ namespace RevitAIPlugin.Shared.Facade
             }
             for (int k = 0; k < 2; k++)
             {
-                if (DistanceXY(array[k], line2) <= EndpointTolerance)
+                if (DistanceXY(firstEnds[k], secondLine) <= EndpointTolerance)
                 {
                     return true;
                 }
-                if (DistanceXY(array2[k], line) <= EndpointTolerance)
+                if (DistanceXY(secondEnds[k], firstLine) <= EndpointTolerance)
                 {
                     return true;
                 }
@@ -1170,10 +1164,10 @@ namespace RevitAIPlugin.Shared.Facade
         /// mm length filters keep most such walls out, but not vertical ones reached through the
         /// body wall list.
         /// </summary>
-        private static bool TryGetWallCenterlineLine(Wall f, out Line g)
+        private static bool TryGetWallCenterlineLine(Wall wall, out Line centerline)
         {
-            g = null;
-            LocationCurve locationCurve = f != null ? f.Location as LocationCurve : null;
+            centerline = null;
+            LocationCurve locationCurve = wall != null ? wall.Location as LocationCurve : null;
             if (locationCurve == null || locationCurve.Curve == null)
             {
                 return false;
@@ -1183,16 +1177,16 @@ namespace RevitAIPlugin.Shared.Facade
             {
                 return false;
             }
-            XYZ endPoint = line.GetEndPoint(0);
-            XYZ endPoint2 = line.GetEndPoint(1);
-            g = Line.CreateBound(new XYZ(endPoint.X, endPoint.Y, 0.0), new XYZ(endPoint2.X, endPoint2.Y, 0.0));
-            return g != null;
+            XYZ start = line.GetEndPoint(0);
+            XYZ end = line.GetEndPoint(1);
+            centerline = Line.CreateBound(new XYZ(start.X, start.Y, 0.0), new XYZ(end.X, end.Y, 0.0));
+            return centerline != null;
         }
 
-        private static double DistanceXY(XYZ f, XYZ g)
+        private static double DistanceXY(XYZ a, XYZ b)
         {
-            double dx = f.X - g.X;
-            double dy = f.Y - g.Y;
+            double dx = a.X - b.X;
+            double dy = a.Y - b.Y;
             return Math.Sqrt(dx * dx + dy * dy);
         }
 
@@ -1201,17 +1195,17 @@ namespace RevitAIPlugin.Shared.Facade
         /// projection is clamped to the ends, and a degenerate segment falls back to point
         /// distance.
         /// </summary>
-        private static double DistanceXY(XYZ f, Line g)
+        private static double DistanceXY(XYZ point, Line line)
         {
-            XYZ start = g.GetEndPoint(0);
-            XYZ end = g.GetEndPoint(1);
+            XYZ start = line.GetEndPoint(0);
+            XYZ end = line.GetEndPoint(1);
             XYZ segment = new XYZ(end.X - start.X, end.Y - start.Y, 0.0);
             double lengthSquared = segment.X * segment.X + segment.Y * segment.Y;
             if (lengthSquared < 1e-18)
             {
-                return DistanceXY(f, start);
+                return DistanceXY(point, start);
             }
-            double t = ((f.X - start.X) * segment.X + (f.Y - start.Y) * segment.Y) / lengthSquared;
+            double t = ((point.X - start.X) * segment.X + (point.Y - start.Y) * segment.Y) / lengthSquared;
             if (t < 0.0)
             {
                 t = 0.0;
@@ -1221,26 +1215,26 @@ namespace RevitAIPlugin.Shared.Facade
                 t = 1.0;
             }
             XYZ closest = new XYZ(start.X + t * segment.X, start.Y + t * segment.Y, 0.0);
-            return DistanceXY(f, closest);
+            return DistanceXY(point, closest);
         }
 
         /// <summary>
         /// A wall without a straight centreline sorts as if its centre were at 0.
         /// </summary>
-        private static double CenterX(Wall f)
+        private static double CenterX(Wall wall)
         {
             Line line;
-            if (!TryGetWallCenterlineLine(f, out line))
+            if (!TryGetWallCenterlineLine(wall, out line))
             {
                 return 0.0;
             }
             return (line.GetEndPoint(0).X + line.GetEndPoint(1).X) * 0.5;
         }
 
-        private static double CenterY(Wall f)
+        private static double CenterY(Wall wall)
         {
             Line line;
-            if (!TryGetWallCenterlineLine(f, out line))
+            if (!TryGetWallCenterlineLine(wall, out line))
             {
                 return 0.0;
             }
@@ -1251,112 +1245,112 @@ namespace RevitAIPlugin.Shared.Facade
         /// This is the plan bounding box of the centrelines in a group. It returns false with all
         /// zeros when no wall has a straight centreline.
         /// </summary>
-        private static bool TryGroupBox(List<Wall> f, out double g, out double h, out double i, out double j)
+        private static bool TryGroupBox(List<Wall> walls, out double minX, out double maxX, out double minY, out double maxY)
         {
-            g = (h = (i = (j = 0.0)));
-            bool flag = false;
-            for (int k = 0; k < f.Count; k++)
+            minX = (maxX = (minY = (maxY = 0.0)));
+            bool found = false;
+            for (int k = 0; k < walls.Count; k++)
             {
                 Line line;
-                if (TryGetWallCenterlineLine(f[k], out line))
+                if (TryGetWallCenterlineLine(walls[k], out line))
                 {
-                    XYZ endPoint = line.GetEndPoint(0);
-                    XYZ endPoint2 = line.GetEndPoint(1);
-                    double num2 = Math.Min(endPoint.X, endPoint2.X);
-                    double num3 = Math.Max(endPoint.X, endPoint2.X);
-                    double num4 = Math.Min(endPoint.Y, endPoint2.Y);
-                    double num5 = Math.Max(endPoint.Y, endPoint2.Y);
-                    if (!flag)
+                    XYZ start = line.GetEndPoint(0);
+                    XYZ end = line.GetEndPoint(1);
+                    double lineMinX = Math.Min(start.X, end.X);
+                    double lineMaxX = Math.Max(start.X, end.X);
+                    double lineMinY = Math.Min(start.Y, end.Y);
+                    double lineMaxY = Math.Max(start.Y, end.Y);
+                    if (!found)
                     {
-                        g = num2;
-                        h = num3;
-                        i = num4;
-                        j = num5;
-                        flag = true;
+                        minX = lineMinX;
+                        maxX = lineMaxX;
+                        minY = lineMinY;
+                        maxY = lineMaxY;
+                        found = true;
                     }
                     else
                     {
-                        if (num2 < g)
+                        if (lineMinX < minX)
                         {
-                            g = num2;
+                            minX = lineMinX;
                         }
-                        if (num3 > h)
+                        if (lineMaxX > maxX)
                         {
-                            h = num3;
+                            maxX = lineMaxX;
                         }
-                        if (num4 < i)
+                        if (lineMinY < minY)
                         {
-                            i = num4;
+                            minY = lineMinY;
                         }
-                        if (num5 > j)
+                        if (lineMaxY > maxY)
                         {
-                            j = num5;
+                            maxY = lineMaxY;
                         }
                     }
                 }
             }
-            return flag;
+            return found;
         }
 
         /// <summary>
         /// This appends a plain key=value report of the topology. Coordinates are in feet and
         /// stations and depths are in millimetres. Nothing is written when either argument is null.
         /// </summary>
-        public static void AppendTopologyAudit(StringBuilder f, TopologyResult g)
+        public static void AppendTopologyAudit(StringBuilder audit, TopologyResult topology)
         {
-            if (f == null || g == null)
+            if (audit == null || topology == null)
             {
                 return;
             }
-            f.AppendLine();
-            f.AppendLine("FACADE DIME TOPOLOGY");
-            f.AppendLine("--------------------");
-            f.AppendLine("ExteriorComponentCount=" + g.Components.Count.ToString());
-            f.AppendLine("ExteriorShellWallCount=" + g.ShellWallCount.ToString());
-            f.AppendLine("ClosedInternalLoopsRejected=" + g.RejectedInternalLoopCount.ToString());
-            f.AppendLine("ClosedInternalLoopsPromotedToExterior=" + g.PromotedInternalLoopCount.ToString());
-            f.AppendLine("GlobalV2SideDiscoveryUsed=no");
+            audit.AppendLine();
+            audit.AppendLine("FACADE DIME TOPOLOGY");
+            audit.AppendLine("--------------------");
+            audit.AppendLine("ExteriorComponentCount=" + topology.Components.Count.ToString());
+            audit.AppendLine("ExteriorShellWallCount=" + topology.ShellWallCount.ToString());
+            audit.AppendLine("ClosedInternalLoopsRejected=" + topology.RejectedInternalLoopCount.ToString());
+            audit.AppendLine("ClosedInternalLoopsPromotedToExterior=" + topology.PromotedInternalLoopCount.ToString());
+            audit.AppendLine("GlobalV2SideDiscoveryUsed=no");
             // This prints the literal 15000, not DeepSplitThresholdMm, so the report only matches
             // the constant while both hold the same value.
-            f.AppendLine("DeepFacadeSplitThresholdMm=" + 15000.0.ToString("0.###"));
-            for (int i = 0; i < g.Components.Count; i++)
+            audit.AppendLine("DeepFacadeSplitThresholdMm=" + 15000.0.ToString("0.###"));
+            for (int i = 0; i < topology.Components.Count; i++)
             {
-                ExteriorComponent co = g.Components[i];
-                f.AppendLine();
-                f.AppendLine("ComponentId=" + co.ComponentId.ToString());
-                f.AppendLine("BoundingEnvelope=" + co.MinX.ToString("0.###") + "," + co.MinY.ToString("0.###") + " -> " + co.MaxX.ToString("0.###") + "," + co.MaxY.ToString("0.###"));
-                f.AppendLine("ExteriorWallIds=" + string.Join(",", (from x in co.Walls
+                ExteriorComponent component = topology.Components[i];
+                audit.AppendLine();
+                audit.AppendLine("ComponentId=" + component.ComponentId.ToString());
+                audit.AppendLine("BoundingEnvelope=" + component.MinX.ToString("0.###") + "," + component.MinY.ToString("0.###") + " -> " + component.MaxX.ToString("0.###") + "," + component.MaxY.ToString("0.###"));
+                audit.AppendLine("ExteriorWallIds=" + string.Join(",", (from x in component.Walls
                                                                      where x != null
                                                                      select GalroLiaElementIdCompat.GetValue(x.Id).ToString()).ToArray<string>()));
-                f.AppendLine("ExteriorPerimeterWallIds=" + string.Join(",", (from x in co.PerimeterWallIds
+                audit.AppendLine("ExteriorPerimeterWallIds=" + string.Join(",", (from x in component.PerimeterWallIds
                                                                               select x.ToString()).ToArray<string>()));
-                f.AppendLine("InteriorBranchesRejected=" + string.Join(",", (from x in co.RejectedBranchIds
+                audit.AppendLine("InteriorBranchesRejected=" + string.Join(",", (from x in component.RejectedBranchIds
                                                                               select x.ToString()).ToArray<string>()));
-                f.AppendLine("PerimeterClosed=" + (co.PerimeterClosed ? "yes" : "no"));
-                f.AppendLine("FacadeGroupCount=" + co.FacadeGroups.Count.ToString());
-                for (int j = 0; j < co.FacadeGroups.Count; j++)
+                audit.AppendLine("PerimeterClosed=" + (component.PerimeterClosed ? "yes" : "no"));
+                audit.AppendLine("FacadeGroupCount=" + component.FacadeGroups.Count.ToString());
+                for (int j = 0; j < component.FacadeGroups.Count; j++)
                 {
-                    FacadeGroup cn = co.FacadeGroups[j];
-                    f.AppendLine();
-                    f.AppendLine("FacadeGroupId=" + cn.FacadeGroupId.ToString());
-                    f.AppendLine("Orientation=" + cn.Orientation);
-                    f.AppendLine("OutwardDirection=" + ((cn.OutwardDirection != null) ? (cn.OutwardDirection.X.ToString("F3") + "," + cn.OutwardDirection.Y.ToString("F3")) : ""));
-                    f.AppendLine("AllowedExteriorWallIds=" + string.Join(",", (from x in cn.AllowedExteriorWallIds
+                    FacadeGroup facadeGroup = component.FacadeGroups[j];
+                    audit.AppendLine();
+                    audit.AppendLine("FacadeGroupId=" + facadeGroup.FacadeGroupId.ToString());
+                    audit.AppendLine("Orientation=" + facadeGroup.Orientation);
+                    audit.AppendLine("OutwardDirection=" + ((facadeGroup.OutwardDirection != null) ? (facadeGroup.OutwardDirection.X.ToString("F3") + "," + facadeGroup.OutwardDirection.Y.ToString("F3")) : ""));
+                    audit.AppendLine("AllowedExteriorWallIds=" + string.Join(",", (from x in facadeGroup.AllowedExteriorWallIds
                                                                                 select x.ToString()).ToArray<string>()));
-                    f.AppendLine("AllowedOpeningHostWallIds=" + string.Join(",", (from x in cn.AllowedOpeningHostWallIds
+                    audit.AppendLine("AllowedOpeningHostWallIds=" + string.Join(",", (from x in facadeGroup.AllowedOpeningHostWallIds
                                                                                    select x.ToString()).ToArray<string>()));
-                    f.AppendLine("ParallelExteriorWallIds=" + string.Join(",", (from x in cn.ParallelWallIds
+                    audit.AppendLine("ParallelExteriorWallIds=" + string.Join(",", (from x in facadeGroup.ParallelWallIds
                                                                                  select x.ToString()).ToArray<string>()));
-                    f.AppendLine("ReturnConnectorIds=" + string.Join(",", (from x in cn.ReturnConnectorIds
+                    audit.AppendLine("ReturnConnectorIds=" + string.Join(",", (from x in facadeGroup.ReturnConnectorIds
                                                                             select x.ToString()).ToArray<string>()));
-                    f.AppendLine("RejectedInteriorContinuationIds=" + string.Join(",", (from x in cn.RejectedInteriorContinuationIds
+                    audit.AppendLine("RejectedInteriorContinuationIds=" + string.Join(",", (from x in facadeGroup.RejectedInteriorContinuationIds
                                                                                          select x.ToString()).ToArray<string>()));
-                    f.AppendLine("StartCornerWallId=" + cn.StartCornerWallId.ToString());
-                    f.AppendLine("EndCornerWallId=" + cn.EndCornerWallId.ToString());
-                    f.AppendLine("StartStationMm=" + cn.StartStationMm.ToString("0.###"));
-                    f.AppendLine("EndStationMm=" + cn.EndStationMm.ToString("0.###"));
-                    f.AppendLine("MaximumRecessDepthMm=" + cn.MaximumRecessDepthMm.ToString("0.###"));
-                    f.AppendLine("DeepSplitTriggered=" + (cn.DeepSplitTriggered ? "yes" : "no"));
+                    audit.AppendLine("StartCornerWallId=" + facadeGroup.StartCornerWallId.ToString());
+                    audit.AppendLine("EndCornerWallId=" + facadeGroup.EndCornerWallId.ToString());
+                    audit.AppendLine("StartStationMm=" + facadeGroup.StartStationMm.ToString("0.###"));
+                    audit.AppendLine("EndStationMm=" + facadeGroup.EndStationMm.ToString("0.###"));
+                    audit.AppendLine("MaximumRecessDepthMm=" + facadeGroup.MaximumRecessDepthMm.ToString("0.###"));
+                    audit.AppendLine("DeepSplitTriggered=" + (facadeGroup.DeepSplitTriggered ? "yes" : "no"));
                 }
             }
         }
