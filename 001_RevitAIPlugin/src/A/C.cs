@@ -11,15 +11,13 @@ namespace RevitAIPlugin.Shared.Facade
     {
         /// <summary>
         /// This is the depth in millimetres above which a facade is flagged as a deep split.
-        /// BuildFacadeGroup and the report repeat the literal, so changing it here alone does not
-        /// change either of them.
         /// </summary>
         public const double DeepSplitThresholdMm = 15000.0;
 
         /// <summary>
         /// 0.24606299212598423 ft × 304.8 = 75 mm. This is the gap under which two centreline ends,
-        /// or an end and a line, count as touching. The same literal is repeated inline in the
-        /// perimeter walk and in the return-wall station test.
+        /// or an end and a line, count as touching, in the perimeter walk and in the return-wall
+        /// station test as well.
         /// </summary>
         private static readonly double EndpointTolerance = 0.24606299212598423;
 
@@ -48,8 +46,8 @@ namespace RevitAIPlugin.Shared.Facade
         private static readonly double MaximumFacadeDepthGap = 49.21259842519685;
 
         /// <summary>
-        /// 0.9842519685039369 ft × 304.8 = 300 mm. The same value is written inline as the
-        /// box-containment slack in MergeCollinearTouchingGroups.
+        /// 0.9842519685039369 ft × 304.8 = 300 mm. This is the box-containment slack in
+        /// MergeCollinearTouchingGroups.
         /// </summary>
         private static readonly double ConnectedTolerance = 0.9842519685039369;
 
@@ -390,7 +388,7 @@ namespace RevitAIPlugin.Shared.Facade
                 minDepth = Math.Min(minDepth, depth);
             }
             double recessDepthMm = (maxDepth - minDepth) * 304.8;
-            bool deepSplit = recessDepthMm > 15000.0;
+            bool deepSplit = recessDepthMm > DeepSplitThresholdMm;
             FacadeGroup group = new FacadeGroup
             {
                 ComponentId = component.ComponentId,
@@ -436,7 +434,7 @@ namespace RevitAIPlugin.Shared.Facade
                     if (!(Math.Abs(direction.DotProduct(outward)) < ParallelDotThreshold))
                     {
                         double station = ((line.GetEndPoint(0) + line.GetEndPoint(1)) * 0.5).DotProduct(stationAxis);
-                        if (!(station < minStation - 0.24606299212598423) && !(station > maxStation + 0.24606299212598423))
+                        if (!(station < minStation - EndpointTolerance) && !(station > maxStation + EndpointTolerance))
                         {
                             bool touchesFaceWall = false;
                             for (int q = 0; q < group.ParallelWalls.Count; q++)
@@ -542,20 +540,20 @@ namespace RevitAIPlugin.Shared.Facade
                     // The start wall is allowed back in even though it is visited. This is the
                     // only way the walk can detect that it has closed the loop on the start wall
                     // itself.
-                    if ((!visited.Contains(other.WallId) || other.WallId == start.WallId) && (DistanceXY(currentEnd, other.Start) <= 0.24606299212598423 || DistanceXY(currentEnd, other.End) <= 0.24606299212598423))
+                    if ((!visited.Contains(other.WallId) || other.WallId == start.WallId) && (DistanceXY(currentEnd, other.Start) <= EndpointTolerance || DistanceXY(currentEnd, other.End) <= EndpointTolerance))
                     {
                         WallCandidate oriented = CloneCandidate(other);
                         // Orient each touching candidate so its Start is the point joined to the
                         // current end. Only a wall that meets at its End and not at its Start is
                         // swapped.
-                        if (DistanceXY(currentEnd, other.End) <= 0.24606299212598423 && DistanceXY(currentEnd, other.Start) > 0.24606299212598423)
+                        if (DistanceXY(currentEnd, other.End) <= EndpointTolerance && DistanceXY(currentEnd, other.Start) > EndpointTolerance)
                         {
                             XYZ swap = oriented.Start;
                             oriented.Start = oriented.End;
                             oriented.End = swap;
                             oriented.Direction = (oriented.End - oriented.Start).Normalize();
                         }
-                        else if (DistanceXY(currentEnd, oriented.Start) <= 0.24606299212598423)
+                        else if (DistanceXY(currentEnd, oriented.Start) <= EndpointTolerance)
                         {
                             oriented.Direction = (oriented.End - oriented.Start).Normalize();
                         }
@@ -631,7 +629,7 @@ namespace RevitAIPlugin.Shared.Facade
                 currentEnd = best.End;
                 // Closing is also detected by position: the new end has come within 75 mm (0.246
                 // ft × 304.8) of the start wall's start point.
-                if (DistanceXY(currentEnd, start.Start) <= 0.24606299212598423 && perimeter.Count >= 3)
+                if (DistanceXY(currentEnd, start.Start) <= EndpointTolerance && perimeter.Count >= 3)
                 {
                     closed = true;
                     break;
@@ -904,8 +902,8 @@ namespace RevitAIPlugin.Shared.Facade
             {
                 for (int j = i + 1; j < count; j++)
                 {
-                    if (!BoxesContain(minX[i], maxX[i], minY[i], maxY[i], minX[j], maxX[j], minY[j], maxY[j], 0.9842519685039369)
-                        && !BoxesContain(minX[j], maxX[j], minY[j], maxY[j], minX[i], maxX[i], minY[i], maxY[i], 0.9842519685039369)
+                    if (!BoxesContain(minX[i], maxX[i], minY[i], maxY[i], minX[j], maxX[j], minY[j], maxY[j], ConnectedTolerance)
+                        && !BoxesContain(minX[j], maxX[j], minY[j], maxY[j], minX[i], maxX[i], minY[i], maxY[i], ConnectedTolerance)
                         && ShouldMergeGroupWithReference(groups[i], groups[j], tolerance))
                     {
                         Union(i, j);
@@ -1310,9 +1308,7 @@ namespace RevitAIPlugin.Shared.Facade
             audit.AppendLine("ClosedInternalLoopsRejected=" + topology.RejectedInternalLoopCount.ToString());
             audit.AppendLine("ClosedInternalLoopsPromotedToExterior=" + topology.PromotedInternalLoopCount.ToString());
             audit.AppendLine("GlobalV2SideDiscoveryUsed=no");
-            // This prints the literal 15000, not DeepSplitThresholdMm, so the report only matches
-            // the constant while both hold the same value.
-            audit.AppendLine("DeepFacadeSplitThresholdMm=" + 15000.0.ToString("0.###"));
+            audit.AppendLine("DeepFacadeSplitThresholdMm=" + DeepSplitThresholdMm.ToString("0.###"));
             for (int i = 0; i < topology.Components.Count; i++)
             {
                 ExteriorComponent component = topology.Components[i];

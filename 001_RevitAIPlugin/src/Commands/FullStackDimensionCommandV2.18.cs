@@ -157,9 +157,9 @@ namespace RevitAIPlugin.Commands
 
                 double overallSpanX = overallMaxX - overallMinX;
                 double overallSpanY = overallMaxY - overallMinY;
-                // A block narrower than 3.0 in either axis is skipped without adding any side
-                // result. The value is in Revit internal units (feet), so this is 3 ft.
-                if (overallSpanX < 3.0 || overallSpanY < 3.0)
+                // A block narrower than MinBBoxSpan in either axis is skipped without adding any
+                // side result. The value is in Revit internal units (feet), so this is 3 ft.
+                if (overallSpanX < MinBBoxSpan || overallSpanY < MinBBoxSpan)
                 {
                     diagnosticLog.AppendLine("Block " + (blockIndex + 1).ToString() + ": skipped — bounding span too small");
                     continue;
