@@ -34,12 +34,12 @@ namespace RevitAIPlugin.Commands
                 OpeningDimGroupV4 c = clusters[ci];
 
                 sb.AppendLine("clusterIndex=" + ci);
-                sb.AppendLine("depthGroupIndex=" + c.DepthGroupIndex);
-                sb.AppendLine("representativeDepthMm=" + FtToMmRoundV4(c.RepresentativeDepthFt));
+                sb.AppendLine("depthGroupIndex=" + c.GroupIndex);
+                sb.AppendLine("representativeDepthMm=" + FtToMmRoundV4(c.RepresentativeDepth));
                 sb.AppendLine(
-                    "clusterStartStationMm=" + FtToMmRoundV4(c.ClusterStartStationFt));
+                    "clusterStartStationMm=" + FtToMmRoundV4(c.StartStation));
                 sb.AppendLine(
-                    "clusterEndStationMm=" + FtToMmRoundV4(c.ClusterEndStationFt));
+                    "clusterEndStationMm=" + FtToMmRoundV4(c.EndStation));
                 // A null punch list is reported as a count of zero and an empty id list rather
                 // than failing.
                 sb.AppendLine("punchCount=" + (c.Punches != null ? c.Punches.Count : 0));
@@ -50,14 +50,14 @@ namespace RevitAIPlugin.Commands
                     for (int pi = 0; pi < c.Punches.Count; pi++)
                     {
                         if (pi > 0) sb.Append(",");
-                        sb.Append(c.Punches[pi].SourceElementId);
+                        sb.Append(c.Punches[pi].SourceId);
                     }
                 }
                 sb.AppendLine("]");
 
                 sb.AppendLine(
                     "continuousFacadeCoverage="
-                    + (c.HasContinuousFacadeCoverage ? "yes" : "no"));
+                    + (c.IsContinuous ? "yes" : "no"));
 
                 sb.AppendLine();
             }
@@ -122,8 +122,8 @@ namespace RevitAIPlugin.Commands
             foreach (OpeningPunchCandidateV4 p in punches)
             {
                 if (p == null) continue;
-                if (!p.IsValid) continue;
-                if (!p.IsBoundaryEdgeMethod) continue;
+                if (!p.HasResolvedExactOpening) continue;
+                if (!p.StationValidationPassed) continue;
                 // A negative sill depth excludes the punch; a depth of zero is still accepted.
                 if (p.SillDepthFt < 0) continue;
                 // Both edge references are checked here, before any point is built, so that every
@@ -133,17 +133,17 @@ namespace RevitAIPlugin.Commands
                 if (!IsUsablePunchReferenceV4(doc, p.EndRef)) continue;
                 // A punch whose start station is not strictly before its end station would give a
                 // zero-length or reversed span on the dimension line, so it is dropped.
-                if (p.N_UsedStartFt >= p.N_UsedEndFt) continue;
+                if (p.Start >= p.End) continue;
                 // The width must be strictly greater than OpeningPunchMinWidthFt; a punch exactly
                 // at the minimum is rejected.
-                if (p.WindowWidthFt <= OpeningPunchMinWidthFt) continue;
+                if (p.Width <= OpeningPunchMinWidthFt) continue;
 
                 ready.Add(p);
             }
 
             // Punches are returned ordered by their start station so that later steps and the
             // reports see them left to right along the wall, whatever order the caller supplied.
-            return ready.OrderBy(p => p.N_UsedStartFt).ToList();
+            return ready.OrderBy(p => p.Start).ToList();
         }
 
         private static List<OpeningDimPointV4> BuildOpeningDimensionPointsV4(
@@ -160,19 +160,19 @@ namespace RevitAIPlugin.Commands
                 // count is always twice the number of non-null ready punches.
                 pts.Add(new OpeningDimPointV4
                 {
-                    StationFt       = p.N_UsedStartFt,
+                    StationFt       = p.Start,
                     Ref             = p.StartRef,
-                    SourceElementId = p.SourceElementId,
-                    PunchType       = p.PunchType,
+                    SourceElementId = p.SourceId,
+                    PunchType       = p.Kind,
                     PointRole       = "opening-start"
                 });
 
                 pts.Add(new OpeningDimPointV4
                 {
-                    StationFt       = p.N_UsedEndFt,
+                    StationFt       = p.End,
                     Ref             = p.EndRef,
-                    SourceElementId = p.SourceElementId,
-                    PunchType       = p.PunchType,
+                    SourceElementId = p.SourceId,
+                    PunchType       = p.Kind,
                     PointRole       = "opening-end"
                 });
             }

@@ -158,11 +158,11 @@ namespace RevitAIPlugin.Commands
                     cand.ResolutionPass = null;
                     rejectedCandidates.Add(new RejectedOpeningPunchV4
                     {
-                        PunchType = cand.PunchType,
-                        SourceElementId = cand.SourceElementId,
+                        PunchType = cand.Kind,
+                        SourceElementId = cand.SourceId,
                         HostWallId = cand.HostWallId,
                         Reason = "blocked from side",
-                        EdgeResolutionMethod = cand.EdgeResolutionMethod
+                        EdgeResolutionMethod = cand.EdgeDetectionMethod
                     });
                     continue;
                 }
@@ -233,7 +233,7 @@ namespace RevitAIPlugin.Commands
             {
                 // Candidates are listed by element id so the section order is the same between
                 // runs, whatever order the walls were iterated in.
-                foreach (OpeningPunchCandidateV4 cand in candidates.OrderBy(c => c.SourceElementId))
+                foreach (OpeningPunchCandidateV4 cand in candidates.OrderBy(c => c.SourceId))
                 {
                     AppendPunchCandidateLinesV4(diagnosticBuilder, cand);
                 }
@@ -244,7 +244,7 @@ namespace RevitAIPlugin.Commands
             diagnosticBuilder.AppendLine("---------------");
             // Visible punches are ordered along the station axis. The dimension-ready and
             // geometry-only sections inherit this order, and their indices follow it.
-            var visiblePunches = candidates.Where(c => c != null && c.IsVisible).OrderBy(c => c.StartStationFt).ToList();
+            var visiblePunches = candidates.Where(c => c != null && c.IsVisible).OrderBy(c => c.Start).ToList();
             if (visiblePunches.Count == 0)
             {
                 diagnosticBuilder.AppendLine("(none)");
@@ -255,12 +255,12 @@ namespace RevitAIPlugin.Commands
                 {
                     OpeningPunchCandidateV4 p = visiblePunches[i];
                     diagnosticBuilder.AppendLine("index=" + i);
-                    diagnosticBuilder.AppendLine("PunchType=" + p.PunchType);
-                    diagnosticBuilder.AppendLine("SourceElementId=" + p.SourceElementId);
+                    diagnosticBuilder.AppendLine("PunchType=" + p.Kind);
+                    diagnosticBuilder.AppendLine("SourceElementId=" + p.SourceId);
                     diagnosticBuilder.AppendLine("HostWallId=" + p.HostWallId);
-                    diagnosticBuilder.AppendLine("StartStationMm=" + FtToMmRoundV4(p.StartStationFt));
-                    diagnosticBuilder.AppendLine("EndStationMm=" + FtToMmRoundV4(p.EndStationFt));
-                    diagnosticBuilder.AppendLine("WidthMm=" + FtToMmRoundV4(p.WidthFt));
+                    diagnosticBuilder.AppendLine("StartStationMm=" + FtToMmRoundV4(p.Start));
+                    diagnosticBuilder.AppendLine("EndStationMm=" + FtToMmRoundV4(p.End));
+                    diagnosticBuilder.AppendLine("WidthMm=" + FtToMmRoundV4(p.Width));
                     diagnosticBuilder.AppendLine("HasExactDimensionReferences=" + (p.HasResolvedExactOpening ? "yes" : "no"));
                     diagnosticBuilder.AppendLine();
                 }
@@ -281,12 +281,12 @@ namespace RevitAIPlugin.Commands
                 {
                     OpeningPunchCandidateV4 p = exactPunches[i];
                     diagnosticBuilder.AppendLine("index=" + i);
-                    diagnosticBuilder.AppendLine("PunchType=" + p.PunchType);
-                    diagnosticBuilder.AppendLine("SourceElementId=" + p.SourceElementId);
+                    diagnosticBuilder.AppendLine("PunchType=" + p.Kind);
+                    diagnosticBuilder.AppendLine("SourceElementId=" + p.SourceId);
                     diagnosticBuilder.AppendLine("HostWallId=" + p.HostWallId);
-                    diagnosticBuilder.AppendLine("ExactStartStationMm=" + FtToMmRoundV4(p.StartStationFt));
-                    diagnosticBuilder.AppendLine("ExactEndStationMm=" + FtToMmRoundV4(p.EndStationFt));
-                    diagnosticBuilder.AppendLine("ExactWidthMm=" + FtToMmRoundV4(p.WidthFt));
+                    diagnosticBuilder.AppendLine("ExactStartStationMm=" + FtToMmRoundV4(p.Start));
+                    diagnosticBuilder.AppendLine("ExactEndStationMm=" + FtToMmRoundV4(p.End));
+                    diagnosticBuilder.AppendLine("ExactWidthMm=" + FtToMmRoundV4(p.Width));
                     diagnosticBuilder.AppendLine("ExactReferenceResolutionMethod=" + (p.ResolutionMethod ?? string.Empty));
                     diagnosticBuilder.AppendLine("HasExactDimensionReferences=yes");
                     diagnosticBuilder.AppendLine();
@@ -306,13 +306,13 @@ namespace RevitAIPlugin.Commands
                 {
                     OpeningPunchCandidateV4 p = geometryOnlyPunches[i];
                     diagnosticBuilder.AppendLine("index=" + i);
-                    diagnosticBuilder.AppendLine("PunchType=" + p.PunchType);
-                    diagnosticBuilder.AppendLine("SourceElementId=" + p.SourceElementId);
+                    diagnosticBuilder.AppendLine("PunchType=" + p.Kind);
+                    diagnosticBuilder.AppendLine("SourceElementId=" + p.SourceId);
                     diagnosticBuilder.AppendLine("HostWallId=" + p.HostWallId);
                     // A geometry-only punch has no resolved edges, so its approximate stations are
                     // reported together with the reason its exact references failed.
-                    diagnosticBuilder.AppendLine("ApproximateStartStationMm=" + FtToMmRoundV4(p.ApproximateStartStationFt));
-                    diagnosticBuilder.AppendLine("ApproximateEndStationMm=" + FtToMmRoundV4(p.ApproximateEndStationFt));
+                    diagnosticBuilder.AppendLine("ApproximateStartStationMm=" + FtToMmRoundV4(p.RawStart));
+                    diagnosticBuilder.AppendLine("ApproximateEndStationMm=" + FtToMmRoundV4(p.RawEnd));
                     diagnosticBuilder.AppendLine("ExactReferenceFailureReason=" + (p.ResolutionReason ?? string.Empty));
                     diagnosticBuilder.AppendLine();
                 }
@@ -402,8 +402,8 @@ namespace RevitAIPlugin.Commands
             // visible. Both the approximate and the resolved stations are shown so the two can be
             // compared.
             var invalidRecovered = candidates
-                .Where(c => c != null && c.InvalidRecoveredReferences)
-                .OrderBy(c => c.SourceElementId)
+                .Where(c => c != null && c.UsedApproximateBoundaryFallback)
+                .OrderBy(c => c.SourceId)
                 .ToList();
             if (invalidRecovered.Count == 0)
             {
@@ -413,15 +413,15 @@ namespace RevitAIPlugin.Commands
             {
                 foreach (OpeningPunchCandidateV4 p in invalidRecovered)
                 {
-                    diagnosticBuilder.AppendLine("PunchType=" + p.PunchType);
-                    diagnosticBuilder.AppendLine("SourceElementId=" + p.SourceElementId);
-                    diagnosticBuilder.AppendLine("ApproximateStartMm=" + FtToMmRoundV4(p.ApproximateStartStationFt));
-                    diagnosticBuilder.AppendLine("ApproximateEndMm=" + FtToMmRoundV4(p.ApproximateEndStationFt));
+                    diagnosticBuilder.AppendLine("PunchType=" + p.Kind);
+                    diagnosticBuilder.AppendLine("SourceElementId=" + p.SourceId);
+                    diagnosticBuilder.AppendLine("ApproximateStartMm=" + FtToMmRoundV4(p.RawStart));
+                    diagnosticBuilder.AppendLine("ApproximateEndMm=" + FtToMmRoundV4(p.RawEnd));
                     diagnosticBuilder.AppendLine("ResolvedStartMm=" + FtToMmRoundV4(p.ResolvedStartStationFt));
                     diagnosticBuilder.AppendLine("ResolvedEndMm=" + FtToMmRoundV4(p.ResolvedEndStationFt));
                     // The specific invalid-recovery reason is preferred. The general resolution
                     // reason is used when it is null.
-                    diagnosticBuilder.AppendLine("FailureReason=" + (p.InvalidRecoveredReason ?? p.ResolutionReason ?? string.Empty));
+                    diagnosticBuilder.AppendLine("FailureReason=" + (p.StationValidationFailureReason ?? p.ResolutionReason ?? string.Empty));
                     diagnosticBuilder.AppendLine();
                 }
             }
@@ -600,8 +600,8 @@ namespace RevitAIPlugin.Commands
                 for (int g = 0; g < groups.Count; g++)
                 {
                     OpeningDepthGroupV4 fg = groups[g];
-                    if (c.DepthFt >= (fg.MinDepthFt - OpeningDepthGroupToleranceFt) &&
-                        c.DepthFt <= (fg.MaxDepthFt + OpeningDepthGroupToleranceFt))
+                    if (c.DepthFt >= (fg.MinDepth - OpeningDepthGroupToleranceFt) &&
+                        c.DepthFt <= (fg.MaxDepth + OpeningDepthGroupToleranceFt))
                     {
                         hit = fg;
                         break;
@@ -613,26 +613,26 @@ namespace RevitAIPlugin.Commands
                     // and maximum are all equal.
                     groups.Add(new OpeningDepthGroupV4
                     {
-                        RepresentativeDepthFt = c.DepthFt,
-                        MinDepthFt = c.DepthFt,
-                        MaxDepthFt = c.DepthFt,
-                        StartStationFt = c.SpanMinFt,
-                        EndStationFt = c.SpanMaxFt,
+                        RepresentativeDepth = c.DepthFt,
+                        MinDepth = c.DepthFt,
+                        MaxDepth = c.DepthFt,
+                        StartStation = c.SpanMinFt,
+                        EndStation = c.SpanMaxFt,
                         WallIds = new List<long> { c.HostId }
                     });
                 }
                 else
                 {
-                    if (c.DepthFt < hit.MinDepthFt) hit.MinDepthFt = c.DepthFt;
-                    if (c.DepthFt > hit.MaxDepthFt) hit.MaxDepthFt = c.DepthFt;
+                    if (c.DepthFt < hit.MinDepth) hit.MinDepth = c.DepthFt;
+                    if (c.DepthFt > hit.MaxDepth) hit.MaxDepth = c.DepthFt;
                     // The representative depth is the midpoint of the group's depth range, not the
                     // mean of its members. A single outlying wall shifts it by half of its own
                     // offset.
-                    hit.RepresentativeDepthFt = 0.5 * (hit.MinDepthFt + hit.MaxDepthFt);
+                    hit.RepresentativeDepth = 0.5 * (hit.MinDepth + hit.MaxDepth);
                     // The group's station span is the union of its members' spans. Any gaps
                     // between those spans are included in it.
-                    if (c.SpanMinFt < hit.StartStationFt) hit.StartStationFt = c.SpanMinFt;
-                    if (c.SpanMaxFt > hit.EndStationFt) hit.EndStationFt = c.SpanMaxFt;
+                    if (c.SpanMinFt < hit.StartStation) hit.StartStation = c.SpanMinFt;
+                    if (c.SpanMaxFt > hit.EndStation) hit.EndStation = c.SpanMaxFt;
                     // Wall ids are added only once, even if the same wall id appears again in the
                     // input list.
                     if (!hit.WallIds.Contains(c.HostId))
@@ -641,7 +641,7 @@ namespace RevitAIPlugin.Commands
             }
             // Groups are sorted again by representative depth, because merging can move a group's
             // midpoint after its creation order has been fixed.
-            groups = groups.OrderBy(g => g.RepresentativeDepthFt).ToList();
+            groups = groups.OrderBy(g => g.RepresentativeDepth).ToList();
 
             if (groups.Count == 0)
             {
@@ -652,11 +652,11 @@ namespace RevitAIPlugin.Commands
                 for (int i = 0; i < groups.Count; i++)
                 {
                     depthDiagnostic.AppendLine("groupIndex=" + i);
-                    depthDiagnostic.AppendLine("RepresentativeDepthMm=" + FtToMmRoundV4(groups[i].RepresentativeDepthFt));
-                    depthDiagnostic.AppendLine("MinDepthMm=" + FtToMmRoundV4(groups[i].MinDepthFt));
-                    depthDiagnostic.AppendLine("MaxDepthMm=" + FtToMmRoundV4(groups[i].MaxDepthFt));
-                    depthDiagnostic.AppendLine("StartStationMm=" + FtToMmRoundV4(groups[i].StartStationFt));
-                    depthDiagnostic.AppendLine("EndStationMm=" + FtToMmRoundV4(groups[i].EndStationFt));
+                    depthDiagnostic.AppendLine("RepresentativeDepthMm=" + FtToMmRoundV4(groups[i].RepresentativeDepth));
+                    depthDiagnostic.AppendLine("MinDepthMm=" + FtToMmRoundV4(groups[i].MinDepth));
+                    depthDiagnostic.AppendLine("MaxDepthMm=" + FtToMmRoundV4(groups[i].MaxDepth));
+                    depthDiagnostic.AppendLine("StartStationMm=" + FtToMmRoundV4(groups[i].StartStation));
+                    depthDiagnostic.AppendLine("EndStationMm=" + FtToMmRoundV4(groups[i].EndStation));
                     // Wall ids are sorted only for display, so the report is stable. The stored
                     // list keeps insertion order.
                     depthDiagnostic.AppendLine("WallIds=[" + string.Join(",",

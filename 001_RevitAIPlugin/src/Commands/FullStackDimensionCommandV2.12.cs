@@ -265,7 +265,6 @@ namespace RevitAIPlugin.Commands
                     RepresentativeDepth = representativeDepth,
                     HostDepthDifferenceFt = matchedDepthDifferenceFt,
                     MatchedDepthGroupIndex = matchedDepthIndex,
-                    HostDepthMatchedRepresentativeFt = representativeDepth,
                     MatchedDepthDifferenceFt = matchedDepthDifferenceFt,
                     RawStart = start,
                     RawEnd = end,
@@ -309,7 +308,7 @@ namespace RevitAIPlugin.Commands
 
             if (blockWallIds == null || !blockWallIds.Contains(id))
             {
-                RejectNoteV4(rejects, OpeningPunchType.Curtain, id, id, "source wall outside current building block", "unresolved");
+                RejectNoteV4(rejects, OpeningPunchType.CurtainWall, id, id, "source wall outside current building block", "unresolved");
                 return;
             }
 
@@ -317,19 +316,19 @@ namespace RevitAIPlugin.Commands
             // "missing location".
             if (!(curtain.Location is LocationCurve lc) || !(lc.Curve as Line is Line ln))
             {
-                RejectNoteV4(rejects, OpeningPunchType.Curtain, id, id, "missing location", "unresolved");
+                RejectNoteV4(rejects, OpeningPunchType.CurtainWall, id, id, "missing location", "unresolved");
                 return;
             }
 
             if (curtain.LevelId != planLevelId)
             {
-                RejectNoteV4(rejects, OpeningPunchType.Curtain, id, id, "wrong level", "unresolved");
+                RejectNoteV4(rejects, OpeningPunchType.CurtainWall, id, id, "wrong level", "unresolved");
                 return;
             }
 
             if (!IsWallApproxParallelToAxisV4(curtain, stationAxis) && !FullStackDimensionCommandV3.IsParallelToSide(curtain, sideIndex))
             {
-                RejectNoteV4(rejects, OpeningPunchType.Curtain, id, id, "not side-parallel", "unresolved");
+                RejectNoteV4(rejects, OpeningPunchType.CurtainWall, id, id, "not side-parallel", "unresolved");
                 return;
             }
 
@@ -346,7 +345,7 @@ namespace RevitAIPlugin.Commands
             double width = end - start;
             if (width <= OpeningPunchMinWidthFt)
             {
-                RejectNoteV4(rejects, OpeningPunchType.Curtain, id, id, "width below minimum", "unresolved");
+                RejectNoteV4(rejects, OpeningPunchType.CurtainWall, id, id, "width below minimum", "unresolved");
                 return;
             }
 
@@ -354,7 +353,7 @@ namespace RevitAIPlugin.Commands
             // ends is still accepted.
             if (!ProjectedSpanOverlapsSideRangeV4(start, end, sideStart, sideEnd, ProjectionSpanTolFt))
             {
-                RejectNoteV4(rejects, OpeningPunchType.Curtain, id, id, "outside side range", "unresolved");
+                RejectNoteV4(rejects, OpeningPunchType.CurtainWall, id, id, "outside side range", "unresolved");
                 return;
             }
 
@@ -371,13 +370,13 @@ namespace RevitAIPlugin.Commands
                     out representativeDepth,
                     out matchedDepthDifferenceFt))
             {
-                RejectNoteV4(rejects, OpeningPunchType.Curtain, id, id, "no matching stepped facade depth group", "location-curve");
+                RejectNoteV4(rejects, OpeningPunchType.CurtainWall, id, id, "no matching stepped facade depth group", "location-curve");
                 return;
             }
 
             candidates.Add(new OpeningPunchCandidateV4
             {
-                Kind = OpeningPunchType.Curtain,
+                Kind = OpeningPunchType.CurtainWall,
                 Source = curtain,
                 SourceId = id,
                 HostWall = curtain,
@@ -400,7 +399,6 @@ namespace RevitAIPlugin.Commands
                 RepresentativeDepth = representativeDepth,
                 HostDepthDifferenceFt = matchedDepthDifferenceFt,
                 MatchedDepthGroupIndex = matchedDepthIndex,
-                HostDepthMatchedRepresentativeFt = representativeDepth,
                 MatchedDepthDifferenceFt = matchedDepthDifferenceFt,
                 RawStart = start,
                 RawEnd = end,

@@ -21,53 +21,55 @@ namespace RevitAIPlugin.Commands
         private static void TryResolveExactPunchReferencesV4(Document doc, ViewPlan plan, FullStackDimensionCommandV2.OpeningPunchCandidateV4 punch, List<Wall> blockExteriorWalls, List<FullStackDimensionCommandV2.OpeningDepthGroupV4> depthGroups, XYZ stationAxis, bool enhancedRetry)
         {
             if (punch == null || doc == null || stationAxis == null) return;
-            // When ake is false, ako is cleared and nothing is resolved. Otherwise the result
-            // flags are reset so an earlier run leaves no stale state.
-            if (!punch.ake)
+            // When IsVisible is false, ExactReferenceResolutionAttempted is cleared and nothing is
+            // resolved. Otherwise the result flags are reset so an earlier run leaves no stale
+            // state.
+            if (!punch.IsVisible)
             {
-                punch.ako = false;
+                punch.ExactReferenceResolutionAttempted = false;
                 return;
             }
-            punch.ako = true;
-            punch.akl = false;
-            punch.akz = false;
-            punch.alc = false;
+            punch.ExactReferenceResolutionAttempted = true;
+            punch.HasResolvedExactOpening = false;
+            punch.FamilyFallbackAttempted = false;
+            punch.BoundaryMullionFallbackAttempted = false;
             Reference exactStartRef = null, exactEndRef = null;
             XYZ exactStartPtRaw = null, exactEndPtRaw = null;
             string exactResolverPath = null, exactFailure = null;
             double approxStart, approxEnd;
             FullStackDimensionCommandV2.BoundaryStationResultV4 ss, se;
             string refSigStart, refSigEnd;
-            if (punch.A == OpeningPunchType.B)
+            if (punch.Kind == OpeningPunchType.CurtainWall)
             {
-                Wall host = punch.ajx;
+                Wall host = punch.HostWall;
                 if (host == null || !TryResolveCurtainWallPunchReferencesV4(doc, plan, host, blockExteriorWalls, depthGroups, punch, stationAxis, enhancedRetry, out exactStartRef, out exactEndRef, out exactStartPtRaw, out exactEndPtRaw, out exactResolverPath, out exactFailure))
                 {
-                    punch.akn = string.IsNullOrEmpty(exactFailure) ? "could not resolve host wall cut jamb references" : exactFailure;
-                    punch.akm = null;
+                    punch.ResolutionReason = string.IsNullOrEmpty(exactFailure) ? "could not resolve host wall cut jamb references" : exactFailure;
+                    punch.ResolutionMethod = null;
                     return;
                 }
             }
             else
             {
-                FamilyInstance inst = punch.ajv as FamilyInstance;
-                Wall hostw = punch.ajx;
-                FullStackDimensionCommandV2.H dgh = new FullStackDimensionCommandV2.H();
+                FamilyInstance inst = punch.Source as FamilyInstance;
+                Wall hostw = punch.HostWall;
+                FullStackDimensionCommandV2.JambSearchDiagnostics dgh = new FullStackDimensionCommandV2.JambSearchDiagnostics();
                 // The host-wall cut-face path is tried first. If it fails, its diagnostics are
-                // still copied, akz is set, and the family-reference fallback is tried.
-                if (inst == null || hostw == null || !TryResolveHostWallCutJambReferencesV4(doc, plan, inst, hostw, stationAxis, punch.F, punch.f, punch.G, punch.A == OpeningPunchType.A, dgh, out exactStartRef, out exactEndRef, out exactStartPtRaw, out exactEndPtRaw, out exactFailure))
+                // still copied, FamilyFallbackAttempted is set, and the family-reference fallback
+                // is tried.
+                if (inst == null || hostw == null || !TryResolveHostWallCutJambReferencesV4(doc, plan, inst, hostw, stationAxis, punch.RawStart, punch.RawEnd, punch.RawWidth, punch.Kind == OpeningPunchType.Door, dgh, out exactStartRef, out exactEndRef, out exactStartPtRaw, out exactEndPtRaw, out exactFailure))
                 {
                     ApplyExactRefDiagToPunchV4(punch, dgh);
-                    punch.akz = true;
-                    if (inst != null && hostw != null && TryResolveFamilyReferenceFallbackV4(doc, inst, hostw, stationAxis, punch.F, punch.f, punch.G, out exactStartRef, out exactEndRef, out exactStartPtRaw, out exactEndPtRaw, out exactFailure))
+                    punch.FamilyFallbackAttempted = true;
+                    if (inst != null && hostw != null && TryResolveFamilyReferenceFallbackV4(doc, inst, hostw, stationAxis, punch.RawStart, punch.RawEnd, punch.RawWidth, out exactStartRef, out exactEndRef, out exactStartPtRaw, out exactEndPtRaw, out exactFailure))
                     {
                         exactResolverPath = "family-reference-fallback";
                         exactFailure = null;
                     }
                     else
                     {
-                        punch.akn = string.IsNullOrEmpty(exactFailure) ? "could not resolve host wall cut jamb references" : exactFailure;
-                        punch.akm = null;
+                        punch.ResolutionReason = string.IsNullOrEmpty(exactFailure) ? "could not resolve host wall cut jamb references" : exactFailure;
+                        punch.ResolutionMethod = null;
                         return;
                     }
                 }
@@ -82,24 +84,24 @@ namespace RevitAIPlugin.Commands
             // stable string, and must be more than the minimum width apart.
             if (!ValidateExactReferencePairV4(doc, stationAxis, exactStartRef, exactEndRef, exactStartPtRaw, exactEndPtRaw))
             {
-                punch.akn = "could not resolve host wall cut jamb references";
-                punch.akm = null;
+                punch.ResolutionReason = "could not resolve host wall cut jamb references";
+                punch.ResolutionMethod = null;
                 return;
             }
 
-            approxStart = Math.Min(punch.F, punch.f);
-            approxEnd = Math.Max(punch.F, punch.f);
+            approxStart = Math.Min(punch.RawStart, punch.RawEnd);
+            approxEnd = Math.Max(punch.RawStart, punch.RawEnd);
             ss = null;
             se = null;
             // When both boundary stations are found from the face references, their edge points
             // replace the raw points from the resolver.
-            if (TryGetVerticalBoundaryStationFromFaceReferenceV4(doc, plan, exactStartRef, stationAxis, approxStart, true, out ss) && TryGetVerticalBoundaryStationFromFaceReferenceV4(doc, plan, exactEndRef, stationAxis, approxEnd, false, out se) && ss != null && se != null && ss.A && se.A)
+            if (TryGetVerticalBoundaryStationFromFaceReferenceV4(doc, plan, exactStartRef, stationAxis, approxStart, true, out ss) && TryGetVerticalBoundaryStationFromFaceReferenceV4(doc, plan, exactEndRef, stationAxis, approxEnd, false, out se) && ss != null && se != null && ss.Found && se.Found)
             {
-                exactStartPtRaw = FlattenPlanPointV4(ss.amj);
-                exactEndPtRaw = FlattenPlanPointV4(se.amj);
+                exactStartPtRaw = FlattenPlanPointV4(ss.Point);
+                exactEndPtRaw = FlattenPlanPointV4(se.Point);
                 ApplyBoundaryStationDiagToPunchV4(punch, ss, se, approxStart, approxEnd);
             }
-            else if (punch.A == OpeningPunchType.B || string.Equals(exactResolverPath, "host-wall-cut-jamb-faces", StringComparison.Ordinal) || string.Equals(exactResolverPath, "curtain-wall-end-faces", StringComparison.Ordinal) || string.Equals(exactResolverPath, "adjacent-basic-wall-end-faces", StringComparison.Ordinal) || string.Equals(exactResolverPath, "boundary-mullion-outer-faces", StringComparison.Ordinal))
+            else if (punch.Kind == OpeningPunchType.CurtainWall || string.Equals(exactResolverPath, "host-wall-cut-jamb-faces", StringComparison.Ordinal) || string.Equals(exactResolverPath, "curtain-wall-end-faces", StringComparison.Ordinal) || string.Equals(exactResolverPath, "adjacent-basic-wall-end-faces", StringComparison.Ordinal) || string.Equals(exactResolverPath, "boundary-mullion-outer-faces", StringComparison.Ordinal))
             {
                 if (exactStartPtRaw == null || exactEndPtRaw == null)
                 {
@@ -113,83 +115,84 @@ namespace RevitAIPlugin.Commands
             double ds = exactStartPtRaw.DotProduct(stationAxis), de = exactEndPtRaw.DotProduct(stationAxis);
             double minSt = Math.Min(ds, de), maxSt = Math.Max(ds, de);
             string slFail = null;
-            // On station validation failure, the measured min and max are still stored in k and L
-            // before the approximate values are restored.
+            // On station validation failure, the measured min and max are still stored in
+            // ResolvedStartStationFt and ResolvedEndStationFt before the approximate values are
+            // restored.
             if (!ValidateRecoveredPunchStationsV4(punch, approxStart, approxEnd, minSt, maxSt, out slFail))
             {
-                punch.k = minSt;
-                punch.L = maxSt;
+                punch.ResolvedStartStationFt = minSt;
+                punch.ResolvedEndStationFt = maxSt;
                 ClearExactPunchReferencesRestoreApproximateV4(punch, slFail);
                 return;
             }
             // For curtain wall openings, both approximate and recovered extents are recorded, with
-            // o holding the absolute width difference.
-            if (punch.A == OpeningPunchType.B)
+            // CurtainWidthDifference holding the absolute width difference.
+            if (punch.Kind == OpeningPunchType.CurtainWall)
             {
-                punch.l = approxStart;
-                punch.M = approxEnd;
-                punch.m = approxEnd - approxStart;
-                punch.N = minSt;
-                punch.n = maxSt;
-                punch.O = maxSt - minSt;
-                punch.o = Math.Abs((maxSt - minSt) - (approxEnd - approxStart));
+                punch.ApproximateCurtainStart = approxStart;
+                punch.ApproximateCurtainEnd = approxEnd;
+                punch.ApproximateCurtainWidth = approxEnd - approxStart;
+                punch.ResolvedCurtainStart = minSt;
+                punch.ResolvedCurtainEnd = maxSt;
+                punch.ResolvedCurtainWidth = maxSt - minSt;
+                punch.CurtainWidthDifference = Math.Abs((maxSt - minSt) - (approxEnd - approxStart));
             }
 
             // References and points are swapped when needed, so the first pair always has the
-            // lower station. Example: ds = 12, de = 8 stores end as first, with akc = 8, akd = 12,
-            // B = 10, C = 4.
+            // lower station. Example: ds = 12, de = 8 stores end as first, with Start = 8, End = 12,
+            // Center = 10, Width = 4.
             if (ds <= de)
             {
-                punch.aka = exactStartRef;
-                punch.akb = exactEndRef;
-                punch.ajy = exactStartPtRaw;
-                punch.ajz = exactEndPtRaw;
+                punch.StartRef = exactStartRef;
+                punch.EndRef = exactEndRef;
+                punch.ExactBoundaryStartPoint = exactStartPtRaw;
+                punch.ExactBoundaryEndPoint = exactEndPtRaw;
             }
             else
             {
-                punch.aka = exactEndRef;
-                punch.akb = exactStartRef;
-                punch.ajy = exactEndPtRaw;
-                punch.ajz = exactStartPtRaw;
+                punch.StartRef = exactEndRef;
+                punch.EndRef = exactStartRef;
+                punch.ExactBoundaryStartPoint = exactEndPtRaw;
+                punch.ExactBoundaryEndPoint = exactStartPtRaw;
             }
-            punch.akc = minSt;
-            punch.akd = maxSt;
-            punch.B = 0.5 * (minSt + maxSt);
-            punch.C = (maxSt - minSt);
-            punch.akl = true;
-            punch.akm = exactResolverPath;
-            punch.akn = null;
-            punch.akp = refSigStart;
-            punch.akq = refSigEnd;
-            punch.alf = true;
-            punch.alg = null;
-            punch.alh = false;
+            punch.Start = minSt;
+            punch.End = maxSt;
+            punch.Center = 0.5 * (minSt + maxSt);
+            punch.Width = (maxSt - minSt);
+            punch.HasResolvedExactOpening = true;
+            punch.ResolutionMethod = exactResolverPath;
+            punch.ResolutionReason = null;
+            punch.StartStableReference = refSigStart;
+            punch.EndStableReference = refSigEnd;
+            punch.StationValidationPassed = true;
+            punch.StationValidationFailureReason = null;
+            punch.UsedApproximateBoundaryFallback = false;
         }
 
         /// <summary>
         /// Copies counts and measurements from the resolver diagnostics onto the punch, field by
         /// field. A null punch or diag leaves everything unchanged.
         /// </summary>
-        private static void ApplyExactRefDiagToPunchV4(FullStackDimensionCommandV2.OpeningPunchCandidateV4 punch, FullStackDimensionCommandV2.H diag)
+        private static void ApplyExactRefDiagToPunchV4(FullStackDimensionCommandV2.OpeningPunchCandidateV4 punch, FullStackDimensionCommandV2.JambSearchDiagnostics diag)
         {
             if (punch == null || diag == null) return;
-            punch.aks = diag.A;
-            punch.akt = diag.a;
-            punch.aku = diag.B;
-            punch.akv = diag.b;
-            punch.akw = diag.C;
-            punch.akx = diag.c;
-            punch.aky = diag.D;
-            punch.g = diag.alw;
-            punch.H = diag.alx;
-            punch.ald = diag.d;
-            punch.ale = diag.E;
-            punch.h = diag.aly;
-            punch.I = diag.alz;
-            punch.i = diag.ama;
-            punch.J = diag.amb;
-            punch.j = diag.amc;
-            punch.K = diag.amd;
+            punch.WallSolidCount = diag.WallSolidCount;
+            punch.WallPlanarFaceCount = diag.WallPlanarFaceCount;
+            punch.VerticalJambCandidateCount = diag.VerticalJambCandidateCount;
+            punch.StartJambCandidateCount = diag.StartJambCandidateCount;
+            punch.EndJambCandidateCount = diag.EndJambCandidateCount;
+            punch.StartJambStationClusters = diag.StartJambStationClusters;
+            punch.EndJambStationClusters = diag.EndJambStationClusters;
+            punch.SelectedStartFaceArea = diag.SelectedStartFaceArea;
+            punch.SelectedEndFaceArea = diag.SelectedEndFaceArea;
+            punch.StartBoundaryEdgeCount = diag.StartBoundaryEdgeCount;
+            punch.EndBoundaryEdgeCount = diag.EndBoundaryEdgeCount;
+            punch.SelectedStartBoundaryEdgeStation = diag.SelectedStartBoundaryEdgeStation;
+            punch.SelectedEndBoundaryEdgeStation = diag.SelectedEndBoundaryEdgeStation;
+            punch.SelectedStartBoundaryEdgeLength = diag.SelectedStartBoundaryEdgeLength;
+            punch.SelectedEndBoundaryEdgeLength = diag.SelectedEndBoundaryEdgeLength;
+            punch.StartBoundaryStationDifference = diag.StartBoundaryStationDifference;
+            punch.EndBoundaryStationDifference = diag.EndBoundaryStationDifference;
         }
 
         /// <summary>
@@ -260,16 +263,16 @@ namespace RevitAIPlugin.Commands
             }
         }
 
-        private static bool TryResolveHostWallCutJambReferencesV4(Document doc, ViewPlan plan, FamilyInstance openingInstance, Wall hostWall, XYZ stationAxis, double approximateStartStation, double approximateEndStation, double approximateWidth, bool isDoor, FullStackDimensionCommandV2.H diag,
+        private static bool TryResolveHostWallCutJambReferencesV4(Document doc, ViewPlan plan, FamilyInstance openingInstance, Wall hostWall, XYZ stationAxis, double approximateStartStation, double approximateEndStation, double approximateWidth, bool isDoor, FullStackDimensionCommandV2.JambSearchDiagnostics diag,
             out Reference startReference, out Reference endReference, out XYZ startPoint, out XYZ endPoint, out string failureReason)
         {
-            FullStackDimensionCommandV2.O stationWindow = new FullStackDimensionCommandV2.O();
+            FullStackDimensionCommandV2.JambStationWindow stationWindow = new FullStackDimensionCommandV2.JambStationWindow();
             startReference = null;
             endReference = null;
             startPoint = null;
             endPoint = null;
             failureReason = null;
-            if (diag == null) diag = new FullStackDimensionCommandV2.H();
+            if (diag == null) diag = new FullStackDimensionCommandV2.JambSearchDiagnostics();
             if (doc == null || hostWall == null || stationAxis == null || openingInstance == null) { failureReason = "could not resolve host wall cut jamb references"; return false; }
             XYZ hostDir;
             if (!TryGetHostDirectionAlignedToStationV4(hostWall, stationAxis, out hostDir)) { failureReason = "could not resolve host wall cut jamb references"; return false; }
@@ -307,7 +310,7 @@ namespace RevitAIPlugin.Commands
 
             List<Tuple<Solid, Transform>> solids = new List<Tuple<Solid, Transform>>();
             CollectSolidsRecursiveV4(ge, Transform.Identity, solids, new HashSet<long>());
-            diag.A = solids.Count;
+            diag.WallSolidCount = solids.Count;
 
             XYZ hostPerpendicular = null;
             try
@@ -319,12 +322,12 @@ namespace RevitAIPlugin.Commands
             catch { hostPerpendicular = null; }
             double alignCos = Math.Cos(5.0 * Math.PI / 180.0);
 
-            // The approximate ends are ordered so that aqm ≤ aqo whichever way the input stations
+            // The approximate ends are ordered so that Start ≤ End whichever way the input stations
             // run.
-            stationWindow.aqm = Math.Min(approximateStartStation, approximateEndStation);
-            stationWindow.aqo = Math.Max(approximateStartStation, approximateEndStation);
+            stationWindow.Start = Math.Min(approximateStartStation, approximateEndStation);
+            stationWindow.End = Math.Max(approximateStartStation, approximateEndStation);
             // Only doors wider than the wide-door threshold get the widened search window.
-            stationWindow.aqn = isDoor && approximateWidth > OpeningWideDoorMinWidthFt;
+            stationWindow.IsWideDoor = isDoor && approximateWidth > OpeningWideDoorMinWidthFt;
 
             List<FullStackDimensionCommandV2.JambFaceCandidateV4> candidateFaces = new List<FullStackDimensionCommandV2.JambFaceCandidateV4>();
             int totalFacesExamined = 0;
@@ -364,14 +367,14 @@ namespace RevitAIPlugin.Commands
                     // matching.
                     if (Math.Abs(station - wallMinStation) <= OpeningJambTargetToleranceFt
                         || Math.Abs(station - wallMaxStation) <= OpeningJambTargetToleranceFt) continue;
-                    double distStart = Math.Abs(station - stationWindow.aqm);
-                    double distEnd = Math.Abs(station - stationWindow.aqo);
+                    double distStart = Math.Abs(station - stationWindow.Start);
+                    double distEnd = Math.Abs(station - stationWindow.End);
                     // A face is kept if it lies within the search tolerance of either approximate
                     // end. A wide door also keeps any face inside the widened window, because its
                     // jambs may sit well inside the approximate ends.
                     if (!(distStart <= OpeningJambSearchToleranceFt || distEnd <= OpeningJambSearchToleranceFt))
                     {
-                        if (!(stationWindow.aqn && station >= stationWindow.aqm - OpeningJambSearchToleranceFt && station <= stationWindow.aqo + OpeningJambSearchToleranceFt)) continue;
+                        if (!(stationWindow.IsWideDoor && station >= stationWindow.Start - OpeningJambSearchToleranceFt && station <= stationWindow.End + OpeningJambSearchToleranceFt)) continue;
                     }
                     double faceMinZ, faceMaxZ, faceArea;
                     GetPlanarFaceZRangeAndAreaV4(pf, t, out faceMinZ, out faceMaxZ, out faceArea);
@@ -380,69 +383,69 @@ namespace RevitAIPlugin.Commands
                     double overlaps = Math.Min(faceMaxZ, openingBBMaxZ) - Math.Max(faceMinZ, openingBBMinZ);
                     if (overlaps < -0.1) continue;
                     if (faceArea < 0.05) continue;
-                    candidateFaces.Add(new FullStackDimensionCommandV2.JambFaceCandidateV4 { A = pf, ame = t, amf = faceRef, amg = originFlat, amh = station, a = station, B = faceArea, b = Math.Max(0.0, overlaps), C = s.Volume });
+                    candidateFaces.Add(new FullStackDimensionCommandV2.JambFaceCandidateV4 { Face = pf, Transform = t, Reference = faceRef, Point = originFlat, Station = station, Dot = station, Area = faceArea, VerticalOverlap = Math.Max(0.0, overlaps), SolidVolume = s.Volume });
                 }
             }
 
-            diag.a = totalFacesExamined;
-            diag.B = candidateFaces.Count;
+            diag.WallPlanarFaceCount = totalFacesExamined;
+            diag.VerticalJambCandidateCount = candidateFaces.Count;
             // At least two candidate faces are needed to form a start and end pair.
             if (candidateFaces.Count < 2) { failureReason = "could not resolve host wall cut jamb references"; return false; }
 
-            List<FullStackDimensionCommandV2.JambFaceCandidateV4> startFaces = candidateFaces.Where(stationWindow.A).ToList();
-            List<FullStackDimensionCommandV2.JambFaceCandidateV4> endFaces = candidateFaces.Where(stationWindow.a).ToList();
+            List<FullStackDimensionCommandV2.JambFaceCandidateV4> startFaces = candidateFaces.Where(stationWindow.IsNearStart).ToList();
+            List<FullStackDimensionCommandV2.JambFaceCandidateV4> endFaces = candidateFaces.Where(stationWindow.IsNearEnd).ToList();
             // For a wide door where one side has no face near its approximate end, clustering all
             // candidates and taking the lowest and highest station clusters stands in for the
             // start and end groups.
-            if (stationWindow.aqn)
+            if (stationWindow.IsWideDoor)
             {
                 if (startFaces.Count == 0 || endFaces.Count == 0)
                 {
                     List<FullStackDimensionCommandV2.JambFaceClusterV4> allClusters = ClusterJambFacesByStationV4(candidateFaces);
                     if (allClusters.Count >= 2)
                     {
-                        allClusters = allClusters.OrderBy(c => c.A).ToList();
+                        allClusters = allClusters.OrderBy(c => c.Station).ToList();
                         FullStackDimensionCommandV2.JambFaceClusterV4 cl1 = allClusters[0], cl2 = allClusters[allClusters.Count - 1];
-                        startFaces = cl1.amp;
-                        endFaces = cl2.amp;
+                        startFaces = cl1.Faces;
+                        endFaces = cl2.Faces;
                     }
                 }
             }
-            diag.b = startFaces.Count;
-            diag.C = endFaces.Count;
+            diag.StartJambCandidateCount = startFaces.Count;
+            diag.EndJambCandidateCount = endFaces.Count;
             List<FullStackDimensionCommandV2.JambFaceClusterV4> startClusters = ClusterJambFacesByStationV4(startFaces);
             List<FullStackDimensionCommandV2.JambFaceClusterV4> endClusters = ClusterJambFacesByStationV4(endFaces);
-            diag.c = startClusters.Count;
-            diag.D = endClusters.Count;
-            FullStackDimensionCommandV2.JambFaceCandidateV4 chosenStart = SelectBestJambFromClustersV4(startClusters, stationWindow.aqm);
-            FullStackDimensionCommandV2.JambFaceCandidateV4 chosenEnd = SelectBestJambFromClustersV4(endClusters, stationWindow.aqo);
-            if (chosenStart == null || chosenEnd == null || chosenStart.amf == null || chosenEnd.amf == null)
+            diag.StartJambStationClusters = startClusters.Count;
+            diag.EndJambStationClusters = endClusters.Count;
+            FullStackDimensionCommandV2.JambFaceCandidateV4 chosenStart = SelectBestJambFromClustersV4(startClusters, stationWindow.Start);
+            FullStackDimensionCommandV2.JambFaceCandidateV4 chosenEnd = SelectBestJambFromClustersV4(endClusters, stationWindow.End);
+            if (chosenStart == null || chosenEnd == null || chosenStart.Reference == null || chosenEnd.Reference == null)
             { failureReason = "could not resolve host wall cut jamb references"; return false; }
             // The two chosen jambs must be more than the minimum opening width apart. Otherwise
             // both sides may have resolved to the same jamb.
-            if (Math.Abs(chosenStart.amh - chosenEnd.amh) <= OpeningPunchMinWidthFt)
+            if (Math.Abs(chosenStart.Station - chosenEnd.Station) <= OpeningPunchMinWidthFt)
             { failureReason = "could not resolve host wall cut jamb references"; return false; }
-            string csigStart = TryGetStableReferenceStringV4(doc, chosenStart.amf);
-            string csigEnd = TryGetStableReferenceStringV4(doc, chosenEnd.amf);
+            string csigStart = TryGetStableReferenceStringV4(doc, chosenStart.Reference);
+            string csigEnd = TryGetStableReferenceStringV4(doc, chosenEnd.Reference);
             // Two different faces can still produce one stable reference string. Equal non-empty
             // strings would make a zero-length dimension, so the pair is rejected.
             if (!string.IsNullOrEmpty(csigStart) && string.Equals(csigStart, csigEnd, StringComparison.Ordinal))
             { failureReason = "could not resolve host wall cut jamb references"; return false; }
-            diag.alw = chosenStart.B;
-            diag.alx = chosenEnd.B;
+            diag.SelectedStartFaceArea = chosenStart.Area;
+            diag.SelectedEndFaceArea = chosenEnd.Area;
 
             // The start side prefers the lowest station among tied edges, and the end side the
             // highest, so ties resolve toward the outer edges of the opening.
-            FullStackDimensionCommandV2.BoundaryStationResultV4 boundaryStart = TryGetVerticalBoundaryStationFromPlanarFaceV4(doc, chosenStart.A, stationAxis, stationWindow.aqm, preferMinimumStation: true, chosenStart.ame);
-            FullStackDimensionCommandV2.BoundaryStationResultV4 boundaryEnd = TryGetVerticalBoundaryStationFromPlanarFaceV4(doc, chosenEnd.A, stationAxis, stationWindow.aqo, preferMinimumStation: false, chosenEnd.ame);
-            diag.d = (boundaryStart != null) ? boundaryStart.amo : 0;
-            diag.E = (boundaryEnd != null) ? boundaryEnd.amo : 0;
+            FullStackDimensionCommandV2.BoundaryStationResultV4 boundaryStart = TryGetVerticalBoundaryStationFromPlanarFaceV4(doc, chosenStart.Face, stationAxis, stationWindow.Start, preferMinimumStation: true, chosenStart.Transform);
+            FullStackDimensionCommandV2.BoundaryStationResultV4 boundaryEnd = TryGetVerticalBoundaryStationFromPlanarFaceV4(doc, chosenEnd.Face, stationAxis, stationWindow.End, preferMinimumStation: false, chosenEnd.Transform);
+            diag.StartBoundaryEdgeCount = (boundaryStart != null) ? boundaryStart.EdgeCount : 0;
+            diag.EndBoundaryEdgeCount = (boundaryEnd != null) ? boundaryEnd.EdgeCount : 0;
             // The failure reason from the start boundary takes priority over the end boundary,
             // which takes priority over the generic message.
-            if (boundaryStart == null || !boundaryStart.A || boundaryEnd == null || !boundaryEnd.A)
-            { failureReason = (boundaryStart != null && !string.IsNullOrEmpty(boundaryStart.amn)) ? boundaryStart.amn : ((boundaryEnd != null && !string.IsNullOrEmpty(boundaryEnd.amn)) ? boundaryEnd.amn : "no suitable vertical boundary edge"); return false; }
-            double recoveredMin = Math.Min(boundaryStart.ami, boundaryEnd.ami);
-            double recoveredWidth = Math.Max(boundaryStart.ami, boundaryEnd.ami) - recoveredMin;
+            if (boundaryStart == null || !boundaryStart.Found || boundaryEnd == null || !boundaryEnd.Found)
+            { failureReason = (boundaryStart != null && !string.IsNullOrEmpty(boundaryStart.FailureReason)) ? boundaryStart.FailureReason : ((boundaryEnd != null && !string.IsNullOrEmpty(boundaryEnd.FailureReason)) ? boundaryEnd.FailureReason : "no suitable vertical boundary edge"); return false; }
+            double recoveredMin = Math.Min(boundaryStart.Station, boundaryEnd.Station);
+            double recoveredWidth = Math.Max(boundaryStart.Station, boundaryEnd.Station) - recoveredMin;
             // The recovered width is measured between boundary-edge midpoints, not between face
             // origins, and must stay above the minimum opening width.
             if (recoveredWidth <= OpeningPunchMinWidthFt) { failureReason = "could not resolve host wall cut jamb references"; return false; }
@@ -451,17 +454,17 @@ namespace RevitAIPlugin.Commands
             // under 0.4 ft.
             if (recoveredWidth > approximateWidth + OpeningDoorExactWidthOverApproxTolFt)
             { failureReason = "vertical boundary edges inconsistent with approximate opening"; return false; }
-            diag.aly = boundaryStart.ami;
-            diag.alz = boundaryEnd.ami;
-            diag.ama = boundaryStart.aml;
-            diag.amb = boundaryEnd.aml;
-            diag.amc = Math.Abs(boundaryStart.ami - stationWindow.aqm);
-            diag.amd = Math.Abs(boundaryEnd.ami - stationWindow.aqo);
+            diag.SelectedStartBoundaryEdgeStation = boundaryStart.Station;
+            diag.SelectedEndBoundaryEdgeStation = boundaryEnd.Station;
+            diag.SelectedStartBoundaryEdgeLength = boundaryStart.EdgeLength;
+            diag.SelectedEndBoundaryEdgeLength = boundaryEnd.EdgeLength;
+            diag.StartBoundaryStationDifference = Math.Abs(boundaryStart.Station - stationWindow.Start);
+            diag.EndBoundaryStationDifference = Math.Abs(boundaryEnd.Station - stationWindow.End);
 
-            startReference = chosenStart.amf;
-            endReference = chosenEnd.amf;
-            startPoint = FlattenPlanPointV4(boundaryStart.amj);
-            endPoint = FlattenPlanPointV4(boundaryEnd.amj);
+            startReference = chosenStart.Reference;
+            endReference = chosenEnd.Reference;
+            startPoint = FlattenPlanPointV4(boundaryStart.Point);
+            endPoint = FlattenPlanPointV4(boundaryEnd.Point);
             return true;
         }
 
@@ -475,16 +478,16 @@ namespace RevitAIPlugin.Commands
 
         /// <summary>
         /// Finds the vertical edge of the face nearest the target station. When none qualifies, it
-        /// returns a result with A false and a reason. amo always holds the count of vertical edges
-        /// found.
+        /// returns a result with Found false and a reason. EdgeCount always holds the count of
+        /// vertical edges found.
         /// </summary>
         private static FullStackDimensionCommandV2.BoundaryStationResultV4 TryGetVerticalBoundaryStationFromPlanarFaceV4(Document doc, PlanarFace face, XYZ stationAxis, double targetStation, bool preferMinimumStation, Transform geometryTransform)
         {
             FullStackDimensionCommandV2.BoundaryStationResultV4 result = new FullStackDimensionCommandV2.BoundaryStationResultV4();
-            result.A = false;
-            result.amn = "no suitable vertical boundary edge";
-            result.amo = 0;
-            result.amm = null;
+            result.Found = false;
+            result.FailureReason = "no suitable vertical boundary edge";
+            result.EdgeCount = 0;
+            result.EdgeSourceKind = null;
             if (face == null || stationAxis == null) return result;
             Transform tx = geometryTransform ?? Transform.Identity;
             IList<CurveLoop> loops = null;
@@ -517,7 +520,7 @@ namespace RevitAIPlugin.Commands
                     vertical.Add(Tuple.Create(st, mid, len));
                 }
             }
-            result.amo = vertical.Count;
+            result.EdgeCount = vertical.Count;
             if (vertical.Count == 0) return result;
             for (int i = 0; i < vertical.Count; i++)
             {
@@ -536,14 +539,14 @@ namespace RevitAIPlugin.Commands
                 if (improve) { bestPair = vertical[i]; bestD = dist; }
             }
             if (bestPair == null) return result;
-            result.A = true;
-            result.ami = bestPair.Item1;
-            result.amj = bestPair.Item2;
-            result.aml = bestPair.Item3;
-            result.amm = "vertical-boundary-edge";
-            result.amn = null;
-            try { result.amk = face.Reference; } catch { result.amk = null; }
-            result.a = null;
+            result.Found = true;
+            result.Station = bestPair.Item1;
+            result.Point = bestPair.Item2;
+            result.EdgeLength = bestPair.Item3;
+            result.EdgeSourceKind = "vertical-boundary-edge";
+            result.FailureReason = null;
+            try { result.Reference = face.Reference; } catch { result.Reference = null; }
+            result.LineRoleUsed = null;
             return result;
         }
     }

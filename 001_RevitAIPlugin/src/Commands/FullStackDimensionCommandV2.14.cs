@@ -31,7 +31,7 @@ namespace RevitAIPlugin.Commands
             bool preferMinimumStation,
             out BoundaryStationResultV4 result)
         {
-            result = new BoundaryStationResultV4 { Success = false, FailureReason = "no suitable vertical boundary edge" };
+            result = new BoundaryStationResultV4 { Found = false, FailureReason = "no suitable vertical boundary edge" };
             if (doc == null || faceReference == null || stationAxis == null)
             {
                 return false;
@@ -145,7 +145,7 @@ namespace RevitAIPlugin.Commands
                     // The first face with a matching key decides the result, even when its edge
                     // lookup fails. Later solids are not searched.
                     result = r;
-                    return r != null && r.Success;
+                    return r != null && r.Found;
                 }
             }
 
@@ -181,7 +181,7 @@ namespace RevitAIPlugin.Commands
             double approxSpan = hi - lo;
             double exactSpan = ehi - elo;
 
-            if (punch.Kind == OpeningPunchType.CurtainWallPanel)
+            if (punch.Kind == OpeningPunchType.CurtainWall)
             {
                 if (Math.Abs(elo - lo) > OpeningBoundaryEdgeTargetTolFt || Math.Abs(ehi - hi) > OpeningBoundaryEdgeTargetTolFt)
                 {
@@ -242,24 +242,24 @@ namespace RevitAIPlugin.Commands
             if (startEdge != null)
             {
                 punch.StartBoundarySourceKind = startEdge.EdgeSourceKind;
-                punch.StartBoundaryStation = startEdge.Station;
+                punch.SelectedStartBoundaryEdgeStation = startEdge.Station;
                 punch.StartBoundaryLineRole = startEdge.LineRoleUsed;
-                punch.StartBoundaryDev = Math.Abs(startEdge.Station - approxStart);
+                punch.StartBoundaryStationDifference = Math.Abs(startEdge.Station - approxStart);
             }
 
             if (endEdge != null)
             {
                 punch.EndBoundarySourceKind = endEdge.EdgeSourceKind;
-                punch.EndBoundaryStation = endEdge.Station;
+                punch.SelectedEndBoundaryEdgeStation = endEdge.Station;
                 punch.EndBoundaryLineRole = endEdge.LineRoleUsed;
-                punch.EndBoundaryDev = Math.Abs(endEdge.Station - approxEnd);
+                punch.EndBoundaryStationDifference = Math.Abs(endEdge.Station - approxEnd);
             }
         }
 
         /// <summary>
         /// Resets every exact-boundary field so no stale exact reference or point survives with
         /// fallback values. Start is set to the midpoint of the approximate ends, not the start
-        /// station: ApproxStart 4 and ApproxEnd 7 give Start 5.5.
+        /// station: RawStart 4 and RawEnd 7 give Start 5.5.
         /// </summary>
         static void ClearExactPunchReferencesRestoreApproximateV4(OpeningPunchCandidateV4 punch, string failureReason)
         {
@@ -268,18 +268,18 @@ namespace RevitAIPlugin.Commands
                 return;
             }
 
-            punch.ExactBoundaryStartReference = null;
-            punch.ExactBoundaryEndReference = null;
+            punch.StartRef = null;
+            punch.EndRef = null;
             punch.ExactBoundaryHostFaceVerified = false;
-            punch.ExactBoundaryReferenceUsed = null;
-            punch.ExactBoundaryFailureReason = failureReason;
-            punch.ExactBoundaryValidated = false;
-            punch.ExactBoundaryValidationFailure = failureReason;
+            punch.ResolutionMethod = null;
+            punch.ResolutionReason = failureReason;
+            punch.HasResolvedExactOpening = false;
+            punch.StationValidationFailureReason = failureReason;
             punch.UsedApproximateBoundaryFallback = true;
-            punch.ExactStart = punch.ApproxStart;
-            punch.ExactEnd = punch.ApproxEnd;
-            punch.Start = 0.5 * (punch.ApproxStart + punch.ApproxEnd);
-            punch.Width = punch.ApproxWidth;
+            punch.Start = punch.RawStart;
+            punch.End = punch.RawEnd;
+            punch.Start = 0.5 * (punch.RawStart + punch.RawEnd);
+            punch.Width = punch.RawWidth;
             punch.ExactBoundaryStartPoint = null;
             punch.ExactBoundaryEndPoint = null;
         }

@@ -166,15 +166,14 @@ namespace RevitAIPlugin.Commands
 
                         jambs.Add(new JambFaceCandidateV4
                         {
-                            face = face,
-                            transform = solidTransform,
-                            reference = r,
-                            point = p,
-                            station = stA,
-                            dot = stA,
-                            area = area,
-                            faceArea = area,
-                            solidVolume = solid.Volume
+                            Face = face,
+                            Transform = solidTransform,
+                            Reference = r,
+                            Point = p,
+                            Station = stA,
+                            Dot = stA,
+                            Area = area,
+                            SolidVolume = solid.Volume
                         });
                     }
                 }
@@ -182,7 +181,7 @@ namespace RevitAIPlugin.Commands
 
             if (punch != null)
             {
-                punch.jambFaceCandidates = jambs.Count;
+                punch.CurtainEndFaceCandidates = jambs.Count;
             }
 
             List<JambFaceClusterV4> jambClusters = ClusterJambFacesByStationV4(jambs);
@@ -230,47 +229,47 @@ namespace RevitAIPlugin.Commands
                 // The pair is validated first with face origins, then again below with the refined
                 // boundary points. Both checks must pass.
                 if (startJamb != null && endJamb != null &&
-                    ValidateExactReferencePairV4(doc, stationAxis, startJamb.reference, endJamb.reference, startJamb.point, endJamb.point))
+                    ValidateExactReferencePairV4(doc, stationAxis, startJamb.Reference, endJamb.Reference, startJamb.Point, endJamb.Point))
                 {
                     // The true boundary stations come from the faces' vertical edges. The boolean
                     // selects the low-side edge for the start and the high-side edge for the end.
                     BoundaryStationResultV4 sInt = TryGetVerticalBoundaryStationFromPlanarFaceV4(
-                        doc, startJamb.face, stationAxis, lowStation, true, startJamb.transform);
+                        doc, startJamb.Face, stationAxis, lowStation, true, startJamb.Transform);
                     BoundaryStationResultV4 eInt = TryGetVerticalBoundaryStationFromPlanarFaceV4(
-                        doc, endJamb.face, stationAxis, highStation, false, endJamb.transform);
-                    if (sInt != null && sInt.found && eInt != null && eInt.found)
+                        doc, endJamb.Face, stationAxis, highStation, false, endJamb.Transform);
+                    if (sInt != null && sInt.Found && eInt != null && eInt.Found)
                     {
-                        double actOpenMinSt = Math.Min(sInt.station, eInt.station);
-                        double actOpenMaxSt = Math.Max(sInt.station, eInt.station);
+                        double actOpenMinSt = Math.Min(sInt.Station, eInt.Station);
+                        double actOpenMaxSt = Math.Max(sInt.Station, eInt.Station);
                         double actualOpeningWOnAxis = actOpenMaxSt - actOpenMinSt;
                         double hostWallDepthOnAxis = highStation - lowStation;
                         // All four conditions must hold. The width must exceed the minimum, each
                         // edge must lie within tolerance of its location-curve end, and the
                         // measured width must match the location span.
                         if (actualOpeningWOnAxis > OpeningPunchMinWidthFt &&
-                            Math.Abs(sInt.station - lowStation) <= OpeningBoundaryEdgeTargetTolFt &&
-                            Math.Abs(eInt.station - highStation) <= OpeningBoundaryEdgeTargetTolFt &&
+                            Math.Abs(sInt.Station - lowStation) <= OpeningBoundaryEdgeTargetTolFt &&
+                            Math.Abs(eInt.Station - highStation) <= OpeningBoundaryEdgeTargetTolFt &&
                             Math.Abs(actualOpeningWOnAxis - hostWallDepthOnAxis) <= CurtainWallExactWidthDifferenceToleranceFt &&
-                            ValidateExactReferencePairV4(doc, stationAxis, startJamb.reference, endJamb.reference,
-                                FlattenPlanPointV4(sInt.point), FlattenPlanPointV4(eInt.point)))
+                            ValidateExactReferencePairV4(doc, stationAxis, startJamb.Reference, endJamb.Reference,
+                                FlattenPlanPointV4(sInt.Point), FlattenPlanPointV4(eInt.Point)))
                         {
                             if (punch != null)
                             {
                                 // Diagnostics are written only on success, so a punch record
                                 // reflects the stage that produced the result.
                                 ApplyBoundaryStationDiagToPunchV4(punch, sInt, eInt, lowStation, highStation);
-                                punch.hostStart = lowStation;
-                                punch.hostEnd = highStation;
-                                punch.hostWidth = hostWallDepthOnAxis;
-                                punch.actualOpeningMinStation = actOpenMinSt;
-                                punch.actualOpeningMaxStation = actOpenMaxSt;
-                                punch.actualOpeningWidth = actualOpeningWOnAxis;
-                                punch.widthDifference = Math.Abs(actualOpeningWOnAxis - hostWallDepthOnAxis);
+                                punch.ApproximateCurtainStart = lowStation;
+                                punch.ApproximateCurtainEnd = highStation;
+                                punch.ApproximateCurtainWidth = hostWallDepthOnAxis;
+                                punch.ResolvedCurtainStart = actOpenMinSt;
+                                punch.ResolvedCurtainEnd = actOpenMaxSt;
+                                punch.ResolvedCurtainWidth = actualOpeningWOnAxis;
+                                punch.CurtainWidthDifference = Math.Abs(actualOpeningWOnAxis - hostWallDepthOnAxis);
                             }
-                            startReference = startJamb.reference;
-                            endReference = endJamb.reference;
-                            startPoint = FlattenPlanPointV4(sInt.point);
-                            endPoint = FlattenPlanPointV4(eInt.point);
+                            startReference = startJamb.Reference;
+                            endReference = endJamb.Reference;
+                            startPoint = FlattenPlanPointV4(sInt.Point);
+                            endPoint = FlattenPlanPointV4(eInt.Point);
                             method = "curtain-wall-end-faces";
                             return true;
                         }
@@ -290,13 +289,13 @@ namespace RevitAIPlugin.Commands
             HashSet<long> openingHostWallIdSet = null;
             if (punch != null
                 && depthGroups != null
-                && punch.selectedOpeningGroupIndex >= 0
-                && punch.selectedOpeningGroupIndex < depthGroups.Count
-                && depthGroups[punch.selectedOpeningGroupIndex].wallIdSet != null)
+                && punch.MatchedDepthGroupIndex >= 0
+                && punch.MatchedDepthGroupIndex < depthGroups.Count
+                && depthGroups[punch.MatchedDepthGroupIndex].WallIds != null)
             {
                 // The group's id set is copied into a HashSet so the lookup for each wall is
                 // constant time.
-                openingHostWallIdSet = new HashSet<long>(depthGroups[punch.selectedOpeningGroupIndex].wallIdSet);
+                openingHostWallIdSet = new HashSet<long>(depthGroups[punch.MatchedDepthGroupIndex].WallIds);
             }
             if (blockExteriorWalls != null)
             {
@@ -352,12 +351,12 @@ namespace RevitAIPlugin.Commands
                     for (int sr = 0; sr < sideFaces.Length; sr++)
                     {
                         FaceRefInfo sideFace = sideFaces[sr];
-                        if (sideFace == null || sideFace.GetReference() == null || sideFace.GetFace() == null ||
-                            !IsUsablePunchReferenceV4(doc, sideFace.GetReference()))
+                        if (sideFace == null || sideFace.Reference == null || sideFace.Face == null ||
+                            !IsUsablePunchReferenceV4(doc, sideFace.Reference))
                         {
                             continue;
                         }
-                        Reference adjRef = sideFace.GetReference();
+                        Reference adjRef = sideFace.Reference;
 
                         // This counts usable face references, not walls. A wall with two usable
                         // sides adds 2.
@@ -371,18 +370,18 @@ namespace RevitAIPlugin.Commands
                             if (TryGetVerticalBoundaryStationFromFaceReferenceV4(
                                     doc, plan, adjRef, stationAxis, lowStation, true, out res) &&
                                 res != null &&
-                                res.found &&
-                                Math.Abs(res.station - lowStation) <= OpeningBoundaryEdgeTargetTolFt)
+                                res.Found &&
+                                Math.Abs(res.Station - lowStation) <= OpeningBoundaryEdgeTargetTolFt)
                             {
                                 // Walls in the selected opening group get a 0.5 ft bonus. For
                                 // example, a host-wall gap of 0.3 scores -0.2 and beats a non-host
                                 // wall at 0.0. With `<=`, a later candidate wins a tie.
-                                double gap = Math.Abs(res.station - lowStation) - (isOpeningHostWall ? 0.5 : 0.0);
+                                double gap = Math.Abs(res.Station - lowStation) - (isOpeningHostWall ? 0.5 : 0.0);
                                 if (gap <= bestStartGap)
                                 {
                                     bestStartGap = gap;
                                     adjStartRef = adjRef;
-                                    adjStartPt = FlattenPlanPointV4(res.point);
+                                    adjStartPt = FlattenPlanPointV4(res.Point);
                                     adjStartInt = res;
                                 }
                             }
@@ -394,15 +393,15 @@ namespace RevitAIPlugin.Commands
                             if (TryGetVerticalBoundaryStationFromFaceReferenceV4(
                                     doc, plan, adjRef, stationAxis, highStation, false, out res) &&
                                 res != null &&
-                                res.found &&
-                                Math.Abs(res.station - highStation) <= OpeningBoundaryEdgeTargetTolFt)
+                                res.Found &&
+                                Math.Abs(res.Station - highStation) <= OpeningBoundaryEdgeTargetTolFt)
                             {
-                                double gap = Math.Abs(res.station - highStation) - (isOpeningHostWall ? 0.5 : 0.0);
+                                double gap = Math.Abs(res.Station - highStation) - (isOpeningHostWall ? 0.5 : 0.0);
                                 if (gap <= bestEndGap)
                                 {
                                     bestEndGap = gap;
                                     adjEndRef = adjRef;
-                                    adjEndPt = FlattenPlanPointV4(res.point);
+                                    adjEndPt = FlattenPlanPointV4(res.Point);
                                     adjEndInt = res;
                                 }
                             }
@@ -412,15 +411,15 @@ namespace RevitAIPlugin.Commands
             }
             if (punch != null)
             {
-                punch.adjacentExteriorWallCandidates = adjCandidateCount;
+                punch.AdjacentWallFaceCandidates = adjCandidateCount;
             }
             // Both ends must have been found, and the pair must validate, before the width is
             // checked against the location span.
             if (adjStartRef != null && adjEndRef != null && adjStartInt != null && adjEndInt != null &&
                 ValidateExactReferencePairV4(doc, stationAxis, adjStartRef, adjEndRef, adjStartPt, adjEndPt))
             {
-                double adjActMinSt = Math.Min(adjStartInt.station, adjEndInt.station);
-                double adjActMaxSt = Math.Max(adjStartInt.station, adjEndInt.station);
+                double adjActMinSt = Math.Min(adjStartInt.Station, adjEndInt.Station);
+                double adjActMaxSt = Math.Max(adjStartInt.Station, adjEndInt.Station);
                 double adjActualWidth = adjActMaxSt - adjActMinSt;
                 double adjHostWidth = highStation - lowStation;
                 // Unlike the end-face stage, the edges are not rechecked against each end here.
@@ -431,13 +430,13 @@ namespace RevitAIPlugin.Commands
                     if (punch != null)
                     {
                         ApplyBoundaryStationDiagToPunchV4(punch, adjStartInt, adjEndInt, lowStation, highStation);
-                        punch.hostStart = lowStation;
-                        punch.hostEnd = highStation;
-                        punch.hostWidth = adjHostWidth;
-                        punch.actualOpeningMinStation = adjActMinSt;
-                        punch.actualOpeningMaxStation = adjActMaxSt;
-                        punch.actualOpeningWidth = adjActualWidth;
-                        punch.widthDifference = Math.Abs(adjActualWidth - adjHostWidth);
+                        punch.ApproximateCurtainStart = lowStation;
+                        punch.ApproximateCurtainEnd = highStation;
+                        punch.ApproximateCurtainWidth = adjHostWidth;
+                        punch.ResolvedCurtainStart = adjActMinSt;
+                        punch.ResolvedCurtainEnd = adjActMaxSt;
+                        punch.ResolvedCurtainWidth = adjActualWidth;
+                        punch.CurtainWidthDifference = Math.Abs(adjActualWidth - adjHostWidth);
                     }
                     startReference = adjStartRef;
                     endReference = adjEndRef;
@@ -452,7 +451,7 @@ namespace RevitAIPlugin.Commands
             // succeeds.
             if (punch != null)
             {
-                punch.fallbackUsedCurtainBoundaryMullion = true;
+                punch.BoundaryMullionFallbackAttempted = true;
             }
             Reference mStartRef, mEndRef;
             XYZ mStartPt, mEndPt;
@@ -462,8 +461,8 @@ namespace RevitAIPlugin.Commands
                     doc, plan, curtainWall, stationAxis, lowStation, highStation,
                     out mStartRef, out mEndRef, out mStartPt, out mEndPt, out mStartEdge, out mEndEdge, out mIds))
             {
-                double mActMinSt = Math.Min(mStartEdge.station, mEndEdge.station);
-                double mActMaxSt = Math.Max(mStartEdge.station, mEndEdge.station);
+                double mActMinSt = Math.Min(mStartEdge.Station, mEndEdge.Station);
+                double mActMaxSt = Math.Max(mStartEdge.Station, mEndEdge.Station);
                 double mActualWidth = mActMaxSt - mActMinSt;
                 double mHostWidth = highStation - lowStation;
                 if (mActualWidth > OpeningPunchMinWidthFt &&
@@ -472,14 +471,14 @@ namespace RevitAIPlugin.Commands
                     if (punch != null)
                     {
                         ApplyBoundaryStationDiagToPunchV4(punch, mStartEdge, mEndEdge, lowStation, highStation);
-                        punch.curtainMullionIds = mIds;
-                        punch.hostStart = lowStation;
-                        punch.hostEnd = highStation;
-                        punch.hostWidth = mHostWidth;
-                        punch.actualOpeningMinStation = mActMinSt;
-                        punch.actualOpeningMaxStation = mActMaxSt;
-                        punch.actualOpeningWidth = mActualWidth;
-                        punch.widthDifference = Math.Abs(mActualWidth - mHostWidth);
+                        punch.BoundaryMullionIds = mIds;
+                        punch.ApproximateCurtainStart = lowStation;
+                        punch.ApproximateCurtainEnd = highStation;
+                        punch.ApproximateCurtainWidth = mHostWidth;
+                        punch.ResolvedCurtainStart = mActMinSt;
+                        punch.ResolvedCurtainEnd = mActMaxSt;
+                        punch.ResolvedCurtainWidth = mActualWidth;
+                        punch.CurtainWidthDifference = Math.Abs(mActualWidth - mHostWidth);
                     }
                     startReference = mStartRef;
                     endReference = mEndRef;
@@ -601,13 +600,13 @@ namespace RevitAIPlugin.Commands
                     XYZ sPt;
                     BoundaryStationResultV4 sEdge;
                     if (TryGetOuterMullionFaceV4(doc, plan, m, stationAxis, targetStart, true, out sRef, out sPt, out sEdge) &&
-                        sEdge != null && sEdge.found &&
-                        Math.Abs(sEdge.station - targetStart) <= OpeningBoundaryEdgeTargetTolFt)
+                        sEdge != null && sEdge.Found &&
+                        Math.Abs(sEdge.Station - targetStart) <= OpeningBoundaryEdgeTargetTolFt)
                     {
                         // Among qualifying mullions, the one whose outer-face station lies closest
                         // to the target wins. With strict `<`, the first of equal candidates is
                         // kept.
-                        double err = Math.Abs(sEdge.station - targetStart);
+                        double err = Math.Abs(sEdge.Station - targetStart);
                         if (err < bestStartErr)
                         {
                             bestStartErr = err;
@@ -625,10 +624,10 @@ namespace RevitAIPlugin.Commands
                     XYZ ePt;
                     BoundaryStationResultV4 eEdge;
                     if (TryGetOuterMullionFaceV4(doc, plan, m, stationAxis, targetEnd, false, out eRef, out ePt, out eEdge) &&
-                        eEdge != null && eEdge.found &&
-                        Math.Abs(eEdge.station - targetEnd) <= OpeningBoundaryEdgeTargetTolFt)
+                        eEdge != null && eEdge.Found &&
+                        Math.Abs(eEdge.Station - targetEnd) <= OpeningBoundaryEdgeTargetTolFt)
                     {
-                        double err = Math.Abs(eEdge.station - targetEnd);
+                        double err = Math.Abs(eEdge.Station - targetEnd);
                         if (err < bestEndErr)
                         {
                             bestEndErr = err;

@@ -245,9 +245,9 @@ namespace RevitAIPlugin.Commands
         }
 
         /// <summary>
-        /// Samples the opening at three fractions of the way from EdgeA to EdgeB and calls it
-        /// visible when at least two of the three are clear. Any missing input counts as blocked
-        /// with no blocking wall id.
+        /// Samples the opening at three fractions of the way from CandidateEdgeA to CandidateEdgeB
+        /// and calls it visible when at least two of the three are clear. Any missing input counts
+        /// as blocked with no blocking wall id.
         /// </summary>
         private static bool IsOpeningPunchVisibleFromSideV4(
             OpeningPunchCandidateV4 punch,
@@ -262,15 +262,15 @@ namespace RevitAIPlugin.Commands
             reason = null;
             clearSamples = 0;
 
-            if (punch == null || punch.HostWall == null || punch.EdgeA == null || punch.EdgeB == null
+            if (punch == null || punch.HostWall == null || punch.CandidateEdgeA == null || punch.CandidateEdgeB == null
                 || cardinalOutward == null || stationAxis == null)
             {
                 reason = "blocked from side";
                 return false;
             }
 
-            XYZ edgeA = punch.EdgeA;
-            XYZ edgeB = punch.EdgeB;
+            XYZ edgeA = punch.CandidateEdgeA;
+            XYZ edgeB = punch.CandidateEdgeB;
             // The first fraction comes from FacadeVisibilityMinFraction; 0.5 and 0.75 are fixed.
             // With three samples, a single blocked sample still leaves the opening visible.
             double[] fractions = new double[] { FacadeVisibilityMinFraction, 0.5, 0.75 };
@@ -344,7 +344,7 @@ namespace RevitAIPlugin.Commands
             // sample, so the host wall's own thickness can never register as a hit.
             XYZ originPlan = new XYZ(sample.X, sample.Y, 0.0) + cardinalOutward * (hostHalfWidth + ExposureForegroundTolFt);
             long punchHostId = punch.HostWallId;
-            long punchSourceId = punch.SourceElementId;
+            long punchSourceId = punch.SourceId;
             // The side index picks which axis-aligned ray test DoesOutwardRayHitWall applies.
             int punchSideIndex = GuessSideIndexFromOutwardV4(cardinalOutward);
             double sampleStation = sample.DotProduct(stationAxis);
@@ -380,8 +380,8 @@ namespace RevitAIPlugin.Commands
 
                 // Second filter: the wall must also overlap the opening's full station range by
                 // more than the dedup tolerance, so walls that only touch a jamb are ignored.
-                double overlapLo = Math.Max(punch.StartStation, s0);
-                double overlapHi = Math.Min(punch.EndStation, s1);
+                double overlapLo = Math.Max(punch.Start, s0);
+                double overlapHi = Math.Min(punch.End, s1);
                 if (overlapHi - overlapLo <= FaceStationDedupTolFt)
                     continue;
 
@@ -395,7 +395,7 @@ namespace RevitAIPlugin.Commands
                 // For curtain-wall openings, a solid wall whose outer face is within the two
                 // half-widths plus tolerance of the curtain host is treated as sharing its plane
                 // rather than standing in front.
-                if (punch.Type == FullStackDimensionCommandV2.OpeningPunchType.CurtainWall && !IsCurtainWall(other))
+                if (punch.Kind == FullStackDimensionCommandV2.OpeningPunchType.CurtainWall && !IsCurtainWall(other))
                 {
                     double mutualTol = GetWallHalfWidth(other) + hostHalfWidth + ExposureForegroundTolFt;
                     if (Math.Abs(otherDepth - punch.HostDepth) <= mutualTol)
@@ -549,7 +549,7 @@ namespace RevitAIPlugin.Commands
 
             rejects.Add(new FullStackDimensionCommandV2.RejectedOpeningPunchV4
             {
-                Type = type,
+                PunchType = type,
                 SourceElementId = sourceId,
                 HostWallId = hostId,
                 Reason = reason,
@@ -559,28 +559,28 @@ namespace RevitAIPlugin.Commands
 
         private static void AppendPunchCandidateLinesV4(StringBuilder sb, OpeningPunchCandidateV4 p)
         {
-            sb.AppendLine("PunchType=" + p.Type.ToString());
-            sb.AppendLine("SourceElementId=" + p.SourceElementId);
+            sb.AppendLine("PunchType=" + p.Kind.ToString());
+            sb.AppendLine("SourceElementId=" + p.SourceId);
             sb.AppendLine("HostWallId=" + p.HostWallId);
-            sb.AppendLine("EdgeA XYZ mm=" + FormatXyzMmV4(p.EdgeA));
-            sb.AppendLine("EdgeB XYZ mm=" + FormatXyzMmV4(p.EdgeB));
-            sb.AppendLine("StartStationMm=" + FtToMmRoundV4(p.StartStation));
-            sb.AppendLine("EndStationMm=" + FtToMmRoundV4(p.EndStation));
+            sb.AppendLine("EdgeA XYZ mm=" + FormatXyzMmV4(p.CandidateEdgeA));
+            sb.AppendLine("EdgeB XYZ mm=" + FormatXyzMmV4(p.CandidateEdgeB));
+            sb.AppendLine("StartStationMm=" + FtToMmRoundV4(p.Start));
+            sb.AppendLine("EndStationMm=" + FtToMmRoundV4(p.End));
             sb.AppendLine("WidthMm=" + FtToMmRoundV4(p.Width));
-            sb.AppendLine("edgeReferenceAResolved=" + (p.EdgeReferenceA != null ? "yes" : "no"));
-            sb.AppendLine("edgeReferenceBResolved=" + (p.EdgeReferenceB != null ? "yes" : "no"));
-            sb.AppendLine("edgeResolutionMethod=" + (p.EdgeResolutionMethod ?? "unresolved"));
+            sb.AppendLine("edgeReferenceAResolved=" + (p.CandidateEdgeRefA != null ? "yes" : "no"));
+            sb.AppendLine("edgeReferenceBResolved=" + (p.CandidateEdgeRefB != null ? "yes" : "no"));
+            sb.AppendLine("edgeResolutionMethod=" + (p.EdgeDetectionMethod ?? "unresolved"));
             sb.AppendLine("hostDepthMm=" + FtToMmRoundV4(p.HostDepth));
             sb.AppendLine("matchedDepthGroupIndex=" + p.MatchedDepthGroupIndex);
-            sb.AppendLine("matchedDepthGroupRepresentativeMm=" + FtToMmRoundV4(p.MatchedDepthGroupRepresentative));
-            sb.AppendLine("hostDepthDifferenceMm=" + FtToMmRoundV4(p.HostDepthDifference));
-            sb.AppendLine("ApproximateStartStationMm=" + FtToMmRoundV4(p.ApproximateStartStation));
-            sb.AppendLine("ApproximateEndStationMm=" + FtToMmRoundV4(p.ApproximateEndStation));
-            sb.AppendLine("ApproximateWidthMm=" + FtToMmRoundV4(p.ApproximateWidth));
+            sb.AppendLine("matchedDepthGroupRepresentativeMm=" + FtToMmRoundV4(p.RepresentativeDepth));
+            sb.AppendLine("hostDepthDifferenceMm=" + FtToMmRoundV4(p.HostDepthDifferenceFt));
+            sb.AppendLine("ApproximateStartStationMm=" + FtToMmRoundV4(p.RawStart));
+            sb.AppendLine("ApproximateEndStationMm=" + FtToMmRoundV4(p.RawEnd));
+            sb.AppendLine("ApproximateWidthMm=" + FtToMmRoundV4(p.RawWidth));
             sb.AppendLine("ExactReferenceResolutionAttempted=" + (p.ExactReferenceResolutionAttempted ? "yes" : "no"));
-            sb.AppendLine("ExactReferenceResolutionMethod=" + (p.ExactReferenceResolutionMethod ?? string.Empty));
-            sb.AppendLine("HasExactDimensionReferences=" + (p.HasExactDimensionReferences ? "yes" : "no"));
-            sb.AppendLine("ExactReferenceRecoveryPass=" + (p.ExactReferenceRecoveryPass ?? string.Empty));
+            sb.AppendLine("ExactReferenceResolutionMethod=" + (p.ResolutionMethod ?? string.Empty));
+            sb.AppendLine("HasExactDimensionReferences=" + (p.HasResolvedExactOpening ? "yes" : "no"));
+            sb.AppendLine("ExactReferenceRecoveryPass=" + (p.ResolutionPass ?? string.Empty));
             sb.AppendLine("wallSolidCount=" + p.WallSolidCount);
             sb.AppendLine("wallPlanarFaceCount=" + p.WallPlanarFaceCount);
             sb.AppendLine("verticalJambCandidateCount=" + p.VerticalJambCandidateCount);
@@ -606,7 +606,7 @@ namespace RevitAIPlugin.Commands
             sb.AppendLine("stationValidationFailureReason=" + (p.StationValidationFailureReason ?? string.Empty));
             // The curtain-specific block is written only for curtain-wall openings, so line sets
             // differ by opening type.
-            if (p.Type == FullStackDimensionCommandV2.OpeningPunchType.CurtainWall)
+            if (p.Kind == FullStackDimensionCommandV2.OpeningPunchType.CurtainWall)
             {
                 sb.AppendLine("approximateCurtainStartMm=" + FtToMmRoundV4(p.ApproximateCurtainStart));
                 sb.AppendLine("approximateCurtainEndMm=" + FtToMmRoundV4(p.ApproximateCurtainEnd));
@@ -619,16 +619,16 @@ namespace RevitAIPlugin.Commands
             }
             // Exact station lines stay blank unless exact references were resolved, so approximate
             // values are never reported as exact.
-            sb.AppendLine("ExactStartStationMm=" + (p.HasExactDimensionReferences ? FtToMmRoundV4(p.StartStation).ToString() : ""));
-            sb.AppendLine("ExactEndStationMm=" + (p.HasExactDimensionReferences ? FtToMmRoundV4(p.EndStation).ToString() : ""));
-            sb.AppendLine("ExactWidthMm=" + (p.HasExactDimensionReferences ? FtToMmRoundV4(p.Width).ToString() : ""));
+            sb.AppendLine("ExactStartStationMm=" + (p.HasResolvedExactOpening ? FtToMmRoundV4(p.Start).ToString() : ""));
+            sb.AppendLine("ExactEndStationMm=" + (p.HasResolvedExactOpening ? FtToMmRoundV4(p.End).ToString() : ""));
+            sb.AppendLine("ExactWidthMm=" + (p.HasResolvedExactOpening ? FtToMmRoundV4(p.Width).ToString() : ""));
             sb.AppendLine("startStableReference=" + (p.StartStableReference ?? string.Empty));
             sb.AppendLine("endStableReference=" + (p.EndStableReference ?? string.Empty));
-            sb.AppendLine("ExactReferenceFailureReason=" + (p.ExactReferenceFailureReason ?? string.Empty));
-            sb.AppendLine("visibilitySamplesClear=" + p.VisibilitySamplesClear);
+            sb.AppendLine("ExactReferenceFailureReason=" + (p.ResolutionReason ?? string.Empty));
+            sb.AppendLine("visibilitySamplesClear=" + p.VisibilityHitCount);
             sb.AppendLine("IsVisible=" + (p.IsVisible ? "yes" : "no"));
-            sb.AppendLine("BlockingWallId=" + (p.BlockingWallId > 0L ? p.BlockingWallId.ToString() : "none"));
-            sb.AppendLine("DecisionReason=" + (p.DecisionReason ?? string.Empty));
+            sb.AppendLine("BlockingWallId=" + (p.BlockingElementId > 0L ? p.BlockingElementId.ToString() : "none"));
+            sb.AppendLine("DecisionReason=" + (p.CandidateResultCategory ?? string.Empty));
             sb.AppendLine();
         }
 
@@ -658,28 +658,28 @@ namespace RevitAIPlugin.Commands
                     if (c == null)
                         continue;
 
-                    if (c.Type == FullStackDimensionCommandV2.OpeningPunchType.Door)
+                    if (c.Kind == FullStackDimensionCommandV2.OpeningPunchType.Door)
                     {
                         doorCount++;
                         if (c.IsVisible)
                             doorVis++;
-                        if (c.IsVisible && c.HasExactDimensionReferences)
+                        if (c.IsVisible && c.HasResolvedExactOpening)
                             doorExact++;
                     }
-                    else if (c.Type == FullStackDimensionCommandV2.OpeningPunchType.Window)
+                    else if (c.Kind == FullStackDimensionCommandV2.OpeningPunchType.Window)
                     {
                         windowCount++;
                         if (c.IsVisible)
                             windowVis++;
-                        if (c.IsVisible && c.HasExactDimensionReferences)
+                        if (c.IsVisible && c.HasResolvedExactOpening)
                             windowExact++;
                     }
-                    else if (c.Type == FullStackDimensionCommandV2.OpeningPunchType.CurtainWall)
+                    else if (c.Kind == FullStackDimensionCommandV2.OpeningPunchType.CurtainWall)
                     {
                         curtainCount++;
                         if (c.IsVisible)
                             curtainVis++;
-                        if (c.IsVisible && c.HasExactDimensionReferences)
+                        if (c.IsVisible && c.HasResolvedExactOpening)
                             curtainExact++;
                     }
 
@@ -688,7 +688,7 @@ namespace RevitAIPlugin.Commands
                     if (c.IsVisible)
                     {
                         visTotal++;
-                        if (c.HasExactDimensionReferences)
+                        if (c.HasResolvedExactOpening)
                             readyTotal++;
                         else
                             geometryOnly++;

@@ -333,7 +333,7 @@ namespace RevitAIPlugin.Commands
                         {
                             // The face point is flattened so that only plan position counts toward
                             // depth.
-                            var pFace = new XYZ(fr.P.X, fr.P.Y, 0);
+                            var pFace = new XYZ(fr.Origin.X, fr.Origin.Y, 0);
                             double d = pFace.DotProduct(cardinalOutward);
                             if (!any || d > depth) { depth = d; any = true; }
                         }
@@ -374,17 +374,17 @@ namespace RevitAIPlugin.Commands
             // Each station end takes whichever side face projects closest to it along the axis. On
             // a tie the negative-side face wins because of the <= comparison, so start and end can
             // resolve to the same face.
-            FaceRefInfo startFace = Math.Abs(negFace.P.DotProduct(stationAxis) - startStation) <= Math.Abs(posFace.P.DotProduct(stationAxis) - startStation)
+            FaceRefInfo startFace = Math.Abs(negFace.Origin.DotProduct(stationAxis) - startStation) <= Math.Abs(posFace.Origin.DotProduct(stationAxis) - startStation)
                 ? negFace
                 : posFace;
-            FaceRefInfo endFace = Math.Abs(negFace.P.DotProduct(stationAxis) - endStation) <= Math.Abs(posFace.P.DotProduct(stationAxis) - endStation)
+            FaceRefInfo endFace = Math.Abs(negFace.Origin.DotProduct(stationAxis) - endStation) <= Math.Abs(posFace.Origin.DotProduct(stationAxis) - endStation)
                 ? negFace
                 : posFace;
 
-            startRef = startFace.Ref;
-            endRef = endFace.Ref;
-            startPt = new XYZ(startFace.P.X, startFace.P.Y, 0);
-            endPt = new XYZ(endFace.P.X, endFace.P.Y, 0);
+            startRef = startFace.Reference;
+            endRef = endFace.Reference;
+            startPt = new XYZ(startFace.Origin.X, startFace.Origin.Y, 0);
+            endPt = new XYZ(endFace.Origin.X, endFace.Origin.Y, 0);
         }
 
         /// <summary>

@@ -196,7 +196,7 @@ namespace RevitAIPlugin.Commands
                 // faceRefs ordered by station, which the first/last picks below rely on.
                 if (!createOpeningDimensions)
                 {
-                    faceRefs = faceRefs.OrderBy(f => f.Station().DotProduct(sideDirReal)).ToList();
+                    faceRefs = faceRefs.OrderBy(f => f.Origin.DotProduct(sideDirReal)).ToList();
                     face_chain_after_dim_dedup = faceRefs.Count;
                     face_chain_before_polish = faceRefs.Count;
                     faceRefs = PolishFaceStationsPreferForeground(
@@ -208,7 +208,7 @@ namespace RevitAIPlugin.Commands
                 else
                 {
                     faceRefs = DeduplicateFaceRefsByDimensionAxis(doc, faceRefs, sideDirReal)
-                        .OrderBy(f => f.Station().DotProduct(sideDirReal)).ToList();
+                        .OrderBy(f => f.Origin.DotProduct(sideDirReal)).ToList();
                     face_chain_after_dim_dedup = faceRefs.Count;
                     face_chain_before_polish = faceRefs.Count;
                     face_chain_after_polish = faceRefs.Count;
@@ -219,9 +219,9 @@ namespace RevitAIPlugin.Commands
                 // two faces remain.
                 double? chainStart = null, chainEnd = null;
                 if (faceRefs.Count >= 1)
-                    chainStart = faceRefs.First().Station().DotProduct(sideDirReal) * 304.8;
+                    chainStart = faceRefs.First().Origin.DotProduct(sideDirReal) * 304.8;
                 if (faceRefs.Count >= 2)
-                    chainEnd = faceRefs.Last().Station().DotProduct(sideDirReal) * 304.8;
+                    chainEnd = faceRefs.Last().Origin.DotProduct(sideDirReal) * 304.8;
 
                 var skipD = new StringBuilder();
                 foreach (var s in skipped)
@@ -328,13 +328,13 @@ namespace RevitAIPlugin.Commands
 
                 var ordered = new ReferenceArray();
                 foreach (var fr in faceRefs)
-                    ordered.Append(fr.ToReference());
+                    ordered.Append(fr.Reference);
 
                 // The overall dimension spans only the outermost chain faces, so it relies on
                 // faceRefs being sorted.
                 var overallRefs = new ReferenceArray();
-                overallRefs.Append(faceRefs.First().ToReference());
-                overallRefs.Append(faceRefs.Last().ToReference());
+                overallRefs.Append(faceRefs.First().Reference);
+                overallRefs.Append(faceRefs.Last().Reference);
 
                 var chainFirst = faceRefs.First();
                 var chainLast = faceRefs.Last();
@@ -342,8 +342,8 @@ namespace RevitAIPlugin.Commands
                 // The base line runs through the first picked point, along the dimension axis. Its
                 // ends are the projections of the first and last faces, so its length matches the
                 // chain span.
-                var axisDepth0 = (chainFirst.Station() - p1Flat).DotProduct(sideDirReal);
-                var axisDepth1 = (chainLast.Station() - p1Flat).DotProduct(sideDirReal);
+                var axisDepth0 = (chainFirst.Origin - p1Flat).DotProduct(sideDirReal);
+                var axisDepth1 = (chainLast.Origin - p1Flat).DotProduct(sideDirReal);
                 var baseStart = p1Flat + sideDirReal * axisDepth0;
                 var baseEnd = p1Flat + sideDirReal * axisDepth1;
 
@@ -366,8 +366,8 @@ namespace RevitAIPlugin.Commands
                     if (stationAxis == null || stationAxis.GetLength() < 1e-9)
                         stationAxis = sideDirReal;
                     stationAxis = new XYZ(stationAxis.X, stationAxis.Y, 0).Normalize();
-                    double minS = chainFirst.Station().DotProduct(stationAxis);
-                    double maxS = chainLast.Station().DotProduct(stationAxis);
+                    double minS = chainFirst.Origin.DotProduct(stationAxis);
+                    double maxS = chainLast.Origin.DotProduct(stationAxis);
                     // The min and max stations are swapped when needed, because the station axis
                     // may point opposite to the chain order.
                     if (minS > maxS)
@@ -377,7 +377,7 @@ namespace RevitAIPlugin.Commands
                         maxS = temp;
                     }
 
-                    var anchorXY = chainFirst.Station();
+                    var anchorXY = chainFirst.Origin;
                     var sharedChainLine = sidePlacement.BuildLineAtDepth(
                         sidePlacement.WallLineDepth, minS, maxS, anchorXY);
                     var sharedOverallLine = sidePlacement.BuildLineAtDepth(
@@ -473,11 +473,11 @@ namespace RevitAIPlugin.Commands
                 // The station range of the chain limits which opening punches count for this side.
                 // Min and Max are used so that the order of the ends does not matter.
                 double minStationMetersOp = Math.Min(
-                    chainFirst.Station().DotProduct(sideDirReal),
-                    chainLast.Station().DotProduct(sideDirReal));
+                    chainFirst.Origin.DotProduct(sideDirReal),
+                    chainLast.Origin.DotProduct(sideDirReal));
                 double maxStationMetersOp = Math.Max(
-                    chainFirst.Station().DotProduct(sideDirReal),
-                    chainLast.Station().DotProduct(sideDirReal));
+                    chainFirst.Origin.DotProduct(sideDirReal),
+                    chainLast.Origin.DotProduct(sideDirReal));
 
                 // planView is null when the active view is not a plan view. It is still passed on,
                 // and the handling of null is left to the callee.
@@ -571,7 +571,7 @@ namespace RevitAIPlugin.Commands
                                 // OpeningClusterLineExtendFt.
                                 if (!TryBuildClusterDimensionLineV4(
                                         lineOpenings, sideDirReal,
-                                        cluster.StationStartMeters, cluster.StationEndMeters,
+                                        cluster.StartStation, cluster.EndStation,
                                         OpeningClusterLineExtendFt,
                                         out var clusterLine, out var lineErr))
                                 {
@@ -640,10 +640,10 @@ namespace RevitAIPlugin.Commands
                 {
                     foreach (var rp in readyPunches)
                     {
-                        if (rp == null || rp.DepthGroupIndex < 0)
+                        if (rp == null || rp.MatchedDepthGroupIndex < 0)
                             continue;
 
-                        readyGroupCount.Add(rp.DepthGroupIndex);
+                        readyGroupCount.Add(rp.MatchedDepthGroupIndex);
                     }
                 }
 

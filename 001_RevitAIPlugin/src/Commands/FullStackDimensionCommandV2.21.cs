@@ -48,7 +48,7 @@ namespace RevitAIPlugin.Commands
         }
         /// <summary>
         /// A single reference point measured as a station, which is a distance along the dimension
-        /// direction. HostId links the point to its wall.
+        /// direction. HostWallId links the point to its wall.
         /// </summary>
         private class OpeningStation
         {
@@ -56,7 +56,7 @@ namespace RevitAIPlugin.Commands
             public double Station { get; set; }
             public string Kind { get; set; }
             public long ElementId { get; set; }
-            public long HostId { get; set; }
+            public long HostWallId { get; set; }
             public string Source { get; set; }
             /// <summary>
             /// -1 means no sequence position has been assigned yet.
@@ -66,8 +66,6 @@ namespace RevitAIPlugin.Commands
             public string Rm { get; set; }
             public FamilyInstance Inst { get; set; }
             public int RunIndex { get; set; }
-            public long HostWallId { get { return HostId; } set { HostId = value; } }
-            public XYZ CenterPoint { get { return Pt; } set { Pt = value; } }
         }
         private class OpeningInfo
         {
@@ -419,21 +417,21 @@ namespace RevitAIPlugin.Commands
         /// root so later lookups stay short. The recursion depth is the chain length before
         /// compression. Indices must lie within v.A.
         /// </summary>
-        private static int FindRoot(int i, ref FullStackDimensionCommandV2.l v) {
-            if (v.A[i] != i) {
-                v.A[i] = FindRoot(v.A[i], ref v);
+        private static int FindRoot(int i, ref FullStackDimensionCommandV2.UnionFindState v) {
+            if (v.Parent[i] != i) {
+                v.Parent[i] = FindRoot(v.Parent[i], ref v);
             }
-            return v.A[i];
+            return v.Parent[i];
         }
         /// <summary>
         /// Merges two sets by attaching b's root under a's root. If both elements already share a
         /// root, nothing changes, so calling it again with the same pair is harmless.
         /// </summary>
-        private static void Union(int a, int b, ref FullStackDimensionCommandV2.l v) {
+        private static void Union(int a, int b, ref FullStackDimensionCommandV2.UnionFindState v) {
             int w = FindRoot(a, ref v);
             int x = FindRoot(b, ref v);
             if (w != x) {
-                v.A[x] = w;
+                v.Parent[x] = w;
             }
         }
     }

@@ -83,7 +83,7 @@ namespace RevitAIPlugin.Commands
             {
                 foreach (var vf in GetWallVerticalPlanarFaces(w))
                 {
-                    if (vf == null || vf.Normal == null || vf.Point == null)
+                    if (vf == null || vf.Normal == null || vf.Origin == null)
                         continue;
                     // Only faces whose normal is within about 18 degrees of alongDir count. Those
                     // are the end faces across the run, not the facade faces.
@@ -97,11 +97,11 @@ namespace RevitAIPlugin.Commands
             // least two.
             if (faces.Count >= 2)
             {
-                faces = faces.OrderBy(delegate (FaceRefInfo f) { return f.Point.DotProduct(alongDir); }).ToList();
+                faces = faces.OrderBy(delegate (FaceRefInfo f) { return f.Origin.DotProduct(alongDir); }).ToList();
                 var lo = faces.First();
                 var hi = faces.Last();
-                double planLo = lo.Point.DotProduct(alongDir);
-                double planHi = hi.Point.DotProduct(alongDir);
+                double planLo = lo.Origin.DotProduct(alongDir);
+                double planHi = hi.Origin.DotProduct(alongDir);
                 // The outermost face is used only if it really lies at the run end. Otherwise the
                 // caller keeps the computed extent point.
                 if (Math.Abs(planLo - alongMin) <= MainOpeningWallLineToleranceFt)

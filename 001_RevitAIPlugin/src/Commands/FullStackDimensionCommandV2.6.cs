@@ -135,9 +135,9 @@ namespace RevitAIPlugin.Commands
             double dedupTol = FaceStationDedupTolFt;
             double oneMm = V2TerminalOneMmFt;
 
-            List<FaceRefInfo> internalV5 = chainFaces.Where(f => f != null && f.Reference != null && f.Pos != null).ToList();
+            List<FaceRefInfo> internalV5 = chainFaces.Where(f => f != null && f.Reference != null && f.Origin != null).ToList();
             internalBeforeRangeFilter = internalV5.Count;
-            var rawStations = internalV5.Select(f => f.Pos.DotProduct(perpDir)).ToList();
+            var rawStations = internalV5.Select(f => f.Origin.DotProduct(perpDir)).ToList();
             double rawMinS = 0, rawMaxS = 0, negMinS = 0, negMaxS = 0;
             if (rawStations.Count > 0)
             {
@@ -165,9 +165,9 @@ namespace RevitAIPlugin.Commands
             {
                 foreach (FaceRefInfo b in internalV5)
                 {
-                    double d = b.Pos.DotProduct(perpDir);
-                    XYZ r = b.Pos - perpDir * (2.0 * d);
-                    b.Pos = new XYZ(r.X, r.Y, 0.0);
+                    double d = b.Origin.DotProduct(perpDir);
+                    XYZ r = b.Origin - perpDir * (2.0 * d);
+                    b.Origin = new XYZ(r.X, r.Y, 0.0);
                 }
             }
 
@@ -221,7 +221,7 @@ namespace RevitAIPlugin.Commands
             var inRange = new List<FaceRefInfo>();
             foreach (FaceRefInfo b in internalV5)
             {
-                double station = b.Pos.DotProduct(perpDir);
+                double station = b.Origin.DotProduct(perpDir);
                 // Faces within dedupTol beyond either end are kept, so a face sitting on the
                 // terminal station is not lost to rounding.
                 if (station < rangeMin - dedupTol || station > rangeMax + dedupTol)
@@ -326,7 +326,7 @@ namespace RevitAIPlugin.Commands
             // the real order; the insert and append only matter when stations are equal.
             inRange.Insert(0, startV2);
             inRange.Add(endV2);
-            inRange = inRange.OrderBy(f => f.Pos.DotProduct(perpDir)).ToList();
+            inRange = inRange.OrderBy(f => f.Origin.DotProduct(perpDir)).ToList();
             // After sorting, an internal face can still share a station with the terminal, so the
             // resolved outside face is forced to the first and last slot so each chain ends on the
             // real outer face.
@@ -376,7 +376,7 @@ namespace RevitAIPlugin.Commands
             XYZ perpDir,
             double oneMm)
         {
-            if (face == null || face.Reference == null || face.Pos == null)
+            if (face == null || face.Reference == null || face.Origin == null)
                 return false;
             if (term != null && term.CorrectionApplied && term.SelectedOutsideFaceReference != null)
                 return FacesMatchTerminal(
@@ -388,7 +388,7 @@ namespace RevitAIPlugin.Commands
                     term.SelectedOutsideFaceStation,
                     perpDir,
                     oneMm);
-            double s = face.Pos.DotProduct(perpDir);
+            double s = face.Origin.DotProduct(perpDir);
             return Math.Abs(s - fallbackStation) <= oneMm;
         }
 
@@ -452,9 +452,9 @@ namespace RevitAIPlugin.Commands
                 return true;
             if (targetElementId != null && targetElementId != ElementId.InvalidElementId &&
                 GalroLiaElementIdCompat.GetValue(face.Reference.ElementId) == GalroLiaElementIdCompat.GetValue(targetElementId) &&
-                face.Pos != null)
+                face.Origin != null)
             {
-                double faceStation = face.Pos.DotProduct(perpDir);
+                double faceStation = face.Origin.DotProduct(perpDir);
                 if (Math.Abs(faceStation - targetStation) <= oneMm)
                     return true;
             }
@@ -524,8 +524,8 @@ namespace RevitAIPlugin.Commands
             XYZ perpDir,
             List<FaceRefInfo> sampleFaces)
         {
-            XYZ p0 = sampleFaces != null && sampleFaces.Count > 0 && sampleFaces[0].Pos != null
-                ? sampleFaces[0].Pos
+            XYZ p0 = sampleFaces != null && sampleFaces.Count > 0 && sampleFaces[0].Origin != null
+                ? sampleFaces[0].Origin
                 : XYZ.Zero;
             XYZ proj0 = p0 - perpDir * p0.DotProduct(perpDir) + perpDir * station;
             proj0 = new XYZ(proj0.X, proj0.Y, 0.0);
@@ -537,14 +537,14 @@ namespace RevitAIPlugin.Commands
                 return new FaceRefInfo
                 {
                     Reference = term.SelectedOutsideFaceReference,
-                    Pos = pProj
+                    Origin = pProj
                 };
             }
 
             return new FaceRefInfo
             {
                 Reference = v5MarkerReference,
-                Pos = proj0
+                Origin = proj0
             };
         }
 
@@ -597,7 +597,7 @@ namespace RevitAIPlugin.Commands
             var facesByWallId = new Dictionary<long, List<FaceRefInfo>>();
             foreach (var f in normalizedInternals)
             {
-                if (f == null || f.Reference == null || f.Pos == null)
+                if (f == null || f.Reference == null || f.Origin == null)
                     continue;
                 long wid = GalroLiaElementIdCompat.GetValue(f.Reference.ElementId);
                 if (!acceptedWallIds.Contains(wid))
@@ -631,10 +631,10 @@ namespace RevitAIPlugin.Commands
                 if (wallWidth < oneMm)
                     continue;
 
-                var minFace = wallFaces.OrderBy(f => f.Pos.DotProduct(perpDir)).First();
-                var maxFace = wallFaces.OrderByDescending(f => f.Pos.DotProduct(perpDir)).First();
-                double minFaceStation = minFace.Pos.DotProduct(perpDir);
-                double maxFaceStation = maxFace.Pos.DotProduct(perpDir);
+                var minFace = wallFaces.OrderBy(f => f.Origin.DotProduct(perpDir)).First();
+                var maxFace = wallFaces.OrderByDescending(f => f.Origin.DotProduct(perpDir)).First();
+                double minFaceStation = minFace.Origin.DotProduct(perpDir);
+                double maxFaceStation = maxFace.Origin.DotProduct(perpDir);
                 double thickness = maxFaceStation - minFaceStation;
                 if (thickness < oneMm)
                     continue;
@@ -679,11 +679,11 @@ namespace RevitAIPlugin.Commands
             result.MarkerInsideTerminalWallThickness = true;
 
             result.SelectedOutsideFaceReference = chosenOutside.Reference;
-            result.SelectedOutsideFaceStation = chosenOutside.Pos.DotProduct(perpDir);
+            result.SelectedOutsideFaceStation = chosenOutside.Origin.DotProduct(perpDir);
             result.SelectedOutsideFaceElementId = chosenOutside.Reference.ElementId;
             result.SelectedOutsideFaceStableRepresentation = TryGetStableReferenceStringV4(doc, chosenOutside.Reference) ?? string.Empty;
             result.SelectedInsideFaceReference = chosenInside.Reference;
-            result.SelectedInsideFaceStation = chosenInside.Pos.DotProduct(perpDir);
+            result.SelectedInsideFaceStation = chosenInside.Origin.DotProduct(perpDir);
             result.SelectedInsideFaceElementId = chosenInside.Reference.ElementId;
             result.SelectedInsideFaceStableRepresentation = TryGetStableReferenceStringV4(doc, chosenInside.Reference) ?? string.Empty;
             // A correction needs a stable reference string; without one the result fails rather

@@ -77,26 +77,26 @@ namespace RevitAIPlugin.Commands
             double wallEndSt = correctedRangeEnd;
             if (finalChainFaces != null && finalChainFaces.Count > 0)
             {
-                if (finalChainFaces[0].A() != null)
+                if (finalChainFaces[0].Reference != null)
                 {
-                    wallStartId = finalChainFaces[0].A().ElementId;
+                    wallStartId = finalChainFaces[0].Reference.ElementId;
                 }
 
-                if (finalChainFaces[finalChainFaces.Count - 1].A() != null)
+                if (finalChainFaces[finalChainFaces.Count - 1].Reference != null)
                 {
-                    wallEndId = finalChainFaces[finalChainFaces.Count - 1].A().ElementId;
+                    wallEndId = finalChainFaces[finalChainFaces.Count - 1].Reference.ElementId;
                 }
 
                 // The station is the point projected onto perpDir, in feet. FtToMmRound converts
                 // it to millimetres only for output.
-                if (finalChainFaces[0].a() != null && perpDir != null)
+                if (finalChainFaces[0].Origin != null && perpDir != null)
                 {
-                    wallStartSt = finalChainFaces[0].a().DotProduct(perpDir);
+                    wallStartSt = finalChainFaces[0].Origin.DotProduct(perpDir);
                 }
 
-                if (finalChainFaces[finalChainFaces.Count - 1].a() != null && perpDir != null)
+                if (finalChainFaces[finalChainFaces.Count - 1].Origin != null && perpDir != null)
                 {
-                    wallEndSt = finalChainFaces[finalChainFaces.Count - 1].a().DotProduct(perpDir);
+                    wallEndSt = finalChainFaces[finalChainFaces.Count - 1].Origin.DotProduct(perpDir);
                 }
             }
 
@@ -231,12 +231,12 @@ namespace RevitAIPlugin.Commands
                 string v5EndStable = TryGetStableReferenceStringV4(doc, v5Terminals.EndMarkerReference);
                 foreach (var f in finalChainFaces)
                 {
-                    if (f == null || f.A() == null)
+                    if (f == null || f.Reference == null)
                     {
                         continue;
                     }
 
-                    string fs = TryGetStableReferenceStringV4(doc, f.A());
+                    string fs = TryGetStableReferenceStringV4(doc, f.Reference);
                     // Ordinal comparison is used because stable representations are exact
                     // identifiers, and culture-aware matching could merge distinct strings.
                     if (!string.IsNullOrEmpty(v5StartStable)
@@ -370,7 +370,7 @@ namespace RevitAIPlugin.Commands
         {
             // A missing face still writes all three fields with zero or empty values, so every
             // report has the same set of keys.
-            if (face == null || face.A() == null)
+            if (face == null || face.Reference == null)
             {
                 sb.AppendLine(prefix + "ElementId=0");
                 sb.AppendLine(prefix + "StableRepresentation=");
@@ -378,8 +378,8 @@ namespace RevitAIPlugin.Commands
                 return;
             }
 
-            sb.AppendLine(prefix + "ElementId=" + GalroLiaElementIdCompat.GetValue(face.A().ElementId));
-            sb.AppendLine(prefix + "StableRepresentation=" + (TryGetStableReferenceStringV4(doc, face.A()) ?? string.Empty));
+            sb.AppendLine(prefix + "ElementId=" + GalroLiaElementIdCompat.GetValue(face.Reference.ElementId));
+            sb.AppendLine(prefix + "StableRepresentation=" + (TryGetStableReferenceStringV4(doc, face.Reference) ?? string.Empty));
             sb.AppendLine(prefix + "StationMm=" + FtToMmRound(GetFaceStation(face, perpDir)));
         }
 
@@ -387,12 +387,12 @@ namespace RevitAIPlugin.Commands
         {
             // Zero is the fallback station for missing input. A genuine station of zero cannot be
             // told apart from missing data in the reports.
-            if (face == null || face.a() == null || perpDir == null)
+            if (face == null || face.Origin == null || perpDir == null)
             {
                 return 0.0;
             }
 
-            return face.a().DotProduct(perpDir);
+            return face.Origin.DotProduct(perpDir);
         }
 
         private static void AppendV2PhysicalTerminalFaceResolution(
@@ -525,36 +525,36 @@ namespace RevitAIPlugin.Commands
             // element resolves to a Wall. A null document or a missing element keeps the default.
             string startAuth = "V5Marker";
             string endAuth = "V5Marker";
-            if (startFace != null && startFace.A() != null && doc != null)
+            if (startFace != null && startFace.Reference != null && doc != null)
             {
-                if (doc.GetElement(startFace.A().ElementId) is Wall)
+                if (doc.GetElement(startFace.Reference.ElementId) is Wall)
                 {
                     startAuth = "PhysicalOutsideFace";
                 }
             }
 
-            if (endFace != null && endFace.A() != null && doc != null)
+            if (endFace != null && endFace.Reference != null && doc != null)
             {
-                if (doc.GetElement(endFace.A().ElementId) is Wall)
+                if (doc.GetElement(endFace.Reference.ElementId) is Wall)
                 {
                     endAuth = "PhysicalOutsideFace";
                 }
             }
 
             sb.AppendLine("startReferenceAuthority=" + startAuth);
-            sb.AppendLine("startReferenceElementId=" + (startFace != null && startFace.A() != null
-                ? GalroLiaElementIdCompat.GetValue(startFace.A().ElementId)
+            sb.AppendLine("startReferenceElementId=" + (startFace != null && startFace.Reference != null
+                ? GalroLiaElementIdCompat.GetValue(startFace.Reference.ElementId)
                 : 0));
             sb.AppendLine("startStableRepresentation=" + (startFace != null
-                ? TryGetStableReferenceStringV4(doc, startFace.A()) ?? string.Empty
+                ? TryGetStableReferenceStringV4(doc, startFace.Reference) ?? string.Empty
                 : string.Empty));
             sb.AppendLine("startStationMm=" + FtToMmRound(GetFaceStation(startFace, perpDir)));
             sb.AppendLine("endReferenceAuthority=" + endAuth);
-            sb.AppendLine("endReferenceElementId=" + (endFace != null && endFace.A() != null
-                ? GalroLiaElementIdCompat.GetValue(endFace.A().ElementId)
+            sb.AppendLine("endReferenceElementId=" + (endFace != null && endFace.Reference != null
+                ? GalroLiaElementIdCompat.GetValue(endFace.Reference.ElementId)
                 : 0));
             sb.AppendLine("endStableRepresentation=" + (endFace != null
-                ? TryGetStableReferenceStringV4(doc, endFace.A()) ?? string.Empty
+                ? TryGetStableReferenceStringV4(doc, endFace.Reference) ?? string.Empty
                 : string.Empty));
             sb.AppendLine("endStationMm=" + FtToMmRound(GetFaceStation(endFace, perpDir)));
 
@@ -567,8 +567,8 @@ namespace RevitAIPlugin.Commands
                 var dim = doc.GetElement(overallDimensionId) as Dimension;
                 if (dim != null && dim.References != null)
                 {
-                    string startStable = startFace != null ? TryGetStableReferenceStringV4(doc, startFace.A()) : null;
-                    string endStable = endFace != null ? TryGetStableReferenceStringV4(doc, endFace.A()) : null;
+                    string startStable = startFace != null ? TryGetStableReferenceStringV4(doc, startFace.Reference) : null;
+                    string endStable = endFace != null ? TryGetStableReferenceStringV4(doc, endFace.Reference) : null;
                     foreach (Reference r in dim.References)
                     {
                         if (r == null)
@@ -597,7 +597,7 @@ namespace RevitAIPlugin.Commands
             // Both ends must exist and both must be found in the dimension. A missing or invalid
             // dimension id always fails with the same reason.
             bool auditPassed = startFace != null && endFace != null
-                && startFace.A() != null && endFace.A() != null
+                && startFace.Reference != null && endFace.Reference != null
                 && startInDim && endInDim;
             sb.AppendLine("auditPassed=" + (auditPassed ? "yes" : "no"));
             sb.AppendLine("failureReason=" + (auditPassed

@@ -349,8 +349,8 @@ namespace RevitAIPlugin.Commands
                 return new List<FaceRefInfo>();
 
             var sorted = faces
-                .Where(f => f != null && f.Ref != null)
-                .OrderBy(f => f.Point.DotProduct(stationAxis))
+                .Where(f => f != null && f.Reference != null)
+                .OrderBy(f => f.Origin.DotProduct(stationAxis))
                 .ToList();
 
             var resultFinal = new List<FaceRefInfo>();
@@ -361,11 +361,11 @@ namespace RevitAIPlugin.Commands
             while (i < sorted.Count)
             {
                 var group = new List<FaceRefInfo> { sorted[i] };
-                double stationGroup = sorted[i].Point.DotProduct(stationAxis);
+                double stationGroup = sorted[i].Origin.DotProduct(stationAxis);
                 int j = i + 1;
                 while (j < sorted.Count)
                 {
-                    double sj = sorted[j].Point.DotProduct(stationAxis);
+                    double sj = sorted[j].Origin.DotProduct(stationAxis);
                     if (Math.Abs(sj - stationGroup) > FaceStationDedupTolFt)
                         break;
                     group.Add(sorted[j]);
@@ -376,17 +376,17 @@ namespace RevitAIPlugin.Commands
                 {
                     var single = group[0];
                     resultFinal.Add(single);
-                    retainedElementIds?.Add(single.Ref.ElementId.GetValue());
+                    retainedElementIds?.Add(single.Reference.ElementId.GetValue());
                     // Stations are logged in millimetres: feet times 304.8, so 10 ft becomes 3048.
                     retainedStationsMm?.Add((int)Math.Round(stationGroup * 304.8));
                 }
                 else
                 {
                     FaceRefInfo winner = group[0];
-                    double best = winner.Point.DotProduct(outwardTowardViewer);
+                    double best = winner.Origin.DotProduct(outwardTowardViewer);
                     for (int k = 1; k < group.Count; k++)
                     {
-                        double pk = group[k].Point.DotProduct(outwardTowardViewer);
+                        double pk = group[k].Origin.DotProduct(outwardTowardViewer);
                         // The 1e-9 margin keeps the earlier face on ties, so with equal depth the
                         // face lowest along stationAxis wins.
                         if (pk > best + 1e-9)
@@ -399,8 +399,8 @@ namespace RevitAIPlugin.Commands
                     var uniqueElementIdsInGroup = new HashSet<long>();
                     foreach (var fr in group)
                     {
-                        if (fr.Ref != null && fr.Ref.ElementId != null)
-                            uniqueElementIdsInGroup.Add(fr.Ref.ElementId.GetValue());
+                        if (fr.Reference != null && fr.Reference.ElementId != null)
+                            uniqueElementIdsInGroup.Add(fr.Reference.ElementId.GetValue());
                     }
 
                     // Two references from the same element at one station are both kept and
@@ -411,14 +411,14 @@ namespace RevitAIPlugin.Commands
                         foreach (var fr in group)
                         {
                             resultFinal.Add(fr);
-                            retainedElementIds?.Add(fr.Ref.ElementId.GetValue());
-                            retainedStationsMm?.Add((int)Math.Round(fr.Point.DotProduct(stationAxis) * 304.8));
+                            retainedElementIds?.Add(fr.Reference.ElementId.GetValue());
+                            retainedStationsMm?.Add((int)Math.Round(fr.Origin.DotProduct(stationAxis) * 304.8));
                         }
                     }
                     else
                     {
                         resultFinal.Add(winner);
-                        retainedElementIds?.Add(winner.Ref.ElementId.GetValue());
+                        retainedElementIds?.Add(winner.Reference.ElementId.GetValue());
                         // The retained station is the group's first station, not necessarily the
                         // winner's own position.
                         retainedStationsMm?.Add((int)Math.Round(stationGroup * 304.8));
@@ -427,8 +427,8 @@ namespace RevitAIPlugin.Commands
                         {
                             if (!ReferenceEquals(fr, winner))
                             {
-                                removedElementIds?.Add(fr.Ref.ElementId.GetValue());
-                                removedStationsMm?.Add((int)Math.Round(fr.Point.DotProduct(stationAxis) * 304.8));
+                                removedElementIds?.Add(fr.Reference.ElementId.GetValue());
+                                removedStationsMm?.Add((int)Math.Round(fr.Origin.DotProduct(stationAxis) * 304.8));
                             }
                         }
                     }
@@ -438,7 +438,7 @@ namespace RevitAIPlugin.Commands
             }
 
             // Re-sort by station for downstream use.
-            return resultFinal.OrderBy(f => f.Point.DotProduct(stationAxis)).ToList();
+            return resultFinal.OrderBy(f => f.Origin.DotProduct(stationAxis)).ToList();
         }
 
         /// <summary>
@@ -450,19 +450,19 @@ namespace RevitAIPlugin.Commands
             var map = new Dictionary<string, FaceRefInfo>();
             foreach (var fr in faces)
             {
-                if (fr == null || fr.Ref == null)
+                if (fr == null || fr.Reference == null)
                     continue;
 
                 string key;
                 try
                 {
-                    key = fr.Ref.ConvertToStableRepresentation(doc);
+                    key = fr.Reference.ConvertToStableRepresentation(doc);
                 }
                 catch
                 {
                     // Fallback key uses element id and the point rounded to six decimals, so two
                     // faces of one element at the same point collapse together.
-                    key = fr.Ref.ElementId.GetValue() + "|" + fr.Point.X.ToString("F6") + "|" + fr.Point.Y.ToString("F6") + "|" + fr.Point.Z.ToString("F6");
+                    key = fr.Reference.ElementId.GetValue() + "|" + fr.Origin.X.ToString("F6") + "|" + fr.Origin.Y.ToString("F6") + "|" + fr.Origin.Z.ToString("F6");
                 }
 
                 if (!map.ContainsKey(key))
@@ -483,20 +483,20 @@ namespace RevitAIPlugin.Commands
                 return new List<FaceRefInfo>();
 
             var filtered = faces
-                .Where(f => f != null && f.Ref != null)
-                .OrderBy(f => f.Point.DotProduct(axisDir))
+                .Where(f => f != null && f.Reference != null)
+                .OrderBy(f => f.Origin.DotProduct(axisDir))
                 .ToList();
 
             var result = new List<FaceRefInfo>();
             foreach (var fr in filtered)
             {
-                double station = fr.Point.DotProduct(axisDir);
+                double station = fr.Origin.DotProduct(axisDir);
                 FaceRefInfo found = null;
                 foreach (var existing in result)
                 {
                     // Matched against every kept face, so a replaced face's station is
                     // re-evaluated from the newcomer's position on later comparisons.
-                    if (Math.Abs(existing.Point.DotProduct(axisDir) - station) <= FaceStationDedupTolFt)
+                    if (Math.Abs(existing.Origin.DotProduct(axisDir) - station) <= FaceStationDedupTolFt)
                     {
                         found = existing;
                         break;
@@ -526,10 +526,10 @@ namespace RevitAIPlugin.Commands
 
         private static double GetWallLengthForFace(Document doc, FaceRefInfo face)
         {
-            if (doc == null || face?.Ref == null)
+            if (doc == null || face?.Reference == null)
                 return 0;
 
-            var wall = doc.GetElement(face.Ref.ElementId) as Wall;
+            var wall = doc.GetElement(face.Reference.ElementId) as Wall;
             if (wall == null)
                 return 0;
 
@@ -542,8 +542,8 @@ namespace RevitAIPlugin.Commands
             // Grouping keys on element id plus the along-axis offset rounded to six decimals;
             // ordering first makes g.First() the first by that offset in the stable sort.
             return positions
-                .OrderBy(p => (p.CenterPoint - origin).DotProduct(alongDir))
-                .GroupBy(p => p.ElementId + "@" + Math.Round((p.CenterPoint - origin).DotProduct(alongDir), 6).ToString())
+                .OrderBy(p => (p.Pt - origin).DotProduct(alongDir))
+                .GroupBy(p => p.ElementId + "@" + Math.Round((p.Pt - origin).DotProduct(alongDir), 6).ToString())
                 .Select(g => g.First())
                 .ToList();
         }

@@ -538,9 +538,9 @@ namespace RevitAIPlugin.Commands
             {
                 // Punches with a negative depth group index are dropped and never reach any
                 // cluster.
-                if (punch != null && punch.DepthGroupIndex >= 0)
+                if (punch != null && punch.MatchedDepthGroupIndex >= 0)
                 {
-                    int groupIndex = punch.DepthGroupIndex;
+                    int groupIndex = punch.MatchedDepthGroupIndex;
                     if (!punchesByGroup.ContainsKey(groupIndex))
                     {
                         punchesByGroup[groupIndex] = new List<OpeningPunchCandidateV4>();
@@ -553,7 +553,7 @@ namespace RevitAIPlugin.Commands
             foreach (KeyValuePair<int, List<OpeningPunchCandidateV4>> entry in punchesByGroup.OrderBy(kv => kv.Key))
             {
                 int groupIndex = entry.Key;
-                List<OpeningPunchCandidateV4> orderedPunches = entry.Value.OrderBy(p => p.StartStation).ToList();
+                List<OpeningPunchCandidateV4> orderedPunches = entry.Value.OrderBy(p => p.Start).ToList();
                 if (orderedPunches.Count == 0)
                 {
                     continue;
@@ -566,7 +566,7 @@ namespace RevitAIPlugin.Commands
                 // If the group index has no entry in depthGroups, the depth of the first punch,
                 // ordered by start station, stands in as the representative depth. Bridging then
                 // always returns false, because depthGroup is null.
-                double repDepth = depthGroup != null ? depthGroup.RepresentativeDepth : orderedPunches[0].Depth;
+                double repDepth = depthGroup != null ? depthGroup.RepresentativeDepth : orderedPunches[0].HostDepth;
                 OpeningDimGroupV4 current = null;
                 foreach (OpeningPunchCandidateV4 punch in orderedPunches)
                 {
@@ -578,9 +578,9 @@ namespace RevitAIPlugin.Commands
                     // Comparing against the last punch added, not the widest one so far, means a
                     // long earlier punch does not hide a gap. Overlaps show up as a negative gap.
                     OpeningPunchCandidateV4 previous = current.Punches[current.Punches.Count - 1];
-                    double gap = punch.StartStation - previous.EndStation;
+                    double gap = punch.Start - previous.End;
                     bool sameHost = punch.HostWallId == previous.HostWallId;
-                    bool bridged = DepthGroupBridgesStationGapV4(depthGroup, blockExteriorWalls, stationAxis, previous.EndStation, punch.StartStation);
+                    bool bridged = DepthGroupBridgesStationGapV4(depthGroup, blockExteriorWalls, stationAxis, previous.End, punch.Start);
                     // A cluster splits only when all three hold: the gap exceeds the split
                     // threshold, the two punches sit in different host walls, and no wall of the
                     // depth group spans the gap. For example, with a 3 ft threshold, punches
@@ -618,8 +618,8 @@ namespace RevitAIPlugin.Commands
             OpeningDimGroupV4 cluster = new OpeningDimGroupV4();
             cluster.GroupIndex = groupIndex;
             cluster.RepresentativeDepth = repDepth;
-            cluster.StartStation = first.StartStation;
-            cluster.EndStation = first.EndStation;
+            cluster.StartStation = first.Start;
+            cluster.EndStation = first.End;
             cluster.Punches = new List<OpeningPunchCandidateV4> { first };
             cluster.IsContinuous = true;
             return cluster;
@@ -631,18 +631,18 @@ namespace RevitAIPlugin.Commands
             {
                 return;
             }
-            double minStation = cluster.Punches[0].StartStation;
-            double maxStation = cluster.Punches[0].EndStation;
+            double minStation = cluster.Punches[0].Start;
+            double maxStation = cluster.Punches[0].End;
             for (int i = 1; i < cluster.Punches.Count; i++)
             {
                 OpeningPunchCandidateV4 punch = cluster.Punches[i];
-                if (punch.StartStation < minStation)
+                if (punch.Start < minStation)
                 {
-                    minStation = punch.StartStation;
+                    minStation = punch.Start;
                 }
-                if (punch.EndStation > maxStation)
+                if (punch.End > maxStation)
                 {
-                    maxStation = punch.EndStation;
+                    maxStation = punch.End;
                 }
             }
             cluster.StartStation = minStation;
