@@ -152,14 +152,14 @@ namespace RevitAIPlugin.Commands
                     if (candidate == null) continue;
                     long hostWallIdLong = candidate.HostWallId != null
                         ? GalroLiaElementIdCompat.GetValue(candidate.HostWallId) : 0L;
-                    long sourceIdLong = candidate.SourceId != null
-                        ? GalroLiaElementIdCompat.GetValue(candidate.SourceId) : 0L;
+                    long sourceIdLong = candidate.OpeningId != null
+                        ? GalroLiaElementIdCompat.GetValue(candidate.OpeningId) : 0L;
                     bool accepted = hostWallIdLong != 0L
                         && (guidedScope.AllowsOpeningHost(hostWallIdLong) || guidedScope.AllowsWall(hostWallIdLong));
                     // Curtain-wall candidates may not resolve through a host wall, so their own
                     // source id gets a second chance against the scope.
                     if (!accepted
-                        && string.Equals(candidate.OpeningType, "CurtainWall", StringComparison.OrdinalIgnoreCase)
+                        && string.Equals(candidate.CategoryName, "CurtainWall", StringComparison.OrdinalIgnoreCase)
                         && sourceIdLong != 0L)
                     {
                         if (guidedScope.AllowsOpeningHost(sourceIdLong) || guidedScope.AllowsWall(sourceIdLong))
@@ -173,7 +173,7 @@ namespace RevitAIPlugin.Commands
                         report.AppendLine("ForeignOpeningCandidateRejectedBeforeReferenceExtraction=" +
                             "sourceId=" + sourceIdLong +
                             " hostWallId=" + hostWallIdLong +
-                            " openingType=" + candidate.OpeningType +
+                            " openingType=" + candidate.CategoryName +
                             " expectedComponentId=" + guidedScope.ComponentId);
                         continue;
                     }
@@ -196,14 +196,14 @@ namespace RevitAIPlugin.Commands
                 foreach (OpeningCandidateV5 oc in openings)
                 {
                     if (oc == null) continue;
-                    long openingIdLong = oc.SourceId != null
-                        ? GalroLiaElementIdCompat.GetValue(oc.SourceId)
+                    long openingIdLong = oc.OpeningId != null
+                        ? GalroLiaElementIdCompat.GetValue(oc.OpeningId)
                         : 0L;
                     if (orthographicAcceptedOpeningIds.Contains(openingIdLong))
                     {
-                        if (!oc.Visible)
+                        if (!oc.IsVisible)
                         {
-                            oc.Visible = true;
+                            oc.IsVisible = true;
                             // An existing rejection reason is overwritten only when it was empty
                             // or came from the occlusion checks. Any other recorded reason is kept
                             // for the report.
@@ -215,9 +215,9 @@ namespace RevitAIPlugin.Commands
                             }
                         }
                     }
-                    else if (oc.Visible)
+                    else if (oc.IsVisible)
                     {
-                        oc.Visible = false;
+                        oc.IsVisible = false;
                         // A reason that already contains "410" is left in place instead of being
                         // replaced with the generic filter message.
                         if (string.IsNullOrEmpty(oc.RejectionReason)
@@ -231,7 +231,7 @@ namespace RevitAIPlugin.Commands
 
             // This count reflects the final visibility after the orthographic override. It is
             // taken before references are resolved.
-            result.VisibleOpeningCount = openings.Count(oc => oc != null && oc.Visible);
+            result.VisibleOpeningCount = openings.Count(oc => oc != null && oc.IsVisible);
             List<ElementId> markerIds = new List<ElementId>();
 
             // ====================================================================
@@ -452,14 +452,14 @@ namespace RevitAIPlugin.Commands
                     result.OpeningReferenceCount = 0;
                     foreach (OpeningCandidateV5 oc in openings)
                     {
-                        if (oc != null && oc.Visible && oc.ReferenceCreated)
+                        if (oc != null && oc.IsVisible && oc.HasReferences)
                         {
-                            if (oc.LeftRef != null)
+                            if (oc.StartReference != null)
                             {
                                 result.OpeningReferenceCount += 1;
                             }
 
-                            if (oc.RightRef != null)
+                            if (oc.EndReference != null)
                             {
                                 result.OpeningReferenceCount += 1;
                             }
@@ -613,7 +613,7 @@ namespace RevitAIPlugin.Commands
                 }
             }
 
-            result.MarkerFallbacksUsed = openings.Count(oc => oc != null && oc.Visible && oc.MarkerFallbackUsed);
+            result.MarkerFallbacksUsed = openings.Count(oc => oc != null && oc.IsVisible && oc.UsedMarkerFallback);
 
             // GW-FINAL-3 success/failure rule:
             //   success = required wall-chain dim (if requested) +

@@ -126,7 +126,7 @@ namespace RevitAIPlugin.Commands
                     // When no vertical boundary edge can be resolved, the provider's own station
                     // and the flattened face origin are used instead. The face still contributes a
                     // station, and the Method label stays the same.
-                    if (!TryGetVerticalBoundaryEdgeStationV5(pf.Face, pf.NormalFlattened, stationAxis, pf.Station, out station, out point, out ignoredOffset))
+                    if (!TryGetVerticalBoundaryEdgeStationV5(pf.Face, pf.Transform, stationAxis, pf.Station, out station, out point, out ignoredOffset))
                     {
                         station = pf.Station;
                         point = FlattenV5(pf.Face.Origin);
@@ -471,7 +471,7 @@ namespace RevitAIPlugin.Commands
                     double station;
                     XYZ point;
                     double ignoredOffset;
-                    if (!TryGetVerticalBoundaryEdgeStationV5(pf.Face, pf.NormalFlattened, stationAxis, pf.Station, out station, out point, out ignoredOffset))
+                    if (!TryGetVerticalBoundaryEdgeStationV5(pf.Face, pf.Transform, stationAxis, pf.Station, out station, out point, out ignoredOffset))
                     {
                         station = pf.Station;
                         point = FlattenV5(pf.Face.Origin);

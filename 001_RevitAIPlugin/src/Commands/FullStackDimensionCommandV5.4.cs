@@ -78,7 +78,7 @@ namespace RevitAIPlugin.Commands
                         {
                             OpeningId = cw.Id,
                             HostWallId = cw.Id,
-                            OpeningKind = "CurtainWall",
+                            CategoryName = "CurtainWall",
                             StartStation = curtainStart,
                             EndStation = curtainEnd,
                             StartPoint = curtainStartPt,
@@ -181,7 +181,7 @@ namespace RevitAIPlugin.Commands
                     {
                         OpeningId = fi.Id,
                         HostWallId = cw.Id,
-                        OpeningKind = type,
+                        CategoryName = type,
                         StartStation = candidateStart,
                         EndStation = candidateEnd,
                         StartPoint = candidateStart == sA ? pA : pB,
@@ -403,12 +403,12 @@ namespace RevitAIPlugin.Commands
                 if (blockedSamples == 0 && clearSamples > 0)
                 {
                     candidate.IsVisible = true;
-                    candidate.VisibilityReason = "FullyVisible (" + clearSamples.ToString() + "/" + sampleFractions.Length.ToString() + " samples clear)";
+                    candidate.RejectionReason = "FullyVisible (" + clearSamples.ToString() + "/" + sampleFractions.Length.ToString() + " samples clear)";
                 }
                 else if (clearSamples == 0)
                 {
                     candidate.IsVisible = false;
-                    candidate.VisibilityReason = "FullyHidden (" + blockedSamples.ToString() + "/" + sampleFractions.Length.ToString() + " samples blocked)";
+                    candidate.RejectionReason = "FullyHidden (" + blockedSamples.ToString() + "/" + sampleFractions.Length.ToString() + " samples blocked)";
                 }
                 else
                 {
@@ -416,7 +416,7 @@ namespace RevitAIPlugin.Commands
                     candidate.IsVisible = false;
                     // The reason text is kept for reporting; partly hidden openings are treated
                     // the same as fully hidden ones.
-                    candidate.VisibilityReason = "PartiallyOccluded (" + clearSamples.ToString() + " clear / " + blockedSamples.ToString() + " blocked); rejected by 410-partial-opening-occlusion-rule";
+                    candidate.RejectionReason = "PartiallyOccluded (" + clearSamples.ToString() + " clear / " + blockedSamples.ToString() + " blocked); rejected by 410-partial-opening-occlusion-rule";
                 }
             }
         }
@@ -437,7 +437,7 @@ namespace RevitAIPlugin.Commands
 
                 // A curtain wall candidate is its own host and opening, so both ids must be
                 // skipped or the wall would block itself at every sample.
-                if (candidate.OpeningKind == "CurtainWall" && w.Id == candidate.OpeningId)
+                if (candidate.CategoryName == "CurtainWall" && w.Id == candidate.OpeningId)
                 {
                     continue;
                 }
@@ -494,7 +494,7 @@ namespace RevitAIPlugin.Commands
                     continue;
                 }
 
-                if (candidate.OpeningKind == "CurtainWall")
+                if (candidate.CategoryName == "CurtainWall")
                 {
                     EnsureCurtainAuthoritativeStationsV5(candidate);
                     DiagnoseCurtainAdjacentBasicWallFacesV5(doc, plan, candidate, stationAxis, outwardDirection);
@@ -536,18 +536,18 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private static void PrepareMarkerFallbackV5(OpeningCandidateV5 c, string method)
         {
-            c.UsesMarker = true;
+            c.UsedMarkerFallback = true;
             c.IsSupportMarker = string.Equals(method, "curtain-wall-location-curve-marker-fallback", StringComparison.Ordinal)
                 || string.Equals(method, "curtain-wall-marker-fallback", StringComparison.Ordinal)
                 || string.Equals(method, "temporary-marker-fallback", StringComparison.Ordinal);
             c.MarkerStartPoint = c.StartPoint;
             c.MarkerEndPoint = c.EndPoint;
-            c.ReferenceStartStation = c.StartStation;
-            c.ReferenceEndStation = c.EndStation;
-            c.ReferenceStartPoint = c.StartPoint;
-            c.ReferenceEndPoint = c.EndPoint;
+            c.StartStation = c.StartStation;
+            c.EndStation = c.EndStation;
+            c.StartPoint = c.StartPoint;
+            c.EndPoint = c.EndPoint;
             c.ReferenceMethod = method;
-            c.ResolutionMethod = method;
+            c.ReferenceMethod = method;
             c.FailureReason = null;
             c.IsResolved = true;
             c.ResolutionWarning = null;
@@ -562,14 +562,14 @@ namespace RevitAIPlugin.Commands
             // The marker coordinates come from the location-curve endpoints.
             EnsureCurtainAuthoritativeStationsV5(c);
 
-            c.UsesMarker = true;
+            c.UsedMarkerFallback = true;
             c.IsSupportMarker = true;
             c.MarkerStartPoint = c.CurtainStartPoint;
             c.MarkerEndPoint = c.CurtainEndPoint;
-            c.ReferenceStartStation = c.CurtainStartStation;
-            c.ReferenceEndStation = c.CurtainEndStation;
-            c.ReferenceStartPoint = c.CurtainStartPoint;
-            c.ReferenceEndPoint = c.CurtainEndPoint;
+            c.StartStation = c.CurtainStartStation;
+            c.EndStation = c.CurtainEndStation;
+            c.StartPoint = c.CurtainStartPoint;
+            c.EndPoint = c.CurtainEndPoint;
             c.StartStation = c.CurtainStartStation;
             c.EndStation = c.CurtainEndStation;
             c.StartPoint = c.CurtainStartPoint;
@@ -578,7 +578,7 @@ namespace RevitAIPlugin.Commands
             c.EndReference = null;
             c.HasReferences = false;
             c.ReferenceMethod = "curtain-wall-location-curve-marker-fallback";
-            c.ResolutionMethod = "curtain-wall-location-curve-marker-fallback";
+            c.ReferenceMethod = "curtain-wall-location-curve-marker-fallback";
             c.IsResolved = true;
             c.ResolutionWarning = null;
             c.FailureReason = null;
@@ -596,7 +596,7 @@ namespace RevitAIPlugin.Commands
         {
             foreach (OpeningCandidateV5 candidate in candidates)
             {
-                if (candidate == null || !candidate.IsVisible || !candidate.UsesMarker)
+                if (candidate == null || !candidate.IsVisible || !candidate.UsedMarkerFallback)
                 {
                     continue;
                 }
@@ -645,19 +645,19 @@ namespace RevitAIPlugin.Commands
                 candidate.EndReference = endRef;
                 // Curtain wall references use the location line stations, while other openings use
                 // the candidate span.
-                if (candidate.OpeningKind == "CurtainWall" && candidate.HasCurtainStations)
+                if (candidate.CategoryName == "CurtainWall" && candidate.HasCurtainStations)
                 {
-                    candidate.ReferenceStartStation = candidate.CurtainStartStation;
-                    candidate.ReferenceEndStation = candidate.CurtainEndStation;
-                    candidate.ReferenceStartPoint = candidate.CurtainStartPoint;
-                    candidate.ReferenceEndPoint = candidate.CurtainEndPoint;
+                    candidate.StartStation = candidate.CurtainStartStation;
+                    candidate.EndStation = candidate.CurtainEndStation;
+                    candidate.StartPoint = candidate.CurtainStartPoint;
+                    candidate.EndPoint = candidate.CurtainEndPoint;
                 }
                 else
                 {
-                    candidate.ReferenceStartStation = candidate.StartStation;
-                    candidate.ReferenceEndStation = candidate.EndStation;
-                    candidate.ReferenceStartPoint = candidate.StartPoint;
-                    candidate.ReferenceEndPoint = candidate.EndPoint;
+                    candidate.StartStation = candidate.StartStation;
+                    candidate.EndStation = candidate.EndStation;
+                    candidate.StartPoint = candidate.StartPoint;
+                    candidate.EndPoint = candidate.EndPoint;
                 }
                 candidate.HasReferences = true;
                 // Only valid ids are recorded, so markerIds never holds InvalidElementId.
@@ -934,8 +934,8 @@ namespace RevitAIPlugin.Commands
                     jambFaces.Add(new FaceCandidateV5
                     {
                         Face = pf,
-                        FaceTransform = t,
-                        FaceReference = faceRef,
+                        Transform = t,
+                        Reference = faceRef,
                         Station = faceS,
                         Area = faceArea,
                         VerticalOverlap = Math.Max(0.0, overlap)
@@ -959,7 +959,7 @@ namespace RevitAIPlugin.Commands
             double startS;
             XYZ startAnchor;
             double startLateral;
-            if (!TryGetVerticalBoundaryEdgeStationV5(startFace.Face, startFace.FaceTransform, stationAxis, stepS, out startS, out startAnchor, out startLateral))
+            if (!TryGetVerticalBoundaryEdgeStationV5(startFace.Face, startFace.Transform, stationAxis, stepS, out startS, out startAnchor, out startLateral))
             {
                 return false;
             }
@@ -967,18 +967,18 @@ namespace RevitAIPlugin.Commands
             double endS;
             XYZ endAnchor;
             double endLateral;
-            if (!TryGetVerticalBoundaryEdgeStationV5(endFace.Face, endFace.FaceTransform, stationAxis, stepE, out endS, out endAnchor, out endLateral))
+            if (!TryGetVerticalBoundaryEdgeStationV5(endFace.Face, endFace.Transform, stationAxis, stepE, out endS, out endAnchor, out endLateral))
             {
                 return false;
             }
 
             // The pair is checked against the expected span before being assigned.
-            if (!ValidateDoorWindowPairV5(doc, startFace.FaceReference, endFace.FaceReference, startS, endS, stepS, stepE, stepE - stepS))
+            if (!ValidateDoorWindowPairV5(doc, startFace.Reference, endFace.Reference, startS, endS, stepS, stepE, stepE - stepS))
             {
                 return false;
             }
 
-            AssignExactPairV5(candidate, startFace.FaceReference, endFace.FaceReference, startS, endS, FlattenV5(startAnchor), FlattenV5(endAnchor), "host-wall-cut-jamb-faces");
+            AssignExactPairV5(candidate, startFace.Reference, endFace.Reference, startS, endS, FlattenV5(startAnchor), FlattenV5(endAnchor), "host-wall-cut-jamb-faces");
             return true;
         }
     }

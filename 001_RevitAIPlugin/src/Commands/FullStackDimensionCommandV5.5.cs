@@ -27,8 +27,8 @@ namespace RevitAIPlugin.Commands
             // sorting by station lets each new jamb be compared against clusters built from lower
             // stations first.
             var filtered = jambs
-                .Where(j => Math.Abs(j.BaseStation - targetStation) <= JambSearchTolFt)
-                .OrderBy(j => j.BaseStation)
+                .Where(j => Math.Abs(j.Station - targetStation) <= JambSearchTolFt)
+                .OrderBy(j => j.Station)
                 .ToList();
 
             // No jamb near the target gives null, so callers must handle a missing jamb rather
@@ -45,8 +45,8 @@ namespace RevitAIPlugin.Commands
                 List<FaceCandidateV5> targetCluster = null;
                 for (int i = 0; i < clusters.Count; i++)
                 {
-                    var avg = clusters[i].Average(c => c.BaseStation);
-                    if (Math.Abs(avg - jamb.BaseStation) <= JambClusterTolFt)
+                    var avg = clusters[i].Average(c => c.Station);
+                    if (Math.Abs(avg - jamb.Station) <= JambClusterTolFt)
                     {
                         targetCluster = clusters[i];
                         break;
@@ -69,7 +69,7 @@ namespace RevitAIPlugin.Commands
             double bestDist = double.MaxValue;
             foreach (var cluster in clusters)
             {
-                double avg = cluster.Average(c => c.BaseStation);
+                double avg = cluster.Average(c => c.Station);
                 double dist = Math.Abs(avg - targetStation);
                 if (dist < bestDist)
                 {
@@ -83,7 +83,7 @@ namespace RevitAIPlugin.Commands
             if (best == null) return null;
 
             // Iz klastera biraj najduži segment
-            return best.OrderByDescending(j => j.Length).ThenByDescending(j => j.BaseStation).First();
+            return best.OrderByDescending(j => j.Length).ThenByDescending(j => j.Station).First();
         }
 
         /// <summary>
@@ -110,10 +110,10 @@ namespace RevitAIPlugin.Commands
             // A pair needs at least two references; with fewer, the fallback fails at once.
             if (allRefs.Count < 2) return false;
 
-            double leftStation = candidate.L;
-            double rightStation = candidate.R;
-            // Width is the approximate opening width from the candidate's L and R; it caps how far
-            // apart an accepted pair may lie.
+            double leftStation = candidate.StartStation;
+            double rightStation = candidate.EndStation;
+            // Width is the approximate opening width from the candidate's StartStation and
+            // EndStation; it caps how far apart an accepted pair may lie.
             double width = rightStation - leftStation;
 
             Tuple<Reference, XYZ, double> bestLeft = null;
@@ -238,7 +238,7 @@ namespace RevitAIPlugin.Commands
         /// <summary>
         /// Ensures AuthoritativeStationMinFt is not above AuthoritativeStationMaxFt and that the
         /// start and end points follow that order. The first time, it seeds both from the
-        /// candidate's L/R and PtL/PtR.
+        /// candidate's StartStation/EndStation and StartPoint/EndPoint.
         /// </summary>
         private static void EnsureCurtainAuthoritativeStationsV5(OpeningCandidateV5 c)
         {
@@ -248,14 +248,14 @@ namespace RevitAIPlugin.Commands
             }
 
             // Values seeded earlier are kept and only reordered if needed, so repeated calls never
-            // overwrite them with L and R.
+            // overwrite them with StartStation and EndStation.
             if (c.CurtainAuthoritativeMeasurement && c.AuthoritativeStartPoint != null && c.AuthoritativeEndPoint != null)
             {
-                if (c.AuthoritativeStationMinFt > c.AuthoritativeStationMaxFt)
+                if (c.AuthoritativeStartStation > c.AuthoritativeEndStation)
                 {
-                    double stationSwap = c.AuthoritativeStationMinFt;
-                    c.AuthoritativeStationMinFt = c.AuthoritativeStationMaxFt;
-                    c.AuthoritativeStationMaxFt = stationSwap;
+                    double stationSwap = c.AuthoritativeStartStation;
+                    c.AuthoritativeStartStation = c.AuthoritativeEndStation;
+                    c.AuthoritativeEndStation = stationSwap;
                     XYZ pointSwap = c.AuthoritativeStartPoint;
                     c.AuthoritativeStartPoint = c.AuthoritativeEndPoint;
                     c.AuthoritativeEndPoint = pointSwap;
@@ -264,24 +264,24 @@ namespace RevitAIPlugin.Commands
                 return;
             }
 
-            double rawStart = c.L;
-            double rawEnd = c.R;
-            XYZ rawStartPoint = c.PtL;
-            XYZ rawEndPoint = c.PtR;
+            double rawStart = c.StartStation;
+            double rawEnd = c.EndStation;
+            XYZ rawStartPoint = c.StartPoint;
+            XYZ rawEndPoint = c.EndPoint;
 
-            // If L is above R, the stations and their points are swapped together, so the start
-            // point always belongs to the minimum station.
+            // If StartStation is above EndStation, the stations and their points are swapped
+            // together, so the start point always belongs to the minimum station.
             if (rawStart <= rawEnd)
             {
-                c.AuthoritativeStationMinFt = rawStart;
-                c.AuthoritativeStationMaxFt = rawEnd;
+                c.AuthoritativeStartStation = rawStart;
+                c.AuthoritativeEndStation = rawEnd;
                 c.AuthoritativeStartPoint = rawStartPoint;
                 c.AuthoritativeEndPoint = rawEndPoint;
             }
             else
             {
-                c.AuthoritativeStationMinFt = rawEnd;
-                c.AuthoritativeStationMaxFt = rawStart;
+                c.AuthoritativeStartStation = rawEnd;
+                c.AuthoritativeEndStation = rawStart;
                 c.AuthoritativeStartPoint = rawEndPoint;
                 c.AuthoritativeEndPoint = rawStartPoint;
             }
@@ -298,8 +298,8 @@ namespace RevitAIPlugin.Commands
                 return;
             }
 
-            c.RefL = null;
-            c.RefR = null;
+            c.StartReference = null;
+            c.EndReference = null;
             // The end-face flags are cleared as well, so a rejected pair leaves nothing behind
             // that marks the candidate as dimensioned by faces.
             c.HasPermanentReference = false;
@@ -314,10 +314,10 @@ namespace RevitAIPlugin.Commands
                 return;
             }
 
-            // Resolved stations are taken from LE and RE in min/max order, because
-            // AssignExactPairV5 may store the pair in either order.
-            c.ResolvedStationMinFt = Math.Min(c.LE, c.RE);
-            c.ResolvedStationMaxFt = Math.Max(c.LE, c.RE);
+            // Resolved stations are taken from StartStation and EndStation in min/max order,
+            // because AssignExactPairV5 may store the pair in either order.
+            c.ResolvedStationMinFt = Math.Min(c.StartStation, c.EndStation);
+            c.ResolvedStationMaxFt = Math.Max(c.StartStation, c.EndStation);
             c.ResolvedStationsValid = true;
         }
 
@@ -334,11 +334,11 @@ namespace RevitAIPlugin.Commands
             }
 
             // The authoritative stations must exist before they are compared; this also seeds them
-            // from L and R if nothing set them earlier.
+            // from StartStation and EndStation if nothing set them earlier.
             EnsureCurtainAuthoritativeStationsV5(c);
             c.AttemptedReferenceMethod = method;
 
-            if (c.RefL == null || c.RefR == null || !c.CurtainAuthoritativeMeasurement)
+            if (c.StartReference == null || c.EndReference == null || !c.CurtainAuthoritativeMeasurement)
             {
                 ClearCurtainPermanentReferencesV5(c);
                 c.ResolvedStationsValid = false;
@@ -352,8 +352,8 @@ namespace RevitAIPlugin.Commands
             double resolvedStart = c.ResolvedStationMinFt;
             double resolvedEnd = c.ResolvedStationMaxFt;
             double resolvedWidth = resolvedEnd - resolvedStart;
-            double authoritativeStart = c.AuthoritativeStationMinFt;
-            double authoritativeEnd = c.AuthoritativeStationMaxFt;
+            double authoritativeStart = c.AuthoritativeStartStation;
+            double authoritativeEnd = c.AuthoritativeEndStation;
             double authoritativeWidth = authoritativeEnd - authoritativeStart;
             // Ends are checked against CurtainAuthoritativeStationTolFt and width against
             // CurtainAuthoritativeWidthTolFt. For example, ends off by +0.005 ft and -0.005 ft
@@ -394,10 +394,10 @@ namespace RevitAIPlugin.Commands
             // Called before every log write so the authoritative fields are always filled and
             // ordered, even on the early failure paths.
             EnsureCurtainAuthoritativeStationsV5(c);
-            double authoritativeWidth = c.AuthoritativeStationMaxFt - c.AuthoritativeStationMinFt;
+            double authoritativeWidth = c.AuthoritativeEndStation - c.AuthoritativeStartStation;
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine("AuthoritativeStartMm=" + FtToMmV5(c.AuthoritativeStationMinFt));
-            sb.AppendLine("AuthoritativeEndMm=" + FtToMmV5(c.AuthoritativeStationMaxFt));
+            sb.AppendLine("AuthoritativeStartMm=" + FtToMmV5(c.AuthoritativeStartStation));
+            sb.AppendLine("AuthoritativeEndMm=" + FtToMmV5(c.AuthoritativeEndStation));
             sb.AppendLine("AuthoritativeWidthMm=" + FtToMmV5(authoritativeWidth));
             sb.AppendLine("AttemptedReferenceMethod=" + (c.AttemptedReferenceMethod ?? string.Empty));
             // When no resolved stations exist, the same keys are written with empty values, so
@@ -408,8 +408,8 @@ namespace RevitAIPlugin.Commands
                 sb.AppendLine("ResolvedStartMm=" + FtToMmV5(c.ResolvedStationMinFt));
                 sb.AppendLine("ResolvedEndMm=" + FtToMmV5(c.ResolvedStationMaxFt));
                 sb.AppendLine("ResolvedWidthMm=" + FtToMmV5(resolvedWidth));
-                sb.AppendLine("StartDifferenceMm=" + FtToMmV5(Math.Abs(c.ResolvedStationMinFt - c.AuthoritativeStationMinFt)));
-                sb.AppendLine("EndDifferenceMm=" + FtToMmV5(Math.Abs(c.ResolvedStationMaxFt - c.AuthoritativeStationMaxFt)));
+                sb.AppendLine("StartDifferenceMm=" + FtToMmV5(Math.Abs(c.ResolvedStationMinFt - c.AuthoritativeStartStation)));
+                sb.AppendLine("EndDifferenceMm=" + FtToMmV5(Math.Abs(c.ResolvedStationMaxFt - c.AuthoritativeEndStation)));
                 sb.AppendLine("WidthDifferenceMm=" + FtToMmV5(Math.Abs(resolvedWidth - authoritativeWidth)));
             }
             else
@@ -427,9 +427,9 @@ namespace RevitAIPlugin.Commands
             sb.AppendLine("FinalReferenceMethod=" + (c.FinalReferenceMethod ?? string.Empty));
             if (c.HasPermanentReference)
             {
-                // With a permanent reference, the logged final width is RE minus LE as stored,
-                // which is negative if the pair was stored end-first.
-                sb.AppendLine("FinalWidthMm=" + FtToMmV5(c.RE - c.LE));
+                // With a permanent reference, the logged final width is EndStation minus
+                // StartStation as stored, which is negative if the pair was stored end-first.
+                sb.AppendLine("FinalWidthMm=" + FtToMmV5(c.EndStation - c.StartStation));
             }
             else if (string.Equals(c.FinalReferenceMethod, "curtain-wall-location-curve-marker-fallback", StringComparison.Ordinal))
             {
@@ -477,14 +477,14 @@ namespace RevitAIPlugin.Commands
             candidate.ResolvedStationsValid = false;
 
             if (TryResolveCurtainAdjacentBasicWallFacesV5(doc, plan, candidate, stationAxis, outwardDirection)
-                && candidate.RefL != null && candidate.RefR != null)
+                && candidate.StartReference != null && candidate.EndReference != null)
             {
                 CaptureCurtainResolvedStationsV5(candidate);
                 double resolvedStart = candidate.ResolvedStationMinFt;
                 double resolvedEnd = candidate.ResolvedStationMaxFt;
                 double resolvedWidth = resolvedEnd - resolvedStart;
-                double authoritativeStart = candidate.AuthoritativeStationMinFt;
-                double authoritativeEnd = candidate.AuthoritativeStationMaxFt;
+                double authoritativeStart = candidate.AuthoritativeStartStation;
+                double authoritativeEnd = candidate.AuthoritativeEndStation;
                 double authoritativeWidth = authoritativeEnd - authoritativeStart;
                 bool endpointsMatch = Math.Abs(resolvedStart - authoritativeStart) <= CurtainAuthoritativeStationTolFt
                     && Math.Abs(resolvedEnd - authoritativeEnd) <= CurtainAuthoritativeStationTolFt
@@ -528,7 +528,7 @@ namespace RevitAIPlugin.Commands
 
             EnsureCurtainAuthoritativeStationsV5(candidate);
 
-            Wall wall = doc.GetElement(candidate.CurtainWallId) as Wall;
+            Wall wall = doc.GetElement(candidate.OpeningId) as Wall;
             if (wall == null)
             {
                 candidate.AttemptedReferenceMethod = "curtain-wall-own-stable-end-faces";
@@ -539,8 +539,8 @@ namespace RevitAIPlugin.Commands
                 return false;
             }
 
-            double authoritativeStart = candidate.AuthoritativeStationMinFt;
-            double authoritativeEnd = candidate.AuthoritativeStationMaxFt;
+            double authoritativeStart = candidate.AuthoritativeStartStation;
+            double authoritativeEnd = candidate.AuthoritativeEndStation;
             List<FaceCandidateV5> faces = CollectVerticalStationFacesV5(doc, plan, wall, stationAxis);
 
             Reference startRef = null;
@@ -556,7 +556,7 @@ namespace RevitAIPlugin.Commands
 
             foreach (FaceCandidateV5 fc in faces)
             {
-                if (fc == null || fc.Face == null || fc.StableReference == null)
+                if (fc == null || fc.Face == null || fc.Reference == null)
                 {
                     continue;
                 }
@@ -568,7 +568,7 @@ namespace RevitAIPlugin.Commands
                 // boundary edges land near the two ends.
                 if (TryGetVerticalBoundaryEdgeStationV5(
                     fc.Face,
-                    fc.BoundaryEdgeIndex,
+                    fc.Transform,
                     stationAxis,
                     authoritativeStart,
                     out startCandidateStation,
@@ -579,7 +579,7 @@ namespace RevitAIPlugin.Commands
                     if (startError <= CurtainExactStationTolFt && startError <= bestStartError)
                     {
                         bestStartError = startError;
-                        startRef = fc.StableReference;
+                        startRef = fc.Reference;
                         startStation = startCandidateStation;
                         startPt = FlattenV5(startCandidatePt);
                     }
@@ -590,7 +590,7 @@ namespace RevitAIPlugin.Commands
                 double endWidthDirection;
                 if (TryGetVerticalBoundaryEdgeStationV5(
                     fc.Face,
-                    fc.BoundaryEdgeIndex,
+                    fc.Transform,
                     stationAxis,
                     authoritativeEnd,
                     out endCandidateStation,
@@ -601,7 +601,7 @@ namespace RevitAIPlugin.Commands
                     if (endError <= CurtainExactStationTolFt && endError <= bestEndError)
                     {
                         bestEndError = endError;
-                        endRef = fc.StableReference;
+                        endRef = fc.Reference;
                         endStation = endCandidateStation;
                         endPt = FlattenV5(endCandidatePt);
                     }
@@ -647,7 +647,7 @@ namespace RevitAIPlugin.Commands
             XYZ stationAxis,
             XYZ outwardDirection)
         {
-            Wall wall = doc.GetElement(candidate.CurtainWallId) as Wall;
+            Wall wall = doc.GetElement(candidate.OpeningId) as Wall;
             if (wall == null)
             {
                 return false;
@@ -658,11 +658,11 @@ namespace RevitAIPlugin.Commands
             // EnsureCurtainAuthoritativeStationsV5 has just set the flag, so the L/R branch is not
             // reached through this path.
             double authoritativeStart = candidate.CurtainAuthoritativeMeasurement
-                ? candidate.AuthoritativeStationMinFt
-                : candidate.L;
+                ? candidate.AuthoritativeStartStation
+                : candidate.StartStation;
             double authoritativeEnd = candidate.CurtainAuthoritativeMeasurement
-                ? candidate.AuthoritativeStationMaxFt
-                : candidate.R;
+                ? candidate.AuthoritativeEndStation
+                : candidate.EndStation;
 
             Reference bestStartRef = null;
             Reference bestEndRef = null;
@@ -726,7 +726,7 @@ namespace RevitAIPlugin.Commands
                     // station is still scored against the end below.
                     if (TryGetVerticalBoundaryEdgeStationV5(
                         fc.Face,
-                        fc.BoundaryEdgeIndex,
+                        fc.Transform,
                         stationAxis,
                         overlapsStart ? authoritativeStart : authoritativeEnd,
                         out candidateStation,
@@ -739,7 +739,7 @@ namespace RevitAIPlugin.Commands
                             if (startError <= AdjacentSearchTolFt && startError <= bestStartDist)
                             {
                                 bestStartDist = startError;
-                                bestStartRef = fc.StableReference;
+                                bestStartRef = fc.Reference;
                                 bestStartStation = candidateStation;
                                 bestStartPt = FlattenV5(candidatePt);
                                 bestStartWallId = GalroLiaElementIdCompat.GetValue(other.Id);
@@ -752,7 +752,7 @@ namespace RevitAIPlugin.Commands
                             if (endError <= AdjacentSearchTolFt && endError <= bestEndDist)
                             {
                                 bestEndDist = endError;
-                                bestEndRef = fc.StableReference;
+                                bestEndRef = fc.Reference;
                                 bestEndStation = candidateStation;
                                 bestEndPt = FlattenV5(candidatePt);
                                 bestEndWallId = GalroLiaElementIdCompat.GetValue(other.Id);
@@ -804,7 +804,7 @@ namespace RevitAIPlugin.Commands
             OpeningCandidateV5 candidate,
             XYZ stationAxis)
         {
-            Wall wall = doc.GetElement(candidate.CurtainWallId) as Wall;
+            Wall wall = doc.GetElement(candidate.OpeningId) as Wall;
             if (wall == null)
             {
                 candidate.AttemptedReferenceMethod = "boundary-mullion-outer-faces";
@@ -841,8 +841,8 @@ namespace RevitAIPlugin.Commands
                 return false;
             }
 
-            double authoritativeStart = candidate.AuthoritativeStationMinFt;
-            double authoritativeEnd = candidate.AuthoritativeStationMaxFt;
+            double authoritativeStart = candidate.AuthoritativeStartStation;
+            double authoritativeEnd = candidate.AuthoritativeEndStation;
             Mullion bestStartMullion = null;
             Mullion bestEndMullion = null;
             Reference bestStartRef = null;

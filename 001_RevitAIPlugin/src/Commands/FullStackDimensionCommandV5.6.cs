@@ -161,11 +161,11 @@ namespace RevitAIPlugin.Commands
 
                     faces.Add(new FaceCandidateV5
                     {
-                        A = pf,
-                        azu = tr,
-                        azv = face,
-                        azw = st,
-                        a = area
+                        Face = pf,
+                        Transform = tr,
+                        Reference = face,
+                        Station = st,
+                        Area = area
                     });
                 }
             }
@@ -176,29 +176,29 @@ namespace RevitAIPlugin.Commands
         /// <summary>
         /// Writes a measured pair into c in ascending station order, so start is never greater than
         /// end whatever order the caller passes. Marks it exact, records the method name, and
-        /// clears C, azc and azd.
+        /// clears DiagnosticNote, UsesFallbackReference and UsedMarkerFallback.
         /// </summary>
         private static void AssignExactPairV5(OpeningCandidateV5 c, Reference a, Reference b, double stationA, double stationB, XYZ pointA, XYZ pointB, string method)
         {
             if (stationA <= stationB)
             {
-                c.ayt = a; c.ayu = b;
-                c.B = stationA; c.b = stationB;
-                c.ayr = pointA; c.ays = pointB;
+                c.StartReference = a; c.EndReference = b;
+                c.StartStation = stationA; c.EndStation = stationB;
+                c.StartPoint = pointA; c.EndPoint = pointB;
             }
             else
             {
-                c.ayt = b; c.ayu = a;
-                c.B = stationB; c.b = stationA;
-                c.ayr = pointB; c.ays = pointA;
+                c.StartReference = b; c.EndReference = a;
+                c.StartStation = stationB; c.EndStation = stationA;
+                c.StartPoint = pointB; c.EndPoint = pointA;
             }
 
-            c.ayw = true;
-            c.ayz = method;
+            c.HasReferences = true;
+            c.ReferenceMethod = method;
 
-            c.C = null;
-            c.azc = false;
-            c.azd = false;
+            c.DiagnosticNote = null;
+            c.UsesFallbackReference = false;
+            c.UsedMarkerFallback = false;
         }
 
         /// <summary>
@@ -357,32 +357,32 @@ namespace RevitAIPlugin.Commands
             {
                 List<FaceCandidateV5> vf = CollectVerticalStationFacesV5(doc, plan, w, stationAxis);
                 if (vf.Count < 2) { failureReason = "Could not find two valid end faces for one of the selected walls."; return false; }
-                List<FaceCandidateV5> os = vf.OrderBy(q => q.azw).ToList();
+                List<FaceCandidateV5> os = vf.OrderBy(q => q.Station).ToList();
                 // When a wall has exactly one qualifying pair, these are its two ends; interior
                 // faces between them are ignored.
                 FaceCandidateV5 eface = os.First(), lface = os.Last();
                 double est, lst; XYZ emid, lmid; double edl;
                 // Searches the face again using its own station as the target. If that fails, the
                 // collected station and the face origin are used instead.
-                if (!TryGetVerticalBoundaryEdgeStationV5(eface.A, eface.azu, stationAxis, eface.azw, out est, out emid, out edl)) { est = eface.azw; emid = FlattenV5(eface.A.Origin); }
+                if (!TryGetVerticalBoundaryEdgeStationV5(eface.Face, eface.Transform, stationAxis, eface.Station, out est, out emid, out edl)) { est = eface.Station; emid = FlattenV5(eface.Face.Origin); }
                 double ldl;
-                if (!TryGetVerticalBoundaryEdgeStationV5(lface.A, lface.azu, stationAxis, lface.azw, out lst, out lmid, out ldl)) { lst = lface.azw; lmid = FlattenV5(lface.A.Origin); }
-                all.Add(new WallChainFaceV5 { A = eface.azv, azs = FlattenV5(emid), azt = est });
-                all.Add(new WallChainFaceV5 { A = lface.azv, azs = FlattenV5(lmid), azt = lst });
+                if (!TryGetVerticalBoundaryEdgeStationV5(lface.Face, lface.Transform, stationAxis, lface.Station, out lst, out lmid, out ldl)) { lst = lface.Station; lmid = FlattenV5(lface.Face.Origin); }
+                all.Add(new WallChainFaceV5 { Reference = eface.Reference, Point = FlattenV5(emid), Station = est });
+                all.Add(new WallChainFaceV5 { Reference = lface.Reference, Point = FlattenV5(lmid), Station = lst });
             }
             // Walls that touch can share one face, which would add two references at one station;
             // keying on the stable string keeps only the first one seen.
             Dictionary<string, WallChainFaceV5> dedup = new Dictionary<string, WallChainFaceV5>();
             foreach (WallChainFaceV5 f in all)
             {
-                if (f == null || f.A == null) continue;
-                string key = StableRefV5(doc, f.A);
+                if (f == null || f.Reference == null) continue;
+                string key = StableRefV5(doc, f.Reference);
                 // When no stable string exists, the element id plus the station to four decimals
                 // stands in as the key, so faces of one element at equal stations still merge.
-                if (string.IsNullOrEmpty(key)) key = RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(f.A.ElementId) + "|" + f.azt.ToString("F4");
+                if (string.IsNullOrEmpty(key)) key = RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(f.Reference.ElementId) + "|" + f.Station.ToString("F4");
                 if (!dedup.ContainsKey(key)) dedup[key] = f;
             }
-            chainFaces = dedup.Values.OrderBy(z => z.azt).ToList();
+            chainFaces = dedup.Values.OrderBy(z => z.Station).ToList();
             if (chainFaces.Count < 2) { failureReason = "Need at least 2 distinct wall faces."; return false; }
             return true;
         }
@@ -397,11 +397,11 @@ namespace RevitAIPlugin.Commands
             if (faces == null) return result;
             foreach (WallChainFaceV5 f in faces)
             {
-                if (f == null || f.A == null) continue;
-                if (IsOpeningOriginWallChainReferenceV5(doc, f.A)) openingOriginRejected++;
+                if (f == null || f.Reference == null) continue;
+                if (IsOpeningOriginWallChainReferenceV5(doc, f.Reference)) openingOriginRejected++;
                 else result.Add(f);
             }
-            return result.OrderBy(z => z.azt).ToList();
+            return result.OrderBy(z => z.Station).ToList();
         }
 
         private static bool IsOpeningOriginWallChainReferenceV5(Document doc, Reference reference)
@@ -438,7 +438,7 @@ namespace RevitAIPlugin.Commands
             List<long> ids = new List<long>(); List<string> stations = new List<string>(); List<string> stable = new List<string>();
             // Stations are logged in millimetres to one decimal, in the same order as faces, so
             // the ids and stations lists line up by position.
-            if (faces != null) foreach (WallChainFaceV5 f in faces) { if (f != null && f.A != null) { ids.Add(RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(f.A.ElementId)); stations.Add(FtToMmV5(f.azt).ToString("0.#")); stable.Add(StableRefV5(doc, f.A) ?? string.Empty); } }
+            if (faces != null) foreach (WallChainFaceV5 f in faces) { if (f != null && f.Reference != null) { ids.Add(RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(f.Reference.ElementId)); stations.Add(FtToMmV5(f.Station).ToString("0.#")); stable.Add(StableRefV5(doc, f.Reference) ?? string.Empty); } }
             log.AppendLine(); log.AppendLine("EXACT STABLE WALL-TO-WALL RESTORATION"); log.AppendLine("-------------------------------------");
             log.AppendLine("side=" + (sideName ?? string.Empty));
             log.AppendLine("stableSourceFile=Backups/V5_AUTO_STABLE_4_OF_4_BASELINE/FullStackDimensionCommandV5.cs");
@@ -467,11 +467,11 @@ namespace RevitAIPlugin.Commands
             HashSet<long> acceptedIds = new HashSet<long>();
             Dictionary<long, List<string>> stationsById = new Dictionary<long, List<string>>();
             Dictionary<long, List<string>> repsById = new Dictionary<long, List<string>>();
-            if (faces != null) foreach (WallChainFaceV5 f in faces) { if (f != null && f.A != null && f.A.ElementId != null) {
-                long id = RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(f.A.ElementId); acceptedIds.Add(id);
+            if (faces != null) foreach (WallChainFaceV5 f in faces) { if (f != null && f.Reference != null && f.Reference.ElementId != null) {
+                long id = RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(f.Reference.ElementId); acceptedIds.Add(id);
                 if (!stationsById.ContainsKey(id)) stationsById[id] = new List<string>(); if (!repsById.ContainsKey(id)) repsById[id] = new List<string>();
-                stationsById[id].Add(FtToMmV5(f.azt).ToString("0.#"));
-                repsById[id].Add(StableRefV5(doc, f.A) ?? string.Empty); }}
+                stationsById[id].Add(FtToMmV5(f.Station).ToString("0.#"));
+                repsById[id].Add(StableRefV5(doc, f.Reference) ?? string.Empty); }}
             foreach (Wall w in inputWalls ?? new List<Wall>()) { if (w != null) {
                 long id = RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(w.Id);
                 List<FaceCandidateV5> rawFaces = CollectVerticalStationFacesV5(doc, plan, w, stationAxis);

@@ -48,20 +48,20 @@ namespace RevitAIPlugin.Commands
                     var r = dim.References[ri];
                     var plannedRef = planned != null && ri < planned.Count ? planned[ri] : null;
 
-                    var plannedElementId = plannedRef != null && plannedRef.A != null
-                        ? GalroLiaElementIdCompat.GetValue(plannedRef.A.ElementId)
+                    var plannedElementId = plannedRef != null && plannedRef.Reference != null
+                        ? GalroLiaElementIdCompat.GetValue(plannedRef.Reference.ElementId)
                         : 0L;
                     var actualElementId = r != null && r.ElementId != null
                         ? GalroLiaElementIdCompat.GetValue(r.ElementId)
                         : 0L;
 
-                    var plannedStable = plannedRef != null ? (StableRefV5(doc, plannedRef.A) ?? string.Empty) : string.Empty;
+                    var plannedStable = plannedRef != null ? (StableRefV5(doc, plannedRef.Reference) ?? string.Empty) : string.Empty;
                     var actualStable = StableRefV5(doc, r) ?? string.Empty;
 
                     // The station always comes from the planned entry at the same index. Actual
                     // references beyond the planned count log "n/a" and do not widen the min/max
                     // range.
-                    var station = plannedRef != null ? plannedRef.azt : double.NaN;
+                    var station = plannedRef != null ? plannedRef.Station : double.NaN;
                     var stationForLine = station;
 
                     var openingOrigin = IsOpeningOriginWallChainReferenceV5(doc, r);
@@ -214,7 +214,7 @@ namespace RevitAIPlugin.Commands
 
             var refs = new ReferenceArray();
             foreach (var edge in chain)
-                refs.Append(edge.A);
+                refs.Append(edge.Reference);
 
             // Set only once a creation call is actually made, so callers can tell a planning
             // failure apart from a Revit rejection.
@@ -352,16 +352,16 @@ namespace RevitAIPlugin.Commands
             var edges = new List<OpeningEdgeV5>();
             edges.Add(new OpeningEdgeV5
             {
-                A = fRefStart,
-                azx = fStart,
-                azy = fPointStart,
-                azz = fRefStart.ElementId,
-                baa = "Facade",
-                a = "FacadeStart",
-                bab = true,
-                bac = false,
-                B = true,
-                b = false
+                Reference = fRefStart,
+                Station = fStart,
+                Point = fPointStart,
+                SourceElementId = fRefStart.ElementId,
+                SourceCategory = "Facade",
+                Role = "FacadeStart",
+                IsStart = true,
+                FromMarker = false,
+                IsFacadeTerminal = true,
+                IsOpeningJamb = false
             });
 
             if (candidates != null)
@@ -370,25 +370,25 @@ namespace RevitAIPlugin.Commands
                 {
                     // An opening contributes only if both flags are set and both edge references
                     // exist. Otherwise it is skipped silently, without a log line.
-                    if (opening == null || !opening.ayv || !opening.ayw || opening.ayt == null || opening.ayu == null)
+                    if (opening == null || !opening.IsVisible || !opening.HasReferences || opening.StartReference == null || opening.EndReference == null)
                         continue;
 
                     // The tolerance widens the range on both sides. With tol = 0.01 ft and a range
                     // of 0..30 ft, an edge at -0.005 ft is accepted and one at -0.02 ft is
                     // rejected.
-                    var startInRange = opening.B >= minStation - tol && opening.B <= maxStation + tol;
-                    var endInRange = opening.b >= minStation - tol && opening.b <= maxStation + tol;
+                    var startInRange = opening.StartStation >= minStation - tol && opening.StartStation <= maxStation + tol;
+                    var endInRange = opening.EndStation >= minStation - tol && opening.EndStation <= maxStation + tol;
 
                     if (!startInRange && diagnosticLog != null)
                     {
                         diagnosticLog.AppendLine("RejectedOpeningEdgeOutsideOverallRange=sourceElementId=" +
-                            GalroLiaElementIdCompat.GetValue(opening.A) + " role=OpeningStart stationMm=" + FtToMmV5(opening.B));
+                            GalroLiaElementIdCompat.GetValue(opening.OpeningId) + " role=OpeningStart stationMm=" + FtToMmV5(opening.StartStation));
                     }
 
                     if (!endInRange && diagnosticLog != null)
                     {
                         diagnosticLog.AppendLine("RejectedOpeningEdgeOutsideOverallRange=sourceElementId=" +
-                            GalroLiaElementIdCompat.GetValue(opening.A) + " role=OpeningEnd stationMm=" + FtToMmV5(opening.b));
+                            GalroLiaElementIdCompat.GetValue(opening.OpeningId) + " role=OpeningEnd stationMm=" + FtToMmV5(opening.EndStation));
                     }
 
                     // An opening is used only when both of its edges fall in range. A half-in
@@ -398,46 +398,46 @@ namespace RevitAIPlugin.Commands
 
                     edges.Add(new OpeningEdgeV5
                     {
-                        A = opening.ayt,
-                        azx = opening.B,
-                        azy = opening.ayr,
-                        azz = opening.A,
-                        baa = opening.aym,
-                        a = "OpeningStart",
-                        bab = true,
-                        bac = opening.azc || opening.azd,
-                        B = false,
-                        b = true
+                        Reference = opening.StartReference,
+                        Station = opening.StartStation,
+                        Point = opening.StartPoint,
+                        SourceElementId = opening.OpeningId,
+                        SourceCategory = opening.CategoryName,
+                        Role = "OpeningStart",
+                        IsStart = true,
+                        FromMarker = opening.UsesFallbackReference || opening.UsedMarkerFallback,
+                        IsFacadeTerminal = false,
+                        IsOpeningJamb = true
                     });
 
                     edges.Add(new OpeningEdgeV5
                     {
-                        A = opening.ayu,
-                        azx = opening.b,
-                        azy = opening.ays,
-                        azz = opening.A,
-                        baa = opening.aym,
-                        a = "OpeningEnd",
-                        bab = false,
-                        bac = opening.azc || opening.azd,
-                        B = false,
-                        b = true
+                        Reference = opening.EndReference,
+                        Station = opening.EndStation,
+                        Point = opening.EndPoint,
+                        SourceElementId = opening.OpeningId,
+                        SourceCategory = opening.CategoryName,
+                        Role = "OpeningEnd",
+                        IsStart = false,
+                        FromMarker = opening.UsesFallbackReference || opening.UsedMarkerFallback,
+                        IsFacadeTerminal = false,
+                        IsOpeningJamb = true
                     });
                 }
             }
 
             edges.Add(new OpeningEdgeV5
             {
-                A = fRefEnd,
-                azx = fEnd,
-                azy = fPointEnd,
-                azz = fRefEnd.ElementId,
-                baa = "Facade",
-                a = "FacadeEnd",
-                bab = false,
-                bac = false,
-                B = true,
-                b = false
+                Reference = fRefEnd,
+                Station = fEnd,
+                Point = fPointEnd,
+                SourceElementId = fRefEnd.ElementId,
+                SourceCategory = "Facade",
+                Role = "FacadeEnd",
+                IsStart = false,
+                FromMarker = false,
+                IsFacadeTerminal = true,
+                IsOpeningJamb = false
             });
 
             // Dedup can reorder or drop edges, so the ends are checked again afterwards. The chain
@@ -450,8 +450,8 @@ namespace RevitAIPlugin.Commands
                 return false;
             }
 
-            var finalStart = StableRefV5(doc, chain[0].A) ?? string.Empty;
-            var finalEnd = StableRefV5(doc, chain[chain.Count - 1].A) ?? string.Empty;
+            var finalStart = StableRefV5(doc, chain[0].Reference) ?? string.Empty;
+            var finalEnd = StableRefV5(doc, chain[chain.Count - 1].Reference) ?? string.Empty;
             var expectedOverallStart = StableRefV5(doc, fRefStart) ?? string.Empty;
             var expectedOverallEnd = StableRefV5(doc, fRefEnd) ?? string.Empty;
 
@@ -478,16 +478,16 @@ namespace RevitAIPlugin.Commands
         private static List<OpeningEdgeV5> DeduplicateArchitecturalOpeningChainV5(Document doc, List<OpeningEdgeV5> edges)
         {
             var sorted = edges
-                .Where(e => e != null && e.A != null && e.azy != null)
-                .OrderBy(e => e.azx)
-                .ThenBy(e => RoleSortKeyV5(e.a))
+                .Where(e => e != null && e.Reference != null && e.Point != null)
+                .OrderBy(e => e.Station)
+                .ThenBy(e => RoleSortKeyV5(e.Role))
                 .ToList();
 
             var result = new List<OpeningEdgeV5>();
             var seenStable = new HashSet<string>();
             foreach (var edge in sorted)
             {
-                var stable = StableRefV5(doc, edge.A);
+                var stable = StableRefV5(doc, edge.Reference);
                 // HashSet.Add returns false on a repeat, so the second edge with the same stable
                 // representation is skipped even if its station differs. Empty representations
                 // bypass this check.
@@ -499,7 +499,7 @@ namespace RevitAIPlugin.Commands
                 OpeningEdgeV5 existing = null;
                 foreach (var item in result)
                 {
-                    if (Math.Abs(item.azx - edge.azx) <= EdgeDedupTolFt)
+                    if (Math.Abs(item.Station - edge.Station) <= EdgeDedupTolFt)
                     {
                         existing = item;
                         break;
@@ -508,7 +508,7 @@ namespace RevitAIPlugin.Commands
 
                 if (existing != null)
                 {
-                    var existingStable = StableRefV5(doc, existing.A);
+                    var existingStable = StableRefV5(doc, existing.Reference);
                     if (!string.IsNullOrEmpty(stable) && string.Equals(stable, existingStable, StringComparison.Ordinal))
                         continue;
 
@@ -517,7 +517,7 @@ namespace RevitAIPlugin.Commands
                     // by TryBuildArchitecturalOpeningChainV5 sets one of these flags, so for that
                     // input a near-coincident pair survives here and only the
                     // stable-representation test removes duplicates.
-                    if (edge.B || edge.b || existing.B || existing.b)
+                    if (edge.IsFacadeTerminal || edge.IsOpeningJamb || existing.IsFacadeTerminal || existing.IsOpeningJamb)
                         result.Add(edge);
                     continue;
                 }
@@ -533,8 +533,8 @@ namespace RevitAIPlugin.Commands
 
             // Re-sorts because the restored terminals were appended at the end of the list.
             return result
-                .OrderBy(e => e.azx)
-                .ThenBy(e => RoleSortKeyV5(e.a))
+                .OrderBy(e => e.Station)
+                .ThenBy(e => RoleSortKeyV5(e.Role))
                 .ToList();
         }
 
@@ -557,14 +557,14 @@ namespace RevitAIPlugin.Commands
         private static void EnsureFacadeTerminalPreservedV5(Document doc, List<OpeningEdgeV5> orderedSource, List<OpeningEdgeV5> result, bool isStart)
         {
             var role = isStart ? "FacadeStart" : "FacadeEnd";
-            if (result.Any(e => string.Equals(e.a, role, StringComparison.Ordinal)))
+            if (result.Any(e => string.Equals(e.Role, role, StringComparison.Ordinal)))
                 return;
 
-            var terminal = orderedSource.FirstOrDefault(e => string.Equals(e.a, role, StringComparison.Ordinal));
+            var terminal = orderedSource.FirstOrDefault(e => string.Equals(e.Role, role, StringComparison.Ordinal));
             if (terminal == null) return;
 
             result.Add(terminal);
-            StableRefV5(doc, terminal.A);
+            StableRefV5(doc, terminal.Reference);
         }
 
         /// <summary>
@@ -586,18 +586,18 @@ namespace RevitAIPlugin.Commands
             {
                 var e = chain[i];
                 diagnosticLog.AppendLine("index=" + i);
-                diagnosticLog.AppendLine("role=" + (e != null ? (e.a ?? string.Empty) : ""));
-                diagnosticLog.AppendLine("stationMm=" + (e != null ? FtToMmV5(e.azx).ToString() : ""));
+                diagnosticLog.AppendLine("role=" + (e != null ? (e.Role ?? string.Empty) : ""));
+                diagnosticLog.AppendLine("stationMm=" + (e != null ? FtToMmV5(e.Station).ToString() : ""));
                 diagnosticLog.AppendLine("sourceElementId=" +
-                    (e != null && e.azz != null ? GalroLiaElementIdCompat.GetValue(e.azz).ToString() : ""));
-                diagnosticLog.AppendLine("openingType=" + (e != null ? (e.baa ?? string.Empty) : ""));
+                    (e != null && e.SourceElementId != null ? GalroLiaElementIdCompat.GetValue(e.SourceElementId).ToString() : ""));
+                diagnosticLog.AppendLine("openingType=" + (e != null ? (e.SourceCategory ?? string.Empty) : ""));
 
                 long referenceElementId = 0L;
                 var stable = string.Empty;
-                if (e != null && e.A != null && doc != null)
+                if (e != null && e.Reference != null && doc != null)
                 {
-                    try { referenceElementId = GalroLiaElementIdCompat.GetValue(e.A.ElementId); } catch { referenceElementId = 0L; }
-                    stable = StableRefV5(doc, e.A) ?? string.Empty;
+                    try { referenceElementId = GalroLiaElementIdCompat.GetValue(e.Reference.ElementId); } catch { referenceElementId = 0L; }
+                    stable = StableRefV5(doc, e.Reference) ?? string.Empty;
                 }
 
                 diagnosticLog.AppendLine("referenceElementId=" + referenceElementId);
@@ -612,12 +612,12 @@ namespace RevitAIPlugin.Commands
             {
                 var left = chain[i];
                 var right = chain[i + 1];
-                var lenFt = right != null && left != null ? right.azx - left.azx : 0.0;
+                var lenFt = right != null && left != null ? right.Station - left.Station : 0.0;
                 diagnosticLog.AppendLine("segmentIndex=" + i);
-                diagnosticLog.AppendLine("startRole=" + (left != null ? (left.a ?? string.Empty) : ""));
-                diagnosticLog.AppendLine("endRole=" + (right != null ? (right.a ?? string.Empty) : ""));
-                diagnosticLog.AppendLine("startStationMm=" + (left != null ? FtToMmV5(left.azx).ToString() : ""));
-                diagnosticLog.AppendLine("endStationMm=" + (right != null ? FtToMmV5(right.azx).ToString() : ""));
+                diagnosticLog.AppendLine("startRole=" + (left != null ? (left.Role ?? string.Empty) : ""));
+                diagnosticLog.AppendLine("endRole=" + (right != null ? (right.Role ?? string.Empty) : ""));
+                diagnosticLog.AppendLine("startStationMm=" + (left != null ? FtToMmV5(left.Station).ToString() : ""));
+                diagnosticLog.AppendLine("endStationMm=" + (right != null ? FtToMmV5(right.Station).ToString() : ""));
                 diagnosticLog.AppendLine("lengthMm=" + FtToMmV5(lenFt));
             }
         }

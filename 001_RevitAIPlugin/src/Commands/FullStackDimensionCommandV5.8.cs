@@ -221,8 +221,8 @@ namespace RevitAIPlugin.Commands
             OpeningCandidateV5 gw05 = null;
             foreach (OpeningCandidateV5 x in candidates)
             {
-                if (x == null || x.SourceElementId == null) continue;
-                if (GalroLiaElementIdCompat.GetValue(x.SourceElementId) == Gw05CurtainSourceElementIdForDiag)
+                if (x == null || x.OpeningId == null) continue;
+                if (GalroLiaElementIdCompat.GetValue(x.OpeningId) == Gw05CurtainSourceElementIdForDiag)
                 {
                     gw05 = x;
                     break;
@@ -234,42 +234,42 @@ namespace RevitAIPlugin.Commands
 
             diagnosticLog.AppendLine();
             diagnosticLog.AppendLine("=== GW05 CURTAIN REFERENCE OWNERSHIP ===");
-            diagnosticLog.AppendLine("CurtainWallId=" + GalroLiaElementIdCompat.GetValue(gw05.SourceElementId).ToString());
-            diagnosticLog.AppendLine("ApproximateStartMm=" + FtToMmV5(gw05.ApproxStart).ToString());
-            diagnosticLog.AppendLine("ApproximateEndMm=" + FtToMmV5(gw05.ApproxEnd).ToString());
-            diagnosticLog.AppendLine("ApproximateWidthMm=" + FtToMmV5(gw05.ApproxEnd - gw05.ApproxStart).ToString());
+            diagnosticLog.AppendLine("CurtainWallId=" + GalroLiaElementIdCompat.GetValue(gw05.OpeningId).ToString());
+            diagnosticLog.AppendLine("ApproximateStartMm=" + FtToMmV5(gw05.ApproxStartStation).ToString());
+            diagnosticLog.AppendLine("ApproximateEndMm=" + FtToMmV5(gw05.ApproxEndStation).ToString());
+            diagnosticLog.AppendLine("ApproximateWidthMm=" + FtToMmV5(gw05.ApproxEndStation - gw05.ApproxStartStation).ToString());
             // Called before the Authoritative values are read so they are populated for this
             // candidate before logging.
             EnsureCurtainAuthoritativeStationsV5(gw05);
-            diagnosticLog.AppendLine("AuthoritativeStartMm=" + FtToMmV5(gw05.AuthoritativeStart).ToString());
-            diagnosticLog.AppendLine("AuthoritativeEndMm=" + FtToMmV5(gw05.AuthoritativeEnd).ToString());
-            diagnosticLog.AppendLine("AuthoritativeWidthMm=" + FtToMmV5(gw05.AuthoritativeEnd - gw05.AuthoritativeStart).ToString());
-            if (!string.IsNullOrEmpty(gw05.CurtainReferenceAttempts))
+            diagnosticLog.AppendLine("AuthoritativeStartMm=" + FtToMmV5(gw05.AuthoritativeStartStation).ToString());
+            diagnosticLog.AppendLine("AuthoritativeEndMm=" + FtToMmV5(gw05.AuthoritativeEndStation).ToString());
+            diagnosticLog.AppendLine("AuthoritativeWidthMm=" + FtToMmV5(gw05.AuthoritativeEndStation - gw05.AuthoritativeStartStation).ToString());
+            if (!string.IsNullOrEmpty(gw05.ReferenceAttemptLogEntry))
             {
                 diagnosticLog.AppendLine("CURTAIN_REFERENCE_ATTEMPTS");
-                diagnosticLog.Append(gw05.CurtainReferenceAttempts);
+                diagnosticLog.Append(gw05.ReferenceAttemptLogEntry);
             }
             diagnosticLog.AppendLine("FinalReferenceMethod=" + (gw05.ReferenceMethod ?? string.Empty));
             diagnosticLog.AppendLine("ReferenceMethod=" + (gw05.ReferenceMethod ?? string.Empty));
-            diagnosticLog.AppendLine("HasUsableReferences=" + (gw05.HasUsableReferences ? "yes" : "no"));
-            diagnosticLog.AppendLine("UsesMarkerFallback=" + (gw05.UsesMarkerFallback ? "yes" : "no"));
-            if (gw05.HasUsableReferences)
-                diagnosticLog.AppendLine("FinalWidthMm=" + FtToMmV5(gw05.ExactEnd - gw05.ExactStart).ToString());
+            diagnosticLog.AppendLine("HasUsableReferences=" + (gw05.HasReferences ? "yes" : "no"));
+            diagnosticLog.AppendLine("UsesMarkerFallback=" + (gw05.UsedMarkerFallback ? "yes" : "no"));
+            if (gw05.HasReferences)
+                diagnosticLog.AppendLine("FinalWidthMm=" + FtToMmV5(gw05.EndStation - gw05.StartStation).ToString());
 
             AppendOneReferenceOwnershipDiagV5(
                 doc, diagnosticLog,
                 "Start",
                 gw05.StartReference, gw05.StartPoint,
-                gw05.SourceElementId);
+                gw05.OpeningId);
 
             AppendOneReferenceOwnershipDiagV5(
                 doc, diagnosticLog,
                 "End",
                 gw05.EndReference, gw05.EndPoint,
-                gw05.SourceElementId);
+                gw05.OpeningId);
 
             XYZ locStart, locEnd;
-            GetCurtainLocationEndpointsV5(doc, gw05.SourceElementId, out locStart, out locEnd);
+            GetCurtainLocationEndpointsV5(doc, gw05.OpeningId, out locStart, out locEnd);
             diagnosticLog.AppendLine(
                 "StartReferenceDistanceFromLocationEndpointMm=" +
                 FormatDistanceToNearestEndpointMmV5(gw05.StartPoint, locStart, locEnd));
@@ -279,16 +279,16 @@ namespace RevitAIPlugin.Commands
 
             diagnosticLog.AppendLine(
                 "AdjacentBasicWallIdForStartReference=" +
-                (gw05.AdjacentStartWallId > 0 ? gw05.AdjacentStartWallId.ToString() : "none"));
+                (gw05.CurtainStartFallbackWallId > 0 ? gw05.CurtainStartFallbackWallId.ToString() : "none"));
             diagnosticLog.AppendLine(
                 "AdjacentBasicWallIdForEndReference=" +
-                (gw05.AdjacentEndWallId > 0 ? gw05.AdjacentEndWallId.ToString() : "none"));
+                (gw05.CurtainEndFallbackWallId > 0 ? gw05.CurtainEndFallbackWallId.ToString() : "none"));
             // Ids of zero or below mean no adjacent wall was resolved for that end.
-            if (gw05.AdjacentStartWallId > 0 || gw05.AdjacentEndWallId > 0)
+            if (gw05.CurtainStartFallbackWallId > 0 || gw05.CurtainEndFallbackWallId > 0)
             {
                 diagnosticLog.AppendLine(
                     "AdjacentBasicWallIdsSelectedByTryResolveCurtainAdjacent=" +
-                    gw05.AdjacentStartWallId.ToString() + "," + gw05.AdjacentEndWallId.ToString());
+                    gw05.CurtainStartFallbackWallId.ToString() + "," + gw05.CurtainEndFallbackWallId.ToString());
             }
             else
             {
@@ -502,9 +502,9 @@ namespace RevitAIPlugin.Commands
                 sb.AppendLine("selectedWallIds=" + string.Join(",", selectedWalls.Select(w => GalroLiaElementIdCompat.GetValue(w.Id)).ToArray()));
                 sb.AppendLine();
 
-                int doorCount = candidates.Count(c => c.OpeningType == "Door");
-                int windowCount = candidates.Count(c => c.OpeningType == "Window");
-                int curtainCount = candidates.Count(c => c.OpeningType == "CurtainWall");
+                int doorCount = candidates.Count(c => c.CategoryName == "Door");
+                int windowCount = candidates.Count(c => c.CategoryName == "Window");
+                int curtainCount = candidates.Count(c => c.CategoryName == "CurtainWall");
                 sb.AppendLine("CANDIDATE TOTALS");
                 sb.AppendLine("----------------");
                 sb.AppendLine("doorCandidates=" + doorCount.ToString());
@@ -515,45 +515,45 @@ namespace RevitAIPlugin.Commands
 
                 // Candidates are listed in approximate station order so the report reads along the
                 // wall.
-                foreach (OpeningCandidateV5 o in candidates.OrderBy(x => x.ApproxStart))
+                foreach (OpeningCandidateV5 o in candidates.OrderBy(x => x.ApproxStartStation))
                 {
-                    double apxW = o.ApproxEnd - o.ApproxStart;
-                    double usableW = o.HasUsableReferences ? o.ExactEnd - o.ExactStart : 0.0;
+                    double apxW = o.ApproxEndStation - o.ApproxStartStation;
+                    double usableW = o.HasReferences ? o.EndStation - o.StartStation : 0.0;
 
-                    sb.AppendLine("OpeningType=" + o.OpeningType);
-                    sb.AppendLine("SourceElementId=" + GalroLiaElementIdCompat.GetValue(o.SourceElementId).ToString());
+                    sb.AppendLine("OpeningType=" + o.CategoryName);
+                    sb.AppendLine("SourceElementId=" + GalroLiaElementIdCompat.GetValue(o.OpeningId).ToString());
                     sb.AppendLine("HostWallId=" + GalroLiaElementIdCompat.GetValue(o.HostWallId).ToString());
-                    sb.AppendLine("ApproximateStartMm=" + FtToMmV5(o.ApproxStart).ToString());
-                    sb.AppendLine("ApproximateEndMm=" + FtToMmV5(o.ApproxEnd).ToString());
+                    sb.AppendLine("ApproximateStartMm=" + FtToMmV5(o.ApproxStartStation).ToString());
+                    sb.AppendLine("ApproximateEndMm=" + FtToMmV5(o.ApproxEndStation).ToString());
                     sb.AppendLine("ApproximateWidthMm=" + FtToMmV5(apxW).ToString());
 
-                    if (o.OpeningType == "CurtainWall")
+                    if (o.CategoryName == "CurtainWall")
                     {
                         EnsureCurtainAuthoritativeStationsV5(o);
-                        double authoritativeW = o.AuthoritativeEnd - o.AuthoritativeStart;
-                        sb.AppendLine("AuthoritativeStartMm=" + FtToMmV5(o.AuthoritativeStart).ToString());
-                        sb.AppendLine("AuthoritativeEndMm=" + FtToMmV5(o.AuthoritativeEnd).ToString());
+                        double authoritativeW = o.AuthoritativeEndStation - o.AuthoritativeStartStation;
+                        sb.AppendLine("AuthoritativeStartMm=" + FtToMmV5(o.AuthoritativeStartStation).ToString());
+                        sb.AppendLine("AuthoritativeEndMm=" + FtToMmV5(o.AuthoritativeEndStation).ToString());
                         sb.AppendLine("AuthoritativeWidthMm=" + FtToMmV5(authoritativeW).ToString());
 
-                        if (!string.IsNullOrEmpty(o.CurtainReferenceAttempts))
+                        if (!string.IsNullOrEmpty(o.ReferenceAttemptLogEntry))
                         {
                             sb.AppendLine("CURTAIN_REFERENCE_ATTEMPTS");
-                            sb.Append(o.CurtainReferenceAttempts);
+                            sb.Append(o.ReferenceAttemptLogEntry);
                             // Keeps the next key on its own line when the attempt text does not
                             // end with a newline.
-                            if (!o.CurtainReferenceAttempts.EndsWith("\n"))
+                            if (!o.ReferenceAttemptLogEntry.EndsWith("\n"))
                                 sb.AppendLine();
                         }
                         sb.AppendLine("AttemptedReferenceMethod=" + (o.AttemptedReferenceMethod ?? string.Empty));
 
-                        if (o.HasResolvedStations)
+                        if (o.ResolvedStationsValid)
                         {
-                            double resolvedW = o.ResolvedEnd - o.ResolvedStart;
-                            sb.AppendLine("ResolvedStartMm=" + FtToMmV5(o.ResolvedStart).ToString());
-                            sb.AppendLine("ResolvedEndMm=" + FtToMmV5(o.ResolvedEnd).ToString());
+                            double resolvedW = o.ResolvedStationMaxFt - o.ResolvedStationMinFt;
+                            sb.AppendLine("ResolvedStartMm=" + FtToMmV5(o.ResolvedStationMinFt).ToString());
+                            sb.AppendLine("ResolvedEndMm=" + FtToMmV5(o.ResolvedStationMaxFt).ToString());
                             sb.AppendLine("ResolvedWidthMm=" + FtToMmV5(resolvedW).ToString());
-                            sb.AppendLine("StartDifferenceMm=" + FtToMmV5(Math.Abs(o.ResolvedStart - o.AuthoritativeStart)).ToString());
-                            sb.AppendLine("EndDifferenceMm=" + FtToMmV5(Math.Abs(o.ResolvedEnd - o.AuthoritativeEnd)).ToString());
+                            sb.AppendLine("StartDifferenceMm=" + FtToMmV5(Math.Abs(o.ResolvedStationMinFt - o.AuthoritativeStartStation)).ToString());
+                            sb.AppendLine("EndDifferenceMm=" + FtToMmV5(Math.Abs(o.ResolvedStationMaxFt - o.AuthoritativeEndStation)).ToString());
                             sb.AppendLine("WidthDifferenceMm=" + FtToMmV5(Math.Abs(resolvedW - authoritativeW)).ToString());
                         }
                         sb.AppendLine("ReferencePairAccepted=" + (o.ReferencePairAccepted ? "yes" : "no"));
@@ -564,33 +564,33 @@ namespace RevitAIPlugin.Commands
                         // prints blank.
                         sb.AppendLine(
                             "FinalWidthMm=" +
-                            (o.HasUsableReferences ? FtToMmV5(usableW).ToString()
+                            (o.HasReferences ? FtToMmV5(usableW).ToString()
                                 : (string.Equals(o.ReferenceMethod, "curtain-wall-location-curve-marker-fallback", StringComparison.Ordinal)
                                     ? FtToMmV5(authoritativeW).ToString() : string.Empty)));
-                        sb.AppendLine("UsesMarkerFallback=" + (o.UsesMarkerFallback ? "yes" : "no"));
+                        sb.AppendLine("UsesMarkerFallback=" + (o.UsedMarkerFallback ? "yes" : "no"));
                     }
 
-                    sb.AppendLine("VisibilitySamplesClear=" + o.VisibilitySamplesClear.ToString());
+                    sb.AppendLine("VisibilitySamplesClear=" + o.ClearSampleCount.ToString());
                     sb.AppendLine("IsVisible=" + (o.IsVisible ? "yes" : "no"));
-                    sb.AppendLine("VisibilityReason=" + (o.VisibilityReason ?? string.Empty));
+                    sb.AppendLine("VisibilityReason=" + (o.RejectionReason ?? string.Empty));
                     sb.AppendLine("ReferenceMethod=" + (o.ReferenceMethod ?? string.Empty));
-                    sb.AppendLine("HasUsableReferences=" + (o.HasUsableReferences ? "yes" : "no"));
-                    sb.AppendLine("ExactStartMm=" + (o.HasUsableReferences ? FtToMmV5(o.ExactStart).ToString() : ""));
-                    sb.AppendLine("ExactEndMm=" + (o.HasUsableReferences ? FtToMmV5(o.ExactEnd).ToString() : ""));
-                    sb.AppendLine("ExactWidthMm=" + (o.HasUsableReferences ? FtToMmV5(usableW).ToString() : ""));
+                    sb.AppendLine("HasUsableReferences=" + (o.HasReferences ? "yes" : "no"));
+                    sb.AppendLine("ExactStartMm=" + (o.HasReferences ? FtToMmV5(o.StartStation).ToString() : ""));
+                    sb.AppendLine("ExactEndMm=" + (o.HasReferences ? FtToMmV5(o.EndStation).ToString() : ""));
+                    sb.AppendLine("ExactWidthMm=" + (o.HasReferences ? FtToMmV5(usableW).ToString() : ""));
                     sb.AppendLine("FailureReason=" + (o.FailureReason ?? string.Empty));
                     sb.AppendLine();
                 }
 
-                int visibleDoors = candidates.Count(c => c.OpeningType == "Door" && c.IsVisible);
-                int visibleWindows = candidates.Count(c => c.OpeningType == "Window" && c.IsVisible);
-                int visibleCurtains = candidates.Count(c => c.OpeningType == "CurtainWall" && c.IsVisible);
+                int visibleDoors = candidates.Count(c => c.CategoryName == "Door" && c.IsVisible);
+                int visibleWindows = candidates.Count(c => c.CategoryName == "Window" && c.IsVisible);
+                int visibleCurtains = candidates.Count(c => c.CategoryName == "CurtainWall" && c.IsVisible);
                 int hidden = candidates.Count(c => !c.IsVisible);
                 // The method strings here must match the ReferenceMethod values set elsewhere
                 // exactly, or the counts silently become zero.
-                int permanentRef = candidates.Count(c => c.HasUsableReferences && (c.ReferenceMethod == "host-reference-permanent-face" || c.ReferenceMethod == "mullion-chain-mask"));
+                int permanentRef = candidates.Count(c => c.HasReferences && (c.ReferenceMethod == "host-reference-permanent-face" || c.ReferenceMethod == "mullion-chain-mask"));
                 int markerFallbackCount = candidates.Count(c => c.ReferenceMethod == "host-marker-fallback" || c.ReferenceMethod == "curtain-wall-location-curve-marker-fallback");
-                int readyCount = candidates.Count(c => c.IsVisible && c.HasUsableReferences);
+                int readyCount = candidates.Count(c => c.IsVisible && c.HasReferences);
 
                 sb.AppendLine("SUMMARY");
                 sb.AppendLine("-------");

@@ -285,66 +285,9 @@ namespace RevitAIPlugin.Commands
             public long CurtainStartFallbackWallId;
             public long CurtainEndFallbackWallId;
 
-            // The same values under the spellings of the other pieces (V5.2, V5.4 to V5.8). The
-            // reference pair found for an opening (exact faces, family references or markers)
+            // The reference pair found for an opening (exact faces, family references or markers)
             // lives in StartReference/EndReference, StartStation/EndStation and
             // StartPoint/EndPoint, which the opening chain reads.
-            public ElementId A { get { return OpeningId; } set { OpeningId = value; } }
-            public ElementId SourceId { get { return OpeningId; } set { OpeningId = value; } }
-            public ElementId SourceElementId { get { return OpeningId; } set { OpeningId = value; } }
-            public ElementId CurtainWallId { get { return OpeningId; } set { OpeningId = value; } }
-            public string aym { get { return CategoryName; } set { CategoryName = value; } }
-            public string OpeningKind { get { return CategoryName; } set { CategoryName = value; } }
-            public string OpeningType { get { return CategoryName; } set { CategoryName = value; } }
-            public bool ayv { get { return IsVisible; } set { IsVisible = value; } }
-            public bool Visible { get { return IsVisible; } set { IsVisible = value; } }
-            public string VisibilityReason { get { return RejectionReason; } set { RejectionReason = value; } }
-            public int VisibilitySamplesClear { get { return ClearSampleCount; } set { ClearSampleCount = value; } }
-            public Reference ayt { get { return StartReference; } set { StartReference = value; } }
-            public Reference RefL { get { return StartReference; } set { StartReference = value; } }
-            public Reference LeftRef { get { return StartReference; } set { StartReference = value; } }
-            public Reference ayu { get { return EndReference; } set { EndReference = value; } }
-            public Reference RefR { get { return EndReference; } set { EndReference = value; } }
-            public Reference RightRef { get { return EndReference; } set { EndReference = value; } }
-            public double B { get { return StartStation; } set { StartStation = value; } }
-            public double L { get { return StartStation; } set { StartStation = value; } }
-            public double LE { get { return StartStation; } set { StartStation = value; } }
-            public double ExactStart { get { return StartStation; } set { StartStation = value; } }
-            public double ReferenceStartStation { get { return StartStation; } set { StartStation = value; } }
-            public double b { get { return EndStation; } set { EndStation = value; } }
-            public double R { get { return EndStation; } set { EndStation = value; } }
-            public double RE { get { return EndStation; } set { EndStation = value; } }
-            public double ExactEnd { get { return EndStation; } set { EndStation = value; } }
-            public double ReferenceEndStation { get { return EndStation; } set { EndStation = value; } }
-            public Autodesk.Revit.DB.XYZ ayr { get { return StartPoint; } set { StartPoint = value; } }
-            public Autodesk.Revit.DB.XYZ PtL { get { return StartPoint; } set { StartPoint = value; } }
-            public Autodesk.Revit.DB.XYZ ReferenceStartPoint { get { return StartPoint; } set { StartPoint = value; } }
-            public Autodesk.Revit.DB.XYZ ays { get { return EndPoint; } set { EndPoint = value; } }
-            public Autodesk.Revit.DB.XYZ PtR { get { return EndPoint; } set { EndPoint = value; } }
-            public Autodesk.Revit.DB.XYZ ReferenceEndPoint { get { return EndPoint; } set { EndPoint = value; } }
-            public bool ayw { get { return HasReferences; } set { HasReferences = value; } }
-            public bool HasUsableReferences { get { return HasReferences; } set { HasReferences = value; } }
-            public bool ReferenceCreated { get { return HasReferences; } set { HasReferences = value; } }
-            public string ayz { get { return ReferenceMethod; } set { ReferenceMethod = value; } }
-            public string ResolutionMethod { get { return ReferenceMethod; } set { ReferenceMethod = value; } }
-            public string C { get { return DiagnosticNote; } set { DiagnosticNote = value; } }
-            public bool azc { get { return UsesFallbackReference; } set { UsesFallbackReference = value; } }
-            public bool azd { get { return UsedMarkerFallback; } set { UsedMarkerFallback = value; } }
-            public bool UsesMarker { get { return UsedMarkerFallback; } set { UsedMarkerFallback = value; } }
-            public bool UsesMarkerFallback { get { return UsedMarkerFallback; } set { UsedMarkerFallback = value; } }
-            public bool MarkerFallbackUsed { get { return UsedMarkerFallback; } set { UsedMarkerFallback = value; } }
-            public double ApproxStart { get { return ApproxStartStation; } set { ApproxStartStation = value; } }
-            public double ApproxEnd { get { return ApproxEndStation; } set { ApproxEndStation = value; } }
-            public double AuthoritativeStationMinFt { get { return AuthoritativeStartStation; } set { AuthoritativeStartStation = value; } }
-            public double AuthoritativeStart { get { return AuthoritativeStartStation; } set { AuthoritativeStartStation = value; } }
-            public double AuthoritativeStationMaxFt { get { return AuthoritativeEndStation; } set { AuthoritativeEndStation = value; } }
-            public double AuthoritativeEnd { get { return AuthoritativeEndStation; } set { AuthoritativeEndStation = value; } }
-            public bool HasResolvedStations { get { return ResolvedStationsValid; } set { ResolvedStationsValid = value; } }
-            public double ResolvedStart { get { return ResolvedStationMinFt; } set { ResolvedStationMinFt = value; } }
-            public double ResolvedEnd { get { return ResolvedStationMaxFt; } set { ResolvedStationMaxFt = value; } }
-            public string CurtainReferenceAttempts { get { return ReferenceAttemptLogEntry; } set { ReferenceAttemptLogEntry = value; } }
-            public long AdjacentStartWallId { get { return CurtainStartFallbackWallId; } set { CurtainStartFallbackWallId = value; } }
-            public long AdjacentEndWallId { get { return CurtainEndFallbackWallId; } set { CurtainEndFallbackWallId = value; } }
         }
 
         private class ReferenceStationV5
@@ -364,34 +307,17 @@ namespace RevitAIPlugin.Commands
             public double Length;
             public double Area;
             public double VerticalOverlap;
-
-            // The same face, transform, reference, station and area under the spellings of the
-            // other pieces (V5.3, V5.4, V5.5, V5.6).
-            public PlanarFace A { get { return Face; } set { Face = value; } }
-            public Transform azu { get { return Transform; } set { Transform = value; } }
-            public Transform FaceTransform { get { return Transform; } set { Transform = value; } }
-            public Transform BoundaryEdgeIndex { get { return Transform; } set { Transform = value; } }
-            public Transform NormalFlattened { get { return Transform; } set { Transform = value; } }
-            public Reference azv { get { return Reference; } set { Reference = value; } }
-            public Reference FaceReference { get { return Reference; } set { Reference = value; } }
-            public Reference StableReference { get { return Reference; } set { Reference = value; } }
-            public double azw { get { return Station; } set { Station = value; } }
-            public double BaseStation { get { return Station; } set { Station = value; } }
-            public double a { get { return Area; } set { Area = value; } }
         }
 
         /// <summary>
         /// One wall face of the wall-to-wall chain: its reference, its plan point and its station
-        /// along the side axis. V5.6 writes the same three as A, azs and azt.
+        /// along the side axis.
         /// </summary>
         private class WallChainFaceV5
         {
             public Reference Reference;
             public Autodesk.Revit.DB.XYZ Point;
             public double Station;
-            public Reference A { get { return Reference; } set { Reference = value; } }
-            public Autodesk.Revit.DB.XYZ azs { get { return Point; } set { Point = value; } }
-            public double azt { get { return Station; } set { Station = value; } }
         }
 
         /// <summary>
@@ -410,18 +336,7 @@ namespace RevitAIPlugin.Commands
             public bool FromMarker;
             public bool IsFacadeTerminal;
             public bool IsOpeningJamb;
-            public bool bab;
-
-            // The same values under the spellings of V5.7.
-            public Reference A { get { return Reference; } set { Reference = value; } }
-            public double azx { get { return Station; } set { Station = value; } }
-            public Autodesk.Revit.DB.XYZ azy { get { return Point; } set { Point = value; } }
-            public ElementId azz { get { return SourceElementId; } set { SourceElementId = value; } }
-            public string baa { get { return SourceCategory; } set { SourceCategory = value; } }
-            public string a { get { return Role; } set { Role = value; } }
-            public bool bac { get { return FromMarker; } set { FromMarker = value; } }
-            public bool B { get { return IsFacadeTerminal; } set { IsFacadeTerminal = value; } }
-            public bool b { get { return IsOpeningJamb; } set { IsOpeningJamb = value; } }
+            public bool IsStart;
         }
 
         /// <summary>
