@@ -37,7 +37,7 @@ namespace RevitAIPlugin.Commands
                 ? selection.RejectedWallIds.Distinct().ToList()
                 : new List<long>();
             var finalList = finalWalls != null
-                ? finalWalls.Where(w => w != null).Select(w => RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(((Autodesk.Revit.DB.Element)w).Id)).Distinct().ToList()
+                ? finalWalls.Where(w => w != null).Select(w => GalroLiaElementIdCompat.GetValue(w.Id)).Distinct().ToList()
                 : new List<long>();
 
             var legacySet = new HashSet<long>(legacyList);
@@ -165,7 +165,7 @@ namespace RevitAIPlugin.Commands
                 if (wall == null)
                     continue;
 
-                long wallId = RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(((Autodesk.Revit.DB.Element)wall).Id);
+                long wallId = GalroLiaElementIdCompat.GetValue(wall.Id);
                 string classification = selection != null
                     ? selection.GetClassification(wallId)
                     : string.Empty;

@@ -51,8 +51,8 @@ namespace RevitAIPlugin.Commands
 					// The duplicate key combines the hash codes of the solid and its transform.
 					// The same solid reached again under the same transform through nested
 					// instances is added only once.
-					int num = solid.GetHashCode() ^ ((transform != null) ? transform.GetHashCode() : 0);
-					if (!seen.Add((long)num))
+					int key = solid.GetHashCode() ^ ((transform != null) ? transform.GetHashCode() : 0);
+					if (!seen.Add(key))
 					{
 						continue;
 					}
@@ -86,8 +86,7 @@ namespace RevitAIPlugin.Commands
 					FullStackDimensionCommandV2.CollectSolids(geometryElement, transform, solids, seen);
 					// Symbol geometry is read only when instance geometry could not be obtained,
 					// so solids are not collected twice.
-					bool flag = geometryElement == null;
-					if (flag)
+					if (geometryElement == null)
 					{
 						GeometryElement geometryElement2 = null;
 						try

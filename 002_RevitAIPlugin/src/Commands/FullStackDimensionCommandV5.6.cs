@@ -528,7 +528,7 @@ namespace RevitAIPlugin.Commands
                 return;
 
             // Null walls are dropped, so the input id list can be shorter than the wall list.
-            var wallIds = (walls ?? new List<Wall>()).Where(w => w != null).Select(w => GalroLiaElementIdCompat.GetValue(((Element)w).Id)).ToList();
+            var wallIds = (walls ?? new List<Wall>()).Where(w => w != null).Select(w => GalroLiaElementIdCompat.GetValue(w.Id)).ToList();
             var elementIds = new List<long>();
             var stations = new List<string>();
             var representations = new List<string>();
@@ -606,7 +606,7 @@ namespace RevitAIPlugin.Commands
                 if (wall == null)
                     continue;
 
-                long wallId = GalroLiaElementIdCompat.GetValue(((Element)wall).Id);
+                long wallId = GalroLiaElementIdCompat.GetValue(wall.Id);
                 List<StationFaceV5> usableFaces = CollectVerticalStationFacesV5(doc, view, wall, direction);
                 int usableCount = usableFaces != null ? usableFaces.Count : 0;
                 // A wall counts as added only when the final chain holds at least one reference
@@ -640,7 +640,7 @@ namespace RevitAIPlugin.Commands
             if (report == null)
                 return;
 
-            List<long> wallIds = (walls ?? new List<Wall>()).Where(w => w != null).Select(w => GalroLiaElementIdCompat.GetValue(((Element)w).Id)).ToList();
+            List<long> wallIds = (walls ?? new List<Wall>()).Where(w => w != null).Select(w => GalroLiaElementIdCompat.GetValue(w.Id)).ToList();
             int plannedCount = faces != null ? faces.Count : 0;
             Dimension dimension = null;
             if (doc != null && dimensionId != null && dimensionId != ElementId.InvalidElementId)
