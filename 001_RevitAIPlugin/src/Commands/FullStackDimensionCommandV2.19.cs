@@ -293,7 +293,7 @@ namespace RevitAIPlugin.Commands
             return new XYZ(p.X, p.Y, 0.0);
         }
 
-        // V2.4.9: after both V2 passes run, read back each actual wall dimension's References and each
+        // After both V2 passes run, read back each actual wall dimension's References and each
         // actual overall dimension's References, and log what Revit holds. This is an audit
         // only - it does not change geometry.
         private static void LogActualV2WallAndOverallAudits(
@@ -386,7 +386,7 @@ namespace RevitAIPlugin.Commands
             log.AppendLine("failureReason=" + (ovRefCount >= 2 ? string.Empty : "overall dimension missing or <2 refs"));
         }
 
-        // V2.4.7: retry each facade side whose wall-chain dimension or overall dimension was not
+        // Retry each facade side whose wall-chain dimension or overall dimension was not
         // created in the first pass, using bounding-box based automatic side inputs.
         // Sides that already have both dimensions are skipped; a retry only fills in the
         // dimension that was missing, so first-pass dimensions are left untouched.

@@ -10,7 +10,6 @@ namespace RevitAIPlugin.Commands
 {
 	public partial class FullStackDimensionCommandV2 : IExternalCommand
 	{
-		// Token: 0x060034CE RID: 13518 RVA: 0x00103F90 File Offset: 0x00102190
 		private static void CollectSolids(GeometryElement geometry, Transform transform, List<Tuple<Solid, Transform>> solids, HashSet<long> seen)
 		{
 			if (geometry == null || solids == null)
