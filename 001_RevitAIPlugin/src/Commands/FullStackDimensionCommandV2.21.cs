@@ -415,23 +415,23 @@ namespace RevitAIPlugin.Commands
         /// <summary>
         /// Finds the set root and uses path compression, pointing each visited node straight at the
         /// root so later lookups stay short. The recursion depth is the chain length before
-        /// compression. Indices must lie within v.A.
+        /// compression. Indices must lie within state.Parent.
         /// </summary>
-        private static int FindRoot(int i, ref FullStackDimensionCommandV2.UnionFindState v) {
-            if (v.Parent[i] != i) {
-                v.Parent[i] = FindRoot(v.Parent[i], ref v);
+        private static int FindRoot(int i, ref FullStackDimensionCommandV2.UnionFindState state) {
+            if (state.Parent[i] != i) {
+                state.Parent[i] = FindRoot(state.Parent[i], ref state);
             }
-            return v.Parent[i];
+            return state.Parent[i];
         }
         /// <summary>
         /// Merges two sets by attaching b's root under a's root. If both elements already share a
         /// root, nothing changes, so calling it again with the same pair is harmless.
         /// </summary>
-        private static void Union(int a, int b, ref FullStackDimensionCommandV2.UnionFindState v) {
-            int w = FindRoot(a, ref v);
-            int x = FindRoot(b, ref v);
-            if (w != x) {
-                v.Parent[x] = w;
+        private static void Union(int a, int b, ref FullStackDimensionCommandV2.UnionFindState state) {
+            int rootA = FindRoot(a, ref state);
+            int rootB = FindRoot(b, ref state);
+            if (rootA != rootB) {
+                state.Parent[rootB] = rootA;
             }
         }
     }
