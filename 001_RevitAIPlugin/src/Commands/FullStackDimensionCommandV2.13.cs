@@ -18,7 +18,7 @@ namespace RevitAIPlugin.Commands
         /// approximate stations. On success it stores them ordered by station; on any failure it
         /// records a reason and returns early.
         /// </summary>
-        private static void TryResolveExactPunchReferencesV4(Document doc, ViewPlan plan, FullStackDimensionCommandV2.OpeningPunchCandidateV4 punch, List<Wall> blockExteriorWalls, List<FullStackDimensionCommandV2.OpeningDepthGroupV4> depthGroups, XYZ stationAxis, bool enhancedRetry)
+        private static void TryResolveExactPunchReferencesV4(Document doc, ViewPlan plan, OpeningPunchCandidateV4 punch, List<Wall> blockExteriorWalls, List<OpeningDepthGroupV4> depthGroups, XYZ stationAxis, bool enhancedRetry)
         {
             if (punch == null || doc == null || stationAxis == null) return;
             // When IsVisible is false, ExactReferenceResolutionAttempted is cleared and nothing is
@@ -37,7 +37,7 @@ namespace RevitAIPlugin.Commands
             XYZ exactStartPtRaw = null, exactEndPtRaw = null;
             string exactResolverPath = null, exactFailure = null;
             double approxStart, approxEnd;
-            FullStackDimensionCommandV2.BoundaryStationResultV4 ss, se;
+            BoundaryStationResultV4 ss, se;
             string refSigStart, refSigEnd;
             if (punch.Kind == OpeningPunchType.CurtainWall)
             {
@@ -53,7 +53,7 @@ namespace RevitAIPlugin.Commands
             {
                 FamilyInstance inst = punch.Source as FamilyInstance;
                 Wall hostw = punch.HostWall;
-                FullStackDimensionCommandV2.JambSearchDiagnostics dgh = new FullStackDimensionCommandV2.JambSearchDiagnostics();
+                JambSearchDiagnostics dgh = new JambSearchDiagnostics();
                 // The host-wall cut-face path is tried first. If it fails, its diagnostics are
                 // still copied, FamilyFallbackAttempted is set, and the family-reference fallback
                 // is tried.
@@ -173,7 +173,7 @@ namespace RevitAIPlugin.Commands
         /// Copies counts and measurements from the resolver diagnostics onto the punch, field by
         /// field. A null punch or diag leaves everything unchanged.
         /// </summary>
-        private static void ApplyExactRefDiagToPunchV4(FullStackDimensionCommandV2.OpeningPunchCandidateV4 punch, FullStackDimensionCommandV2.JambSearchDiagnostics diag)
+        private static void ApplyExactRefDiagToPunchV4(OpeningPunchCandidateV4 punch, JambSearchDiagnostics diag)
         {
             if (punch == null || diag == null) return;
             punch.WallSolidCount = diag.WallSolidCount;
@@ -263,16 +263,16 @@ namespace RevitAIPlugin.Commands
             }
         }
 
-        private static bool TryResolveHostWallCutJambReferencesV4(Document doc, ViewPlan plan, FamilyInstance openingInstance, Wall hostWall, XYZ stationAxis, double approximateStartStation, double approximateEndStation, double approximateWidth, bool isDoor, FullStackDimensionCommandV2.JambSearchDiagnostics diag,
+        private static bool TryResolveHostWallCutJambReferencesV4(Document doc, ViewPlan plan, FamilyInstance openingInstance, Wall hostWall, XYZ stationAxis, double approximateStartStation, double approximateEndStation, double approximateWidth, bool isDoor, JambSearchDiagnostics diag,
             out Reference startReference, out Reference endReference, out XYZ startPoint, out XYZ endPoint, out string failureReason)
         {
-            FullStackDimensionCommandV2.JambStationWindow stationWindow = new FullStackDimensionCommandV2.JambStationWindow();
+            JambStationWindow stationWindow = new JambStationWindow();
             startReference = null;
             endReference = null;
             startPoint = null;
             endPoint = null;
             failureReason = null;
-            if (diag == null) diag = new FullStackDimensionCommandV2.JambSearchDiagnostics();
+            if (diag == null) diag = new JambSearchDiagnostics();
             if (doc == null || hostWall == null || stationAxis == null || openingInstance == null) { failureReason = "could not resolve host wall cut jamb references"; return false; }
             XYZ hostDir;
             if (!TryGetHostDirectionAlignedToStationV4(hostWall, stationAxis, out hostDir)) { failureReason = "could not resolve host wall cut jamb references"; return false; }
@@ -329,7 +329,7 @@ namespace RevitAIPlugin.Commands
             // Only doors wider than the wide-door threshold get the widened search window.
             stationWindow.IsWideDoor = isDoor && approximateWidth > OpeningWideDoorMinWidthFt;
 
-            List<FullStackDimensionCommandV2.JambFaceCandidateV4> candidateFaces = new List<FullStackDimensionCommandV2.JambFaceCandidateV4>();
+            List<JambFaceCandidateV4> candidateFaces = new List<JambFaceCandidateV4>();
             int totalFacesExamined = 0;
             for (int si = 0; si < solids.Count; si++)
             {
@@ -383,7 +383,7 @@ namespace RevitAIPlugin.Commands
                     double overlaps = Math.Min(faceMaxZ, openingBBMaxZ) - Math.Max(faceMinZ, openingBBMinZ);
                     if (overlaps < -0.1) continue;
                     if (faceArea < 0.05) continue;
-                    candidateFaces.Add(new FullStackDimensionCommandV2.JambFaceCandidateV4 { Face = pf, Transform = t, Reference = faceRef, Point = originFlat, Station = station, Dot = station, Area = faceArea, VerticalOverlap = Math.Max(0.0, overlaps), SolidVolume = s.Volume });
+                    candidateFaces.Add(new JambFaceCandidateV4 { Face = pf, Transform = t, Reference = faceRef, Point = originFlat, Station = station, Dot = station, Area = faceArea, VerticalOverlap = Math.Max(0.0, overlaps), SolidVolume = s.Volume });
                 }
             }
 
@@ -392,8 +392,8 @@ namespace RevitAIPlugin.Commands
             // At least two candidate faces are needed to form a start and end pair.
             if (candidateFaces.Count < 2) { failureReason = "could not resolve host wall cut jamb references"; return false; }
 
-            List<FullStackDimensionCommandV2.JambFaceCandidateV4> startFaces = candidateFaces.Where(stationWindow.IsNearStart).ToList();
-            List<FullStackDimensionCommandV2.JambFaceCandidateV4> endFaces = candidateFaces.Where(stationWindow.IsNearEnd).ToList();
+            List<JambFaceCandidateV4> startFaces = candidateFaces.Where(stationWindow.IsNearStart).ToList();
+            List<JambFaceCandidateV4> endFaces = candidateFaces.Where(stationWindow.IsNearEnd).ToList();
             // For a wide door where one side has no face near its approximate end, clustering all
             // candidates and taking the lowest and highest station clusters stands in for the
             // start and end groups.
@@ -401,11 +401,11 @@ namespace RevitAIPlugin.Commands
             {
                 if (startFaces.Count == 0 || endFaces.Count == 0)
                 {
-                    List<FullStackDimensionCommandV2.JambFaceClusterV4> allClusters = ClusterJambFacesByStationV4(candidateFaces);
+                    List<JambFaceClusterV4> allClusters = ClusterJambFacesByStationV4(candidateFaces);
                     if (allClusters.Count >= 2)
                     {
                         allClusters = allClusters.OrderBy(c => c.Station).ToList();
-                        FullStackDimensionCommandV2.JambFaceClusterV4 cl1 = allClusters[0], cl2 = allClusters[allClusters.Count - 1];
+                        JambFaceClusterV4 cl1 = allClusters[0], cl2 = allClusters[allClusters.Count - 1];
                         startFaces = cl1.Faces;
                         endFaces = cl2.Faces;
                     }
@@ -413,12 +413,12 @@ namespace RevitAIPlugin.Commands
             }
             diag.StartJambCandidateCount = startFaces.Count;
             diag.EndJambCandidateCount = endFaces.Count;
-            List<FullStackDimensionCommandV2.JambFaceClusterV4> startClusters = ClusterJambFacesByStationV4(startFaces);
-            List<FullStackDimensionCommandV2.JambFaceClusterV4> endClusters = ClusterJambFacesByStationV4(endFaces);
+            List<JambFaceClusterV4> startClusters = ClusterJambFacesByStationV4(startFaces);
+            List<JambFaceClusterV4> endClusters = ClusterJambFacesByStationV4(endFaces);
             diag.StartJambStationClusters = startClusters.Count;
             diag.EndJambStationClusters = endClusters.Count;
-            FullStackDimensionCommandV2.JambFaceCandidateV4 chosenStart = SelectBestJambFromClustersV4(startClusters, stationWindow.Start);
-            FullStackDimensionCommandV2.JambFaceCandidateV4 chosenEnd = SelectBestJambFromClustersV4(endClusters, stationWindow.End);
+            JambFaceCandidateV4 chosenStart = SelectBestJambFromClustersV4(startClusters, stationWindow.Start);
+            JambFaceCandidateV4 chosenEnd = SelectBestJambFromClustersV4(endClusters, stationWindow.End);
             if (chosenStart == null || chosenEnd == null || chosenStart.Reference == null || chosenEnd.Reference == null)
             { failureReason = "could not resolve host wall cut jamb references"; return false; }
             // The two chosen jambs must be more than the minimum opening width apart. Otherwise
@@ -436,8 +436,8 @@ namespace RevitAIPlugin.Commands
 
             // The start side prefers the lowest station among tied edges, and the end side the
             // highest, so ties resolve toward the outer edges of the opening.
-            FullStackDimensionCommandV2.BoundaryStationResultV4 boundaryStart = TryGetVerticalBoundaryStationFromPlanarFaceV4(doc, chosenStart.Face, stationAxis, stationWindow.Start, preferMinimumStation: true, chosenStart.Transform);
-            FullStackDimensionCommandV2.BoundaryStationResultV4 boundaryEnd = TryGetVerticalBoundaryStationFromPlanarFaceV4(doc, chosenEnd.Face, stationAxis, stationWindow.End, preferMinimumStation: false, chosenEnd.Transform);
+            BoundaryStationResultV4 boundaryStart = TryGetVerticalBoundaryStationFromPlanarFaceV4(doc, chosenStart.Face, stationAxis, stationWindow.Start, preferMinimumStation: true, chosenStart.Transform);
+            BoundaryStationResultV4 boundaryEnd = TryGetVerticalBoundaryStationFromPlanarFaceV4(doc, chosenEnd.Face, stationAxis, stationWindow.End, preferMinimumStation: false, chosenEnd.Transform);
             diag.StartBoundaryEdgeCount = (boundaryStart != null) ? boundaryStart.EdgeCount : 0;
             diag.EndBoundaryEdgeCount = (boundaryEnd != null) ? boundaryEnd.EdgeCount : 0;
             // The failure reason from the start boundary takes priority over the end boundary,
@@ -481,9 +481,9 @@ namespace RevitAIPlugin.Commands
         /// returns a result with Found false and a reason. EdgeCount always holds the count of
         /// vertical edges found.
         /// </summary>
-        private static FullStackDimensionCommandV2.BoundaryStationResultV4 TryGetVerticalBoundaryStationFromPlanarFaceV4(Document doc, PlanarFace face, XYZ stationAxis, double targetStation, bool preferMinimumStation, Transform geometryTransform)
+        private static BoundaryStationResultV4 TryGetVerticalBoundaryStationFromPlanarFaceV4(Document doc, PlanarFace face, XYZ stationAxis, double targetStation, bool preferMinimumStation, Transform geometryTransform)
         {
-            FullStackDimensionCommandV2.BoundaryStationResultV4 result = new FullStackDimensionCommandV2.BoundaryStationResultV4();
+            BoundaryStationResultV4 result = new BoundaryStationResultV4();
             result.Found = false;
             result.FailureReason = "no suitable vertical boundary edge";
             result.EdgeCount = 0;

@@ -32,7 +32,7 @@ namespace RevitAIPlugin.Commands
             bool preferMinimumStation,
             out Reference reference,
             out XYZ point,
-            out FullStackDimensionCommandV2.BoundaryStationResultV4 edgeResult)
+            out BoundaryStationResultV4 edgeResult)
         {
             reference = null;
             point = null;
@@ -67,8 +67,8 @@ namespace RevitAIPlugin.Commands
             // so shared symbol geometry is not gathered twice.
             CollectSolidsRecursiveV4(geometryElement, Transform.Identity, solids, new HashSet<long>());
 
-            FullStackDimensionCommandV2.MullionFaceCandidate bestMullion = null;
-            FullStackDimensionCommandV2.BoundaryStationResultV4 bestEdge = null;
+            MullionFaceCandidate bestMullion = null;
+            BoundaryStationResultV4 bestEdge = null;
             double bestTargetDiff = double.MaxValue;
 
             for (int solidIndex = 0; solidIndex < solids.Count; solidIndex++)
@@ -109,7 +109,7 @@ namespace RevitAIPlugin.Commands
                     // A face only counts once its vertical boundary edge lands within
                     // OpeningBoundaryEdgeTargetTolFt of the requested station, so a mullion can
                     // yield no match even with many usable faces.
-                    FullStackDimensionCommandV2.BoundaryStationResultV4 candidateEdge = TryGetVerticalBoundaryStationFromPlanarFaceV4(
+                    BoundaryStationResultV4 candidateEdge = TryGetVerticalBoundaryStationFromPlanarFaceV4(
                         doc,
                         planarFace,
                         stationAxis,
@@ -151,7 +151,7 @@ namespace RevitAIPlugin.Commands
                     {
                         bestTargetDiff = edgeDiff;
                         bestEdge = candidateEdge;
-                        FullStackDimensionCommandV2.MullionFaceCandidate wrap = new FullStackDimensionCommandV2.MullionFaceCandidate();
+                        MullionFaceCandidate wrap = new MullionFaceCandidate();
                         wrap.Face = planarFace;
                         wrap.FaceTransform = transform;
                         wrap.FaceReference = faceReference;
@@ -395,7 +395,7 @@ namespace RevitAIPlugin.Commands
                 // For curtain-wall openings, a solid wall whose outer face is within the two
                 // half-widths plus tolerance of the curtain host is treated as sharing its plane
                 // rather than standing in front.
-                if (punch.Kind == FullStackDimensionCommandV2.OpeningPunchType.CurtainWall && !IsCurtainWall(other))
+                if (punch.Kind == OpeningPunchType.CurtainWall && !IsCurtainWall(other))
                 {
                     double mutualTol = GetWallHalfWidth(other) + hostHalfWidth + ExposureForegroundTolFt;
                     if (Math.Abs(otherDepth - punch.HostDepth) <= mutualTol)
@@ -537,8 +537,8 @@ namespace RevitAIPlugin.Commands
         /// rejects, so the call is ignored.
         /// </summary>
         private static void RejectNoteV4(
-            List<FullStackDimensionCommandV2.RejectedOpeningPunchV4> rejects,
-            FullStackDimensionCommandV2.OpeningPunchType type,
+            List<RejectedOpeningPunchV4> rejects,
+            OpeningPunchType type,
             long sourceId,
             long hostId,
             string reason,
@@ -547,7 +547,7 @@ namespace RevitAIPlugin.Commands
             if (rejects == null)
                 return;
 
-            rejects.Add(new FullStackDimensionCommandV2.RejectedOpeningPunchV4
+            rejects.Add(new RejectedOpeningPunchV4
             {
                 PunchType = type,
                 SourceElementId = sourceId,
@@ -606,7 +606,7 @@ namespace RevitAIPlugin.Commands
             sb.AppendLine("stationValidationFailureReason=" + (p.StationValidationFailureReason ?? string.Empty));
             // The curtain-specific block is written only for curtain-wall openings, so line sets
             // differ by opening type.
-            if (p.Kind == FullStackDimensionCommandV2.OpeningPunchType.CurtainWall)
+            if (p.Kind == OpeningPunchType.CurtainWall)
             {
                 sb.AppendLine("approximateCurtainStartMm=" + FtToMmRoundV4(p.ApproximateCurtainStart));
                 sb.AppendLine("approximateCurtainEndMm=" + FtToMmRoundV4(p.ApproximateCurtainEnd));
@@ -634,9 +634,9 @@ namespace RevitAIPlugin.Commands
 
         private static void AppendPunchTotalsV4(
             StringBuilder sb,
-            List<FullStackDimensionCommandV2.OpeningPunchCandidateV4> candidates,
-            List<FullStackDimensionCommandV2.RejectedOpeningPunchV4> rejects,
-            List<FullStackDimensionCommandV2.OpeningDepthGroupV4> depthGroups)
+            List<OpeningPunchCandidateV4> candidates,
+            List<RejectedOpeningPunchV4> rejects,
+            List<OpeningDepthGroupV4> depthGroups)
         {
             int doorCount = 0;
             int windowCount = 0;
@@ -653,12 +653,12 @@ namespace RevitAIPlugin.Commands
 
             if (candidates != null)
             {
-                foreach (FullStackDimensionCommandV2.OpeningPunchCandidateV4 c in candidates)
+                foreach (OpeningPunchCandidateV4 c in candidates)
                 {
                     if (c == null)
                         continue;
 
-                    if (c.Kind == FullStackDimensionCommandV2.OpeningPunchType.Door)
+                    if (c.Kind == OpeningPunchType.Door)
                     {
                         doorCount++;
                         if (c.IsVisible)
@@ -666,7 +666,7 @@ namespace RevitAIPlugin.Commands
                         if (c.IsVisible && c.HasResolvedExactOpening)
                             doorExact++;
                     }
-                    else if (c.Kind == FullStackDimensionCommandV2.OpeningPunchType.Window)
+                    else if (c.Kind == OpeningPunchType.Window)
                     {
                         windowCount++;
                         if (c.IsVisible)
@@ -674,7 +674,7 @@ namespace RevitAIPlugin.Commands
                         if (c.IsVisible && c.HasResolvedExactOpening)
                             windowExact++;
                     }
-                    else if (c.Kind == FullStackDimensionCommandV2.OpeningPunchType.CurtainWall)
+                    else if (c.Kind == OpeningPunchType.CurtainWall)
                     {
                         curtainCount++;
                         if (c.IsVisible)

@@ -86,7 +86,7 @@ namespace RevitAIPlugin.Commands
         /// </summary>
         private class OpeningCandidate
         {
-            public FullStackDimensionCommandV2.OpeningPunchType Kind;
+            public OpeningPunchType Kind;
             public Element Element;
             public long ElementId;
             public Wall HostWall;
@@ -158,7 +158,7 @@ namespace RevitAIPlugin.Commands
         }
         private class OpeningLink
         {
-            public FullStackDimensionCommandV2.OpeningPunchType Kind;
+            public OpeningPunchType Kind;
             public long ElementId;
             public long HostWallId;
             public string Key;
@@ -181,7 +181,7 @@ namespace RevitAIPlugin.Commands
             public double Station;
             public Reference Reference;
             public long ElementId;
-            public FullStackDimensionCommandV2.OpeningPunchType Kind;
+            public OpeningPunchType Kind;
             public string Source;
         }
         /// <summary>
@@ -194,7 +194,7 @@ namespace RevitAIPlugin.Commands
             public double Start;
             public double End;
             public double Offset;
-            public List<FullStackDimensionCommandV2.OpeningCandidate> Members;
+            public List<OpeningCandidate> Members;
             public bool IsMain;
         }
         private class WallExtent
@@ -254,7 +254,7 @@ namespace RevitAIPlugin.Commands
         private class FaceGroup
         {
             public double Depth;
-            public List<FullStackDimensionCommandV2.FaceCandidate> Faces;
+            public List<FaceCandidate> Faces;
         }
         private class WallSide
         {
@@ -278,7 +278,7 @@ namespace RevitAIPlugin.Commands
         {
             public double Station;
             public double Distance;
-            public FullStackDimensionCommandV2.WallSide Side;
+            public WallSide Side;
         }
         /// <summary>
         /// Revit stores lengths in feet, so each value is a metric distance divided by 304.8. For
@@ -417,7 +417,7 @@ namespace RevitAIPlugin.Commands
         /// root so later lookups stay short. The recursion depth is the chain length before
         /// compression. Indices must lie within state.Parent.
         /// </summary>
-        private static int FindRoot(int i, ref FullStackDimensionCommandV2.UnionFindState state) {
+        private static int FindRoot(int i, ref UnionFindState state) {
             if (state.Parent[i] != i) {
                 state.Parent[i] = FindRoot(state.Parent[i], ref state);
             }
@@ -427,7 +427,7 @@ namespace RevitAIPlugin.Commands
         /// Merges two sets by attaching b's root under a's root. If both elements already share a
         /// root, nothing changes, so calling it again with the same pair is harmless.
         /// </summary>
-        private static void Union(int a, int b, ref FullStackDimensionCommandV2.UnionFindState state) {
+        private static void Union(int a, int b, ref UnionFindState state) {
             int rootA = FindRoot(a, ref state);
             int rootB = FindRoot(b, ref state);
             if (rootA != rootB) {
