@@ -69,10 +69,10 @@ namespace RevitAIPlugin.Commands
                 while (j < sorted.Count)
                 {
                     double sj = sorted[j].Origin.DotProduct(perp);
-                    // Buckets are anchored on the first station, not chained: with arw at 100 mm,
-                    // faces at 0, 90 and 180 mm form two buckets ({0, 90} and {180}), because 180
-                    // is measured against 0, not against 90.
-                    if (Math.Abs(sj - s0) > arw) break;
+                    // Buckets are anchored on the first station, not chained: with
+                    // FaceStationDedupTolFt at 100 mm, faces at 0, 90 and 180 mm form two buckets
+                    // ({0, 90} and {180}), because 180 is measured against 0, not against 90.
+                    if (Math.Abs(sj - s0) > FaceStationDedupTolFt) break;
                     bucket.Add(sorted[j]);
                     j++;
                 }
@@ -189,8 +189,8 @@ namespace RevitAIPlugin.Commands
             return seen.Values.ToList();
         }
 
-        // Keeps one candidate per station along perp (within arw); when stations tie,
-        // the candidate whose host wall is longest wins.
+        // Keeps one candidate per station along perp (within FaceStationDedupTolFt); when stations
+        // tie, the candidate whose host wall is longest wins.
         private static List<FaceCandidate> DedupByStationProjection(
             Document doc,
             List<FaceCandidate> candidates,
@@ -213,8 +213,8 @@ namespace RevitAIPlugin.Commands
                 {
                     // Matching is against every station already kept, first hit wins. After a
                     // replacement, the replacement becomes the anchor, so a run of close stations
-                    // can drift further than arw from the first one.
-                    if (Math.Abs(k.Origin.DotProduct(perp) - station) <= arw)
+                    // can drift further than FaceStationDedupTolFt from the first one.
+                    if (Math.Abs(k.Origin.DotProduct(perp) - station) <= FaceStationDedupTolFt)
                     {
                         existing = k;
                         break;
@@ -326,9 +326,9 @@ namespace RevitAIPlugin.Commands
             {
                 first = candidates.First();
                 last = candidates.Last();
-                // The pair is accepted only if its span exceeds arw. Otherwise the code falls
-                // through to pass 2, even though pass 1 found two or more faces.
-                if (Math.Abs(first.Origin.DotProduct(chainDirection) - last.Origin.DotProduct(chainDirection)) > arw)
+                // The pair is accepted only if its span exceeds FaceStationDedupTolFt. Otherwise
+                // the code falls through to pass 2, even though pass 1 found two or more faces.
+                if (Math.Abs(first.Origin.DotProduct(chainDirection) - last.Origin.DotProduct(chainDirection)) > FaceStationDedupTolFt)
                 {
                     if (FacadeDimeRuntimeContext.PreferCenterlineReferences)
                         SnapPairToCenterlineFace(wall, chainDirection, ref first, ref last);
@@ -346,7 +346,7 @@ namespace RevitAIPlugin.Commands
             {
                 first = geoFaces.First();
                 last = geoFaces.Last();
-                if (Math.Abs(first.Origin.DotProduct(chainDirection) - last.Origin.DotProduct(chainDirection)) > arw)
+                if (Math.Abs(first.Origin.DotProduct(chainDirection) - last.Origin.DotProduct(chainDirection)) > FaceStationDedupTolFt)
                 {
                     if (FacadeDimeRuntimeContext.PreferCenterlineReferences)
                         SnapPairToCenterlineFace(wall, chainDirection, ref first, ref last);

@@ -271,7 +271,7 @@ namespace RevitAIPlugin.Commands
             // padMm 300 gives a line from 1700 to 5300.
             double lo = Math.Min(clusterStart, clusterEnd) - padMm;
             double hi = Math.Max(clusterStart, clusterEnd) + padMm;
-            if (hi - lo < asc)
+            if (hi - lo < OpeningPunchMinWidthFt)
             {
                 lineError = "cluster station span too small";
                 return false;
@@ -375,11 +375,12 @@ namespace RevitAIPlugin.Commands
                 if (p.FacadeIndex < 0) continue;
                 if (!FtIsUsableDimensionReference(doc, p.LeftReference)) continue;
                 if (!FtIsUsableDimensionReference(doc, p.RightReference)) continue;
-                // Punches whose left station is not strictly below the right one, or whose width
-                // is at most asc, are dropped; this also drops a NaN width, since the negated
-                // comparison lets it through only when WidthMm is a number above asc.
+                // Punches whose left station is not strictly below the right one, or whose width is
+                // at most OpeningPunchMinWidthFt, are dropped; this also drops a NaN width, since
+                // the negated comparison lets it through only when WidthMm is a number above
+                // OpeningPunchMinWidthFt.
                 if (p.UWorldLeftMm < p.UWorldRightMm
-                    && !(p.WidthMm <= asc))
+                    && !(p.WidthMm <= OpeningPunchMinWidthFt))
                 {
                     ready.Add(p);
                 }

@@ -37,7 +37,7 @@ namespace RevitAIPlugin.Commands
             List<RejectedPunch> rejected = new List<RejectedPunch>();
             // Shared static state is cleared before each side runs, so nothing carries over from
             // the side processed before.
-            asv.Clear();
+            UsedCurtainBoundaryMullionPairsV4.Clear();
 
             XYZ axis = FlattenToPlan(stationAxis);
             XYZ outwardFlat = FlattenToPlan(outward);
@@ -546,10 +546,10 @@ namespace RevitAIPlugin.Commands
                     double wb = b.DotProduct(stationAxis);
                     double minStation = Math.Min(wa, wb);
                     double maxStation = Math.Max(wa, wb);
-                    // Segments whose station extent is asc or less are dropped. A return
-                    // perpendicular to the axis usually projects to almost nothing on the axis and
-                    // is removed here.
-                    if (maxStation - minStation <= asc)
+                    // Segments whose station extent is OpeningPunchMinWidthFt or less are dropped.
+                    // A return perpendicular to the axis usually projects to almost nothing on the
+                    // axis and is removed here.
+                    if (maxStation - minStation <= OpeningPunchMinWidthFt)
                     {
                         continue;
                     }
@@ -609,7 +609,7 @@ namespace RevitAIPlugin.Commands
                     double wb = b.DotProduct(stationAxis);
                     double minStation = Math.Min(wa, wb);
                     double maxStation = Math.Max(wa, wb);
-                    if (maxStation - minStation <= asc)
+                    if (maxStation - minStation <= OpeningPunchMinWidthFt)
                     {
                         continue;
                     }

@@ -126,8 +126,9 @@ namespace RevitAIPlugin.Commands
                 double minU = System.Math.Min(u0, u1);
                 double maxU = System.Math.Max(u0, u1);
                 double width = maxU - minU;
-                // Openings no wider than asc along the skeleton are rejected as degenerate.
-                if (width <= asc)
+                // Openings no wider than OpeningPunchMinWidthFt along the skeleton are rejected as
+                // degenerate.
+                if (width <= OpeningPunchMinWidthFt)
                 {
                     AddOpeningSkip(skippedTargets, kind, GalroLiaElementIdCompat.GetValue(instance.Id), sourceWallId, "width below minimum", edgeSource);
                     continue;
@@ -284,7 +285,7 @@ namespace RevitAIPlugin.Commands
             double minU = System.Math.Min(u0, u1);
             double maxU = System.Math.Max(u0, u1);
             double width = maxU - minU;
-            if (width <= asc)
+            if (width <= OpeningPunchMinWidthFt)
             {
                 AddOpeningSkip(
                     skippedTargets,
@@ -399,10 +400,11 @@ namespace RevitAIPlugin.Commands
             {
                 XYZ familyEdge0 = GetFaceReferenceCenterXY(familyReference0);
                 XYZ familyEdge1 = GetFaceReferenceCenterXY(familyReference1);
-                // Family references are accepted only when their centres are more than asc apart
-                // along the wall. Two references at the same u would give a zero-width opening.
+                // Family references are accepted only when their centres are more than
+                // OpeningPunchMinWidthFt apart along the wall. Two references at the same u would
+                // give a zero-width opening.
                 if (familyEdge0 != null && familyEdge1 != null &&
-                    System.Math.Abs(familyEdge0.DotProduct(wallDirection) - familyEdge1.DotProduct(wallDirection)) > asc)
+                    System.Math.Abs(familyEdge0.DotProduct(wallDirection) - familyEdge1.DotProduct(wallDirection)) > OpeningPunchMinWidthFt)
                 {
                     edge0 = familyEdge0;
                     edge1 = familyEdge1;
@@ -522,9 +524,9 @@ namespace RevitAIPlugin.Commands
                     maxProjection = projection;
             }
 
-            // A box whose projected extent along the wall is asc or less cannot give two distinct
-            // jambs.
-            if (maxProjection - minProjection <= asc)
+            // A box whose projected extent along the wall is OpeningPunchMinWidthFt or less cannot
+            // give two distinct jambs.
+            if (maxProjection - minProjection <= OpeningPunchMinWidthFt)
                 return false;
 
             LocationCurve hostLocationCurve = hostWall.Location as LocationCurve;
@@ -643,9 +645,9 @@ namespace RevitAIPlugin.Commands
                 return false;
 
             double internalValue = parameter.AsDouble();
-            // The value must exceed asc, so zero, negative or tiny widths count as missing. The
-            // next source in the chain is then tried.
-            if (internalValue <= asc)
+            // The value must exceed OpeningPunchMinWidthFt, so zero, negative or tiny widths count
+            // as missing. The next source in the chain is then tried.
+            if (internalValue <= OpeningPunchMinWidthFt)
                 return false;
 
             value = internalValue;
@@ -692,7 +694,7 @@ namespace RevitAIPlugin.Commands
             projections.Sort();
             double minProjection = projections[0];
             double maxProjection = projections[projections.Count - 1];
-            if (maxProjection - minProjection <= asc)
+            if (maxProjection - minProjection <= OpeningPunchMinWidthFt)
                 return false;
 
             XYZ locationHost;
@@ -746,10 +748,10 @@ namespace RevitAIPlugin.Commands
                         bool duplicate = false;
                         for (int i = 0; i < projections.Count; i++)
                         {
-                            // Face positions within arw of one already collected count as
-                            // duplicates. This keeps coplanar faces from different solids from
-                            // being counted twice.
-                            if (System.Math.Abs(projections[i] - projection) <= arw)
+                            // Face positions within FaceStationDedupTolFt of one already collected
+                            // count as duplicates. This keeps coplanar faces from different solids
+                            // from being counted twice.
+                            if (System.Math.Abs(projections[i] - projection) <= FaceStationDedupTolFt)
                             {
                                 duplicate = true;
                                 break;
@@ -935,7 +937,7 @@ namespace RevitAIPlugin.Commands
 
             // This runs after either resolver path, including the family-reference fallback, so
             // every accepted pair is checked for distinct stable references and a separation along
-            // the wall greater than asc.
+            // the wall greater than OpeningPunchMinWidthFt.
             if (!AreJambReferencesValid(doc, wallDirection, finalReference0, finalReference1, finalEdge0, finalEdge1))
             {
                 candidate.RefRejectionReason = "could not resolve host wall cut jamb references";
@@ -1086,7 +1088,7 @@ namespace RevitAIPlugin.Commands
             if (string.Equals(stableReference0, stableReference1, StringComparison.Ordinal))
                 return false;
 
-            return System.Math.Abs(edge0.DotProduct(wallDirection) - edge1.DotProduct(wallDirection)) > asc;
+            return System.Math.Abs(edge0.DotProduct(wallDirection) - edge1.DotProduct(wallDirection)) > OpeningPunchMinWidthFt;
         }
     }
 }

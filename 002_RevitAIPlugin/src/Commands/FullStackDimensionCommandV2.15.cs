@@ -82,21 +82,21 @@ namespace RevitAIPlugin.Commands
 					{
 						geometryElement = null;
 					}
-					FullStackDimensionCommandV2.CollectSolids(geometryElement, transform, solids, seen);
+					CollectSolids(geometryElement, transform, solids, seen);
 					// Symbol geometry is read only when instance geometry could not be obtained,
 					// so solids are not collected twice.
 					if (geometryElement == null)
 					{
-						GeometryElement geometryElement2 = null;
+						GeometryElement symbolGeometry = null;
 						try
 						{
-							geometryElement2 = geometryInstance.GetSymbolGeometry();
+							symbolGeometry = geometryInstance.GetSymbolGeometry();
 						}
 						catch
 						{
-							geometryElement2 = null;
+							symbolGeometry = null;
 						}
-						FullStackDimensionCommandV2.CollectSolids(geometryElement2, instanceTransform, solids, seen);
+						CollectSolids(symbolGeometry, instanceTransform, solids, seen);
 					}
 				}
 			}
@@ -108,7 +108,7 @@ namespace RevitAIPlugin.Commands
 		/// the plan points of the edges. Every failure leaves all outputs null except the reason,
 		/// and fills in diagnostics as far as it got.
 		/// </summary>
-		private static bool TryResolveHostWallCutJambReferences(Document doc, ViewPlan view, FamilyInstance opening, Wall wall, XYZ axis, double approxStart, double approxEnd, double approxWidth, bool allowInsideFaces, FullStackDimensionCommandV2.H diagnostics, out Reference startReference, out Reference endReference, out XYZ startPoint, out XYZ endPoint, out string failureReason)
+		private static bool TryResolveHostWallCutJambReferences(Document doc, ViewPlan view, FamilyInstance opening, Wall wall, XYZ axis, double approxStart, double approxEnd, double approxWidth, bool allowInsideFaces, JambSearchDiagnostics diagnostics, out Reference startReference, out Reference endReference, out XYZ startPoint, out XYZ endPoint, out string failureReason)
 		{
 			startReference = null;
 			endReference = null;
@@ -117,7 +117,7 @@ namespace RevitAIPlugin.Commands
 			failureReason = null;
 			if (diagnostics == null)
 			{
-				diagnostics = new FullStackDimensionCommandV2.H();
+				diagnostics = new JambSearchDiagnostics();
 			}
 			if (doc == null || wall == null || axis == null || opening == null)
 			{
@@ -125,7 +125,7 @@ namespace RevitAIPlugin.Commands
 				return false;
 			}
 			XYZ jambDirection;
-			if (!FullStackDimensionCommandV2.A(wall, axis, out jambDirection))
+			if (!GetParallelWallDirection(wall, axis, out jambDirection))
 			{
 				failureReason = "could not resolve host wall cut jamb references";
 				return false;
@@ -183,8 +183,8 @@ namespace RevitAIPlugin.Commands
 				return false;
 			}
 			List<Tuple<Solid, Transform>> solids = new List<Tuple<Solid, Transform>>();
-			FullStackDimensionCommandV2.CollectSolids(wallGeometry, Transform.Identity, solids, new HashSet<long>());
-			diagnostics.A = solids.Count;
+			CollectSolids(wallGeometry, Transform.Identity, solids, new HashSet<long>());
+			diagnostics.WallSolidCount = solids.Count;
 			XYZ wallOrientation = null;
 			try
 			{
@@ -208,10 +208,10 @@ namespace RevitAIPlugin.Commands
 			double parallelTolerance = Math.Cos(0.08726646259971647);
 			double minOpening = Math.Min(approxStart, approxEnd);
 			double maxOpening = Math.Max(approxStart, approxEnd);
-			// Inside faces are allowed only for openings wider than ash. Narrower openings would
-			// let a jamb's faces cluster with the opposite side.
-			bool allowInside = allowInsideFaces && approxWidth > FullStackDimensionCommandV2.ash;
-			List<FullStackDimensionCommandV2.h> candidates = new List<FullStackDimensionCommandV2.h>();
+			// Inside faces are allowed only for openings wider than OpeningWideDoorMinWidthFt.
+			// Narrower openings would let a jamb's faces cluster with the opposite side.
+			bool allowInside = allowInsideFaces && approxWidth > OpeningWideDoorMinWidthFt;
+			List<JambFaceCandidateV4> candidates = new List<JambFaceCandidateV4>();
 			int planarFaceCount = 0;
 			for (int i = 0; i < solids.Count; i++)
 			{
@@ -283,15 +283,15 @@ namespace RevitAIPlugin.Commands
 					}
 					XYZ planOrigin = new XYZ(origin.X, origin.Y, 0.0);
 					double position = planOrigin.DotProduct(axis);
-					// Faces within ase of the wall's own ends are wall end caps, not opening
-					// jambs, so they are skipped.
-					if (Math.Abs(position - wallStart) <= FullStackDimensionCommandV2.ase || Math.Abs(position - wallEnd) <= FullStackDimensionCommandV2.ase)
+					// Faces within OpeningJambTargetToleranceFt of the wall's own ends are wall end
+					// caps, not opening jambs, so they are skipped.
+					if (Math.Abs(position - wallStart) <= OpeningJambTargetToleranceFt || Math.Abs(position - wallEnd) <= OpeningJambTargetToleranceFt)
 					{
 						continue;
 					}
-					bool nearStart = !(Math.Abs(position - minOpening) > FullStackDimensionCommandV2.asf);
-					bool nearEnd = !(Math.Abs(position - maxOpening) > FullStackDimensionCommandV2.asf);
-					bool inside = allowInside && position >= minOpening - FullStackDimensionCommandV2.asf && position <= maxOpening + FullStackDimensionCommandV2.asf;
+					bool nearStart = !(Math.Abs(position - minOpening) > OpeningJambSearchToleranceFt);
+					bool nearEnd = !(Math.Abs(position - maxOpening) > OpeningJambSearchToleranceFt);
+					bool inside = allowInside && position >= minOpening - OpeningJambSearchToleranceFt && position <= maxOpening + OpeningJambSearchToleranceFt;
 					if (!nearStart && !nearEnd && !inside)
 					{
 						continue;
@@ -299,7 +299,7 @@ namespace RevitAIPlugin.Commands
 					double faceBottom;
 					double faceTop;
 					double faceArea;
-					FullStackDimensionCommandV2.GetFaceZRangeAndArea(planarFace, solidTransform, out faceBottom, out faceTop, out faceArea);
+					GetFaceZRangeAndArea(planarFace, solidTransform, out faceBottom, out faceTop, out faceArea);
 					double verticalOverlap = Math.Min(faceTop, openingTop) - Math.Max(faceBottom, openingBottom);
 					// A small negative overlap, down to -0.1, is still accepted, so a face that
 					// stops just short of the opening's height range is kept. Slivers under 0.05
@@ -308,64 +308,65 @@ namespace RevitAIPlugin.Commands
 					{
 						continue;
 					}
-					FullStackDimensionCommandV2.h candidate = new FullStackDimensionCommandV2.h();
-					candidate.A = planarFace;
-					candidate.awk = solidTransform;
-					candidate.awl = faceReference;
-					candidate.awm = planOrigin;
-					candidate.awn = position;
-					candidate.a = position;
-					candidate.B = faceArea;
-					candidate.b = Math.Max(0.0, verticalOverlap);
-					candidate.C = solid.Volume;
+					JambFaceCandidateV4 candidate = new JambFaceCandidateV4();
+					candidate.Face = planarFace;
+					candidate.Transform = solidTransform;
+					candidate.Reference = faceReference;
+					candidate.Point = planOrigin;
+					candidate.Station = position;
+					candidate.Dot = position;
+					candidate.Area = faceArea;
+					candidate.VerticalOverlap = Math.Max(0.0, verticalOverlap);
+					candidate.SolidVolume = solid.Volume;
 					candidates.Add(candidate);
 				}
 			}
-			diagnostics.a = planarFaceCount;
-			diagnostics.B = candidates.Count;
+			diagnostics.WallPlanarFaceCount = planarFaceCount;
+			diagnostics.VerticalJambCandidateCount = candidates.Count;
 			if (candidates.Count < 2)
 			{
 				failureReason = "could not resolve host wall cut jamb references";
 				return false;
 			}
-			// Start and end sets may share faces when the opening is narrower than twice the asf
-			// tolerance, because each filter checks only its own target.
-			List<FullStackDimensionCommandV2.h> startFaces = candidates.Where(f => Math.Abs(f.a - minOpening) <= FullStackDimensionCommandV2.asf).ToList();
-			List<FullStackDimensionCommandV2.h> endFaces = candidates.Where(f => Math.Abs(f.a - maxOpening) <= FullStackDimensionCommandV2.asf).ToList();
+			// Start and end sets may share faces when the opening is narrower than twice the
+			// OpeningJambSearchToleranceFt tolerance, because each filter checks only its own
+			// target.
+			List<JambFaceCandidateV4> startFaces = candidates.Where(f => Math.Abs(f.Dot - minOpening) <= OpeningJambSearchToleranceFt).ToList();
+			List<JambFaceCandidateV4> endFaces = candidates.Where(f => Math.Abs(f.Dot - maxOpening) <= OpeningJambSearchToleranceFt).ToList();
 			// Inside faces can hide the true jambs from the near-target filters. In that case the
 			// outermost clusters along the axis are taken as the two jambs, and only when there
 			// are at least two clusters.
 			if (allowInside && (startFaces.Count == 0 || endFaces.Count == 0))
 			{
-				List<FullStackDimensionCommandV2.i> allClusters = FullStackDimensionCommandV2.ClusterFaces(candidates);
+				List<JambFaceClusterV4> allClusters = ClusterFaces(candidates);
 				if (allClusters.Count >= 2)
 				{
-					allClusters = allClusters.OrderBy(c => c.A).ToList();
-					startFaces = allClusters[0].awv;
-					endFaces = allClusters[allClusters.Count - 1].awv;
+					allClusters = allClusters.OrderBy(c => c.Station).ToList();
+					startFaces = allClusters[0].Faces;
+					endFaces = allClusters[allClusters.Count - 1].Faces;
 				}
 			}
-			diagnostics.b = startFaces.Count;
-			diagnostics.C = endFaces.Count;
-			List<FullStackDimensionCommandV2.i> startClusters = FullStackDimensionCommandV2.ClusterFaces(startFaces);
-			List<FullStackDimensionCommandV2.i> endClusters = FullStackDimensionCommandV2.ClusterFaces(endFaces);
-			diagnostics.c = startClusters.Count;
-			diagnostics.D = endClusters.Count;
-			FullStackDimensionCommandV2.h startFace = FullStackDimensionCommandV2.PickBestFace(startClusters, minOpening);
-			FullStackDimensionCommandV2.h endFace = FullStackDimensionCommandV2.PickBestFace(endClusters, maxOpening);
-			if (startFace == null || endFace == null || startFace.awl == null || endFace.awl == null)
+			diagnostics.StartJambCandidateCount = startFaces.Count;
+			diagnostics.EndJambCandidateCount = endFaces.Count;
+			List<JambFaceClusterV4> startClusters = ClusterFaces(startFaces);
+			List<JambFaceClusterV4> endClusters = ClusterFaces(endFaces);
+			diagnostics.StartJambStationClusters = startClusters.Count;
+			diagnostics.EndJambStationClusters = endClusters.Count;
+			JambFaceCandidateV4 startFace = PickBestFace(startClusters, minOpening);
+			JambFaceCandidateV4 endFace = PickBestFace(endClusters, maxOpening);
+			if (startFace == null || endFace == null || startFace.Reference == null || endFace.Reference == null)
 			{
 				failureReason = "could not resolve host wall cut jamb references";
 				return false;
 			}
 			// Two faces at nearly the same axis position cannot bound an opening of useful width.
-			if (Math.Abs(startFace.awn - endFace.awn) <= FullStackDimensionCommandV2.asc)
+			if (Math.Abs(startFace.Station - endFace.Station) <= OpeningPunchMinWidthFt)
 			{
 				failureReason = "could not resolve host wall cut jamb references";
 				return false;
 			}
-			string startKey = FullStackDimensionCommandV2.a(doc, startFace.awl);
-			string endKey = FullStackDimensionCommandV2.a(doc, endFace.awl);
+			string startKey = GetStableRepresentation(doc, startFace.Reference);
+			string endKey = GetStableRepresentation(doc, endFace.Reference);
 			// The two jambs must be different references, or the dimension would measure a face
 			// against itself. An empty key skips this test.
 			if (!string.IsNullOrEmpty(startKey) && string.Equals(startKey, endKey, StringComparison.Ordinal))
@@ -373,21 +374,21 @@ namespace RevitAIPlugin.Commands
 				failureReason = "could not resolve host wall cut jamb references";
 				return false;
 			}
-			diagnostics.awc = startFace.B;
-			diagnostics.awd = endFace.B;
-			FullStackDimensionCommandV2.I startEdge = FullStackDimensionCommandV2.FindVerticalBoundaryEdge(doc, startFace.A, axis, minOpening, true, startFace.awk);
-			FullStackDimensionCommandV2.I endEdge = FullStackDimensionCommandV2.FindVerticalBoundaryEdge(doc, endFace.A, axis, maxOpening, false, endFace.awk);
-			diagnostics.d = (startEdge != null) ? startEdge.awu : 0;
-			diagnostics.E = (endEdge != null) ? endEdge.awu : 0;
-			if (startEdge == null || !startEdge.A || endEdge == null || !endEdge.A)
+			diagnostics.SelectedStartFaceArea = startFace.Area;
+			diagnostics.SelectedEndFaceArea = endFace.Area;
+			BoundaryStationResultV4 startEdge = FindVerticalBoundaryEdge(doc, startFace.Face, axis, minOpening, true, startFace.Transform);
+			BoundaryStationResultV4 endEdge = FindVerticalBoundaryEdge(doc, endFace.Face, axis, maxOpening, false, endFace.Transform);
+			diagnostics.StartBoundaryEdgeCount = (startEdge != null) ? startEdge.EdgeCount : 0;
+			diagnostics.EndBoundaryEdgeCount = (endEdge != null) ? endEdge.EdgeCount : 0;
+			if (startEdge == null || !startEdge.Found || endEdge == null || !endEdge.Found)
 			{
-				if (startEdge != null && !string.IsNullOrEmpty(startEdge.awt))
+				if (startEdge != null && !string.IsNullOrEmpty(startEdge.FailureReason))
 				{
-					failureReason = startEdge.awt;
+					failureReason = startEdge.FailureReason;
 				}
-				else if (endEdge != null && !string.IsNullOrEmpty(endEdge.awt))
+				else if (endEdge != null && !string.IsNullOrEmpty(endEdge.FailureReason))
 				{
-					failureReason = endEdge.awt;
+					failureReason = endEdge.FailureReason;
 				}
 				else
 				{
@@ -396,31 +397,31 @@ namespace RevitAIPlugin.Commands
 				return false;
 			}
 			// Width is measured between the chosen vertical edges, not between the faces, and must
-			// not exceed the approximate width by more than ass.
-			double edgeStart = Math.Min(startEdge.awo, endEdge.awo);
-			double edgeWidth = Math.Max(startEdge.awo, endEdge.awo) - edgeStart;
-			if (edgeWidth <= FullStackDimensionCommandV2.asc)
+			// not exceed the approximate width by more than OpeningDoorExactWidthOverApproxTolFt.
+			double edgeStart = Math.Min(startEdge.Station, endEdge.Station);
+			double edgeWidth = Math.Max(startEdge.Station, endEdge.Station) - edgeStart;
+			if (edgeWidth <= OpeningPunchMinWidthFt)
 			{
 				failureReason = "could not resolve host wall cut jamb references";
 				return false;
 			}
-			if (edgeWidth > approxWidth + FullStackDimensionCommandV2.ass)
+			if (edgeWidth > approxWidth + OpeningDoorExactWidthOverApproxTolFt)
 			{
 				failureReason = "vertical boundary edges inconsistent with approximate opening";
 				return false;
 			}
-			diagnostics.awe = startEdge.awo;
-			diagnostics.awf = endEdge.awo;
-			diagnostics.awg = startEdge.awr;
-			diagnostics.awh = endEdge.awr;
-			diagnostics.awi = Math.Abs(startEdge.awo - minOpening);
-			diagnostics.awj = Math.Abs(endEdge.awo - maxOpening);
-			startReference = startFace.awl;
-			endReference = endFace.awl;
+			diagnostics.SelectedStartBoundaryEdgeStation = startEdge.Station;
+			diagnostics.SelectedEndBoundaryEdgeStation = endEdge.Station;
+			diagnostics.SelectedStartBoundaryEdgeLength = startEdge.EdgeLength;
+			diagnostics.SelectedEndBoundaryEdgeLength = endEdge.EdgeLength;
+			diagnostics.StartBoundaryStationDifference = Math.Abs(startEdge.Station - minOpening);
+			diagnostics.EndBoundaryStationDifference = Math.Abs(endEdge.Station - maxOpening);
+			startReference = startFace.Reference;
+			endReference = endFace.Reference;
 			// The returned points are edge midpoints flattened to Z = 0, because dimensions in
 			// plan ignore height.
-			startPoint = FullStackDimensionCommandV2.FlattenToPlan(startEdge.awp);
-			endPoint = FullStackDimensionCommandV2.FlattenToPlan(endEdge.awp);
+			startPoint = FlattenToPlan(startEdge.Point);
+			endPoint = FlattenToPlan(endEdge.Point);
 			return true;
 		}
 
@@ -435,17 +436,18 @@ namespace RevitAIPlugin.Commands
 
 		/// <summary>
 		/// Collects straight edges of the face that are long enough and near vertical, then picks
-		/// the one whose axis position is nearest the target, within asp. Ties within asq go to the
-		/// outer edge: the lower position for a start jamb, the higher for an end jamb. The result
-		/// always starts as a failure and keeps the number of edges examined in awu.
+		/// the one whose axis position is nearest the target, within
+		/// OpeningBoundaryEdgeTargetTolFt. Ties within OpeningBoundaryEdgeTieTolFt go to the outer
+		/// edge: the lower position for a start jamb, the higher for an end jamb. The result always
+		/// starts as a failure and keeps the number of edges examined in EdgeCount.
 		/// </summary>
-		private static FullStackDimensionCommandV2.I FindVerticalBoundaryEdge(Document doc, PlanarFace face, XYZ axis, double target, bool isStart, Transform transform)
+		private static BoundaryStationResultV4 FindVerticalBoundaryEdge(Document doc, PlanarFace face, XYZ axis, double target, bool isStart, Transform transform)
 		{
-			FullStackDimensionCommandV2.I result = new FullStackDimensionCommandV2.I();
-			result.A = false;
-			result.awt = "no suitable vertical boundary edge";
-			result.aws = null;
-			result.awu = 0;
+			BoundaryStationResultV4 result = new BoundaryStationResultV4();
+			result.Found = false;
+			result.FailureReason = "no suitable vertical boundary edge";
+			result.EdgeSourceKind = null;
+			result.EdgeCount = 0;
 			if (face == null || axis == null)
 			{
 				return result;
@@ -491,9 +493,10 @@ namespace RevitAIPlugin.Commands
 					}
 					XYZ direction = end - start;
 					double length = direction.GetLength();
-					// An edge is kept only if its direction is within the aso cosine of vertical.
-					// For example, 0.99 allows edges up to about 8° off vertical.
-					if (length < FullStackDimensionCommandV2.asn || Math.Abs(direction.Normalize().DotProduct(XYZ.BasisZ)) < FullStackDimensionCommandV2.aso)
+					// An edge is kept only if its direction is within the OpeningVerticalEdgeDotMin
+					// cosine of vertical. For example, 0.99 allows edges up to about 8° off
+					// vertical.
+					if (length < OpeningVerticalEdgeMinLengthFt || Math.Abs(direction.Normalize().DotProduct(XYZ.BasisZ)) < OpeningVerticalEdgeDotMin)
 					{
 						continue;
 					}
@@ -502,7 +505,7 @@ namespace RevitAIPlugin.Commands
 					edges.Add(Tuple.Create<double, XYZ, double>(position, midpoint, length));
 				}
 			}
-			result.awu = edges.Count;
+			result.EdgeCount = edges.Count;
 			if (edges.Count == 0)
 			{
 				return result;
@@ -512,16 +515,16 @@ namespace RevitAIPlugin.Commands
 			for (int i = 0; i < edges.Count; i++)
 			{
 				double distance = Math.Abs(edges[i].Item1 - target);
-				if (distance > FullStackDimensionCommandV2.asp)
+				if (distance > OpeningBoundaryEdgeTargetTolFt)
 				{
 					continue;
 				}
 				bool take = false;
-				if (best == null || distance < bestDistance - FullStackDimensionCommandV2.asq)
+				if (best == null || distance < bestDistance - OpeningBoundaryEdgeTieTolFt)
 				{
 					take = true;
 				}
-				else if (Math.Abs(distance - bestDistance) <= FullStackDimensionCommandV2.asq)
+				else if (Math.Abs(distance - bestDistance) <= OpeningBoundaryEdgeTieTolFt)
 				{
 					if (isStart && edges[i].Item1 < best.Item1)
 					{
@@ -542,21 +545,21 @@ namespace RevitAIPlugin.Commands
 			{
 				return result;
 			}
-			result.A = true;
-			result.awo = best.Item1;
-			result.awp = best.Item2;
-			result.awr = best.Item3;
-			result.aws = "vertical-boundary-edge";
-			result.awt = null;
+			result.Found = true;
+			result.Station = best.Item1;
+			result.Point = best.Item2;
+			result.EdgeLength = best.Item3;
+			result.EdgeSourceKind = "vertical-boundary-edge";
+			result.FailureReason = null;
 			try
 			{
-				result.awq = face.Reference;
+				result.Reference = face.Reference;
 			}
 			catch
 			{
-				result.awq = null;
+				result.Reference = null;
 			}
-			result.a = null;
+			result.LineRoleUsed = null;
 			return result;
 		}
 
@@ -565,11 +568,11 @@ namespace RevitAIPlugin.Commands
 		/// the edge search on that face. The first match ends the search. Without a usable key it
 		/// fails, because faces cannot be matched.
 		/// </summary>
-		private static bool TryFindVerticalBoundaryEdgeForReference(Document doc, ViewPlan view, Reference reference, XYZ axis, double target, bool isStart, out FullStackDimensionCommandV2.I result)
+		private static bool TryFindVerticalBoundaryEdgeForReference(Document doc, ViewPlan view, Reference reference, XYZ axis, double target, bool isStart, out BoundaryStationResultV4 result)
 		{
-			result = new FullStackDimensionCommandV2.I();
-			result.A = false;
-			result.awt = "no suitable vertical boundary edge";
+			result = new BoundaryStationResultV4();
+			result.Found = false;
+			result.FailureReason = "no suitable vertical boundary edge";
 			if (doc == null || reference == null || axis == null)
 			{
 				return false;
@@ -587,7 +590,7 @@ namespace RevitAIPlugin.Commands
 			{
 				return false;
 			}
-			string referenceKey = FullStackDimensionCommandV2.a(doc, reference);
+			string referenceKey = GetStableRepresentation(doc, reference);
 			if (string.IsNullOrEmpty(referenceKey))
 			{
 				return false;
@@ -613,7 +616,7 @@ namespace RevitAIPlugin.Commands
 				return false;
 			}
 			List<Tuple<Solid, Transform>> solids = new List<Tuple<Solid, Transform>>();
-			FullStackDimensionCommandV2.CollectSolids(geometry, Transform.Identity, solids, new HashSet<long>());
+			CollectSolids(geometry, Transform.Identity, solids, new HashSet<long>());
 			for (int i = 0; i < solids.Count; i++)
 			{
 				Solid solid = solids[i].Item1;
@@ -642,11 +645,11 @@ namespace RevitAIPlugin.Commands
 					{
 						continue;
 					}
-					string faceKey = FullStackDimensionCommandV2.a(doc, faceReference);
+					string faceKey = GetStableRepresentation(doc, faceReference);
 					if (!string.IsNullOrEmpty(faceKey) && string.Equals(faceKey, referenceKey, StringComparison.Ordinal))
 					{
-						result = FullStackDimensionCommandV2.FindVerticalBoundaryEdge(doc, planarFace, axis, target, isStart, solidTransform);
-						return result != null && result.A;
+						result = FindVerticalBoundaryEdge(doc, planarFace, axis, target, isStart, solidTransform);
+						return result != null && result.Found;
 					}
 				}
 			}
@@ -654,11 +657,13 @@ namespace RevitAIPlugin.Commands
 		}
 
 		/// <summary>
-		/// Curtain openings must match the location-curve endpoints within asp at each end and ast
-		/// in width. Other openings must be wider than asc, lie within asr at each end, and be no
-		/// wider than the expected width plus ass.
+		/// Curtain openings must match the location-curve endpoints within
+		/// OpeningBoundaryEdgeTargetTolFt at each end and
+		/// CurtainWallExactWidthDifferenceToleranceFt in width. Other openings must be wider than
+		/// OpeningPunchMinWidthFt, lie within OpeningDoorExactStationMatchTolFt at each end, and be
+		/// no wider than the expected width plus OpeningDoorExactWidthOverApproxTolFt.
 		/// </summary>
-		private static bool ValidateRecoveredReferences(FullStackDimensionCommandV2.be punch, double expectedStart, double expectedEnd, double actualStart, double actualEnd, out string failureReason)
+		private static bool ValidateRecoveredReferences(OpeningPunchCandidateV4 punch, double expectedStart, double expectedEnd, double actualStart, double actualEnd, out string failureReason)
 		{
 			failureReason = null;
 			if (punch == null)
@@ -672,31 +677,31 @@ namespace RevitAIPlugin.Commands
 			double actualMax = Math.Max(actualStart, actualEnd);
 			double expectedWidth = expectedMax - expectedMin;
 			double actualWidth = actualMax - actualMin;
-			if (punch.A == FullStackDimensionCommandV2.bd.B)
+			if (punch.Kind == OpeningPunchType.CurtainWall)
 			{
-				if (Math.Abs(actualMin - expectedMin) > FullStackDimensionCommandV2.asp || Math.Abs(actualMax - expectedMax) > FullStackDimensionCommandV2.asp)
+				if (Math.Abs(actualMin - expectedMin) > OpeningBoundaryEdgeTargetTolFt || Math.Abs(actualMax - expectedMax) > OpeningBoundaryEdgeTargetTolFt)
 				{
 					failureReason = "recovered curtain references inconsistent with location-curve endpoints";
 					return false;
 				}
-				if (Math.Abs(actualWidth - expectedWidth) > FullStackDimensionCommandV2.ast)
+				if (Math.Abs(actualWidth - expectedWidth) > CurtainWallExactWidthDifferenceToleranceFt)
 				{
 					failureReason = "recovered curtain references inconsistent with location-curve endpoints";
 					return false;
 				}
 				return true;
 			}
-			if (actualWidth <= FullStackDimensionCommandV2.asc)
+			if (actualWidth <= OpeningPunchMinWidthFt)
 			{
 				failureReason = "vertical boundary edges inconsistent with approximate opening";
 				return false;
 			}
-			if (Math.Abs(actualMin - expectedMin) > FullStackDimensionCommandV2.asr || Math.Abs(actualMax - expectedMax) > FullStackDimensionCommandV2.asr)
+			if (Math.Abs(actualMin - expectedMin) > OpeningDoorExactStationMatchTolFt || Math.Abs(actualMax - expectedMax) > OpeningDoorExactStationMatchTolFt)
 			{
 				failureReason = "vertical boundary edges inconsistent with approximate opening";
 				return false;
 			}
-			if (actualWidth > expectedWidth + FullStackDimensionCommandV2.ass)
+			if (actualWidth > expectedWidth + OpeningDoorExactWidthOverApproxTolFt)
 			{
 				failureReason = "vertical boundary edges inconsistent with approximate opening";
 				return false;
@@ -704,7 +709,7 @@ namespace RevitAIPlugin.Commands
 			return true;
 		}
 
-		private static void ApplyBoundaryEdgeDiagnostics(FullStackDimensionCommandV2.be punch, FullStackDimensionCommandV2.I startEdge, FullStackDimensionCommandV2.I endEdge, double expectedStart, double expectedEnd)
+		private static void ApplyBoundaryEdgeDiagnostics(OpeningPunchCandidateV4 punch, BoundaryStationResultV4 startEdge, BoundaryStationResultV4 endEdge, double expectedStart, double expectedEnd)
 		{
 			if (punch == null)
 			{
@@ -712,65 +717,67 @@ namespace RevitAIPlugin.Commands
 			}
 			if (startEdge != null)
 			{
-				punch.avk = startEdge.awu;
-				punch.h = startEdge.awo;
-				punch.i = startEdge.awr;
-				punch.j = Math.Abs(startEdge.awo - expectedStart);
+				punch.StartBoundaryEdgeCount = startEdge.EdgeCount;
+				punch.SelectedStartBoundaryEdgeStation = startEdge.Station;
+				punch.SelectedStartBoundaryEdgeLength = startEdge.EdgeLength;
+				punch.StartBoundaryStationDifference = Math.Abs(startEdge.Station - expectedStart);
 			}
 			if (endEdge != null)
 			{
-				punch.avl = endEdge.awu;
-				punch.I = endEdge.awo;
-				punch.J = endEdge.awr;
-				punch.K = Math.Abs(endEdge.awo - expectedEnd);
+				punch.EndBoundaryEdgeCount = endEdge.EdgeCount;
+				punch.SelectedEndBoundaryEdgeStation = endEdge.Station;
+				punch.SelectedEndBoundaryEdgeLength = endEdge.EdgeLength;
+				punch.EndBoundaryStationDifference = Math.Abs(endEdge.Station - expectedEnd);
 			}
 		}
 
 		/// <summary>
 		/// Clears the resolved references and marks the punch as approximate, with the reason
-		/// stored in both reason fields. The approximate start F and end f become the positions,
-		/// with their midpoint as center. For example, F = 2 and f = 6 give a center of 4.
+		/// stored in both reason fields. The approximate start RawStart and end RawEnd become the
+		/// positions, with their midpoint as center. For example, RawStart = 2 and RawEnd = 6 give
+		/// a center of 4.
 		/// </summary>
-		private static void ApplyApproximateFallback(FullStackDimensionCommandV2.be punch, string reason)
+		private static void ApplyApproximateFallback(OpeningPunchCandidateV4 punch, string reason)
 		{
 			if (punch == null)
 			{
 				return;
 			}
-			punch.aui = null;
-			punch.auj = null;
-			punch.aus = false;
-			punch.aut = null;
-			punch.auu = reason;
-			punch.avm = false;
-			punch.avn = reason;
-			punch.avo = true;
-			punch.auk = punch.F;
-			punch.aul = punch.f;
-			punch.B = 0.5 * (punch.F + punch.f);
-			punch.C = punch.G;
-			punch.auw = null;
-			punch.aux = null;
+			punch.CandidateEdgeRefA = null;
+			punch.CandidateEdgeRefB = null;
+			punch.HasResolvedExactOpening = false;
+			punch.ResolutionMethod = null;
+			punch.ResolutionReason = reason;
+			punch.StationValidationPassed = false;
+			punch.StationValidationFailureReason = reason;
+			punch.UsedApproximateBoundaryFallback = true;
+			punch.Start = punch.RawStart;
+			punch.End = punch.RawEnd;
+			punch.Center = 0.5 * (punch.RawStart + punch.RawEnd);
+			punch.Width = punch.RawWidth;
+			punch.StartStableReference = null;
+			punch.EndStableReference = null;
 		}
 
 		/// <summary>
 		/// Clusters are built greedily in ascending position. Each face joins the first cluster
-		/// whose running mean lies within asg, and the mean is then recomputed, so a cluster can
-		/// drift as faces join. An empty or null list gives no clusters.
+		/// whose running mean lies within OpeningJambStationClusterTolFt, and the mean is then
+		/// recomputed, so a cluster can drift as faces join. An empty or null list gives no
+		/// clusters.
 		/// </summary>
-		private static List<FullStackDimensionCommandV2.i> ClusterFaces(List<FullStackDimensionCommandV2.h> faces)
+		private static List<JambFaceClusterV4> ClusterFaces(List<JambFaceCandidateV4> faces)
 		{
-			List<FullStackDimensionCommandV2.i> clusters = new List<FullStackDimensionCommandV2.i>();
+			List<JambFaceClusterV4> clusters = new List<JambFaceClusterV4>();
 			if (faces == null || faces.Count == 0)
 			{
 				return clusters;
 			}
-			foreach (FullStackDimensionCommandV2.h face in faces.OrderBy(f => f.awn))
+			foreach (JambFaceCandidateV4 face in faces.OrderBy(f => f.Station))
 			{
-				FullStackDimensionCommandV2.i match = null;
+				JambFaceClusterV4 match = null;
 				for (int i = 0; i < clusters.Count; i++)
 				{
-					if (Math.Abs(clusters[i].A - face.awn) <= FullStackDimensionCommandV2.asg)
+					if (Math.Abs(clusters[i].Station - face.Station) <= OpeningJambStationClusterTolFt)
 					{
 						match = clusters[i];
 						break;
@@ -778,19 +785,19 @@ namespace RevitAIPlugin.Commands
 				}
 				if (match == null)
 				{
-					FullStackDimensionCommandV2.i cluster = new FullStackDimensionCommandV2.i { A = face.awn };
-					cluster.awv = new List<FullStackDimensionCommandV2.h> { face };
+					JambFaceClusterV4 cluster = new JambFaceClusterV4 { Station = face.Station };
+					cluster.Faces = new List<JambFaceCandidateV4> { face };
 					clusters.Add(cluster);
 				}
 				else
 				{
-					match.awv.Add(face);
+					match.Faces.Add(face);
 					double sum = 0.0;
-					for (int j = 0; j < match.awv.Count; j++)
+					for (int j = 0; j < match.Faces.Count; j++)
 					{
-						sum += match.awv[j].awn;
+						sum += match.Faces[j].Station;
 					}
-					match.A = sum / match.awv.Count;
+					match.Station = sum / match.Faces.Count;
 				}
 			}
 			return clusters;
@@ -800,31 +807,31 @@ namespace RevitAIPlugin.Commands
 		/// The cluster whose mean is nearest the target wins. On an exact tie the earlier, lower
 		/// cluster is kept because of the strict comparison.
 		/// </summary>
-		private static FullStackDimensionCommandV2.h PickBestFace(List<FullStackDimensionCommandV2.i> clusters, double target)
+		private static JambFaceCandidateV4 PickBestFace(List<JambFaceClusterV4> clusters, double target)
 		{
 			if (clusters == null || clusters.Count == 0)
 			{
 				return null;
 			}
-			FullStackDimensionCommandV2.i nearest = null;
+			JambFaceClusterV4 nearest = null;
 			double nearestDistance = double.MaxValue;
 			for (int i = 0; i < clusters.Count; i++)
 			{
-				double distance = Math.Abs(clusters[i].A - target);
+				double distance = Math.Abs(clusters[i].Station - target);
 				if (distance < nearestDistance)
 				{
 					nearestDistance = distance;
 					nearest = clusters[i];
 				}
 			}
-			if (nearest == null || nearest.awv == null || nearest.awv.Count == 0)
+			if (nearest == null || nearest.Faces == null || nearest.Faces.Count == 0)
 			{
 				return null;
 			}
 			// Within the nearest cluster this orders by ascending solid volume, then ascending
 			// face area, so the face from the smallest solid wins, and among those the smallest
 			// face.
-			return nearest.awv.OrderByDescending(f => -f.C).ThenByDescending(f => -f.C).ThenByDescending(f => -f.B).FirstOrDefault();
+			return nearest.Faces.OrderByDescending(f => -f.SolidVolume).ThenByDescending(f => -f.SolidVolume).ThenByDescending(f => -f.Area).FirstOrDefault();
 		}
 
 		/// <summary>

@@ -10,11 +10,11 @@ namespace RevitAIPlugin.Commands
     {
         /// <summary>
         /// Picks two references on the instance whose stations along axis best bracket
-        /// station0..station1. A pair must be further apart than asc, must come from different
-        /// stable strings, and is limited by maxSeparation when that exceeds asc. Returns false
-        /// with a fixed reason when no such pair exists.
+        /// station0..station1. A pair must be further apart than OpeningPunchMinWidthFt, must come
+        /// from different stable strings, and is limited by maxSeparation when that exceeds
+        /// OpeningPunchMinWidthFt. Returns false with a fixed reason when no such pair exists.
         /// </summary>
-        private static bool A(
+        private static bool TryResolveFamilyReferenceFallback(
             Document doc,
             FamilyInstance instance,
             Wall hostWall,
@@ -41,7 +41,7 @@ namespace RevitAIPlugin.Commands
             }
 
             XYZ dir;
-            if (!A(hostWall, axis, out dir))
+            if (!GetParallelWallDirection(hostWall, axis, out dir))
             {
                 failureReason = "could not resolve host wall cut jamb references";
                 return false;
@@ -53,10 +53,10 @@ namespace RevitAIPlugin.Commands
             double targetMax = Math.Max(station0, station1);
             double targetMid = 0.5 * (targetMin + targetMax);
             List<Tuple<Reference, XYZ, double>> candidates = new List<Tuple<Reference, XYZ, double>>();
-            A(instance, FamilyInstanceReferenceType.Left, axis, candidates);
-            A(instance, FamilyInstanceReferenceType.Right, axis, candidates);
-            A(instance, FamilyInstanceReferenceType.NotAReference, axis, candidates);
-            A(instance, FamilyInstanceReferenceType.StrongReference, axis, candidates);
+            CollectFamilyRefsAlongStation(instance, FamilyInstanceReferenceType.Left, axis, candidates);
+            CollectFamilyRefsAlongStation(instance, FamilyInstanceReferenceType.Right, axis, candidates);
+            CollectFamilyRefsAlongStation(instance, FamilyInstanceReferenceType.NotAReference, axis, candidates);
+            CollectFamilyRefsAlongStation(instance, FamilyInstanceReferenceType.StrongReference, axis, candidates);
 
             List<Tuple<Reference, XYZ, double>> pool = new List<Tuple<Reference, XYZ, double>>();
             foreach (Tuple<Reference, XYZ, double> candidate in candidates)
@@ -65,24 +65,24 @@ namespace RevitAIPlugin.Commands
                 {
                     continue;
                 }
-                if (!A(doc, candidate.Item1))
+                if (!IsResolvableReference(doc, candidate.Item1))
                 {
                     continue;
                 }
 
-                // Drops a reference that sits within asc*0.25 of the midpoint unless it is also
-                // within asf of one end. This keeps a centre reference from being paired as a
-                // jamb. For example, with targetMin 4 and targetMax 12, a reference at 8.0 is
-                // dropped.
-                if (Math.Abs(candidate.Item3 - targetMid) < asc * 0.25
-                    && (Math.Abs(candidate.Item3 - targetMin) > asf
-                        && Math.Abs(candidate.Item3 - targetMax) > asf))
+                // Drops a reference that sits within OpeningPunchMinWidthFt*0.25 of the midpoint
+                // unless it is also within OpeningJambSearchToleranceFt of one end. This keeps a
+                // centre reference from being paired as a jamb. For example, with targetMin 4 and
+                // targetMax 12, a reference at 8.0 is dropped.
+                if (Math.Abs(candidate.Item3 - targetMid) < OpeningPunchMinWidthFt * 0.25
+                    && (Math.Abs(candidate.Item3 - targetMin) > OpeningJambSearchToleranceFt
+                        && Math.Abs(candidate.Item3 - targetMax) > OpeningJambSearchToleranceFt))
                 {
                     continue;
                 }
 
-                if (candidate.Item3 < targetMin - asf
-                    || candidate.Item3 > targetMax + asf)
+                if (candidate.Item3 < targetMin - OpeningJambSearchToleranceFt
+                    || candidate.Item3 > targetMax + OpeningJambSearchToleranceFt)
                 {
                     continue;
                 }
@@ -107,19 +107,19 @@ namespace RevitAIPlugin.Commands
                 {
                     double separation = Math.Abs(pool[i].Item3 - pool[j].Item3);
                     // Coincident or nearly coincident references cannot form a span.
-                    if (separation <= asc)
+                    if (separation <= OpeningPunchMinWidthFt)
                     {
                         continue;
                     }
-                    if (maxSeparation > asc && separation > maxSeparation + asi)
+                    if (maxSeparation > OpeningPunchMinWidthFt && separation > maxSeparation + OpeningFamilyFallbackOvershootFt)
                     {
                         continue;
                     }
 
-                    string leftStable = a(doc, pool[i].Item1);
-                    string rightStable = a(doc, pool[j].Item1);
-                    // Equal, non-empty strings from a mean the same face is used twice, so the
-                    // pair is skipped. Empty strings do not block a pair.
+                    string leftStable = GetStableRepresentation(doc, pool[i].Item1);
+                    string rightStable = GetStableRepresentation(doc, pool[j].Item1);
+                    // Equal, non-empty strings from GetStableRepresentation mean the same face is
+                    // used twice, so the pair is skipped. Empty strings do not block a pair.
                     if (!string.IsNullOrEmpty(leftStable) && string.Equals(leftStable, rightStable, StringComparison.Ordinal))
                     {
                         continue;
@@ -139,9 +139,9 @@ namespace RevitAIPlugin.Commands
                     double score = minErr + maxErr;
 
                     // A pair that fits strictly within maxSeparation gets a 1.0 bonus. A pair that
-                    // exceeds it by no more than asi is still allowed but gets no bonus, so it
-                    // only wins when no pair fits.
-                    if (maxSeparation > asc && separation <= maxSeparation)
+                    // exceeds it by no more than OpeningFamilyFallbackOvershootFt is still allowed
+                    // but gets no bonus, so it only wins when no pair fits.
+                    if (maxSeparation > OpeningPunchMinWidthFt && separation <= maxSeparation)
                     {
                         score -= 1.0;
                     }
@@ -180,7 +180,7 @@ namespace RevitAIPlugin.Commands
         /// axis). An exception from GetReferences adds nothing. References with no origin are
         /// skipped.
         /// </summary>
-        private static void A(FamilyInstance instance, FamilyInstanceReferenceType referenceType, XYZ axis, List<Tuple<Reference, XYZ, double>> results)
+        private static void CollectFamilyRefsAlongStation(FamilyInstance instance, FamilyInstanceReferenceType referenceType, XYZ axis, List<Tuple<Reference, XYZ, double>> results)
         {
             if (instance == null || results == null)
             {
@@ -204,7 +204,7 @@ namespace RevitAIPlugin.Commands
 
             foreach (Reference reference in refs)
             {
-                XYZ origin = A(reference);
+                XYZ origin = GetReferencePlanPoint(reference);
                 if (origin == null)
                 {
                     continue;
@@ -217,16 +217,16 @@ namespace RevitAIPlugin.Commands
         /// <summary>
         /// Tries three sources in order: the host's own end faces, end faces of adjacent walls,
         /// then boundary mullion faces. Each source must span the host's projected length within
-        /// ast. On success, source names the strategy used. When all three fail, failureReason is
-        /// the inconsistency message.
+        /// CurtainWallExactWidthDifferenceToleranceFt. On success, source names the strategy used.
+        /// When all three fail, failureReason is the inconsistency message.
         /// </summary>
-        private static bool A(
+        private static bool TryResolveCurtainWallPunchReferences(
             Document doc,
             ViewPlan view,
             Wall hostWall,
             List<Wall> walls,
-            List<F> hostRecords,
-            be pass,
+            List<OpeningDepthGroupV4> hostRecords,
+            OpeningPunchCandidateV4 pass,
             XYZ axis,
             bool flag,
             out Reference minRef,
@@ -266,7 +266,7 @@ namespace RevitAIPlugin.Commands
             double hostMax = Math.Max(hostProjStart, hostProjEnd);
 
             XYZ hostDir;
-            A(hostWall, axis, out hostDir);
+            GetParallelWallDirection(hostWall, axis, out hostDir);
             Options opt = new Options();
             // Without ComputeReferences the faces carry no Reference that a dimension could use.
             // IncludeNonVisibleObjects adds geometry hidden in the view.
@@ -287,11 +287,11 @@ namespace RevitAIPlugin.Commands
                 host = null;
             }
 
-            List<h> hostEndFaces = new List<h>();
+            List<JambFaceCandidateV4> hostEndFaces = new List<JambFaceCandidateV4>();
             if (host != null && hostDir != null)
             {
                 List<Tuple<Solid, Transform>> hostSolids = new List<Tuple<Solid, Transform>>();
-                A(host, Transform.Identity, hostSolids, new HashSet<long>());
+                CollectSolids(host, Transform.Identity, hostSolids, new HashSet<long>());
                 // Keeps faces whose plan normal is within 5 degrees of parallel to hostDir, in
                 // either sign. cos(5°) ≈ 0.9962.
                 const double perpThresholdRad = 5.0 * Math.PI / 180.0;
@@ -385,17 +385,17 @@ namespace RevitAIPlugin.Commands
                             continue;
                         }
 
-                        hostEndFaces.Add(new h
+                        hostEndFaces.Add(new JambFaceCandidateV4
                         {
-                            A = planarFace,
-                            awk = chain,
-                            awl = faceRef,
-                            awm = outPlaneOrigin,
-                            awn = outPlaneProj,
-                            a = outPlaneProj,
-                            B = faceArea,
-                            b = faceArea,
-                            C = hostSolid.Volume
+                            Face = planarFace,
+                            Transform = chain,
+                            Reference = faceRef,
+                            Point = outPlaneOrigin,
+                            Station = outPlaneProj,
+                            Dot = outPlaneProj,
+                            Area = faceArea,
+                            VerticalOverlap = faceArea,
+                            SolidVolume = hostSolid.Volume
                         });
                     }
                 }
@@ -405,27 +405,27 @@ namespace RevitAIPlugin.Commands
             // succeeds.
             if (pass != null)
             {
-                pass.avh = hostEndFaces.Count;
+                pass.CurtainEndFaceCandidates = hostEndFaces.Count;
             }
 
-            List<i> collectorSurfaces = A(hostEndFaces);
+            List<JambFaceClusterV4> collectorSurfaces = ClusterFaces(hostEndFaces);
             if (collectorSurfaces.Count >= 2)
             {
                 collectorSurfaces = collectorSurfaces
-                    .OrderBy(surface => surface.A)
+                    .OrderBy(surface => surface.Station)
                     .ToList();
 
-                h geometrySurface = A(new List<i> { collectorSurfaces[0] }, hostMin);
-                h touchedSurface = A(new List<i> { collectorSurfaces[collectorSurfaces.Count - 1] }, hostMax);
+                JambFaceCandidateV4 geometrySurface = PickBestFace(new List<JambFaceClusterV4> { collectorSurfaces[0] }, hostMin);
+                JambFaceCandidateV4 touchedSurface = PickBestFace(new List<JambFaceClusterV4> { collectorSurfaces[collectorSurfaces.Count - 1] }, hostMax);
 
-                i surfaceAtMin = null;
-                i surfaceAtMax = null;
+                JambFaceClusterV4 surfaceAtMin = null;
+                JambFaceClusterV4 surfaceAtMax = null;
                 double bestMin = double.MaxValue;
                 double bestMax = double.MaxValue;
                 for (int k = 0; k < collectorSurfaces.Count; k++)
                 {
-                    double errMin = Math.Abs(collectorSurfaces[k].A - hostMin);
-                    double errMax = Math.Abs(collectorSurfaces[k].A - hostMax);
+                    double errMin = Math.Abs(collectorSurfaces[k].Station - hostMin);
+                    double errMax = Math.Abs(collectorSurfaces[k].Station - hostMax);
                     // Strict comparisons, so on ties the earlier surface in sorted order is kept.
                     if (errMin < bestMin)
                     {
@@ -445,46 +445,46 @@ namespace RevitAIPlugin.Commands
                 if (surfaceAtMin != null && surfaceAtMax != null &&
                     !ReferenceEquals(surfaceAtMin, surfaceAtMax))
                 {
-                    geometrySurface = A(new List<i> { surfaceAtMin }, hostMin);
-                    touchedSurface = A(new List<i> { surfaceAtMax }, hostMax);
+                    geometrySurface = PickBestFace(new List<JambFaceClusterV4> { surfaceAtMin }, hostMin);
+                    touchedSurface = PickBestFace(new List<JambFaceClusterV4> { surfaceAtMax }, hostMax);
                 }
 
                 if (geometrySurface != null && touchedSurface != null &&
-                    A(doc, axis, geometrySurface.awl, touchedSurface.awl, geometrySurface.awm, touchedSurface.awm))
+                    AreJambReferencesValid(doc, axis, geometrySurface.Reference, touchedSurface.Reference, geometrySurface.Point, touchedSurface.Point))
                 {
-                    FullStackDimensionCommandV2.I faceAtMin = A(doc, geometrySurface.A, axis, hostMin, true, geometrySurface.awk);
-                    FullStackDimensionCommandV2.I faceAtMax = A(doc, touchedSurface.A, axis, hostMax, false, touchedSurface.awk);
-                    if (faceAtMin != null && faceAtMin.A && faceAtMax != null && faceAtMax.A)
+                    BoundaryStationResultV4 faceAtMin = FindVerticalBoundaryEdge(doc, geometrySurface.Face, axis, hostMin, true, geometrySurface.Transform);
+                    BoundaryStationResultV4 faceAtMax = FindVerticalBoundaryEdge(doc, touchedSurface.Face, axis, hostMax, false, touchedSurface.Transform);
+                    if (faceAtMin != null && faceAtMin.Found && faceAtMax != null && faceAtMax.Found)
                     {
-                        double surfaceMin = Math.Min(faceAtMin.awo, faceAtMax.awo);
-                        double surfaceMax = Math.Max(faceAtMin.awo, faceAtMax.awo);
+                        double surfaceMin = Math.Min(faceAtMin.Station, faceAtMax.Station);
+                        double surfaceMax = Math.Max(faceAtMin.Station, faceAtMax.Station);
                         double surfaceWidth = surfaceMax - surfaceMin;
                         double hostWidth = hostMax - hostMin;
 
                         // Accepts the faces only if the span is non-zero, each face lies within
-                        // asp of its wall end, and the span differs from the wall length by at
-                        // most ast.
-                        if (surfaceWidth > asc
-                            && Math.Abs(faceAtMin.awo - hostMin) <= asp
-                            && Math.Abs(faceAtMax.awo - hostMax) <= asp
-                            && Math.Abs(surfaceWidth - hostWidth) <= ast
-                            && A(doc, axis, geometrySurface.awl, touchedSurface.awl, B(faceAtMin.awp), B(faceAtMax.awp)))
+                        // OpeningBoundaryEdgeTargetTolFt of its wall end, and the span differs from
+                        // the wall length by at most CurtainWallExactWidthDifferenceToleranceFt.
+                        if (surfaceWidth > OpeningPunchMinWidthFt
+                            && Math.Abs(faceAtMin.Station - hostMin) <= OpeningBoundaryEdgeTargetTolFt
+                            && Math.Abs(faceAtMax.Station - hostMax) <= OpeningBoundaryEdgeTargetTolFt
+                            && Math.Abs(surfaceWidth - hostWidth) <= CurtainWallExactWidthDifferenceToleranceFt
+                            && AreJambReferencesValid(doc, axis, geometrySurface.Reference, touchedSurface.Reference, FlattenToPlan(faceAtMin.Point), FlattenToPlan(faceAtMax.Point)))
                         {
                             if (pass != null)
                             {
-                                A(pass, faceAtMin, faceAtMax, hostMin, hostMax);
-                                pass.l = hostMin;
-                                pass.M = hostMax;
-                                pass.m = hostWidth;
-                                pass.N = surfaceMin;
-                                pass.n = surfaceMax;
-                                pass.O = surfaceWidth;
-                                pass.o = Math.Abs(surfaceWidth - hostWidth);
+                                ApplyBoundaryEdgeDiagnostics(pass, faceAtMin, faceAtMax, hostMin, hostMax);
+                                pass.ApproximateCurtainStart = hostMin;
+                                pass.ApproximateCurtainEnd = hostMax;
+                                pass.ApproximateCurtainWidth = hostWidth;
+                                pass.ResolvedCurtainStart = surfaceMin;
+                                pass.ResolvedCurtainEnd = surfaceMax;
+                                pass.ResolvedCurtainWidth = surfaceWidth;
+                                pass.CurtainWidthDifference = Math.Abs(surfaceWidth - hostWidth);
                             }
-                            minRef = geometrySurface.awl;
-                            maxRef = touchedSurface.awl;
-                            minPoint = B(faceAtMin.awp);
-                            maxPoint = B(faceAtMax.awp);
+                            minRef = geometrySurface.Reference;
+                            maxRef = touchedSurface.Reference;
+                            minPoint = FlattenToPlan(faceAtMin.Point);
+                            maxPoint = FlattenToPlan(faceAtMax.Point);
                             source = "curtain-wall-end-faces";
                             return true;
                         }
@@ -496,24 +496,25 @@ namespace RevitAIPlugin.Commands
             Reference matchedVerticalMaxRef = null;
             XYZ matchedVerticalMinRefNormal = null;
             XYZ matchedVerticalMaxRefNormal = null;
-            FullStackDimensionCommandV2.I matchedVerticalMinFace = null;
-            FullStackDimensionCommandV2.I matchedVerticalMaxFace = null;
+            BoundaryStationResultV4 matchedVerticalMinFace = null;
+            BoundaryStationResultV4 matchedVerticalMaxFace = null;
             int candidateFacesSeen = 0;
             HashSet<long> minTieIds = null;
-            // Ids are read only when pass.aur indexes a valid record with a list.
-            if (pass != null && hostRecords != null && pass.aur >= 0 && pass.aur < hostRecords.Count && hostRecords[pass.aur].avt != null)
+            // Ids are read only when pass.MatchedDepthGroupIndex indexes a valid record with a
+            // list.
+            if (pass != null && hostRecords != null && pass.MatchedDepthGroupIndex >= 0 && pass.MatchedDepthGroupIndex < hostRecords.Count && hostRecords[pass.MatchedDepthGroupIndex].WallIds != null)
             {
-                minTieIds = new HashSet<long>(hostRecords[pass.aur].avt);
+                minTieIds = new HashSet<long>(hostRecords[pass.MatchedDepthGroupIndex].WallIds);
             }
 
             if (walls != null)
             {
-                double minErrorDeviation = asj;
-                double maxErrorDeviation = asj;
+                double minErrorDeviation = OpeningCurtainAdjacentSearchFt;
+                double maxErrorDeviation = OpeningCurtainAdjacentSearchFt;
                 foreach (Wall other in walls)
                 {
-                    // Skips the host wall itself and any wall for which C returns true.
-                    if (other == null || other.Id == hostWall.Id || C(other))
+                    // Skips the host wall itself and any curtain wall.
+                    if (other == null || other.Id == hostWall.Id || IsCurtainWall(other))
                     {
                         continue;
                     }
@@ -529,29 +530,30 @@ namespace RevitAIPlugin.Commands
                     XYZ oe = new XYZ(otherLine.GetEndPoint(1).X, otherLine.GetEndPoint(1).Y, 0.0);
                     double otherMin = Math.Min(os.DotProduct(axis), oe.DotProduct(axis));
                     double otherMax = Math.Max(os.DotProduct(axis), oe.DotProduct(axis));
-                    // Tests whether this wall's projected extent overlaps the host end within asp.
-                    // For example, with hostMin 10 and asp 0.1, a wall spanning 9.5 to 10.05
-                    // counts as ending at hostMin.
-                    bool endAtMin = otherMax >= hostMin - asp && otherMin <= hostMin + asp;
-                    bool endAtMax = otherMax >= hostMax - asp && otherMin <= hostMax + asp;
+                    // Tests whether this wall's projected extent overlaps the host end within
+                    // OpeningBoundaryEdgeTargetTolFt. For example, with hostMin 10 and
+                    // OpeningBoundaryEdgeTargetTolFt 0.1, a wall spanning 9.5 to 10.05 counts as
+                    // ending at hostMin.
+                    bool endAtMin = otherMax >= hostMin - OpeningBoundaryEdgeTargetTolFt && otherMin <= hostMin + OpeningBoundaryEdgeTargetTolFt;
+                    bool endAtMax = otherMax >= hostMax - OpeningBoundaryEdgeTargetTolFt && otherMin <= hostMax + OpeningBoundaryEdgeTargetTolFt;
                     if (!endAtMin && !endAtMax)
                     {
                         continue;
                     }
 
-                    ax leg1;
-                    ax leg2;
+                    FaceRefInfo leg1;
+                    FaceRefInfo leg2;
                     int leg1EditKey;
                     int leg2EditKey;
                     string leg1Reason;
-                    if (!A(other, axis, out leg1, out leg2, out leg1EditKey, out leg2EditKey, out leg1Reason))
+                    if (!TryGetWallDimensionSideFaces(other, axis, out leg1, out leg2, out leg1EditKey, out leg2EditKey, out leg1Reason))
                     {
                         continue;
                     }
 
-                    foreach (ax leg in new ax[] { leg1, leg2 })
+                    foreach (FaceRefInfo leg in new FaceRefInfo[] { leg1, leg2 })
                     {
-                        if (leg == null || leg.A() == null || leg.a() == null || !A(doc, leg.A()))
+                        if (leg == null || leg.Reference == null || leg.Origin == null || !IsResolvableReference(doc, leg.Reference))
                         {
                             continue;
                         }
@@ -560,41 +562,41 @@ namespace RevitAIPlugin.Commands
 
                         bool matchEmitted = minTieIds != null && minTieIds.Contains(RevitAIPlugin.Shared.GalroLiaElementIdCompat.GetValue(other.Id));
 
-                        FullStackDimensionCommandV2.I legMinFace;
+                        BoundaryStationResultV4 legMinFace;
                         if (endAtMin &&
-                            A(doc, view, leg.A(), axis, hostMin, true, out legMinFace) &&
-                            legMinFace != null && legMinFace.A &&
-                            Math.Abs(legMinFace.awo - hostMin) <= asp)
+                            TryFindVerticalBoundaryEdgeForReference(doc, view, leg.Reference, axis, hostMin, true, out legMinFace) &&
+                            legMinFace != null && legMinFace.Found &&
+                            Math.Abs(legMinFace.Station - hostMin) <= OpeningBoundaryEdgeTargetTolFt)
                         {
                             // A leg from a wall whose id is listed for this pass gets a 0.5
                             // credit, so the cost can go negative. A listed wall that is 0.3 off
                             // (cost -0.2) then beats an unlisted wall that is exactly on the
                             // station (cost 0.0).
-                            double legMinCost = Math.Abs(legMinFace.awo - hostMin) - (matchEmitted ? 0.5 : 0.0);
-                            // The limit starts at asj, so legs costing more than asj never match.
-                            // Because the test is <=, a later leg with the same cost replaces the
-                            // earlier one.
+                            double legMinCost = Math.Abs(legMinFace.Station - hostMin) - (matchEmitted ? 0.5 : 0.0);
+                            // The limit starts at OpeningCurtainAdjacentSearchFt, so legs costing
+                            // more than OpeningCurtainAdjacentSearchFt never match. Because the
+                            // test is <=, a later leg with the same cost replaces the earlier one.
                             if (legMinCost <= minErrorDeviation)
                             {
                                 minErrorDeviation = legMinCost;
-                                matchedVerticalMinRef = leg.A();
-                                matchedVerticalMinRefNormal = B(legMinFace.awp);
+                                matchedVerticalMinRef = leg.Reference;
+                                matchedVerticalMinRefNormal = FlattenToPlan(legMinFace.Point);
                                 matchedVerticalMinFace = legMinFace;
                             }
                         }
 
-                        FullStackDimensionCommandV2.I legMaxFace;
+                        BoundaryStationResultV4 legMaxFace;
                         if (endAtMax &&
-                            A(doc, view, leg.A(), axis, hostMax, false, out legMaxFace) &&
-                            legMaxFace != null && legMaxFace.A &&
-                            Math.Abs(legMaxFace.awo - hostMax) <= asp)
+                            TryFindVerticalBoundaryEdgeForReference(doc, view, leg.Reference, axis, hostMax, false, out legMaxFace) &&
+                            legMaxFace != null && legMaxFace.Found &&
+                            Math.Abs(legMaxFace.Station - hostMax) <= OpeningBoundaryEdgeTargetTolFt)
                         {
-                            double legMaxCost = Math.Abs(legMaxFace.awo - hostMax) - (matchEmitted ? 0.5 : 0.0);
+                            double legMaxCost = Math.Abs(legMaxFace.Station - hostMax) - (matchEmitted ? 0.5 : 0.0);
                             if (legMaxCost <= maxErrorDeviation)
                             {
                                 maxErrorDeviation = legMaxCost;
-                                matchedVerticalMaxRef = leg.A();
-                                matchedVerticalMaxRefNormal = B(legMaxFace.awp);
+                                matchedVerticalMaxRef = leg.Reference;
+                                matchedVerticalMaxRefNormal = FlattenToPlan(legMaxFace.Point);
                                 matchedVerticalMaxFace = legMaxFace;
                             }
                         }
@@ -604,37 +606,37 @@ namespace RevitAIPlugin.Commands
 
             if (pass != null)
             {
-                pass.avi = candidateFacesSeen;
+                pass.AdjacentWallFaceCandidates = candidateFacesSeen;
             }
 
             // Both ends must have matched, possibly on different walls, and the pair must pass the
-            // same A check used for the host faces.
+            // same AreJambReferencesValid check used for the host faces.
             if (matchedVerticalMinRef != null
                 && matchedVerticalMaxRef != null
                 && matchedVerticalMinFace != null
                 && matchedVerticalMaxFace != null
-                && A(doc, axis, matchedVerticalMinRef, matchedVerticalMaxRef, matchedVerticalMinRefNormal, matchedVerticalMaxRefNormal))
+                && AreJambReferencesValid(doc, axis, matchedVerticalMinRef, matchedVerticalMaxRef, matchedVerticalMinRefNormal, matchedVerticalMaxRefNormal))
             {
-                double geometrySpanMin = Math.Min(matchedVerticalMinFace.awo, matchedVerticalMaxFace.awo);
-                double geometrySpanMax = Math.Max(matchedVerticalMinFace.awo, matchedVerticalMaxFace.awo);
+                double geometrySpanMin = Math.Min(matchedVerticalMinFace.Station, matchedVerticalMaxFace.Station);
+                double geometrySpanMax = Math.Max(matchedVerticalMinFace.Station, matchedVerticalMaxFace.Station);
                 double geometrySpan = geometrySpanMax - geometrySpanMin;
                 double hostLength = hostMax - hostMin;
 
-                // The two faces must be apart by more than asc and must match the host length
-                // within ast.
-                if (geometrySpan > asc
-                    && Math.Abs(geometrySpan - hostLength) <= ast)
+                // The two faces must be apart by more than OpeningPunchMinWidthFt and must match
+                // the host length within CurtainWallExactWidthDifferenceToleranceFt.
+                if (geometrySpan > OpeningPunchMinWidthFt
+                    && Math.Abs(geometrySpan - hostLength) <= CurtainWallExactWidthDifferenceToleranceFt)
                 {
                     if (pass != null)
                     {
-                        A(pass, matchedVerticalMinFace, matchedVerticalMaxFace, hostMin, hostMax);
-                        pass.l = hostMin;
-                        pass.M = hostMax;
-                        pass.m = hostLength;
-                        pass.N = geometrySpanMin;
-                        pass.n = geometrySpanMax;
-                        pass.O = geometrySpan;
-                        pass.o = Math.Abs(geometrySpan - hostLength);
+                        ApplyBoundaryEdgeDiagnostics(pass, matchedVerticalMinFace, matchedVerticalMaxFace, hostMin, hostMax);
+                        pass.ApproximateCurtainStart = hostMin;
+                        pass.ApproximateCurtainEnd = hostMax;
+                        pass.ApproximateCurtainWidth = hostLength;
+                        pass.ResolvedCurtainStart = geometrySpanMin;
+                        pass.ResolvedCurtainEnd = geometrySpanMax;
+                        pass.ResolvedCurtainWidth = geometrySpan;
+                        pass.CurtainWidthDifference = Math.Abs(geometrySpan - hostLength);
                     }
 
                     minRef = matchedVerticalMinRef;
@@ -649,7 +651,7 @@ namespace RevitAIPlugin.Commands
             // Set only after both face-based strategies have failed.
             if (pass != null)
             {
-                pass.avj = true;
+                pass.BoundaryMullionFallbackAttempted = true;
             }
 
             {
@@ -657,31 +659,31 @@ namespace RevitAIPlugin.Commands
                 Reference bxMax;
                 XYZ bxMinN;
                 XYZ bxMaxN;
-                FullStackDimensionCommandV2.I bxFaceMin;
-                FullStackDimensionCommandV2.I bxFaceMax;
+                BoundaryStationResultV4 bxFaceMin;
+                BoundaryStationResultV4 bxFaceMax;
                 string bxSource;
-                if (A(doc, view, hostWall, axis, hostMin, hostMax,
+                if (TryResolveCurtainBoundaryMullionFaces(doc, view, hostWall, axis, hostMin, hostMax,
                       out bxMin, out bxMax, out bxMinN, out bxMaxN, out bxFaceMin, out bxFaceMax, out bxSource))
                 {
-                    double boundaryMin = Math.Min(bxFaceMin.awo, bxFaceMax.awo);
-                    double boundaryMax = Math.Max(bxFaceMin.awo, bxFaceMax.awo);
+                    double boundaryMin = Math.Min(bxFaceMin.Station, bxFaceMax.Station);
+                    double boundaryMax = Math.Max(bxFaceMin.Station, bxFaceMax.Station);
                     double boundarySpan = boundaryMax - boundaryMin;
                     double hostLength = hostMax - hostMin;
 
-                    if (boundarySpan > asc
-                        && Math.Abs(boundarySpan - hostLength) <= ast)
+                    if (boundarySpan > OpeningPunchMinWidthFt
+                        && Math.Abs(boundarySpan - hostLength) <= CurtainWallExactWidthDifferenceToleranceFt)
                     {
                         if (pass != null)
                         {
-                            A(pass, bxFaceMin, bxFaceMax, hostMin, hostMax);
-                            pass.avp = bxSource;
-                            pass.l = hostMin;
-                            pass.M = hostMax;
-                            pass.m = hostLength;
-                            pass.N = boundaryMin;
-                            pass.n = boundaryMax;
-                            pass.O = boundarySpan;
-                            pass.o = Math.Abs(boundarySpan - hostLength);
+                            ApplyBoundaryEdgeDiagnostics(pass, bxFaceMin, bxFaceMax, hostMin, hostMax);
+                            pass.BoundaryMullionIds = bxSource;
+                            pass.ApproximateCurtainStart = hostMin;
+                            pass.ApproximateCurtainEnd = hostMax;
+                            pass.ApproximateCurtainWidth = hostLength;
+                            pass.ResolvedCurtainStart = boundaryMin;
+                            pass.ResolvedCurtainEnd = boundaryMax;
+                            pass.ResolvedCurtainWidth = boundarySpan;
+                            pass.CurtainWidthDifference = Math.Abs(boundarySpan - hostLength);
                         }
 
                         minRef = bxMin;
@@ -704,7 +706,7 @@ namespace RevitAIPlugin.Commands
         /// Boundary-mullion-outer-faces fallback. Resolves the faces of the
         /// mullions that sit at either end of the host wall along the given
         /// axis, each pair of mullions being used only once.
-        private static bool A(
+        private static bool TryResolveCurtainBoundaryMullionFaces(
             Document doc,
             ViewPlan view,
             Wall hostWall,
@@ -715,8 +717,8 @@ namespace RevitAIPlugin.Commands
             out Reference oppositeRef,
             out XYZ drivingNormal,
             out XYZ oppositeNormal,
-            out FullStackDimensionCommandV2.I drivingFace,
-            out FullStackDimensionCommandV2.I oppositeFace,
+            out BoundaryStationResultV4 drivingFace,
+            out BoundaryStationResultV4 oppositeFace,
             out string pairSource)
         {
             drivingRef = null;
@@ -761,15 +763,15 @@ namespace RevitAIPlugin.Commands
             }
 
             // A padded range used only for the overlap test below. For example, stations 20 and 5
-            // with an asp of 0.1 give a range of 4.9 to 20.1. The proximity tests use the unpadded
-            // stations.
-            double hostMin = Math.Min(minStation, maxStation) - asp;
-            double hostMax = Math.Max(minStation, maxStation) + asp;
+            // with an OpeningBoundaryEdgeTargetTolFt of 0.1 give a range of 4.9 to 20.1. The
+            // proximity tests use the unpadded stations.
+            double hostMin = Math.Min(minStation, maxStation) - OpeningBoundaryEdgeTargetTolFt;
+            double hostMax = Math.Max(minStation, maxStation) + OpeningBoundaryEdgeTargetTolFt;
 
             Mullion driving = null;
             Mullion opposite = null;
-            FullStackDimensionCommandV2.I drivingFaceBest = null;
-            FullStackDimensionCommandV2.I oppositeFaceBest = null;
+            BoundaryStationResultV4 drivingFaceBest = null;
+            BoundaryStationResultV4 oppositeFaceBest = null;
             Reference bestDrivingRef = null;
             Reference bestOppositeRef = null;
             XYZ bestDrivingNormal = null;
@@ -786,20 +788,20 @@ namespace RevitAIPlugin.Commands
                 }
                 double mStart;
                 double mEnd;
-                if (!A(doc, view, mullion, axis, out mStart, out mEnd))
+                if (!TryGetMullionPlanStationSpan(doc, view, mullion, axis, out mStart, out mEnd))
                 {
                     continue;
                 }
 
                 double mMid = 0.5 * (mStart + mEnd);
                 // A mullion counts as near an end if its middle, start or end projection lies
-                // within asp of that station.
-                bool nearHostMin = Math.Abs(mMid - minStation) <= asp
-                    || Math.Abs(mStart - minStation) <= asp
-                    || Math.Abs(mEnd - minStation) <= asp;
-                bool nearHostMax = Math.Abs(mMid - maxStation) <= asp
-                    || Math.Abs(mStart - maxStation) <= asp
-                    || Math.Abs(mEnd - maxStation) <= asp;
+                // within OpeningBoundaryEdgeTargetTolFt of that station.
+                bool nearHostMin = Math.Abs(mMid - minStation) <= OpeningBoundaryEdgeTargetTolFt
+                    || Math.Abs(mStart - minStation) <= OpeningBoundaryEdgeTargetTolFt
+                    || Math.Abs(mEnd - minStation) <= OpeningBoundaryEdgeTargetTolFt;
+                bool nearHostMax = Math.Abs(mMid - maxStation) <= OpeningBoundaryEdgeTargetTolFt
+                    || Math.Abs(mStart - maxStation) <= OpeningBoundaryEdgeTargetTolFt
+                    || Math.Abs(mEnd - maxStation) <= OpeningBoundaryEdgeTargetTolFt;
 
                 if (!nearHostMin && !nearHostMax)
                 {
@@ -813,13 +815,13 @@ namespace RevitAIPlugin.Commands
 
                 Reference mRef;
                 XYZ mRefNormal;
-                FullStackDimensionCommandV2.I startFace;
+                BoundaryStationResultV4 startFace;
                 if (nearHostMin
-                    && A(doc, view, mullion, axis, minStation, true, out mRef, out mRefNormal, out startFace)
-                    && startFace != null && startFace.A
-                    && Math.Abs(startFace.awo - minStation) <= asp)
+                    && TryResolveMullionJambReference(doc, view, mullion, axis, minStation, true, out mRef, out mRefNormal, out startFace)
+                    && startFace != null && startFace.Found
+                    && Math.Abs(startFace.Station - minStation) <= OpeningBoundaryEdgeTargetTolFt)
                 {
-                    double err = Math.Abs(startFace.awo - minStation);
+                    double err = Math.Abs(startFace.Station - minStation);
                     // A strict comparison, so among equally close faces the first mullion found is
                     // kept.
                     if (err < bestDrivingCenterErr)
@@ -834,13 +836,13 @@ namespace RevitAIPlugin.Commands
 
                 Reference endRef;
                 XYZ endRefNormal;
-                FullStackDimensionCommandV2.I endFace;
+                BoundaryStationResultV4 endFace;
                 if (nearHostMax
-                    && A(doc, view, mullion, axis, maxStation, false, out endRef, out endRefNormal, out endFace)
-                    && endFace != null && endFace.A
-                    && Math.Abs(endFace.awo - maxStation) <= asp)
+                    && TryResolveMullionJambReference(doc, view, mullion, axis, maxStation, false, out endRef, out endRefNormal, out endFace)
+                    && endFace != null && endFace.Found
+                    && Math.Abs(endFace.Station - maxStation) <= OpeningBoundaryEdgeTargetTolFt)
                 {
-                    double err = Math.Abs(endFace.awo - maxStation);
+                    double err = Math.Abs(endFace.Station - maxStation);
                     if (err < bestOppositeCenterErr)
                     {
                         bestOppositeCenterErr = err;
@@ -857,13 +859,13 @@ namespace RevitAIPlugin.Commands
                 return false;
             }
 
-            // One mullion may supply both ends only if its two references give different,
-            // non-empty strings from a. An empty string here counts as a match and rejects the
-            // pair.
+            // One mullion may supply both ends only if its two references give different, non-empty
+            // strings from GetStableRepresentation. An empty string here counts as a match and
+            // rejects the pair.
             if (driving.Id == opposite.Id)
             {
-                string drivingStable = a(doc, bestDrivingRef);
-                string oppositeStable = a(doc, bestOppositeRef);
+                string drivingStable = GetStableRepresentation(doc, bestDrivingRef);
+                string oppositeStable = GetStableRepresentation(doc, bestOppositeRef);
                 if (string.IsNullOrEmpty(drivingStable) || string.Equals(drivingStable, oppositeStable, StringComparison.Ordinal))
                 {
                     return false;
@@ -878,18 +880,19 @@ namespace RevitAIPlugin.Commands
             string pairKey = Math.Min(driveIdNumeric, oppositeIdNumeric).ToString()
                 + "|"
                 + Math.Max(driveIdNumeric, oppositeIdNumeric).ToString();
-            if (asv.Contains(pairKey))
+            if (UsedCurtainBoundaryMullionPairsV4.Contains(pairKey))
             {
                 return false;
             }
-            if (!A(doc, axis, bestDrivingRef, bestOppositeRef, bestDrivingNormal, bestOppositeNormal))
+            if (!AreJambReferencesValid(doc, axis, bestDrivingRef, bestOppositeRef, bestDrivingNormal, bestOppositeNormal))
             {
                 return false;
             }
             // The key is stored only after the check above has passed, so a pair that fails that
-            // check can still be tried on a later call. asv is reached from a static method and so
-            // is shared by every call; while a key is in it, that mullion pair is refused.
-            asv.Add(pairKey);
+            // check can still be tried on a later call. UsedCurtainBoundaryMullionPairsV4 is
+            // reached from a static method and so is shared by every call; while a key is in it,
+            // that mullion pair is refused.
+            UsedCurtainBoundaryMullionPairsV4.Add(pairKey);
 
             drivingRef = bestDrivingRef;
             oppositeRef = bestOppositeRef;
@@ -907,7 +910,7 @@ namespace RevitAIPlugin.Commands
         /// Returns false only when nothing was collected. Failures while reading the location are
         /// ignored, so the edges alone can still give a result.
         /// </summary>
-        private static bool A(Document doc, ViewPlan view, Mullion mullion, XYZ axis, out double minProjection, out double maxProjection)
+        private static bool TryGetMullionPlanStationSpan(Document doc, ViewPlan view, Mullion mullion, XYZ axis, out double minProjection, out double maxProjection)
         {
             minProjection = 0.0;
             maxProjection = 0.0;
@@ -964,7 +967,7 @@ namespace RevitAIPlugin.Commands
             if (geom != null)
             {
                 List<Tuple<Solid, Transform>> solids = new List<Tuple<Solid, Transform>>();
-                A(geom, Transform.Identity, solids, new HashSet<long>());
+                CollectSolids(geom, Transform.Identity, solids, new HashSet<long>());
 
                 for (int s = 0; s < solids.Count; s++)
                 {
@@ -1015,14 +1018,15 @@ namespace RevitAIPlugin.Commands
                                 XYZ w0 = chain.OfPoint(edge.GetEndPoint(0));
                                 XYZ w1 = chain.OfPoint(edge.GetEndPoint(1));
                                 XYZ ed = w1 - w0;
-                                // Edges shorter than asn are skipped.
-                                if (ed.GetLength() < asn)
+                                // Edges shorter than OpeningVerticalEdgeMinLengthFt are skipped.
+                                if (ed.GetLength() < OpeningVerticalEdgeMinLengthFt)
                                 {
                                     continue;
                                 }
-                                // Only edges whose direction is at least aso along Z count, which
-                                // keeps the vertical edges that bound the mullion in plan.
-                                if (Math.Abs(ed.Normalize().DotProduct(XYZ.BasisZ)) < aso)
+                                // Only edges whose direction is at least OpeningVerticalEdgeDotMin
+                                // along Z count, which keeps the vertical edges that bound the
+                                // mullion in plan.
+                                if (Math.Abs(ed.Normalize().DotProduct(XYZ.BasisZ)) < OpeningVerticalEdgeDotMin)
                                 {
                                     continue;
                                 }

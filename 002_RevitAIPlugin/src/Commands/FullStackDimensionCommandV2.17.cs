@@ -21,7 +21,7 @@ namespace RevitAIPlugin.Commands
             bool isStartJamb,
             out Reference reference,
             out XYZ referencePoint,
-            out I resolution)
+            out BoundaryStationResultV4 resolution)
         {
             // The out values are cleared first so that every early false return leaves the caller
             // with nulls, never with partial data.
@@ -59,10 +59,10 @@ namespace RevitAIPlugin.Commands
             List<Tuple<Solid, Transform>> solids = new List<Tuple<Solid, Transform>>();
             // A fresh set is passed on each call, so nothing collected from an earlier mullion
             // carries over.
-            A(geometry, Transform.Identity, solids, new HashSet<long>());
+            CollectSolids(geometry, Transform.Identity, solids, new HashSet<long>());
 
-            h bestFace = null;
-            I bestResolution = null;
+            JambFaceCandidateV4 bestFace = null;
+            BoundaryStationResultV4 bestResolution = null;
             double bestDistance = double.MaxValue;
             for (int i = 0; i < solids.Count; i++)
             {
@@ -111,17 +111,17 @@ namespace RevitAIPlugin.Commands
                     if (Math.Abs(normal.Z) > 0.3)
                         continue;
 
-                    I candidate = A(doc, planarFace, anchorPoint, targetStation, isStartJamb, transform);
-                    if (candidate == null || !candidate.A)
+                    BoundaryStationResultV4 candidate = FindVerticalBoundaryEdge(doc, planarFace, anchorPoint, targetStation, isStartJamb, transform);
+                    if (candidate == null || !candidate.Found)
                         continue;
 
                     // The distance is measured along the station axis only. Depth plays no part in
                     // the choice.
-                    double distance = Math.Abs(candidate.awo - targetStation);
-                    // Faces whose station lies farther than asp from the target are rejected
-                    // outright, even when nothing better exists, and the method then returns
-                    // false.
-                    if (distance > asp)
+                    double distance = Math.Abs(candidate.Station - targetStation);
+                    // Faces whose station lies farther than OpeningBoundaryEdgeTargetTolFt from the
+                    // target are rejected outright, even when nothing better exists, and the method
+                    // then returns false.
+                    if (distance > OpeningBoundaryEdgeTargetTolFt)
                         continue;
 
                     double area = 0.0;
@@ -135,22 +135,23 @@ namespace RevitAIPlugin.Commands
                     }
 
                     bool isBetter = false;
-                    // A candidate must beat the current best by more than asq to win on distance
-                    // alone. Smaller gaps count as a tie.
-                    if (bestFace == null || distance < bestDistance - asq)
+                    // A candidate must beat the current best by more than
+                    // OpeningBoundaryEdgeTieTolFt to win on distance alone. Smaller gaps count as a
+                    // tie.
+                    if (bestFace == null || distance < bestDistance - OpeningBoundaryEdgeTieTolFt)
                     {
                         isBetter = true;
                     }
-                    else if (Math.Abs(distance - bestDistance) <= asq)
+                    else if (Math.Abs(distance - bestDistance) <= OpeningBoundaryEdgeTieTolFt)
                     {
                         // On a tie, the start jamb prefers the smaller station and the end jamb
                         // the larger one, which picks the outer face of the mullion. Only when the
                         // stations match within 1e-9 does the larger face area decide.
-                        if (isStartJamb && candidate.awo < bestResolution.awo)
+                        if (isStartJamb && candidate.Station < bestResolution.Station)
                             isBetter = true;
-                        else if (!isStartJamb && candidate.awo > bestResolution.awo)
+                        else if (!isStartJamb && candidate.Station > bestResolution.Station)
                             isBetter = true;
-                        else if (Math.Abs(candidate.awo - bestResolution.awo) <= 1e-9 && area > bestFace.B)
+                        else if (Math.Abs(candidate.Station - bestResolution.Station) <= 1e-9 && area > bestFace.Area)
                             isBetter = true;
                     }
 
@@ -158,15 +159,15 @@ namespace RevitAIPlugin.Commands
                     {
                         bestDistance = distance;
                         bestResolution = candidate;
-                        bestFace = new h
+                        bestFace = new JambFaceCandidateV4
                         {
-                            A = planarFace,
-                            awk = transform,
-                            awl = faceReference,
-                            awm = B(candidate.awp),
-                            awn = candidate.awo,
-                            a = candidate.awo,
-                            B = area
+                            Face = planarFace,
+                            Transform = transform,
+                            Reference = faceReference,
+                            Point = FlattenToPlan(candidate.Point),
+                            Station = candidate.Station,
+                            Dot = candidate.Station,
+                            Area = area
                         };
                     }
                 }
@@ -176,8 +177,8 @@ namespace RevitAIPlugin.Commands
             if (bestFace == null || bestResolution == null)
                 return false;
 
-            reference = bestFace.awl;
-            referencePoint = bestFace.awm;
+            reference = bestFace.Reference;
+            referencePoint = bestFace.Point;
             resolution = bestResolution;
             return true;
         }
@@ -233,14 +234,14 @@ namespace RevitAIPlugin.Commands
         /// <summary>
         /// Overload for callers that do not need the number of clear samples.
         /// </summary>
-        private static bool IsPunchVisible(be punch, List<Wall> walls, XYZ depthDirection, XYZ stationAxis, out long blockingWallId, out string reason)
+        private static bool IsPunchVisible(OpeningPunchCandidateV4 punch, List<Wall> walls, XYZ depthDirection, XYZ stationAxis, out long blockingWallId, out string reason)
         {
             int clearSamples;
             return IsPunchVisible(punch, walls, depthDirection, stationAxis, out blockingWallId, out reason, out clearSamples);
         }
 
         // Samples the punch at 25%, 50% and 75% of its span; visible when at least two samples are clear.
-        private static bool IsPunchVisible(be punch, List<Wall> walls, XYZ depthDirection, XYZ stationAxis, out long blockingWallId, out string reason, out int clearSamples)
+        private static bool IsPunchVisible(OpeningPunchCandidateV4 punch, List<Wall> walls, XYZ depthDirection, XYZ stationAxis, out long blockingWallId, out string reason, out int clearSamples)
         {
             blockingWallId = 0L;
             reason = null;
@@ -248,14 +249,14 @@ namespace RevitAIPlugin.Commands
 
             // Missing punch geometry or directions are reported as blocked, with blocking id 0,
             // rather than visible.
-            if (punch == null || punch.auf == null || punch.aug == null || punch.auh == null || depthDirection == null || stationAxis == null)
+            if (punch == null || punch.HostWall == null || punch.CandidateEdgeA == null || punch.CandidateEdgeB == null || depthDirection == null || stationAxis == null)
             {
                 reason = "blocked from side";
                 return false;
             }
 
-            XYZ edgeA = punch.aug;
-            XYZ edgeB = punch.auh;
+            XYZ edgeA = punch.CandidateEdgeA;
+            XYZ edgeB = punch.CandidateEdgeB;
             double[] sampleFractions = new double[] { 0.25, 0.5, 0.75 };
             int clearCount = 0;
             Dictionary<long, int> blockerCounts = new Dictionary<long, int>();
@@ -305,19 +306,19 @@ namespace RevitAIPlugin.Commands
             return false;
         }
 
-        private static bool IsSampleVisible(XYZ samplePoint, be punch, List<Wall> walls, XYZ depthDirection, XYZ stationAxis, out long blockingWallId)
+        private static bool IsSampleVisible(XYZ samplePoint, OpeningPunchCandidateV4 punch, List<Wall> walls, XYZ depthDirection, XYZ stationAxis, out long blockingWallId)
         {
             blockingWallId = 0L;
             // A null sample point, host or axis counts as hidden.
-            if (samplePoint == null || punch.auf == null || stationAxis == null)
+            if (samplePoint == null || punch.HostWall == null || stationAxis == null)
                 return false;
 
-            double hostHalfWidth = A(punch.auf);
-            // The ray starts past the host wall's half width plus asx along the viewing depth, so
-            // the host wall's own faces cannot block it.
-            XYZ rayOrigin = new XYZ(samplePoint.X, samplePoint.Y, 0.0) + depthDirection * (hostHalfWidth + asx);
-            long hostWallId = punch.a;
-            long sourceElementId = punch.aue;
+            double hostHalfWidth = GetWallHalfWidth(punch.HostWall);
+            // The ray starts past the host wall's half width plus ExposureForegroundTolFt along the
+            // viewing depth, so the host wall's own faces cannot block it.
+            XYZ rayOrigin = new XYZ(samplePoint.X, samplePoint.Y, 0.0) + depthDirection * (hostHalfWidth + ExposureForegroundTolFt);
+            long hostWallId = punch.HostWallId;
+            long sourceElementId = punch.SourceId;
             int side = SideByNormal(depthDirection);
             double sampleStation = samplePoint.DotProduct(stationAxis);
             // With no wall list there is nothing to block the view, so the sample is visible.
@@ -333,39 +334,41 @@ namespace RevitAIPlugin.Commands
                 XYZ wallStart, wallEnd;
                 // The host wall and the source element never block their own opening. Walls whose
                 // end points cannot be read are ignored.
-                if (wallId == hostWallId || wallId == sourceElementId || !A(wall, out wallStart, out wallEnd))
+                if (wallId == hostWallId || wallId == sourceElementId || !TryGetFlatEndpoints(wall, out wallStart, out wallEnd))
                     continue;
 
                 double startStation = wallStart.DotProduct(stationAxis);
                 double endStation = wallEnd.DotProduct(stationAxis);
                 double minStation = Math.Min(startStation, endStation);
                 double maxStation = Math.Max(startStation, endStation);
-                // A wall must span the sample's station, within arw, to block it.
-                if (sampleStation < minStation - arw || sampleStation > maxStation + arw)
+                // A wall must span the sample's station, within FaceStationDedupTolFt, to block it.
+                if (sampleStation < minStation - FaceStationDedupTolFt || sampleStation > maxStation + FaceStationDedupTolFt)
                     continue;
-                // It must also overlap the opening's own station range by more than arw. Walls
-                // that only touch an end of the opening are ignored.
-                if (Math.Min(maxStation, punch.aul) - Math.Max(minStation, punch.auk) <= arw)
+                // It must also overlap the opening's own station range by more than
+                // FaceStationDedupTolFt. Walls that only touch an end of the opening are ignored.
+                if (Math.Min(maxStation, punch.End) - Math.Max(minStation, punch.Start) <= FaceStationDedupTolFt)
                     continue;
 
                 double wallDepth = GetWallForegroundDepth(wall, stationAxis, depthDirection);
-                // Only walls whose near face lies in front of the host depth by more than asx can
-                // block. Walls level with or behind the opening are skipped.
-                if (wallDepth <= punch.b + asx)
+                // Only walls whose near face lies in front of the host depth by more than
+                // ExposureForegroundTolFt can block. Walls level with or behind the opening are
+                // skipped.
+                if (wallDepth <= punch.HostDepth + ExposureForegroundTolFt)
                     continue;
 
-                // For the bd.B punch type, a non-C wall whose depth is within both half widths
-                // plus asx of the host is treated as part of the same run and is not a blocker.
-                if (punch.A == bd.B && !C(wall))
+                // For a curtain wall punch, a non-curtain wall whose depth is within both half
+                // widths plus ExposureForegroundTolFt of the host is treated as part of the same
+                // run and is not a blocker.
+                if (punch.Kind == OpeningPunchType.CurtainWall && !IsCurtainWall(wall))
                 {
-                    double depthTolerance = A(wall) + hostHalfWidth + asx;
-                    if (Math.Abs(wallDepth - punch.b) <= depthTolerance)
+                    double depthTolerance = GetWallHalfWidth(wall) + hostHalfWidth + ExposureForegroundTolFt;
+                    if (Math.Abs(wallDepth - punch.HostDepth) <= depthTolerance)
                         continue;
                 }
 
                 // The first wall that the ray hits is returned as the blocker. Later walls are not
                 // checked.
-                if (A(rayOrigin, depthDirection, side, wallStart, wallEnd, A(wall)))
+                if (RayHitsFacadeCluster(rayOrigin, depthDirection, side, wallStart, wallEnd, GetWallHalfWidth(wall)))
                 {
                     blockingWallId = wallId;
                     return false;
@@ -404,11 +407,11 @@ namespace RevitAIPlugin.Commands
                 return 0.0;
 
             XYZ wallStart, wallEnd;
-            if (!A(wall, out wallStart, out wallEnd))
+            if (!TryGetFlatEndpoints(wall, out wallStart, out wallEnd))
                 return 0.0;
 
             XYZ midpoint = (wallStart + wallEnd) * 0.5;
-            double halfWidth = A(wall);
+            double halfWidth = GetWallHalfWidth(wall);
             XYZ orientation = null;
             try
             {
@@ -497,97 +500,97 @@ namespace RevitAIPlugin.Commands
             return planVector.Normalize();
         }
 
-        private static void AddSkip(List<e> skipped, bd punchType, long candidateId, long hostWallId, string reason, string detail = null)
+        private static void AddSkip(List<RejectedOpeningPunchV4> skipped, OpeningPunchType punchType, long candidateId, long hostWallId, string reason, string detail = null)
         {
             // A null list turns skip recording off without error.
             if (skipped == null)
                 return;
 
-            skipped.Add(new e
+            skipped.Add(new RejectedOpeningPunchV4
             {
-                A = punchType,
-                avq = candidateId,
-                a = hostWallId,
-                avr = reason,
-                avs = detail
+                PunchType = punchType,
+                SourceElementId = candidateId,
+                HostWallId = hostWallId,
+                Reason = reason,
+                EdgeResolutionMethod = detail
             });
         }
 
-        private static void AppendPunchRecord(StringBuilder sb, be punch)
+        private static void AppendPunchRecord(StringBuilder sb, OpeningPunchCandidateV4 punch)
         {
-            sb.AppendLine("PunchType=" + punch.A.ToString());
-            sb.AppendLine("SourceElementId=" + punch.aue.ToString());
-            sb.AppendLine("HostWallId=" + punch.a.ToString());
-            sb.AppendLine("EdgeA XYZ mm=" + FormatPoint(punch.aug));
-            sb.AppendLine("EdgeB XYZ mm=" + FormatPoint(punch.auh));
-            sb.AppendLine("StartStationMm=" + FtToMm(punch.auk).ToString());
-            sb.AppendLine("EndStationMm=" + FtToMm(punch.aul).ToString());
-            sb.AppendLine("WidthMm=" + FtToMm(punch.C).ToString());
-            sb.AppendLine("edgeReferenceAResolved=" + (punch.aui != null ? "yes" : "no"));
-            sb.AppendLine("edgeReferenceBResolved=" + (punch.auj != null ? "yes" : "no"));
-            sb.AppendLine("edgeResolutionMethod=" + (punch.auq ?? "unresolved"));
-            sb.AppendLine("hostDepthMm=" + FtToMm(punch.b).ToString());
-            sb.AppendLine("matchedDepthGroupIndex=" + punch.aur.ToString());
-            sb.AppendLine("matchedDepthGroupRepresentativeMm=" + FtToMm(punch.E).ToString());
-            sb.AppendLine("hostDepthDifferenceMm=" + FtToMm(punch.e).ToString());
-            sb.AppendLine("ApproximateStartStationMm=" + FtToMm(punch.F).ToString());
-            sb.AppendLine("ApproximateEndStationMm=" + FtToMm(punch.f).ToString());
-            sb.AppendLine("ApproximateWidthMm=" + FtToMm(punch.G).ToString());
-            sb.AppendLine("ExactReferenceResolutionAttempted=" + (punch.auv ? "yes" : "no"));
-            sb.AppendLine("ExactReferenceResolutionMethod=" + (punch.aut ?? string.Empty));
-            sb.AppendLine("HasExactDimensionReferences=" + (punch.aus ? "yes" : "no"));
-            sb.AppendLine("ExactReferenceRecoveryPass=" + (punch.auy ?? string.Empty));
-            sb.AppendLine("wallSolidCount=" + punch.auz.ToString());
-            sb.AppendLine("wallPlanarFaceCount=" + punch.ava.ToString());
-            sb.AppendLine("verticalJambCandidateCount=" + punch.avb.ToString());
-            sb.AppendLine("startJambCandidateCount=" + punch.avc.ToString());
-            sb.AppendLine("endJambCandidateCount=" + punch.avd.ToString());
-            sb.AppendLine("startJambStationClusters=" + punch.ave.ToString());
-            sb.AppendLine("endJambStationClusters=" + punch.avf.ToString());
-            sb.AppendLine("selectedStartFaceArea=" + Math.Round(punch.g, 4).ToString());
-            sb.AppendLine("selectedEndFaceArea=" + Math.Round(punch.H, 4).ToString());
-            sb.AppendLine("familyFallbackAttempted=" + (punch.avg ? "yes" : "no"));
-            sb.AppendLine("curtainEndFaceCandidates=" + punch.avh.ToString());
-            sb.AppendLine("adjacentWallFaceCandidates=" + punch.avi.ToString());
-            sb.AppendLine("boundaryMullionFallbackAttempted=" + (punch.avj ? "yes" : "no"));
-            sb.AppendLine("startBoundaryEdgeCount=" + punch.avk.ToString());
-            sb.AppendLine("endBoundaryEdgeCount=" + punch.avl.ToString());
-            sb.AppendLine("selectedStartBoundaryEdgeStationMm=" + FtToMm(punch.h).ToString());
-            sb.AppendLine("selectedEndBoundaryEdgeStationMm=" + FtToMm(punch.I).ToString());
-            sb.AppendLine("selectedStartBoundaryEdgeLengthMm=" + FtToMm(punch.i).ToString());
-            sb.AppendLine("selectedEndBoundaryEdgeLengthMm=" + FtToMm(punch.J).ToString());
-            sb.AppendLine("startBoundaryStationDifferenceMm=" + FtToMm(punch.j).ToString());
-            sb.AppendLine("endBoundaryStationDifferenceMm=" + FtToMm(punch.K).ToString());
-            sb.AppendLine("stationValidationPassed=" + (punch.avm ? "yes" : "no"));
-            sb.AppendLine("stationValidationFailureReason=" + (punch.avn ?? string.Empty));
-            // The curtain fields are written only for the bd.B punch type.
-            if (punch.A == bd.B)
+            sb.AppendLine("PunchType=" + punch.Kind.ToString());
+            sb.AppendLine("SourceElementId=" + punch.SourceId.ToString());
+            sb.AppendLine("HostWallId=" + punch.HostWallId.ToString());
+            sb.AppendLine("EdgeA XYZ mm=" + FormatPoint(punch.CandidateEdgeA));
+            sb.AppendLine("EdgeB XYZ mm=" + FormatPoint(punch.CandidateEdgeB));
+            sb.AppendLine("StartStationMm=" + FtToMm(punch.Start).ToString());
+            sb.AppendLine("EndStationMm=" + FtToMm(punch.End).ToString());
+            sb.AppendLine("WidthMm=" + FtToMm(punch.Width).ToString());
+            sb.AppendLine("edgeReferenceAResolved=" + (punch.CandidateEdgeRefA != null ? "yes" : "no"));
+            sb.AppendLine("edgeReferenceBResolved=" + (punch.CandidateEdgeRefB != null ? "yes" : "no"));
+            sb.AppendLine("edgeResolutionMethod=" + (punch.EdgeDetectionMethod ?? "unresolved"));
+            sb.AppendLine("hostDepthMm=" + FtToMm(punch.HostDepth).ToString());
+            sb.AppendLine("matchedDepthGroupIndex=" + punch.MatchedDepthGroupIndex.ToString());
+            sb.AppendLine("matchedDepthGroupRepresentativeMm=" + FtToMm(punch.RepresentativeDepth).ToString());
+            sb.AppendLine("hostDepthDifferenceMm=" + FtToMm(punch.HostDepthDifferenceFt).ToString());
+            sb.AppendLine("ApproximateStartStationMm=" + FtToMm(punch.RawStart).ToString());
+            sb.AppendLine("ApproximateEndStationMm=" + FtToMm(punch.RawEnd).ToString());
+            sb.AppendLine("ApproximateWidthMm=" + FtToMm(punch.RawWidth).ToString());
+            sb.AppendLine("ExactReferenceResolutionAttempted=" + (punch.ExactReferenceResolutionAttempted ? "yes" : "no"));
+            sb.AppendLine("ExactReferenceResolutionMethod=" + (punch.ResolutionMethod ?? string.Empty));
+            sb.AppendLine("HasExactDimensionReferences=" + (punch.HasResolvedExactOpening ? "yes" : "no"));
+            sb.AppendLine("ExactReferenceRecoveryPass=" + (punch.ResolutionPass ?? string.Empty));
+            sb.AppendLine("wallSolidCount=" + punch.WallSolidCount.ToString());
+            sb.AppendLine("wallPlanarFaceCount=" + punch.WallPlanarFaceCount.ToString());
+            sb.AppendLine("verticalJambCandidateCount=" + punch.VerticalJambCandidateCount.ToString());
+            sb.AppendLine("startJambCandidateCount=" + punch.StartJambCandidateCount.ToString());
+            sb.AppendLine("endJambCandidateCount=" + punch.EndJambCandidateCount.ToString());
+            sb.AppendLine("startJambStationClusters=" + punch.StartJambStationClusters.ToString());
+            sb.AppendLine("endJambStationClusters=" + punch.EndJambStationClusters.ToString());
+            sb.AppendLine("selectedStartFaceArea=" + Math.Round(punch.SelectedStartFaceArea, 4).ToString());
+            sb.AppendLine("selectedEndFaceArea=" + Math.Round(punch.SelectedEndFaceArea, 4).ToString());
+            sb.AppendLine("familyFallbackAttempted=" + (punch.FamilyFallbackAttempted ? "yes" : "no"));
+            sb.AppendLine("curtainEndFaceCandidates=" + punch.CurtainEndFaceCandidates.ToString());
+            sb.AppendLine("adjacentWallFaceCandidates=" + punch.AdjacentWallFaceCandidates.ToString());
+            sb.AppendLine("boundaryMullionFallbackAttempted=" + (punch.BoundaryMullionFallbackAttempted ? "yes" : "no"));
+            sb.AppendLine("startBoundaryEdgeCount=" + punch.StartBoundaryEdgeCount.ToString());
+            sb.AppendLine("endBoundaryEdgeCount=" + punch.EndBoundaryEdgeCount.ToString());
+            sb.AppendLine("selectedStartBoundaryEdgeStationMm=" + FtToMm(punch.SelectedStartBoundaryEdgeStation).ToString());
+            sb.AppendLine("selectedEndBoundaryEdgeStationMm=" + FtToMm(punch.SelectedEndBoundaryEdgeStation).ToString());
+            sb.AppendLine("selectedStartBoundaryEdgeLengthMm=" + FtToMm(punch.SelectedStartBoundaryEdgeLength).ToString());
+            sb.AppendLine("selectedEndBoundaryEdgeLengthMm=" + FtToMm(punch.SelectedEndBoundaryEdgeLength).ToString());
+            sb.AppendLine("startBoundaryStationDifferenceMm=" + FtToMm(punch.StartBoundaryStationDifference).ToString());
+            sb.AppendLine("endBoundaryStationDifferenceMm=" + FtToMm(punch.EndBoundaryStationDifference).ToString());
+            sb.AppendLine("stationValidationPassed=" + (punch.StationValidationPassed ? "yes" : "no"));
+            sb.AppendLine("stationValidationFailureReason=" + (punch.StationValidationFailureReason ?? string.Empty));
+            // The curtain fields are written only for curtain wall punches.
+            if (punch.Kind == OpeningPunchType.CurtainWall)
             {
-                sb.AppendLine("approximateCurtainStartMm=" + FtToMm(punch.l).ToString());
-                sb.AppendLine("approximateCurtainEndMm=" + FtToMm(punch.M).ToString());
-                sb.AppendLine("approximateCurtainWidthMm=" + FtToMm(punch.m).ToString());
-                sb.AppendLine("resolvedCurtainStartMm=" + FtToMm(punch.N).ToString());
-                sb.AppendLine("resolvedCurtainEndMm=" + FtToMm(punch.n).ToString());
-                sb.AppendLine("resolvedCurtainWidthMm=" + FtToMm(punch.O).ToString());
-                sb.AppendLine("curtainWidthDifferenceMm=" + FtToMm(punch.o).ToString());
-                sb.AppendLine("boundaryMullionIds=" + (punch.avp ?? string.Empty));
+                sb.AppendLine("approximateCurtainStartMm=" + FtToMm(punch.ApproximateCurtainStart).ToString());
+                sb.AppendLine("approximateCurtainEndMm=" + FtToMm(punch.ApproximateCurtainEnd).ToString());
+                sb.AppendLine("approximateCurtainWidthMm=" + FtToMm(punch.ApproximateCurtainWidth).ToString());
+                sb.AppendLine("resolvedCurtainStartMm=" + FtToMm(punch.ResolvedCurtainStart).ToString());
+                sb.AppendLine("resolvedCurtainEndMm=" + FtToMm(punch.ResolvedCurtainEnd).ToString());
+                sb.AppendLine("resolvedCurtainWidthMm=" + FtToMm(punch.ResolvedCurtainWidth).ToString());
+                sb.AppendLine("curtainWidthDifferenceMm=" + FtToMm(punch.CurtainWidthDifference).ToString());
+                sb.AppendLine("boundaryMullionIds=" + (punch.BoundaryMullionIds ?? string.Empty));
             }
             // The exact station fields stay empty unless exact references were found. The same
             // station values appear above as approximate or plain values either way.
-            sb.AppendLine("ExactStartStationMm=" + (punch.aus ? FtToMm(punch.auk).ToString() : ""));
-            sb.AppendLine("ExactEndStationMm=" + (punch.aus ? FtToMm(punch.aul).ToString() : ""));
-            sb.AppendLine("ExactWidthMm=" + (punch.aus ? FtToMm(punch.C).ToString() : ""));
-            sb.AppendLine("startStableReference=" + (punch.auw ?? string.Empty));
-            sb.AppendLine("endStableReference=" + (punch.aux ?? string.Empty));
-            sb.AppendLine("ExactReferenceFailureReason=" + (punch.auu ?? string.Empty));
-            sb.AppendLine("visibilitySamplesClear=" + punch.aup.ToString());
-            sb.AppendLine("IsVisible=" + (punch.aum ? "yes" : "no"));
-            sb.AppendLine("BlockingWallId=" + (punch.aun > 0L ? punch.aun.ToString() : "none"));
-            sb.AppendLine("DecisionReason=" + (punch.auo ?? string.Empty));
+            sb.AppendLine("ExactStartStationMm=" + (punch.HasResolvedExactOpening ? FtToMm(punch.Start).ToString() : ""));
+            sb.AppendLine("ExactEndStationMm=" + (punch.HasResolvedExactOpening ? FtToMm(punch.End).ToString() : ""));
+            sb.AppendLine("ExactWidthMm=" + (punch.HasResolvedExactOpening ? FtToMm(punch.Width).ToString() : ""));
+            sb.AppendLine("startStableReference=" + (punch.StartStableReference ?? string.Empty));
+            sb.AppendLine("endStableReference=" + (punch.EndStableReference ?? string.Empty));
+            sb.AppendLine("ExactReferenceFailureReason=" + (punch.ResolutionReason ?? string.Empty));
+            sb.AppendLine("visibilitySamplesClear=" + punch.VisibilityHitCount.ToString());
+            sb.AppendLine("IsVisible=" + (punch.IsVisible ? "yes" : "no"));
+            sb.AppendLine("BlockingWallId=" + (punch.BlockingElementId > 0L ? punch.BlockingElementId.ToString() : "none"));
+            sb.AppendLine("DecisionReason=" + (punch.CandidateResultCategory ?? string.Empty));
             sb.AppendLine();
         }
 
-        private static void AppendCandidateBreakdown(StringBuilder sb, List<be> punches, List<e> skipped, List<F> depthGroups)
+        private static void AppendCandidateBreakdown(StringBuilder sb, List<OpeningPunchCandidateV4> punches, List<RejectedOpeningPunchV4> skipped, List<OpeningDepthGroupV4> depthGroups)
         {
             int doorCandidates = 0;
             int windowCandidates = 0;
@@ -605,43 +608,43 @@ namespace RevitAIPlugin.Commands
             if (punches != null)
             {
                 // Null entries are skipped and do not count toward any total.
-                foreach (be punch in punches)
+                foreach (OpeningPunchCandidateV4 punch in punches)
                 {
                     if (punch == null)
                         continue;
 
-                    if (punch.A == bd.A)
+                    if (punch.Kind == OpeningPunchType.Door)
                     {
                         doorCandidates++;
-                        if (punch.aum)
+                        if (punch.IsVisible)
                             visibleDoors++;
-                        if (punch.aum && punch.aus)
+                        if (punch.IsVisible && punch.HasResolvedExactOpening)
                             exactDoorReferences++;
                     }
-                    else if (punch.A == bd.a)
+                    else if (punch.Kind == OpeningPunchType.Window)
                     {
                         windowCandidates++;
-                        if (punch.aum)
+                        if (punch.IsVisible)
                             visibleWindows++;
-                        if (punch.aum && punch.aus)
+                        if (punch.IsVisible && punch.HasResolvedExactOpening)
                             exactWindowReferences++;
                     }
-                    else if (punch.A == bd.B)
+                    else if (punch.Kind == OpeningPunchType.CurtainWall)
                     {
                         curtainWallCandidates++;
-                        if (punch.aum)
+                        if (punch.IsVisible)
                             visibleCurtainWalls++;
-                        if (punch.aum && punch.aus)
+                        if (punch.IsVisible && punch.HasResolvedExactOpening)
                             exactCurtainWallReferences++;
                     }
 
                     // Every visible punch counts as either dimension-ready or geometry-only, so
                     // these two always sum to visiblePunches, including types outside the three
                     // named ones.
-                    if (punch.aum)
+                    if (punch.IsVisible)
                     {
                         visiblePunches++;
-                        if (punch.aus)
+                        if (punch.HasResolvedExactOpening)
                             dimensionReadyPunches++;
                         else
                             geometryOnlyVisiblePunches++;
@@ -740,12 +743,12 @@ namespace RevitAIPlugin.Commands
             }
         }
 
-        private static List<j> BuildSideVisibleIntervals(List<Wall> walls, XYZ viewDirection, XYZ stationAxis, int sideIndex, out string report)
+        private static List<ExteriorForegroundInterval> BuildSideVisibleIntervals(List<Wall> walls, XYZ viewDirection, XYZ stationAxis, int sideIndex, out string report)
         {
             StringBuilder sb = new StringBuilder();
-            List<j> intervals = new List<j>();
+            List<ExteriorForegroundInterval> intervals = new List<ExteriorForegroundInterval>();
             sb.AppendLine("==================================================");
-            sb.AppendLine("SIDE: " + a(sideIndex));
+            sb.AppendLine("SIDE: " + GetSideName(sideIndex));
             sb.AppendLine("==================================================");
             sb.AppendLine();
 
@@ -769,14 +772,14 @@ namespace RevitAIPlugin.Commands
             }
 
             planAxis = planAxis.Normalize();
-            XYZ depthDirection = A(sideIndex);
-            List<J> candidates = new List<J>();
+            XYZ depthDirection = GetAxisVectorForSide(sideIndex);
+            List<ExteriorEnvelopeCandidate> candidates = new List<ExteriorEnvelopeCandidate>();
             if (walls != null)
             {
                 foreach (Wall wall in walls)
                 {
-                    J wallInfo;
-                    if (A(wall, planAxis, depthDirection, out wallInfo))
+                    ExteriorEnvelopeCandidate wallInfo;
+                    if (TryBuildOpeningEnvelopeCandidateV3(wall, planAxis, depthDirection, out wallInfo))
                         candidates.Add(wallInfo);
                 }
             }
@@ -791,21 +794,21 @@ namespace RevitAIPlugin.Commands
             {
                 // Candidates are listed by wall id so the report order stays the same from run to
                 // run.
-                foreach (J candidate in candidates.OrderBy(item => item.aww))
+                foreach (ExteriorEnvelopeCandidate candidate in candidates.OrderBy(item => item.WallId))
                 {
-                    sb.AppendLine("WallId=" + candidate.aww.ToString() + ", kind=" + (C(candidate.A) ? "CurtainWall" : "BasicWall"));
-                    sb.AppendLine("  endpoint0=[" + d(candidate.axc) + "]");
-                    sb.AppendLine("  endpoint1=[" + d(candidate.b) + "]");
-                    sb.AppendLine("  StartStationMm=" + a(candidate.awx).ToString() + ", EndStationMm=" + a(candidate.a).ToString());
-                    sb.AppendLine("  ForegroundDepthMm=" + a(candidate.B).ToString());
-                    sb.AppendLine("  startBoundaryRefResolved=" + (candidate.awy != null ? "yes" : "no") + ", endBoundaryRefResolved=" + (candidate.awz != null ? "yes" : "no"));
+                    sb.AppendLine("WallId=" + candidate.WallId.ToString() + ", kind=" + (IsCurtainWall(candidate.Wall) ? "CurtainWall" : "BasicWall"));
+                    sb.AppendLine("  endpoint0=[" + FormatPoint(candidate.RefP0) + "]");
+                    sb.AppendLine("  endpoint1=[" + FormatPoint(candidate.RefP1) + "]");
+                    sb.AppendLine("  StartStationMm=" + FtToMm(candidate.StartStation).ToString() + ", EndStationMm=" + FtToMm(candidate.EndStation).ToString());
+                    sb.AppendLine("  ForegroundDepthMm=" + FtToMm(candidate.ForegroundDepth).ToString());
+                    sb.AppendLine("  startBoundaryRefResolved=" + (candidate.StartBoundaryRef != null ? "yes" : "no") + ", endBoundaryRefResolved=" + (candidate.EndBoundaryRef != null ? "yes" : "no"));
                 }
             }
             sb.AppendLine();
 
-            // Stations and depths are reported in millimetres through a(), and lengths are taken
+            // Stations and depths are reported in millimetres through FtToMm, and lengths are taken
             // as end minus start.
-            intervals = A(A(candidates));
+            intervals = MergeVisibleIntervalsV3(BuildRawVisibleIntervalsV3(candidates));
             sb.AppendLine("VISIBLE INTERVALS");
             sb.AppendLine("-----------------");
             if (intervals.Count == 0)
@@ -816,15 +819,15 @@ namespace RevitAIPlugin.Commands
             {
                 for (int i = 0; i < intervals.Count; i++)
                 {
-                    j interval = intervals[i];
-                    J owner = interval.axd;
+                    ExteriorForegroundInterval interval = intervals[i];
+                    ExteriorEnvelopeCandidate owner = interval.Owner;
                     sb.AppendLine(
-                        "interval[" + i.ToString() + "] StartStationMm=" + a(interval.A).ToString() +
-                        ", EndStationMm=" + a(interval.a).ToString() +
-                        ", lengthMm=" + a(interval.a - interval.A).ToString() +
-                        ", OwnerWallId=" + (owner != null ? owner.aww : 0L).ToString() +
-                        ", kind=" + (owner != null && C(owner.A) ? "CurtainWall" : "BasicWall") +
-                        ", ForegroundDepthMm=" + (owner != null ? a(owner.B) : 0L).ToString());
+                        "interval[" + i.ToString() + "] StartStationMm=" + FtToMm(interval.StartStation).ToString() +
+                        ", EndStationMm=" + FtToMm(interval.EndStation).ToString() +
+                        ", lengthMm=" + FtToMm(interval.EndStation - interval.StartStation).ToString() +
+                        ", OwnerWallId=" + (owner != null ? owner.WallId : 0L).ToString() +
+                        ", kind=" + (owner != null && IsCurtainWall(owner.Wall) ? "CurtainWall" : "BasicWall") +
+                        ", ForegroundDepthMm=" + (owner != null ? FtToMm(owner.ForegroundDepth) : 0L).ToString());
                 }
             }
             sb.AppendLine();
@@ -832,26 +835,26 @@ namespace RevitAIPlugin.Commands
             // A wall counts as visible when it owns at least one interval. All other candidates
             // are reported as fully hidden.
             HashSet<long> visibleOwnerIds = new HashSet<long>();
-            foreach (j interval in intervals)
+            foreach (ExteriorForegroundInterval interval in intervals)
             {
-                if (interval.axd != null)
-                    visibleOwnerIds.Add(interval.axd.aww);
+                if (interval.Owner != null)
+                    visibleOwnerIds.Add(interval.Owner.WallId);
             }
 
             sb.AppendLine("REJECTED / FULLY HIDDEN WALLS");
             sb.AppendLine("-----------------------------");
             int hiddenCount = 0;
-            foreach (J candidate in candidates.OrderBy(item => item.aww))
+            foreach (ExteriorEnvelopeCandidate candidate in candidates.OrderBy(item => item.WallId))
             {
-                if (visibleOwnerIds.Contains(candidate.aww))
+                if (visibleOwnerIds.Contains(candidate.WallId))
                     continue;
 
                 hiddenCount++;
                 sb.AppendLine(
-                    "WallId=" + candidate.aww.ToString() +
-                    ", StartStationMm=" + a(candidate.awx).ToString() +
-                    ", EndStationMm=" + a(candidate.a).ToString() +
-                    ", ForegroundDepthMm=" + a(candidate.B).ToString() +
+                    "WallId=" + candidate.WallId.ToString() +
+                    ", StartStationMm=" + FtToMm(candidate.StartStation).ToString() +
+                    ", EndStationMm=" + FtToMm(candidate.EndStation).ToString() +
+                    ", ForegroundDepthMm=" + FtToMm(candidate.ForegroundDepth).ToString() +
                     ", reason=fully covered by foreground wall(s)");
             }
             if (hiddenCount == 0)

@@ -243,9 +243,9 @@ namespace RevitAIPlugin.Commands
 
                             if (storedHandoffValid)
                             {
-                                // The range tolerance comes from arw, which is declared elsewhere
-                                // in this class.
-                                double tolerance = arw;
+                                // The range tolerance comes from FaceStationDedupTolFt, which is
+                                // declared elsewhere in this class.
+                                double tolerance = FaceStationDedupTolFt;
                                 wallInTerminalRange =
                                     (rawStart >= storedStart - tolerance && rawStart <= storedEnd + tolerance) ||
                                     (rawEnd >= storedStart - tolerance && rawEnd <= storedEnd + tolerance) ||

@@ -449,9 +449,9 @@ namespace RevitAIPlugin.Commands
 
             XYZ outwardDirection = GetSideOutwardDirection(ownerSide);
             double wallHalfWidth = GetWallHalfWidth(hostWall);
-            // The ray starts just past the host's outer face, offset by half width plus asx, so
-            // the host itself isn't hit.
-            XYZ rayOrigin = new XYZ(point.X, point.Y, 0d) + outwardDirection * (wallHalfWidth + asx);
+            // The ray starts just past the host's outer face, offset by half width plus
+            // ExposureForegroundTolFt, so the host itself isn't hit.
+            XYZ rayOrigin = new XYZ(point.X, point.Y, 0d) + outwardDirection * (wallHalfWidth + ExposureForegroundTolFt);
             HashSet<long> runWallIdSet = new HashSet<long>();
             if (runWalls != null)
             {

@@ -309,7 +309,7 @@ namespace RevitAIPlugin.Commands
             return sum / (double)cluster.Count;
         }
 
-        private static string F(XYZ p)
+        private static string FormatPlanPoint(XYZ p)
         {
             return Math.Round(p.X, 3) + ", " + Math.Round(p.Y, 3);
         }
@@ -319,7 +319,7 @@ namespace RevitAIPlugin.Commands
         /// Points inside the extent give 0. For side 1 with p.X = maxE + 2 ft, the result is 609.6
         /// mm.
         /// </summary>
-        private static double X0(int perpSide, XYZ p, double minE, double maxE, double minN, double maxN)
+        private static double DistanceOutsideFacadeExtentMm(int perpSide, XYZ p, double minE, double maxE, double minN, double maxN)
         {
             double raw;
             switch (perpSide)
@@ -491,12 +491,12 @@ namespace RevitAIPlugin.Commands
 
             double wallLengthFeet = a.DistanceTo(b);
             // There is about one sample per 2 ft of centerline, clamped to 5..21. A 30 ft wall
-            // gives 15 samples and a 60 ft wall gives 21. Walls shorter than asx use one midpoint
-            // sample.
+            // gives 15 samples and a 60 ft wall gives 21. Walls shorter than
+            // ExposureForegroundTolFt use one midpoint sample.
             int sampleCount = Math.Max(5, (int)Math.Ceiling(wallLengthFeet / 2.0));
             if (sampleCount > 21)
                 sampleCount = 21;
-            if (wallLengthFeet < asx)
+            if (wallLengthFeet < ExposureForegroundTolFt)
                 sampleCount = 1;
 
             XYZ expWd = FacadeOutwardDirection(perpSide);
@@ -522,9 +522,9 @@ namespace RevitAIPlugin.Commands
 
         private static bool FacadeBlockedByOtherWall(XYZ probe, XYZ expWd, Wall skipWall, List<Wall> cluster, int perpSide)
         {
-            // The probe starts outside the wall's own thickness, or asx if that is larger, so the
-            // tested wall cannot block itself; it is also skipped by id.
-            XYZ ray = new XYZ(probe.X, probe.Y, 0) + expWd * Math.Max(WallThicknessFeet(skipWall), asx);
+            // The probe starts outside the wall's own thickness, or ExposureForegroundTolFt if that
+            // is larger, so the tested wall cannot block itself; it is also skipped by id.
+            XYZ ray = new XYZ(probe.X, probe.Y, 0) + expWd * Math.Max(WallThicknessFeet(skipWall), ExposureForegroundTolFt);
             foreach (Wall other in cluster)
             {
                 XYZ ca;
@@ -539,11 +539,12 @@ namespace RevitAIPlugin.Commands
 
         private static bool RayHitsFacadeCluster(XYZ rayOrigin2D, XYZ expWd, int perpSide, XYZ ca, XYZ cb, double otherThicknessFeet)
         {
-            double tolOther = otherThicknessFeet + asx;
+            double tolOther = otherThicknessFeet + ExposureForegroundTolFt;
 
             // For sides 0 and 2 the ray runs along N. A wall running along N blocks when its
             // centerline X is within tolerance of the ray. Any other wall blocks when its X span
-            // covers the ray. In both cases the blocker must lie on the outward side, past asx.
+            // covers the ray. In both cases the blocker must lie on the outward side, past
+            // ExposureForegroundTolFt.
             if (perpSide == 0 || perpSide == 2)
             {
                 double px = rayOrigin2D.X;
@@ -554,15 +555,15 @@ namespace RevitAIPlugin.Commands
                     if (Math.Abs(0.5 * (ca.X + cb.X) - px) > tolOther)
                         return false;
                     if (perpSide == 0)
-                        return Math.Max(ca.Y, cb.Y) < rayOrigin2D.Y - asx;
-                    return Math.Min(ca.Y, cb.Y) > rayOrigin2D.Y + asx;
+                        return Math.Max(ca.Y, cb.Y) < rayOrigin2D.Y - ExposureForegroundTolFt;
+                    return Math.Min(ca.Y, cb.Y) > rayOrigin2D.Y + ExposureForegroundTolFt;
                 }
                 if (px < minX - tolOther || px > maxX + tolOther)
                     return false;
                 double yr = 0.5 * (ca.Y + cb.Y);
                 if (perpSide == 0)
-                    return yr < rayOrigin2D.Y - asx;
-                return yr > rayOrigin2D.Y + asx;
+                    return yr < rayOrigin2D.Y - ExposureForegroundTolFt;
+                return yr > rayOrigin2D.Y + ExposureForegroundTolFt;
             }
 
             double py = rayOrigin2D.Y;
@@ -577,15 +578,15 @@ namespace RevitAIPlugin.Commands
                 if (Math.Abs(0.5 * (ca.Y + cb.Y) - py) > tolOther)
                     return false;
                 if (perpSide == 3)
-                    return maxY < rayOrigin2D.X - asx;
-                return minY > rayOrigin2D.X + asx;
+                    return maxY < rayOrigin2D.X - ExposureForegroundTolFt;
+                return minY > rayOrigin2D.X + ExposureForegroundTolFt;
             }
             if (py < minYY - tolOther || py > maxYY + tolOther)
                 return false;
             double xh = 0.5 * (ca.X + cb.X);
             if (perpSide == 3)
-                return xh < rayOrigin2D.X - asx;
-            return xh > rayOrigin2D.X + asx;
+                return xh < rayOrigin2D.X - ExposureForegroundTolFt;
+            return xh > rayOrigin2D.X + ExposureForegroundTolFt;
         }
 
         private static bool WallIsConnectedToFacadeRunVisible(Wall wall, List<Wall> visibleWalls, out List<long> hits)

@@ -44,7 +44,7 @@ public partial class FullStackDimensionCommandV2 : IExternalCommand
         double start = Math.Min(handoff.StartStation, handoff.EndStation);
         double end = Math.Max(handoff.StartStation, handoff.EndStation);
 
-        double rangeToleranceMm = arw;
+        double rangeToleranceMm = FaceStationDedupTolFt;
         double terminalToleranceMm = arx;
 
         var overlapping = internalRefs.Where(r => r != null).ToList();

@@ -438,13 +438,13 @@ namespace RevitAIPlugin.Commands
         {
             try
             {
-                // The half width never goes below asx * 0.5. If reading Width throws, asx is
-                // returned instead.
-                return Math.Max(wall.Width * 0.5, asx * 0.5);
+                // The half width never goes below ExposureForegroundTolFt * 0.5. If reading Width
+                // throws, ExposureForegroundTolFt is returned instead.
+                return Math.Max(wall.Width * 0.5, ExposureForegroundTolFt * 0.5);
             }
             catch
             {
-                return asx;
+                return ExposureForegroundTolFt;
             }
         }
 
