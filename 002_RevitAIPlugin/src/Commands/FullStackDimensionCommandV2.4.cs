@@ -546,7 +546,7 @@ namespace RevitAIPlugin.Commands
                             // The cluster line is built from line B, clipped to the cluster's near
                             // and far stations. If that fails, the cluster is counted as failed
                             // and the loop moves on.
-                            if (!TryBuildClusterDimensionLine(lineB, sideDirection, cl.NearStation, cl.FarStation, asm, out clusterDimLine, out clusterFailure))
+                            if (!TryBuildClusterDimensionLine(lineB, sideDirection, cl.NearStation, cl.FarStation, OpeningClusterLineExtendFt, out clusterDimLine, out clusterFailure))
                             {
                                 failedNum++;
                                 csb.AppendLine("dimensionCreated=no");

@@ -364,10 +364,11 @@ namespace RevitAIPlugin.Commands
             originCenterline /= centerlineCount;
             double originCenterlineAlong = originCenterline.DotProduct(rawAxis);
             XYZ originCenterlinePerp = originCenterline - rawAxis * originCenterlineAlong;
-            // The line sits at the widest half width plus arl from the centreline, which puts it
-            // arl beyond the outermost face. For example, a half width of 0.5 ft with arl at 2 ft
-            // gives 2.5 ft.
-            double chainCentreOffsetTotal = maxBasicWallHalfWidth + arl;
+            // The line sits at the widest half width plus LocalOpeningRunClearOffsetFt from the
+            // centreline, which puts it LocalOpeningRunClearOffsetFt beyond the outermost face.
+            // For example, a half width of 0.5 ft with LocalOpeningRunClearOffsetFt at 2 ft gives
+            // 2.5 ft.
+            double chainCentreOffsetTotal = maxBasicWallHalfWidth + LocalOpeningRunClearOffsetFt;
             XYZ stationLineOnCenterline = originCenterlinePerp + outwardDimensionDirection * chainCentreOffsetTotal;
             plan.DimLineStart = stationLineOnCenterline + rawAxis * minAlong;
             plan.DimLineEnd = stationLineOnCenterline + rawAxis * maxAlong;
@@ -377,7 +378,7 @@ namespace RevitAIPlugin.Commands
                 ", localWallDir=(" + Math.Round(rawAxis.X, 3) + "," + Math.Round(rawAxis.Y, 3) + ")" +
                 ", outwardDir=(" + Math.Round(outwardDimensionDirection.X, 3) + "," + Math.Round(outwardDimensionDirection.Y, 3) + ")" +
                 ", facadeCentrelineMm=" + Math.Round(run.FacadeLineOffset * 304.8d, 0) +
-                ", clearFromExteriorFaceMm=" + Math.Round(arl * 304.8d, 0) +
+                ", clearFromExteriorFaceMm=" + Math.Round(LocalOpeningRunClearOffsetFt * 304.8d, 0) +
                 ", maxHalfWidthMm=" + Math.Round(maxBasicWallHalfWidth * 304.8d, 0) +
                 ", totalCentrelineOffsetMm=" + Math.Round(chainCentreOffsetTotal * 304.8d, 0) +
                 ", dimStart=(" + Math.Round(plan.DimLineStart.X * 304.8d, 0) + "," + Math.Round(plan.DimLineStart.Y * 304.8d, 0) + ")mm" +

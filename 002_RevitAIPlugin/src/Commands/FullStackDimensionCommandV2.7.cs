@@ -613,9 +613,9 @@ namespace RevitAIPlugin.Commands
                 XYZ cb;
                 if (!WallCenterline(other, out ca, out cb))
                     continue;
-                // The tolerance is asz plus both thicknesses, so walls that meet face to face, not
-                // centerline to centerline, still count as connected.
-                double tolerance = asz + thickness + WallThicknessFeet(other);
+                // The tolerance is FacadeConnectTolFt plus both thicknesses, so walls that meet
+                // face to face, not centerline to centerline, still count as connected.
+                double tolerance = FacadeConnectTolFt + thickness + WallThicknessFeet(other);
                 if (SegmentsWithinDistance2D(a, b, ca, cb, tolerance))
                     ids.Add(GalroLiaElementIdCompat.GetValue(other.Id));
             }

@@ -641,9 +641,9 @@ namespace RevitAIPlugin.Commands
             if (!TryGetWallEndpoints(second, out secondStart, out secondEnd))
                 return false;
 
-            // Ends may be separated by up to both half widths plus asz and still join. For
-            // example, two 200 mm walls allow a gap of asz + 100 + 100 mm.
-            double tolerance = asz + GetWallHalfWidth(first) + GetWallHalfWidth(second);
+            // Ends may be separated by up to both half widths plus FacadeConnectTolFt and still
+            // join. For example, two 200 mm walls allow a gap of FacadeConnectTolFt + 100 + 100 mm.
+            double tolerance = FacadeConnectTolFt + GetWallHalfWidth(first) + GetWallHalfWidth(second);
 
             if (direction == 0 || direction == 2)
             {

@@ -117,10 +117,10 @@ namespace RevitAIPlugin.Commands
             {
                 ComputeWallChainExtents(chainWalls.ToList(), stationAxis, out visibleStart, out visibleEnd);
             }
-            // The extraction window is widened by bbu on each side of the visible span so openings
-            // near the ends are still picked up. For example, a span of 0 to 40 ft with bbu of 1
-            // ft extracts from -1 to 41 ft.
-            double halfSpanFt = bbu;
+            // The extraction window is widened by SideRangeToleranceFt on each side of the visible
+            // span so openings near the ends are still picked up. For example, a span of 0 to 40 ft
+            // with SideRangeToleranceFt of 1 ft extracts from -1 to 41 ft.
+            double halfSpanFt = SideRangeToleranceFt;
             double minExtract = visibleStart - halfSpanFt;
             double maxExtract = visibleEnd + halfSpanFt;
 

@@ -709,14 +709,15 @@ namespace RevitAIPlugin.Commands
                 }
 
                 // The first wall's direction becomes the station axis. Every other wall must
-                // satisfy |dot| >= bbt against it, so walls pointing the opposite way still pass.
+                // satisfy |dot| >= ParallelDotMin against it, so walls pointing the opposite way
+                // still pass.
                 if (refDir == null)
                 {
                     refDir = direction;
                 }
                 else
                 {
-                    if (Math.Abs(direction.DotProduct(refDir)) < bbt)
+                    if (Math.Abs(direction.DotProduct(refDir)) < ParallelDotMin)
                     {
                         failureReason = "All selected walls must be approximately parallel.";
                         return false;

@@ -35,8 +35,8 @@ namespace RevitAIPlugin.Commands
                 XYZ wallDir;
                 if (wall == null || !TryGetWallLine(wall, out wallLine) || !TryGetWallDirection(wall, out wallDir))
                     continue;
-                // Walls not close to parallel with refDir (|dot| < bbt) are skipped.
-                if (Math.Abs(wallDir.DotProduct(refDir)) < bbt)
+                // Walls not close to parallel with refDir (|dot| < ParallelDotMin) are skipped.
+                if (Math.Abs(wallDir.DotProduct(refDir)) < ParallelDotMin)
                     continue;
 
                 double p0 = Flatten(wallLine.GetEndPoint(0)).DotProduct(refDir);
@@ -140,8 +140,8 @@ namespace RevitAIPlugin.Commands
                     double width;
                     if (!TryGetInstancePlacement(doc, plan, instance, wall, refDir, out center, out width))
                         continue;
-                    // Openings no wider than bbz are dropped.
-                    if (width <= bbz)
+                    // Openings no wider than MinOpeningWidthFt are dropped.
+                    if (width <= MinOpeningWidthFt)
                         continue;
 
                     // The span is the centre ± half the width along refDir. With centre projection
@@ -173,7 +173,8 @@ namespace RevitAIPlugin.Commands
             return result;
         }
         /// <summary>
-        /// Returns true only with a centre and a width above bbz, both measured in plan.
+        /// Returns true only with a centre and a width above MinOpeningWidthFt, both measured in
+        /// plan.
         /// </summary>
         private static bool TryGetInstancePlacement(
             Document doc,
@@ -211,7 +212,7 @@ namespace RevitAIPlugin.Commands
             // A parameter width takes precedence; the view bounding box is used only when no
             // usable parameter width exists.
             width = TryGetDimension(instance);
-            if (width <= bbz)
+            if (width <= MinOpeningWidthFt)
             {
                 BoundingBoxXYZ bbox = null;
                 try { bbox = instance.get_BoundingBox(plan); } catch { bbox = null; }
@@ -225,7 +226,7 @@ namespace RevitAIPlugin.Commands
                 }
             }
 
-            return center != null && width > bbz;
+            return center != null && width > MinOpeningWidthFt;
         }
 
         private static double TryGetDimension(FamilyInstance instance)
@@ -378,7 +379,7 @@ namespace RevitAIPlugin.Commands
                 if (!TryGetWallLine(target, out targetLine) || !TryGetWallDirection(target, out targetDir))
                     continue;
 
-                if (Math.Abs(targetDir.DotProduct(refDir)) < bbt)
+                if (Math.Abs(targetDir.DotProduct(refDir)) < ParallelDotMin)
                     continue;
 
                 double targetStartProjection = Flatten(targetLine.GetEndPoint(0)).DotProduct(refDir);
@@ -393,9 +394,9 @@ namespace RevitAIPlugin.Commands
                 // front; walls level with the host or behind it never hide a sample.
                 if (targetAxis <= hostAxis + 0.0001)
                     continue;
-                // A wall whose axis is within bbv of the host axis is also ignored, so a wall
-                // running in line with the host does not count as blocking.
-                if (Math.Abs(targetAxis - hostAxis) <= bbv)
+                // A wall whose axis is within SameDepthTolFt of the host axis is also ignored, so a
+                // wall running in line with the host does not count as blocking.
+                if (Math.Abs(targetAxis - hostAxis) <= SameDepthTolFt)
                     continue;
 
                 return true;
@@ -768,12 +769,13 @@ namespace RevitAIPlugin.Commands
                         projection = Flatten(o).DotProduct(refDir);
                     }
 
-                    // Faces within bbw of either host end are treated as the wall's end faces and
-                    // skipped.
-                    if (Math.Abs(projection - hostMinProjection) <= bbw) continue;
-                    if (Math.Abs(projection - hostMaxProjection) <= bbw) continue;
-                    // A face is kept only if it lies within bbw of one of the opening edges.
-                    if (Math.Abs(projection - opMin) > bbw && Math.Abs(projection - opMax) > bbw) continue;
+                    // Faces within JambSearchTolFt of either host end are treated as the wall's end
+                    // faces and skipped.
+                    if (Math.Abs(projection - hostMinProjection) <= JambSearchTolFt) continue;
+                    if (Math.Abs(projection - hostMaxProjection) <= JambSearchTolFt) continue;
+                    // A face is kept only if it lies within JambSearchTolFt of one of the opening
+                    // edges.
+                    if (Math.Abs(projection - opMin) > JambSearchTolFt && Math.Abs(projection - opMax) > JambSearchTolFt) continue;
 
                     double d0, d1, t;
                     TryGetFaceInterval(planarFace, tf, out d0, out d1, out t);

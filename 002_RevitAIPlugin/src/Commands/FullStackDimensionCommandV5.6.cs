@@ -185,18 +185,18 @@ namespace RevitAIPlugin.Commands
             double minStation = Math.Min(firstStation, secondStation);
             double maxStation = Math.Max(firstStation, secondStation);
             double span = maxStation - minStation;
-            if (span <= bbz)
+            if (span <= MinOpeningWidthFt)
                 return false;
 
             // The extent ends may be given in either order; Min and Max make the comparison
             // independent of order.
-            if (Math.Abs(minStation - Math.Min(extentStart, extentEnd)) > bcc)
+            if (Math.Abs(minStation - Math.Min(extentStart, extentEnd)) > DoorExactStationTolFt)
                 return false;
 
-            if (Math.Abs(maxStation - Math.Max(extentStart, extentEnd)) > bcc)
+            if (Math.Abs(maxStation - Math.Max(extentStart, extentEnd)) > DoorExactStationTolFt)
                 return false;
 
-            if (span > maxSpan + bcd)
+            if (span > maxSpan + DoorExactWidthOverApproxTolFt)
                 return false;
 
             return true;
@@ -232,18 +232,18 @@ namespace RevitAIPlugin.Commands
             double span = maxStation - minStation;
             double wallLength = Math.Abs(wallEnd - wallStart);
 
-            if (span <= bbz)
+            if (span <= MinOpeningWidthFt)
                 return false;
 
-            if (Math.Abs(minStation - Math.Min(wallStart, wallEnd)) > bce)
+            if (Math.Abs(minStation - Math.Min(wallStart, wallEnd)) > CurtainExactStationTolFt)
                 return false;
 
-            if (Math.Abs(maxStation - Math.Max(wallStart, wallEnd)) > bce)
+            if (Math.Abs(maxStation - Math.Max(wallStart, wallEnd)) > CurtainExactStationTolFt)
                 return false;
 
             // This check can reject a pair even when both ends pass, for example when the wall
             // length is measured between different faces than the chosen references.
-            if (Math.Abs(span - wallLength) > bcf)
+            if (Math.Abs(span - wallLength) > CurtainExactWidthDiffTolFt)
                 return false;
 
             return true;
@@ -298,12 +298,12 @@ namespace RevitAIPlugin.Commands
 
                     XYZ delta = end - start;
                     double edgeLength = delta.GetLength();
-                    if (edgeLength < bca)
+                    if (edgeLength < VerticalEdgeMinLengthFt)
                         continue;
 
                     // The edge must be close to vertical: the absolute cosine to the Z axis has to
                     // reach the limit. Horizontal and sloped edges are skipped.
-                    if (Math.Abs(delta.Normalize().DotProduct(XYZ.BasisZ)) < bcb)
+                    if (Math.Abs(delta.Normalize().DotProduct(XYZ.BasisZ)) < VerticalEdgeDotMin)
                         continue;
 
                     XYZ mid = (start + end) * 0.5;

@@ -194,7 +194,7 @@ namespace RevitAIPlugin.Commands
             // references point.
             double rangeMin = Math.Min(overallStartStation, overallEndStation);
             double rangeMax = Math.Max(overallStartStation, overallEndStation);
-            double tolerance = bby;
+            double tolerance = EdgeDedupTolFt;
 
             double firstStation, lastStation;
             Reference firstReference, lastReference;
@@ -359,11 +359,12 @@ namespace RevitAIPlugin.Commands
                 if (!string.IsNullOrEmpty(representation) && !seenRepresentations.Add(representation))
                     continue;
 
-                // Finds the first entry already kept whose station lies within bby of this one.
+                // Finds the first entry already kept whose station lies within EdgeDedupTolFt of
+                // this one.
                 ChainReference? nearby = null;
                 for (int i = 0; i < result.Count; i++)
                 {
-                    if (Math.Abs(result[i].Station - entry.Station) <= bby)
+                    if (Math.Abs(result[i].Station - entry.Station) <= EdgeDedupTolFt)
                     {
                         nearby = result[i];
                         break;
