@@ -34,7 +34,7 @@ namespace RevitAIPlugin.Commands
 
             // The wall is looked up by a fixed element id. Lookup errors are treated as a missing
             // element.
-            ElementId wallId = RevitAIPlugin.Shared.GalroLiaElementIdCompat.Create(3554546L);
+            ElementId wallId = RevitAIPlugin.Shared.GalroLiaElementIdCompat.Create(TraceElementIdA);
             Element element = null;
             try
             {
@@ -50,7 +50,7 @@ namespace RevitAIPlugin.Commands
             diagnosticLog.AppendLine();
             diagnosticLog.AppendLine("SOUTH CURVED WALL INSPECTION");
             diagnosticLog.AppendLine("----------------------------");
-            diagnosticLog.AppendLine("wallId=" + 3554546L.ToString(CultureInfo.InvariantCulture));
+            diagnosticLog.AppendLine("wallId=" + TraceElementIdA.ToString(CultureInfo.InvariantCulture));
             diagnosticLog.AppendLine("elementExists=" + (wallExists ? "yes" : "no"));
 
             // When the element is missing or not a wall, a status block with blank geometry fields
@@ -61,7 +61,7 @@ namespace RevitAIPlugin.Commands
                 diagnosticLog.AppendLine("CURVED FACADE SUPPORT STATUS");
                 diagnosticLog.AppendLine("----------------------------");
                 diagnosticLog.AppendLine("side=South");
-                diagnosticLog.AppendLine("wallId=" + 3554546L.ToString(CultureInfo.InvariantCulture));
+                diagnosticLog.AppendLine("wallId=" + TraceElementIdA.ToString(CultureInfo.InvariantCulture));
                 diagnosticLog.AppendLine("isCurved=");
                 diagnosticLog.AppendLine("isCurtainWall=");
                 diagnosticLog.AppendLine("nearStair=");
@@ -341,7 +341,7 @@ namespace RevitAIPlugin.Commands
             diagnosticLog.AppendLine("CURVED FACADE SUPPORT STATUS");
             diagnosticLog.AppendLine("----------------------------");
             diagnosticLog.AppendLine("side=South");
-            diagnosticLog.AppendLine("wallId=" + 3554546L.ToString(CultureInfo.InvariantCulture));
+            diagnosticLog.AppendLine("wallId=" + TraceElementIdA.ToString(CultureInfo.InvariantCulture));
             diagnosticLog.AppendLine("isCurved=" + (isCurved ? "yes" : "no"));
             diagnosticLog.AppendLine("isCurtainWall=" + (isCurtainWall ? "yes" : "no"));
             diagnosticLog.AppendLine("nearStair=" + (nearStair ? "yes" : "no"));

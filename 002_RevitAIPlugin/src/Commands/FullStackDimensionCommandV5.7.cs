@@ -798,7 +798,7 @@ namespace RevitAIPlugin.Commands
 
         private static void LogCurtainReferenceOwnership(Document doc, List<OpeningCandidate> openings, string scope, StringBuilder report)
         {
-            // Reports only the opening whose source element id equals the fixed value below. Any
+            // Reports only the opening whose source element id equals TraceElementIdB. Any
             // other set of openings writes nothing.
             if (doc == null || openings == null || report == null) return;
 
@@ -806,7 +806,7 @@ namespace RevitAIPlugin.Commands
             foreach (var opening in openings)
             {
                 if (opening != null && opening.SourceElementId != null
-                    && GalroLiaElementIdCompat.GetValue(opening.SourceElementId) == 3555473L)
+                    && GalroLiaElementIdCompat.GetValue(opening.SourceElementId) == TraceElementIdB)
                 {
                     curtain = opening;
                     break;
