@@ -390,7 +390,7 @@ namespace RevitAIPlugin.Commands
                     ResolveReferencesForVisibleCandidatesV5(doc, plan, openings, stationAxis, outwardDirection, markerIds);
                     EnsureMarkerReferencesInTransactionV5(doc, plan, openings, stationAxis, outwardDirection, markerIds);
                     doc.Regenerate();
-                    LogGw05CurtainReferenceOwnershipV5(doc, openings, reportPath, report);
+                    LogCurtainReferenceOwnershipV5(doc, openings, reportPath, report);
 
                     Reference startReference;
                     Reference endReference;

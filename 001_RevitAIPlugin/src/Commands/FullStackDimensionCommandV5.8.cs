@@ -207,9 +207,9 @@ namespace RevitAIPlugin.Commands
 
         /// <summary>
         /// Writes an extra ownership section for one specific curtain wall, matched by id against
-        /// Gw05CurtainSourceElementIdForDiag; it does nothing when that candidate is absent.
+        /// CurtainReferenceOwnershipElementIdV5; it does nothing when that candidate is absent.
         /// </summary>
-        private static void LogGw05CurtainReferenceOwnershipV5(
+        private static void LogCurtainReferenceOwnershipV5(
             Document doc,
             List<OpeningCandidateV5> candidates,
             string diagnosticPath,
@@ -222,7 +222,7 @@ namespace RevitAIPlugin.Commands
             foreach (OpeningCandidateV5 x in candidates)
             {
                 if (x == null || x.OpeningId == null) continue;
-                if (GalroLiaElementIdCompat.GetValue(x.OpeningId) == Gw05CurtainSourceElementIdForDiag)
+                if (GalroLiaElementIdCompat.GetValue(x.OpeningId) == CurtainReferenceOwnershipElementIdV5)
                 {
                     gw05 = x;
                     break;

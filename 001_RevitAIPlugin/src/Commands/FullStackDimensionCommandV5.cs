@@ -24,7 +24,7 @@ namespace RevitAIPlugin.Commands
         private const double BaseClearanceFtV5 = 0.25;
         private const string ReportFileName = "FullStackV5.txt";
         private const long SouthCurvedWallConfirmElementIdV5 = 3554546L;
-        private const long Gw05CurtainSourceElementIdForDiag = 3555473L;
+        private const long CurtainReferenceOwnershipElementIdV5 = 3555473L;
         /// <summary>
         /// These options request references from non-visible geometry at fine detail, independent
         /// of any view.
