@@ -236,7 +236,7 @@ namespace RevitAIPlugin.Commands
         }
 
         /// <summary>
-        /// Ensures AuthoritativeStationMinFt is not above AuthoritativeStationMaxFt and that the
+        /// Ensures AuthoritativeStartStation is not above AuthoritativeEndStation and that the
         /// start and end points follow that order. The first time, it seeds both from the
         /// candidate's StartStation/EndStation and StartPoint/EndPoint.
         /// </summary>
