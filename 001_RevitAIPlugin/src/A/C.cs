@@ -169,7 +169,7 @@ namespace RevitAIPlugin.Shared.Facade
         {
             ExteriorComponent component = new ExteriorComponent();
             component.ComponentId = componentId;
-            component.Walls = walls.ToList<Wall>();
+            component.Walls = walls.ToList();
             if (!TryGroupBox(walls, out component.MinX, out component.MaxX, out component.MinY, out component.MaxY))
             {
                 return null;
@@ -193,7 +193,7 @@ namespace RevitAIPlugin.Shared.Facade
             }
             // The walk may pass a wall twice, so ids are de-duplicated and then sorted so the
             // report lists are stable.
-            component.PerimeterWallIds = component.PerimeterWallIds.Distinct<long>().ToList<long>();
+            component.PerimeterWallIds = component.PerimeterWallIds.Distinct().ToList();
             component.PerimeterWallIds.Sort();
 
             component.FacadeGroups = BuildFacadeGroupsFromPerimeter(doc, component, perimeter);
@@ -279,7 +279,7 @@ namespace RevitAIPlugin.Shared.Facade
             {
                 if (!used[i] && runs[i] != null && runs[i].Count != 0)
                 {
-                    List<WallCandidate> group = runs[i].ToList<WallCandidate>();
+                    List<WallCandidate> group = runs[i].ToList();
                     used[i] = true;
                     string orientation = DetermineDominantOrientation(group);
                     XYZ outward = ComputeOutwardDirectionForGroup(group);
@@ -401,7 +401,7 @@ namespace RevitAIPlugin.Shared.Facade
                 PlacementAnchor = maxDepth,
                 MaximumRecessDepthMm = Math.Max(0.0, recessDepthMm),
                 DeepSplitTriggered = deepSplit,
-                RejectedInteriorContinuationIds = component.RejectedBranchIds.ToList<long>()
+                RejectedInteriorContinuationIds = component.RejectedBranchIds.ToList()
             };
             for (int m = 0; m < faceWalls.Count; m++)
             {
@@ -455,10 +455,10 @@ namespace RevitAIPlugin.Shared.Facade
                     }
                 }
             }
-            group.ParallelWallIds = group.ParallelWallIds.Distinct<long>().ToList<long>();
-            group.ReturnConnectorIds = group.ReturnConnectorIds.Distinct<long>().ToList<long>();
-            group.AllowedExteriorWallIds = group.AllowedExteriorWallIds.Distinct<long>().ToList<long>();
-            group.AllowedOpeningHostWallIds = group.AllowedOpeningHostWallIds.Distinct<long>().ToList<long>();
+            group.ParallelWallIds = group.ParallelWallIds.Distinct().ToList();
+            group.ReturnConnectorIds = group.ReturnConnectorIds.Distinct().ToList();
+            group.AllowedExteriorWallIds = group.AllowedExteriorWallIds.Distinct().ToList();
+            group.AllowedOpeningHostWallIds = group.AllowedOpeningHostWallIds.Distinct().ToList();
             group.ParallelWallIds.Sort();
             group.ReturnConnectorIds.Sort();
             group.AllowedExteriorWallIds.Sort();
@@ -509,7 +509,7 @@ namespace RevitAIPlugin.Shared.Facade
             // by smallest X. This gives the same start for the same plan on every run.
             WallCandidate start = (from x in candidates
                         orderby Math.Min(x.Start.Y, x.End.Y), Math.Min(x.Start.X, x.End.X)
-                        select x).First<WallCandidate>();
+                        select x).First();
             XYZ startDirection = start.Direction;
             // Flip the start wall so its outward normal lies on the right of its direction. For
             // the lowest wall with outward (0,-1) and direction (1,0), the cross product is 1·(-1)
@@ -764,7 +764,7 @@ namespace RevitAIPlugin.Shared.Facade
             }
             return (from x in lengthByOrientation
                     orderby x.Value descending
-                    select x).First<KeyValuePair<string, double>>().Key;
+                    select x).First().Key;
         }
 
         /// <summary>
@@ -1317,11 +1317,11 @@ namespace RevitAIPlugin.Shared.Facade
                 audit.AppendLine("BoundingEnvelope=" + component.MinX.ToString("0.###") + "," + component.MinY.ToString("0.###") + " -> " + component.MaxX.ToString("0.###") + "," + component.MaxY.ToString("0.###"));
                 audit.AppendLine("ExteriorWallIds=" + string.Join(",", (from x in component.Walls
                                                                      where x != null
-                                                                     select GalroLiaElementIdCompat.GetValue(x.Id).ToString()).ToArray<string>()));
+                                                                     select GalroLiaElementIdCompat.GetValue(x.Id).ToString()).ToArray()));
                 audit.AppendLine("ExteriorPerimeterWallIds=" + string.Join(",", (from x in component.PerimeterWallIds
-                                                                              select x.ToString()).ToArray<string>()));
+                                                                              select x.ToString()).ToArray()));
                 audit.AppendLine("InteriorBranchesRejected=" + string.Join(",", (from x in component.RejectedBranchIds
-                                                                              select x.ToString()).ToArray<string>()));
+                                                                              select x.ToString()).ToArray()));
                 audit.AppendLine("PerimeterClosed=" + (component.PerimeterClosed ? "yes" : "no"));
                 audit.AppendLine("FacadeGroupCount=" + component.FacadeGroups.Count.ToString());
                 for (int j = 0; j < component.FacadeGroups.Count; j++)
@@ -1332,15 +1332,15 @@ namespace RevitAIPlugin.Shared.Facade
                     audit.AppendLine("Orientation=" + facadeGroup.Orientation);
                     audit.AppendLine("OutwardDirection=" + ((facadeGroup.OutwardDirection != null) ? (facadeGroup.OutwardDirection.X.ToString("F3") + "," + facadeGroup.OutwardDirection.Y.ToString("F3")) : ""));
                     audit.AppendLine("AllowedExteriorWallIds=" + string.Join(",", (from x in facadeGroup.AllowedExteriorWallIds
-                                                                                select x.ToString()).ToArray<string>()));
+                                                                                select x.ToString()).ToArray()));
                     audit.AppendLine("AllowedOpeningHostWallIds=" + string.Join(",", (from x in facadeGroup.AllowedOpeningHostWallIds
-                                                                                   select x.ToString()).ToArray<string>()));
+                                                                                   select x.ToString()).ToArray()));
                     audit.AppendLine("ParallelExteriorWallIds=" + string.Join(",", (from x in facadeGroup.ParallelWallIds
-                                                                                 select x.ToString()).ToArray<string>()));
+                                                                                 select x.ToString()).ToArray()));
                     audit.AppendLine("ReturnConnectorIds=" + string.Join(",", (from x in facadeGroup.ReturnConnectorIds
-                                                                            select x.ToString()).ToArray<string>()));
+                                                                            select x.ToString()).ToArray()));
                     audit.AppendLine("RejectedInteriorContinuationIds=" + string.Join(",", (from x in facadeGroup.RejectedInteriorContinuationIds
-                                                                                         select x.ToString()).ToArray<string>()));
+                                                                                         select x.ToString()).ToArray()));
                     audit.AppendLine("StartCornerWallId=" + facadeGroup.StartCornerWallId.ToString());
                     audit.AppendLine("EndCornerWallId=" + facadeGroup.EndCornerWallId.ToString());
                     audit.AppendLine("StartStationMm=" + facadeGroup.StartStationMm.ToString("0.###"));

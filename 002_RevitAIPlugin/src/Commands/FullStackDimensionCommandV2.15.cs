@@ -55,7 +55,7 @@ namespace RevitAIPlugin.Commands
 					{
 						continue;
 					}
-					solids.Add(Tuple.Create<Solid, Transform>(solid, transform));
+					solids.Add(Tuple.Create(solid, transform));
 				}
 				else if ((geometryInstance = (gobj as GeometryInstance)) != null)
 				{
@@ -502,7 +502,7 @@ namespace RevitAIPlugin.Commands
 					}
 					XYZ midpoint = (start + end) * 0.5;
 					double position = midpoint.DotProduct(axis);
-					edges.Add(Tuple.Create<double, XYZ, double>(position, midpoint, length));
+					edges.Add(Tuple.Create(position, midpoint, length));
 				}
 			}
 			result.EdgeCount = edges.Count;
