@@ -137,7 +137,7 @@ namespace RevitAIPlugin.Commands
                         }
 
                         var helpers = CollectKnownFullStackHelperMarkerCandidatesAuto(doc, plan, side, v2Side);
-                        FullStackHelperMarkerGraphics.ApplyWhiteProjectionOverridesToKnownHelpers(doc, plan, side.SideName, helpers, diagnosticLog);
+                        FullStackHelperMarkerGraphics.ApplyBlackProjectionOverridesToKnownHelpers(doc, plan, side.SideName, helpers, diagnosticLog);
                     }
 
                     whiteOverrideTx.Commit();

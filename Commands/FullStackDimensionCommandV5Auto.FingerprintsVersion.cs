@@ -169,7 +169,7 @@ namespace RevitAIPlugin.Commands
                         }
 
                         var helpers = CollectKnownFullStackHelperMarkerCandidatesAuto(doc, plan, side, v2Side);
-                        RevitAIPlugin.Shared.FullStackHelperMarkerGraphics.ApplyWhiteProjectionOverridesToKnownHelpers(
+                        RevitAIPlugin.Shared.FullStackHelperMarkerGraphics.ApplyBlackProjectionOverridesToKnownHelpers(
                             doc,
                             plan,
                             side.SideName,

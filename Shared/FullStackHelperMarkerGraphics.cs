@@ -111,10 +111,10 @@ namespace RevitAIPlugin.Shared
         }
 
         /// <summary>
-        /// Despite the name, the override colour is black (0,0,0). Only the projection line colour
+        /// The override colour is black (0,0,0). Only the projection line colour
         /// in this one view is set, and geometry and references are untouched.
         /// </summary>
-        public static void ApplyWhiteProjectionOverridesToKnownHelpers(
+        public static void ApplyBlackProjectionOverridesToKnownHelpers(
             Document doc,
             ViewPlan plan,
             string sideName,
