@@ -570,18 +570,8 @@ namespace RevitAIPlugin.Commands
                     run.OverallDimensionsCreated++;
                 }
                 // A retry dimension the first pass already had is a duplicate and is deleted.
-                bool dropRetryWall = normalWallCreated && retryWallCreated;
-                bool dropRetryOverall = normalOverallCreated && retryOverallCreated;
-                if (dropRetryWall || dropRetryOverall)
-                {
-                    using (var tx = new Transaction(doc, "FullStack Dim V2 Retry Duplicates — " + side))
-                    {
-                        tx.Start();
-                        if (dropRetryWall) doc.Delete(retryWallCommittedId);
-                        if (dropRetryOverall) doc.Delete(retryOverallCommittedId);
-                        tx.Commit();
-                    }
-                }
+                if (normalWallCreated && retryWallCreated) TryDeleteDimensionQuiet(doc, retryWallCommittedId);
+                if (normalOverallCreated && retryOverallCreated) TryDeleteDimensionQuiet(doc, retryOverallCommittedId);
                 // Any retry success clears the failure reason. A failed retry with no reason of
                 // its own keeps the first-pass reason.
                 if (retryWallCreated || retryOverallCreated)
