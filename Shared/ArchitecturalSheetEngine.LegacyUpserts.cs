@@ -149,6 +149,7 @@ namespace RevitAIPlugin.Shared
                 if (!CreateElevationSlot(doc, host, safe, ordered[i], afterViewportSizeApply, out measure, tmpDecisions))
                 {
                     failReason = "MeasureFailed";
+                    DeleteViewportsForMeasures(doc, measures);
                     return false;
                 }
                 measures.Add(measure);
@@ -304,6 +305,7 @@ namespace RevitAIPlugin.Shared
                 if (!CreateElevationSlot(doc, host, safe, ordered[i], afterViewportSizeApply, out measure, tmpDecisions))
                 {
                     failReason = "MeasureFailed";
+                    DeleteViewportsForMeasures(doc, measures);
                     return false;
                 }
                 measures.Add(measure);
@@ -526,6 +528,7 @@ namespace RevitAIPlugin.Shared
                 if (!CreateElevationSlot(doc, host, safe, ordered[i], afterViewportSizeApply, out measure, tmpDecisions))
                 {
                     failReason = "MeasureFailed";
+                    DeleteViewportsForMeasures(doc, measures);
                     return false;
                 }
                 measures.Add(measure);
