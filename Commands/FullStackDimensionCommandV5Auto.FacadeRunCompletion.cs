@@ -429,8 +429,8 @@ namespace RevitAIPlugin.Commands
                 continue;
             }
 
-            // 2) Find nearest parallel exterior host.
-            WallExteriorEdgeLookupItem bestHost = lookup.FirstOrDefault(w => w.qf);
+            // 2) Find the candidate's own host wall; it must be parallel.
+            WallExteriorEdgeLookupItem bestHost = lookup.FirstOrDefault(w => w.WallId == candidate.a);
             if (bestHost == null || !bestHost.qf)
             {
                 auditRecord.zh = bestHost != null && bestHost.qf;
