@@ -96,7 +96,7 @@ namespace RevitAIPlugin.Commands
             FamilyInstance fi,
             XYZ stationAxis)
         {
-            // Each tuple holds the reference, its flattened bounding-box centre, and that centre's
+            // Each tuple holds the reference, its own flattened point, and that point's
             // station along stationAxis.
             var allRefs = new List<Tuple<Reference, XYZ, double>>();
 
@@ -214,19 +214,13 @@ namespace RevitAIPlugin.Commands
                 XYZ point = null;
                 try
                 {
-                    // The station uses the bounding-box centre of the element that owns the
-                    // reference, not the referenced face itself. References on the same element
-                    // therefore share one station, and a pair of them is rejected by the
-                    // minimum-width check.
-                    Element element = fi.Document.GetElement(refObj.ElementId);
-                    var bbox = element?.get_BoundingBox(null);
-                    if (bbox != null)
-                        point = FlattenV5((bbox.Min + bbox.Max) * 0.5);
+                    // The station uses the reference's own point, so each face or plane of the
+                    // instance gets its own station.
+                    point = FlattenV5(refObj.GlobalPoint);
                 }
                 catch { point = null; }
 
-                // A reference whose element has no bounding box in model space gives no station
-                // and is dropped.
+                // A reference without a point gives no station and is dropped.
                 if (point == null) continue;
                 // stationAxis is taken to be a unit vector along the wall, so the dot product is a
                 // distance in feet along it.

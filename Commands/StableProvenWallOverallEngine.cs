@@ -2627,7 +2627,7 @@ namespace RevitAIPlugin.Commands
 
         /// <summary>
         /// Fallback that uses the family's Left, Right, Strong and Weak references. Each reference
-        /// is located by the bounding-box centre of its element, not by the reference plane itself.
+        /// is located by its own point.
         /// It takes the pair with the smallest combined distance to the two target stations. Both
         /// members must lie within 350 mm of a target, be over 50 mm apart, and be no more than 500
         /// mm wider than expected.
@@ -2765,12 +2765,8 @@ namespace RevitAIPlugin.Commands
                 XYZ point = null;
                 try
                 {
-                    var element = opening.Document.GetElement(reference.ElementId);
-                    var bbox = element != null ? element.get_BoundingBox(null) : null;
-                    if (bbox != null)
-                    {
-                        point = Flatten((bbox.Min + bbox.Max) * 0.5);
-                    }
+                    // Each reference is placed by its own point, not by its element's box.
+                    point = Flatten(reference.GlobalPoint);
                 }
                 catch
                 {

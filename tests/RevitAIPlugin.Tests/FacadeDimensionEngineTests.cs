@@ -84,6 +84,30 @@ namespace RevitAIPlugin.Tests
         }
 
         [Fact]
+        public void SideEngineTakesTheWindowsOwnPlanesWhenAJambLiesBesideTheWallEnd()
+        {
+            // The window at 3 m moved to 900 mm: its west jamb lies 300 mm from the wall's end, where no cut face counts
+            // as a jamb, so the window's own Left and Right planes are taken.
+            var m = new TestModel("facade.json", "Level 1");
+            FamilyInstance window = new FilteredElementCollector(m.Doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
+                .Single(w => TestModel.Mm(((LocationPoint)w.Location).Point.X) == 3000);
+            using (var t = new Transaction(m.Doc, "Move window"))
+            {
+                t.Start();
+                ((LocationPoint)window.Location).Point = new XYZ(900 / 304.8, 0, 0);
+                t.Commit();
+            }
+            var baseLine = Line.CreateBound(new XYZ(0, -2000 / 304.8, 0), new XYZ(12000 / 304.8, -2000 / 304.8, 0));
+            var result = FullStackDimensionCommandV5.CreateDimensionsForSideV5(m.Doc, (ViewPlan)m.View("Level 1"),
+                new[] { WallThrough(m.Doc, 0, 4000), WallThrough(m.Doc, 12000, 4000) }, new[] { WallThrough(m.Doc, 6000, 0) },
+                XYZ.BasisX, XYZ.BasisX, XYZ.BasisY.Negate(), baseLine, "South", new FullStackDimensionCommandV5.FullStackV5Logger(new StringBuilder(), null));
+
+            Dimension openings = Dim(m.Doc, result.OpeningDimensionId);
+            Assert.Equal(new[] { 450.0, 1200, 5900, 1200, 3550 }, Segments(openings));
+            Assert.Equal(2, openings.References.Cast<Reference>().Count(r => r.ElementId == window.Id));
+        }
+
+        [Fact]
         public void EnginesRefuseMissingInputsWithoutCreatingAnything()
         {
             var m = new TestModel("facade.json", "Level 1");
